@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Photobooth.Servizi;
 using System.Windows;
 using Windows.Devices.Enumeration;
 
@@ -646,7 +647,7 @@ public static class CrashReporter
             var topProcessi = await Task.Run(() => CpuSampler.Campiona(5, 500)).ConfigureAwait(false);
             // If the second sample reports false, no cpu entry is written, and the top process
             // list is dropped too.
-            if (sampler.Campiona(out var percentuale, out var percentualeProcesso))
+            if (sampler.Campiona(out var percentualeProcesso, out var percentuale))
             {
                 dict["cpu"] = new Dictionary<string, object?>
                 {

@@ -22,6 +22,9 @@ namespace Photobooth.Services
         private const string CorniceSubdir = "cornice";
         private const string SfondiSubdir = "sfondi";
 
+        /// <summary>Estensione del backup del libro, che l'esportazione su USB salta.</summary>
+        public const string ShadowBookExt = ".libro.jpg";
+
         /// <summary>Contatori che si sommano quando si uniscono voci dello storico.</summary>
         private static readonly string[] ContatoriStorico =
         {
@@ -517,7 +520,7 @@ namespace Photobooth.Services
         }
 
         /// <summary>Sostituisce i caratteri non validi nei nomi di file e toglie gli spazi ai lati.</summary>
-        private static string Sanifica(string nome)
+        internal static string Sanifica(string nome)
         {
             // A blank name maps to a fixed default folder, so every blank name goes to the same
             // event.

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Photobooth.Servizi
 {
-    internal sealed class CpuLoad
+    internal sealed class CpuSampler
     {
         // ---- P/Invoke kernel32 ----
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -35,7 +35,7 @@ namespace Photobooth.Servizi
         /// Legge il carico CPU.
         /// Restituisce (processCpu, totalCpu). La prima chiamata restituisce false con (0, 0).
         /// </summary>
-        public bool CpuUsage(out int processCpu, out int totalCpu)
+        public bool Campiona(out int processCpu, out int totalCpu)
         {
             // Outputs are zero on every path that returns false.
             processCpu = totalCpu = 0;
@@ -172,18 +172,18 @@ namespace Photobooth.Servizi
         // ============================================================
         // Riepilogo dei processi che usano più CPU
         // ============================================================
-        internal static string TopProcessi(int topN = 5, int intervalloMs = 1000)
+        internal static string Campiona(int topN = 5, int intervalloMs = 1000)
         {
-            var cs = new CpuLoad();
+            var cs = new CpuSampler();
 
             // 1) Baseline e due snapshot a distanza di intervalloMs
-            cs.CpuUsage(out _, out _);
+            cs.Campiona(out _, out _);
             long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
             var snap0 = _snapshot();
             Thread.Sleep(intervalloMs);
             long t1 = System.Diagnostics.Stopwatch.GetTimestamp();
             var snap1 = _snapshot();
-            if (!cs.CpuUsage(out _, out int totalEnd))
+            if (!cs.Campiona(out _, out int totalEnd))
                 return apa.bgt.J();
 
             long dt = t1 - t0;
