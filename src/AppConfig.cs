@@ -25,6 +25,13 @@ public static class AppConfig
     public static string LicenzaKey { get => Leggi(""); set => Scrivi(value); }
     public static bool IsTrial { get => Leggi(false); set => Scrivi(value); }
 
+    // ─── servizi ─────────────────────────────────────────────────
+    /// <summary>Indirizzo del worker AI; il predefinito e' questa macchina.</summary>
+    public static string WorkerUrl { get => Leggi("http://127.0.0.1:8787"); set => Scrivi(value); }
+
+    /// <summary>Traduce una chiave di testo nella lingua scelta; la finestra collega la sua tabella.</summary>
+    public static Func<string, string> Tr { get; set; } = chiave => chiave;
+
     // ─── camera live ─────────────────────────────────────────────
     public static string LiveBackendPref { get => Leggi(""); set => Scrivi(value); }
     public static string LiveRisoluzionePref { get => Leggi(""); set => Scrivi(value); }
@@ -32,6 +39,7 @@ public static class AppConfig
     public static string LiveFourCcPref { get => Leggi(""); set => Scrivi(value); }
     public static string LiveCameraPathPref { get => Leggi(""); set => Scrivi(value); }
     public static bool MirrorLive { get => Leggi(true); set => Scrivi(value); }
+    public static bool MostraVirtualCameras { get => Leggi(false); set => Scrivi(value); }
     public static int PowerlineHz { get => Leggi(50); set => Scrivi(value); }
     public static string CamCacheNome { get => Leggi(""); set => Scrivi(value); }
     public static string CamCacheBackend { get => Leggi(""); set => Scrivi(value); }

@@ -315,7 +315,7 @@ namespace Photobooth
             return (crediti, scad, nuovaKey);
         }
 
-        private static string LeggiMacId() => MainWindow.MachineFingerprint();
+        private static string LeggiMacId() => MainWindow.CalcolaMachineID();
 
         // -----------------------------------------------------------------
         private async void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)

@@ -347,6 +347,32 @@ public sealed partial class PrintService
     }
 
     /// <summary>
+    /// Vero se la stampante risulta scollegata: lo decide il dispositivo dietro la sua porta e,
+    /// quando non si puo' stabilire, la coda non disponibile. L'esito resta in cache 10 s insieme
+    /// alle info che <see cref="InfoStampante"/> riporta nei log.
+    /// </summary>
+    private static bool Scollegata(string nomePrinter)
+    {
+        lock (_offCache)
+            if (_offCache.TryGetValue(nomePrinter, out var v) && DateTime.UtcNow - v.ts < TimeSpan.FromSeconds(10))
+                return v.off;
+        bool off = false;
+        string info = "";
+        try
+        {
+            using var server = new LocalPrintServer();
+            using var queue = server.GetPrintQueue(nomePrinter);
+            string porta = queue.QueuePort?.Name ?? "";
+            bool? connessa = StampantiConnessaAlPortMac(porta);
+            off = connessa is bool c ? !c : queue.IsNotAvailable;
+            info = $"porta {porta}, dispositivo {(connessa is null ? "non determinato" : connessa.Value ? "attivo" : "assente")}";
+        }
+        catch (Exception ex) { AppLogger.Silent("Scollegata", ex); }
+        lock (_offCache) _offCache[nomePrinter] = (DateTime.UtcNow, off, info);
+        return off;
+    }
+
+    /// <summary>
     /// Verifica lo stato della stampante. Restituisce true se ci sono problemi;
     /// <paramref name="problemi"/> li elenca tradotti, <paramref name="bloccante"/> indica
     /// se richiedono un intervento (scollegata, carta esaurita, inceppata, sportello aperto).

@@ -43,7 +43,7 @@ public sealed class WinRtCameraService : IDisposable
         int x0, int y0, int useW, int useH, LiveEffect effect, bool colorA,
         out int dw, out int dh)
     {
-        bool needsFx = effect != LiveEffect.Nessuno || colorA;
+        bool needsFx = effect != LiveEffect.None || colorA;
         dw = useW; dh = useH;
         int dsF = 1;
         if (!needsFx && useW > LATO_SCHERMO)
@@ -352,13 +352,13 @@ public sealed class WinRtCameraService : IDisposable
 
             // The processing pass is skipped when the whole frame is drawn unchanged at 1920 wide
             // or less; the raw slot pixels are then copied straight to the bitmap.
-            if (effect != LiveEffect.Nessuno || colorA || useW != w || useH != h || useW > LATO_SCHERMO)
+            if (effect != LiveEffect.None || colorA || useW != w || useH != h || useW > LATO_SCHERMO)
             {
                 ptr = PreparaSchermo(slot, x0, y0, useW, useH, effect, colorA, out dw, out dh);
             }
 
             var pixel = slot.Pixel;
-            string etichetta = $"{useW}{apa.bgt.aW()}{useH}{(dw == useW ? apa.bgt.J() : $"{apa.bgt.vU()}{dw}{apa.bgt.aW()}{dh}")}{apa.bgt.ao()}{SottotipoNativo}{(effect != LiveEffect.Nessuno ? apa.bgt.aCU() : apa.bgt.J())}{(colorA ? apa.bgt.aCu() : apa.bgt.J())}";
+            string etichetta = $"{useW}{apa.bgt.aW()}{useH}{(dw == useW ? apa.bgt.J() : $"{apa.bgt.vU()}{dw}{apa.bgt.aW()}{dh}")}{apa.bgt.ao()}{SottotipoNativo}{(effect != LiveEffect.None ? apa.bgt.aCU() : apa.bgt.J())}{(colorA ? apa.bgt.aCu() : apa.bgt.J())}";
             _perf.Converted(tStart);
 
             // Stato 2 marks the slot as handed to the UI thread; the dispatcher callback resets it
