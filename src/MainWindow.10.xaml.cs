@@ -5,9 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OpenCvSharp;
-using Photobooth.Capture;
-using Photobooth.Devices;
-using Photobooth.Processing;
+using Window = System.Windows.Window;
 using Photobooth.Services;
 
 namespace Photobooth;

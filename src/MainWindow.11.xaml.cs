@@ -1,11 +1,7 @@
 using Photobooth.Dialogs;
 using Photobooth.Services;
-using Photobooth.Services.Ai.Ads;
 using Photobooth.Services.Licensing;
-using Photobooth.Services.Ai.Replicate;
-using Photobooth.Services.Theme;
 using System.Runtime.InteropServices;
-using static Photobooth.AppConstants;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,10 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Photobooth.Composition;
 using Photobooth.Services;
 using QRCoder;
-using PLogic = Photobooth.Services.PhotoboothLogic;
 
 namespace Photobooth
 {

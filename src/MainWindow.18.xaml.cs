@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Photobooth.Controls;
-using Photobooth.Properties;
 using Photobooth.Services;
 
 namespace Photobooth;

@@ -13,11 +13,8 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Net;
 using System.Windows.Controls;
-using Photobooth.Config;
-using Photobooth.Helpers;
 using Photobooth.Models;
 using Photobooth.Services;
-using Photobooth.Controls;
 
 namespace Photobooth;
 
@@ -678,7 +675,7 @@ public partial class MainWindow : Window
         AppLogger.Info(apa.bgt.sV());
     }
 
-    private void BtnEffetto_Click(object sender, RoutedEventArgs e)
+    private void BtnEffNone_Click(object sender, RoutedEventArgs e)
     {
         if (!(sender is Button button))
         {

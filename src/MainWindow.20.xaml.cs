@@ -164,7 +164,6 @@ public partial class MainWindow : System.Windows.Window
     private string _stripPathFinaleRedo = "";
     private int _stripRedoPosa = -1;
     private readonly object _corniceLock = new();
-    private double _insetBordoPx = 8;
     private readonly Dictionary<string, System.Windows.Media.Imaging.BitmapImage> _thumbCache = new();
     private List<int> _antVideoSlot = new();
     private int _antVideoIdx = -1;

@@ -23,6 +23,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using OpenCvSharp;
+using Window = System.Windows.Window;
 using Photobooth.Dialogs;
 using Photobooth.Services;
 using QRCoder;

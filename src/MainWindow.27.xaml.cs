@@ -214,47 +214,6 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region Prompt
-
-    /// <summary>Scarica i prompt del pack 1 e, se diversi da quelli in cache, aggiorna il pack attivo.</summary>
-    private async Task SincronizzaPromptAsync()
-    {
-        try
-        {
-            // The cache is read before the sync, so the comparison is made against what was there
-            // before this download.
-            var vecchia = PromptSyncService.CaricaDaCache(1);
-            var items = await PromptSyncService.SincronizzaAsync(1, _chiaveLicenza);
-            // A null result means nothing changed on the UI. Prompts stay as they were.
-            if (items != null)
-            {
-                Dispatcher.Invoke(() =>
-                {
-                    try
-                    {
-                        // Identical prompt lists, compared element by element, skip the refresh so
-                        // the current selection is not reset.
-                        if (vecchia != null && items.AsSpan().SequenceEqual(vecchia)) return;
-                        if (_packCorrente == 1)
-                        {
-                            ApplicaPromptPack(items, 1);
-                            SelezionaPack(1);
-                        }
-                        else if (_packCorrente == 0)
-                        {
-                            CaricaPromptBase();
-                            SelezionaPack(0);
-                        }
-                    }
-                    catch (Exception ex) { AppLogger.Silent("Aggiornamento prompt", ex); }
-                });
-            }
-        }
-        catch (Exception ex) { AppLogger.Silent("Sincronizzazione prompt", ex); }
-    }
-
-    #endregion
-
     #region Canon
 
     /// <summary>Attende il prossimo file scattato dalla Canon; l'azione restituita chiude l'attesa senza foto.</summary>

@@ -133,36 +133,6 @@ public partial class MainWindow
         cella.Child = CostruisciContenutoCella(c, principale, mini, miniature, numero);
     }
 
-    // Interroga il server licenze per i crediti residui e aggiorna la UI.
-    private async Task AggiornaCreditiAsync()
-    {
-        if (string.IsNullOrEmpty(_chiaveLicenza))
-            return;
-
-        try
-        {
-            using var resp = await _uploadHttp.PostAsync("https://licenze.example/api/crediti",
-                new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["azione"] = "crediti",
-                    ["chiave"] = _chiaveLicenza,
-                }));
-            var root = JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement;
-            if (root.TryGetProperty("crediti", out var crediti))
-            {
-                // The UI update is marshalled to the dispatcher because this code may resume off
-                // the UI thread.
-                _creditiTotali = crediti.GetInt32();
-                Dispatcher.Invoke(AggiornaUiCrediti);
-            }
-        }
-        catch (Exception ex)
-        {
-            // A failed refresh is only logged, leaving the previous credit count in place.
-            AppLogger.Silent("aggiornamento crediti", ex);
-        }
-    }
-
     // Fa scegliere all'operatore un PNG con trasparenza da usare come cornice n.
     private async void CaricaCorniceDaFile(int n)
     {

@@ -19,7 +19,6 @@ using Windows.Media.Core;
 using System.Runtime.CompilerServices;
 using Microsoft.Web.WebView2.Core;
 using Photobooth.Services;
-using Photobooth.Strings;
 
 namespace Photobooth
 {

@@ -24,20 +24,16 @@ using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
 using QRCoder;
 using Winforms = System.Windows.Forms;
-using DrawingColorSpace = System.Drawing.Imaging.ColorSpace;
 using DrawingColorPalette = System.Drawing.Imaging.ColorPalette;
 using DrawingPixelFormat = System.Drawing.Imaging.PixelFormat;
 using DrawingBitmapData = System.Drawing.Imaging.BitmapData;
 using Luxand;
-using Photobooth.Database;
-using Photobooth.Properties;
 using Photobooth.Services;
 using Microsoft.Win32;
 using MediaBrushes = System.Windows.Media.Brushes;
 using MediaColor = System.Windows.Media.Color;
 using MediaImage = System.Windows.Controls.Image;
 using MediaPixelFormats = System.Windows.Media.PixelFormats;
-using HttpRequest = Photobooth.Services.HttpRequest;
 
 namespace Photobooth
 {

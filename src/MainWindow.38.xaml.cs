@@ -22,7 +22,6 @@ using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using QRCoder;
 using Photobooth.Services;
-using Photobooth.Localization;
 
 namespace Photobooth
 {

@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using OpenCvSharp;
-using Photobooth.Renderers;
 using Photobooth.Services;
 using QRCoder;
 using System.Runtime.InteropServices;

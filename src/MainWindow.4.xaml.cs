@@ -36,7 +36,6 @@ using CvPoint = OpenCvSharp.Point;
 using CvSize = OpenCvSharp.Size;
 using CvScalar = OpenCvSharp.Scalar;
 using Photobooth.Services;
-using Photobooth.Helpers;
 
 namespace Photobooth
 {

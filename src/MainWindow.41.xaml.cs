@@ -22,7 +22,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
-using Photobooth.Theme;
 
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Photobooth.Helpers;
 using Photobooth.Services;
 
 namespace Photobooth;

@@ -5,9 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
-using Photobooth.Helpers;
 using Photobooth.Services;
-using Photobooth.Services.Filters;
 using WpfText = System.Windows.Documents.Inline;
 
 namespace Photobooth;

@@ -379,42 +379,6 @@ namespace Photobooth
             tb.CaretIndex = pos;
         }
 
-        private async void BtnAttivaCodice_Click(object sender, RoutedEventArgs e)
-        {
-            var codice = FormattaCodice(TxtCodiceAttivazione.Text);
-            if (string.IsNullOrWhiteSpace(codice)) return;
-
-            BtnAttivaCodice.IsEnabled = false; BtnAttivaCodice.Content = T("txt.checking");
-            TxtErroreAttivazione.Visibility = Visibility.Collapsed;
-            try
-            {
-                var (ok, msg) = await AttivaCodiceTrial(codice);
-                if (ok)
-                {
-                    ChiudiOverlay(GridAttivazioneTrial);
-                    // Flusso unico: post-attivazione → operazioni backend → navigazione unica
-                    if (_trialPendingStart)
-                    {
-                        _trialPendingStart = false;
-                        BtnTrialStart_Click(this, new RoutedEventArgs());
-                    }
-                    else
-                    {
-                        // Attivazione da gestore scadenza: prosegui nel flusso di avvio normale
-                        ProseguiAvviaAppDopoLicenza();
-                    }
-                    return;
-                }
-                TxtErroreAttivazione.Text       = msg;
-                TxtErroreAttivazione.Visibility = Visibility.Visible;
-            }
-            finally
-            {
-                BtnAttivaCodice.IsEnabled = true;
-                BtnAttivaCodice.Content   = T("txt.activateNow");
-            }
-        }
-
         private async Task<(bool ok, string msg)> AttivaCodiceTrial(string codice)
         {
             try

@@ -8,7 +8,6 @@ using System.Printing;
 
 using System.Runtime.InteropServices;
 using Photobooth.Services;
-using Photobooth.Services.Pass;
 using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
 using Microsoft.Win32;

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using Photobooth.Services;
-using Photobooth.Services.Sfondi;
 using QRCoder;
 using OpenCvSharp;
 using Wpf = System.Windows.Media;
