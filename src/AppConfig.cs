@@ -10,7 +10,7 @@ namespace Photobooth;
 /// modifica (subito con <see cref="FlushPending"/>). Un'impostazione mai salvata vale il suo
 /// predefinito.
 /// </summary>
-public static class AppConfig
+public static partial class AppConfig
 {
     private static readonly string ConfigPath = AppPaths.Combine("config.json");
     private static readonly object _lock = new();
