@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using OpenCvSharp;
 using Photobooth.Services;
+using Photobooth.Services.Licensing;
 
 namespace Photobooth
 {

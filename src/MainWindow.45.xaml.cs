@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Photobooth.Services;
+using Photobooth.Services.Licensing;
 using MessageBox = System.Windows.MessageBox;
 
 namespace Photobooth;

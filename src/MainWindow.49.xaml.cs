@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Photobooth.Services;
+using Photobooth.Services.Licensing;
 
 namespace Photobooth;
 

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using OpenCvSharp;
 using Photobooth.Services;
+using Photobooth.Models;
 
 namespace Photobooth;
 

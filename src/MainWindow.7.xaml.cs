@@ -20,6 +20,7 @@ using Microsoft.Web.WebView2.Core;
 using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
 using Photobooth.Services;
+using Photobooth.Models;
 using QRCoder;
 
 namespace Photobooth;

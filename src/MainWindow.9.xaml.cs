@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Photobooth.Services;
+using Photobooth.Models;
 using Color = System.Windows.Media.Color;
 using Mat = OpenCvSharp.Mat;
 using Rect = OpenCvSharp.Rect;

@@ -283,7 +283,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             {
                 int colonna = cella % this._attCo;
                 int riga = cella / this._attCo;
-                this._attPart.Add(new MainWindow.api
+                this._attPart.Add(new MainWindow.AttParticella
                 {
                     X = larghezza * 0.5,
                     Y = altezza * 0.45,
@@ -342,7 +342,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             if (this._attRitorno)
             {
                 double trascorso = this._attT - this._attTRitorno;
-                foreach (MainWindow.api particella in this._attPart)
+                foreach (MainWindow.AttParticella particella in this._attPart)
                 {
                     // Each particle travels for 0.7 s, starting 0.2 s plus its own delay after the
                     // return begins.
@@ -389,7 +389,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                         int riga = cella / this._attCo;
                         this.CancellaCella(colonna * this._attPasso, riga * this._attPasso);
                         double angolo = this._attRnd.NextDouble() * Math.PI * 2.0;
-                        this._attPart.Add(new MainWindow.api
+                        this._attPart.Add(new MainWindow.AttParticella
                         {
                             X = this._attBox.X + colonna * this._attPasso,
                             Y = this._attBox.Y + riga * this._attPasso,
@@ -404,7 +404,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     this._attFoglio.Unlock();
                 }
             }
-            foreach (MainWindow.api particella in this._attPart)
+            foreach (MainWindow.AttParticella particella in this._attPart)
             {
                 particella.Eta += dt;
                 double dx = centroX - particella.X;
@@ -468,7 +468,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     // The landed cells fade out after 2 s. For example, 2.25 s gives 0.5 and 2.5 s
                     // gives 0, while the AttesaDopo image fades in.
                     double dissolvenza = trascorso > 2.0 ? Math.Max(0.0, 1.0 - (trascorso - 2.0) * 2.0) : 1.0;
-                    foreach (MainWindow.api particella in this._attPart)
+                    foreach (MainWindow.AttParticella particella in this._attPart)
                     {
                         if (particella.K <= 0.0) continue;
                         // This is a cubic ease-in-out. K = 0.25 gives 0.0625 and K = 0.75 gives
@@ -484,7 +484,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 }
                 else if (this._attColPrima != null)
                 {
-                    foreach (MainWindow.api particella in this._attPart)
+                    foreach (MainWindow.AttParticella particella in this._attPart)
                     {
                         int indice = particella.Cella * 4;
                         double calore = Math.Max(0.0, 1.0 - particella.Eta * EffettiSwipeRatio);
