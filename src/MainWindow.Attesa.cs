@@ -1,9 +1,6 @@
-using System.Collections.Generic;
-
 namespace Photobooth;
 
-// Le scene d'attesa: le particelle della foto che si dissolve durante l'elaborazione AI e lo
-// stato della scena video mentre si aspetta lo scatto.
+// La scena d'attesa dell'elaborazione AI: le particelle della foto che si dissolve.
 public partial class MainWindow
 {
     /// <summary>Una cella della foto nella scena d'attesa AI: prima vola verso il centro mentre
@@ -21,18 +18,5 @@ public partial class MainWindow
         public int Cella;
         /// <summary>Arrivata al centro o troppo vecchia: va tolta dopo il giro.</summary>
         public bool Morta;
-    }
-
-    /// <summary>Lo stato della scena video d'attesa: il video da mostrare e il caricamento dei
-    /// suoi fotogrammi, fatto fuori dal thread della UI.</summary>
-    private sealed class avi
-    {
-        public string video = "";
-
-        internal List<byte[]> A()
-        {
-            // I fotogrammi restano anche nel campo statico condiviso, per le scene successive.
-            return MainWindow._attVideoFotogrammi = MainWindow.e(video);
-        }
     }
 }

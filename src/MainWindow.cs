@@ -13,7 +13,7 @@ namespace Photobooth
 public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
         private void MostraVideoAttesa()
         {
-            MainWindow.avi stato = new MainWindow.avi();
+            MainWindow.VideoFramesLoader stato = new MainWindow.VideoFramesLoader();
             // The old scene is torn down first, so the Rendering handler is never subscribed twice
             // and old animations never overlap new ones.
             this.NascondiVideoAttesa();
@@ -60,7 +60,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             {
                 // The load is started only once and its task is kept, so later showings reuse it
                 // instead of reloading.
-                this._attVideoCaricamento = Task.Run<List<byte[]>>(new Func<List<byte[]>>(stato.A));
+                this._attVideoCaricamento = Task.Run<List<byte[]>>(new Func<List<byte[]>>(stato.Load));
             }
             this.TxtVideoAttesa.Text = this.aG("\U0001f3a5 GUARDA IN CAMERA 1");
             this.ScenaAttesaVideo.Visibility = Visibility.Visible;
