@@ -1,6 +1,7 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Photobooth.Models;
 using Photobooth.Services;
 
 namespace Photobooth;
@@ -67,6 +68,29 @@ public static class AppConfig
 
     public static bool FiltroColoreAttivo()
         => ColorTint != 0 || ColorTemp != 0 || ColorSaturazione != 0 || ColorContrasto != 0 || ColorEsposizione != 0;
+
+    // ─── video personalizzato ────────────────────────────────────
+    /// <summary>
+    /// La personalizzazione dei video. E' sempre lo stesso oggetto: chi lo modifica lo salva con
+    /// <see cref="SalvaVideo"/>. Mai salvata, vale quella predefinita.
+    /// </summary>
+    public static VideoPersonalizzato Video
+    {
+        get
+        {
+            lock (_lock)
+            {
+                if (Leggi<VideoPersonalizzato?>(null) is { } video) return video;
+                // Il predefinito resta in memoria, cosi' le modifiche fatte sull'oggetto non si perdono.
+                var predefinito = new VideoPersonalizzato();
+                _valori[nameof(Video)] = predefinito;
+                return predefinito;
+            }
+        }
+    }
+
+    /// <summary>Salva la personalizzazione corrente dei video (l'oggetto di <see cref="Video"/>).</summary>
+    public static void SalvaVideo() => Scrivi(Video, nameof(Video));
 
     // ─── lettura e salvataggio ───────────────────────────────────
 

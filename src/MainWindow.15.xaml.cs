@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Photobooth.Services;
+using Photobooth.Models;
 using QRCoder;
 
 namespace Photobooth

@@ -20,7 +20,7 @@ namespace Photobooth;
 
 public partial class MainWindow : Window
 {
-    private Grid CreaCellaGalleria(apz scatto, BitmapSource copertina, List<string> percorsiMiniature, List<BitmapImage> piccole, int altre)
+    private Grid CreaCellaGalleria(GalleriaVoce scatto, BitmapSource copertina, List<string> percorsiMiniature, List<BitmapImage> piccole, int altre)
     {
         ati cella = new ati();
         cella.byg = this;

@@ -25,6 +25,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using OpenCvSharp;
 using Photobooth.Services;
+using Photobooth.Models;
 using static Photobooth.Services.AppPaths;
 
 namespace Photobooth;

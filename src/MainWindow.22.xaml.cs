@@ -35,7 +35,7 @@ namespace Photobooth;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record FotoStats
+    private sealed partial record InfoDiscoEvento
     {
         public DateTime? Prima { get; init; }
         public DateTime? Ultima { get; init; }
@@ -56,9 +56,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed record MachineInfo(string MachineId, string MachineName, string UltimoAccesso);
+    private sealed record MacchinaRegistrata(string MachineId, string MachineName, string UltimoAccesso);
 
-    private sealed class RepVersioni
+    private sealed class GalleriaVoce
     {
         public string Rep = apa.bgt.J();
         public DateTime When;

@@ -106,7 +106,7 @@ namespace Photobooth
                 if (messaggioTermClient == VarHelper.ChiaveMachineNotActive() && json != null
                     && json.TryGetValue(VarHelper.ChiaveCodiceMac(), out var macAttEl) && macAttEl.ValueKind == JsonValueKind.Array)
                 {
-                    var macchineAttive = new List<MacchinaAttivaInfo>();
+                    var macchineAttive = new List<MacchinaRegistrata>();
                     foreach (var item in macAttEl.EnumerateArray())
                     {
                         var codiceAtt = item.TryGetProperty(VarHelper.ChiaveSos3(), out var cEl) ? cEl.GetString() ?? "" : "";
@@ -115,7 +115,7 @@ namespace Photobooth
                         // Entries without a code are dropped. An entry without a host name is
                         // shown under its code instead.
                         if (!string.IsNullOrEmpty(codiceAtt))
-                            macchineAttive.Add(new MacchinaAttivaInfo(codiceAtt, string.IsNullOrEmpty(nomeAtt) ? codiceAtt : nomeAtt, dataAtt));
+                            macchineAttive.Add(new MacchinaRegistrata(codiceAtt, string.IsNullOrEmpty(nomeAtt) ? codiceAtt : nomeAtt, dataAtt));
                     }
                     _macchineRegistrateUltime = macchineAttive;
                 }

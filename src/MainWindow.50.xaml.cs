@@ -115,7 +115,7 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
-    private async Task<string> CaricaFileAsync(string filePath, aqa pronto = null)
+    private async Task<string> CaricaFileAsync(string filePath, UploadTarget pronto = null)
     {
         // Without a prepared slot, a fresh one is requested before the file is read.
         if (pronto == null)

@@ -6,6 +6,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Photobooth.Services;
+using Photobooth.Models;
 using WpfText = System.Windows.Documents.Inline;
 
 namespace Photobooth;

@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Photobooth.Services;
+using Photobooth.Models;
 
 namespace Photobooth;
 
@@ -20,9 +21,9 @@ public partial class MainWindow
     /// Builds the list in priority order: the event in progress first, then the saved history, then
     /// folders on disk that neither of them covers.
     /// </summary>
-    private List<EvVoce> BuildEventiList()
+    private List<VoceEvento> BuildEventiList()
     {
-        var list = new List<EvVoce>();
+        var list = new List<VoceEvento>();
         // Event names are compared ignoring case across all three sources, so each event appears
         // once.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -64,7 +65,7 @@ public partial class MainWindow
                 // already listed, including the current event, so the live data wins over a saved
                 // snapshot.
                 if (nome == PE58696FCD_697B_46D9_8003_3516C84E43AE.P134_B43C20DA1F3A || !seen.Add(nome)) continue;
-                var e = new EvVoce
+                var e = new VoceEvento
                 {
                     Nome = nome,
                     Data = o["Data"]?.GetValue<string>() ?? PE58696FCD_697B_46D9_8003_3516C84E43AE.P134_B43C20DA1F3A,
@@ -96,7 +97,7 @@ public partial class MainWindow
                 // A folder is skipped if its folder name or its event name was already listed.
                 // Name matching ignores case, same as the set.
                 if (seen.Contains(Path.GetFileName(m.Cartella)) || !seen.Add(m.Nome)) continue;
-                list.Add(new EvVoce
+                list.Add(new VoceEvento
                 {
                     Nome = m.Nome, Cartella = m.Cartella,
                     Data = (m.UltimoScattoAt ?? m.CreatoAt).ToLocalTime().ToString(PattDataCorta),
@@ -315,7 +316,7 @@ public partial class MainWindow
         _ = CaricaFotoEvento(v, disco);
     }
 
-    private static EvDisco LeggiDisco(string cartella)
+    private static InfoDiscoEvento LeggiDisco(string cartella)
     {
         try
         {
@@ -334,14 +335,14 @@ public partial class MainWindow
             // The eight most recently written files, newest first, taken from all top-level files
             // including empty ones.
             var recenti = files.OrderByDescending(f => f.LastWriteTime).Take(8).Select(f => f.FullName).ToList();
-            return new EvDisco(files.Count, bytes, prima, ultima, recenti);
+            return new InfoDiscoEvento(files.Count, bytes, prima, ultima, recenti);
         }
         catch (Exception ex)
         {
             AppLogger.Silent("", ex);
             // If the folder cannot be read, this returns an empty record (zero files, zero bytes,
             // no times) instead of throwing, so the detail view still renders.
-            return new EvDisco(0, 0L, null, null, new List<string>());
+            return new InfoDiscoEvento(0, 0L, null, null, new List<string>());
         }
     }
 
