@@ -12,10 +12,11 @@ public class VideoPersonalizzatoTests
         var video = AppConfig.Video;
         var prima = video.Copia();
         var copia = video.Copia();
-        copia.ScrittaMia = "Festa di prova";
+        copia.ScrittaMia = video.ScrittaMia + " (copia)";
         Assert.NotEqual(copia.ScrittaMia, AppConfig.Video.ScrittaMia);
 
-        video.ScrittaMia = "Festa di prova";
+        var prova = "Festa " + Guid.NewGuid().ToString("N");
+        video.ScrittaMia = prova;
         video.FinaleLogoX = 0.3;
         try
         {
@@ -23,7 +24,7 @@ public class VideoPersonalizzatoTests
             AppConfig.FlushPending();
             using var config = JsonDocument.Parse(File.ReadAllText(AppPaths.Combine("config.json")));
             var scritto = config.RootElement.GetProperty("Video").Deserialize<VideoPersonalizzato>()!;
-            Assert.Equal("Festa di prova", scritto.ScrittaMia);
+            Assert.Equal(prova, scritto.ScrittaMia);
             Assert.Equal(0.3, scritto.FinaleLogoX);
             Assert.Same(video, AppConfig.Video);
         }
