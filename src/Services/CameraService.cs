@@ -6,7 +6,7 @@ namespace Photobooth.Services;
 /// La webcam letta con VideoCapture di OpenCV, e gli effetti live che ogni sorgente applica al
 /// frame prima di mostrarlo.
 /// </summary>
-public sealed class CameraService
+public sealed partial class CameraService
 {
     // Seppia sui canali in ordine B, G, R: ogni riga da' un canale d'uscita.
     private static readonly Mat Seppia = Mat.FromPixelData(3, 3, MatType.CV_32FC1, new float[]

@@ -13,7 +13,7 @@ namespace Photobooth.Services;
 /// Disegna il contenuto di un certificato sopra l'immagine di base e
 /// restituisce, per ogni campo, il posto in cui è stato scritto.
 /// </summary>
-public static class CertificatoRenderer
+public static partial class CertificatoRenderer
 {
     // Se un carattere non è fra quelli previsti si usa il primo.
     private static readonly Dictionary<string, FontFamily> Fonts = new();

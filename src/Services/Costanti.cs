@@ -1,7 +1,7 @@
 namespace Photobooth.Services;
 
 /// <summary>Costanti condivise dai servizi.</summary>
-public static class Costanti
+public static partial class Costanti
 {
     public const string VuotoStringa = "";
 

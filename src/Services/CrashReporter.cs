@@ -15,7 +15,7 @@ using Windows.Devices.Enumeration;
 
 namespace Photobooth.Services;
 
-public static class CrashReporter
+public static partial class CrashReporter
 {
     private static readonly string CrashPath = AppPaths.Combine("crash_pending.json");
 

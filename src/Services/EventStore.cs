@@ -14,7 +14,7 @@ namespace Photobooth.Services
     /// Ogni cartella evento contiene <c>_meta.json</c> con metadati (grafica, contatori,
     /// proiezione) e una cartella <c>originali/</c> con i PNG originali.
     /// </summary>
-    public static class EventStore
+    public static partial class EventStore
     {
         private const string MetaFileName = "_meta.json";
         private const string OriginaliSubdir = "originali";
@@ -502,7 +502,7 @@ namespace Photobooth.Services
 
         private static readonly JsonSerializerOptions _jsonOpts = new() { PropertyNameCaseInsensitive = true };
 
-        public sealed class EventoMeta
+        public sealed partial class EventoMeta
         {
             public string Nome { get; set; } = apa.bgt.J();
             public DateTime CreatoAt { get; set; } = DateTime.UtcNow;

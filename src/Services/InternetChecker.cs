@@ -7,7 +7,7 @@ namespace Photobooth.Services;
 /// Tiene d'occhio la connessione: ogni 30 s, o subito con <see cref="ControllaOra"/>, prova a
 /// raggiungere il worker e avvisa quando la rete va e viene e quando diventa lenta.
 /// </summary>
-public sealed class InternetChecker
+public sealed partial class InternetChecker
 {
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(5) };
     /// <summary>Oltre questa attesa la connessione conta come lenta.</summary>

@@ -6,7 +6,7 @@ namespace Photobooth.Services
     /// <summary>
     /// Stato di una sessione di scatto.
     /// </summary>
-    public sealed class SessionState
+    public sealed partial class SessionState
     {
         // -----------------------------------------------------------------------
         // Impostazioni evento

@@ -3,7 +3,7 @@ using System.IO;
 namespace Photobooth.Services;
 
 /// <summary>Copia le foto di un evento su una chiavetta USB.</summary>
-public static class UsbExportService
+public static partial class UsbExportService
 {
     /// <summary>Chiavetta USB inserita.</summary>
     public sealed class Chiavetta
