@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// Normalizza il nome dell'evento in un nome file pulito: niente accenti,
     /// caratteri non alfanumerici sostituiti da '-', tronco a 60 caratteri.
     /// </summary>
-    private static string T(string? s)
+    private static string SlugEvento(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return "evento";
         var x = s.Trim().ToLowerInvariant();
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     /// Chiave stabile dell'evento corrente: slug + data di creazione.
     /// </summary>
     private static string A(string nome, DateTime data)
-        => T(nome) + "-" + data.ToString("yyyyMMdd");
+        => SlugEvento(nome) + "-" + data.ToString("yyyyMMdd");
 
     /// <summary>
     /// Scrive (atomico) le proprieta' dell'evento corrente: chiave stabile,
@@ -185,15 +185,7 @@ public partial class MainWindow : Window
         // Salva nello storico l'evento uscente prima di azzerare i contatori.
         bx();
 
-        _contatoreStampe = 0;
-        _creditiEvento = 0;
-        _sfondoEvento = 0;
-        _bestShotEvento = 0;
-        _fotoScattate = 0;
-        _videoEvento = 0;
-        _videoAiEvento = 0;
-        _creditiSpesiEvento = 0;
-        _effettiEvento.Clear();
+        AzzeraContatoriEvento();
 
         // Se il nome e' gia' nello storico, i contatori ripartono da li'.
         var dataStorico = V(testoInput);
@@ -281,7 +273,7 @@ public partial class MainWindow : Window
                     n++;
                 }
                 // Refreshes only when at least one slot changed.
-                if (n > 0) R();
+                if (n > 0) AggiornaOverlaySfondi();
             }
 
             AppLogger.Info(Strings.L("grafica evento", "event graphic") + $" \"{testo}\"" + Strings.L(": cornice=", ": frame=") + (_corniceAMano ? Strings.L("in attesa", "pending") : (cornice == null ? Strings.L("non toccata", "unchanged") : cornice.Length == 0 ? Strings.L("nessuna", "none") : System.IO.Path.GetFileName(cornice))) + Strings.L(", sfondi=", ", backgrounds=") + (_sfondiAMano ? Strings.L("in attesa","pending") : n.ToString()));
@@ -546,8 +538,8 @@ public partial class MainWindow : Window
     {
         _exportElab = true;
         _exportOrig = false;
-        A(BtnStatElab, _exportElab, Strings.L("📤 Elaborato", "📤 Processed"));
-        A(BtnStatOrig, _exportOrig, Strings.L("🖼️ Originale", "🖼️ Original"));
+        ImpostaBtnSel(BtnStatElab, _exportElab, Strings.L("📤 Elaborato", "📤 Processed"));
+        ImpostaBtnSel(BtnStatOrig, _exportOrig, Strings.L("🖼️ Originale", "🖼️ Original"));
         if (PnlStatExportProg != null) PnlStatExportProg.Visibility = Visibility.Collapsed;
         J(true);
     }

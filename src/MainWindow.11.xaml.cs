@@ -66,9 +66,9 @@ namespace Photobooth
         {
             if (b == null) return;
             b.Content = (sel ? "☑ " : "☐ ") + testo;
-            b.Background = (Brush)BR(sel ? "#D63D5A" : "#FFF8EF");
-            b.Foreground = (Brush)BR(sel ? "#FFFFFF" : "#3D3040");
-            b.BorderBrush = (Brush)BR(sel ? "#FFFFFF" : "#D63D5A");
+            b.Background = (Brush)v(sel ? "#D63D5A" : "#FFF8EF");
+            b.Foreground = (Brush)v(sel ? "#FFFFFF" : "#3D3040");
+            b.BorderBrush = (Brush)v(sel ? "#FFFFFF" : "#D63D5A");
             b.BorderThickness = new Thickness(1.5);
         }
 
@@ -92,7 +92,7 @@ namespace Photobooth
                     // The size estimate is wrapped in try because it reads the event stores. On
                     // failure the subtitle is left empty rather than showing stale numbers.
                     var lavsCount = ScopeEventi(null).SelectMany(LavoriEvento).ToList();
-                    copiaSub = string.Format(T("{0} elementi · {1}"), lavsCount.Count, FmtBytes(lavsCount.Sum(l => l.Dim)));
+                    copiaSub = string.Format(T("{0} elementi · {1}"), lavsCount.Count, Fmt(lavsCount.Sum(l => l.Dim)));
                 }
                 catch (Exception ex) { AppLogger.Silent("Conteggio elementi scope copia fallito", ex); copiaSub = ""; }
             }
@@ -126,7 +126,7 @@ namespace Photobooth
             if (PnlStatExportProg != null) PnlStatExportProg.Visibility = Visibility.Visible;
             if (TxtStatExportProg == null) return;
             TxtStatExportProg.Text = testo;
-            TxtStatExportProg.Foreground = (Brush)BR(ok ? "#15803D" : "#B91C1C");
+            TxtStatExportProg.Foreground = (Brush)v(ok ? "#15803D" : "#B91C1C");
         }
 
         // ── Export ──────────────────────────────────────────────────
@@ -147,7 +147,7 @@ namespace Photobooth
             var lavs = SoloEsistenti(NomiInScope(null)).ToList();
             if (lavs.Count == 0) { CamDialog.Info(this, T("Non ci sono foto negli eventi selezionati."), T("Niente da copiare")); return; }
 
-            if (!CamDialog.Confirm(this, string.Format(T("Stai per copiare {0} elementi ({1}).\n\nContinuare?"), lavs.Count, FmtBytes(lavs.Sum(l => l.Dim))), T("Conferma copia"))) return;
+            if (!CamDialog.Confirm(this, string.Format(T("Stai per copiare {0} elementi ({1}).\n\nContinuare?"), lavs.Count, Fmt(lavs.Sum(l => l.Dim))), T("Conferma copia"))) return;
 
             // Set before any await, so repeated clicks and the delete button are blocked until the
             // finally block clears it.
@@ -219,9 +219,8 @@ namespace Photobooth
                     // Falls back to a default label when the text is empty or only line breaks and
                     // spaces.
                     if (_minuteria.Text.Replace(Environment.NewLine, "").Trim().Length == 0) _minuteria.Text = T("Eventi eliminati");
-                    // In normal mode the button first closes the session. The method then returns
-                    // at the mode check below, so deletion only happens when the mode is already
-                    // Spegnimento.
+                    // With an event in progress the button first closes the session; once it is
+                    // closed no event is in progress, so the mode check below lets the deletion go on.
                     andata = await ChiudiSessioneCoreAsync("");
                 }
             }
@@ -231,8 +230,8 @@ namespace Photobooth
                 // state is left to the session change.
                 if (!andata) { BtnStatElimina.IsEnabled = !_exportInCorso; AggiornaRiepilogo(); }
             }
-            // Once the session close has succeeded, the actual deletion happens on a later click,
-            // with the app in Spegnimento mode.
+            // Deletion only happens with no event in progress (Spegnimento): a failed close stops
+            // here.
             if (_modalita != ModalitaApp.Spegnimento) return;
 
             var nomi = _statSel.ToHashSet();

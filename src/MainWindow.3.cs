@@ -18,14 +18,14 @@ public partial class MainWindow : Window
         // Deleting is refused while an export runs, so an event folder is never removed while it
         // is being copied.
         if (_exportInCorso) return;
-        var nomi = CB();
+        var nomi = ScopeFoto();
         if (nomi.Count == 0)
         {
             if (_statSel.Count > 0)
                 b(aG(apa.bgt.afJ()), true);
             return;
         }
-        var torna = A((IEnumerable<string>)nomi);
+        var torna = ScopeEventi(nomi);
         int foto = torna.Sum(UsbExportService.ContaFoto);
         if (!await A(aG(apa.bgt.afj()), string.Format(aG(apa.bgt.afK()), nomi.Count, foto), aG(apa.bgt.aFU()), aG(apa.bgt.aq())))
             return;
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
                 AppLogger.Warn(string.Concat(apa.bgt.afL(), m3.Nome, apa.bgt.ib(), err));
             }
         }
-        A(sparite);
+        RimuoviDaLocalEvents(sparite);
         r(null);
         string msg = string.Format(aG(apa.bgt.afl()), ok);
         if (ko > 0) msg += apa.bgt.afM() + string.Format(aG(apa.bgt.afm()), ko) + apa.bgt.DY();
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         // The plans always list both original and processed photos, whatever the export options
         // are set to. Events with nothing to copy are dropped, so the counter shown is "i of
         // events that have files".
-        var piani = A((IEnumerable<string>?)null).Select(m3 => (Meta: m3, Eh: m3.Eh(orig: true, elab: true)))
+        var piani = ScopeEventi(null).Select(m3 => (Meta: m3, Eh: UsbExportService.Pianifica(m3, chiavetta.Root, elaborate: true, originali: true)))
             .Where(static x3 => x3.Eh.Count > 0).ToList();
         int totale = piani.Sum(static x3 => x3.Eh.Count);
         if (totale == 0)
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         // This flag blocks a second export or a delete from starting while this one runs. It is
         // cleared only at the end of the method.
         _exportInCorso = true;
-        Ca();
+        AggiornaRiepilogo();
         if (PnlStatExportProg != null)
             PnlStatExportProg.Visibility = Visibility.Visible;
         if (BarStatExport != null)
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     private async void EliminaFileScheda(string f, string scheda)
     {
         // The file currently in use is never moved to the recycle folder.
-        if (string.Equals(Path.GetFullPath(f), bH(), StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(Path.GetFullPath(f), EcSfondoAttivo(), StringComparison.OrdinalIgnoreCase))
         {
             K(aG(apa.bgt.afu()), null);
             return;
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
     private async void EliminaCornice(string f)
     {
         if (_ecLavoro) return;
-        if (string.Equals(Path.GetFullPath(f), bH(), StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(Path.GetFullPath(f), EcSfondoAttivo(), StringComparison.OrdinalIgnoreCase))
         {
             K(aG(apa.bgt.afu()), null);
             return;

@@ -252,6 +252,9 @@ namespace Photobooth
             apri_in_browser_esterno(e.Uri);
         }
 
+        /// <summary>Apre nel browser esterno l'indirizzo che la tabella delle traduzioni da' per la chiave; nulla se non e' un indirizzo web.</summary>
+        internal static void Apri(string chiave) => apri_in_browser_esterno(AppConfig.Tr(chiave));
+
         internal static void apri_in_browser_esterno(string url)
         {
             if (Uri.TryCreate(url, UriKind.Absolute, out var uri)

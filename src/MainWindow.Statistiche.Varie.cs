@@ -1,0 +1,60 @@
+using System.Windows;
+using Photobooth.Dialogs;
+
+namespace Photobooth;
+
+public partial class MainWindow
+{
+    /// <summary>Mentre la guida e' aperta il velo si ritaglia di nuovo sul bersaglio, che puo' essersi mosso; la scheda resta dov'e'.</summary>
+    private void GuidaVelo_Tick(object? sender, EventArgs e) => AggiornaVelostrip(false);
+
+    /// <summary>L'avviso dei crediti in esaurimento, una volta per evento.</summary>
+    private void MostraAvvisoCrediti(string chiave)
+    {
+        if (_avvisoCreditiEventoMostrato) return;
+        _avvisoCreditiEventoMostrato = true;
+        _ = ToastService.ExecOnUiThreadAsync(this, T(chiave), "avviso");
+    }
+
+    /// <summary>I pulsanti AI riflettono di nuovo se l'AI si puo' usare.</summary>
+    private void AggiornaDisponibilitaAi() => AggiornaBottoniRiusaSfondo();
+
+    /// <summary>
+    /// Lo sfondo <paramref name="u"/> e' gia' in uno slot della sessione, identico: stesso nome,
+    /// stessa dimensione e stessa data di modifica.
+    /// </summary>
+    private bool BD(string u)
+    {
+        try
+        {
+            var src = new FileInfo(u);
+            return src.Exists && _session.SfondiPercorso.Any(p => !string.IsNullOrEmpty(p)
+                && new FileInfo(p) is { Exists: true } f && f.Name == src.Name
+                && f.Length == src.Length && f.LastWriteTimeUtc == src.LastWriteTimeUtc);
+        }
+        catch (Exception ex)
+        {
+            Photobooth.Services.AppLogger.Silent("confronto sfondo evento", ex);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Stampa rapida: <paramref name="copie"/> copie della foto finale, chiedendo prima conferma
+    /// se richiesto. Nessuna copia o nessuna foto: niente da stampare.
+    /// </summary>
+    private Task A(int copie, bool conferma)
+    {
+        if (copie <= 0 || string.IsNullOrEmpty(_session.PathFinale) || !File.Exists(_session.PathFinale)) return Task.CompletedTask;
+        if (conferma && !CamDialog.Confirm(this, string.Format(T("Stampare {0} copie?"), copie), T("Stampa"))) return Task.CompletedTask;
+        _copieRichieste += copie;
+        _printer.Accoda(_session.PathFinale, copie, _session.IsStripMode);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Ridisegna la galleria della scheda da cui e' stato tolto un file.</summary>
+    private void aO(string scheda) => EcMostraGalleria(scheda == TagCert);
+
+    /// <summary>Dopo l'eliminazione di una cornice lo switch del setup riflette di nuovo la cornice in uso.</summary>
+    private void bf() => AggiornaSwitchCorniceSetup();
+}
