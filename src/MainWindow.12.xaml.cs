@@ -68,13 +68,13 @@ namespace Photobooth
 
         private void AvviaAggiornamentoLicenza()
         {
-            Dispatcher.Invoke(new Action(Ez));
-            Task.Run(new Func<Task>(eA));
+            Dispatcher.Invoke(new Action(AggiornaBadgeScadenza));
+            Task.Run(new Func<Task>(ControllaLicenzaBackgroundAsync));
         }
 
         private void BtnSessioneRiprova_Click(object sender, RoutedEventArgs e)
         {
-            C(apa.bgt.J(), false);
+            _ = TrasferisciSessioneAsync(apa.bgt.J(), false);
         }
 
         private void BtnConfermaTransfer_Click(object sender, RoutedEventArgs e)
@@ -88,7 +88,7 @@ namespace Photobooth
                 return;
             }
             Dp();
-            C(codice, false);
+            _ = TrasferisciSessioneAsync(codice, false);
         }
 
         private void TxtConfermaTransfer_TextChanged(object sender, TextChangedEventArgs e)
@@ -137,12 +137,12 @@ namespace Photobooth
             _retryVerificaOfflineCts.Cancel();
             _retryVerificaOfflineCts = new CancellationTokenSource();
             CancellationToken token = _retryVerificaOfflineCts.Token;
-            Task.Run(() => RetryVerificaOfflineAsync(token), token);
+            Task.Run(() => RitentaVerificaOfflineAsync(token), token);
         }
 
         private void AggiornaStatoServer(bool serverIrraggiungibile)
         {
-            Dispatcher.Invoke(() => AggiornaIndicatoreServer(serverIrraggiungibile));
+            Dispatcher.Invoke(() => ImpostaServerIrraggiungibile(serverIrraggiungibile));
         }
 
         /// <summary>
@@ -165,21 +165,21 @@ namespace Photobooth
             // a healthy state.
             _heartbeatFallitiConsecutivi = 0;
             AggiornaStatoServer(false);
-            Task.Run(() => HeartbeatLoopAsync(token), token);
+            Task.Run(() => CicloHeartbeatLicenzaAsync(token), token);
         }
 
         private void BtnCreditiRicarica_Click(object sender, RoutedEventArgs e)
         {
             OverlayCreditiEsauriti.Visibility = Visibility.Collapsed;
             // With no admin PIN set, the shop opens directly; otherwise opening it goes through
-            // A(...).
+            // EseguiConPinAdmin.
             if (string.IsNullOrEmpty(_pinAdmin))
             {
                 ApriShop();
             }
             else
             {
-                A(new Action(eB));
+                EseguiConPinAdmin(() => ApriShop());
             }
         }
 
@@ -187,7 +187,7 @@ namespace Photobooth
         {
             _aiDisabilitatoSessione = true;
             OverlayCreditiEsauriti.Visibility = Visibility.Collapsed;
-            Dispatcher.Invoke(new Action(eb));
+            Dispatcher.Invoke(new Action(AggiornaDisponibilitaAi));
         }
 
         private void MostraAvvisoLicenza()
@@ -249,7 +249,7 @@ namespace Photobooth
             _pollingAcquistoCts.Cancel();
             _pollingAcquistoCts = new CancellationTokenSource();
             CancellationToken token = _pollingAcquistoCts.Token;
-            Task.Run(() => PollingAcquistoAsync(creditiBaseline, scadenzaBaseline, pendingKey, token), token);
+            Task.Run(() => VerificaPagamentoInBackgroundAsync(creditiBaseline, scadenzaBaseline, pendingKey, token), token);
         }
 
         /// <summary>
@@ -315,13 +315,13 @@ namespace Photobooth
             _licenzaScadenza = scadenza;
             Cd();
             Ce();
-            a(crediti, scadenza);
-            Task.Run(new Func<Task>(eC));
+            MostraToastAcquisto(crediti, scadenza);
+            Task.Run(new Func<Task>(DelayedRefreshAsync));
         }
 
         private void ApriShop(bool nuovaLicenza = false, string parametri = null)
         {
-            // A pending key is sent only while no licence key is stored; ShopChiuso receives the
+            // A pending key is sent only while no licence key is stored; the close check receives the
             // same value so the purchase can be matched to it.
             string pendingKey = string.IsNullOrEmpty(_chiaveLicenza) ? OttieniPendingKey() : null;
             int creditiPreShop = 0;
@@ -343,18 +343,18 @@ namespace Photobooth
             }
             // Negative credit totals are clamped to 0 before being passed to the shop and used as
             // the baseline.
-            ShopWindow window = new ShopWindow(query, chiave, pendingKey, email, apa.bgt.ks(), (_creditiTotali < 0) ? 0 : _creditiTotali, _licenzaScadenza, ShopAcquistoConfermato)
+            ShopWindow window = new ShopWindow(query, chiave, pendingKey, email, apa.bgt.ks(), (_creditiTotali < 0) ? 0 : _creditiTotali, _licenzaScadenza, OnPostPaymentExternalCloseCallback)
             {
                 Owner = this
             };
-            // The baseline is captured before Show so ShopChiuso can compare the values after the
+            // The baseline is captured before Show so the close check can compare the values after the
             // shop closes with the values before it opened.
             creditiPreShop = ((_creditiTotali < 0) ? 0 : _creditiTotali);
             scadenzaPreShop = _licenzaScadenza ?? apa.bgt.J();
             // Cleared before each shop session so a confirmation from an earlier window does not
             // carry over.
             _acquistoConfermatoCorrente = false;
-            window.Closed += (s, e) => ShopChiuso(pendingKey, creditiPreShop, scadenzaPreShop);
+            window.Closed += (s, e) => _ = VerificaAllaChiusuraPagamentoAsync(creditiPreShop, scadenzaPreShop, pendingKey);
             window.Show();
         }
 
@@ -446,7 +446,7 @@ namespace Photobooth
         private void BtnIndietro_Click(object sender, RoutedEventArgs e)
         {
             // Routes Back according to which sub-panel of the activation overlay is visible;
-            // senders outside that overlay go to cI.
+            // any other sender goes back to the choice panel.
             bool inAttivazione = OverlayAttivazione.IsAncestorOf((DependencyObject)sender);
             if (inAttivazione && BrdAttivazioneCodice.Visibility == Visibility.Visible)
             {
@@ -462,7 +462,7 @@ namespace Photobooth
             }
             else
             {
-                cI(sender, e);
+                BtnTornaIndietroAttivazione_Click(sender, e);
             }
         }
 

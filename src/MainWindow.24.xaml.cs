@@ -23,7 +23,7 @@ public partial class MainWindow : System.Windows.Window
                 await Task.Delay(TimeSpan.FromSeconds(60), token).ConfigureAwait(false);
                 if (token.IsCancellationRequested) break;
 
-                await VerificaLicenzaOnline().ConfigureAwait(false);
+                await ControllaLicenzaBackgroundAsync().ConfigureAwait(false);
                 if (_licenzaVerificataOnline)
                 {
                     Services.AppLogger.Info(bgt.aoD());
@@ -79,7 +79,7 @@ public partial class MainWindow : System.Windows.Window
                     {
                         [bgt.LX()] = bgt.aoE(),
                         [bgt.LY()] = _chiaveLicenza,
-                        [bgt.Ly()] = OttieniIdMacchina()
+                        [bgt.Ly()] = CalcolaMachineID()
                     };
                     string extra = OttieniIdInstallazione();
                     if (!string.IsNullOrEmpty(extra))
@@ -108,8 +108,8 @@ public partial class MainWindow : System.Windows.Window
                             if (root.TryGetProperty(bgt.aFI(), out var motivo) && motivo.GetString() == bgt.alB())
                             {
                                 string nomeAltra = root.TryGetProperty(bgt.aje(), out var nome)
-                                    ? nome.GetString() ?? TestoLocalizzato(bgt.alb())
-                                    : TestoLocalizzato(bgt.alb());
+                                    ? nome.GetString() ?? Traduci(bgt.alb())
+                                    : Traduci(bgt.alb());
 
                                 ImpostaStatoLicenza(5);
                                 Dispatcher.Invoke(() =>
@@ -130,7 +130,7 @@ public partial class MainWindow : System.Windows.Window
                         Services.AppLogger.Info($"{bgt.aof()}{(int)risposta.StatusCode}{bgt.aoG()}");
                         // On 401 or 400 the full online check takes over, and this loop stops for
                         // good.
-                        await VerificaLicenzaOnline().ConfigureAwait(false);
+                        await ControllaLicenzaBackgroundAsync().ConfigureAwait(false);
                         return;
                     }
                 }
@@ -164,7 +164,7 @@ public partial class MainWindow : System.Windows.Window
                         await Task.Delay(TimeSpan.FromSeconds(60), token).ConfigureAwait(false);
                         try
                         {
-                            await VerificaLicenzaOnline().ConfigureAwait(false);
+                            await ControllaLicenzaBackgroundAsync().ConfigureAwait(false);
                             // Only an expiry in the future resumes the heartbeat loop.
                             if (!string.IsNullOrEmpty(_licenzaScadenza)
                                 && DateTime.TryParse(_licenzaScadenza, out var nuovaScadenza)

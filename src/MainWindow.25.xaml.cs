@@ -49,7 +49,7 @@ namespace Photobooth
                         {
                             [apa.bgt.LX()] = isNuovaAtt ? apa.bgt.aFg() : apa.bgt.Lx(),
                             [apa.bgt.LY()] = chiave,
-                            [apa.bgt.Ly()] = IdentificativoMacchina()
+                            [apa.bgt.Ly()] = CalcolaMachineID()
                         };
                         // Each request gets its own 10-second limit, linked to the outer token. A
                         // stalled server then costs one attempt rather than the whole loop.
@@ -93,7 +93,7 @@ namespace Photobooth
                             // Results are applied on the UI thread. An empty key is passed unless
                             // this was a new activation, so an existing key is never replaced by
                             // the one that was polled.
-                            Dispatcher.Invoke(() => ApplicaEsitoVerificaPagamento(crediti, scad, isNuovaAtt ? chiave : apa.bgt.J()));
+                            Dispatcher.Invoke(() => ApplicaAcquisto(crediti, scad, isNuovaAtt ? chiave : apa.bgt.J()));
                             return;
                         }
                     }
@@ -134,9 +134,9 @@ namespace Photobooth
                     // A different existing key is archived with its current expiry before it is
                     // overwritten. That expiry is replaced further down.
                     if (!string.IsNullOrEmpty(_chiaveLicenza) && _chiaveLicenza != pendingKey)
-                        ArchiviaLicenzaPrecedente(_chiaveLicenza, _licenzaScadenza);
+                        SalvaChiavePrecedente(_chiaveLicenza, _licenzaScadenza);
                     _chiaveLicenza = pendingKey;
-                    SalvaChiaveLicenzaLocale(pendingKey, ChiaveLicenzaFile);
+                    ScriviFileDpapi(pendingKey, ChiaveLicenzaFile);
                     AppConfig.LicenzaKey = pendingKey;
                     try { if (File.Exists(PendingKeyFile)) File.Delete(PendingKeyFile); } catch { }
                     if (OverlayAttivazione.Visibility == Visibility.Visible) OverlayAttivazione.Visibility = Visibility.Collapsed;
@@ -161,9 +161,9 @@ namespace Photobooth
                 // Credits and expiry are overwritten with the server values, not added to them.
                 _creditiTotali = crediti;
                 _licenzaScadenza = scadenza;
-                AggiornaUI();
-                AggiornaLicenzaScadenzaUI();
-                AggiornaAvvisiLicenza(crediti, scadenza);
+                AggiornaCreditiUi();
+                AggiornaBadgeScadenza();
+                MostraToastAcquisto(crediti, scadenza);
                 _ = Task.Run(async () =>
                 {
                     try
@@ -171,7 +171,7 @@ namespace Photobooth
                         // The short delay lets the server finish recording the purchase before
                         // licence and packs are reloaded. Failures here are only logged.
                         await Task.Delay(1500);
-                        await RefreshLicenzaDaServerAsync();
+                        await ControllaLicenzaBackgroundAsync();
                         await CaricaPacchettiDaServerAsync();
                     }
                     catch (Exception ex)
@@ -190,7 +190,7 @@ namespace Photobooth
             if (!_acquistoConfermatoCorrente)
             {
                 AppLogger.Info($"{apa.bgt.aoj()}{creditiPreShop}{apa.bgt.DY()}");
-                AvviaVerificaPagamentoInBackground(creditiPreShop, scadenzaPreShop, pendingKey);
+                AvviaPollingAcquisto(creditiPreShop, scadenzaPreShop, pendingKey);
             }
         }
 
@@ -205,15 +205,15 @@ namespace Photobooth
                     return;
                 if (online)
                 {
-                    RiprovaServerLicenze();
+                    _ = RicontrollaLicenzaAsync();
                     return;
                 }
                 // Offline only downgrades "server unreachable" to "no internet". Other blocking
                 // states are left as they are.
-                if (_statoCollegamentoBlocco == StatoCollegamento.ServerIrraggiungibile)
+                if (_statoCollegamentoBlocco == StatoCollegamentoBlocco.OnLineControlloFallito)
                 {
-                    _statoCollegamentoBlocco = StatoCollegamento.SenzaInternet;
-                    AggiornaSchermataCollegamento();
+                    _statoCollegamentoBlocco = StatoCollegamentoBlocco.OnLineRitardato;
+                    MostraBloccoSeNecessario();
                 }
             });
         }
@@ -284,10 +284,10 @@ namespace Photobooth
         private void ChiudiOverlayElaborazione()
         {
             OverlyAiProcessing.Visibility = Visibility.Collapsed;
-            RiprendiAnteprima();
+            AvviaAnteprima();
         }
 
         private Task<bool> ConfermaElaborazioneAsync() =>
-            MostraConfermaAsync(Traduci(apa.bgt.aEi()), Traduci(apa.bgt.aEJ()), Traduci(apa.bgt.aEj()), Traduci(apa.bgt.aEK()));
+            ChiediConfermaAsync(Traduci(apa.bgt.aEi()), Traduci(apa.bgt.aEJ()), Traduci(apa.bgt.aEj()), Traduci(apa.bgt.aEK()));
     }
 }

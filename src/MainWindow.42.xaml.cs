@@ -82,7 +82,7 @@ public partial class MainWindow : Window
              // the normal single-shot flow below is skipped.
              if (PageScatto is not { Visibility: Visibility.Visible }) return;
              _stripCandidataPath = p;
-             MostraStripCandidata(p);
+             MostraCandidataStrip(p);
              AppLogger.Info($"Strip: scatto candidato selezionato: {System.IO.Path.GetFileName(p)}");
              return;
         }
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
 
         _mjpgAutoProvato = true;
         AppLogger.Info($"WinRT: ricevuti {ricevuti} frame su {attesi} attesi, riavvio automatico della webcam in MJPG");
-        // The forced subtype is set before restarting so AvviaWebcamAsync opens the device in
+        // The forced subtype is set before restarting so ApriCameraAsync opens the device in
         // MJPG; a failed restart is only logged and the flag stays set.
         _camWinRt.SottotipoForzato = "MJPG";
         try
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
             int indice = IndiceWebcamSelezionata();
             // A null format (no selection or a Tag of another type) is passed through as is.
             var formato = (CmbRisoluzione?.SelectedItem as ComboBoxItem)?.Tag as FormatoCamera;
-            await AvviaWebcamAsync(indice, formato);
+            await ApriCameraAsync(indice, formato);
         }
         catch (Exception ex) { AppLogger.Warn("WinRT: riavvio MJPG fallito: " + ex.Message); }
     }
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
             ImpostaOpzione(gruppo, valore);
         }
         SalvaOpzioni();
-        AggiornaRiepilogoOpzioni();
+        Sync_Opzioni();
         // Changing language does not alter the preview, so it skips the re-render.
         if (gruppo != "lingua")
             await AggiornaAnteprimaOpzioniAsync();
@@ -167,9 +167,9 @@ public partial class MainWindow : Window
                 {
                     ["azione"] = "transfer_sessione",
                     ["chiave"] = _chiaveLicenza,
-                    ["hwid"] = OttieniHardwareId(),
+                    ["hwid"] = CalcolaMachineID(),
                     ["pc"] = Environment.MachineName,
-                    ["versione"] = VersioneApp(),
+                    ["versione"] = AppVersion,
                     ["fingerprint"] = CalcolaFingerprint(false)
                 };
                 var token = LeggiTokenSessione();
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                 // logged, and is shown as a connection error because errore stays null.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
                 using var contenuto = new FormUrlEncodedContent(dati);
-                using var risposta = await _uploadHttp.PostAsync("https://licenze.example/api/sessione/transfer", contenuto, cts.Token);
+                using var risposta = await _uploadHttp.PostAsync(API_URL + "/sessione/transfer", contenuto, cts.Token);
                 var json = await risposta.Content.ReadAsStringAsync();
                 var res = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
 
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
                     if (res.TryGetValue("scadenza", out var scadenza))
                     {
                         _licenzaScadenza = scadenza.GetString() ?? "";
-                        AggiornaScadenzaUi();
+                        AggiornaBadgeScadenza();
                     }
                     // The server may return a replacement token; an empty one is ignored so the
                     // stored token is not wiped.

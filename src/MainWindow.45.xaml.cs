@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             try
             {
                 if (!ProiezioneAttiva || string.IsNullOrEmpty(_chiaveLicenza)) return;
-                string cartella = CartellaProCorrente();
+                string cartella = CartellaProiezione();
                 if (cartella == "") return;
                 if (!_internet.IsOnline || DateTime.UtcNow < _proProssimoTentativo) return;
 
@@ -84,9 +84,9 @@ public partial class MainWindow : Window
                     // released only when a new, different code was obtained, so a failed change of
                     // folder keeps the old one.
                     string codicePrecedente = _proCode != "" ? _proCode : LeggiImpostazione("ProCode");
-                    await ImpostaCartellaProAsync(cartella);
+                    await AvviaProiezioneAsync(cartella);
                     if (_proCode != "" && codicePrecedente != "" && codicePrecedente != _proCode)
-                        await RilasciaCodiceProAsync(codicePrecedente);
+                        await CollegaProiezionePrecedenteAsync(codicePrecedente);
                     if (_proCode != "")
                         SalvaImpostazione("ProCode", _proCode);
                 }
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
                 if (_proCode == "") return;
                 // A Pro check runs only once every CorniciRecentiMax rounds, not on each round.
                 if (++_proGiri % CorniciRecentiMax == 0)
-                    await VerificaProAsync();
+                    await RecuperaProDaServerAsync();
 
                 // Files written less than 3 seconds ago are skipped, as they may still be being
                 // written.
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
                 // OrderBy on a bool puts false first, so files newer than 10 minutes come first.
                 // Within each group the newest come first, then by name descending, with non-.mp4
                 // before .mp4 and non-.gif before .gif.
-                List<string> coda = ElencaFileEvento(cartella, includiVideo)
+                List<string> coda = FotoProiezione(cartella, includiVideo)
                     .Where(f => File.GetLastWriteTimeUtc(f) < limite)
                     .OrderBy(f => File.GetLastWriteTimeUtc(f) < vecchio)
                     .ThenByDescending(f => File.GetLastWriteTimeUtc(f))
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
                 foreach (string file in coda.Take(3))
                 {
                     if (_aiInCorso || !_internet.IsOnline) break;
-                    await ElaboraFileProAsync(file);
+                    await InviaFileProiezioneAsync(file);
                     // The count is recomputed after each file, so the indicator reflects what
                     // remains.
                     _proInCoda = coda.Count(DaElaborarePro);
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
         finally
         {
             _proOccupato = false;
-            AggiornaIndicatorePro();
+            AggiornaCartellinoProiezione();
         }
     }
 
@@ -210,12 +210,12 @@ public partial class MainWindow : Window
         // The key is saved before the pending copy is deleted, so a failure in between does not
         // lose it.
         _chiaveLicenza = chiave;
-        SalvaChiave(chiave, ChiaveLicenzaFile);
+        ScriviFileDpapi(chiave, ChiaveLicenzaFile);
         AppConfig.LicenzaKey = chiave;
         CancellaLicenzaPendente();
         // The UI refresh is marshalled to the dispatcher thread.
         Dispatcher.Invoke(AggiornaUiLicenza);
-        await DopoAttivazioneLicenzaAsync();
+        await CP();
         return true;
     }
 }

@@ -61,7 +61,7 @@ namespace Photobooth
                 coloreCss = "White";
             }
 
-            var coloreBadge = C(coloreCss);
+            var coloreBadge = Brh(coloreCss);
             if (TxtScadenzaLicenza != null)
             {
                 TxtScadenzaLicenza.Text       = testo;
@@ -134,7 +134,7 @@ namespace Photobooth
                     AppLogger.Warn("Trial crediti AI esauriti: ripristino blocco locale disattivato dalla policy runtime.");
                 }
                 Dispatcher.Invoke(AggiornaUiPrezziIa);
-                Dispatcher.Invoke(AggiornaBannerTrialCrediti);
+                Dispatcher.Invoke(AggiornaDisplayTrial);
                 return;
             }
 #if DEBUG
@@ -425,7 +425,7 @@ namespace Photobooth
                 // Nessuna chiave: identifica questa licenza trial nelle scritture
                 // SQLite di aggiorna_progresso (merge per id e per wallet_code)
                 if (LeggiChiaveLicenza() == null && DateTime.MaxValue - _trialExpires > TimeSpan.FromDays(30))
-                    ScriviChiaveLicenza(_trialToken);
+                    ScriviFileDpapi(_trialToken, ChiaveLicenzaFile);
                 _trialNoEventoUsed = info.TryGetProperty("noEvento", out var ne) && ne.GetBoolean();
                 Dispatcher.Invoke(BannerTrialManager.Arm);
 

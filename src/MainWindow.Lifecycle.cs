@@ -34,12 +34,12 @@ public partial class MainWindow
         catch { }
         try
         {
-            var parametri = GetLicenseFields();
+            var parametri = Cz();
             using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(12));
             using var contenu = new FormUrlEncodedContent(parametri);
             // The 12-second token goes only to the POST; a timeout cancels it, and the resulting
             // exception lands in the catch below, the same as a network failure.
-            var risposta = await _uploadHttp.PostAsync(Photobooth.Services.ApiUrls.VerificaLicenzaUrl, contenu, cts.Token);
+            var risposta = await _uploadHttp.PostAsync(LicenzeEndpoint, contenu, cts.Token);
             var responseContent = await risposta.Content.ReadAsStringAsync();
             // A body that is not a JSON object throws and ends in the offline catch. A literal
             // "null" body gives null, which skips all handling and only hides the indicator.
@@ -57,10 +57,10 @@ public partial class MainWindow
                     ClearLicenzaBloccata(datiServer);
                     // Credits are read before the trial block, so the trial fallback below uses
                     // the total from this same reply whenever one was sent.
-                    if (datiServer.TryGetValue("crediti_totali", out var ct)) { _creditiTotali = ct.GetInt32(); Dispatcher.Invoke(AggiornaGrigliaEBottoniStato); }
+                    if (datiServer.TryGetValue("crediti_totali", out var ct)) { _creditiTotali = ct.GetInt32(); Dispatcher.Invoke(AggiornaCreditiUi); }
                     VerificaAnticipoCrediti(datiServer);
                     string scadenzaServer = string.Empty;
-                    if (datiServer.TryGetValue("scadenza", out var scad)) { scadenzaServer = scad.GetString() ?? string.Empty; _licenzaScadenza = scadenzaServer; Dispatcher.Invoke(MostraBannerScadenza); }
+                    if (datiServer.TryGetValue("scadenza", out var scad)) { scadenzaServer = scad.GetString() ?? string.Empty; _licenzaScadenza = scadenzaServer; Dispatcher.Invoke(AggiornaBadgeScadenza); }
 
                     if (datiServer.TryGetValue("trial", out var isTrialNode) && isTrialNode.GetBoolean())
                     {
@@ -86,7 +86,7 @@ public partial class MainWindow
                             _trialExpires = trialExpires;
                             // This writes the trial locally so the offline path can still enforce
                             // it later.
-                            SalvaTrialLicense(GetChiaveLicenza() ?? string.Empty, trialExpires, _trialAiRemaining);
+                            ScriviTrialFirmato(LeggiChiaveLicenza() ?? string.Empty, trialExpires, _trialAiRemaining);
                         }
                         catch (Exception ex)
                         {
@@ -112,9 +112,9 @@ public partial class MainWindow
                     // licence as verified online.
                     _licenzaVerificataOnline = true;
                     CtrlPanel(); ControlloGiornaliero();  // checked on start + every day
-                    Dispatcher.Invoke(() => _ = AggiornaContatoriPackAsync());
+                    Dispatcher.Invoke(() => _ = CaricaPacchettiDaServerAsync());
                     // Tenta l'invio del supporto pendente
-                    CrashReporter.InviaRichiestaSupportoInAttesaAsync(GetUserId());
+                    CrashReporter.InviaRichiestaSupportoInAttesaAsync(apa.bgt.aKz());
                     _bloccoRinviato = false; // nessun re-invio richiesto
                 }
                 else
@@ -198,9 +198,9 @@ public partial class MainWindow
         catch
         {
             Photobooth.Services.AppLogger.Info("[Check Licenza] Fallimento invio/connessione. Controllo GRACE MODE...");
-            // GetDays decides the grace outcome. In every branch the indicator ends collapsed, and
+            // The signed local cache decides the grace outcome. In every branch the indicator ends collapsed, and
             // reset protection only affects the isGB case.
-            var (isGA, isGB) = GetDays();
+            var (isGA, isGB) = LeggiCacheLocale();
             if (isGB)
             {
                 if (!ResetProtezionePresente())

@@ -23,7 +23,7 @@ namespace Photobooth
                 var payload = new Dictionary<string, string> {
                     ["action"] = "activate_temporary",
                     ["licenseKey"] = _chiaveLicenza,
-                    ["machineId"] = GetStableMachineId(),
+                    ["machineId"] = CalcolaMachineID(),
                     ["licenseHash"] = licenzaHash
                 };
                 // The caller's timeout covers the whole POST; the response is disposed unread, so

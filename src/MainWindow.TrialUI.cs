@@ -22,7 +22,7 @@ namespace Photobooth
                 var payload = new Dictionary<string, string> {
                     ["action"] = apa.bgt.akb(),
                     ["licenseKey"] = _chiaveLicenza ?? "",
-                    ["machineId"] = GetStableMachineId(),
+                    ["machineId"] = CalcolaMachineID(),
                     [apa.bgt.akC()] = machineIdTarget,
                     [apa.bgt.akc()] = emailNormalizzata
                 };

@@ -106,7 +106,7 @@ namespace Photobooth
                                 T(apa.bgt.dZ()), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            if (string.IsNullOrWhiteSpace(EmailCliente))
+            if (string.IsNullOrWhiteSpace(_clienteEmail))
             {
                 MessageBox.Show(T(apa.bgt.lL()),
                                 T(apa.bgt.lM()), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -124,7 +124,7 @@ namespace Photobooth
             SbloccaCreditoResult r;
             try
             {
-                r = await SbloccaCreditoViaEmail(portale, EmailCliente, machineIdTarget, machineName);
+                r = await SbloccaCreditoViaEmail(portale, _clienteEmail, machineIdTarget, machineName);
             }
             catch (Exception ex)
             {
@@ -169,7 +169,7 @@ namespace Photobooth
                 string payload = $"{ts}{apa.bgt.aU()}{email ?? apa.bgt.J()}{apa.bgt.aU()}{IdMacchina()}{apa.bgt.aU()}{effetti}";
                 // The signature covers timestamp, e-mail, machine id and flags. Changing any
                 // field, or their order, makes existing cache files fail verification.
-                string hash = CalcolaFirma(payload);
+                string hash = FirmaTrial(payload);
                 // tmp + Move (rename atomico): mai file troncato se crash a meta'
                 string tmp = LicenseCacheFile + apa.bgt.Ka();
                 System.IO.File.WriteAllText(tmp, Convert.ToBase64String(Encoding.UTF8.GetBytes(payload + apa.bgt.aU() + hash)));
@@ -211,7 +211,7 @@ namespace Photobooth
 
                 // The signature is checked before any field is used, so the machine id and flags
                 // are never taken from an altered file.
-                if (!VerificaFirma(payload, hashOk))
+                if (!VerificaFirmaTrial(payload, hashOk))
                 {
                     AppLogger.Warn(apa.bgt.Kb());
                     return (false, false);
@@ -320,7 +320,7 @@ namespace Photobooth
                     if (PaccodiDaHandle(el.GetString()) is int pc) _packPosseduti.Add(pc);
             }
             // I flag influenzano la visualizzazione  -  ridisegna sul thread UI
-            Dispatcher.BeginInvoke(new Action(AggiornaCaroselloFiltri));
+            Dispatcher.BeginInvoke(new Action(AggiornaBottoniPack));
         }
 
         // Estrae il codice pacchetto da un handle Shopify. null se non e' un pacchetto.
@@ -582,12 +582,12 @@ namespace Photobooth
             // a confirmation the button would not allow.
             if (e.Key != Key.Enter || !BtnConfermaCodiceProva.IsEnabled) return;
             e.Handled = true;
-            BtnConfermaCodiceProva_Click(BtnConfermaCodiceProva, e);
+            VerificaCodiceEmailProva_Click(BtnConfermaCodiceProva, e);
         }
 
         private void BtnTornaIndietroAttivazione_Click(object sender, RoutedEventArgs e)
         {
-            MostraSceltaAttivazione(false, null);
+            ImpostaModalitaCodice(false, null);
         }
     }
 }
