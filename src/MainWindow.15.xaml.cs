@@ -25,8 +25,8 @@ namespace Photobooth
             (string nome,string wa,string ig,string fb,string tt,string web,string rec, (string frase, string grazie, string cta, bool qrCta, bool qrWm, string gate, bool qrShare, bool copyTag)) = (_adNome,_adWhatsApp,_adInstagram,_adFacebook,_adTikTok,_adSitoWeb,_adRecensioni,(_adFrase,_adGrazie,_adCtaFrase,_qrShowCta,_qrShowWm,_adGate,_qrShowShare,_qrCopyTag));
             // This must run after the tuple snapshot above: it overwrites the very fields that the
             // finally block restores.
-            LeggiOverlayDemoPelleRio();
-            try { return CreaOverlayTarget(manifestUrl, null, false); }
+            LeggiOverlayDemo();
+            try { return CostruisciLinkVisualizzatore(manifestUrl, null, false); }
             finally { _adNome=nome;_adWhatsApp=wa;_adInstagram=ig;_adFacebook=fb;_adTikTok=tt;_adSitoWeb=web;_adRecensioni=rec;_adFrase=frase;_adGrazie=grazie;_adCtaFrase=cta;_qrShowCta=qrCta;_qrShowWm=qrWm;_adGate=gate;_qrShowShare=qrShare;_qrCopyTag=copyTag; }
         }
 
@@ -45,7 +45,7 @@ namespace Photobooth
             TxtQrProvaDesc.Text = T("Inquadra il codice con il telefono per vedere la pagina dell'ospite.");
             TxtQrProvaChiudi.Text = T("Chiudi");
             AggiornaAnteprimaOspite();
-            _ = CaricaAnteprimeOspite();
+            _ = InizializzaAnteprimaOspiteAsync();
         }
 
         private void btnVideoPers_Click(object sender, MouseButtonEventArgs e)
@@ -426,7 +426,7 @@ namespace Photobooth
             }
         }
 
-        private string LeggiPreferenzaPro(string chiave)
+        private string LeggiImpostazione(string chiave)
         {
             // Values are cached per key after the first read, including fallbacks to the default.
             if (_proPref.TryGetValue(chiave, out var valore)) return valore;
@@ -446,7 +446,7 @@ namespace Photobooth
             return valore;
         }
 
-        private void SalvaPreferenzaPro(string chiave, string valore)
+        private void SalvaImpostazione(string chiave, string valore)
         {
             // The in-memory value always changes, even if writing the file fails.
             _proPref[chiave] = valore;
@@ -497,19 +497,19 @@ namespace Photobooth
                 ["nome"] = _adNome,
                 ["logo"] = logo,
                 ["lingua"] = _lingua,
-                ["stile"] = LeggiPreferenzaPro("stile"),
-                ["colore"] = LeggiPreferenzaPro("colore"),
-                ["cornice"] = LeggiPreferenzaPro("cornice"),
-                ["testo"] = LeggiPreferenzaPro("testo"),
+                ["stile"] = LeggiImpostazione("stile"),
+                ["colore"] = LeggiImpostazione("colore"),
+                ["cornice"] = LeggiImpostazione("cornice"),
+                ["testo"] = LeggiImpostazione("testo"),
                 ["qr"] = ValoreQrProiezione(),
-                ["effetto"] = LeggiPreferenzaPro("effetto_foto"),
-                ["durata"] = LeggiPreferenzaPro("durata"),
-                ["transizione"] = LeggiPreferenzaPro("transizione"),
+                ["effetto"] = LeggiImpostazione("effetto_foto"),
+                ["durata"] = LeggiImpostazione("durata"),
+                ["transizione"] = LeggiImpostazione("transizione"),
                 ["proiezione"] = "1",
-                ["musica"] = LeggiPreferenzaPro("musica"),
-                ["velocita"] = LeggiPreferenzaPro("velocita"),
-                ["sfondo"] = LeggiPreferenzaPro("sfondo"),
-                ["video"] = LeggiPreferenzaPro("video"),
+                ["musica"] = LeggiImpostazione("musica"),
+                ["velocita"] = LeggiImpostazione("velocita"),
+                ["sfondo"] = LeggiImpostazione("sfondo"),
+                ["video"] = LeggiImpostazione("video"),
                 ["destinazione"] = destinazione
             };
         }

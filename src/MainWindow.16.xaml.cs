@@ -39,7 +39,7 @@ public partial class MainWindow
                     return true;
                 // Without a video, AI photo mode never counts as complete. Other modes count only
                 // while the file's last write is under three minutes old.
-                return _session.ModoAttuale != Mode.Ai_Photo &&
+                return _session.ModoAttuale != SessionState.Modalita.AI &&
                        DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < TimeSpan.FromMinutes(3);
             }
             catch { return false; }
@@ -67,7 +67,7 @@ public partial class MainWindow
             });
             // The post is not awaited. A failure or null result is only logged, and the counter
             // above has already been incremented.
-            ApiPostAsync("pro-media", new Dictionary<string, object?>
+            ProxyLicenzaAsync("pro-media", new Dictionary<string, object?>
             {
                 ["license_key"] = _chiaveLicenza, ["code"] = _proCode, ["guest_id"] = guestId
             }, 15).ContinueWith(t =>
@@ -96,13 +96,13 @@ public partial class MainWindow
             _proCode = _proPin = _proUrl = _proCartella = "";
             if (cartella != "") Services.EventStore.AggiornaMeta(cartella, m =>
             {
-                m.ProCode = ""; m.ProPin = ""; m.ProUrl = null;
+                m.ProiezioneCode = ""; m.ProiezionePin = ""; m.ProUrl = null;
             });
             try
             {
                 // This blocks for at most three seconds, so closing the app is never held up
                 // longer. Any exception or timeout is swallowed.
-                ApiPostAsync("pro-close", new Dictionary<string, object?>
+                ProxyLicenzaAsync("pro-close", new Dictionary<string, object?>
                 {
                     ["license_key"] = _chiaveLicenza, ["code"] = code
                 }, 3).Wait(TimeSpan.FromSeconds(3));
@@ -144,7 +144,7 @@ public partial class MainWindow
             {
                 // Stopping is fire-and-forget, and the preview page is not opened when switching
                 // off.
-                _ = FermaProiezioneAsync();
+                _ = _TerminaProiezioneAsync();
                 return;
             }
             AvviaTimerProiezione();
@@ -263,8 +263,8 @@ public partial class MainWindow
             {
                 var chi = g.Tag as string ?? "";
                 // In "Cat" mode the refresh option is shown as "0", whatever value is stored.
-                var valore = chi == "AG_proRicarica" ? OpzioneProValore("AG_proModo") == "Cat" ? "0" : OpzioneProValore(chi)
-                    : OpzioneProValore(chi);
+                var valore = chi == "AG_proRicarica" ? LeggiImpostazione("AG_proModo") == "Cat" ? "0" : LeggiImpostazione(chi)
+                    : LeggiImpostazione(chi);
                 foreach (var b in g.Children.OfType<Button>())
                 {
                     // A button is highlighted when its Tag equals the option value. A null Tag
@@ -288,8 +288,8 @@ public partial class MainWindow
 
         private string PosizioneLogoPro()
         {
-            if (OpzioneProValore("AG_proMarchio") != "Cat")
-                return OpzioneProValore("AG_proLogoX") + "," + OpzioneProValore("AG_proLogoY");
+            if (LeggiImpostazione("AG_proMarchio") != "Cat")
+                return LeggiImpostazione("AG_proLogoX") + "," + LeggiImpostazione("AG_proLogoY");
             return "0";
         }
 
@@ -303,13 +303,13 @@ public partial class MainWindow
             _proTvCaricando = true;
             // The logo height is a percentage of the preview height, clamped to 3..30 with a
             // default of 7. At 7 and ProTvH = 300, the logo is 21 high.
-            var dimLogo = Math.Clamp(ParseDouble(OpzioneProValore("AG_proLogoDim"), 7), 3, 30);
+            var dimLogo = Math.Clamp(ParseDouble(LeggiImpostazione("AG_proLogoDim"), 7), 3, 30);
             SldProLogo.Value = dimLogo;
             _proTvCaricando = false;
             string? foto = null;
             try
             {
-                var cartella = CartellaFotoPro();
+                var cartella = CartellaProiezione();
                 if (cartella != "" && Directory.Exists(cartella))
                     foto = new DirectoryInfo(cartella).GetFiles("*.jpg")
                         .OrderByDescending(f => f.LastWriteTime)
@@ -323,7 +323,7 @@ public partial class MainWindow
             ImgProTvFoto.Source = anteprima;
             ImgProTvSfondo.Source = anteprima;
             ImageSource? logo = ImgLogoPreview?.Source ?? ImgLogoStandbyPreview?.Source ?? ImgLogoAI.Source;
-            var marchio = OpzioneProValore("AG_proMarchio") != "Cat";
+            var marchio = LeggiImpostazione("AG_proMarchio") != "Cat";
             const double margine = 6.640000000000001;
             var altLogo = ProTvH * dimLogo / 100;
             ImgProTvLogo.Source = logo;
@@ -343,15 +343,15 @@ public partial class MainWindow
             // X and Y are 0..100 percent of the free space inside the margins, defaulting to 100,
             // the bottom-right corner. Max(0, …) keeps a logo wider than the area pinned at the
             // margin.
-            var x = Math.Clamp(ParseDouble(OpzioneProValore("AG_proLogoX"), 100), 0, 100) / 100;
-            var y = Math.Clamp(ParseDouble(OpzioneProValore("AG_proLogoY"), 100), 0, 100) / 100;
+            var x = Math.Clamp(ParseDouble(LeggiImpostazione("AG_proLogoX"), 100), 0, 100) / 100;
+            var y = Math.Clamp(ParseDouble(LeggiImpostazione("AG_proLogoY"), 100), 0, 100) / 100;
             Canvas.SetLeft(BrdProTvLogo, margine + x * Math.Max(0, ProTvW - largLogo - 2 * margine));
             Canvas.SetTop(BrdProTvLogo, margine + y * Math.Max(0, ProTvH - altLogo - 2 * margine));
             SldProLogo.IsEnabled = marchio;
             SldProLogo.Opacity = marchio ? 1 : 0.35;
-            var qr = OpzioneProValore("AG_proModo") == "Ai";
+            var qr = LeggiImpostazione("AG_proModo") == "Ai";
             double quota;
-            switch (OpzioneProValore("AG_proRicarica"))
+            switch (LeggiImpostazione("AG_proRicarica"))
             {
                 case "P": quota = 0.16; break;
                 case "G": quota = 0.34; break;
@@ -361,7 +361,7 @@ public partial class MainWindow
             // 300, "P" gives 48.
             var latoQr = ProTvH * quota;
             const double margineQr = 8.3;
-            var posQr = OpzioneProValore("AG_proQrPos");
+            var posQr = LeggiImpostazione("AG_proQrPos");
             BrdProTvQr.Width = BrdProTvQr.Height = latoQr;
             BrdProTvQr.Visibility = qr ? Visibility.Visible : Visibility.Collapsed;
             // "AD" and "BD" anchor right, and "BS" and "BD" anchor bottom. Any other value, empty
@@ -405,8 +405,8 @@ public partial class MainWindow
             if (!_proTvPresa.HasValue) return;
             _proTvPresa = null;
             BrdProTvLogo.ReleaseMouseCapture();
-            SalvaOpzionePro("AG_proLogoX", OpzioneProValore("AG_proLogoX"));
-            SalvaOpzionePro("AG_proLogoY", OpzioneProValore("AG_proLogoY"));
+            SalvaImpostazione("AG_proLogoX", LeggiImpostazione("AG_proLogoX"));
+            SalvaImpostazione("AG_proLogoY", LeggiImpostazione("AG_proLogoY"));
             PianificaInvioTv();
         }
 
@@ -415,7 +415,7 @@ public partial class MainWindow
             // Changes made by AggiornaAnteprimaTv itself, or before the window loads, are not
             // saved.
             if (_proTvCaricando || !IsLoaded) return;
-            SalvaOpzionePro("AG_proLogoDim", Math.Round(SldProLogo.Value).ToString(CultureInfo.InvariantCulture));
+            SalvaImpostazione("AG_proLogoDim", Math.Round(SldProLogo.Value).ToString(CultureInfo.InvariantCulture));
             AggiornaAnteprimaTv();
             PianificaInvioTv();
         }

@@ -64,7 +64,7 @@ namespace Photobooth
                     // remote check confirms the key is still linked.
                     if (att > 0 || (!resp.Contains("error") && !resp.Contains("not_found")))
                         break;
-                    var (subIdOk, _) = await CheckLicenzaRemota(_chiaveLicenza);
+                    var (subIdOk, _) = await TermClient(_chiaveLicenza);
                     AppLogger.Info("Revoca — action=remove_subscription fallito. Verifica linkage subId: " + (subIdOk ? "Validated" : "Not found/Invalid"));
                     if (!subIdOk) break;
                 }
@@ -96,7 +96,7 @@ namespace Photobooth
             if (VideoAiPerFotoCorrente
                 && !string.IsNullOrEmpty(_ultimoVideoLocale) && File.Exists(_ultimoVideoLocale))
             {
-                _ = RiapriVideoUltimo();
+                MostraVideoTrasformazioneDopoFinale();
                 return;
             }
 
@@ -185,7 +185,7 @@ namespace Photobooth
 
                 ProdurreVideo();
 
-                VideoSmartIntroOutroState? pronto = null;
+                UploadTarget? pronto = null;
 
                 // === MODALITÀ AI: il video diventa il prodotto ===
                 if (VideoAiPerFotoCorrente)
@@ -198,7 +198,7 @@ namespace Photobooth
                     // link, and pronto stays null.
                     try
                     {
-                        pronto = await CaricaSuR2();
+                        pronto = await Ec();
                         _ultimoVideoUrlR2 = pronto.QrUrl;
                         MostraQrFinale(pronto.QrUrl, ctx.pathQr);
                         // Se si è ancora sulla stessa foto, mostra il QR col link definitivo.
@@ -268,15 +268,15 @@ namespace Photobooth
                 if (FotoAncoraCorrente(ctx.fotoAvvio))
                 {
                     _ultimoVideoLocale = ctx.outMp4;
-                    TxtBtnCreaVideo.Text = LblBtnVideoRiapri();
+                    TxtBtnCreaVideo.Text = TestoPulsanteCreaVideo();
                     TxtBtnCreaVideoSub.Text = VideoAiPerFotoCorrente
-                        ? LblBtnVideoSubNuovoGiro()
+                        ? TestoSottoTitoloFotoCorrente()
                         : T("Video.RiapriVideoSub");
                     StkBtnCreaVideoLabel.Visibility = Visibility.Visible;
                     StkBtnCreaVideoProgress.Visibility = Visibility.Collapsed;
                     BtnCreaVideo.IsEnabled = true;
                     StopVideoAiSpinner();
-                    _ = RiapriVideoUltimo();
+                    MostraVideoTrasformazioneDopoFinale();
                 }
 
                 // Publishing runs in the background and is not awaited, so its failures never

@@ -22,7 +22,7 @@ namespace Photobooth
         {
             Services.EventStore.EventoMeta meta = Services.EventStore.Meta(cartella);
             string logoUrl = await CaricaLogoProiezioneAsync();
-            JsonElement? risposta = await ChiamaProiezioneApiAsync(
+            JsonElement? risposta = await ProxyLicenzaAsync(
                 "<azione avvio>",
                 CorpoAvvioProiezione(cartella, meta?.ProiezioneCode ?? string.Empty, logoUrl),
                 15);
@@ -86,7 +86,7 @@ namespace Photobooth
             {
                 // Existing photos are only marked as sent, not uploaded, so the display starts
                 // showing from the next photo onward.
-                foreach (string esistente in ElencaFotoCartella(cartella, true))
+                foreach (string esistente in FotoProiezione(cartella, true))
                     _proInviate.Add(Path.GetFileName(esistente));
             }
 
@@ -103,7 +103,7 @@ namespace Photobooth
             });
 
             Services.AppLogger.Info($"<proiezione avviata: >{_proCode}<, cartella >{Path.GetFileName(cartella)}<, >{(codiceNuovo ? "<codice nuovo>" : "<codice ripreso>")}<, inviate >{_proInviate.Count}<fine messaggio>");
-            MostraQrProiezione(_proUrl);
+            _ = CaricaProiezioneQr(_proUrl);
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace Photobooth
                 }
                 else
                 {
-                    (urlCaricato, chiave) = await CaricaFileAsync(file, false, conCodiceCorto);
+                    (urlCaricato, chiave) = await CaricaFileSuR2Async(file, false, conCodiceCorto);
                 }
                 // An empty key means the upload produced nothing to reference, so it is treated as
                 // a failure and counts toward the limit.
@@ -184,7 +184,7 @@ namespace Photobooth
                 // The file's last write time is sent as Unix milliseconds in UTC.
                 corpo["<chiave data>"] = new DateTimeOffset(File.GetLastWriteTimeUtc(file)).ToUnixTimeMilliseconds();
 
-                JsonElement? risposta = await ChiamaProiezioneApiAsync("<azione invio file>", corpo, 15);
+                JsonElement? risposta = await ProxyLicenzaAsync("<azione invio file>", corpo, 15);
                 if (!risposta.HasValue)
                     throw new Exception("<nessuna risposta>");
 
@@ -302,7 +302,7 @@ namespace Photobooth
             // seconds of waiting before giving up. Only a JSON true counts as success.
             for (int tentativo = 0; tentativo < 2; tentativo++)
             {
-                JsonElement? risposta = await ChiamaProiezioneApiAsync("<azione collega>", new Dictionary<string, object>
+                JsonElement? risposta = await ProxyLicenzaAsync("<azione collega>", new Dictionary<string, object>
                 {
                     ["<chiave licenza>"] = _chiaveLicenza,
                     ["<chiave codice>"] = vecchia,
