@@ -93,7 +93,7 @@ public static partial class CertificatoRenderer
     public sealed record Posto(CampoCertificato Campo, Rect Casella, double Dim, double DimEtichetta);
 
     public static BitmapSource Disegna(BitmapSource baseImg, Certificato cert,
-        IReadOnlyDictionary<string, string> testi, int graficaW, bool mostraCaselleVuote = false,
+        IReadOnlyDictionary<string, string> testi, int graficaW, bool forAnteprima = false,
         List<Posto>? posti = null, (BitmapSource logo, Rect dove)? logo = null)
     {
         int W = baseImg.PixelWidth, H = baseImg.PixelHeight;
@@ -118,7 +118,7 @@ public static partial class CertificatoRenderer
                 // meaning no filled icons.
                 return Math.Clamp(n, 0, 5);
             }
-            bool Visibile(CampoCertificato d) => d.IsLivello ? Livello(d) > 0 || mostraCaselleVuote : Valore(d) != null;
+            bool Visibile(CampoCertificato d) => d.IsLivello ? Livello(d) > 0 || forAnteprima : Valore(d) != null;
 
             var campi = cert.CampiAttivi.ToList();
             if (cert.AdattaAlleFrasi && campi.Count > 0)
@@ -168,7 +168,7 @@ public static partial class CertificatoRenderer
                     if (d.IsLivello)
                     {
                         int n = Livello(d);
-                        if (n > 0 || mostraCaselleVuote) DisegnaLivello(dc, d, r, n, k);
+                        if (n > 0 || forAnteprima) DisegnaLivello(dc, d, r, n, k);
                     }
                     else if (Valore(d) is string s)
                     {
