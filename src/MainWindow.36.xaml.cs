@@ -57,23 +57,23 @@ namespace Photobooth
                 return;
 
             // When the theme equals Loc.Not the certificate name is shown in its place.
-            var festaAttuale = cert.FestaGrafica != Loc.Not ? cert.FestaGrafica : cert.Nome;
+            var festaAttuale = cert.FestaGrafica != Photobooth.Loc.Not ? cert.FestaGrafica : cert.Nome;
             var confermato = await ConfermaAsync(
-                Traduci(Loc.C(119)!),
-                string.Format(Traduci(Loc.C(120)!), festaAttuale),
-                Traduci(Loc.C(121)!),
-                Traduci(Loc.C(122)!)
+                Traduci(Photobooth.Loc.C(119)!),
+                string.Format(Traduci(Photobooth.Loc.C(120)!), festaAttuale),
+                Traduci(Photobooth.Loc.C(121)!),
+                Traduci(Photobooth.Loc.C(122)!)
             );
             if (!confermato) return;
 
             // The flag is cleared before saving, so the certificate stays deactivated in memory
             // even if the save fails.
             cert.Attivo = false;
-            AppLogger.Info(Loc.C(123)! + festaAttuale + Loc.C(124)!);
+            AppLogger.Info(Photobooth.Loc.C(123)! + festaAttuale + Photobooth.Loc.C(124)!);
             // A failed save is only logged; the renewal UI is still unlocked and the badge
             // redrawn.
             try { cert.Salva(); }
-            catch (Exception ex) { AppLogger.Warn(Loc.C(314)! + ex.Message); }
+            catch (Exception ex) { AppLogger.Warn(Photobooth.Loc.C(314)! + ex.Message); }
             // Unlocking comes before the redraw so the badge reflects the inactive state.
             SbloccaUiPerRinnovoCertificato();
             DisegnaBollino();

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 {
     Button Btn(string t, RoutedEventHandler h)
     {
-        var b = Prim("", t, h, 44, 44, GalSpazio);
+        var b = BottoneScelta("", t, h, 44, 44, GalSpazio);
         b.Padding = new Thickness(0);
         b.Margin = new Thickness(0, 0, 6, 8);
         b.Content = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(13), Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(t)!, BorderBrush = Brushes.White, BorderThickness = new Thickness(1) };
@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     }
     Button Btn(string t, string s, RoutedEventHandler h)
     {
-        var b = Prim("", s, h, 52, 44, GalSpazio);
+        var b = BottoneScelta("", s, h, 52, 44, GalSpazio);
         b.Padding = new Thickness(0);
         b.Content = new TextBlock { Text = t, FontFamily = new FontFamily("Galano Grotesque Alt"), FontSize = 18 };
         return b;
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             // fields copy those.
             if (!t.IsLivello) { t.Font = src.Font; t.Peso = src.Peso; t.Dim = src.Dim; t.Maiuscolo = src.Maiuscolo; }
         }
-        Toast(Lng("Stile copiato sugli altri 'Domanda aperta'", "Style copied to other 'Open question' items"),
+        Toast(Strings.L("Stile copiato sugli altri 'Domanda aperta'", "Style copied to other 'Open question' items"),
             ok: true);
         _ = CertAggiornaAnteprima(true);
     }
@@ -146,15 +146,15 @@ public partial class MainWindow : Window
             TxtCertOspiti.Text = c.Ospiti;
             TxtCertRidere.Text = c.Ridere;
             TxtCertEsempi.Text = c.Esempi;
-            A(PnlCertPreset, c.Preset);
-            A(PnlCertLingua, c.Lingua);
-            A(PnlCertTono, c.Tono);
-            TxtCertTonoDesc.Text = Lng("Stile ", "Style ") + c.Tono + " " +
-                                   Lng("della lingua scelta.", "of the selected language.");
+            EvidenziaScelta(PnlCertPreset, c.Preset);
+            EvidenziaScelta(PnlCertLingua, c.Lingua);
+            EvidenziaScelta(PnlCertTono, c.Tono);
+            TxtCertTonoDesc.Text = Strings.L("Stile ", "Style ") + c.Tono + " " +
+                                   Strings.L("della lingua scelta.", "of the selected language.");
             // "Acceso" is shown when the mode is not active. Otherwise the mode is "Ogni scatto"
             // or "Prima foto", depending on OgniScatto.
-            A(PnlCertModo, !c.Attivo ? "Acceso" : c.OgniScatto ? "Ogni scatto" : "Prima foto");
-            A(PnlCertRigheAi, _certUnaRiga ? "Breve" : "Frase");
+            EvidenziaScelta(PnlCertModo, !c.Attivo ? "Acceso" : c.OgniScatto ? "Ogni scatto" : "Prima foto");
+            EvidenziaScelta(PnlCertRigheAi, _certUnaRiga ? "Una riga" : "Due righe");
             CertAggiornaInfoGrafica();
             CertCostruisciSelezioneCampi();
             CertCaricaCampo();
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     void CertAggiornaInfoGrafica()
     {
         TxtCertGraficaInfo.Text = File.Exists(Certificato.PercorsoGrafica)
-            ? "" : "   " + Lng("grafica standard", "default artwork");
+            ? "" : "   " + Strings.L("grafica standard", "default artwork");
     }
 
     void CertCostruisciSelezioneCampi()
@@ -184,9 +184,9 @@ public partial class MainWindow : Window
             // The loop index is copied so that each click handler captures its own field index.
             int local = i;
             string n = string.IsNullOrWhiteSpace(cm.Etichetta)
-                ? (cm.IsTitolo ? Lng("Titolo", "Title") : cm.IsLivello ? Lng("Livello", "Level")
-                : Lng("Domanda", "Question")) : cm.Etichetta;
-            var b = Prim(n, i.ToString(), (_, __) =>
+                ? (cm.IsTitolo ? Strings.L("Titolo", "Title") : cm.IsLivello ? Strings.L("Livello", "Level")
+                : Strings.L("Domanda", "Question")) : cm.Etichetta;
+            var b = BottoneScelta(n, i.ToString(), (_, __) =>
             {
                 _certCampoSel = local;
                 CertCaricaCampo();
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
             if (!cm.Attivo) { b.Opacity = 0.5; b.Content = "· " + n; }
             PnlCertSelCampo.Children.Add(b);
         }
-        A(PnlCertSelCampo, _certCampoSel.ToString());
+        EvidenziaScelta(PnlCertSelCampo, _certCampoSel.ToString());
     }
 
     void CertImpostaCampoAttivo(bool on)
@@ -235,27 +235,27 @@ public partial class MainWindow : Window
     {
         var c = _certWiz; if (c == null) return;
         var cm = c.Campi[_certCampoSel];
-        A(PnlCertSelCampo, _certCampoSel.ToString());
+        EvidenziaScelta(PnlCertSelCampo, _certCampoSel.ToString());
         // When no label position is set, a title defaults to "Sopra" and any other field to
         // "Sinistra".
         var pos = cm.PosizioneEtichetta ?? (cm.IsTitolo ? "Sopra" : "Sinistra");
-        A(PnlCertTitoloRiga, pos);
+        EvidenziaScelta(PnlCertTitoloRiga, pos);
         _certEtichettaInCarica = true; TxtCertEtichetta.Text = cm.Etichetta; _certEtichettaInCarica = false;
         bool tit = pos == "Sopra";
         // The label font and size controls are hidden when the label sits above the field.
         LblCertTitoloFont.Visibility = PnlCertFontTitolo.Visibility =
             LblCertDimTitolo.Visibility = PnlCertDimTitolo.Visibility = tit ? Visibility.Collapsed : Visibility.Visible;
-        A(PnlCertFontTitolo, cm.FontTitolo);
-        A(PnlCertColoriTitolo, cm.ColoreEtichetta?.ToUpperInvariant() ?? "");
+        EvidenziaScelta(PnlCertFontTitolo, cm.FontTitolo);
+        EvidenziaScelta(PnlCertColoriTitolo, cm.ColoreEtichetta?.ToUpperInvariant() ?? "");
         // When no label size is set, three quarters of the text size is shown. For example, Dim 40
         // shows 30.
         TxtCertDimTitolo.Text = ((int)Math.Round(cm.DimEtichetta ?? cm.Dim * 0.75)).ToString();
-        A(PnlCertFont, cm.Font); A(PnlCertPeso, cm.Peso);
-        A(PnlCertColori, cm.Colore.ToUpperInvariant());
-        A(PnlCertContorno, cm.Contorno.ToUpperInvariant());
-        A(PnlCertAllinea, cm.Allinea);
-        A(PnlCertMaiuscolo, cm.Maiuscolo ? "Maiuscolo" : "Minuscolo");
-        A(PnlCertIcona, cm.Icona);
+        EvidenziaScelta(PnlCertFont, cm.Font); EvidenziaScelta(PnlCertPeso, cm.Peso);
+        EvidenziaScelta(PnlCertColori, cm.Colore.ToUpperInvariant());
+        EvidenziaScelta(PnlCertContorno, cm.Contorno.ToUpperInvariant());
+        EvidenziaScelta(PnlCertAllinea, cm.Allinea);
+        EvidenziaScelta(PnlCertMaiuscolo, cm.Maiuscolo ? "Maiuscolo" : "Minuscolo");
+        EvidenziaScelta(PnlCertIcona, cm.Icona);
         TxtCertDim.Text = ((int)cm.Dim).ToString();
         bool livello = cm.IsLivello;
         LblCertFont.Visibility = PnlCertFont.Visibility =
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
             LblCertDim.Visibility = PnlCertDimTesto.Visibility =
                 LblCertDimTitolo.Visibility = PnlCertDimTitolo.Visibility = Visibility.Collapsed;
         }
-        A(PnlCertAccesa, cm.Attivo ? "Acceso" : "Spento");
+        EvidenziaScelta(PnlCertAccesa, cm.Attivo ? "Acceso" : "Spento");
         _certIstruzioneInCarica = true; TxtCertIstruzione.Text = cm.Istruzione; _certIstruzioneInCarica = false;
         PnlCertMax.Visibility = cm.IsLivello ? Visibility.Collapsed : Visibility.Visible;
         TxtCertMax.Text = cm.Max.ToString();
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
     void CertAggiornaRiepilogo()
     {
         if (_certWiz == null) return;
-        TxtCertRiepilogo.Text = string.Format(Lng("Stampa certificato: {0} crediti.", "Certificate printing: {0} credits."), CreditiCostoScheda);
+        TxtCertRiepilogo.Text = string.Format(Strings.L("Stampa certificato: {0} crediti.", "Certificate printing: {0} credits."), CreditiCostoScheda);
     }
 
     /// L'etichetta cambia l'anteprima: si ridisegna subito
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
     {
             var c = _certWiz;
             if (c == null) return;
-            Toast(Lng("Ridisegno la grafica…", "Redrawing the artwork…"), key: "cert");
+            Toast(Strings.L("Ridisegno la grafica…", "Redrawing the artwork…"), key: "cert");
             try
             {
                 string? raw = CertUltimoOriginale();
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
                     : Certificato.SalvaGraficaBase(_session.CartellaOut, raw, MakeSizes(c).Skip(1).ToList());
                 if (busta == null)
                 {
-                    Toast(Lng("Serve una foto originale da un evento reale.", "We need an original photo from a real event."));
+                    Toast(Strings.L("Serve una foto originale da un evento reale.", "We need an original photo from a real event."));
                     return;
                 }
                 string? salvata = null, custom = null;
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
                     // The cache is cleared on each pass so that nothing drawn by the previous pass
                     // is reused.
                     _certCache.Clear();
-                    if (_certDim == (0, 0)) Bt();
+                    if (_certDim.Width == 0 && _certDim.Height == 0) Bt();
                     var ng = await Task.Run(() => Certificato.Componi(busta, c, _certStampante, _certDim, custom));
                     _certCache["__fondo"] = _certStampante; _certCache["__grafica"] = ng;
                     // The new tick value marks the printer artwork as changed before it is saved.
@@ -400,7 +400,7 @@ public partial class MainWindow : Window
                     Bt();
                     salvata = Certificato.SalvaGrafica(_session.CartellaOut, ng, MakeSizes(c).Skip(1).ToList());
                 }
-                Toast(Lng("Grafica ridisegnata", "Artwork redrawn"), ok: true, key: "cert");
+                Toast(Strings.L("Grafica ridisegnata", "Artwork redrawn"), ok: true, key: "cert");
             }
             catch (Exception ex) { Toast(ex.Message); }
     }
@@ -421,14 +421,14 @@ public partial class MainWindow : Window
         // The preview title uses the first non-blank comma-separated example name, or "Nome" when
         // there is none.
         var nome = (c.Esempi ?? "").Split(',').Select(v => v.Trim()).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))
-                   ?? Lng("Nome", "Name");
+                   ?? Strings.L("Nome", "Name");
         // The sample sentence is cut to each field's Max length, so the preview shows the limit.
-        foreach (var cm in c.Campi) d[cm.Id] = cm.IsTitolo ? nome : cm.IsLivello ? "Group" : Lng("Generated sentence", "Generated sentence").Length > cm.Max ? Lng("Generated sentence", "Generated sentence").Substring(0, cm.Max) : Lng("Generated sentence", "Generated sentence");
+        foreach (var cm in c.Campi) d[cm.Id] = cm.IsTitolo ? nome : cm.IsLivello ? "Group" : Strings.L("Generated sentence", "Generated sentence").Length > cm.Max ? Strings.L("Generated sentence", "Generated sentence").Substring(0, cm.Max) : Strings.L("Generated sentence", "Generated sentence");
         return d;
     }
     async Task CertAggiornaAnteprima(bool comp = false)
     {
-        CertCanvasBuild();
+        await AggiornaAnteprimaCertificatoAsync();
         CertDisegnaRiquadri();
     }
 
@@ -443,7 +443,7 @@ public partial class MainWindow : Window
         if (_certPasso == 2)                            // riquadri del foglio sulla carta
         {
             CertDisegnaCaselle(k);
-            if (CertRegolabileEc && !_ecLavoro) bO();
+            if (CertRegolabileEc && !_ecLavoro) CreaEcManiglie();
         }
         else if (_certPasso == 3)   // riquadri dei campi sulla scheda
         {
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
                 if (!cm.Attivo) continue;
                 // With "Adatta" on, boxes come from the computed places, and a field without a
                 // place is not drawn.
-                var posto = ogni ? _certPosti.FirstOrDefault(p => p.Id == cm.Id) : null;
+                var posto = ogni ? _certPosti.FirstOrDefault(p => p.Campo.Id == cm.Id) : null;
                 if (ogni && posto == null) continue;
                 var rect = posto?.Casella ?? new Rect(cm.X, cm.Y, cm.W, cm.H);
                 int local = i; bool sel = i == _certCampoSel;
@@ -485,51 +485,14 @@ public partial class MainWindow : Window
                         CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Right,
                         VerticalAlignment = VerticalAlignment.Bottom, Cursor = Cursors.SizeNWSE
                     };
-                    handle.MouseLeftButtonDown += (s, e) =>
-                    {
-                        // Handle.Handled stops the box's own mouse-down from running. The zero
-                        // offset marks a resize, not a move.
-                        _certRidim = cm; _certOffDrag = new Point(0, 0);
-                        ((UIElement)s).CaptureMouse(); e.Handled = true;
-                    };
+                    // The handle resizes and the box moves; both drags run through the shared
+                    // handlers, which snap the field to the edges of the others. The handle marks
+                    // its press handled, so the box's own press does not start a move as well.
+                    handle.MouseLeftButtonDown += (s, e) => IniziaTrascinamentoCampo(local, true, e);
                     box.Child = handle;
-                    box.MouseLeftButtonDown += (s, e) =>
-                    {
-                        _certCampoSel = local; ((UIElement)s).CaptureMouse();
-                        _certOffDrag = e.GetPosition(CanvasCertCaselle);
-                        CertCaricaCampo();
-                        _ = CertAggiornaAnteprima();                                   // cambia il colore del riquadro trascinato
-                        e.Handled = true;
-                    };
-                    box.MouseMove += (s, e) =>
-                    {
-                        if (!((UIElement)s).IsMouseCaptured) return;
-                        if (_certRidim != null)              // ridimensiona: larghezza poi altezza
-                        {
-                            var p = e.GetPosition(CanvasCertCaselle);
-                            double r = cm.IsTitolo ? 30 : 20;
-                            // The pointer position becomes the new lower-right corner. Width stays
-                            // between 40 and the right edge, and height between 30 for a title or
-                            // 20 otherwise and the bottom edge.
-                            cm.W = Math.Clamp(p.X / k, 40, _certDim.Width - cm.X);
-                            cm.H = Math.Clamp(p.Y / k, r, _certDim.Height - cm.Y);
-                            // A title's font size follows its box height.
-                            if (cm.IsTitolo) cm.Dim = CtFontDaAltezza(cm.FontTitolo, cm.H);
-                            _ = CertAggiornaAnteprima();
-                            return;
-                        }
-                        var now = e.GetPosition(CanvasCertCaselle);
-                        // A zero X offset only records the position, so the first move cannot
-                        // jump.
-                        if (_certOffDrag.X > 0)
-                        {
-                            cm.X = Math.Clamp(cm.X + (now.X - _certOffDrag.X) / k, 0, _certDim.Width - cm.W);
-                            cm.Y = Math.Clamp(cm.Y + (now.Y - _certOffDrag.Y) / k, 0, _certDim.Height - cm.H);
-                        }
-                        _certOffDrag = now;
-                        _ = CertAggiornaAnteprima();
-                    };
-                    box.MouseLeftButtonUp += (s, e) => { ((UIElement)s).ReleaseMouseCapture(); _ = CertAggiornaAnteprima(); };
+                    box.MouseLeftButtonDown += (s, e) => IniziaTrascinamentoCampo(local, false, e);
+                    box.MouseMove += TrascinaCampo;
+                    box.MouseLeftButtonUp += FineTrascinamentoCampo;
                 }
                 Canvas.SetLeft(box, rect.X * k); Canvas.SetTop(box, rect.Y * k);
                 CanvasCertCaselle.Children.Add(box);
@@ -541,16 +504,16 @@ public partial class MainWindow : Window
     void CertCostruisciLogo()
     {
         PnlCertLogo.Children.Clear();
-        PnlCertLogo.Children.Add(Prim(Lng("Il mio logo", "Upload logo"), "Il mio logo", DI, 0, 44, 15));
-        PnlCertLogo.Children.Add(Prim(Lng("Senza logo", "Without logo"), "Senza logo", Di, 0, 44, 15));
+        PnlCertLogo.Children.Add(BottoneScelta(Strings.L("Il mio logo", "Upload logo"), "Il mio logo", DI, 0, 44, 15));
+        PnlCertLogo.Children.Add(BottoneScelta(Strings.L("Senza logo", "Without logo"), "Senza logo", DI, 0, 44, 15));
         // "Il mio logo" is shown only when a logo is actually available.
-        A(PnlCertLogo, _certWiz == null || A(_certWiz) == null ? "Senza logo" : "Il mio logo");
+        EvidenziaScelta(PnlCertLogo, _certWiz == null || LogoCertificato(_certWiz) == null ? "Senza logo" : "Il mio logo");
     }
 
     void CertImpostaLogo(bool logoMio)
     {
         if (_certWiz == null) return;
-        if (logoMio && A(_certWiz) == null)
+        if (logoMio && LogoCertificato(_certWiz) == null)
         {
             // Choosing "my logo" without one opens the file picker instead. That path sets Logo
             // itself.
@@ -565,7 +528,7 @@ public partial class MainWindow : Window
     void CertCaricaLogo_Click(object s, RoutedEventArgs e)
     {
         if (_certWiz == null) return;
-        var dlg = new OpenFileDialog { Title = Lng("Scegli il tuo logo (PNG trasparente funziona meglio)", "Choose your logo (transparent PNG works best)"), Filter = "Immagini|*.png;*.jpg;*.jpeg;*.bmp" };
+        var dlg = new OpenFileDialog { Title = Strings.L("Scegli il tuo logo (PNG trasparente funziona meglio)", "Choose your logo (transparent PNG works best)"), Filter = "Immagini|*.png;*.jpg;*.jpeg;*.bmp" };
         if (!dlg.ShowDialog().GetValueOrDefault()) return;
         try
         {
@@ -580,19 +543,19 @@ public partial class MainWindow : Window
             Photobooth.Services.CertificatoRenderer.DaFile(Path.Combine(Certificato.Cartella, nome), 0);
             _certWiz.LogoFile = nome; _certWiz.Logo = true;
         }
-        catch (Exception ex) { AppLogger.Warn("Certificato, logo non letto: " + ex.Message); Toast(Lng("Non riesco a usare questa immagine.", "I can't use this image.")); return; }
+        catch (Exception ex) { AppLogger.Warn("Certificato, logo non letto: " + ex.Message); Toast(Strings.L("Non riesco a usare questa immagine.", "I can't use this image.")); return; }
         CertCostruisciLogo();
         _ = CertAggiornaAnteprima(true);
     }
     void CertLogoDim_Click(object s, RoutedEventArgs e)
     {
-        if (_certWiz == null || A(_certWiz) is not { } logo) return;
+        if (_certWiz == null || LogoCertificato(_certWiz) is not { } logo) return;
         double k = (string)((Button)s).Tag == "+" ? 1.2 : 1 / 1.2;
         // The logo grows or shrinks by a factor of 1.2 and stays between 40 and half the sheet
         // width. Height keeps the aspect ratio.
-        double w = Math.Clamp(logo.rect.Width * k, 40, _certDim.Width / 2), h = w * logo.rect.Height / logo.rect.Width;
+        double w = Math.Clamp(logo.area.Width * k, 40, _certDim.Width / 2), h = w * logo.area.Height / logo.area.Width;
         // The new box keeps the old centre. For example, width 100 at X 0 becomes 120 at X -10.
-        _certWiz.LogoPos = [logo.rect.X + logo.rect.Width / 2 - w / 2, logo.rect.Y + logo.rect.Height / 2 - h / 2, w];
+        _certWiz.LogoPos = [logo.area.X + logo.area.Width / 2 - w / 2, logo.area.Y + logo.area.Height / 2 - h / 2, w];
         _ = CertAggiornaAnteprima(true);
     }
 }

@@ -92,7 +92,7 @@ public partial class MainWindow
         if (_certCampoSel != idx)
         {
             _certCampoSel = idx;
-            BW();
+            CertCaricaCampo();
             Bx();
         }
         // Capture goes to the border whose Tag matches idx, so TrascinaCampo's sender check passes
@@ -253,7 +253,7 @@ public partial class MainWindow
             (2, aG(apa.bgt.Fx())),
             (3, aG(apa.bgt.FY())),
         ];
-        A(PnlCertFila, passi, pagina, z);
+        DisegnaPassi(PnlCertFila, passi, pagina, z);
         bool adattato = _certWiz?.AdattaAlleFrasi == true;
         LblCertPassoDesc.Text = pagina switch
         {
@@ -279,13 +279,13 @@ public partial class MainWindow
         // L'anteprima totale col suo pulsante sta solo in fondo alla pagina 3.
         PnlCertAttrezzi.Visibility = pagina == 3 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         if (pagina == 1)
-        { Bw(); }
+        { CertCaricaUi(); }
         if (pagina == 2)
-        { BY(); }
+        { CertAggiornaInfoGrafica(); }
         if (pagina == 3)
         {
             Bv();
-            BW();
+            CertCaricaCampo();
         }
         AggiornaTastiCertificato();
         Bx();
@@ -342,19 +342,19 @@ public partial class MainWindow
         _certificato = Photobooth.Services.Certificato.Carica();
         Bl();
         BN();
-        aU(sender, e);
+        ChiudiPaginaCertificato_Click(sender, e);
     }
 
     /// <summary>Accoglie una proposta dell'IA: nome della festa e motto nel
     /// passo 2; se la festa cambia, torna al passo 1 con la nuova occasione.</summary>
     private void AccettaProposta(apn prop)
     {
-        N(2);
+        ApriCertificato(2);
         Photobooth.Services.Certificato c = _certWiz!;
         TxtCertNomeAi.Text = prop.Nome;
         TxtCertSottoAi.Text = prop.Sotto;
         _certUnaRiga = prop.UnaRiga;
-        A(PnlCertRigheAi, _certUnaRiga ? "Una riga" : "Due righe");
+        EvidenziaScelta(PnlCertRigheAi, _certUnaRiga ? "Una riga" : "Due righe");
         // Stessa festa: la scritta della grafica è ancora giusta, niente
         // richiesta.
         if (string.Equals(c.FestaGrafica, prop.Festa, StringComparison.OrdinalIgnoreCase))
@@ -363,7 +363,7 @@ public partial class MainWindow
         // quella generica.
         string occasione = prop.Occasione is "Compleanno" or "Matrimonio" or "Laurea" or "Battesimo"
             ? prop.Occasione : "Festa/Evento";
-        A(c, occasione);
+        ApplicaPreset(c, occasione);
         Bu();
         // Empty parts are dropped, so a proposal with no theme doesn't leave a blank line.
         TxtCertDescrizione.Text = string.Join("\n", new[] { aG("Occasione: " + prop.Occasione) + " - " + prop.Festa, prop.Tema }.Where(s => s != ""));
@@ -445,8 +445,8 @@ public partial class MainWindow
             // From here on, ownership of the Mat passes to _ecCertGrezza, and ScartaGraficaAi
             // releases it.
             _ecCertGrezza = grezza;
-            _ecCertFinestreAi = A(prop, grezza);
-            (OpenCvSharp.Size dimensioni, List<OpenCvSharp.Rect> finestre) = BR();
+            _ecCertFinestreAi = EcFinestreDaProposta(prop, grezza);
+            (OpenCvSharp.Size dimensioni, List<OpenCvSharp.Rect> finestre) = MisureGraficaCertificato();
             // Saved windows are reused only if they match this image's size and window count.
             // Otherwise the AI windows are copied, so later edits don't change the originals.
             _ecCertFinestre = dimensioni.Width == grezza.Width && dimensioni.Height == grezza.Height && finestre.Count == _ecCertFinestreAi.Length
@@ -576,7 +576,7 @@ public partial class MainWindow
         BtnCertSalvaPc.Visibility = ritocco ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         BtnCertSalvaPc.IsEnabled = libero;
         if (TxtCertAiCosto.Text == apa.bgt.J())
-        { TxtCertAiCosto.Text = bj(); }
+        { TxtCertAiCosto.Text = EcCostoInfo(); }
         // Durante un lavoro in corso i comandi restano bloccati.
         BtnCertIndietro.IsEnabled = BtnCertAvanti.IsEnabled = BtnCertSalva.IsEnabled = BtnCertScegliPng.IsEnabled = libero;
         TxtCertNomeAi.IsEnabled = TxtCertSottoAi.IsEnabled = PnlCertRigheAi.IsEnabled = PnlCertProposte.IsEnabled = libero;
@@ -612,13 +612,13 @@ public partial class MainWindow
     {
         if (_ecLavoro || _ecCertGrezza is null)
         { return; }
-        A(new Func<Mat?>(GraficaRegolata), TxtCertNomeAi.Text + apa.bgt.ao() + TxtCertSottoAi.Text + apa.bgt.fQ(), _ecCertPropostaId, true);
+        EcSalvaSuFile(() => GraficaRegolata()!, TxtCertNomeAi.Text + apa.bgt.ao() + TxtCertSottoAi.Text + apa.bgt.fQ(), _ecCertPropostaId, true);
     }
 
     private static string CartellaFormeEc { get => AppPaths.CombineDir(apa.bgt.fq()); }
 
     private void CertComando_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        bC();
+        _ = EsiStile();
     }
 }

@@ -22,46 +22,46 @@ public partial class MainWindow : Window
     }
 
     private void CertFont_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.Font = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.Font = (string)((Button)s).Tag);
 
     private void CertFontEtichetta_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.FontEtichetta = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.FontEtichetta = (string)((Button)s).Tag);
 
     private void CertPeso_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.Peso = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.Peso = (string)((Button)s).Tag);
 
     private void CertColore_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.Colore = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.Colore = (string)((Button)s).Tag);
 
     private void CertColoreEtichetta_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.ColoreEtichetta = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.ColoreEtichetta = (string)((Button)s).Tag);
 
     private void CertContorno_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.Contorno = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.Contorno = (string)((Button)s).Tag);
 
     private void CertAllinea_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.Allinea = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.Allinea = (string)((Button)s).Tag);
 
     private void CertPosizioneEtichetta_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.PosizioneEtichetta = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.PosizioneEtichetta = (string)((Button)s).Tag);
 
     private void CertIcona_Click(object s, RoutedEventArgs e)
-        => ModificaCampoSelezionato(c => c.Icona = (string)((Button)s).Tag);
+        => CertApplicaStile(c => c.Icona = (string)((Button)s).Tag);
 
     /// <summary>Etichetta fra 8 e 300; senza valore parte da 3/4 della dimensione del testo.</summary>
     private void CambiaDimEtichetta(double delta)
-        => ModificaCampoSelezionato(c =>
+        => CertApplicaStile(c =>
             c.DimEtichetta = Math.Clamp(Math.Round(c.DimEtichetta ?? c.Dim * 0.75) + delta, 8, 300));
 
     /// <summary>Testo fra 12 e 400.</summary>
     private void CambiaDim(double delta)
-        => ModificaCampoSelezionato(c => c.Dim = Math.Clamp(c.Dim + delta, 12, 400));
+        => CertApplicaStile(c => c.Dim = Math.Clamp(c.Dim + delta, 12, 400));
 
     private void SelezionaCampoCertificato(int idx)
     {
         _certCampoSel = idx;
-        AggiornaSelezioneCampo();
-        AggiornaEditorCampo();
+        CertCaricaCampo();
+        CertDisegnaRiquadri();
     }
 
     /// <summary>Trascinamento del logo sull'anteprima: la posizione resta entro il certificato e
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
             if (!b.IsMouseCaptured) return;
             b.ReleaseMouseCapture();
             // The full re-render happens only once, on release, rather than on every move.
-            AggiornaCertificato(true);
+            _ = CertAggiornaAnteprima(true);
         };
     }
 }

@@ -51,7 +51,7 @@ public partial class MainWindow
                 // current frame is already the certificate one, and recording it would lose the
                 // frame to restore.
                 if (!applicata) cert.CornicePrecedente = corrente;
-                d(Services.Certificato.PercorsoGrafica);
+                ImpostaCorniceInSession(Services.Certificato.PercorsoGrafica);
                 cert.CorniceApplicata = _session.PercorsoCornice;
                 cert.Salva();
                 AggiornaPreviewCertificato();
@@ -63,7 +63,7 @@ public partial class MainWindow
                 // When switching off, the recorded frame is restored only if its file still
                 // exists. Otherwise p() runs instead.
                 if (cert.CornicePrecedente != null && File.Exists(cert.CornicePrecedente))
-                    d(cert.CornicePrecedente);
+                    ImpostaCorniceInSession(cert.CornicePrecedente);
                 else
                     p();
                 Services.AppLogger.Info($"Certificato: precedente «{Path.GetFileName(cert.CornicePrecedente)}» ripristinata dopo spegnimento {Environment.StackTrace}");
@@ -157,9 +157,9 @@ public partial class MainWindow
         bool ok = await ApplicaPartyIdAsync(_session.UltimoOriginale);
         p.Close();
         if (ok)
-            Ag(T("eZUU+1zVo+lf3aZZ+dJk3W5m8HP6PGLJRcGiNJweb5wHghVJ16FsWJQNsUl/XJ/HeCjf4ZCxFuz7Y3+GAFjOSA=="));
+            Toast(T("eZUU+1zVo+lf3aZZ+dJk3W5m8HP6PGLJRcGiNJweb5wHghVJ16FsWJQNsUl/XJ/HeCjf4ZCxFuz7Y3+GAFjOSA=="), ok: true);
         else
-            ZM(null, T("YNBUxSJ0J+aU6mMn72D8Afotv4dje6Sp31cQ/XlOBIdAAYpnfDwOgFOvWRclNeN+xfqbbKlAuuFJYi0z"));
+            K(T("YNBUxSJ0J+aU6mMn72D8Afotv4dje6Sp31cQ/XlOBIdAAYpnfDwOgFOvWRclNeN+xfqbbKlAuuFJYi0z"));
     }
 
     // ================ Metadato cornice: Party ID ================
@@ -196,7 +196,7 @@ public partial class MainWindow
         try
         {
             // The graphic's holes are marked only for a frame other than the current session one.
-            var img = A(cornice, interna ? null : MisuraGrafica(cornice).holes);
+            var img = CaricaCorniceConNumeri(cornice, interna ? null : MisuraGrafica(cornice).holes);
             SetupCornicePreview.Source = img;
             if (img != null && img.Width > 0)
                 SetupCorniceGrid.Height = Math.Round(SetupCorniceGrid.Width * img.Height / img.Width);
@@ -252,8 +252,8 @@ public partial class MainWindow
         // restore it.
         _certLivePrecedente = _session.PercorsoCornice;
         _certLiveAttivo = true;                                  // prima dell'anteprima: la preview usa la cornice «fantasma»
-        d(Services.Certificato.PercorsoGrafica);
-        DI();
+        ImpostaCorniceInSession(Services.Certificato.PercorsoGrafica);
+        AggiornaCorniceAiScatto(false);
         DF();
     }
 
@@ -284,7 +284,7 @@ public partial class MainWindow
             // An empty or deleted saved frame falls back to p() instead of restoring a path that
             // is gone.
             if (!string.IsNullOrEmpty(_certLivePrecedente) && File.Exists(_certLivePrecedente))
-                d(_certLivePrecedente);
+                ImpostaCorniceInSession(_certLivePrecedente);
             else
                 p();
         }
@@ -292,7 +292,7 @@ public partial class MainWindow
         // The saved path is cleared even if the restore threw, so a stale frame is never restored
         // later.
         _certLivePrecedente = null;
-        DI();
+        AggiornaCorniceAiScatto(false);
         DF();
     }
 
@@ -304,11 +304,11 @@ public partial class MainWindow
         // default certificate is built, saved and then reloaded from disk.
         if (attivo && _certificato == null && Services.Certificato.Carica() == null)
         {
-            Br();
+            InstallaGraficaPredefinita();
             if (File.Exists(Services.Certificato.PercorsoGrafica))
             {
-                var c2 = k(T("x6sZ+1GeCUnGuA=="));
-                B(c2);
+                var c2 = CertificatoFactoryDefault(T("x6sZ+1GeCUnGuA=="));
+                RicalcolaAreaScritte(c2);
                 foreach (var ca in c2.Campi)
                 {
                     ca.Colore = ca.IsTitolo ? T("kQ4a+lX8vuDncYE8YU/52Q==") : T("pLirZPx9ANRuhgjXIpgayg==");
@@ -327,7 +327,7 @@ public partial class MainWindow
         if (_certificato == null || !File.Exists(Services.Certificato.PercorsoGrafica))
         {
             AggiornaUiCertificato();                                  // spunta senza effetto: niente certificato pronto
-            if (attivo) N(1);
+            if (attivo) ApriCertificato(1);
             return;
         }
         _certificato.Attivo = attivo;
@@ -343,8 +343,9 @@ public partial class MainWindow
 
     // Il Party ID è davvero applicato allo scatto corrente?
     private bool PartyIdApplicato() => _certificato?.Pronto == true && _certificato.OgniScatto && !_session.IsStripMode;
-    // Modo Party ID attivo.
-    private bool PartyIdNelModo => _session.ModoAttuale != ModalitaFoto.Libera;
+    // Modo Party ID attivo: la sessione ha una cornice. Una sessione «libera» (cornice spenta, vedi
+    // RimuoviCornicePerSessioneLibera) non ne ha, e lì il Party ID non si applica.
+    private bool PartyIdNelModo => !string.IsNullOrEmpty(_session.PercorsoCornice);
 
     private void AggiornaCertificatoPerModo()
     {
@@ -356,10 +357,10 @@ public partial class MainWindow
         if (c2?.CorniceApplicata != null && string.Equals(c2.CorniceApplicata, _session.PercorsoCornice, StringComparison.OrdinalIgnoreCase))
         {
             if (c2.CornicePrecedente != null && File.Exists(c2.CornicePrecedente))
-                d(c2.CornicePrecedente);
+                ImpostaCorniceInSession(c2.CornicePrecedente);
             else
                 p();
-            DI();
+            AggiornaCorniceAiScatto(false);
         }
         DF();
     }
@@ -371,8 +372,8 @@ public partial class MainWindow
         p.Show();
         bool ok = await ComponiCertificatoAsync(_session.UltimoOriginale);
         p.Close();
-        if (ok) Ag(T("Td32GeOmxv8czrJXdNI8nMKtUHlmoZ9SkPxeVW/yCuSOuUBZaU29KO1ujY/y9XBu"));
-        else ZM(null, T("FJPB9olWwtGqeklMwd3MaQAb8P+acnnv7ESD5r00r7Ti+Hu8DLgHrE+5wlaiaaxFqzsOBbhIr3NGbgbN"));
+        if (ok) Toast(T("Td32GeOmxv8czrJXdNI8nMKtUHlmoZ9SkPxeVW/yCuSOuUBZaU29KO1ujY/y9XBu"), ok: true);
+        else K(T("FJPB9olWwtGqeklMwd3MaQAb8P+acnnv7ESD5r00r7Ti+Hu8DLgHrE+5wlaiaaxFqzsOBbhIr3NGbgbN"));
     }
 
     // ================ Prove Certificato (miniature con la cornice) ================
@@ -413,8 +414,8 @@ public partial class MainWindow
             string p = Path.Combine(Services.Certificato.Cartella, c.LogoFile);
             if (File.Exists(p)) return p;
         }
-        // With no stored logo, or a stored logo whose file is missing, the path comes from bc().
-        return bc();
+        // With no stored logo, or a stored logo whose file is missing, the path comes from UltimoLogoSalvato().
+        return UltimoLogoSalvato();
     }
 
     private (BitmapSource img, System.Windows.Rect area)? LogoCertificato(Services.Certificato c)
@@ -489,7 +490,7 @@ public partial class MainWindow
         if ((double)larghezza / altezza > rapporto) largRitaglio = (int)Math.Round(altezza * rapporto);   // foto più larga del buco: ritaglio in orizzontale
         else altRitaglio = (int)Math.Round(larghezza / rapporto);                         // più alta: ritaglio in verticale
         double cx = larghezza / 2.0, cy = altezza / 2.0;                        // foto senza persona: centro del ritaglio = centro della foto
-        var figure = Services.IntagliTesta.A(foto);
+        var figure = Vision.FaceCounter.RilevaVolti(foto);
         if (figure.Count > 0)
         {
             var area = figure[0];
@@ -562,65 +563,31 @@ public partial class MainWindow
         return Convert.ToBase64String(buf);
     }
 
-    // Crea il certificato sullo scatto: foto nel buco + cornice + Party ID.
-    // soloPartyId = un Party ID SOLO-Timer.
+    // Crea il certificato sullo scatto: la foto nel buco sotto la grafica, con il logo, salvato
+    // accanto alle foto dell'evento e tenuto come foto finale.
+    // soloPartyId = un Party ID SOLO-Timer: anche lui ha bisogno della grafica.
     private async System.Threading.Tasks.Task<bool> ComponiCertificatoAsync(string foto, bool soloPartyId = false)
     {
         var cert = _certificato;
-        // A photo file is always required. A ready certificate is required unless this is a
-        // timer-only Party ID.
-        if ((cert?.Pronto != true && !soloPartyId) || !File.Exists(foto)) return false;
+        // A photo file and a ready certificate are required: without the graphic there is no hole
+        // to put the photo in, a timer-only Party ID included.
+        if (cert?.Pronto != true || !File.Exists(foto)) return false;
         try
         {
-            using var pid = Services.PartyID.Crea();
-            const double jitter = 0.06;
-            try
-            {
-                string? percorso = null;
-                if (cert != null) { percorso = await System.Threading.Tasks.Task.Run(() => A(pid, cert.Colore, cert.Bordo,
-                    jitter, 1.0, cert.Pianeta || cert.KeywordSfondo is { Length: > 0 })); if (percorso == null) return false; }
-                Rect figura = new(0, 0, 0, 0);
-                if (!soloPartyId)
-                {
-                    using Mat originalePerProporzioni = new Mat(foto, ImreadModes.Reduced2), fg = new Mat(foto, ImreadModes.Unchanged);
-                    using var crt = new Mat(fg, new Rect(0, 0, Math.Min(2048, fg.Width), Math.Min(2048, fg.Height)));
-                    if (crt.Channels() >= 4)
-                    {
-                        var figure = Services.IntagliTesta.A(crt, 0.30);
-                        if (figure.Count > 0)
-                        {
-                            figura = figure[0];
-                            for (int i = 1; i < figure.Count; i++) figura = figura.Union(figure[i]);
-                        }
-                        else figura = new Rect(0, 0, crt.Width, crt.Height);
-                    }
-                    // This overwrites the person area found above, so the compose always receives
-                    // the full bounds of the half-size read.
-                    figura = new Rect(0, 0, originalePerProporzioni.Width, originalePerProporzioni.Height);
-                }
-                string? grafica = cert?.OgniScatto == true ? Services.Certificato.PercorsoGrafica : null;
-                string? logo = cert != null && cert.Logo != false ? PercorsoLogo(cert) : null;       // logo esplicitamente disattivato = nessuno
-                double[]? logoPos = cert?.LogoPos;
-                bool cybenexOns = Services.Cybenex.GodMode;
-                await System.Threading.Tasks.Task.Run(() => { Services.PartyID.ComponiCornice(percorso, heldaImg: foto, composite: TargetPath, redOrange: InLandscape, cert: cert, partyID: pid.PartyID, banner: cert?.Banner ?? 0, interni: cert?.Interni ?? BaseFrom, messaggi: cert?.Messaggi, logo: logo, logoPos: logoPos, hashtag: cert?.Hashtag, logoEffetto: cert?.LogoEffetto ?? 0, raggioArrotondamento: InLandscape ? (int)RaggioContornoCantiere : 0, branca: cert?.Branca ?? true, figura: figura, senzaSfondo: cert?.SenzaSfondo == true, foglioBianco: cert?.GraficaFoglioBianco == true, cybenex: cybenexOns, percorsoGrafica: grafica); });
-                if (cert?.Pronto != true)      // senza certificato pronto: solo il codice sopra la foto
-                    await System.Threading.Tasks.Task.Run(() => Services.PartyID.ComponiSoloCodice(foto, TargetPath, pid.PartyID, figura,
-                        cert == null ? Color.FromRgb(252, 0, 121) : Color.FromRgb(cert.Colore.R, cert.Colore.G, cert.Colore.B)));
-            }
-            finally { try { File.Delete(pid.Percorso); } catch (Exception ex) { Services.AppLogger.Silent("Pulizia QR temporaneo — UI", ex); } }
-            p();
-            MemorizzaTitoloCertificato(pid.TitoloFoto!);               // memorizza il titolo dopo creazione QR
-            if (cert?.OgniScatto == true)
+            string destinazione = Path.Combine(_session.CartellaOut, Path.GetFileNameWithoutExtension(foto) + "_certificato.jpg");
+            byte[] composta = await System.Threading.Tasks.Task.Run(() => ImmagineCertificato(foto));
+            // Logo and texts are drawn with WPF, so this part stays on the window's thread. The
+            // shot has no texts of its own: only the logo goes on top of the graphic.
+            ScriviCertificato(composta, cert, new Dictionary<string, string>(), destinazione);
+            _session.PathFinale = destinazione;
+            if (cert.OgniScatto)
             {
                 // The frame that carries the certificate is recorded, so a later sync can tell
                 // when the certificate is switched off and restore the earlier frame.
                 cert.CorniceApplicata = _session.PercorsoCornice;   // la stessa cornice applicata per capire quando il certificato viene disattivato
                 try { cert.Salva(); } catch (Exception ex) { Services.AppLogger.Warn($"Certificato applicato: {ex.Message}"); }
             }
-            Services.AppLogger.Info($"🪪 Cornice con il certificato: {Path.GetFileName(foto)} (Certificato Party ID {pid.PartyID})");
-            // Without a certificate, the QR path is kept in the session even though the finally
-            // above has already tried to delete that file.
-            if (cert == null) _session.QRFintoPath = pid.Percorso!;
+            Services.AppLogger.Info($"🪪 Cornice con il certificato: {Path.GetFileName(foto)} → {Path.GetFileName(destinazione)}{(soloPartyId ? " (SOLO-Timer)" : "")}");
             return true;
         }
         catch (Exception ex) { Services.AppLogger.Warn($"Party ID fallito: {ex.Message}"); return false; }
@@ -628,7 +595,7 @@ public partial class MainWindow
 
     private void ModificaCertificato_Click(object sender, RoutedEventArgs e)
     {
-        N(1);   // lì si modifica tutto
+        ApriCertificato(1);   // lì si modifica tutto
     }
 
     private void ChiudiPaginaCertificato_Click(object sender, RoutedEventArgs e)

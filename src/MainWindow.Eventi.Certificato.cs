@@ -47,7 +47,7 @@ public partial class MainWindow
         // the artwork as it is now.
         _certBase = null; _certBaseKey = null;          // da ricostruire con la grafica di oggi
         _ecCertPagina = 0;                              // il layout riparte dalla pagina del preset, non da quella eventualmente girata
-        Bz();
+        CaricaPropostaCertificato();
         // The name and subtitle boxes are refilled only when _ecCertGrezza is null. Otherwise
         // whatever they already hold is kept.
         if (_ecCertGrezza == null)
@@ -67,7 +67,7 @@ public partial class MainWindow
         // duplicates choice buttons.
         RiempiPannelliCertificato();
         Bu();
-        n(passo);
+        VaiAlPasso(passo);
         PageCertificato.Visibility = Visibility.Visible;
         f(false);
     }
@@ -110,7 +110,7 @@ public partial class MainWindow
         // Con la grafica presente, i campi si dispongono sulle sue misure.
         if (File.Exists(Certificato.PercorsoGrafica))
         {
-            OpenCvSharp.Size misure = BR().Item1;
+            OpenCvSharp.Size misure = MisureGraficaCertificato().dim;
             cert.DisponiCampi(misure.Width, misure.Height, 1);
         }
         return cert;
@@ -246,7 +246,7 @@ public partial class MainWindow
         {
             string chiave = instr.Item1, chiaveInstr = instr.Item2; PnlCertRigheAi.Children.Add(BottoneScelta(aG(chiaveInstr), chiave, cY, 0, 44, 15));
         }
-        foreach (var instr in new[] { (ValoreMinuscolo, _iti_CertAccesa1_Testo_Suffix), (ValoreStampatello, _iti_CertAccesa2_Testo_Suffix) })
+        foreach (var instr in new[] { ("Acceso", _iti_CertAccesa1_Testo_Suffix), ("Spento", _iti_CertAccesa2_Testo_Suffix) })
         {
             string valore = instr.Item1, chiave = instr.Item2; PnlCertAccesa.Children.Add(BottoneScelta(aG(chiave), valore, cy, 0, 44, 15));
         }
@@ -263,17 +263,17 @@ public partial class MainWindow
         LblCertIstruzione.Text = aG(_iti_LblCertIstruzione_Testo);
         LblCertMax.Text = aG(_iti_LblCertMax_Testo);
         LblCertProposte.Text = aG(_iti_LblCertProposte_Testo);
-        foreach (string font in CertificatoRenderer.Caratteri) { PnlCertFont.Children.Add(BottoneCarattere(font, cZ)); PnlCertFontTitolo.Children.Add(BottoneCarattere(font, cz)); }
-        foreach (string peso in CertPesi) PnlCertPeso.Children.Add(BottoneScelta(aG(_iti_CertPesi_Testo + peso.ToLowerInvariant()), peso, DA, 0, 44, 15));
-        foreach (string colore in CertColori) PnlCertColori.Children.Add(a(colore, Da));
-        PnlCertColoriTitolo.Children.Add(BottoneScelta(aG(_iti_bt_CertColoriTitoloStessi_Testo), TestoIt, DB, 0, 44, EffettiTapTolleranza));
-        foreach (string colore in CertColoriTitolo) PnlCertColoriTitolo.Children.Add(a(colore, Db));
-        foreach (string contorno in CertContorni) { string etichetta = contorno == TestoIt ? aG(_iti_CertContorno_Nota) : contorno == CertContornoChiaro ? aG(_iti_bt_CertContornoLight_Testo) : contorno == CertContornoPieno ? aG(_iti_bt_CertContornoFull_Testo) : aG(_iti_bt_CertContornoDark_Testo); PnlCertContorno.Children.Add(BottoneScelta(etichetta, contorno, DC, 0, 44, 15)); }
-        foreach (var e in new[] { (_iti_bt_CertAllineaSx_Testo, _iti_bt_CertAllineaSx_Testo_Suffix), (_iti_bt_CertAllineaCentro_Testo, _iti_bt_CertAllineaCentro_Testo_Suffix), (_iti_bt_CertAllineaDestra_Testo, _iti_bt_CertAllineaDestra_Testo_Suffix) }) { string valore = e.Item1, etichetta = e.Item2; PnlCertAllinea.Children.Add(BottoneScelta(etichetta, valore, Dc)); }
+        foreach (string font in CertificatoRenderer.Caratteri) { PnlCertFont.Children.Add(BottoneCarattere(font, CertFont_Click)); PnlCertFontTitolo.Children.Add(BottoneCarattere(font, CertFontEtichetta_Click)); }
+        foreach (string peso in CertPesi) PnlCertPeso.Children.Add(BottoneScelta(aG(_iti_CertPesi_Testo + peso.ToLowerInvariant()), peso, CertPeso_Click, 0, 44, 15));
+        foreach (string colore in CertColori) PnlCertColori.Children.Add(Btn(colore, CertColore_Click));
+        PnlCertColoriTitolo.Children.Add(BottoneScelta(aG(_iti_bt_CertColoriTitoloStessi_Testo), TestoIt, CertColoreEtichetta_Click, 0, 44, EffettiTapTolleranza));
+        foreach (string colore in CertColoriTitolo) PnlCertColoriTitolo.Children.Add(Btn(colore, CertColoreEtichetta_Click));
+        foreach (string contorno in CertContorni) { string etichetta = contorno == TestoIt ? aG(_iti_CertContorno_Nota) : contorno == CertContornoChiaro ? aG(_iti_bt_CertContornoLight_Testo) : contorno == CertContornoPieno ? aG(_iti_bt_CertContornoFull_Testo) : aG(_iti_bt_CertContornoDark_Testo); PnlCertContorno.Children.Add(BottoneScelta(etichetta, contorno, CertContorno_Click, 0, 44, 15)); }
+        foreach (var e in new[] { (_iti_bt_CertAllineaSx_Testo, _iti_bt_CertAllineaSx_Testo_Suffix), (_iti_bt_CertAllineaCentro_Testo, _iti_bt_CertAllineaCentro_Testo_Suffix), (_iti_bt_CertAllineaDestra_Testo, _iti_bt_CertAllineaDestra_Testo_Suffix) }) { string valore = e.Item1, etichetta = e.Item2; PnlCertAllinea.Children.Add(BottoneScelta(etichetta, valore, CertAllinea_Click)); }
         PnlCertMaiuscolo.Children.Add(BottoneScelta(_iti_bt_CertNomeMaiuscolo_Testo, ValoreStampatello, DD, 56, 44, GalSpazio));
         PnlCertMaiuscolo.Children.Add(BottoneScelta(_iti_bt_CertNomeMinuscolo_Testo, ValoreMinuscolo, Dd, 56, 44, GalSpazio));
-        foreach (string riga in new[] { ValoreStampatello, ValoreRigaSotto, ValoreRigaNascosta }) PnlCertTitoloRiga.Children.Add(BottoneScelta(aG(_iti_CertRiga_Testo + riga), riga, DE, 0, 44, 15));
-        foreach (string icona in CertIcone) PnlCertIcona.Children.Add(BottoneScelta(aG(_iti_CertIcone_Testo + icona), icona, De, 0, 44, 15));
+        foreach (string riga in new[] { ValoreRigaInLinea, ValoreRigaSotto, ValoreRigaNascosta }) PnlCertTitoloRiga.Children.Add(BottoneScelta(aG(_iti_CertRiga_Testo + riga), riga, CertPosizioneEtichetta_Click, 0, 44, 15));
+        foreach (string icona in CertIcone) PnlCertIcona.Children.Add(BottoneScelta(aG(_iti_CertIcone_Testo + icona), icona, CertIcona_Click, 0, 44, 15));
         foreach (var attrezzo in new[] { (_iti_CertAttrezzo1_Valore, _iti_CertAttrezzo1_Testo), (_iti_CertAttrezzo2_Valore, _iti_CertAttrezzo2_Testo), (_iti_CertAttrezzo3_Valore, _iti_CertAttrezzo3_Testo), (_iti_CertAttrezzo4_Valore, _iti_CertAttrezzo4_Testo) }) { string valore = attrezzo.Item1, etichetta = attrezzo.Item2; PnlCertAttrezzi.Children.Add(BottoneScelta(etichetta, valore, DF)); }
         PnlCertAttrezzi.Children.Add(BottoneScelta(aG(_iti_bt_CertNessuna_Testo), CertNessuna, Df, 0, 44, EffettiTapTolleranza));
         PnlCertAttrezzi.Children.Add(BottoneScelta(aG(_iti_bt_CertFotoRiprendi_Testo), CertFotoRiprendi, DG, 0, 44, EffettiTapTolleranza));
@@ -297,7 +297,7 @@ public partial class MainWindow
         if (_certBtnAdatta != null) ((ContentControl)_certBtnAdatta).Content = aG(uniforma ? _iti_CertBtnAdatta_Adatta : _iti_CertBtnAdatta_Impagina);
         if (_certBtnImpagina != null) ((UIElement)_certBtnImpagina).Visibility = uniforma ? Visibility.Collapsed : Visibility.Visible;
         // The step text, the preview note and the refresh only change while step 3 is showing.
-        if (_certPasso == 3) { LblCertPassoDesc.Text = aG(uniforma ? _iti_LblCertPassoDesc_Uniforma : _iti_LblCertPassoDesc_Impagina); LblCertAnteprimaNota.Text = aG(uniforma ? _iti_LblCertAnteprimaNota_Uniforma : _iti_LblCertAnteprimaNota_Impagina); BW(); }
+        if (_certPasso == 3) { LblCertPassoDesc.Text = aG(uniforma ? _iti_LblCertPassoDesc_Uniforma : _iti_LblCertPassoDesc_Impagina); LblCertAnteprimaNota.Text = aG(uniforma ? _iti_LblCertAnteprimaNota_Uniforma : _iti_LblCertAnteprimaNota_Impagina); CertCaricaCampo(); }
     }
 
     private void AlternaAdatta()

@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Photobooth.Services;
+
+namespace Photobooth;
+
+/// <summary>MainWindow — certificato: i tasti delle scelte fisse, l'anteprima e gli avvisi del foglio guidato.</summary>
+public partial class MainWindow
+{
+    // ── Tasti delle scelte fisse (fatti in RiempiPannelliCertificato) ──
+
+    /// <summary>Preset: testi ed etichette del preset, tutti i campi di nuovo accesi.</summary>
+    private void cW(object s, RoutedEventArgs e)
+    {
+        if (_certInCarica || _certWiz is not { } c || s is not Button { Tag: string preset }) return;
+        ApplicaPreset(c, preset);
+        // The preset turns every field back on, so the uniformed rows are laid out again.
+        if (c.AdattaAlleFrasi) c.UniformaRighe();
+        CertCaricaUi();
+        _ = CertAggiornaAnteprima(true);
+    }
+
+    /// <summary>Tono dei testi dell'IA.</summary>
+    private void cX(object s, RoutedEventArgs e)
+    {
+        if (_certInCarica || _certWiz is not { } c || s is not Button { Tag: string tono }) return;
+        c.Tono = tono;
+        CertCaricaUi();
+    }
+
+    /// <summary>La scritta della grafica AI su una riga o su due.</summary>
+    private void cY(object s, RoutedEventArgs e)
+    {
+        if (s is not Button { Tag: string righe }) return;
+        _certUnaRiga = righe == _iti_CertInstruzione1_Testo;
+        EvidenziaScelta(PnlCertRigheAi, righe);
+    }
+
+    private void DD(object s, RoutedEventArgs e) => CertApplicaStile(c => c.Maiuscolo = true);
+
+    private void Dd(object s, RoutedEventArgs e) => CertApplicaStile(c => c.Maiuscolo = false);
+
+    /// <summary>Le frecce: il campo scelto si sposta nella direzione del tasto.</summary>
+    private void DF(object s, RoutedEventArgs e)
+    {
+        if (s is Button { Tag: string passo }) CertSpostaCampo(passo);
+    }
+
+    // Allineamento dei campi: stessa X, stessa larghezza, righe distribuite in altezza.
+    private void Df(object s, RoutedEventArgs e) => CertAllineaCampi(CertNessuna);
+
+    private void DG(object s, RoutedEventArgs e) => CertAllineaCampi(CertFotoRiprendi);
+
+    private void Dg(object s, RoutedEventArgs e) => CertAllineaCampi(CertFotoResetCorrente);
+
+    private void DH(object s, RoutedEventArgs e) => ReimpaginaCertificato();
+
+    private void Dh(object s, RoutedEventArgs e) => AlternaAdatta();
+
+    /// <summary>Logo del certificato: «Il mio logo» o «Senza logo», secondo il tasto.</summary>
+    private void DI(object s, RoutedEventArgs e)
+    {
+        if (s is Button { Tag: string scelta }) CertImpostaLogo(scelta == "Il mio logo");
+    }
+
+    // ── Anteprima ──
+
+    /// <summary>L'anteprima della cornice, con o senza il certificato, e quella della scheda Certificato.</summary>
+    private void DF()
+    {
+        AggiornaPreviewCertificato();
+        AggiornaAnteprimaCornice();
+    }
+
+    /// <summary>Nessuna cornice: la sessione libera.</summary>
+    private void p() => RimuoviCornicePerSessioneLibera();
+
+    /// <summary>
+    /// Il riquadro del logo sull'anteprima (k = pixel dell'anteprima per pixel della grafica): si
+    /// trascina, e al rilascio il logo resta dove lo si è messo.
+    /// </summary>
+    private void CertDisegnaCaselle(double k)
+    {
+        if (_certWiz is not { } c || LogoCertificato(c) is not { } logo) return;
+        var riquadro = new Border
+        {
+            Width = Math.Max(8, logo.area.Width * k),
+            Height = Math.Max(8, logo.area.Height * k),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xD2, 0x7A)),
+            BorderThickness = new Thickness(1.5),
+            Background = new SolidColorBrush(Color.FromArgb(0x10, 0xFF, 0xD2, 0x7A)),
+            Cursor = System.Windows.Input.Cursors.SizeAll,
+        };
+        Canvas.SetLeft(riquadro, logo.area.X * k);
+        Canvas.SetTop(riquadro, logo.area.Y * k);
+        CanvasCertCaselle.Children.Add(riquadro);
+        AbilitaTrascinamentoLogo(riquadro, c, logo.area, k);
+    }
+
+    /// <summary>Doppio clic su un campo: il suo stile nel pannello, in vista.</summary>
+    private void CtVaiAStile()
+    {
+        CertCaricaCampo();
+        PnlCertCardTesto.BringIntoView();
+    }
+
+    /// <summary>
+    /// Le larghezze delle copie della grafica: la sua intera (che si salva comunque), quella
+    /// dell'anteprima e quella delle miniature.
+    /// </summary>
+    private List<int> MakeSizes(Certificato c) => [MisureGraficaCertificato().dim.Width, 1520, 160];
+
+    private void SalvaCertificato()
+    {
+        if (_certWiz is not { } c) return;
+        try { c.Salva(); }
+        catch (Exception ex) { AppLogger.Warn("Certificato non salvato: " + ex.Message); }
+    }
+
+    /// <summary>Un foglio bianco di larghezza×altezza pixel a 96 dpi.</summary>
+    private static BitmapSource CartaBianca(int larghezza, int altezza)
+    {
+        int passo = larghezza * 4;
+        var pixel = new byte[passo * altezza];
+        Array.Fill(pixel, (byte)0xFF);
+        var carta = BitmapSource.Create(larghezza, altezza, 96, 96, PixelFormats.Bgra32, null, pixel, passo);
+        carta.Freeze();
+        return carta;
+    }
+
+    // ── Avvisi ──
+
+    private readonly Dictionary<string, Border> _certToast = new();
+
+    /// <summary>
+    /// Un avviso in basso sulla finestra, che sparisce da solo. Con la stessa «key» un avviso nuovo
+    /// prende il posto di quello ancora visibile.
+    /// </summary>
+    private void Toast(string messaggio, bool ok = false, string? key = null)
+    {
+        Border? avviso = null;
+        if (key != null && _certToast.TryGetValue(key, out var aperto)) avviso = aperto;
+        if (avviso == null)
+        {
+            avviso = new Border
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Bottom,
+                Margin = new Thickness(0, 0, 0, 60),
+                Padding = new Thickness(24, 14, 24, 14),
+                CornerRadius = new CornerRadius(12),
+                IsHitTestVisible = false,
+            };
+            Panel.SetZIndex(avviso, 1000);
+            RootGrid.Children.Add(avviso);
+            if (key != null) _certToast[key] = avviso;
+        }
+        avviso.Background = new SolidColorBrush(ok ? Color.FromRgb(0x1f, 0x8a, 0x74) : Color.FromRgb(0x2a, 0x2d, 0x3e));
+        avviso.Child = new TextBlock { Text = messaggio, Foreground = Brushes.White, FontSize = 18, TextWrapping = TextWrapping.Wrap, MaxWidth = 720 };
+        // A toast shown again keeps its place and starts its time over.
+        (avviso.Tag as DispatcherTimer)?.Stop();
+        var tempo = new DispatcherTimer { Interval = TimeSpan.FromSeconds(ok ? 3 : 5) };
+        var questo = avviso;
+        tempo.Tick += (_, _) =>
+        {
+            tempo.Stop();
+            RootGrid.Children.Remove(questo);
+            if (key != null && _certToast.TryGetValue(key, out var b) && ReferenceEquals(b, questo)) _certToast.Remove(key);
+        };
+        avviso.Tag = tempo;
+        tempo.Start();
+    }
+
+    // ── Licenza e rinnovo della grafica festa ──
+
+    /// <summary>I campi della richiesta della licenza: la verifica, la chiave e la macchina.</summary>
+    private static Dictionary<string, string> Cz() => new()
+    {
+        [apa.bgt.LX()] = apa.bgt.Lx(),
+        [apa.bgt.LY()] = AppConfig.LicenzaKey,
+        [apa.bgt.Ly()] = AppConfig.MachineId,
+    };
+
+    /// <summary>Il certificato spento resta da rifare: via l'anteprima live e la sua cornice, il foglio di nuovo libero.</summary>
+    private void SbloccaUiPerRinnovoCertificato()
+    {
+        ChiudiAnteprimaLive();
+        SincronizzaCorniceCertificato();
+        AggiornaUiCertificato();
+    }
+
+    /// <summary>Il bollino del certificato nella scheda Stampa, secondo lo stato del certificato.</summary>
+    private void DisegnaBollino() => AggiornaCorniceAiScatto(false);
+}
