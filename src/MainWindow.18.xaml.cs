@@ -520,7 +520,7 @@ public partial class MainWindow
         _tele.TestiJson = Dt;
         _tele.StatoJson = eE;
         _tele.Comando = O;
-        _tele.Anteprima = ee;
+        _tele.Anteprima = OttieniAnteprimaAsync;
         _tele.TelefoniCambiati += eF;
         _tele.TroppiPinSbagliati += ef;
         try // pagina del telecomando presa dalle risorse incorporate

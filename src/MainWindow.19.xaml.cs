@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         _session.PoseMats.Clear();
         BitmapSource bitmapSource = BitmapHelper.CaricaSafe(_session.PathFinale);
         ImgFinale.Source = bitmapSource;
-        string timestamp = aW(_session.PathFinale);
+        string timestamp = NomeBaseFoto(_session.PathFinale);
         // The original is searched in the open gallery folder when there is one, otherwise in the
         // session output folder.
         string originale = EventStore.TrovaOriginale(string.IsNullOrEmpty(_galleriaCartella) ? _session.CartellaOut : _galleriaCartella, timestamp);
@@ -228,22 +228,22 @@ public partial class MainWindow : Window
         dS();
         BtnGalleria.Visibility = (AppConfig.MostraTastoGalleria ? Visibility.Visible : Visibility.Collapsed);
         dn();
-        dX();
-        dW();
+        AzzeraStatoVideo();
+        AggiornaPulsanteCreaVideo();
         // Only refreshed when the video button ended up visible after the previous updates.
         if (BtnCreaVideo.Visibility == Visibility.Visible)
         {
-            dw();
+            RipristinaVideoEsistente();
         }
         BtnApplicaAIGalleria.Visibility = ((nascondiAI || _aiDisabilitatoSessione) ? Visibility.Collapsed : Visibility.Visible);
         BtnNuovoScatto.Visibility = Visibility.Visible;
-        this.G();
+        LockNuovoScatto();
         BtnMagiaIA.Visibility = Visibility.Collapsed;
         this.k();
-        this.A(PageRisultato);
+        MostraPagina(PageRisultato);
         if (!string.IsNullOrEmpty(_session.UrlQR))
         {
-            av(_session.UrlQR);
+            AvviaAnimazioneQR(_session.UrlQR);
         }
         else
         {
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         {
             string fullPath = Path.GetFullPath(percorso);
             string cartella = Path.GetDirectoryName(fullPath) ?? apa.bgt.J();
-            string timestamp = aW(fullPath);
+            string timestamp = NomeBaseFoto(fullPath);
             // The original is whichever of the two name patterns matches first; only one is taken.
             string originale = Directory.GetFiles(cartella, apa.bgt.@as() + timestamp + apa.bgt.B()).Concat(Directory.GetFiles(cartella, apa.bgt.@as() + timestamp + apa.bgt.sS())).FirstOrDefault();
             if (originale != null)
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
                 // The strip is rebuilt only when the shot changed or the number of variants
                 // differs. Otherwise only the highlight moves, which avoids reloading thumbnails
                 // on every variant tap.
-                if (_stripScattoTs != aW(_scattoRepCorrente) || PnlVarianti.Children.Count != _variantiCorrenti.Count)
+                if (_stripScattoTs != NomeBaseFoto(_scattoRepCorrente) || PnlVarianti.Children.Count != _variantiCorrenti.Count)
                 {
                     CostruisciVarianti();
                 }
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
         }
         if (QrContainer != null && QrContainer.Visibility == Visibility.Visible)
         {
-            DZ();
+            AggiornaQrVisuale(_session.UrlQR ?? apa.bgt.J());
         }
     }
 
@@ -414,7 +414,7 @@ public partial class MainWindow : Window
         }
         // This records which shot the strip belongs to, for the rebuild check in
         // AggiornaNavigazione.
-        _stripScattoTs = aW(_scattoRepCorrente);
+        _stripScattoTs = NomeBaseFoto(_scattoRepCorrente);
     }
 
     private void EvidenziaVarianteCorrente()
@@ -625,13 +625,13 @@ public partial class MainWindow : Window
         }
         _galleriaDaStatistiche = false;
         this.BF();
-        this.a(_session.CartellaOut, _session.NomeEvento, false);
+        ApriGalleria(_session.CartellaOut, _session.NomeEvento, false);
     }
 
     private void RegistraScattoAI(string percorsoAI, string percorsoOriginale)
     {
         string aiFull = Path.GetFullPath(percorsoAI);
-        string ts = aW(aiFull);
+        string ts = NomeBaseFoto(aiFull);
         int indice = _galleriaOrdine.FindIndex((string p) => string.Equals(Path.GetFullPath(p), aiFull, StringComparison.OrdinalIgnoreCase));
         if (indice >= 0)
         {
@@ -689,14 +689,7 @@ public partial class MainWindow : Window
         // Both camera backends get the effect so it holds whichever one is live.
         _cam.ActiveEffect = activeEffect;
         _camWinRt.ActiveEffect = activeEffect;
-        // Every effect button must be in this array; one left out would keep a stale highlight.
-        Button[] array = new Button[7] { BtnEffNone, BtnEffBW, BtnEffSepia, BtnEffSoftBW, BtnEffHiContrast, BtnEffFilmWarm, BtnEffFilmCool };
-        foreach (Button btn in array)
-        {
-            bool isActive = btn == button;
-            btn.Background = isActive ? new SolidColorBrush(Color.FromRgb(58, 34, 54)) : ((System.Windows.Media.Brush)base.FindResource(apa.bgt.bz()));
-            btn.BorderBrush = isActive ? new SolidColorBrush(Color.FromRgb(byte.MaxValue, 102, 204)) : ((System.Windows.Media.Brush)base.FindResource(apa.bgt.CA()));
-        }
-        Bb();
+        // The buttons are highlighted from the effect now active.
+        AggiornaSelettoreFiltro();
     }
 }

@@ -32,7 +32,7 @@ namespace Photobooth
 
         private async void BtnAzioneAlternativa_Click(object sender, RoutedEventArgs e)
         {
-            await EseguiAzioneAlternativaAsync(false);
+            await EseguiAzioneAsync(false);
         }
 
         // Elimina dalla galleria la foto corrente (o solo il video associato se il badge video è attivo)
@@ -76,17 +76,17 @@ namespace Photobooth
                         // entries where no separator was found (-1) or where it sits at the very
                         // start.
                         _qrDB[pathFoto] = qr.Substring(0, idx - 1);
-                        SalvaQrDb();
+                        SalvaQrDB();
                     }
                 }
-                RicaricaElementoGalleria(pathFoto);
+                MostraRisultato(pathFoto);
                 return;
             }
 
             // One version or fewer means this photo is the last one. In that case the original,
             // the thumbnails and the preview of every version sharing the base name are deleted
             // too. Otherwise only this version's files go.
-            bool ultimaVersione = VersioniFoto(pathFoto).Count <= 1;
+            bool ultimaVersione = TrovaVarianti(pathFoto).Count <= 1;
             if (!await ConfermaAsync(Testo(UiStrings.KeyEliminaFotoTitolo),
                                      Testo(ultimaVersione ? UiStrings.KeyEliminaFotoMessaggio : UiStrings.KeyEliminaVersioneMessaggio),
                                      Testo(UiStrings.KeyElimina), Testo(UiStrings.KeyAnnulla)))
@@ -142,7 +142,7 @@ namespace Photobooth
             foreach (string file in daEliminare)
                 RimuoviDaCache(file);
 
-            if (_qrDB.Remove(pathFoto)) SalvaQrDb();
+            if (_qrDB.Remove(pathFoto)) SalvaQrDB();
 
             // The position is looked up before _galleriaOrdine is changed, so that the
             // neighbouring item can be shown afterwards.
@@ -151,9 +151,9 @@ namespace Photobooth
             {
                 // The versions are read again after the deletion, so the list no longer holds the
                 // removed file. The newest one that remains takes over the slot.
-                List<string> versioni = VersioniFoto(pathFoto);
+                List<string> versioni = TrovaVarianti(pathFoto);
                 _galleriaOrdine[indice] = versioni[versioni.Count - 1];
-                MostraElementoGalleria(_galleriaOrdine[indice]);
+                ApriScatto(_galleriaOrdine[indice]);
                 return;
             }
             if (indice >= 0) _galleriaOrdine.RemoveAt(indice);
@@ -161,7 +161,7 @@ namespace Photobooth
             // at index 2, removing one leaves 2 items, and item 1 is shown. When no items are
             // left, the whole gallery is reopened.
             if (indice >= 0 && _galleriaOrdine.Count > 0)
-                MostraElementoGalleria(_galleriaOrdine[Math.Min(indice, _galleriaOrdine.Count - 1)]);
+                ApriScatto(_galleriaOrdine[Math.Min(indice, _galleriaOrdine.Count - 1)]);
             else
                 ApriGalleria(cartella, string.IsNullOrEmpty(_galleriaNomeEvento) ? _session.NomeEvento : _galleriaNomeEvento, false);
         }

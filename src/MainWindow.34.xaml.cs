@@ -22,7 +22,7 @@ public partial class MainWindow
     // Restituisce l'URL pubblico e la chiave relativa dell'oggetto caricato.
     private async Task<(string, string)> CaricaSuStorageAsync(string ext, bool signed, bool segnalaReteLenta, byte[] fileBytes)
     {
-        string licenza = ChiaveLicenzaCorrente();
+        string licenza = LeggiChiaveLicenza() ?? "";
         // Keys shorter than six characters are rejected before any network call.
         if (string.IsNullOrEmpty(licenza) || licenza.Length < 6)
             throw new InvalidOperationException(string.Format(Tr("upload_licenza_non_valida"), licenza));
@@ -30,7 +30,7 @@ public partial class MainWindow
         // The signed-URL request is limited to 10 seconds, separately from the PUT timeouts.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var resp = await _uploadHttp.GetAsync(
-            $"https://upload.example/api/upload-url?licenza={Uri.EscapeDataString(licenza)}&ext={ext}{(signed ? "&signed=1" : "")}",
+            $"{Urls.UrlCaricamento}?licenza={Uri.EscapeDataString(licenza)}&ext={ext}{(signed ? "&signed=1" : "")}",
             cts.Token);
         string body = await resp.Content.ReadAsStringAsync();
         if (!resp.IsSuccessStatusCode)
@@ -85,7 +85,7 @@ public partial class MainWindow
                 // The first attempt gets 45 seconds and retries get 75, leaving slower links more
                 // time once a failure has shown the network is slow.
                 using var ctsPut = new CancellationTokenSource(TimeSpan.FromSeconds(tentativo == 1 ? 45 : 75));
-                var risposta = await InviaPutAsync(uploadUrl, contenuto, ctsPut.Token);
+                var risposta = await PutTracciatoAsync(uploadUrl, contenuto, ctsPut.Token);
                 if (risposta.IsSuccessStatusCode)
                 {
                     AppLogger.Info($"[UPLOAD] ok {fileBytes.Length / 1024} KB in {sw.ElapsedMilliseconds} ms (tentativo {tentativo})");
@@ -130,7 +130,7 @@ public partial class MainWindow
         if (principale == null)
             return;
 
-        cella.Child = CostruisciContenutoCella(c, principale, mini, miniature, numero);
+        cella.Child = CreaCellaGalleria(c, principale, mini, miniature, numero);
     }
 
     // Fa scegliere all'operatore un PNG con trasparenza da usare come cornice n.
@@ -140,11 +140,11 @@ public partial class MainWindow
         {
             Title = string.Format(Tr("cornice_scegli_titolo"), n),
             Filter = "PNG|*.png",
-            InitialDirectory = CartellaInizialeCornici(),
+            InitialDirectory = CalcolaCartellaIniziale(),
         };
         if (!dlg.ShowDialog().GetValueOrDefault())
             return;
-        RicordaCartella(dlg.FileName);
+        SalvaCartellaCorniciRecente(dlg.FileName);
 
         try
         {
@@ -152,17 +152,17 @@ public partial class MainWindow
             // least one transparent area; the Mat is released before preparation starts.
             using (var mat = new Mat(dlg.FileName, ImreadModes.Unchanged))
             {
-                if (mat.Empty() || mat.Channels() < 4 || TrovaAreeTrasparenti(mat).Count == 0)
+                if (mat.Empty() || mat.Channels() < 4 || TrovaDaCanaleAlpha(mat).Count == 0)
                 {
-                    MostraErrore(Tr("cornice_senza_trasparenza"), null);
+                    MostraErrore(Tr("cornice_senza_trasparenza"));
                     return;
                 }
             }
 
-            string? preparata = await PreparaCorniceAsync(dlg.FileName);
+            string? preparata = await NormalizzaFormatoStampa(dlg.FileName);
             if (preparata == null)
             {
-                MostraErrore(Tr("cornice_errore_caricamento"), null);
+                MostraErrore(Tr("cornice_errore_caricamento"));
                 return;
             }
 
@@ -172,12 +172,12 @@ public partial class MainWindow
             // After a new frame is loaded, the editor shape resets to the first one.
             _ecForma = EditorCornice.Forme[0];
             AggiornaAnteprimaCornice();
-            MostraNotifica($"Cornice {n}");
+            MostraAvviso($"Cornice {n}", 5);
         }
         catch (Exception ex)
         {
             AppLogger.Error("caricamento cornice", ex);
-            MostraErrore(Tr("cornice_errore_caricamento"), null);
+            MostraErrore(Tr("cornice_errore_caricamento"));
         }
     }
 }

@@ -21,11 +21,11 @@ public partial class MainWindow : Window
             TxtAttivazioneErrore.Visibility = Visibility.Collapsed;
         var email = TxtTrialEmail?.Text?.Trim() ?? "";
         // The email is checked before GDPR consent, so an invalid address is reported first.
-        if (!IsValidEmail(email)) { Attiva(R(S.EmailNonValida), TxtTrialEmail); return; }
+        if (!IsValidEmail(email)) { MostraErroreProva(Tr(UiStrings.EmailNonValida), TxtTrialEmail); return; }
         bool gdprChecked = ChkTrialGdpr is { IsChecked: true };
         if (!gdprChecked)
         {
-            Attiva(R(S.GdprNonChecked), null);
+            MostraErroreProva(Tr(UiStrings.GdprNonChecked), null);
             return;
         }
         if (TxtAttivazioneErrore is { } err)
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         if (sender is Button bEm) bEm.IsEnabled = false;
         if (TxtAttivazioneErrore is { } errStato)
         {
-            errStato.Text = R(S.InvioCodiceCorsoStato);
+            errStato.Text = Tr(UiStrings.InvioCodiceCorsoStato);
             errStato.Foreground = new SolidColorBrush(Colors.Gray);
             errStato.Visibility = Visibility.Visible;
         }
@@ -47,11 +47,11 @@ public partial class MainWindow : Window
             if (registrazione == KeyRecoveryEmailResult.Recuperata)
             {
                 OverlayAttivazione.Visibility = Visibility.Collapsed;
-                await ControllaAbbonamentoAsync();
+                await ControllaLicenzaBackgroundAsync();
             }
             else if (registrazione == KeyRecoveryEmailResult.EmailInviata)
             {
-                MostraAvviso(R(S.ProvaEmailInviata), S.ProvaEmailInviataTitolo);
+                MostraAvviso(Tr(UiStrings.ProvaEmailInviata), null);
             }
             else
             {
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
                 _provaMarketing = ChkTrialMarketing.IsChecked == true;
                 _ultimoErroreProva = "";
                 await AttivaProvaOnlineAsync(email, gdprConsensoGiaAcquisito: gdprChecked, marketingConsensoGiaAcquisito: false, nome, "");
-                InstradaInSorgente();
+                RegistraEsitoAttivazione();
             }
         }
         finally
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             {
                 // Only the in-progress status is hidden here, so a message that replaced it during
                 // the flow stays visible.
-                if (errFinale.Text == R(S.InvioCodiceCorsoStato))
+                if (errFinale.Text == Tr(UiStrings.InvioCodiceCorsoStato))
                     errFinale.Visibility = Visibility.Collapsed;
             }
         }
@@ -84,13 +84,13 @@ public partial class MainWindow : Window
         var email = TxtRecuperaEmail.Text.Trim();
         if (!IsValidEmail(email))
         {
-            MostraRecuperaMessaggio(R(S.KeyRecoveryEmailNonValida), isError: true);
+            MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryEmailNonValida), errore: true);
             return;
         }
 
         BtnMandaCodice.IsEnabled = false;
         // The in-progress message is shown until the result replaces it.
-        MostraRecuperaMessaggio(R(S.InvioCodiceCorsoStato), isError: false);
+        MostraEsitoRecupero(Tr(UiStrings.InvioCodiceCorsoStato), errore: false);
 
         try
         {
@@ -99,19 +99,19 @@ public partial class MainWindow : Window
             {
                 case KeyRecoveryEmailResult.Recuperata:
                     OverlayAttivazione.Visibility = Visibility.Collapsed;
-                    await ControllaAbbonamentoAsync();
+                    await ControllaLicenzaBackgroundAsync();
                     break;
                 case KeyRecoveryEmailResult.EmailInviata:
-                    MostraRecuperaMessaggio(R(S.KeyRecoveryEmailSent), isError: false);
+                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryEmailSent), errore: false);
                     break;
                 case KeyRecoveryEmailResult.Offline:
-                    MostraRecuperaMessaggio(R(S.KeyRecoveryOffline), isError: true);
+                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryOffline), errore: true);
                     break;
                 case KeyRecoveryEmailResult.TroppiTentativi:
-                    MostraRecuperaMessaggio(R(S.KeyRecoveryRateLimit), isError: true);
+                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryRateLimit), errore: true);
                     break;
                 default:
-                    MostraRecuperaMessaggio(R(S.KeyRecoveryErroreGenerico), isError: true);
+                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryErroreGenerico), errore: true);
                     break;
             }
         }
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
         // while loading.
         ChiudiPannelliQr();
         ImgQrProva.Source = null;
-        TxtQrProvaTitolo.Text = R(S.QrProvaCaricamento);
+        TxtQrProvaTitolo.Text = Tr(UiStrings.QrProvaCaricamento);
         PnlQrProva.Visibility = Visibility.Visible;
         try
         {
@@ -211,12 +211,12 @@ public partial class MainWindow : Window
             {
                 AppLogger.Warn("QR prova: URL personalizzato non disponibile (" + ex.Message + ")");
             }
-            var urlFinale = await AccorciaUrlAsync(AggiungiParametriTracking(url));
+            var urlFinale = await QRLungo(AggiungiParametriTracking(url));
             var img = ImgQrProva;
             // The QR bitmap is generated off the UI thread, and the await resumes on the UI thread
             // to assign the image.
             img.Source = await Task.Run(() => GeneraQrBitmap(urlFinale));
-            TxtQrProvaTitolo.Text = R(S.QrProvaTitolo);
+            TxtQrProvaTitolo.Text = Tr(UiStrings.QrProvaTitolo);
         }
         catch (Exception ex)
         {

@@ -127,13 +127,13 @@ public partial class MainWindow : System.Windows.Window
         string qrUrl = pronto.QrUrl;
         string disposition = pronto.Disposition;
         byte[] dati = await File.ReadAllBytesAsync(filePath);
-        return await A(dati, uploadUrl, qrUrl, disposition);
+        return await CaricaConRetryAsync(dati, disposition, uploadUrl, qrUrl);
     }
 
     private async Task ApplicaCorniceDaFileAsync(string file)
     {
         // A missing file and a failed preparation of the frame both end in the same error message.
-        string percorso = File.Exists(file) ? await c(Path.GetFullPath(file)) : null;
+        string percorso = File.Exists(file) ? await NormalizzaFormatoStampa(Path.GetFullPath(file)) : null;
         if (percorso == null)
         {
             K(aG(apa.bgt.Fw()), null);
@@ -141,8 +141,8 @@ public partial class MainWindow : System.Windows.Window
         }
 
         _corniceAMano = true;
-        Bm();
-        d(percorso);
+        AggiornaCornici();
+        InviaCorniceAlloSchermo(percorso);
     }
 
     private async Task<bool> ScalaCreditoAsync(string tipo)
@@ -157,7 +157,7 @@ public partial class MainWindow : System.Windows.Window
             if (_creditoPendente && _tipoCreditoPendente == tipo)
             {
                 AppLogger.Info(apa.bgt.aLV() + tipo);
-                A(false, apa.bgt.J());
+                ImpostaCreditoPendente(false, apa.bgt.J());
                 _creditiEvento++;
                 if (tipo == apa.bgt.hO())
                 {
@@ -176,7 +176,7 @@ public partial class MainWindow : System.Windows.Window
             // already guarantees it covers the cost.
             _trialAiRemaining = Math.Max(0, _trialAiRemaining - costoTrial);
             _creditiEvento++;
-            S(costoTrial);
+            ScalaCreditoEvento(costoTrial);
             if (tipo == apa.bgt.hO())
             {
                 _sfondoEvento++;
@@ -195,7 +195,7 @@ public partial class MainWindow : System.Windows.Window
         if (_creditoPendente && _tipoCreditoPendente == tipo)
         {
             AppLogger.Info(apa.bgt.aLv() + tipo + apa.bgt.aLW());
-            A(false, apa.bgt.J());
+            ImpostaCreditoPendente(false, apa.bgt.J());
             _creditiEvento++;
             if (tipo == apa.bgt.hO())
             {
@@ -224,7 +224,7 @@ public partial class MainWindow : System.Windows.Window
             _creditiTotali = Math.Max(0, _creditiTotali - costo);
         }
         _creditiEvento++;
-        S(costo);
+        ScalaCreditoEvento(costo);
         if (tipo == apa.bgt.hO())
         {
             _sfondoEvento++;
@@ -236,7 +236,7 @@ public partial class MainWindow : System.Windows.Window
         if (!_isTrial && !_avvisoCreditiEventoMostrato && _creditiTotali >= 0 && _creditiTotali < 30)
         {
             _avvisoCreditiEventoMostrato = true;
-            Dispatcher.Invoke(Eo);
+            Dispatcher.Invoke(ControllaCreditiBassi);
         }
         return true;
     }
@@ -249,7 +249,7 @@ public partial class MainWindow : System.Windows.Window
             return;
         }
 
-        if (!await A(aG(apa.bgt.aLw()), aG(apa.bgt.aLX()), aG(apa.bgt.aLx()), aG(apa.bgt.aq())))
+        if (!await ChiediConfermaAsync(aG(apa.bgt.aLw()), aG(apa.bgt.aLX()), aG(apa.bgt.aLx()), aG(apa.bgt.aq())))
         {
             return;
         }
@@ -264,11 +264,11 @@ public partial class MainWindow : System.Windows.Window
         }
 
         _corniceAMano = true;
-        Bm();
-        d(f);
+        AggiornaCornici();
+        InviaCorniceAlloSchermo(f);
         AppLogger.Info(apa.bgt.aLY() + Path.GetFileName(f) + apa.bgt.aLy());
-        a(aG(apa.bgt.aLZ()), 5);
-        await p(null);
+        MostraAvviso(aG(apa.bgt.aLZ()), 5);
+        await ControllaCambioGraficaFestaCertificatoAsync(null);
         Bc(this, new RoutedEventArgs());
     }
 }

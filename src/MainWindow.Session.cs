@@ -57,11 +57,11 @@ public partial class MainWindow : Window
         if (_refreshCreditiTimer == null)
         {
             _refreshCreditiTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
-            _refreshCreditiTimer.Tick += async (_, _) => await SetupCreditiLivelloAsync();
+            _refreshCreditiTimer.Tick += async (_, _) => await AggiornaCreditiAsync();
             _refreshCreditiTimer.Start();
         }
         // Immediate credit refresh, run on the thread pool; the timer only fires after 5 minutes.
-        _ = Task.Run(() => SetupCreditiLivelloAsync());
+        _ = Task.Run(() => AggiornaCreditiAsync());
 
         _useBrioCamera     = RilevaBrio();
         // Detection is exclusive and checked in priority order Brio, Pocket3, Insta360, so at most
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         {
             try { OverlayRiapriCamera.Visibility = Visibility.Visible; } catch { }
             bool okCanon;
-            try { okCanon = await ConnettiLiveViewCanonAsync(); }
+            try { okCanon = await CanonConnectAsync(); }
             finally
             {
                 try { OverlayRiapriCamera.Visibility = Visibility.Collapsed; } catch { }
@@ -260,8 +260,8 @@ public partial class MainWindow : Window
             {
                 // Unsubscribing before subscribing keeps exactly one handler attached even if this
                 // path runs more than once, so frames are not painted twice.
-                _camWinRt.FrameReady -= CameraDisplay_FrameReady;
-                _camWinRt.FrameReady += CameraDisplay_FrameReady;
+                _camWinRt.FrameReady -= HandleWinRtFrame;
+                _camWinRt.FrameReady += HandleWinRtFrame;
                 _camWinRt.ImpostaBaselineDecimazione(1);
                 _useWinRtCamera = true;
                 _cameraCorrente = _camereWinRt[cameraIdx];
@@ -292,8 +292,8 @@ public partial class MainWindow : Window
             var targetInfo = _camereWinRt[cameraIdx];
             AppLogger.Info(bgt.aIR() + targetInfo.Nome + bgt.aIr() + livePath + bgt.DY());
 
-            _camWinRt.FrameReady -= CameraDisplay_FrameReady;
-            _camWinRt.FrameReady += CameraDisplay_FrameReady;
+            _camWinRt.FrameReady -= HandleWinRtFrame;
+            _camWinRt.FrameReady += HandleWinRtFrame;
             _camWinRt.ImpostaBaselineDecimazione(1);
 
             winRtOpened = await _camWinRt.OpenAsync(targetInfo, fmtManuale);
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
             {
                 // On a failed open the handler is detached, so a WinRT instance that was never
                 // used sends no frames to the display.
-                _camWinRt.FrameReady -= CameraDisplay_FrameReady;
+                _camWinRt.FrameReady -= HandleWinRtFrame;
                 AppLogger.Warn(bgt.aIs());
             }
         }
@@ -325,17 +325,13 @@ public partial class MainWindow : Window
             try
             {
                 // Apertura in background per non congelare la UI.
-                winRtOpened = await Task.Run(() => 
-                    CameraService.ApriLive(
-                        _cam, 
-                        _useBrioCamera, 
-                        _usePocket3Camera, 
-                        _useInsta360Camera, 
-                        cameraIdx,
-                        delayMs: CameraService.OpenWarmupDelayMs,
-                        targetResolution: risManuale, 
-                        cameraName: camName
-                    )).WaitAsync(TimeSpan.FromSeconds(25)).ConfigureAwait(true);
+                // Dopo l'apertura il sensore ha bisogno di un attimo prima di dare frame buoni.
+                winRtOpened = await Task.Run(() =>
+                {
+                    bool aperta = ApriCamera(cameraIdx, risManuale, camName);
+                    if (aperta) Thread.Sleep(CameraService.OpenWarmupDelayMs);
+                    return aperta;
+                }).WaitAsync(TimeSpan.FromSeconds(25)).ConfigureAwait(true);
             }
             catch (TimeoutException)
             {
@@ -389,7 +385,7 @@ public partial class MainWindow : Window
 
         // 5. Ripristino UI e navigazione
         if (LblZoomValScatto is not null) LblZoomValScatto.Text = bgt.aIC();
-        if (_useWinRtCamera) _camWinRt.ZoomReset(); else _cam.ZoomReset();
+        if (_useWinRtCamera) _camWinRt.ZoomReset(); else AzzeraZoomWebcam();
 
         // Hardware contrast and brightness are enabled only with the WinRT backend and only if the
         // device reports support. OpenCV always leaves them off.
@@ -400,7 +396,7 @@ public partial class MainWindow : Window
         if (AppConfig.EsposizioneHardware) _camWinRt.SetBrightnessNorm(AppConfig.ColorEsposizione);
 
         ApplicaCorrezioneCromatica();
-        AggiornaAnteprimaLive();
+        AvviaAnteprima();
         ApplicaOverlayCornice();
 
         // In Strip parti sempre dalla prima posa.

@@ -379,7 +379,7 @@ public partial class MainWindow : System.Windows.Window
         _session.IsApplicaDopo = false;
         _pathGalleriaSorgente = null;
         ResetApplicaDopo();
-        _ = MostraPage(PageRisultato);
+        MostraPagina(PageRisultato);
     }
 
     private static string ChiaveModello(string? modello)

@@ -43,6 +43,8 @@ public sealed partial class InternetChecker
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { online = false; }
             bool lenta = online && tempo.Elapsed > SogliaLenta;
+            // Durante un caricamento la linea e' occupata: un controllo fallito o lento non cambia lo stato.
+            if (TrasferimentoInCorso) { online = online || IsOnline; lenta = lenta && Lenta; }
 
             if (online != IsOnline)
             {

@@ -1,0 +1,264 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using Photobooth.Services;
+using QRCoder;
+
+namespace Photobooth;
+
+// -----------------------------------------------------------------------------
+// MainWindow.RisultatoProva
+// Crediti consumati dall'evento, la prova online e il recupero della chiave per
+// e-mail, i caricamenti per il QR e il QR della prova, i prompt AI.
+// -----------------------------------------------------------------------------
+public partial class MainWindow
+{
+    // ─── crediti ─────────────────────────────────────────────────
+    private static int CreditiCostoScheda;
+    private static int CreditiCostoPro;
+    private int _creditiEvento;
+    private int _sfondoEvento;
+    private bool _creditoPendente;
+    private bool _avvisoCreditiEventoMostrato;
+    private int _trialAiRemaining;
+
+    // ─── prova e caricamenti ─────────────────────────────────────
+    private bool _provaMarketing;
+    private bool _avvisoReteLento;
+
+    /// <summary>La chiave di licenza in uso, o null se non ce n'e'.</summary>
+    private string? LeggiChiaveLicenza() => string.IsNullOrWhiteSpace(_chiaveLicenza) ? null : _chiaveLicenza.Trim();
+
+    /// <summary>
+    /// L'identificativo di questa macchina: quello impostato, altrimenti ricavato dal nome del
+    /// computer e del dominio (sempre uguale sulla stessa macchina).
+    /// </summary>
+    private static string IdMacchina()
+    {
+        if (!string.IsNullOrWhiteSpace(AppConfig.MachineId)) return AppConfig.MachineId;
+        byte[] impronta = SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserDomainName));
+        return Convert.ToHexString(impronta)[..16];
+    }
+
+    /// <summary>
+    /// Chiede al server la chiave della licenza registrata con l'indirizzo. La chiave ricevuta si
+    /// salva; altrimenti il server la manda per e-mail.
+    /// </summary>
+    private async Task<KeyRecoveryEmailResult> InviaRecuperaEmailAsync(string email)
+    {
+        if (!_internet.IsOnline) return KeyRecoveryEmailResult.Offline;
+        try
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
+            using var contenuto = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["email"] = email,
+                ["macchina"] = IdMacchina(),
+            });
+            using var risposta = await _uploadHttp.PostAsync(Urls.RecuperaChiave, contenuto, cts.Token);
+            if ((int)risposta.StatusCode == 429) return KeyRecoveryEmailResult.TroppiTentativi;
+            if (!risposta.IsSuccessStatusCode) return KeyRecoveryEmailResult.Errore;
+            var json = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await risposta.Content.ReadAsStringAsync());
+            if (json == null) return KeyRecoveryEmailResult.Errore;
+            if (!json.TryGetValue("ok", out JsonElement ok) || ok.ValueKind != JsonValueKind.True) return KeyRecoveryEmailResult.NonTrovata;
+            string chiave = json.TryGetValue("chiave", out JsonElement ch) && ch.ValueKind == JsonValueKind.String ? ch.GetString() ?? "" : "";
+            if (chiave.Length == 0) return KeyRecoveryEmailResult.EmailInviata;
+            SalvaUtf8(chiave, ChiaveLicenzaFile);
+            _chiaveLicenza = chiave;
+            AppLogger.Info("Chiave di licenza recuperata per e-mail");
+            return KeyRecoveryEmailResult.Recuperata;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            AppLogger.Warn("Recupero chiave: server non raggiungibile (" + ex.Message + ")");
+            return KeyRecoveryEmailResult.Offline;
+        }
+        catch (JsonException ex)
+        {
+            AppLogger.Warn("Recupero chiave: risposta non valida (" + ex.Message + ")");
+            return KeyRecoveryEmailResult.Errore;
+        }
+    }
+
+    /// <summary>
+    /// Chiede al server la prova online per l'indirizzo. Con la risposta positiva la prova si
+    /// registra firmata con la scadenza e i crediti dati dal server; altrimenti l'errore del
+    /// server resta in <c>_ultimoErroreProva</c> e si mostra.
+    /// </summary>
+    private async Task AttivaProvaOnlineAsync(string email, bool gdprConsensoGiaAcquisito, bool marketingConsensoGiaAcquisito, string nome, string codice)
+    {
+        _ultimoErroreProva = "";
+        try
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            using var contenuto = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["email"] = email,
+                ["nome"] = nome,
+                ["codice"] = codice,
+                ["macchina"] = IdMacchina(),
+                ["gdpr"] = gdprConsensoGiaAcquisito ? "1" : "0",
+                ["marketing"] = marketingConsensoGiaAcquisito || _provaMarketing ? "1" : "0",
+            });
+            using var risposta = await _uploadHttp.PostAsync(Urls.ProvaOnline, contenuto, cts.Token);
+            var json = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await risposta.Content.ReadAsStringAsync());
+            bool ok = json != null && json.TryGetValue("ok", out JsonElement okEl) && okEl.ValueKind == JsonValueKind.True;
+            if (ok
+                && json!.TryGetValue("scadenza", out JsonElement sc) && DateTime.TryParse(sc.GetString(), out DateTime scadenza)
+                && json.TryGetValue("crediti", out JsonElement cr) && cr.TryGetInt32(out int crediti))
+            {
+                ScriviTrialFirmato(email, scadenza, crediti);
+                _isTrial = true;
+                _trialAiRemaining = crediti;
+                Cd();
+                AppLogger.Info($"Prova attivata fino al {scadenza:d} con {crediti} crediti");
+                return;
+            }
+            _ultimoErroreProva = json != null && json.TryGetValue("errore", out JsonElement er) ? er.GetString() ?? "" : "";
+            if (_ultimoErroreProva.Length == 0) _ultimoErroreProva = "HTTP " + (int)risposta.StatusCode;
+            AppLogger.Warn("Prova online rifiutata: " + _ultimoErroreProva);
+            // Il codice mancante non e' un errore: il server l'ha appena mandato per e-mail.
+            if (_ultimoErroreProva != "codice_mancante") MostraErroreProva(Tr("Attivazione della prova non riuscita"));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        {
+            _ultimoErroreProva = "rete";
+            AppLogger.Warn("Prova online: " + ex.Message);
+            MostraErroreProva(Tr(UiStrings.KeyRecoveryOffline));
+        }
+    }
+
+    /// <summary>Il link personale della prova per la licenza, dal server.</summary>
+    private async Task<string> OttieniUrlProvaAsync(string chiave)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+        using var risposta = await _uploadHttp.GetAsync($"{Urls.LinkProva}?licenza={Uri.EscapeDataString(chiave)}", cts.Token);
+        risposta.EnsureSuccessStatusCode();
+        var dati = JsonSerializer.Deserialize<Dictionary<string, string>>(await risposta.Content.ReadAsStringAsync());
+        if (dati != null && dati.TryGetValue("url", out string? url) && Uri.IsWellFormedUriString(url, UriKind.Absolute)) return url;
+        throw new InvalidOperationException("risposta senza url");
+    }
+
+    /// <summary>Il link del QR con l'origine della visita (campagna "prova" dal QR della cabina).</summary>
+    private static string AggiungiParametriTracking(string url)
+    {
+        if (url.Contains("utm_source=", StringComparison.OrdinalIgnoreCase)) return url;
+        return url + (url.Contains('?') ? "&" : "?") + "utm_source=cabina&utm_medium=qr&utm_campaign=prova";
+    }
+
+    /// <summary>Il QR di un testo come immagine congelata (si crea anche fuori dal thread della finestra).</summary>
+    private static BitmapImage GeneraQrBitmap(string testo)
+    {
+        using var generatore = new QRCodeGenerator();
+        using QRCodeData dati = generatore.CreateQrCode(testo, QRCodeGenerator.ECCLevel.M);
+        return BitmapHelper.DaDati(new PngByteQRCode(dati).GetGraphic(10));
+    }
+
+    /// <summary>Un solo QR alla volta: si chiude quello della foto.</summary>
+    private void ChiudiPannelliQr()
+    {
+        QrContainer.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>Chiede al servizio un posto per un file da mostrare nel QR.</summary>
+    private async Task<UploadTarget> Ec()
+    {
+        string licenza = LeggiChiaveLicenza() ?? "";
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        using var risposta = await _uploadHttp.GetAsync(
+            $"{Urls.SlotCaricamento}?licenza={Uri.EscapeDataString(licenza)}&macchina={Uri.EscapeDataString(IdMacchina())}", cts.Token);
+        string corpo = await risposta.Content.ReadAsStringAsync();
+        if (!risposta.IsSuccessStatusCode) throw new Exception(string.Format(Tr("upload_url_errore"), corpo));
+        var dati = JsonSerializer.Deserialize<Dictionary<string, string>>(corpo);
+        if (dati == null
+            || !dati.TryGetValue("uploadUrl", out string? uploadUrl) || string.IsNullOrEmpty(uploadUrl)
+            || !dati.TryGetValue("qrUrl", out string? qrUrl) || string.IsNullOrEmpty(qrUrl))
+            throw new Exception(Tr("upload_risposta_non_valida"));
+        return new UploadTarget(uploadUrl, qrUrl, dati.TryGetValue("disposition", out string? disposizione) ? disposizione ?? "" : "");
+    }
+
+    /// <summary>L'avviso della rete lenta, al piu' una volta per caricamento.</summary>
+    private void MostraAvvisoReteLenta()
+    {
+        if (_avvisoReteLento) return;
+        _avvisoReteLento = true;
+        Dispatcher.BeginInvoke(() => MostraAvviso(Tr("Rete lenta: il caricamento richiede piu' tempo del solito"), 5));
+    }
+
+    /// <summary>Un caricamento per il QR ha fallito il primo tentativo: si avvisa della rete lenta.</summary>
+    private void SegnalaUploadLento()
+    {
+        _avvisoReteLento = false;
+        MostraAvvisoReteLenta();
+    }
+
+    /// <summary>Il file della cornice dello spazio n nella cartella dati.</summary>
+    private static string PercorsoCornice(int n) => AppPaths.Combine($"cornice_{n}.png");
+
+    /// <summary>
+    /// La cornice dello spazio n e' cambiata (o il file indicato): cache e miniature si rileggono,
+    /// e se e' la cornice in uso si ricalcolano le finestre e il live.
+    /// </summary>
+    private void InvalidaCacheCornice(int n, string? percorso)
+    {
+        string file = percorso ?? PercorsoCornice(n);
+        ResetCacheGlobali();
+        BitmapHelper.RimuoviDaCache(file);
+        if (!string.Equals(_session.PercorsoCornice, file, StringComparison.OrdinalIgnoreCase)) return;
+        CalcolaFori(file);
+        ApplicaOverlayCornice();
+    }
+
+    // ─── prompt AI ───────────────────────────────────────────────
+
+    /// <summary>L'AI non si puo' usare ora: spenta per la sessione, rete assente o prova esaurita (con l'avviso).</summary>
+    private bool AiNonDisponibile()
+    {
+        if (_aiDisabilitatoSessione)
+        {
+            MostraAvviso(Tr("Effetti AI non disponibili in questa sessione"), null);
+            return true;
+        }
+        if (!_internet.IsOnline)
+        {
+            MostraAvviso(Tr("Serve la connessione a internet per gli effetti AI"), null);
+            return true;
+        }
+        if (_isTrial && _trialAiRemaining <= 0)
+        {
+            MostraTrialEsaurito();
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>La pagina dei prompt parte senza scelta.</summary>
+    private void PreparaPromptAi()
+    {
+        _session.IsPromptSet = false;
+        _session.IsBgReplacementSelected = false;
+        _session.PromptScelto = 0;
+    }
+
+    /// <summary>Prima i prompt in cache, poi quelli aggiornati dal server.</summary>
+    private async Task InizializzaPromptAiAsync()
+    {
+        AggiornaUiPrompt();
+        await SincronizzaPromptAsync();
+        await AggiornaPromptAsync();
+        AggiornaUiPrompt();
+    }
+
+    /// <summary>I prompt del pack mostrato si rileggono dalla cache appena sincronizzata.</summary>
+    private async Task AggiornaPromptAsync() => await Dispatcher.InvokeAsync(() => CaricaCachedItemsQuiet(_packCorrente));
+
+    /// <summary>Anteprime e pulsanti dei pack ridisegnati.</summary>
+    private void AggiornaUiPrompt()
+    {
+        AggiornaFiltroAI();
+        AggiornaBottoniPack();
+    }
+}

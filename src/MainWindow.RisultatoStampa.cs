@@ -1,0 +1,206 @@
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Photobooth.Services;
+
+namespace Photobooth;
+
+// -----------------------------------------------------------------------------
+// MainWindow.RisultatoStampa
+// La stampa della foto (copie, stampanti, coda), la tastiera dei campi e il
+// telecomando dal telefono.
+// -----------------------------------------------------------------------------
+public partial class MainWindow
+{
+    /// <summary>Secondi stimati per stampare una copia.</summary>
+    private const int SecondiPerCopia = 12;
+
+    private int _copieRichieste;
+    private int _secondiAttesoStampa;
+
+    // ─── tastiera virtuale ───────────────────────────────────────
+    private static readonly string[] RigheTesto;
+    private static readonly string[] RigheNumeri;
+    private TextBox? _tastieraCampo;
+    private bool _tastieraCompleta;
+    private bool _tastieraMaiuscola;
+
+    // ─── stampa ──────────────────────────────────────────────────
+
+    /// <summary>
+    /// Stampa la foto mostrata: una copia, o due (stampa doppia). Le copie entrano nella coda
+    /// della stampante e nel banner della coda globale; il limite per foto resta in vigore.
+    /// </summary>
+    private Task EseguiAzioneAsync(bool unaCopia)
+    {
+        string? foto = _session.PathFinale;
+        if (string.IsNullOrEmpty(foto) || !File.Exists(foto))
+        {
+            MostraAvviso(Tr("Nessuna foto da stampare"), null);
+            return Task.CompletedTask;
+        }
+        int copie = unaCopia ? 1 : 2;
+        int limite = AppConfig.MaxStampePerFoto;
+        if (limite > 0 && _session.StampeEseguite + copie > limite)
+        {
+            MostraLimiteRaggiunto(Tr("Hai raggiunto il numero massimo di stampe per questa foto"));
+            return Task.CompletedTask;
+        }
+        _printer.Accoda(foto, copie, _session.IsStripMode);
+        _session.StampeEseguite += copie;
+        _copieRichieste += copie;
+        _secondiAttesoStampa += copie * SecondiPerCopia;
+        BdrCodaGlobale.Visibility = Visibility.Visible;
+        AggiornaCodaGlobale();
+        AppLogger.Info($"Stampa: {copie} copie di {Path.GetFileName(foto)}");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Cambio d'evento: le copie ferme o in coda dell'evento precedente non si stampano piu'.</summary>
+    private void Bc()
+    {
+        int scartate = _printer.AnnullaInAttesa();
+        _copieRichieste = 0;
+        _secondiAttesoStampa = 0;
+        BdrCodaGlobale.Visibility = Visibility.Collapsed;
+        if (scartate > 0) AppLogger.Info($"Coda di stampa svuotata: {scartate} copie annullate");
+    }
+
+    /// <summary>Il pulsante "annulla" del banner della coda: svuota la coda di stampa.</summary>
+    private void Bc(object sender, RoutedEventArgs e) => Bc();
+
+    /// <summary>La stampante principale: scelta dall'elenco (la prima voce e' quella predefinita di Windows).</summary>
+    private void BtnStampantePrimaria_Click(object sender, RoutedEventArgs e)
+    {
+        string? scelta = ScegliStampante(_printer.StampantePrimaria, true);
+        if (scelta == null) return;
+        string? nome = scelta.Length == 0 ? null : scelta;
+        _printer.ImpostaPrimaria(nome);
+        SalvaStampante(LastPrimariaFile, nome);
+        AggiornaBottoniStampanti();
+    }
+
+    /// <summary>La seconda stampante: con una scelta le copie si alternano fra le due, senza si spegne l'alternanza.</summary>
+    private void BtnStampanteSecondaria_Click(object sender, RoutedEventArgs e)
+    {
+        string? scelta = ScegliStampante(_printer.StampanteSecondaria, true);
+        if (scelta == null) return;
+        _printer.ImpostaSecondaria(scelta);
+        _printer.SetAlternanza(_printer.StampanteSecondaria != null);
+        SalvaStampante(LastSecondariaFile, _printer.StampanteSecondaria);
+        AggiornaBottoniStampanti();
+    }
+
+    private static void SalvaStampante(string file, string? nome)
+    {
+        try { File.WriteAllText(file, nome ?? ""); }
+        catch (Exception ex) { AppLogger.Silent("Salvataggio della stampante", ex); }
+    }
+
+    /// <summary>La finestra di scelta della stampante.</summary>
+    private sealed class asv
+    {
+        public Window win = null!;
+        public ListBox list = null!;
+        public string? scelta;
+
+        /// <summary>Pulsante di conferma.</summary>
+        internal void A(object sender, RoutedEventArgs e) => Conferma();
+
+        /// <summary>Doppio tocco su una voce.</summary>
+        internal void A(object sender, MouseButtonEventArgs e) => Conferma();
+
+        private void Conferma()
+        {
+            if (list.SelectedItem is not string voce) return;
+            scelta = voce;
+            win.DialogResult = true;
+        }
+    }
+
+    // ─── crediti ─────────────────────────────────────────────────
+
+    /// <summary>Ridisegna i crediti mostrati.</summary>
+    private void Cd() => AggiornaCreditiUi();
+
+    /// <summary>Crediti insufficienti: l'overlay propone la ricarica o di continuare senza AI.</summary>
+    private void Cr()
+    {
+        AppLogger.Info("Crediti AI insufficienti");
+        OverlayCreditiEsauriti.Visibility = Visibility.Visible;
+    }
+
+    // ─── telecomando dal telefono ────────────────────────────────
+
+    /// <summary>I testi della pagina del telefono, nella lingua scelta, e gli effetti live.</summary>
+    private string Dt()
+    {
+        var testi = new Dictionary<string, object?>();
+        foreach (var voce in TeleNomiDelTotem) testi[voce.Item1] = aG(voce.Item2);
+        testi["effetti"] = TeleEffetti.Select(t => new Dictionary<string, string> { ["id"] = t.Item2, ["nome"] = aG(t.Item1) }).ToArray();
+        return JsonSerializer.Serialize(testi);
+    }
+
+    /// <summary>Lo stato della cabina per il telefono, letto sul thread della finestra.</summary>
+    private Task<string> eE() => Dispatcher.InvokeAsync(() => JsonSerializer.Serialize(new Dictionary<string, object?>
+    {
+        ["pagina"] = PaginaVisibile(),
+        ["modo"] = _session.ModoAttuale.ToString(),
+        ["striscia"] = _session.IsStripMode,
+        ["posa"] = _session.PosaCorrente + 1,
+        ["pose"] = _session.NumPose,
+        ["scatto"] = _session.IsCapturing,
+        ["effetto"] = (_useWinRtCamera ? _camWinRt.ActiveEffect : _cam.ActiveEffect).ToString(),
+        ["copieInCoda"] = _printer.CopieInCoda,
+        ["telefoni"] = _tele.TelefoniCollegati,
+    })).Task;
+
+    private string PaginaVisibile()
+    {
+        foreach (FrameworkElement pagina in new FrameworkElement[] { PageScatto, PageRisultato, PageGalleria, PagePromptAI, PageSceltaModo, PageSetup })
+            if (pagina.Visibility == Visibility.Visible) return pagina.Name;
+        return PageIdle.Name;
+    }
+
+    /// <summary>
+    /// Un comando dal telefono, eseguito sul thread della finestra come un tocco sullo schermo:
+    /// "modo" (il parametro e' la modalita'), "scatta", "effetto" (il nome dell'effetto),
+    /// "stampa", "nuovo".
+    /// </summary>
+    private Task<string> O(string comando, string sessione) => Dispatcher.InvokeAsync(() =>
+    {
+        const string Ok = "{\"ok\":true}";
+        string Errore(string codice) => JsonSerializer.Serialize(new Dictionary<string, object> { ["ok"] = false, ["errore"] = codice });
+        AppLogger.Info($"Telecomando: {comando} {sessione}");
+        switch (comando)
+        {
+            case "modo":
+                if (!Enum.TryParse(sessione, true, out SessionState.Modalita modo)) return Errore("modo");
+                BtnSelezionaModo_Click(modo);
+                return Ok;
+            case "scatta":
+                return dO() ? Ok : Errore("occupato");
+            case "effetto":
+                var bottone = new[] { BtnEffNone, BtnEffBW, BtnEffSepia, BtnEffSoftBW, BtnEffHiContrast, BtnEffFilmWarm, BtnEffFilmCool }
+                    .FirstOrDefault(b => string.Equals(b?.Tag?.ToString(), sessione, StringComparison.OrdinalIgnoreCase));
+                if (bottone == null) return Errore("effetto");
+                BtnEffNone_Click(bottone, new RoutedEventArgs());
+                return Ok;
+            case "stampa":
+                _ = EseguiAzioneAsync(true);
+                return Ok;
+            case "nuovo":
+                _ = EseguiProceduraAsync();
+                return Ok;
+            default:
+                return Errore("comando");
+        }
+    }).Task;
+
+    /// <summary>Telefoni collegati o scollegati: solo nel registro.</summary>
+    private void eF() => AppLogger.Info($"Telecomando: {_tele.TelefoniCollegati} telefoni collegati");
+
+    /// <summary>Il file della forma salvata nello spazio n dell'editor della cornice.</summary>
+    private string O(int n) => FileFormaTua(n);
+}
