@@ -103,7 +103,7 @@ public partial class MainWindow
         // set on that path.
         if (on && _ecLogo == null) { CmdEcLogoFile(this, new RoutedEventArgs()); return; }
         _ecLogoOn = on;
-        AggiornaEcAnteprima();
+        AggiornaAnteprimaEc();
     }
 
     private void CmdEcLogoFile(object s, RoutedEventArgs e)
@@ -114,11 +114,11 @@ public partial class MainWindow
             Filter = Strings.EC_LOGO_FILTER
         };
         if (dlg.ShowDialog() != true) return;
-        ImpostaLogoEditor(CopiaInDati(System.IO.Path.GetFullPath(dlg.FileName), Strings.EC_LOGO_NAME));
+        CaricaLogoEc(CopiaInCartellaApp(System.IO.Path.GetFullPath(dlg.FileName), Strings.EC_LOGO_NAME));
         // If the copied file could not be read as a logo, an error is shown and the preview is
         // left unchanged.
-        if (_ecLogo == null) { Istr(T(Strings.EC_LOGO_READ_ERROR), null); return; }
-        AggiornaEcAnteprima();
+        if (_ecLogo == null) { K(T(Strings.EC_LOGO_READ_ERROR), null); return; }
+        AggiornaAnteprimaEc();
     }
 
     private OpenCvSharp.Rect EcLogoRegola()
@@ -245,7 +245,7 @@ public partial class MainWindow
                     // The number badge ignores hit testing so drags reach the handles underneath
                     // it.
                     m.IsHitTestVisible = false; // i clic passano sotto
-                    m.Child = new TextBlock { Text = NumeriFinestre(fin)[i].ToString(), FontSize = FpsMinimi, FontWeight = FontWeights.Black, Foreground = (Brush)nero, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                    m.Child = new TextBlock { Text = NumeraFinestre(fin)[i].ToString(), FontSize = FpsMinimi, FontWeight = FontWeights.Black, Foreground = (Brush)nero, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
                     _ecManiglie.Add((m, idx, lato)); CanvasManiglieEc.Children.Add(m);
                     continue;
                 }
@@ -361,7 +361,7 @@ public partial class MainWindow
         // The topmost window is used as the template. Aggregate throws on an empty array.
         var q = _ecForma.Finestre.Aggregate((a, b) => a.Y < b.Y ? a : b); // il pezzo più in alto fa da modello
         _ecForma = Photobooth.Services.EditorCornice.ConFinestre(_ecForma, Photobooth.Services.EditorCornice.DisponiFoto(q, modo));
-        AggiornaFinestreEc(_ecForma.Finestre);
+        ProvocaProposteForma(_ecForma.Finestre);
     }
 
     private void Aggiungi(object s, RoutedEventArgs e)
@@ -370,7 +370,7 @@ public partial class MainWindow
         var forma = _ecForma;
         var fin = forma.Finestre;
         // At most six windows are allowed.
-        if (fin.Length >= 6) { Istr(string.Format(T(Strings.EC_FOTO_MAX), 6), null); return; }
+        if (fin.Length >= 6) { K(string.Format(T(Strings.EC_FOTO_MAX), 6), null); return; }
         // prima una foto grande, poi una piccola: il primo spazio libero
         foreach (double dim in new[] { 0.33, 0.22 })
         {
@@ -392,13 +392,13 @@ public partial class MainWindow
                         // thickness.
                         if (Photobooth.Services.EditorCornice.SpessoreScritta(prova) >= SpessoreMinimoScritta(prova))
                         {
-                            _ecForma = prova; AggiornaFinestreEc(_ecForma.Finestre);
+                            _ecForma = prova; ProvocaProposteForma(_ecForma.Finestre);
                             return;
                         }
                     }
                 }
         }
-        Istr(T(Strings.EC_NO_SPACE), null);
+        K(T(Strings.EC_NO_SPACE), null);
     }
 
     private void EliminaFinestraEc(int i)
@@ -408,10 +408,10 @@ public partial class MainWindow
             if (_ecLavoro || _ecFinestre.Length <= 1) return;
             // The hole at index i is removed; at least one always remains.
             _ecFinestre = _ecFinestre.Where((_, x) => x != i).ToArray();
-            AggiornaEcAnteprima(); return;
+            AggiornaAnteprimaEc(); return;
         }
         if (_ecLavoro || _ecPasso != 1 || _ecForma.Finestre.Length <= 1) return;
         _ecForma = Photobooth.Services.EditorCornice.ConFinestre(_ecForma, _ecForma.Finestre.Where((_, x) => x != i).ToArray());
-        AggiornaFinestreEc(_ecForma.Finestre);
+        ProvocaProposteForma(_ecForma.Finestre);
     }
 }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using OpenCvSharp;
+using Photobooth.Models;
 using Photobooth.Services;
 using Rect = OpenCvSharp.Rect;
 using Window = System.Windows.Window;
@@ -22,45 +23,44 @@ namespace Photobooth
             // Ids starting with the bgt.Gp() prefix name a saved slot; the number is read from the
             // fifth character on, so a four-character prefix is assumed, and only a slot that
             // still exists is updated in place.
-            if (baseId.StartsWith(bgt.Gp()) && int.TryParse(baseId.Substring(4), out int panId) && bE().TryGetValue(panId.ToString(), out var salvata))
+            if (baseId.StartsWith(bgt.Gp()) && int.TryParse(baseId.Substring(4), out int panId) && LeggiFormeRitoccate().TryGetValue(panId.ToString(), out var pan))
             {
-                var pan = salvata.A();
                 pan.Finestre = rettangoli;
                 pan.Quando = DateTime.UtcNow.Ticks;
-                A(panId, pan);
+                SalvaFormaRitoccata(panId, pan);
             }
             else if (EditorCornice.Forme.Any(fo => fo.Id == baseId))
             {
-                // The first of slots 1 to 4 that P accepts is used; 0 from FirstOrDefault means
-                // none did.
-                var slot = Enumerable.Range(1, 4).FirstOrDefault(i => P(i));
+                // The first free slot of 1 to 4 is used; 0 from FirstOrDefault means none was
+                // free.
+                var slot = Enumerable.Range(1, 4).FirstOrDefault(i => SlotTuoLibero(i));
                 if (slot == 0)
                 {
-                    // With all four slots taken, the slot ordered first by p is the one offered
-                    // for overwrite, and the user must confirm first.
-                    slot = Enumerable.Range(1, 4).OrderBy(i => p(i)).First();
-                    if (!await A(aG(bgt.aIw()), string.Format(aG(bgt.aIX()), slot), aG(bgt.aIx()), aG(bgt.aq())))
+                    // With all four slots taken, the oldest slot is the one offered for overwrite,
+                    // and the user must confirm first.
+                    slot = Enumerable.Range(1, 4).OrderBy(i => DataFormaTua(i)).First();
+                    if (!await ChiediConfermaAsync(aG(bgt.aIw()), string.Format(aG(bgt.aIX()), slot), aG(bgt.aIx()), aG(bgt.aq())))
                     {
                         // On refusal the editor goes back to the base shape, or to the first shape
-                        // when N finds none, and nothing is saved.
-                        _ecForma = N(baseId) ?? EditorCornice.Forme[0];
-                        bd(); bi();
+                        // when FormaDaId finds none, and nothing is saved.
+                        _ecForma = FormaDaId(baseId) ?? EditorCornice.Forme[0];
+                        CostruisciFormeEc(); AggiornaAnteprimaEc();
                         return;
                     }
                     // The file of the slot being reused is moved to the bin instead of deleted, so
                     // the old layout can still be recovered.
-                    if (File.Exists(O(slot))) EventStore.FileNelCestino(new[] { O(slot) }, out _, CartellaFormeEc);
+                    if (File.Exists(FileFormaTua(slot))) EventStore.FileNelCestino(new[] { FileFormaTua(slot) }, out _, CartellaFormeEc);
                 }
-                A(slot, new apo(baseId, rettangoli, DateTime.UtcNow.Ticks));
+                SalvaFormaRitoccata(slot, new FormaRitoccata { Forma = baseId, Finestre = rettangoli, Quando = DateTime.UtcNow.Ticks });
                 AppLogger.Info(bgt.aIY() + baseId + bgt.aIy() + slot);
-                _ecForma = o(slot) ?? _ecForma;
-                a(string.Format(aG(bgt.aIZ()), slot), 4);
+                _ecForma = FormaTua(slot) ?? _ecForma;
+                MostraAvviso(string.Format(aG(bgt.aIZ()), slot), 4);
             }
             // Once the layout changes, the previous proposal no longer matches its windows, so it
             // is disposed and its id cleared.
             if (_ecGrezza != null) { _ecGrezza.Dispose(); _ecGrezza = null; _ecPropostaId = bgt.J(); }
             _ecLogoPos = default;
-            bd(); bi();
+            CostruisciFormeEc(); AggiornaAnteprimaEc();
         }
 
         private async Task EsiStile()
@@ -70,7 +70,7 @@ namespace Photobooth
             if (!_internet.IsOnline) { K(aG(bgt.aFe())); return; }
             string nome = TxtCertNomeAi.Text.Trim(), sotto = TxtCertSottoAi.Text.Trim();
             if (nome == bgt.J()) { K(aG(bgt.aIz())); return; }
-            using var grezza = By();
+            using var grezza = FotoUltimaEc();
             if (grezza == null) { K(aG(bgt.fm())); return; }
             string nNome, nSotto;
             // In one-line mode a subtitle is joined onto the name and the subtitle is sent empty;
@@ -86,24 +86,16 @@ namespace Photobooth
             Mat? res = null;
             try
             {
-                var corpo = new Dictionary<string, object>
-                {
-                    [bgt.HJ()] = forma.ChiaveWorker,
-                    [bgt.Fp()] = nNome,
-                    [bgt.Hk()] = nSotto,
-                    [bgt.HL()] = forma.Rapporto,
-                    [bgt.Hl()] = new Dictionary<string, object> { [bgt.HM()] = forma.GenW, [bgt.Hm()] = forma.GenH },
-                    [bgt.HO()] = _lingua,
-                    [bgt.Ho()] = false
-                };
+                var corpo = CorpoFormaEc(forma, nNome, nSotto, false);
                 using (var telaStile = EditorCornice.Tela(forma))
                     corpo[bgt.acR()] = EditorCornice.Base64Jpeg(telaStile, 0, 92);
                 // The photo is sent scaled to 1200 pixels, with ChiusuraCameraDifferitaSec passed
                 // as the quality argument.
                 corpo[bgt.aDz()] = new List<string> { EditorCornice.Base64Jpeg(grezza, 1200, ChiusuraCameraDifferitaSec) };
-                var rr = await A(forma, corpo, nNome, nSotto, false, M, _ecCts.Token);
-                // A null result is handled by bK and the method returns without storing anything.
-                if (!rr.HasValue) { bK(); return; }
+                var rr = await GeneraCorniceControllata(forma, corpo, nNome, nSotto, false, M, _ecCts.Token);
+                // A null result is handled by MostraErroreGenerazioneEc and the method returns
+                // without storing anything.
+                if (!rr.HasValue) { MostraErroreGenerazioneEc(); return; }
                 res = rr.Value.Item1;
                 var finestre = EditorCornice.FinestreDellAi(res, forma);
                 var prop = new PropostaCornice
@@ -125,7 +117,7 @@ namespace Photobooth
                 // later edits to the array leave the service's copy unchanged.
                 _ecCertFinestre = finestre; _ecCertFinestreAi = (Rect[])finestre.Clone();
                 _ecCertPropostaId = prop.Id; _ecCertPagina = 0;
-                bA();
+                EcMostraGalleria(true);
                 AppLogger.Info(bgt.aiB() + prop.Id + bgt.aib() + string.Join(bgt.ao(), finestre.Select(f => f.X + "," + f.Y + "," + f.Width + "," + f.Height)));
                 TxtCertAiStato.Text = rr.Value.Item2 != null ? string.Format(aG(bgt.aic()), rr.Value.Item2) : aG(bgt.aiC());
                 TxtCertAiCosto.Text = rr.Value.Item3;
@@ -146,30 +138,30 @@ namespace Photobooth
             if (CreditiInsufficientiEc) { Cr(); return false; }
             if (!_internet.IsOnline) { K(aG(bgt.aFe())); return false; }
             var nome = TxtEcNome.Text.Trim(); string sotto = TxtEcSotto.Text.Trim();
-            // An empty name stops the request before any credits are used and calls a(2, false).
-            if (nome == bgt.J()) { K(aG(bgt.gL())); a(2, false); return false; }
-            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await h(false)) TxtEcStato.Text = aG(bgt.gO()); return false; }
+            // An empty name stops the request before any credits are used and calls EcVaiPasso(2).
+            if (nome == bgt.J()) { K(aG(bgt.gL())); EcVaiPasso(2); return false; }
+            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await EcPianifica(false)) TxtEcStato.Text = aG(bgt.gO()); return false; }
             string stile = TxtEcStile.Text.Trim();
-            var (conCapo, rigaExtra) = bk();
+            var (conCapo, rigaExtra) = ComponiTestoEc();
             var forma = _ecForma;
-            // Layouts that are vertical or for which a(forma) is nonzero are drawn with the
-            // vertical canvas.
-            bool vert = forma.Verticale || a(forma) != 0;
+            // Layouts that are vertical or for which CaricaSensoScritta(forma) is nonzero are drawn
+            // with the vertical canvas.
+            bool vert = forma.Verticale || CaricaSensoScritta(forma) != 0;
             bool sopra = stessoStile ? _ecPropSopra : _ecSopra;
-            _ecLavoro = true; bh();
-            P(aG(bgt.aiA())); _ecCts?.Dispose(); _ecCts = new CancellationTokenSource(TimeSpan.FromSeconds(180));
+            _ecLavoro = true; EcAggVisibilita();
+            StatoAttesaEc(aG(bgt.aiA())); _ecCts?.Dispose(); _ecCts = new CancellationTokenSource(TimeSpan.FromSeconds(180));
             Mat? res = null;
-            // Unless text goes above, A(forma) may return a region; the request is then built for
-            // the reduced shape eforma, and the result is mapped back onto the full shape at the
-            // line that sets res.
-            Rect? ip = sopra ? null : A(forma);
-            var eforma = ip != null ? A(forma, ip.Value) : forma;
+            // Unless text goes above, EditorCornice.AreaRidotta(forma) may return a region; the
+            // request is then built for the reduced shape eforma, and the result is mapped back
+            // onto the full shape at the line that sets res.
+            Rect? ip = sopra ? null : EditorCornice.AreaRidotta(forma);
+            var eforma = ip != null ? EditorCornice.Ridotta(forma, ip.Value) : forma;
             try
             {
-                var corpo = A(forma, conCapo, rigaExtra, sopra);
+                var corpo = CorpoRichiestaEc(forma, conCapo, rigaExtra, sopra);
                 corpo[bgt.aDu()] = stile;
                 if (ip != null) { vert = true; corpo[bgt.Ho()] = true; corpo[bgt.aid()] = true; corpo[bgt.Hl()] = new Dictionary<string, object> { [bgt.HM()] = eforma.GenW, [bgt.Hm()] = eforma.GenH }; }
-                using (var telaStile = vert ? A(eforma, conCapo, rigaExtra) : EditorCornice.Tela(forma))
+                using (var telaStile = vert ? CreaCornicePngLogo(eforma, conCapo, rigaExtra) : EditorCornice.Tela(forma))
                     corpo[bgt.acR()] = EditorCornice.Base64Jpeg(telaStile, 0, 92);
                 // Reusing the same style sends the current proposal at 1024 pixels as the style
                 // reference; otherwise a stored style image is sent, if there is one.
@@ -183,9 +175,9 @@ namespace Photobooth
                     corpo[bgt.aiE()] = _ecStileB64;
                     corpo[bgt.aie()] = _ecStileModo;
                 }
-                var rr = await A(eforma, corpo, conCapo, rigaExtra, _ecAltoBasso, P, _ecCts.Token);
-                if (!rr.HasValue) { bK(); return false; }
-                res = ip != null ? A(forma, ip.Value, rr.Value.Item1) : rr.Value.Item1;
+                var rr = await GeneraCorniceControllata(eforma, corpo, conCapo, rigaExtra, _ecAltoBasso, StatoAttesaEc, _ecCts.Token);
+                if (!rr.HasValue) { MostraErroreGenerazioneEc(); return false; }
+                res = ip != null ? EditorCornice.RiportaSuForma(forma, ip.Value, rr.Value.Item1) : rr.Value.Item1;
                 _ecStile = stile; if (!_ecStiliVisti.Contains(stile)) _ecStiliVisti.Add(stile);
                 var finestre = EditorCornice.FinestreDellAi(res, forma);
                 // A positive count of extra windows adds a warning to the status text, but the
@@ -210,7 +202,7 @@ namespace Photobooth
                 _ecFinestre = finestre; _ecFinestreAi = (Rect[])finestre.Clone();
                 _ecPropostaId = prop.Id; _ecPagina = 0; _ecMie = false;
                 _ecPropNome = nome; _ecPropSotto = sotto; _ecPropSopra = sopra;
-                g(false);
+                EcMostraGalleria(false);
                 AppLogger.Info(bgt.aGB() + forma.Id + bgt.aiG() + string.Join(bgt.ao(), finestre.Select(f => f.X + "," + f.Y + "," + f.Width + "," + f.Height)));
                 string st = (rr.Value.Item2 != null ? string.Format(aG(bgt.aic()), rr.Value.Item2) : aG(bgt.aiC()));
                 if (sforate > 0) st += bgt.ao() + aG(bgt.aig());
@@ -220,7 +212,7 @@ namespace Photobooth
             }
             catch (OperationCanceledException) { return false; }
             catch (Exception ex) { AppLogger.Error(bgt.aiH(), ex); K(aG(bgt.Hi())); return false; }
-            finally { res?.Dispose(); _ecLavoro = false; PnlEcAttesa.Visibility = Visibility.Collapsed; bi(); bh(); }
+            finally { res?.Dispose(); _ecLavoro = false; PnlEcAttesa.Visibility = Visibility.Collapsed; AggiornaAnteprimaEc(); EcAggVisibilita(); }
         }
     }
 }

@@ -73,9 +73,9 @@ public partial class MainWindow : System.Windows.Window
         // Jumps straight to step 3 only when a frame from the last session exists and is ready.
         // Otherwise the operator starts at step 1.
         if (cornice != null && CorniceEcPronta(cornice))
-            VaiPassoEc(3, true);
+            EcVaiPasso(3, true);
         else
-            VaiPassoEc(1, false);
+            EcVaiPasso(1, false);
         PageEditorCornice.Visibility = Visibility.Visible;
         // The suggested frames install in the background and the editor does not wait for them.
         // DopoCorniciSuggerite runs on completion, whether it succeeds or fails.
@@ -85,6 +85,9 @@ public partial class MainWindow : System.Windows.Window
     /// <summary>Chiude l'editor cornice.</summary>
     private void BtnEcCambia_Click(object sender, RoutedEventArgs e)
     {
+        // From the button, a ready frame whose captions were changed goes through the
+        // confirmation first; the confirmation calls back here with the window as sender.
+        if (sender != this && !_ecLavoro && _ecGrezza != null && EcModificato()) { ChiudiEcConConferma(); return; }
         // Cancels any frame generation still running, before the Mats it could still use are
         // disposed below.
         _ecCts?.Cancel();
@@ -233,8 +236,7 @@ public partial class MainWindow : System.Windows.Window
             if (origine != null && r.Finestre.Length != 0)
             {
                 var fc = EditorCornice.ConFinestre(origine,
-                    r.Finestre.Select(a => new OpenCvSharp.Rect(a[0], a[1], a[2], a[3])).ToArray()) with { };
-                fc.Id = $"tua_{n}";
+                    r.Finestre.Select(a => new OpenCvSharp.Rect(a[0], a[1], a[2], a[3])).ToArray()) with { Id = $"tua_{n}" };
                 return fc;
             }
         }
@@ -247,7 +249,7 @@ public partial class MainWindow : System.Windows.Window
             // transparency. Fewer than 4 channels, or no windows found, means the slot counts as
             // empty.
             if (mat.Empty() || mat.Channels() < 4) return null;
-            var finestre = TrovaFinestre(mat);
+            var finestre = TrovaDaCanaleAlpha(mat);
             return finestre.Count != 0
                 ? EditorCornice.DaPng($"tua_{n}", png, mat.Width, mat.Height, finestre)
                 : null;
@@ -296,9 +298,9 @@ public partial class MainWindow : System.Windows.Window
                 {
                     var g = new Grid();
                     g.Children.Add(img);
-                    g.Children.Add(BarraAzioni(new (string, string, Action)[]
+                    g.Children.Add(BottoniSovrapposizione(new (string, string, Action)[]
                     {
-                        (GlifoCestino, "Elimina", () => EliminaFormaTua(nSlot))
+                        (GlifoCestino, "Elimina", () => EliminaForma(nSlot))
                     }));
                     contenuto = g;
                 }
@@ -411,7 +413,7 @@ public partial class MainWindow : System.Windows.Window
         }
         EvidenziaScelta(PnlEcForme, id);
         AggiornaFormaTua();
-        AggiornaProposteEc();
+        AggiornaBottoniProposte();
         AggiornaAnteprimaEc();
     }
 
@@ -435,7 +437,7 @@ public partial class MainWindow : System.Windows.Window
             using var img = Cv2.ImRead(dlg.FileName, ImreadModes.Color);
             if (img.Empty())
             {
-                Avviso(T("ec.stile.errore"), null);
+                K(T("ec.stile.errore"), null);
                 return;
             }
             // Keeps the style image as base64 JPEG. The 1024 and 88 arguments go to Base64Jpeg.
@@ -454,7 +456,7 @@ public partial class MainWindow : System.Windows.Window
         catch (Exception ex)
         {
             AppLogger.Error("caricamento immagine di stile", ex);
-            Avviso(T("ec.stile.errore"), null);
+            K(T("ec.stile.errore"), null);
         }
         // Runs on every path, including errors, so the remove button and the mode choice match
         // whether a style image is present.
@@ -477,7 +479,7 @@ public partial class MainWindow : System.Windows.Window
     private void AggiornaBottoniProposte()
     {
         int proposte = PropostaCornice.Elenco("cornici").Count;
-        int mie = MieCornici().Count;
+        int mie = EcSfondi().Count;
         BtnEcTueProposte.Visibility = proposte > 0 ? Visibility.Visible : Visibility.Collapsed;
         TxtBtnEcTueProposte.Text = string.Format(T("ec.tueproposte"), proposte);
         BtnEcMieCornici.Visibility = mie > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -491,7 +493,7 @@ public partial class MainWindow : System.Windows.Window
         if (_ecLavoro) return;
         _ecMie = false;
         _ecPagina = 0;
-        VaiPassoEc(3, true);
+        EcVaiPasso(3, true);
         if (_ecGrezza == null)
             TxtEcStato.Text = T("ec.stato.attesa");
     }
@@ -501,7 +503,7 @@ public partial class MainWindow : System.Windows.Window
         if (_ecLavoro) return;
         _ecMie = true;
         _ecPagina = 0;
-        VaiPassoEc(3, true);
+        EcVaiPasso(3, true);
     }
 
     private void CostruisciTemiEc()

@@ -47,12 +47,12 @@ public partial class MainWindow : System.Windows.Window
         try { img = CertificatoRenderer.DaFile(f, (int)w + MaxPackNormali); }
         catch (Exception ex) { AppLogger.Silent(TagCardSfondo, ex); }
 
-        var b = BottoneConSotto(Vuota, f, (_, _) => SelezionaSfondoEc(f), w, h, GalSpazio);
+        var b = BottoneScelta(Vuota, f, (_, _) => UsaCorniceRecente(f), w, h, GalSpazio);
         b.Width = w;
         b.Padding = new Thickness(4);
         var gr = new Grid();
         gr.Children.Add(new System.Windows.Controls.Image { Source = img, Stretch = System.Windows.Media.Stretch.Uniform });
-        gr.Children.Add(BottoniSovrapposizione((GlifoCestino, OvCancellaSfondo, () => EliminaProposta(f))));
+        gr.Children.Add(BottoniSovrapposizione((GlifoCestino, OvCancellaSfondo, () => EliminaCornice(f))));
         b.Content = gr;
         AutomationProperties.SetName(b, System.IO.Path.GetFileNameWithoutExtension(f));
         return b;
@@ -93,16 +93,16 @@ public partial class MainWindow : System.Windows.Window
             PnlEcProposteVista.Children.Clear();
             if (sf.Count > 0)
             {
-                PnlEcProposteVista.Children.Add(BottoneConSotto(
-                    string.Format(GAL(EcStileCorniceTipo), elenco.Count), EcVistaCorniceProposte, EcMostraGalleriaIstantanea, 0, 34, 13));
-                PnlEcProposteVista.Children.Add(BottoneConSotto(
-                    string.Format(GAL(EcStilePersoTipo), sf.Count), EcVistaMieProposte, EcMostraMieCornici, 0, 34, 13));
+                PnlEcProposteVista.Children.Add(BottoneScelta(
+                    string.Format(Txt(EcStileCorniceTipo), elenco.Count), EcVistaCorniceProposte, EcMostraGalleriaIstantanea, 0, 34, 13));
+                PnlEcProposteVista.Children.Add(BottoneScelta(
+                    string.Format(Txt(EcStilePersoTipo), sf.Count), EcVistaMieProposte, EcMostraMieCornici, 0, 34, 13));
                 foreach (var b in PnlEcProposteVista.Children.OfType<Button>())
                     b.Margin = new Thickness(8, 0, 0, 0);
-                BottoneVistaAttiva(PnlEcProposteVista, mieAtt ? EcVistaMieProposte : EcVistaCorniceProposte);
+                EvidenziaScelta(PnlEcProposteVista, mieAtt ? EcVistaMieProposte : EcVistaCorniceProposte);
             }
             PnlEcProposteVista.Visibility = sf.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            lblN.Text = GAL(mieAtt ? EcStilePersoNome : EcStileCorniceNome);
+            lblN.Text = Txt(mieAtt ? EcStilePersoNome : EcStileCorniceNome);
         }
         const int perPag = 4;
         double w = cert ? 176 : 170, h = cert ? 120 : 114;
@@ -118,7 +118,7 @@ public partial class MainWindow : System.Windows.Window
         if (!cert)
             PnlEcCardProposte.Visibility = lblN.Visibility;
         pager.Visibility = pagine > 1 ? Visibility.Visible : Visibility.Collapsed;
-        lbl.Text = pg + 1 + Di + pagine;
+        lbl.Text = pg + 1 + SepPagine + pagine;
         if (mieAtt)
         {
             foreach (var f in sf.Skip(pg * perPag).Take(perPag))
@@ -126,7 +126,7 @@ public partial class MainWindow : System.Windows.Window
             var attiva = EcSfondoAttivo();
             // The active background is matched by full path, ignoring case. If nothing on this
             // list matches, Vuota is passed and no card is highlighted.
-            BottoneVistaAttiva(pnl, sf.FirstOrDefault(f => string.Equals(attiva, f, StringComparison.OrdinalIgnoreCase)) ?? Vuota);
+            EvidenziaScelta(pnl, sf.FirstOrDefault(f => string.Equals(attiva, f, StringComparison.OrdinalIgnoreCase)) ?? Vuota);
             return;
         }
         foreach (var p in elenco.Skip(pg * perPag).Take(perPag))
@@ -134,19 +134,19 @@ public partial class MainWindow : System.Windows.Window
             BitmapSource? img = null;
             try { img = CertificatoRenderer.DaFile(p.Immagine, (int)w + MaxPackNormali); }
             catch (Exception ex) { AppLogger.Silent(_logProposta, ex); }
-            var b = BottoneConSotto(Vuota, p.Id, (_, _) => SelezionaPropostaIstantanea(p), w, h, GalSpazio);
+            var b = BottoneScelta(Vuota, p.Id, (_, _) => EcAiSingola(p), w, h, GalSpazio);
             b.Width = w;
             b.Padding = new Thickness(4);
             var gr = new Grid();
             gr.Children.Add(new System.Windows.Controls.Image { Source = img, Stretch = System.Windows.Media.Stretch.Uniform });
             gr.Children.Add(BottoniSovrapposizione(
                 (GlifoSalva, OvSalva, () => SalvaProposta(p)),
-                (GlifoCestino, OvCancellaProposta, () => EliminaProposta(p.Immagine))));
+                (GlifoCestino, OvCancellaProposta, () => EliminaPropostaBacheca(p))));
             b.Content = gr;
-            AutomationProperties.SetName(b, GAL(cert ? EcProposteCert : EcProposteLista) + Sp + p.Id);
+            AutomationProperties.SetName(b, Txt(cert ? EcProposteCert : EcProposteLista) + Sp + p.Id);
             pnl.Children.Add(b);
         }
-        BottoneVistaAttiva(pnl, cert ? _ecCertPropostaId : _ecPropostaId);
+        EvidenziaScelta(pnl, cert ? _ecCertPropostaId : _ecPropostaId);
     }
 
     private StackPanel BottoniSovrapposizione(params (string, string, Action)[] tasti)
@@ -154,16 +154,16 @@ public partial class MainWindow : System.Windows.Window
         var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         foreach (var (g, t, azione) in tasti)
         {
-            var b = new Button { Width = VpMargine, Height = VpMargine, Padding = new Thickness(0), Margin = new Thickness(5, 0, 5, 0), Focusable = false, Style = (Style)FindResource(StileGhostIcona), ToolTip = GAL(t), Background = new SolidColorBrush(Color.FromArgb(224, 16, 18, 30)), BorderBrush = new SolidColorBrush(Color.FromRgb(42, 45, 62)), BorderThickness = new Thickness(1) };
+            var b = new Button { Width = VpMargine, Height = VpMargine, Padding = new Thickness(0), Margin = new Thickness(5, 0, 5, 0), Focusable = false, Style = (Style)FindResource(StileGhostIcona), ToolTip = Txt(t), Background = new SolidColorBrush(Color.FromArgb(224, 16, 18, 30)), BorderBrush = new SolidColorBrush(Color.FromRgb(42, 45, 62)), BorderThickness = new Thickness(1) };
             b.Content = new TextBlock { Text = g, FontFamily = new System.Windows.Media.FontFamily(GlyphFallback), FontSize = GalSpazio, Foreground = g == GlifoCestino ? new SolidColorBrush(Color.FromRgb(255, 138, 138)) : Brushes.White };
-            AutomationProperties.SetName(b, GAL(t)); b.Click += (_, _) => azione(); sp.Children.Add(b);
+            AutomationProperties.SetName(b, Txt(t)); b.Click += (_, _) => azione(); sp.Children.Add(b);
         }
         return sp;
     }
 
     private OpenCvSharp.Rect[] EcFinestreDaProposta(PropostaCornice p, Mat img)
     {
-        var f = p.Tipo == TagCert ? EditorCornice.Certificato : EcForma(p.Forma);
+        var f = p.Tipo == TagCert ? EditorCornice.Certificato : FormaDaId(p.Forma);
         // The window rectangles are recomputed only when the known shape has exactly the image
         // size. Otherwise the rectangles stored with the proposal are used unchanged.
         if (f == null || f.W != img.Width || f.H != img.Height) return p.Rettangoli;
@@ -179,7 +179,7 @@ public partial class MainWindow : System.Windows.Window
         Mat img = Cv2.ImRead(p.Immagine, ImreadModes.Color);
         try
         {
-            if (img.Empty()) { Warn(GAL(ErrPropoNonLetta)); return; }
+            if (img.Empty()) { K(Txt(ErrPropoNonLetta)); return; }
             OpenCvSharp.Rect[] fin = EcFinestreDaProposta(p, img);
             EcSalvaSuFile(() => img, p.Nome + Sp + p.Sotto, p.Id, false);
         }
@@ -204,7 +204,7 @@ public partial class MainWindow : System.Windows.Window
             // characters.
             var d = new Microsoft.Win32.SaveFileDialog
             {
-                Title = GAL(cert ? EcSalvaCertTitolo : OvSalva),
+                Title = Txt(cert ? EcSalvaCertTitolo : OvSalva),
                 Filter = FiltroPngFile,
                 DefaultExt = ImgPng,
                 FileName = (nome == Vuota ? PuroNome : nome) + (id == Vuota ? Vuota : SepNomeFile + id.Substring(0, Math.Min(15, id.Length))) + ImgPng,
@@ -220,14 +220,14 @@ public partial class MainWindow : System.Windows.Window
                 Cv2.ImEncode(ImgPng, m, out byte[] arr);
                 File.WriteAllBytes(d.FileName, arr);
                 AppLogger.Info($"{LogPngSalvato}{(cert ? LogTagCert : TagCornice)}{Sp}{id}{LogPngPercorso}{d.FileName}");
-                Notifica(string.Format(GAL(cert ? MsgCertSalvato : MsgCorniceSalvata), System.IO.Path.GetFileName(d.FileName)), 6);
+                MostraAvviso(string.Format(Txt(cert ? MsgCertSalvato : MsgCorniceSalvata), System.IO.Path.GetFileName(d.FileName)), 6);
             }
             finally { m?.Dispose(); }
         }
         catch (Exception ex)
         {
             AppLogger.Error(ErrSalvaPng, ex);
-            Warn(GAL(cert ? ErrSalvaCert : ErrSalvaCornice));
+            K(Txt(cert ? ErrSalvaCert : ErrSalvaCornice));
         }
     }
 
@@ -239,7 +239,7 @@ public partial class MainWindow : System.Windows.Window
             Mat img = Cv2.ImRead(p.Immagine, ImreadModes.Color);
             // An unreadable file gives an empty Mat, which is disposed here because it is not
             // stored.
-            if (img.Empty()) { img.Dispose(); Warn(GAL(ErrPropoNonLetta)); return; }
+            if (img.Empty()) { img.Dispose(); K(Txt(ErrPropoNonLetta)); return; }
             if (p.Tipo == TagCert)
             {
                 // The previous certificate image is released before the field takes ownership of
@@ -254,18 +254,18 @@ public partial class MainWindow : System.Windows.Window
                 TxtCertNomeAi.Text = p.Nome; TxtCertSottoAi.Text = p.Sotto;
                 // An empty subtitle switches the certificate to the one-line layout.
                 _certUnaRiga = p.Sotto == Vuota;
-                BottoneVistaAttiva(PnlCertRigheAi, _certUnaRiga ? EcCertUnaRiga : EcCertDueRighe);
+                EvidenziaScelta(PnlCertRigheAi, _certUnaRiga ? EcCertUnaRiga : EcCertDueRighe);
                 AgCertVcore();
-                TxtCertAiStato.Text = GAL(_stTua);
+                TxtCertAiStato.Text = Txt(_stTua);
                 TxtCertAiCosto.Text = Vuota;
-                AggiornaPagamentoCert();
+                AggiornaTastiCertificato();
                 return;
             }
             OpenCvSharp.Rect[] fin = EcFinestreDaProposta(p, img);
             // The known shape is kept, with new windows, when its size matches. Otherwise a shape
             // is built whose working size is rounded down to multiples of 16. For example,
             // 1000×750 gives 992×736.
-            _ecForma = EcForma(p.Forma) is FormaCornice f && f.W == img.Width && f.H == img.Height
+            _ecForma = FormaDaId(p.Forma) is FormaCornice f && f.W == img.Width && f.H == img.Height
                          ? f with { Finestre = fin }
                          : new FormaCornice(p.Forma, img.Width, img.Height, fin, default, false, img.Width / 16 * 16, img.Height / 16 * 16, null, p.Chiave);
             // The old raw frame is disposed before it is replaced. The new image now belongs to
@@ -274,23 +274,23 @@ public partial class MainWindow : System.Windows.Window
             _ecPropostaId = p.Id; _ecStile = p.Stile;
             // An occasion that is not in the list keeps the current selection.
             _ecOccasione = EcOccasioni.Contains(p.Occasione) ? p.Occasione : _ecOccasione;
-            BottoneVistaAttiva(PnlEcOccasioni, _ecOccasione); AgNudgeOcc();
+            EvidenziaScelta(PnlEcOccasioni, _ecOccasione); CostruisciTemiEc();
             // A caption that is not in the list falls back to automatic.
             _ecScritta = EcScritte.Contains(p.Scritta) ? p.Scritta : EcScrittaAuto;
-            BottoneVistaAttiva(PnlEcScritta, _ecScritta);
+            EvidenziaScelta(PnlEcScritta, _ecScritta);
             _ecPropSopra = p.Sopra; _ecAltoBasso = p.AltoBasso;
-            BottoneVistaAttiva(PnlEcForme, _ecForma.Id); MostraNomeForma();
+            EvidenziaScelta(PnlEcForme, _ecForma.Id); AggiornaFormaTua();
             TxtEcNome.Text = _ecPropNome = p.Nome; TxtEcSotto.Text = _ecPropSotto = p.Sotto;
             TxtEcTema.Text = p.Tema; TxtEcStile.Text = p.Stile; _ecStileChiave = StileCorrentePulito();
             // The logo position resets because it belonged to the previous frame.
             _ecLogoPos = default;
-            TxtEcStato.Text = GAL(_stTua);
+            TxtEcStato.Text = Txt(_stTua);
             TxtEcCosto.Text = Vuota;
             AggiornaPagamentoAttuale();
             EcMostraGalleria(false);
             EcAggVisibilita();
         }
-        catch (Exception ex) { AppLogger.Error(ErrProposta, ex); Warn(GAL(ErrPropoNonLetta)); }
+        catch (Exception ex) { AppLogger.Error(ErrProposta, ex); K(Txt(ErrPropoNonLetta)); }
     }
 
     private void EcVaiPasso(int p, bool plan = false)
@@ -305,11 +305,11 @@ public partial class MainWindow : System.Windows.Window
         // The step-3 refresh is skipped in PNG mode.
         if (p == 3 && !InPngEc)
         {
-            AggStileBottoni();
+            AggiornaBottoniProposte();
             EcMostraGalleria(false);
             if (_ecGrezza == null)
-            { TxtEcStato.Text = PnlEcCardProposte.Visibility == Visibility.Visible ? GAL(EcChiediIA) : Vuota; TxtEcCosto.Text = Vuota; }
-            else if (TxtEcNome.Text.Trim() != _ecPropNome || TxtEcSotto.Text.Trim() != _ecPropSotto) TxtEcStato.Text = GAL(EcCambiaScritteRigen);
+            { TxtEcStato.Text = PnlEcCardProposte.Visibility == Visibility.Visible ? Txt(EcChiediIA) : Vuota; TxtEcCosto.Text = Vuota; }
+            else if (TxtEcNome.Text.Trim() != _ecPropNome || TxtEcSotto.Text.Trim() != _ecPropSotto) TxtEcStato.Text = Txt(EcCambiaScritteRigen);
             // plan is true when the caller is already planning, which prevents a second
             // EcPianifica. Planning runs only with a name and with a style that is empty or has
             // changed since it was last recorded.
@@ -338,7 +338,7 @@ public partial class MainWindow : System.Windows.Window
                 return;
             case 2:
                 // Step 2 can't be left without a name.
-                if (TxtEcNome.Text.Trim() == Vuota) { Warn(GAL(NameSito)); return; }
+                if (TxtEcNome.Text.Trim() == Vuota) { K(Txt(NameSito)); return; }
                 EcVaiPasso(3);
                 return;
             // On the last step the forward button saves instead of navigating.
@@ -351,17 +351,17 @@ public partial class MainWindow : System.Windows.Window
         bool libero = !_ecLavoro;
         bool haGrezza = _ecGrezza != null;
         int passo = _ecPasso;
-        var passi = new List<(int, string)> { (1, GAL(EcPasso1Titolo)), (2, GAL(EcPasso2Titolo)), (3, GAL(EcPasso3Titolo)) };
-        CostruisciPassi(PnlEcPassi, passi, passo, EcClickPasso);
+        var passi = new List<(int, string)> { (1, Txt(EcPasso1Titolo)), (2, Txt(EcPasso2Titolo)), (3, Txt(EcPasso3Titolo)) };
+        DisegnaPassi(PnlEcPassi, passi, passo, EcClickPasso);
         LblEcPassoDesc.Text = passo switch
         {
-            1 => GAL(EcPasso1Desc),
-            2 => GAL(EcPasso2Desc),
-            _ => GAL(haGrezza ? EcPasso3DescPronta : EcPasso3DescVuota)
+            1 => Txt(EcPasso1Desc),
+            2 => Txt(EcPasso2Desc),
+            _ => Txt(haGrezza ? EcPasso3DescPronta : EcPasso3DescVuota)
         };
         BtnEcIndietro.Visibility = passo > 1 ? Visibility.Visible : Visibility.Hidden;
         BtnEcIndietro.IsEnabled = libero;
-        TxtBtnEcAvanti.Text = GAL(passo < 3 ? EcAvantiTxt : EcSalvaTxt);
+        TxtBtnEcAvanti.Text = Txt(passo < 3 ? EcAvantiTxt : EcSalvaTxt);
         // Steps 1 and 2 can always go forward. Step 3 needs a raw frame to save.
         BtnEcAvanti.IsEnabled = libero && (passo < 3 | haGrezza);
         BtnEcSalvaPcCornice.Visibility = passo == 3 & haGrezza ? Visibility.Visible : Visibility.Collapsed;
@@ -381,8 +381,8 @@ public partial class MainWindow : System.Windows.Window
         PnlEcAzioni.Visibility = passo == 3 ? Visibility.Visible : Visibility.Collapsed;
         bool altre = haGrezza && _ecStile != Vuota;
         BtnEcAltreCosi.Visibility = altre ? Visibility.Visible : Visibility.Collapsed;
-        TxtBtnEcRifai.Text = GAL(haGrezza ? EcRifaiTxt : EcCreaTxt) + PrezzoTastoEc;
-        TxtBtnEcAltreCosi.Text = GAL(EcAltreCosiTxt) + PrezzoTastoEc;
+        TxtBtnEcRifai.Text = Txt(haGrezza ? EcRifaiTxt : EcCreaTxt) + PrezzoTastoEc;
+        TxtBtnEcAltreCosi.Text = Txt(EcAltreCosiTxt) + PrezzoTastoEc;
         TxtEcCostoInfo.Text = EcCostoInfo();
         BtnEcAltroStile.IsEnabled = TxtEcStile.IsEnabled = libero;
         PnlEcCardRiep.Visibility = passo == 3 ? Visibility.Visible : Visibility.Collapsed;
@@ -397,7 +397,7 @@ public partial class MainWindow : System.Windows.Window
         // the back button and the actions.
         if (InPngEc)
         {
-            LblEcPassoDesc.Text = GAL(EcPngNuovaDesc);
+            LblEcPassoDesc.Text = Txt(EcPngNuovaDesc);
             BtnEcIndietro.Visibility = Visibility.Hidden;
             PnlEcAzioni.Visibility = Visibility.Collapsed;
         }

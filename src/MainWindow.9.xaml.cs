@@ -30,7 +30,7 @@ namespace Photobooth
             PnlEcDecor.Children.Clear();
             foreach (var (valore, etichetta) in new[] { (Testi.ValoreNo(), Testi.EtichettaDecorNo()), (Testi.ValoreSi(), Testi.EtichettaDecorSi()) })
             {
-                Button pulsante = CreaPulsante(Testi.Nessuno(), valore, SceltaDecor_Click, 0, 150, 15);
+                Button pulsante = BottoneScelta(Testi.Nessuno(), valore, SceltaDecor_Click, 0, 150, 15);
                 pulsante.Padding = new Thickness(8);
                 FormaCornice forma = _ecForma;
                 // The preview scale fits the whole frame inside a 170 by 92 box while keeping its
@@ -120,7 +120,7 @@ namespace Photobooth
             // _ecLogoSync is tested so that setting the slider value from code does not feed back
             // into the logo position.
             if (_ecLogoSync || !_ecLogoOn || _ecLogo == null || _ecLogoImg == null) return;
-            Rect attuale = RettangoloLogo();
+            Rect attuale = EcLogoRegola();
             // Logo width stays between 60 pixels and half the frame width, whatever value the
             // slider reports.
             int largo = (int)Math.Round(Math.Clamp(e.NewValue, 60, _ecForma.W / 2.0));
@@ -160,7 +160,7 @@ namespace Photobooth
             // shrinking divides by it, so one of each brings the logo back to its size before the
             // clamp.
             double fattore = (string)((Button)sender).Tag == Testi.TagIngrandisci() ? 1.2 : 1 / 1.2;
-            Rect attuale = RettangoloLogo();
+            Rect attuale = EcLogoRegola();
             int largo = (int)Math.Round(Math.Clamp(attuale.Width * fattore, 60, _ecForma.W / 2.0));
             int alto = (int)Math.Round((double)largo * attuale.Height / attuale.Width);
             int cx = attuale.X + attuale.Width / 2;
@@ -176,14 +176,14 @@ namespace Photobooth
         {
             try
             {
-                using (Mat cornice = ComponiCornice())
+                using (Mat cornice = CorniceServerAttuale())
                 {
                     // The logo is stamped into the image before writing, so the saved PNG already
                     // contains it.
                     if (_ecLogoOn && _ecLogo != null)
                     {
-                        EditorCornice.AppoggiaLogo(cornice, _ecLogo, RettangoloLogo(), _ecLogoAngolo);
-                        DopoLogoAppoggiato();
+                        EditorCornice.AppoggiaLogo(cornice, _ecLogo, EcLogoRegola(), _ecLogoAngolo);
+                        SalvaEcLogoRegola();
                     }
                     string cartella = AppPaths.CombineDir(Testi.CartellaCornici());
                     string data = DateTime.Now.ToString(Testi.FormatoData());
@@ -205,7 +205,7 @@ namespace Photobooth
                     // Set before the frame list is refreshed and the frame is sent to the screen.
                     _corniceAMano = true;
                     AggiornaCornici();
-                    InviaCorniceAlloSchermo(percorso);
+                    ImpostaCorniceInSession(percorso);
                     MostraAvviso(Traduci(Testi.MsgCorniceSalvata()), 5);
                     return true;
                 }
@@ -315,7 +315,7 @@ namespace Photobooth
                     png.Dispose();
                     return false;
                 }
-                Rect[] buchi = TrovaBuchi(png).ToArray();
+                Rect[] buchi = TrovaDaCanaleAlpha(png).ToArray();
                 if (buchi.Length == 0)
                 {
                     png.Dispose();
@@ -345,7 +345,7 @@ namespace Photobooth
                 _ecPropostaId = Testi.Nessuno();
                 _ecPropSopra = false;
                 string? logo = meta?.Logo;
-                if (logo != null && File.Exists(logo)) CaricaLogo(logo);
+                if (logo != null && File.Exists(logo)) CaricaLogoEc(logo);
                 // The logo counts as on only when the settings ask for it and a logo image was
                 // loaded.
                 _ecLogoOn = meta?.LogoOn == true && _ecLogo != null;
@@ -383,9 +383,9 @@ namespace Photobooth
             // built-in shape is used.
             _ecForma = FormaDaId(File.Exists(UltimaFormaEcFile) ? File.ReadAllText(UltimaFormaEcFile).Trim() : Testi.Nessuno())
                 ?? EditorCornice.Forme[0];
-            CaricaLogo(LogoPredefinito());
+            CaricaLogoEc(UltimoLogoSalvato());
             RipristinaEditor();
-            VaiAlPasso(1, false);
+            EcVaiPasso(1, false);
         }
 
         private void AggiornaPannelliPng()
@@ -519,15 +519,15 @@ namespace Photobooth
         {
             _statSel.Clear();
             if (!string.IsNullOrEmpty(_nomeEventoCorrente)) _statSel.Add(_nomeEventoCorrente);
-            _evVoci = CaricaVociEventi();
+            _evVoci = BuildEventiList();
             _evDisco.Clear();
             // The requested event is shown when it exists, otherwise the first one, and an empty
             // value when there are no events.
             _evVisto = (_evVoci.FirstOrDefault(v => v.Nome == evento) ?? _evVoci.FirstOrDefault())?.Nome ?? Testi.Nessuno();
-            AggiornaElencoEventi();
-            AggiornaStatisticheEvento();
-            AggiornaGraficiEvento();
-            AggiornaRiepilogoEventi();
+            BuildEvLista();
+            RefreshEvDetail();
+            RefreshStatSelUi();
+            RefreshEvTotale();
             OverlayStatistiche.Visibility = Visibility.Visible;
             AvviaAggiornamentoStatistiche();
         }

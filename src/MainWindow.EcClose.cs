@@ -11,7 +11,7 @@ namespace Photobooth
             if (!EcModificato()) return;
             // In PNG mode the editor closes without asking.
             if (InPngEc) {
-                ChiudiEc_Click(this, new RoutedEventArgs());
+                BtnEcCambia_Click(this, new RoutedEventArgs());
                 return;
             }
             var (prima, seconda) = ComponiTestoEc();
@@ -20,12 +20,12 @@ namespace Photobooth
                 // The draft is captured before closing, since closing may reset the editor fields
                 // it reads.
                 var bozza = new EcBozza(_ecOccasione, TxtEcTema.Text.Trim(), TxtEcNome.Text.Trim(), TxtEcSotto.Text.Trim(), _ecUnaRiga, testo);
-                ChiudiEc_Click(this, new RoutedEventArgs());
+                BtnEcCambia_Click(this, new RoutedEventArgs());
                 SalvaBozzaEc(bozza);
                 return;
             }
             await ApplicaTestoEcAsync(testo);
-            ChiudiEc_Click(this, new RoutedEventArgs());
+            BtnEcCambia_Click(this, new RoutedEventArgs());
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Photobooth.Services;
 /// delle finestre per le foto, lettura delle finestre da un disegno generato e
 /// sistemazione dei PNG trasparenti delle cornici.
 /// </summary>
-public static class EditorCornice
+public static partial class EditorCornice
 {
     // Limite inferiore (frazione dell'altezza) della striscia in cui si cercano
     // i lati del foglio del certificato.
