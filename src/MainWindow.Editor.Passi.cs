@@ -32,8 +32,8 @@ public partial class MainWindow
         EcVaiPasso(3, true);
     }
 
-    /// <summary>Allinea le schermate dell'editor al lavoro: fuori dall'editor il PNG in ritocco
-    /// si lascia, dentro si preparano i pannelli del PNG e le scelte delle decorazioni.</summary>
+    /// <summary>Allinea le schermate dell'editor al lavoro: a editor chiuso il PNG in ritocco si
+    /// scarica; i pannelli del PNG e le scelte delle decorazioni si preparano.</summary>
     private void AggiornaSchermate()
     {
         if (PageEditorCornice.Visibility != Visibility.Visible)
