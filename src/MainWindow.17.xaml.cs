@@ -456,7 +456,7 @@ namespace Photobooth
         private void ShowError(string em)
 {
     AppLogger.Warn(UiTokens.OpCamereError + em);
-    MostraAlert(em, null);
+    K(em, null);
 }
         private void AggiornaModePill(int eo)
         {
@@ -540,7 +540,7 @@ namespace Photobooth
         private void BtnSpecchio_Click(object sender, RoutedEventArgs e)
         {
             AppConfig.MirrorLive = !AppConfig.MirrorLive;
-            AggiornaSpecchio();
+            ApplicaMirror();
             if (BtnSpecchio != null) AggiornaToggle(BtnSpecchio, AppConfig.MirrorLive);
         }
         private void BtnCorniceTglScatto_Click(object sender, RoutedEventArgs e)

@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     {
         if (ok)
         {
-            AvviaAnteprimaCamera();
+            AvviaAnteprima();
             _cameraReopenPending = false;
             _watchdogFailCount = 0;
             _watchdogFrozenCount = 0;
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
         {
             if (ok)
             {
-                AvviaAnteprimaCamera();
+                AvviaAnteprima();
                 _cameraReopenPending = false;
                 _watchdogFailCount = 0;
                 _watchdogFrozenCount = 0;

@@ -83,7 +83,7 @@ namespace Photobooth
             // ── Modalita' strip: la posa passa dalla candidata ──
             if (_session.IsStripMode && !_stripRedoAttivo)
             {
-                string candidata = await ScattaPosaStripAsync();
+                string? candidata = await ScattaFotoAsync();
                 if (flash)
                 {
                     await Task.Delay(80);
@@ -102,9 +102,9 @@ namespace Photobooth
                 // means this candidate is the last pose. With NumPose 3 and two poses stored, the
                 // strip closes instead of showing the candidate.
                 if (_session.PoseMats.Count >= _session.NumPose - 1)
-                    await ChiudiStripAsync();
+                    await PosaEFoto();
                 else
-                    MostraCandidataStrip(candidata);
+                    MostraStripCandidata(candidata);
                 return;
             }
 
@@ -113,7 +113,7 @@ namespace Photobooth
             if (fonteFotocamera)
                 OverlayCoperturaScatto.Visibility = Visibility.Visible;
 
-            OpenCvSharp.Mat frame = await CatturaFrameAsync();
+            OpenCvSharp.Mat frame = await AcquisisciScattoAsync();
             if (flash)
             {
                 await Task.Delay(80);
@@ -256,7 +256,7 @@ namespace Photobooth
                     var candidati = new List<(string Path, double Punteggio)>();
                     for (int n = 0; n < scatti; n++)
                     {
-                        var candidata = await CatturaCandidataAsync();
+                        var candidata = await AcquisisciFrameScattoMiglioreAsync();
                         if (candidata.Item1 != null)
                             candidati.Add((candidata.Item1, candidata.Item2));
                         // There is no delay after the last shot.
@@ -306,7 +306,7 @@ namespace Photobooth
                     foreach (var c in candidati)
                     {
                         if (migliori.Contains(c))
-                            AggiungiCandidataBestShot(c.Path, c.Punteggio >= punteggioMax);
+                            AggiungiScattoFisicoSony(c.Path, c.Punteggio >= punteggioMax);
                     }
                 }
                 catch (Exception ex)

@@ -48,18 +48,18 @@ namespace Photobooth
                         this.TxtEcStato.Text = this.Traduci("ec_stato_nessuna_proposta");
                         this.TxtEcCosto.Text = "";
                     }
-                    this.AggiornaPannelloEc(false);
-                    this.AggiornaBacheca();
-                    this.AggiornaContatoriBacheca();
-                    this.AggiornaStatoEc();
+                    this.EcMostraGalleria(false);
+                    this.AggiornaProposteEc();
+                    this.AggiornaBottoniProposte();
+                    this.EcAggVisibilita();
                     return;
                 }
                 if (p.Id == this._ecCertPropostaId)
                 {
-                    this.AzzeraCertificato();
+                    this.ScartaGraficaAi();
                 }
-                this.AggiornaListaCertificati();
-                this.AggiornaBachecaCertificati();
+                this.EcMostraGalleria(true);
+                this.Bx();
             }
             else
             {
@@ -82,7 +82,7 @@ namespace Photobooth
                 }
                 else
                 {
-                    percorsoSony = await this.AttendiScattoSonyAsync(25000);
+                    percorsoSony = await this.ScattaConSonyAsync(25000);
                 }
                 // Covers both a timeout (null or empty) and a path whose file has vanished; the
                 // caller gets null and must treat it as "no shot".
@@ -141,7 +141,7 @@ namespace Photobooth
                 }
                 else
                 {
-                    percorsoCanon = await this.AttendiScattoCanonAsync(25000);
+                    percorsoCanon = await this.ScattaConCanonAsync(25000);
                 }
                 if (string.IsNullOrEmpty(percorsoCanon) || !File.Exists(percorsoCanon))
                 {
@@ -242,7 +242,7 @@ namespace Photobooth
                     }
                     else
                     {
-                        double nitidezza = Nitidezza(frame);
+                        double nitidezza = CalcolaNitidezza(frame);
                         // Strictly greater keeps the earliest frame on ties. Every frame not kept
                         // is disposed here, so at most one burst frame stays alive at a time.
                         if (nitidezza > nitidezzaMigliore)

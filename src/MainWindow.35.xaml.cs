@@ -138,14 +138,14 @@ namespace Photobooth
                 estensione = apa.bgt.agk();
             }
 
-            byte[] dati = await BF(filePath);
+            byte[] dati = await File.ReadAllBytesAsync(filePath);
             // Un file con intestazione JPEG viene caricato come JPEG anche se l'estensione dice altro
             if (estensione == apa.bgt.hH() && dati.Length > 3 && dati[0] == 255 && dati[1] == 216)
             {
                 estensione = apa.bgt.agk();
             }
 
-            (string, string) risultato = await A(dati, estensione, signed, segnalaReteLenta);
+            (string, string) risultato = await CaricaSuStorageAsync(estensione, signed, segnalaReteLenta, dati);
 
             // The lock is released during the upload, so two concurrent calls for the same file
             // can both upload; the later one overwrites the cache entry.
@@ -169,7 +169,7 @@ namespace Photobooth
             {
                 // Waits up to 25000, presumably milliseconds; an empty path or a path whose file
                 // does not exist counts as a failed shot.
-                string percorsoSony = await v(25000);
+                string percorsoSony = await ScattaConSonyAsync(25000);
                 if (!string.IsNullOrEmpty(percorsoSony) && File.Exists(percorsoSony))
                 {
                     return percorsoSony;
@@ -182,7 +182,7 @@ namespace Photobooth
 
             if (_session.UsaCanonComeFonte)
             {
-                string percorsoCanon = await m(25000);
+                string percorsoCanon = await ScattaConCanonAsync(25000);
                 if (!string.IsNullOrEmpty(percorsoCanon) && File.Exists(percorsoCanon))
                 {
                     return percorsoCanon;
@@ -193,7 +193,7 @@ namespace Photobooth
                 return null;
             }
 
-            Mat frame = await BG();
+            Mat frame = await AcquisisciScattoAsync();
             // A null or empty frame is disposed at once and reported with the same message as a
             // save failure.
             if (frame == null || frame.Empty())
@@ -259,11 +259,11 @@ namespace Photobooth
                         {
                             using Mat bgr = new Mat();
                             Cv2.CvtColor(mat, bgr, ColorConversionCodes.BGRA2BGR);
-                            punteggioLive = a(bgr);
+                            punteggioLive = CalcolaNitidezza(bgr);
                         }
                         else
                         {
-                            punteggioLive = a(mat);
+                            punteggioLive = CalcolaNitidezza(mat);
                         }
                     }
 
@@ -309,7 +309,7 @@ namespace Photobooth
 
             try
             {
-                double punteggio = a(frame);
+                double punteggio = CalcolaNitidezza(frame);
                 Directory.CreateDirectory(BestShotTempDir);
                 string percorso = Path.Combine(BestShotTempDir, apa.bgt.agn() + DateTime.Now.ToString(apa.bgt.agm()) + apa.bgt.B());
                 frame.SaveImage(percorso, new ImageEncodingParam(ImwriteFlags.JpegQuality, 95));

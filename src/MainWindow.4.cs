@@ -40,7 +40,7 @@ namespace Photobooth
                 if (_session.PoseMats.Count >= _session.NumPose)
                     await GeneraFotoStripAsync(chiudereRedo: false);
                 else
-                    CambiaPosa();
+                    PreparaProssimaPosa();
             }
             catch (Exception ex)
             {
@@ -75,7 +75,7 @@ namespace Photobooth
             _scattoFisicoSonyPath = srcPath;
             // The loaded image is left null or empty when loading fails. Both cases release
             // whatever was returned and report the same error as a missing file.
-            Mat? original = await LoadJpegOr4KConRetryAsync();
+            Mat? original = await AcquisisciScattoAsync();
             if (original == null || original.Empty())
             {
                 original?.Dispose();
@@ -149,7 +149,7 @@ namespace Photobooth
         // ── Connessione Canon EDSDK ──────────────────────────────────────────
         private async Task<bool> CanonConnectAsync()
         {
-            PreparaConnessioneCanon();
+            InizializzaCanonSdk();
             if (!_canonSdk.IsConnected)
             {
                 _canonConnecting = true;
@@ -233,7 +233,7 @@ namespace Photobooth
                     // activation returned not-ok. It then shows the expired overlay. It is skipped
                     // inside an active session.
                     AppConfig.LicenzaKey = codice;
-                    SalvaUtf8(codice, ChiaveLicenzaFile);
+                    ScriviFileDpapi(codice, ChiaveLicenzaFile);
                     _isTrial = false;
                     AppConfig.IsTrial = false;
                     OverlayAttivazione.Visibility = Visibility.Collapsed;
@@ -242,7 +242,7 @@ namespace Photobooth
                 }
                 else
                 {
-                    TxtAttivazioneErrore.Text = TraduciErrore(messaggio);
+                    TxtAttivazioneErrore.Text = TraduciErroreAttivazione(messaggio);
                     TxtAttivazioneErrore.Foreground = new SolidColorBrush(
                         (Color)ColorConverter.ConvertFromString(apa.bgt.JF()));
                 }
@@ -254,14 +254,14 @@ namespace Photobooth
             _isTrial = false;
             AppConfig.IsTrial = false;
             AppConfig.LicenzaKey = _chiaveLicenza;
-            SalvaUtf8(_chiaveLicenza, ChiaveLicenzaFile);
+            ScriviFileDpapi(_chiaveLicenza, ChiaveLicenzaFile);
             // Leftover trial and pending-key files are removed on a best-effort basis. A failed
             // delete does not block activation.
             try { if (File.Exists(TrialFile)) File.Delete(TrialFile); } catch { }
             try { if (File.Exists(PendingKeyFile)) File.Delete(PendingKeyFile); } catch { }
-            await FetchSharingConfigAsync();
+            await ScaricaImpostazioniPubblicitaAsync();
             OverlayAttivazione.Visibility = Visibility.Collapsed;
-            await CheckTamperOnStartupAsync();
+            await ControllaLicenzaBackgroundAsync();
             // Mostra popup dati pubblicitari solo se non già compilati
             if (!File.Exists(AdNomeFile) && !File.Exists(AdWhatsAppFile))
                 PageDatiPubblicitari.Visibility = Visibility.Visible;

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Photobooth.Services;
+using Photobooth.Services.Licensing;
 using PbColor = System.Windows.Media.Color;
 
 namespace Photobooth;
@@ -73,9 +74,9 @@ public partial class MainWindow : Window
                                    !_usePocket3Camera;
         if (useDeviceInfoCamera)
         {
-            // Detaching before attaching keeps exactly one AL handler when the camera is reopened.
-            _camWinRt.FrameReady -= AL;
-            _camWinRt.FrameReady += AL;
+            // Detaching before attaching keeps exactly one frame handler when the camera is reopened.
+            _camWinRt.FrameReady -= HandleWinRtFrame;
+            _camWinRt.FrameReady += HandleWinRtFrame;
             _camWinRt.SetCropHint(cropForeground);
             opened = await _camWinRt.OpenAsync(_camereWinRt[cameraIdx], formato);
             if (opened)
@@ -113,8 +114,8 @@ public partial class MainWindow : Window
         try
         {
             _ultimoErroreProva = string.Empty;
-            await A(_provaEmail, true, false, _provaNome, codice);
-            CQ();
+            await AttivaProvaOnlineAsync(_provaEmail, true, false, _provaNome, codice);
+            InstradaInSorgente();
             // An empty code that comes back as "codice_mancante" means a new code was sent, so the
             // user is told to check their email.
             if (codice.Length == 0 && _ultimoErroreProva == "codice_mancante")
@@ -154,7 +155,7 @@ public partial class MainWindow : Window
         _ricontrolloInCorso = true;
         DateTime inizioControlloLicenze = DateTime.UtcNow;
         _statoCollegamentoBlocco = StatoCollegamentoBlocco.Controllo;
-        MostraBloccoSeNecessario();
+        AggiornaSchermataCollegamento();
         try
         {
             string? nomeUtente = SchermataLicenzaNome;
@@ -185,7 +186,7 @@ public partial class MainWindow : Window
                         // pass.
                         _ultimoTentativoPcUtc = DateTime.UtcNow;
                         tentativoDovuto = false;
-                        var (okRec, erroreRec) = await z(_chiaveLicenza);
+                        var (okRec, erroreRec) = await AttivaChiaveOnlineAsync(_chiaveLicenza);
                         AppLogger.Info(OnTime.Log_LicenzaControlloAttivazione + msgServer
                                       + OnTime.LogSeguita + (okRec ? OnTime.LicenseValid : erroreRec));
                         if (okRec)
@@ -203,14 +204,14 @@ public partial class MainWindow : Window
 
             if (SchermataLicenzaAperta && tentativoDovuto)
             {
-                apu esito = await ae(string.Empty);
-                if (esito == apu.Recuperata)
+                EsitoLicenza esito = await VerificaLicenzaAsync(string.Empty);
+                if (esito == EsitoLicenza.Recuperata)
                 {
                     AppLogger.Info("LICENZA[RECUPERO] scudo=" + MascheraChiave(_chiaveLicenza) + " utente=" + nomeUtente);
                     await CP();
                     return;
                 }
-                if (esito == apu.EmailInviata && OverlayAttivazione.Visibility == Visibility.Visible)
+                if (esito == EsitoLicenza.EmailInviata && OverlayAttivazione.Visibility == Visibility.Visible)
                     CR();
             }
         }
@@ -233,7 +234,7 @@ public partial class MainWindow : Window
                 ? StatoCollegamentoBlocco.Ok
                 : (_internet.IsOnline ? StatoCollegamentoBlocco.OnLineControlloFallito : StatoCollegamentoBlocco.OnLineRitardato);
 
-            MostraBloccoSeNecessario();
+            AggiornaSchermataCollegamento();
         }
     }
     #endregion
@@ -257,14 +258,14 @@ public partial class MainWindow : Window
 
         try
         {
-            string foto = BX();
+            string? foto = CertUltimoOriginale();
             string arg = File.GetLastWriteTimeUtc(Photobooth.Services.Certificato.PercorsoGrafica).Ticks.ToString();
             // The key combines path, file write time and photo, so editing the graphic or changing
             // the photo forces a reload.
             string cacheKey = $"{Photobooth.Services.Certificato.PercorsoGrafica}|{arg}|{foto}";
             if (_certBase == null || _certBaseKey != cacheKey)
             {
-                byte[] imageBytes = await Task.Run(() => LeggiGraficaCertificato(foto));
+                byte[] imageBytes = await Task.Run(() => ImmagineCertificato(foto));
                 OpenCvSharp.Size size = BR().Item1;
                 GridCertAnteprima.Width = CertAnteprimaW;
                 // Height keeps the graphic's aspect ratio, e.g. width 760 with a 2000×1414 image
@@ -283,7 +284,7 @@ public partial class MainWindow : Window
                 _certBaseKey = cacheKey;
             }
             List<CertificatoRenderer.Posto> list = new List<CertificatoRenderer.Posto>();
-            ImgCertAnteprima.Source = CertificatoRenderer.Disegna(_certBase, cert, b(cert), _certDim.Width, forAnteprima: true, list, a(cert));
+            ImgCertAnteprima.Source = CertificatoRenderer.Disegna(_certBase, cert, CertDatiEsempio(cert), _certDim.Width, mostraCaselleVuote: true, list, LogoCertificato(cert));
             _certPosti = list;
             Bx();
         }

@@ -21,7 +21,7 @@ public partial class MainWindow
             var payload = new Dictionary<string, string>
             {
                 [apa.bgt.LX()] = apa.bgt.aLJ(),
-                [apa.bgt.Ly()] = MainWindow.HardwareId(),
+                [apa.bgt.Ly()] = MainWindow.CG(),
                 [apa.bgt.LZ()] = MainWindow.NomePc(),
                 [apa.bgt.Lz()] = MainWindow.ImprontaMacchina(false),
             };
@@ -72,9 +72,9 @@ public partial class MainWindow
             // The key is stored in memory, in the file, in config and in the profile before the
             // event step, so a failure there still leaves the licence saved.
             _chiaveLicenza = chiave;
-            MainWindow.SalvaTestoSuFile(chiave, ChiaveLicenzaFile);
+            ScriviFileDpapi(chiave, ChiaveLicenzaFile);
             AppConfig.LicenzaKey = chiave;
-            await SalvaProfiloAsync();
+            await InviaProfiloAsync();
 
             if (result.TryGetValue(apa.bgt.la(), out var eventoEl))
             {
@@ -136,7 +136,7 @@ public partial class MainWindow
         _proSchermi = 0;
         if (ImgProiezioneQr != null) ImgProiezioneQr.Source = null;
         ImpostaStato(apa.bgt.aKF(), apa.bgt.J());
-        AggiornaUiProiezione();
+        AggiornaCartellinoProiezione();
         // Local state is reset even when no projection code exists; only the server notice is
         // skipped.
         if (codice == apa.bgt.J()) return;
@@ -147,8 +147,8 @@ public partial class MainWindow
         // Up to three attempts 2 seconds apart; the user is warned only if all fail.
         for (int tentativo = 0; tentativo < 3; tentativo++)
         {
-            var resp = await ChiamaApiAsync(apa.bgt.Pb(),
-                new Dictionary<string, object> { [apa.bgt.@or()] = _chiaveLicenza, [apa.bgt.oy()] = codice }, 15);
+            var resp = await ProxyLicenzaAsync(apa.bgt.Pb(),
+                new Dictionary<string, object?> { [apa.bgt.@or()] = _chiaveLicenza, [apa.bgt.oy()] = codice }, 15);
             // Only a JSON true counts as success, not a string or number.
             if (resp is { } r && r.TryGetProperty(apa.bgt.Jb(), out var okEl) && okEl.ValueKind == JsonValueKind.True)
             {
@@ -237,7 +237,7 @@ public partial class MainWindow
 
     private async Task<string> CaricaFotoUrlAsync(string filePath)
     {
-        var esito = await CaricaFotoAsync(filePath, true, true);
+        var esito = await CaricaFileSuR2Async(filePath, true, true);
         return esito.Item1;
     }
 }

@@ -499,7 +499,7 @@ namespace Photobooth
             // Photos that arrive while a capture is already in progress, or when the capture page
             // isn't visible, are dropped.
             if (paginaVisibile && !_session.IsCapturing)
-                GestisciFotoRicevuta(path, false);
+                AggiungiScattoFisicoSony(path, false);
         }
 
         private void CanonSdk_FrameReady(BitmapSource frame)
@@ -555,7 +555,7 @@ namespace Photobooth
             }
             CaricaTitoliRecentiCert();
             CaricaFrasiRecentiCert();
-            AggiornaAnteprimaCertificato();
+            AggiornaUiCertificato();
         }
 
         private void CaricaTitoliRecentiCert()

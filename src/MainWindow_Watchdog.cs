@@ -191,8 +191,8 @@ namespace Photobooth
                 _cameraChiudendo = true;
                 // The frame handler is detached before recovery so that frames from the failing
                 // device are no longer processed.
-                _camWinRt.FrameReady -= ProcessaFrameVivoWinRt;
-                _ = Task.Run(GuardianoReattoreFotocamera);
+                _camWinRt.FrameReady -= HandleWinRtFrame;
+                _ = Task.Run(RestartWinRtCameraAsync);
                 return;
             }
             (int, int)? risSessione = (_cam.LarghezzaConfigurata > 0 && _cam.AltezzaConfigurata > 0)
@@ -202,11 +202,10 @@ namespace Photobooth
             _cam.Close();
             _ = Task.Run(async () =>
             {
-                // The restart waits RestartDelayMs after closing before reopening, giving the
-                // device time to be released.
-                await Task.Delay(CameraConstants.RestartDelayMs);
+                // The reopen waits 800 ms after closing, giving the device time to be released,
+                // then opens the same device again at the session resolution.
                 AppLogger.Info("WATCHDOG: riavvio shim");
-                await CameraMesheController.RestartForResolutionAsync(risSessione, forceReselect: true, reason: "watchdog");
+                await RiapriCameraAsync(risSessione);
                 ApplicaFocusDopoAbort(path: "posteOpen[watch]");
             });
         }

@@ -191,6 +191,12 @@ namespace Photobooth.Services
             Trad = 0,
             AI = 1,
             CambioSfondo = 2,
+            /// <summary>Fotocamera appoggiata sul tavolo: lo scatto non controlla la rete.</summary>
+            Tabletop = 3,
+            /// <summary>Ritratto con la fotocamera principale: dopo lo scatto l'anteprima del ritratto.</summary>
+            PortraitPrimary = 4,
+            /// <summary>Ritratto con la fotocamera posteriore.</summary>
+            PortraitRetro = 5,
         }
     }
 }
