@@ -45,7 +45,10 @@ public partial class MainWindow
         AggiornaBarraEspoScatto();
         AggiornaColoreWb();
         ApplicaMirror();
+        AggiornaTestiPannelloColore();
         ConfiguraContatoreFps(true);
+        // Il watchdog controlla la camera solo sulla pagina di scatto: parte alla prima apertura.
+        if (_camWatchdog == null) StartCamWatchdog();
     }
 
     /// <summary>I pallini delle pose della strip: pieni quelli gia' scattati, evidenziato quello in corso.</summary>
@@ -142,6 +145,8 @@ public partial class MainWindow
     /// </summary>
     private async Task ElaboraScattoAsync(string timestamp, Mat? grezzo)
     {
+        // Se l'elaborazione non riesce non resta la foto finale dello scatto precedente.
+        _session.PathFinale = "";
         switch (_session.ModoAttuale)
         {
             case SessionState.Modalita.AI:
@@ -157,9 +162,12 @@ public partial class MainWindow
         using var finale = new Mat(_session.DimCornice, MatType.CV_8UC3, Scalar.White);
         var buco = _session.Holes.Count > 0 ? _session.Holes[0] : new OpenCvSharp.Rect(0, 0, finale.Width, finale.Height);
         using (var ridotta = new Mat())
+        using (var lavoro = new Mat())
         using (var destinazione = new Mat(finale, buco))
         {
             Cv2.Resize(posa, ridotta, buco.Size, 0, 0, InterpolationFlags.Lanczos4);
+            // L'effetto live scelto vale anche per la foto, come nella strip.
+            CameraService.A(ridotta, lavoro, _cam.ActiveEffect);
             ridotta.CopyTo(destinazione);
         }
         // La cornice va sopra la foto, come nella strip.
@@ -170,7 +178,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Mostra il risultato dello scatto: in strip ricompone la strip (anche dopo una posa
-    /// rifatta, <paramref name="dopoRedo"/>), altrimenti apre la foto finale.
+    /// rifatta, <paramref name="dopoRedo"/>), altrimenti apre la foto finale. L'AI e il cambio
+    /// sfondo mostrano da se' il loro risultato.
     /// </summary>
     private async Task MostraRisultatoAsync(bool dopoRedo)
     {
@@ -182,6 +191,7 @@ public partial class MainWindow
             await FinalizzaStrip();
             return;
         }
+        if (_session.ModoAttuale is SessionState.Modalita.AI or SessionState.Modalita.CambioSfondo) return;
         if (!string.IsNullOrEmpty(_session.PathFinale) && File.Exists(_session.PathFinale))
             MostraRisultato(_session.PathFinale);
     }

@@ -291,27 +291,24 @@ public sealed partial class CameraService : IDisposable
             lock (_lock)
             {
                 if (_capture == null) return null;
-                if (_ultimo is { IsDisposed: false } u && !u.Empty())
-                {
-                    var r = RitaglioCentrale(u.Width, u.Height, _cropRatio, _zoom);
-                    using var vista = new Mat(u, r);
-                    return vista.Clone();
-                }
-                // Senza streaming acceso il frame si legge qui.
+                // Con lo streaming acceso l'ultimo frame e' fresco; senza, il frame si legge qui.
+                if (_streaming && _ultimo is { IsDisposed: false } u && !u.Empty())
+                    return RitaglioDelFrame(u);
                 if (!_streaming)
                 {
-                    var letto = new Mat();
-                    if (_capture.Read(letto) && !letto.Empty())
-                    {
-                        var r = RitaglioCentrale(letto.Width, letto.Height, _cropRatio, _zoom);
-                        using (letto) using (var vista = new Mat(letto, r)) return vista.Clone();
-                    }
-                    letto.Dispose();
+                    using var letto = new Mat();
+                    if (_capture.Read(letto) && !letto.Empty()) return RitaglioDelFrame(letto);
                 }
             }
             if (Environment.TickCount64 >= fine) return null;
             await Task.Delay(30);
         }
+    }
+
+    private Mat RitaglioDelFrame(Mat frame)
+    {
+        using var vista = new Mat(frame, RitaglioCentrale(frame.Width, frame.Height, _cropRatio, _zoom));
+        return vista.Clone();
     }
 
     // ─── elaborazione dei frame (senza tipi WPF: la provano i test) ──
