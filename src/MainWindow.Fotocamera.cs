@@ -223,8 +223,6 @@ public partial class MainWindow
     // ─── editor cornice ──────────────────────────────────────────
     /// <summary>Una richiesta all'AI dell'editor e' in corso.</summary>
     private bool _ecLavoro;
-    /// <summary>La grafica AI della proposta caricata, senza ritocchi.</summary>
-    private OpenCvSharp.Mat? _ecGrezza;
 
     // ─── anteprima per l'ospite e proiezione ─────────────────────
     private bool _ospiteWebPronta;
