@@ -522,7 +522,7 @@ namespace Photobooth
                 }
 
                 AggiornaSwitchCorniceSetup();
-                AggiornaAnteprimaSetup();
+                AggiornaAnteprimaCornice();
 
                 AppLogger.Info($"{A10().Bk()}{1800}{A10().aW()}{1200}{A10().BL()}");
             }

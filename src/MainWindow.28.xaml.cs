@@ -184,7 +184,7 @@ public partial class MainWindow : System.Windows.Window
         // Written after the awaits, so it runs on the calling context; T is then called to refresh
         // whatever depends on the count.
         this._session.NumVolti = num;
-        this.T();
+        this.AggiornaBadgeMaxPersone();
     }
 
     public async System.Threading.Tasks.Task AggiornaCrediti()
@@ -252,7 +252,7 @@ public partial class MainWindow : System.Windows.Window
 
     /// <summary>
     /// async void: any exception thrown after the first await cannot be observed by the caller. The
-    /// checks run in order: missing original, then the J() guard, then connectivity.
+    /// checks run in order: missing original, then the effects-per-photo limit, then connectivity.
     /// </summary>
     public async void ApplicaAIDopo()
     {
@@ -261,7 +261,7 @@ public partial class MainWindow : System.Windows.Window
             this.K(this.aG(apa.bgt.aFE()), null);
             return;
         }
-        if (this.J())
+        if (this.LimiteEffettiRaggiunto())
             return;
         if (!this._internet.IsOnline)
         {
@@ -271,8 +271,8 @@ public partial class MainWindow : System.Windows.Window
         this._session.IsApplicaDopo = true;
         // Records the final photo as the gallery source before switching to the AI prompt page.
         this._pathGalleriaSorgente = this._session.PathFinale;
-        this.A((FrameworkElement)this.PagePromptAI);
-        await this.j();
+        this.MostraPagina(this.PagePromptAI);
+        await this.SelezionaPackAsync(this._packCorrente, true);
     }
 
     public void MostraSessioneAttiva(string nomeAltra)
@@ -288,7 +288,7 @@ public partial class MainWindow : System.Windows.Window
     {
         this.Dispatcher.Invoke((System.Action) (() =>
         {
-            this.F(msgErrore, apa.bgt.JF());
+            this.K(msgErrore, apa.bgt.JF());
         }));
     }
 

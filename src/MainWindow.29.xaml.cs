@@ -51,8 +51,8 @@ namespace Photobooth
                     [VarHelper.ChiaveSos1()] = VarHelper.ValSos1(),
                     [VarHelper.ChiaveSos2()] = codice,
                     [VarHelper.ChiaveSos3()] = GetInstallerVersion(),
-                    [VarHelper.ChiaveSos4()] = GetAppVersion(),
-                    [VarHelper.ChiaveSos5()] = MyEncrypt(false),
+                    [VarHelper.ChiaveSos4()] = AppVersion,
+                    [VarHelper.ChiaveSos5()] = ImprontaMacchina(false),
                     [VarHelper.ChiaveNomeHost()] = Environment.MachineName,
                     [VarHelper.ChiaveSos7()] = VarHelper.ValSos2()
                 };
@@ -77,13 +77,13 @@ namespace Photobooth
                         // Int32. The whole check then reports the offline message even though the
                         // server replied.
                         _creditiTotali = creditiEl.GetInt32();
-                        Dispatcher.Invoke(new Action(UpdateCreditiUI));
+                        Dispatcher.Invoke(new Action(AggiornaCreditiUi));
                     }
-                    RefreshStatoLicenzaDaServer(json);
+                    ClearLicenzaBloccata(json);
                     if (json.TryGetValue(VarHelper.ChiaveEndTimestamp(), out var tsEl))
                     {
                         _licenzaScadenza = tsEl.GetString() ?? "";
-                        Dispatcher.Invoke(new Action(UpdateStatoLicenzaUI));
+                        Dispatcher.Invoke(new Action(AggiornaBadgeScadenza));
                     }
                     if (json.TryGetValue(VarHelper.ChiaveInNetwork(), out var inNetEl))
                     {
@@ -135,20 +135,20 @@ namespace Photobooth
             var selectedBg = _session.SfondiPercorso[slot] ?? "";
             if (string.IsNullOrEmpty(selectedBg) || !File.Exists(selectedBg))
             {
-                MostraMessaggio(aG(VarHelper.MsgBgNotSelected()), null);
+                K(aG(VarHelper.MsgBgNotSelected()), null);
                 return;
             }
-            if (!File.Exists(_session.PathOriginale)) { MostraMessaggio(aG(VarHelper.MsgOriginalNotExist()), null); return; }
-            if (_isTrial && _trialAiRemaining <= 0) { ALLaScopertaProVersion(); return; }
+            if (!File.Exists(_session.PathOriginale)) { K(aG(VarHelper.MsgOriginalNotExist()), null); return; }
+            if (_isTrial && _trialAiRemaining <= 0) { MostraTrialEsaurito(); return; }
             if (!_isTrial)
             {
                 // A negative credit count means the credits are not known yet, so they are fetched
                 // first. If they are still negative after the fetch, the check below is skipped
                 // and the AI run goes ahead.
-                if (_creditiTotali < 0) await AggiornaCreditiDaTermClient();
-                if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoSfondo) { MostraOverlayCreditiNonSufficienti(); return; }
+                if (_creditiTotali < 0) await AggiornaCreditiAsync();
+                if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoSfondo) { Cr(); return; }
             }
-            MostraLoadingOverlay();
+            AvviaAttesaAISuOriginale();
             _aiInCorso = true;
             _session.IsBgReplacementSelected = true;
             
@@ -164,7 +164,7 @@ namespace Photobooth
             if (!_internet.IsOnline)
             {
                 _aiInCorso = false;
-                MostraMessaggio(aG(VarHelper.MsgNoInternetAi()), null);
+                K(aG(VarHelper.MsgNoInternetAi()), null);
                 return;
             }
             try
@@ -191,7 +191,7 @@ namespace Photobooth
             catch (Exception ex)
             {
                 AppLogger.Error("AIBackground", ex);
-                MostraMessaggio(aG(VarHelper.MsgErrorGeneric()), null);
+                K(aG(VarHelper.MsgErrorGeneric()), null);
             }
             finally
             {
@@ -207,12 +207,12 @@ namespace Photobooth
             _session.IsCapturing = true;
             try
             {
-                await EseguiCountdownEScatto(secondiCountdown);
+                await ScattaAsync(secondiCountdown);
             }
             catch (Exception ex)
             {
                 AppLogger.Error("Capture", ex);
-                MostraMessaggio(aG(VarHelper.MsgCaptureError()), null);
+                K(aG(VarHelper.MsgCaptureError()), null);
             }
             finally
             {

@@ -153,7 +153,7 @@ namespace Photobooth
         {
             lbl.Inlines.Clear();
             lbl.Inlines.Add(new Run(nome));
-            string testo = NomeSoggettoCorrente();
+            string testo = cj();
             if (testo == "" || prompt == null || !prompt.Contains("{nome}")) return;
             lbl.Inlines.Add(new LineBreak());
             lbl.Inlines.Add(new Run("→ " + testo)
@@ -167,8 +167,8 @@ namespace Photobooth
 
         private void CaricaAnteprimeAI(int packNum)
         {
-            AggiornaTitoloPack(packNum);
-            AggiornaSfondoPack(packNum);
+            // Titoli, fondi e disposizione della griglia per il pack (singolo o in coppia).
+            AggiornaCorniceCompatta(packNum);
             // These arrays hold 12 controls and are indexed up to CorniciRecentiMax, so that value
             // must not exceed 12. Slots after them are found by name.
             WpfImage[] immagini = { ImgAI1, ImgAI2, ImgAI3, ImgAI4, ImgAI5, ImgAI6, ImgAI7, ImgAI8, ImgAI9, ImgAI10, ImgAI11, ImgAI12 };
@@ -219,7 +219,7 @@ namespace Photobooth
                 }
                 // Only the count of visible favourites is passed, so the grid layout follows how
                 // many are shown.
-                if (compatta) AdattaGrigliaCompatta(visibili);
+                if (compatta) AggiornaColonne(visibili);
                 // This runs last because the badge depends on the visibility and IsEnabled values
                 // set above.
                 AggiornaBadgeMaxPersone();
@@ -386,7 +386,7 @@ namespace Photobooth
                     btn.Opacity = vuoto ? 0.3 : 1.0;
                 }
             }
-            AggiornaNavigazioneSlot();
+            AggiornaBottoniNavigazionePacks();
         }
 
         private void SelezionaPack(int packNum)
@@ -442,7 +442,7 @@ namespace Photobooth
         private void AggiornaBottoniPack()
         {
             bool preferiti = _packCorrente == 0;
-            EvidenziaBottone(BtnPackPreferiti, preferiti);
+            AggiornaBadgeSelezioneCorrente(BtnPackPreferiti, preferiti);
             string testo = T("btnPreferiti");
             // When favourites are selected, the leading star of the label is replaced by "● ".
             BtnPackPreferiti.Content = preferiti ? string.Concat("● ", testo.TrimStart('★')) : testo;
@@ -451,16 +451,16 @@ namespace Photobooth
             for (int n = 1; n <= MaxPackNormali; n++)
             {
                 if (FindName($"BtnPack{n}") is not Button btn) continue;
-                EvidenziaBottonePack(btn, n, _packCorrente == n || abbinato == n);
+                AggiornaBtnDue(btn, n, _packCorrente == n || abbinato == n);
                 if (n > 1)
-                    btn.Visibility = PackVisibile(n) ? Visibility.Visible : Visibility.Collapsed;
+                    btn.Visibility = u(n) ? Visibility.Visible : Visibility.Collapsed;
             }
             if (BtnPackSecret != null)
             {
                 if (PackPosseduto(11))
                 {
                     BtnPackSecret.Visibility = Visibility.Visible;
-                    EvidenziaBottonePack(BtnPackSecret, 11, _packCorrente == 11 || abbinato == 11);
+                    AggiornaBtnDue(BtnPackSecret, 11, _packCorrente == 11 || abbinato == 11);
                 }
                 else
                 {
@@ -469,7 +469,7 @@ namespace Photobooth
             }
             if (BtnVistaCompatta != null)
                 BtnVistaCompatta.Visibility = _packCorrente == 9 ? Visibility.Collapsed : Visibility.Visible;
-            AggiornaTitoliPack();
+            AggiornaCorniceCompatta(_packCorrente);
             AggiornaCursorePack();
         }
 
@@ -539,7 +539,7 @@ namespace Photobooth
             {
                 return;
             }
-            AggiornaVistaCompatta();
+            AggiornaLayoutCompatta();
         }
 
         private int PackPrincipaleCoppia(int packNum)

@@ -15,22 +15,23 @@ public partial class MainWindow : Window
 
     private async void AggiornaGestionePreferiti()
     {
-        z();
+        // La pausa fra due sincronizzazioni si azzera: i pack si rileggono subito dal server.
+        PromptSyncService.AzzeraPausa();
         try
         {
-            await y();
+            await SincronizzaPromptAsync();
         }
         catch (Exception ex)
         {
-            // A failure in y is only logged; the visible panel is still refreshed below.
+            // A failed sync is only logged; the visible panel is still refreshed below.
             AppLogger.Silent(apa.bgt.aFP(), ex);
         }
         // Refreshing is skipped while the panel is hidden.
         if (PageGestionePreferiti.Visibility == Visibility.Visible)
         {
-            ab();
-            aa();
-            aB();
+            AggiornaStatoGestioneUI();
+            CaricaBrowserGestione();
+            AggiornaGestionePackDisponibili();
         }
     }
 
@@ -40,19 +41,19 @@ public partial class MainWindow : Window
     {
         // AI mode is unavailable in strip mode, while traditional shots stay allowed.
         if (_session.IsStripMode) return;
-        await A(SessionState.Modalita.AI);
+        await AvviaModalitaAsync(SessionState.Modalita.AI);
     }
 
     private async void CambioSfondo_Click(object sender, RoutedEventArgs e)
     {
         // Background change is unavailable in strip mode as well.
         if (_session.IsStripMode) return;
-        await A(SessionState.Modalita.CambioSfondo);
+        await AvviaModalitaAsync(SessionState.Modalita.CambioSfondo);
     }
 
     private async void Trad_Click(object sender, RoutedEventArgs e)
     {
-        await A(SessionState.Modalita.Trad);
+        await AvviaModalitaAsync(SessionState.Modalita.Trad);
     }
 
     private async void RecuperaUltimaFoto_Click(object sender, RoutedEventArgs e)
@@ -68,19 +69,19 @@ public partial class MainWindow : Window
         {
             Title = aG(apa.bgt.ND()),
             Filter = apa.bgt.gd(),
-            InitialDirectory = o()
+            InitialDirectory = CalcolaCartellaIniziale()
         };
         if (dlg.ShowDialog() != true) return;
-        D(dlg.FileName);
+        SalvaCartellaCorniciRecente(dlg.FileName);
         try
         {
             // La grafica deve avere il canale alfa e almeno un'area trasparente.
             using (var sorgente = new OpenCvSharp.Mat(dlg.FileName, OpenCvSharp.ImreadModes.Unchanged))
             {
-                // Only images with four or more channels and at least one region found by A are
+                // Only images with four or more channels and at least one region found by TrovaDaCanaleAlpha are
                 // accepted; anything else shows a message and leaves the current graphic
                 // untouched.
-                if (sorgente.Empty() || sorgente.Channels() < 4 || A(sorgente).Count == 0)
+                if (sorgente.Empty() || sorgente.Channels() < 4 || TrovaDaCanaleAlpha(sorgente).Count == 0)
                 {
                     K(aG(apa.bgt.aFp()), null);
                     return;
@@ -90,14 +91,14 @@ public partial class MainWindow : Window
             using var grafica = new OpenCvSharp.Mat(preparata, OpenCvSharp.ImreadModes.Unchanged);
             // The prepared file from c is checked again, since preparation must not lose the
             // regions found in the source.
-            if (A(grafica).Count == 0)
+            if (TrovaDaCanaleAlpha(grafica).Count == 0)
             {
                 K(aG(apa.bgt.aFp()), null);
                 return;
             }
             // This is evaluated before File.Copy overwrites PercorsoGrafica; with no existing
             // graphic the size always counts as new.
-            bool nuovaDimensione = !File.Exists(Certificato.PercorsoGrafica) || BR().Item1 != grafica.Size();
+            bool nuovaDimensione = !File.Exists(Certificato.PercorsoGrafica) || MisuraGrafica(Certificato.PercorsoGrafica).dim != grafica.Size();
             Directory.CreateDirectory(Certificato.Cartella);
             File.Copy(preparata, Certificato.PercorsoGrafica, true);
             _certGraficaCambiata = true;
@@ -145,11 +146,11 @@ public partial class MainWindow : Window
         }
         if (!_isTrial)
         {
-            // A negative total is refreshed through CF first; if it is still negative afterwards,
+            // A negative total is refreshed through AggiornaCreditiAsync first; if it is still negative afterwards,
             // the request goes ahead instead of being blocked.
             if (_creditiTotali < 0)
             {
-                await CF();
+                await AggiornaCreditiAsync();
             }
             // Blocks only when the total is known and below the cost of one card.
             if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoScheda)
@@ -170,7 +171,7 @@ public partial class MainWindow : Window
             try
             {
                 // Returning here still runs the finally block with riuscito false.
-                if (!await W(apa.bgt.Jx())) return;
+                if (!await ScalaCreditoAsync(apa.bgt.Jx())) return;
                 // After 60 seconds the token cancels the call; the cancellation exception lands in
                 // the catch below and is reported as a failure.
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
@@ -231,7 +232,7 @@ public partial class MainWindow : Window
             // Senza risultato il credito riservato torna indietro.
             if (!riuscito)
             {
-                A(true, apa.bgt.Jx());
+                ImpostaCreditoPendente(true, apa.bgt.Jx());
             }
             _aiInCorso = false;
             BtnCertScrivimelo.IsEnabled = true;
@@ -242,18 +243,18 @@ public partial class MainWindow : Window
     private async void CertGenera_Click(object sender, RoutedEventArgs e)
     {
         if (_aiInCorso) return;
-        if (J()) return;
+        if (LimiteEffettiRaggiunto()) return;
         // The name comes from the original photo's file name without its extension.
         string nome = Path.GetFileNameWithoutExtension(_session.PathOriginale).Replace(apa.bgt.tQ(), apa.bgt.J());
-        await a(nome, false);
+        await EseguiGenerazioneAI(nome, false);
     }
 
     private async void CertRigenera_Click(object sender, RoutedEventArgs e)
     {
-        // At most 3 regenerations; unlike generation, the J check is not applied here.
+        // At most 3 regenerations; unlike generation, the effects limit is not checked here.
         if (_aiInCorso || _certRigenerazioni >= 3) return;
         string nome = Path.GetFileNameWithoutExtension(_session.PathOriginale).Replace(apa.bgt.tQ(), apa.bgt.J());
-        await a(nome, false);
+        await EseguiGenerazioneAI(nome, false);
     }
 
     // ── Anteprima ──
@@ -276,13 +277,11 @@ public partial class MainWindow : Window
             return;
         }
         Dp();
-        await ad(codice);
+        await ConfermaCodiceProvaAsync(codice);
     }
 
     // ── Desideri ──
 
-    private async void Desideri_Click(object sender, RoutedEventArgs e)
-    {
-        await H(true);
-    }
+    // Desideri e richieste vanno allo sviluppo dalla finestra di assistenza.
+    private void Desideri_Click(object sender, RoutedEventArgs e) => Cm(sender, e);
 }

@@ -17,7 +17,7 @@ namespace Photobooth
         /// <summary>
         /// Runs one AI transformation for the chosen prompt slot and composes the result into the
         /// frame. Returns true only when a framed picture was saved and the preview set; every
-        /// false path calls l() before returning.
+        /// false path calls NascondiOverlayAI() before returning.
         /// </summary>
         private async Task<bool> EseguiTrasformaSlot(int indiceSlot, string nomeSlot)
         {
@@ -27,7 +27,7 @@ namespace Photobooth
             {
                 AppLogger.Warn($"[TRASF] Slot {_session.PromptScelto} senza prompt — passo avanti");
                 K(aG("Nessuna trasformazione per questo slot"), null);
-                l();
+                NascondiOverlayAI();
                 return false;
             }
 
@@ -47,7 +47,7 @@ namespace Photobooth
                     AbortAreaTitle.Text = trial ? "TEST - CAMERA RICHIAMATA" : "TRASFORMAZIONE IN CORSO";
                     AbortAreaTitle.Foreground = trial ? Brushes.White : new SolidColorBrush((Color)ColorConverter.ConvertFromString(Cfg("FotoBooth", "ColoreAccento", "#FF007ACC")));
                 }
-                ApplicaStatoProMode();
+                R(_proModeAttivo);
             }));
             h();
 
@@ -166,7 +166,7 @@ namespace Photobooth
                     }
                 });
                 K(aG(apa.bgt.agx()), null);
-                l();
+                NascondiOverlayAI();
                 return false;
             }
 
@@ -182,7 +182,7 @@ namespace Photobooth
             {
                 // Timer/avanzamento attivo durante l'attesa della risposta AI.
                 var progressSw = Stopwatch.StartNew();
-                var stimaSec = C(motore);
+                var stimaSec = StimaSecondiModello(motore);
                 Task progressTask = Task.Run(async () =>
                 {
                     while (!progressCts.Token.IsCancellationRequested)
@@ -242,7 +242,7 @@ namespace Photobooth
 
                 if (string.IsNullOrEmpty(risultato))
                 {
-                    A(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
+                    RegistraTelemetriaAI(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
                     I();
 
                     // The fallback is offered only for this error code, never when the user
@@ -262,14 +262,14 @@ namespace Photobooth
                             // the second call does not offer the fallback again.
                             return await EseguiTrasformaSlot(indiceSlot, nomeSlot);
                         }
-                        l();
+                        NascondiOverlayAI();
                         return false;
                     }
 
                     if (AIProcessor.UltimoErrorCode == apa.bgt.HI())
                     {
                         await Dispatcher.InvokeAsync(Cr);
-                        l();
+                        NascondiOverlayAI();
                         return false;
                     }
 
@@ -314,7 +314,7 @@ namespace Photobooth
                         K(messaggio, null);
                         E(apa.bgt.aHk(), codice == apa.bgt.J() ? apa.bgt.kc() : codice);
                     }
-                    l();
+                    NascondiOverlayAI();
                     return false;
                 }
 
@@ -322,7 +322,7 @@ namespace Photobooth
 
                 try
                 {
-                    byte[] bytes = await A(risultato, apa.bgt.aHl());
+                    byte[] bytes = await ScaricaRisultatoAIAsync(risultato, apa.bgt.aHl());
                     A(92d, apa.bgt.vs(), aG(apa.bgt.aHL()));
 
                     using Mat immagineAI = Cv2.ImDecode(bytes, ImreadModes.Color);
@@ -366,7 +366,7 @@ namespace Photobooth
                         Cv2.Resize(immagineAI, cornice, _session.DimCornice, 0d, 0d, InterpolationFlags.Lanczos4);
                     }
 
-                    A(cornice, null);
+                    ApplicaCorniceOverlay(cornice, null);
                     _session.PathFinale = System.IO.Path.GetFullPath(System.IO.Path.Combine(_session.CartellaOut,
                         $"{apa.bgt.@as()}{nomeSlot}{apa.bgt.sM()}{DateTime.Now.ToString(apa.bgt.ar())}{apa.bgt.B()}"));
                     cornice.SaveImage(_session.PathFinale);
@@ -385,8 +385,8 @@ namespace Photobooth
 
                     long msComposizione = sw.ElapsedMilliseconds - msDopoAI;
                     AppLogger.Info($"{apa.bgt.aHp()}{msDopoAI - msPrimaAI}{apa.bgt.aHQ()}{msComposizione}{apa.bgt.aHq()}{sw.ElapsedMilliseconds}{apa.bgt.aHR()}{AIProcessor.UltimoProviderEffettivo}{apa.bgt.DY()}");
-                    A(motore, sw.ElapsedMilliseconds);
-                    A(motore, nomeUI, true, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
+                    RegistraDurataModello(motore, sw.ElapsedMilliseconds);
+                    RegistraTelemetriaAI(motore, nomeUI, true, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
                     E(apa.bgt.Jw(), apa.bgt.J());
 
                     // Freezing lets the bitmap, created off the UI thread, be assigned on the
@@ -410,25 +410,25 @@ namespace Photobooth
                     // the return. A timeout here is not an error.
                     await Task.WhenAny(previewTask, Task.Delay(5000));
 
-                    l();
+                    NascondiOverlayAI();
                     return true;
                 }
                 catch (OperationCanceledException)
                 {
-                    A(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
+                    RegistraTelemetriaAI(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
                     AppLogger.Warn(apa.bgt.aHr());
                     I();
                     K(aG(apa.bgt.aHS()), null);
-                    l();
+                    NascondiOverlayAI();
                     return false;
                 }
                 catch (Exception ex)
                 {
-                    A(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
+                    RegistraTelemetriaAI(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
                     AppLogger.Error(apa.bgt.aHs(), ex);
                     I();
                     K(aG(apa.bgt.aHT()), null);
-                    l();
+                    NascondiOverlayAI();
                     return false;
                 }
             }

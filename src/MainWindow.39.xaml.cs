@@ -41,8 +41,8 @@ namespace Photobooth
             _certUltimoMsg = null;
             _certRiprovabile = false;
 
-            // Party iPad: senza una CandidataCerteza pronta non si genera nulla
-            CandidataCerteza? cert = _certificato;
+            // Party iPad: senza un certificato pronto non si genera nulla
+            Certificato? cert = _certificato;
             // The candidate is read into a local once, so a later swap of _certificato cannot
             // change it mid-generation.
             if (cert == null || !cert.Pronto)
@@ -58,23 +58,23 @@ namespace Photobooth
             if (!_internet.IsOnline) { K(aG(apa.bgt.aFe())); return false; }
 
             // Trial AI esaurita
-            if (_isTrial && _trialAiRemaining <= 0) { CT(); return false; }
+            if (_isTrial && _trialAiRemaining <= 0) { MostraTrialEsaurito(); return false; }
 
             if (!_isTrial)
             {
-                // A negative credit total means it has not been loaded yet; CF is awaited to fetch
+                // A negative credit total means it has not been loaded yet; AggiornaCreditiAsync is awaited to fetch
                 // it, and if it stays negative the credit check below is skipped.
-                if (_creditiTotali < 0) await CF();
+                if (_creditiTotali < 0) await AggiornaCreditiAsync();
                 if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoScheda)
                 { Cr(); return false; }
             }
 
             _aiInCorso = true;
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            bool aiOk = false;   // true ⇒ finale renderizzato, no log A(false)
+            bool aiOk = false;   // true ⇒ finale renderizzato, nessuna telemetria di fallimento
             try
             {
-                bool aiOnline = await W(apa.bgt.Jx()); if (!aiOnline) return false;
+                bool aiOnline = await ScalaCreditoAsync(apa.bgt.Jx()); if (!aiOnline) return false;
                 h();
 
                 // Cancel and dispose any earlier token source so a previous run cannot keep
@@ -84,8 +84,9 @@ namespace Photobooth
                 _aiCts = new CancellationTokenSource(TimeSpan.FromSeconds(45));
                 var ct = _aiCts.Token;
 
-                // Lavoro CPU-bound off-thread
-                string? img = await Task.Run(() => imgToPng(imgOut.Source), ct);
+                // Lavoro CPU-bound off-thread: la foto mostrata si legge qui, sul thread della finestra.
+                var fotoMostrata = ImgFinale.Source;
+                string? img = await Task.Run(() => imgToPng(fotoMostrata), ct);
 
                 var testi = await AIProcessor.Instance.ScriviTesti(img!, cert, _lingua, _certTitoliRecenti, ct);
                 if (testi == null)
@@ -106,7 +107,7 @@ namespace Photobooth
                         var c when c == apa.bgt.ahX() => aG(apa.bgt.aFr()),
                         _ => aG(apa.bgt.aFr())
                     };
-                    A(apa.bgt.ahY(), apa.bgt.ahy(), false, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ());
+                    RegistraTelemetriaAI(apa.bgt.ahY(), apa.bgt.ahy(), false, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ());
                     I();
                     if (soloPartyId)
                     {
@@ -118,7 +119,7 @@ namespace Photobooth
                             || codice == apa.bgt.ahw() || codice == apa.bgt.ahX());
                         return false;
                     }
-                    K(msg); l();
+                    K(msg); NascondiOverlayAI();
                     return false;
                 }
 
@@ -126,7 +127,8 @@ namespace Photobooth
                 // written does not save a final image.
                 ct.ThrowIfCancellationRequested();
 
-                byte[] composta = await Task.Run(() => cert.Compone(ts), ct);
+                // I testi scritti dall'IA vanno sulla grafica stesa sulla foto mostrata.
+                byte[] composta = ComponiCertificatoConTesti(cert, testi);
                 string pathOut = Path.GetFullPath(Path.Combine(_session.CartellaOut, apa.bgt.@as() + ts + apa.bgt.sM() + DateTime.Now.ToString(apa.bgt.ar()) + apa.bgt.B()));
 
                 // The write runs on the UI thread, which serialises it with other UI-thread file
@@ -151,14 +153,14 @@ namespace Photobooth
                 _session.EffettiApplicati++;
 
                 AppLogger.Info(apa.bgt.ahz() + sw.ElapsedMilliseconds + apa.bgt.aIA() + modalita + apa.bgt.OH());
-                A(apa.bgt.ahY(), apa.bgt.ahy(), true, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ());
+                RegistraTelemetriaAI(apa.bgt.ahY(), apa.bgt.ahy(), true, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ());
                 aiOk = true;
 
-                l();
+                NascondiOverlayAI();
 
                 // The output screen opens only after FotoUscitaVisibile completes, marshalled back
                 // to the UI thread because ContinueWith may run elsewhere.
-                Dispatcher.Invoke(() => { FinalizzaGenerazione(); _ = FotoUscitaVisibile().ContinueWith(_ => Dispatcher.Invoke(ApriContenutoSchermata4)); });
+                Dispatcher.Invoke(() => { FinalizzaGenerazione(); _ = FotoUscitaVisibile().ContinueWith(_ => Dispatcher.Invoke(() => MostraPagina(PageRisultato))); });
 
                 return true;
             }
@@ -166,7 +168,7 @@ namespace Photobooth
             {
                 // Timeout or cancellation is logged as a failed generation; in party mode no
                 // message is set, so the earlier cleared message stays null.
-                A(apa.bgt.ahY(), apa.bgt.ahy(), false, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ()); I(); if (!soloPartyId) l(); return false;
+                RegistraTelemetriaAI(apa.bgt.ahY(), apa.bgt.ahy(), false, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ()); I(); if (!soloPartyId) NascondiOverlayAI(); return false;
             }
             catch (Exception ex)
             {
@@ -178,10 +180,10 @@ namespace Photobooth
                     _certRiprovabile = true;
                     return false;
                 }
-                K(aG(apa.bgt.fa())); l();
+                K(aG(apa.bgt.fa())); NascondiOverlayAI();
                 return false;
             }
-            finally { if (aiOk == false) A(true, apa.bgt.Jx()); _aiInCorso = false; }
+            finally { if (aiOk == false) ImpostaCreditoPendente(true, apa.bgt.Jx()); _aiInCorso = false; }
         }
 
         // -------------------------------------------------------------------------

@@ -47,17 +47,17 @@ namespace Photobooth
         {
             // Badges apply to buttons 1..CorniciRecentiMax for the current pack. The second range
             // is refreshed only when the favourites include a secret pack.
-            AggiornaBadgeSblocco(1, CorniciRecentiMax, _packCorrente >= 2 && !PackUbiquo(_packCorrente));
-            int packSecretCorrente = PreferitiPackSecreto();
+            AggiornaBadgeSblocco(1, CorniciRecentiMax, _packCorrente >= 2 && !PackPosseduto(_packCorrente));
+            int packSecretCorrente = PackAbbinatoCorrente();
             if (packSecretCorrente > 0)
-                AggiornaBadgeSblocco(WH_KEYBOARD_LL, 24, packSecretCorrente >= 2 && !PackUbiquo(packSecretCorrente));
+                AggiornaBadgeSblocco(WH_KEYBOARD_LL, 24, packSecretCorrente >= 2 && !PackPosseduto(packSecretCorrente));
         }
 
         void AggiornaBadgeSblocco(int primoBtn, int ultimoBtn, bool mostra)
         {
             for (int i = primoBtn; i <= ultimoBtn; i++)
             {
-                var b = FindName($"PrefPack{i}") as Button;
+                var b = FindName($"BtnAI{i}") as Button;
                 if (b == null) continue;
                 // The button content may be a Grid or a Border wrapping a Grid. Any other content
                 // gets no badge.
@@ -98,7 +98,7 @@ namespace Photobooth
 
         void AggiornaBtnDue(System.Windows.Controls.Button btn, int pack, bool corrente)
         {
-            bool attivo = PackUbiquo(pack);
+            bool attivo = PackPosseduto(pack);
             btn.IsEnabled = true;
             string baseText = NomePack(pack);
             btn.Content = attivo ? (corrente ? NomeSelPrefix + baseText : baseText) : NomeLockPrefix + baseText;
@@ -181,7 +181,7 @@ namespace Photobooth
             packs.Add(0);
             packs.Add(1);
             for (int i = 2; i <= MaxPackNormali; i++)
-                if (Attivato(i)) packs.Add(i);
+                if (u(i)) packs.Add(i);
             return packs;
         }
 
@@ -195,7 +195,7 @@ namespace Photobooth
                 if (!_aiVistaCompatta && _pagPreferitiCompatta > 0)
                 {
                     _pagPreferitiCompatta--;
-                    PopolaGridCompatta(0);
+                    CaricaAnteprimeAI(0);
                     AggiornaBottoniNavigazionePacks();
                 }
                 return;
@@ -204,11 +204,11 @@ namespace Photobooth
             var packs = PacksVisibiliFiltro();
             if (_aiVistaCompatta)
             {
-                var packsCompatta = PacksVisibiliCompatta(packs);
+                var packsCompatta = PackPrincipaliVista24(packs);
                 // IndexOf gives -1 when the current pack is not in the compact set. The left arrow
                 // therefore needs at least 1, and the right arrow checks for at least 0 before
                 // stepping.
-                int iC = packsCompatta.IndexOf(PackVistaCompatta(_packCorrente));
+                int iC = packsCompatta.IndexOf(PackPrincipaleCoppia(_packCorrente));
                 if (iC >= 1)
                     ApplicaPackCorrente(packsCompatta[iC - 1]);
             }
@@ -224,12 +224,12 @@ namespace Photobooth
         {
             if (_packCorrente == 0)
             {
-                // A second favourites page exists only when PromptPiuDiCompatta reports more than
+                // A second favourites page exists only when HaPreferitiSecondaPagina reports more than
                 // one page can be shown, and paging goes no further than page 1.
-                if (!_aiVistaCompatta && _pagPreferitiCompatta == 0 && PromptPiuDiCompatta())
+                if (!_aiVistaCompatta && _pagPreferitiCompatta == 0 && HaPreferitiSecondaPagina())
                 {
                     _pagPreferitiCompatta++;
-                    PopolaGridCompatta(0);
+                    CaricaAnteprimeAI(0);
                     AggiornaBottoniNavigazionePacks();
                 }
                 return;
@@ -238,8 +238,8 @@ namespace Photobooth
             var packs = PacksVisibiliFiltro();
             if (_aiVistaCompatta)
             {
-                var packsCompatta = PacksVisibiliCompatta(packs);
-                int iC = packsCompatta.IndexOf(PackVistaCompatta(_packCorrente));
+                var packsCompatta = PackPrincipaliVista24(packs);
+                int iC = packsCompatta.IndexOf(PackPrincipaleCoppia(_packCorrente));
                 if (iC >= 0 && iC + 1 < packsCompatta.Count)
                     ApplicaPackCorrente(packsCompatta[iC + 1]);
             }
@@ -264,8 +264,8 @@ namespace Photobooth
             {
                 // pack 0: filtro non applicabile → solo UI
                 _pagPreferitiCompatta = 0;
-                PopolaGridCompatta(0);
-                AggiornaNavigazionePreferiti();
+                CaricaAnteprimeAI(0);
+                AggiornaBottoniNavigazionePacks();
             }
         }
 
@@ -291,7 +291,7 @@ namespace Photobooth
             AttivaBottoniInterleaved(_aiVistaCompatta && pack != 0);
             AIEffettiGrid.Columns = _aiVistaCompatta ? 6 : 4;
             // Pack 0 has no paired pack, so -1 hides the paired titles and backgrounds.
-            int packAccoppiato = pack > 0 ? PackAccoppiato(pack) : -1;
+            int packAccoppiato = pack > 0 ? PackAbbinato(pack) : -1;
 
             var vis = (packAccoppiato > 0)
                 ? System.Windows.Visibility.Visible
@@ -301,12 +301,12 @@ namespace Photobooth
             if (packAccoppiato > 0)
             {
                 // I titoli del pack differiscono solo per il prefisso (attivo/bloccato)
-                TxtTitoloPackSx.Text = (PackUbiquo(pack) ? NomeUseBullet : NomeLockPrefix) + Sanitizza(NomePack(pack));
-                TxtTitoloPackDx.Text = (PackUbiquo(packAccoppiato) ? NomeUseBullet : NomeLockPrefix) + Sanitizza(NomePack(packAccoppiato));
+                TxtTitoloPackSx.Text = (PackPosseduto(pack) ? NomeUseBullet : NomeLockPrefix) + Sanitizza(NomePack(pack));
+                TxtTitoloPackDx.Text = (PackPosseduto(packAccoppiato) ? NomeUseBullet : NomeLockPrefix) + Sanitizza(NomePack(packAccoppiato));
             }
         }
 
-        /// <summary>Modalità *24 singolo: inserisce PrefPack1..6 intercalati nella griglia, nasconde i normali.</summary>
+        /// <summary>Modalità *24 singolo: inserisce i bottoni BtnAI1..24 intercalati nella griglia, nasconde i normali.</summary>
         void AttivaBottoniInterleaved(bool on)
         {
             // Rebuilding is skipped when the mode is unchanged, so repeated calls do not clear and
@@ -317,7 +317,7 @@ namespace Photobooth
             // Trova i bottoni per nome
             var btns = new Button?[24];
             for (int i = 1; i <= 24; i++)
-                btns[i - 1] = FindName($"PrefPack{i}") as Button;
+                btns[i - 1] = FindName($"BtnAI{i}") as Button;
 
             // Costruisce l'ordine desiderato per 24
             var order = new List<int>(); // indici 0-based nei bottoni
@@ -391,13 +391,13 @@ namespace Photobooth
             if (_packCorrente == 0)
             {
                 sx = !_aiVistaCompatta && _pagPreferitiCompatta > 0;
-                dx = !_aiVistaCompatta && _pagPreferitiCompatta == 0 && PromptPiuDiCompatta();
+                dx = !_aiVistaCompatta && _pagPreferitiCompatta == 0 && HaPreferitiSecondaPagina();
             }
             else if (_aiVistaCompatta && _packCorrente > 0)
             {
                 // In vista 6: abilita se esiste adiacente nel set compatta
-                var packsC = PacksVisibiliCompatta(packs);
-                int iC = packsC.IndexOf(PackVistaCompatta(_packCorrente));
+                var packsC = PackPrincipaliVista24(packs);
+                int iC = packsC.IndexOf(PackPrincipaleCoppia(_packCorrente));
                 sx = iC >= 1;
                 dx = iC >= 0 && iC + 1 < packsC.Count;
             }
@@ -584,7 +584,7 @@ namespace Photobooth
                     FontWeight = FontWeights.Black,
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Foreground = BrushDaHex(ColoreAccentoHex)
+                    Foreground = v(ColoreAccentoHex)
                 };
                 var sel = new Border
                 {
@@ -675,10 +675,10 @@ namespace Photobooth
                 var btn = FindName($"{PrefissoBtnGestPack}{p}") as WpfButton;
                 if (btn == null) continue;
                 bool selezionato = p == _gestPackCorrente;
-                bool attivo = PackUbiquo(p);
+                bool attivo = PackPosseduto(p);
                 // Pack 1 is always listed, and pack 9 never is. The secret pack is handled by its
                 // own button tied to pack 11.
-                btn.Visibility = (p == 1 || (Attivato(p) && p != 9))
+                btn.Visibility = (p == 1 || (u(p) && p != 9))
                     ? System.Windows.Visibility.Visible
                     : System.Windows.Visibility.Collapsed;
                 btn.IsEnabled = attivo;
@@ -694,7 +694,7 @@ namespace Photobooth
 
             if (BtnGestPackSecret != null)
             {
-                bool attivo = PackUbiquo(11);
+                bool attivo = PackPosseduto(11);
                 bool selezionato = _gestPackCorrente == 11;
                 BtnGestPackSecret.Visibility = attivo
                     ? System.Windows.Visibility.Visible
@@ -718,7 +718,7 @@ namespace Photobooth
             // their frames.
             if (tag == null || !int.TryParse(tag, out int slotNum)) return;
             // Solo i pack attivi (gratis, acquistati o beta) espongono le loro cornici
-            if (!PackUbiquo(slotNum)) return;
+            if (!PackPosseduto(slotNum)) return;
 
             _gestPackCorrente = slotNum;
             AggiornaGestionePackDisponibili();

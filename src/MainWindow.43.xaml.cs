@@ -18,20 +18,20 @@ namespace Photobooth
         {
             string ip = GetLocalIP();
             // An empty or very short address is treated as no network, and setup is refused.
-            if (string.IsNullOrEmpty(ip) || ip.Length < 6) throw new InvalidOperationException(string.Format(LocKey("err_setup_network"), ip));
+            if (string.IsNullOrEmpty(ip) || ip.Length < 6) throw new InvalidOperationException(string.Format(Loc("err_setup_network"), ip));
 
             // Stops a stalled licence request after 10 seconds.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             var response = await _uploadHttp.GetAsync($"{AppCloudDefaults.LicenseApiUrl}{Uri.EscapeDataString(ip)}{AppCloudDefaults.LicenseApiSuffix}", cts.Token);
             var content = await response.Content.ReadAsStringAsync();
 
-            if (!response.IsSuccessStatusCode) throw new Exception($"{LocKey("err_license_auth")}{content}");
+            if (!response.IsSuccessStatusCode) throw new Exception($"{Loc("err_license_auth")}{content}");
 
             var parsed = JsonSerializer.Deserialize<Dictionary<string, string>>(content);
 
             if (parsed == null || !parsed.TryGetValue("access_token", out string? accessToken) || !parsed.TryGetValue("id", out string? codeId) || string.IsNullOrEmpty(accessToken))
             {
-                throw new Exception(LocKey("err_license_invalid"));
+                throw new Exception(Loc("err_license_invalid"));
             }
 
             // If the service gives no host email, the licence id is used in its place.
@@ -46,13 +46,13 @@ namespace Photobooth
             _session.UrlQR = "";
             // BeginInvoke queues the UI updates without waiting. Invoke below blocks until
             // progress display has started.
-            Dispatcher.BeginInvoke(new Func<Visibility>(MostraOverlayAI));
-            Dispatcher.BeginInvoke(new Action(AggiornaPannelloQr));
+            Dispatcher.BeginInvoke(new Action(AvviaAttesaAISuOriginale));
+            Dispatcher.BeginInvoke(new Func<Visibility>(NascondiQr));
 
             // When offline, the cloud call is skipped and the original shot is saved.
             if (!_internet.IsOnline)
             {
-                MostraAvviso(LocKey(""), null);
+                MostraAvviso(Loc(""), null);
                 await SalvaFotoOriginaleAsync(timestamp, null);
                 ConcludiElaborazioneFoto();
                 return;
@@ -108,7 +108,7 @@ namespace Photobooth
             }
             catch (OperationCanceledException) { }
 
-            AggiornaProgressoAI(95, "", LocKey(""));
+            A(95, "", Loc(""));
             RegistraTelemetriaAI("", "", !string.IsNullOrEmpty(risultato), (int)swRmbg.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
 
             // Without a result or a readable backdrop file, the unmodified shot is saved instead,
@@ -124,9 +124,9 @@ namespace Photobooth
                 {
                     string codiceErrore = _aiPersaRete ? "" : AIProcessor.UltimoErrorCode;
                     string messaggio;
-                    if (codiceErrore == "") messaggio = LocKey("");
-                    else if (codiceErrore == "") messaggio = LocKey("");
-                    else messaggio = LocKey("");
+                    if (codiceErrore == "") messaggio = Loc("");
+                    else if (codiceErrore == "") messaggio = Loc("");
+                    else messaggio = Loc("");
                     MostraAvviso(messaggio, null);
                 }
                 await SalvaFotoOriginaleAsync(timestamp, null);
@@ -169,7 +169,7 @@ namespace Photobooth
                 using var zona = new Mat(tela, foro);
                 composto.CopyTo(zona);
                 // The frame is drawn after the composite so it sits on top of the photo.
-                ApplicaCornice(tela, null);
+                ApplicaCorniceOverlay(tela, null);
                 DisegnaGuideFori(tela, _session.Holes);
 
                 _session.PathFinale = Path.GetFullPath(Path.Combine(_session.CartellaOut, $"{timestamp}{DateTime.Now.ToString("")}"));
@@ -182,7 +182,7 @@ namespace Photobooth
             {
                 AppLogger.Warn("");
                 NascondiOverlayAI();
-                MostraAvviso(LocKey(""), null);
+                MostraAvviso(Loc(""), null);
                 await SalvaFotoOriginaleAsync(timestamp, null);
                 ConcludiElaborazioneFoto();
             }
@@ -190,7 +190,7 @@ namespace Photobooth
             {
                 AppLogger.Error("", ex);
                 NascondiOverlayAI();
-                MostraAvviso(LocKey(""), null);
+                MostraAvviso(Loc(""), null);
                 await SalvaFotoOriginaleAsync(timestamp, null);
                 ConcludiElaborazioneFoto();
             }

@@ -57,17 +57,17 @@ public partial class MainWindow : System.Windows.Window
         int indice = int.Parse(((Button)s).Name.Replace(apa.bgt.ap(), apa.bgt.J())) - 1;
         int pack = _packCorrente;
         // In the compact view, button indices from CorniciRecentiMax upward belong to the pack
-        // returned by PackDaVistaCompatta, not to the current pack. A result of 0 or less keeps
+        // returned by PackAbbinatoCorrente, not to the current pack. A result of 0 or less keeps
         // the current pack.
         if (_aiVistaCompatta && _packCorrente > 0 && indice >= CorniciRecentiMax)
         {
-            int packReale = PackDaVistaCompatta();
+            int packReale = PackAbbinatoCorrente();
             if (packReale > 0) pack = packReale;
         }
         // Packs 0 and 1 are never checked for unlock.
-        if (pack >= 2 && !PackSbloccato(pack))
+        if (pack >= 2 && !PackPosseduto(pack))
         {
-            MostraPackBloccato(pack);
+            MostraPopupPackBloccato(pack);
             return;
         }
 
@@ -104,7 +104,7 @@ public partial class MainWindow : System.Windows.Window
 
             int costo = _proModeAttivo ? CreditiCostoPro : CreditiCostoEffettoAi;
             // A negative total means the balance is still unknown after the refresh. In that case
-            // the local check is skipped and ScalaCreditiAsync alone decides whether the effect
+            // the local check is skipped and ScalaCreditoAsync alone decides whether the effect
             // can run.
             if (_creditiTotali >= 0 && _creditiTotali < costo)
             {
@@ -113,11 +113,11 @@ public partial class MainWindow : System.Windows.Window
                 // below, so that type follows the new mode.
                 if (_proModeAttivo && _creditiTotali >= CreditiCostoEffettoAi)
                 {
-                    DisattivaProMode();
+                    ds();
                 }
                 else
                 {
-                    MostraCreditiEsauriti();
+                    Cr();
                     MostraPagina(PageRisultato);
                     PerOgniBottoneEffetto(StatoBottoneCreditiInsufficienti);
                     _aiInCorso = false;
@@ -133,7 +133,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 string nomeBase = Path.GetFileNameWithoutExtension(_session.PathOriginale).Replace(apa.bgt.tQ(), apa.bgt.J());
                 string tipo = _proModeAttivo ? apa.bgt.JX() : apa.bgt.Jw();
-                if (!await ScalaCreditiAsync(tipo))
+                if (!await ScalaCreditoAsync(tipo))
                 {
                     MostraPagina(PageRisultato);
                     return;
@@ -177,7 +177,7 @@ public partial class MainWindow : System.Windows.Window
                 {
                     // Credits were already deducted, so a failed run refunds them, except when the
                     // processor reports this one error code.
-                    RestituisciCrediti(true, apa.bgt.Jw());
+                    ImpostaCreditoPendente(true, apa.bgt.Jw());
                 }
             }
             catch (Exception ex)
@@ -195,7 +195,7 @@ public partial class MainWindow : System.Windows.Window
                 await Task.Delay(8000);
             PerOgniBottoneEffetto(StatoBottoneFineAi);
             _aiInCorso = false;
-            AggiornaStato();
+            AggiornaInterfaccia();
         }
     }
 
@@ -207,7 +207,7 @@ public partial class MainWindow : System.Windows.Window
         // All six background slots are reset before the previews are refreshed and saved.
         for (int i = 0; i < 6; i++)
             _session.SfondiPercorso[i] = apa.bgt.J();
-        AggiornaAnteprimeSfondi();
+        AggiornaOverlaySfondi();
         SalvaSfondi();
     }
 
@@ -228,7 +228,7 @@ public partial class MainWindow : System.Windows.Window
         // does not stop the rest. Pack 11 lies outside this loop and is synced separately below.
         for (int pack = 1; pack <= MaxPackNormali; pack++)
         {
-            if (!PackSbloccato(pack)) continue;
+            if (!PackPosseduto(pack)) continue;
             try
             {
                 await PromptSyncService.SincronizzaAsync(pack, _chiaveLicenza);
@@ -239,7 +239,7 @@ public partial class MainWindow : System.Windows.Window
             }
         }
 
-        if (PackSbloccato(11))
+        if (PackPosseduto(11))
         {
             try
             {

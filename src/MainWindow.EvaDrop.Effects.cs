@@ -42,7 +42,7 @@ public partial class MainWindow
             _effettiTouchSwiped = true;
             // Dragging left (negative dx) goes to the next effect and dragging right goes to the
             // previous one, the same way a page is turned.
-            if (dx < 0) EffettiSwipeSuccessivo(s, null); else EffettiSwipePrecedente(s, null);
+            if (dx < 0) Preferiti_FrecciaDx_Click(s, new RoutedEventArgs()); else Preferiti_FrecciaSx_Click(s, new RoutedEventArgs());
             e.Handled = true;
         }
     }
@@ -254,11 +254,11 @@ public partial class MainWindow
         AggiornaStatoPulsanteCreaVideo();
 
         bool badgeAiAttivo = showCreaVideo && VideoAiPerFotoCorrente;
-        SincronizzaBadgeAi(badgeAiAttivo);
+        L(badgeAiAttivo);
 
         if (TxtBtnCreaVideoSub != null && string.IsNullOrEmpty(_ultimoVideoLocale))
         {
-            TxtBtnCreaVideoSub.Text = TestoSottoTitoloFotoCorrente();
+            TxtBtnCreaVideoSub.Text = ck();
         }
 
         // When the AI badge is showing, the row is folded to zero height even though the button
@@ -320,7 +320,7 @@ public partial class MainWindow
                 if (_session.UrlQR == urlCorrente)
                 {
                     _session.UrlQR = baseNuovaUrl;
-                    if (QrContainer.Visibility == Visibility.Visible) AggiornaQrVisuale(baseNuovaUrl);
+                    if (QrContainer.Visibility == Visibility.Visible) AvviaAnimazioneQR(baseNuovaUrl);
                 }
             }
 
@@ -369,9 +369,9 @@ public partial class MainWindow
             InserisciUrlVideoNelQr(urlR2);
         }
 
-        if (TxtBtnCreaVideo != null) TxtBtnCreaVideo.Text = TestoPulsanteCreaVideo();
+        if (TxtBtnCreaVideo != null) TxtBtnCreaVideo.Text = cK();
         if (TxtBtnCreaVideoSub != null)
-            TxtBtnCreaVideoSub.Text = VideoAiPerFotoCorrente ? TestoSottoTitoloFotoCorrente() : Loc("mvt_hint_make");
+            TxtBtnCreaVideoSub.Text = VideoAiPerFotoCorrente ? ck() : Loc("mvt_hint_make");
 
         // Tenta la prospezione visiva senza far esplodere la UI se il file è corrotto
         try
@@ -416,7 +416,7 @@ public partial class MainWindow
 
         if (TxtBtnCreaVideo    != null) TxtBtnCreaVideo.Text    = Loc("mvt_save");
 
-        if (TxtBtnCreaVideoSub != null) TxtBtnCreaVideoSub.Text = TestoSottoTitoloFotoCorrente();
+        if (TxtBtnCreaVideoSub != null) TxtBtnCreaVideoSub.Text = ck();
 
         // Mostro di nuovo il label pulsante e nascondo barra di progresso
         if (StkBtnCreaVideoLabel != null)    StkBtnCreaVideoLabel.Visibility    = Visibility.Visible;

@@ -1,0 +1,208 @@
+using System.IO;
+using System.Text;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using OpenCvSharp;
+using Photobooth.Services;
+
+namespace Photobooth;
+
+// Certificato con i testi dell'IA, anteprime della foto, e i piccoli passi che le pagine vicine richiamano.
+public partial class MainWindow
+{
+    // ── Certificato ──
+
+    /// <summary>
+    /// La grafica del certificato stesa sulla foto mostrata, con sopra i testi scritti dall'IA;
+    /// restituisce il JPEG. Gira sul thread della finestra.
+    /// </summary>
+    private byte[] ComponiCertificatoConTesti(Certificato cert, IReadOnlyDictionary<string, string> testi)
+    {
+        if (ImgFinale.Source is not BitmapSource foto) throw new InvalidOperationException("Nessuna foto da comporre");
+        var misura = MisuraGrafica(Certificato.PercorsoGrafica).dim;
+        var tutta = new System.Windows.Rect(0, 0, foto.PixelWidth, foto.PixelHeight);
+        var dv = new DrawingVisual();
+        using (var dc = dv.RenderOpen())
+        {
+            dc.DrawImage(foto, tutta);
+            if (File.Exists(Certificato.PercorsoGrafica)) dc.DrawImage(CertificatoRenderer.DaFile(Certificato.PercorsoGrafica), tutta);
+        }
+        var base0 = new RenderTargetBitmap(foto.PixelWidth, foto.PixelHeight, 96, 96, PixelFormats.Pbgra32);
+        base0.Render(dv);
+        base0.Freeze();
+        return CertificatoRenderer.Jpeg(CertificatoRenderer.Disegna(base0, cert, testi, misura.Width));
+    }
+
+    /// <summary>Una foto (congelata) in PNG base64 per il worker; null se non c'e' una bitmap.</summary>
+    private static string? imgToPng(ImageSource? sorgente)
+    {
+        if (sorgente is not BitmapSource bmp) return null;
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bmp));
+        using var ms = new MemoryStream();
+        encoder.Save(ms);
+        return Convert.ToBase64String(ms.ToArray());
+    }
+
+    /// <summary>Il certificato generato diventa la foto mostrata, con l'inserto dell'originale pronto.</summary>
+    private void FinalizzaGenerazione()
+    {
+        if (File.Exists(_session.PathFinale)) ImgFinale.Source = BitmapHelper.CaricaSafe(_session.PathFinale);
+        BtnInsetOriginale.Visibility = _pathFinaleBase != null ? Visibility.Visible : Visibility.Collapsed;
+        AggiornaUIInset();
+        AggiornaPulsanteCreaVideo();
+    }
+
+    /// <summary>Si completa quando la foto di uscita e' stata disegnata sullo schermo.</summary>
+    private Task FotoUscitaVisibile()
+        => Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render).Task;
+
+    /// <summary>Torna alla foto finale mostrata, quando il Party ID vi e' gia' applicato.</summary>
+    private void Be()
+    {
+        if (File.Exists(_session.PathFinale)) ImgFinale.Source = BitmapHelper.CaricaSafe(_session.PathFinale);
+    }
+
+    /// <summary>Le misure e i fori della grafica del certificato (riletti solo se il file e' cambiato).</summary>
+    private void Bt() => MisureGraficaCertificato();
+
+    /// <summary>Campi del certificato riportati alla disposizione e allo stile della grafica.</summary>
+    private void Cached()
+    {
+        var c = _certWiz;
+        if (c == null) return;
+        Bt();
+        c.DisponiCampi(_certDim.Width, _certDim.Height, 1d);
+        c.StileDaGrafica();
+    }
+
+    /// <summary>Un certificato nuovo si dispone sulla grafica attuale.</summary>
+    private void B(Certificato c)
+    {
+        Bt();
+        c.DisponiCampi(_certDim.Width, _certDim.Height, 1d);
+    }
+
+    /// <summary>
+    /// Vero se il colore (esadecimale) si legge sullo sfondo: scuro su chiaro, chiaro su scuro. Un
+    /// colore non leggibile come tale non si legge.
+    /// </summary>
+    private static bool B(string colore, bool sfondoChiaro)
+    {
+        try
+        {
+            var c = (Color)ColorConverter.ConvertFromString(colore);
+            double luma = (0.299 * c.R + 0.587 * c.G + 0.114 * c.B) / 255d;
+            return sfondoChiaro ? luma < 0.45 : luma > 0.55;
+        }
+        catch (FormatException) { return false; }
+        catch (NotSupportedException) { return false; }
+    }
+
+    /// <summary>Le caselle del certificato prendono i testi del wizard.</summary>
+    private void Bu() => CertCaricaUi();
+
+    /// <summary>Anteprima del certificato ridisegnata dopo un cambio di campi o colori.</summary>
+    private void BV() => _ = CertAggiornaAnteprima(true);
+
+    /// <summary>Pagina finale del certificato: il riepilogo si aggiorna.</summary>
+    private void Bv() => CertAggiornaRiepilogo();
+
+    /// <summary>Le immagini gia' disegnate per la grafica precedente non valgono piu'.</summary>
+    private void bB() => _certCache.Clear();
+
+    /// <summary>Tasti del certificato secondo il lavoro in corso.</summary>
+    private void bb() => AggiornaTastiCertificato();
+
+    /// <summary>Certificato appena salvato e riletto: pagina e stato nel setup si aggiornano.</summary>
+    private void Bl() => AggiornaUiCertificato();
+
+    private void BN() => AggiornaStatoCertificatoSetup();
+
+    // ── Foto mostrata ──
+
+    /// <summary>Recupera l'ultima foto scattata per l'evento e la mostra come risultato.</summary>
+    private Task BZ()
+    {
+        string cartella = _session.CartellaOut;
+        var ultima = Directory.Exists(cartella)
+            ? new DirectoryInfo(cartella).EnumerateFiles("*.jpg").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()
+            : null;
+        if (ultima == null)
+        {
+            K(AppConfig.Tr("Nessuna foto da recuperare"), null);
+            return Task.CompletedTask;
+        }
+        MostraRisultato(ultima.FullName);
+        MostraPagina(PageRisultato);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Indietro dal passo email+codice: si torna all'inserimento dell'email.</summary>
+    private void BZ(object sender, RoutedEventArgs e) => BtnModificaEmailCodice_Click(sender, e);
+
+    /// <summary>
+    /// Anteprima in bianco e nero: una copia grigia del finale, accanto ad esso, diventa la foto
+    /// mostrata.
+    /// </summary>
+    private async Task E()
+    {
+        string? finale = _session.PathFinale;
+        if (string.IsNullOrEmpty(finale) || !File.Exists(finale)) return;
+        string grigio = Path.Combine(Path.GetDirectoryName(finale)!, Path.GetFileNameWithoutExtension(finale) + "_bn" + Path.GetExtension(finale));
+        await Task.Run(() =>
+        {
+            using var colore = new Mat(finale, ImreadModes.Color);
+            using var bn = new Mat();
+            Cv2.CvtColor(colore, bn, ColorConversionCodes.BGR2GRAY);
+            bn.SaveImage(grigio);
+        });
+        _session.PathFinale = grigio;
+        ImgFinale.Source = BitmapHelper.CaricaSafe(grigio);
+    }
+
+    // ── Passi richiamati dalle pagine vicine ──
+
+    /// <summary>Chiude la tastiera a schermo prima di un'azione che usa quanto scritto.</summary>
+    private void Dp() => ChiudiTastiera();
+
+    /// <summary>Lo stato della licenza (scadenza, prova) dopo che crediti e scadenza sono cambiati.</summary>
+    private void Ce() => AggiornaBadgeScadenza();
+
+    /// <summary>Identificativo da un testo: solo lettere e cifre minuscole, senza accenti.</summary>
+    private static string BH(string? testo)
+    {
+        if (string.IsNullOrWhiteSpace(testo)) return "";
+        var sb = new StringBuilder();
+        foreach (char c in testo.Normalize(NormalizationForm.FormD))
+            if (char.IsAsciiLetterOrDigit(c)) sb.Append(char.ToLowerInvariant(c));
+        return sb.ToString();
+    }
+
+    /// <summary>Striscia non completa: si passa alla posa successiva.</summary>
+    private void Bf() => PreparaProssimaPosa();
+
+    /// <summary>All'avvio: un credito rimasto in sospeso (app chiusa durante un'elaborazione) si ritrova.</summary>
+    private void Bk() => VerificaCreditoPendente();
+
+    /// <summary>Ripristino differito: riparte l'ultima modalita' usata.</summary>
+    private void dc() => _ = RipristinaUltimaModalitaAsync();
+
+    /// <summary>L'editor della cornice ridisegna l'anteprima dopo un cambio di forma.</summary>
+    private void bd() => AggiornaEcAnteprima();
+
+    /// <summary>Tasti dell'esportazione: spenti durante l'esportazione, poi di nuovo secondo il riepilogo.</summary>
+    private void J(bool abilita)
+    {
+        if (BtnStatEsporta != null) BtnStatEsporta.IsEnabled = abilita;
+        if (BtnStatElimina != null) BtnStatElimina.IsEnabled = abilita;
+        if (abilita) AggiornaRiepilogo();
+    }
+
+    /// <summary>Ctrl+Alt+H: la fotocamera PTZ torna al centro.</summary>
+    private void aa(object? sender, RoutedEventArgs? e)
+    {
+        if (_useWinRtCamera) _camWinRt.CenterPanTilt();
+    }
+}
