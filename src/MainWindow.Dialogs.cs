@@ -169,10 +169,10 @@ namespace Photobooth
             if (PageScatto.Visibility != Visibility.Visible || _session.IsCapturing)
                 return false;
 
-            // In strip mode with a candidate shot pending, the key runs E() instead of a new
-            // capture.
+            // In strip mode with a candidate shot pending, the key confirms the candidate pose
+            // instead of a new capture.
             if (_session.IsStripMode && _stripCandidataPath != null)
-                E();
+                _ = PosaEFoto();
             else
                 d(null, (RoutedEventArgs?)null);
             return true;

@@ -11,8 +11,6 @@ namespace Photobooth;
 public partial class MainWindow
 {
     // ─── scatto e risultato ──────────────────────────────────────
-    /// <summary>Conferma la posa candidata della strip.</summary>
-    private Task E() => PosaEFoto();
     private void E(string passo, string dettaglio) => RegistraStatistica(passo, dettaglio);
     /// <summary>Dopo la conferma della posa: il risultato.</summary>
     private Task b(bool dopoRedo) => MostraRisultatoAsync(dopoRedo);
