@@ -42,7 +42,7 @@ namespace Photobooth
     public partial class MainWindow : Window
     {
         // lingua 
-        private static string ag(string testo)
+        private static string SfondoLabelMenu(string testo)
         {
             // Splits at the space nearest the middle of the text; ties keep the earlier space, and
             // text with no space comes back unchanged.
@@ -76,8 +76,9 @@ namespace Photobooth
             }
             foreach (ComboBoxItem voce in CmbLingua.Items)
                 if ((voce.Tag as string) == _lingua) { voce.IsSelected = true; break; }
-            cb();
-            BA(_lingua);
+            AggiornaTextBlock();
+            SincronizzaLinguaTopBar(_lingua);
+            AggiornaLinguaOverlay(_lingua);
         }
         private static string U(int minuti) => (minuti / 60).ToString(bgt.nn()) + bgt.CD() + (minuti % 60).ToString(bgt.nn());
         private static DateTime A(int minuti, DateTime da)
@@ -121,7 +122,7 @@ namespace Photobooth
             BdrAvvisoChiusura.Visibility = avviso ? Visibility.Visible : Visibility.Collapsed;
             if (avviso && _progChiude is { } ora) TxtAvvisoChiusura.Text = string.Format(aG(bgt.nO()), minuti, ora.ToString(bgt.CF()));
             if (OverlayBlocco.Visibility == Visibility.Visible && _bloccoProg) cH();
-            if (PageSetup.Visibility == Visibility.Visible) Du();
+            if (PageSetup.Visibility == Visibility.Visible) _ = cm();
         }
         private bool cD()
         {
@@ -140,7 +141,7 @@ namespace Photobooth
             // reopen.
             _bloccoRiapre = null; _bloccoNota = bgt.J();
             AppLogger.Info(bgt.no());
-            de();
+            AttivaStandbyBloccato();
             if (PageIdle.Visibility == Visibility.Visible) al();
         }
         private void cE()
@@ -201,11 +202,13 @@ namespace Photobooth
             {
                 // RoundtripKind keeps the DateTime kind that was written, so the restored time
                 // compares the same way against DateTime.Now.
-                if (File.Exists(ProgrammaChiudeFile) && DateTime.TryParse(await File.ReadAllTextAsync(ProgrammaChiudeFile, aK.dO()),
+                if (File.Exists(ProgrammaChiudeFile) && DateTime.TryParse(await File.ReadAllTextAsync(ProgrammaChiudeFile, Encoding.UTF8),
                         null, DateTimeStyles.RoundtripKind, out DateTime chiude))
                     _progChiude = chiude;
             }
             catch (Exception ex) { AppLogger.Silent(contesto, ex); }
+            // The 15 s timer checks the loaded schedule from now on.
+            cc();
             // No party restore while the activation overlay is showing; the schedule above is
             // still loaded.
             if (!File.Exists(FestaInCorsoFile) || OverlayAttivazione.Visibility == Visibility.Visible) return;
@@ -226,6 +229,7 @@ namespace Photobooth
                     _progChiude = chiude;
             }
             catch (Exception ex) { AppLogger.Silent(bgt.nt(), ex); }
+            cc();
             if (!File.Exists(FestaInCorsoFile) || OverlayAttivazione.Visibility == Visibility.Visible) return;
             AppLogger.Info(bgt.nU() + (_standbyBloccato ? bgt.nV() : bgt.nu()));
             if (!_standbyBloccato) p(true);
@@ -284,11 +288,11 @@ namespace Photobooth
             // Choosing only reopen clears any earlier scheduled close.
             A(chiude ? ChiudeScelto : (DateTime?)null);
             _chiusuraInAttesa = false;
-            aI();
+            cc();
             AppLogger.Info(bgt.ny() + (apre ? ApreScelto.ToString(bgt.nZ()) : bgt.fi()) + bgt.nz() + (_progChiude?.ToString(bgt.nZ()) ?? bgt.fi()));
             // With a reopen time the kiosk locks now and stays locked until that time; without one
             // only the admin overlay is closed and the scheduled close runs later.
-            if (apre) { _bloccoRiapre = ApreScelto; _bloccoNota = bgt.J(); de(); return; }
+            if (apre) { _bloccoRiapre = ApreScelto; _bloccoNota = bgt.J(); AttivaStandbyBloccato(); return; }
             OverlayAdmin.Visibility = Visibility.Collapsed; TxtPin.Password = bgt.J(); PnlAdminActions.Visibility = Visibility.Collapsed;
         }
         private void cI()
@@ -424,11 +428,11 @@ namespace Photobooth
         private void bL(object sender, RoutedEventArgs e)
         {
             // If the pack is not owned the box is forced back off and the change is not saved.
-            if (!_packVideoAcquistato) { ChkPackVideo.IsChecked = false; AppLogger.Info(bgt.OL()); a(false, null); return; }
+            if (!_packVideoAcquistato) { ChkPackVideo.IsChecked = false; AppLogger.Info(bgt.OL()); ApriShop(false, null); return; }
             var selezionato = ChkPackVideo.IsChecked;
             AppConfig.MostraPackVideo = selezionato.GetValueOrDefault();
             AppLogger.Info(bgt.Ol() + AppConfig.MostraPackVideo);
-            u(); // la lista va riletta
+            AggiornaBottoniPack(); // la lista va riletta
         }
         // adminpanel fest 
         private void e(object sender, TextChangedEventArgs args)
@@ -456,15 +460,9 @@ namespace Photobooth
             PnlEsFirma.Opacity = ChkQrWm.IsChecked == true ? 1 : 0.4;
             BrdEsSegui.Opacity = ChkQrSegui.IsChecked == true ? 1 : 0.4;
         }
-        private async void bM(object sender, RoutedEventArgs e)
+        private void bM(object sender, RoutedEventArgs e)
         {
-            var dati = await Task.Run(() => (HostaSecondario(), PortaSecondario(), CodaSecondario(), QrLogoSecondario(), FotoEGifSecondario()));
-            TxtQrProvaNota.Text = string.IsNullOrWhiteSpace(dati.Item1)
-                ? (dati.Item2 ? aG(bgt.OM()) : aG(bgt.Om()))
-                : aG(bgt.Oz()) + dati.Item1;
-            string[] video = [.. dati.Item3.Where(File.Exists)];
-            ImgQrProva.Source = Photobooth.Services.BitmapHelper.CaricaSafe(QrVideoSessione(video, dati.Item4, dati.Item5) ?? bgt.J());
-            PnlQrProva.Visibility = Visibility.Visible;
+            MostraQrProva();
         }
         private void bm(object sender, RoutedEventArgs e)
         {
@@ -484,7 +482,7 @@ namespace Photobooth
         private void cM()
         {
             if (_ospiteCaricando || PageDatiPubblicitari.Visibility != Visibility.Visible) return;
-            if (_ospiteTimer == null) { _ospiteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) }; _ospiteTimer.Tick += I; }
+            if (_ospiteTimer == null) { _ospiteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) }; _ospiteTimer.Tick += OspiteTimer_Tick; }
             _ospiteTimer.Stop(); _ospiteTimer.Start();
         }
         private async Task cm()

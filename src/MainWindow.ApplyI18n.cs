@@ -17,14 +17,13 @@ namespace Photobooth
                 LblSezioneSessione.Text = this.T(Lingua.SezioneSessione);
             // Status codes, the top-right summary and the settings summary are computed from
             // state, so they are delegated rather than set here.
-            ApplicaSigleStatoLingua();
+            SincronizzaLinguaTopBar(_lingua);
             ApplicaAltoDestraRiepilogo();
-            ApplicaRiepilogoStatoImpostazioni();
+            AggiornaBarraPronto();
             if (LblLabelNomeEvento != null)
                 LblLabelNomeEvento.Text = this.T(Lingua.LabelNomeEvento).ToUpperInvariant();
             if (LblNomeNegliEffetti != null)
                 LblNomeNegliEffetti.Text = Lingua.PrefissoNomeNegliEffetti + this.T(Lingua.NomeNegliEffetti).ToUpperInvariant();
-            ApplicaEffettoSuggeritoEtichetta();
             if (TxtBtnStatistiche != null) { TxtBtnStatistiche.Text = this.T(Lingua.Statistiche); TxtBtnStatisticheSub.Text = this.T(Lingua.StatisticheSub); }
             if (LblLabelFotocamera != null) LblLabelFotocamera.Text = this.T(Lingua.LabelFotocamera).ToUpperInvariant();
             if (TxtBtnLogo != null) TxtBtnLogo.Text = this.T(Lingua.Logo);
@@ -35,8 +34,8 @@ namespace Photobooth
             if (TxtStandbyDesc != null) TxtStandbyDesc.Text = this.T(Lingua.StandbyDesc);
             // Language labels in settings are refreshed before the auto-resolved settings texts
             // are gathered, keeping these two calls in this order.
-            AggiornaLabelLingueImpostazioni();
-            RaccogliAutoresolutiImpostazioni();
+            AggiornaLinguaOverlay(_lingua);
+            AggiornaTestiImpostazioniVisibilita();
             if (ItemStandbyMai != null) ItemStandbyMai.Content = this.T(Lingua.StandbyMai);
             // Read once and reused for the five standby durations, so all of them follow the same
             // template.
@@ -69,8 +68,8 @@ namespace Photobooth
             if (TxtMaxVideoEventoHint != null) TxtMaxVideoEventoHint.Text = this.T(Lingua.HintLimite);
             // Printer and camera panels rebuild their own text from live device state instead of
             // taking a fixed translation.
-            this.RefreshStampanteUnificataUI();
-            RefreshFotocameraUI();
+            AggiornaBottoniStampanti();
+            AggiornaImpostazioniCamera();
             if (TxtBtnPreferitiSetup != null) TxtBtnPreferitiSetup.Text = this.T(Lingua.PreferitiSetup);
             if (TxtBtnDatiQrSetup != null) TxtBtnDatiQrSetup.Text = this.T(Lingua.DatiQrSetup);
             if (BtnPackPreferiti != null) BtnPackPreferiti.Content = this.T(Lingua.PackPreferiti);
@@ -146,7 +145,7 @@ namespace Photobooth
             if (TxtBtnScattaSubito != null) TxtBtnScattaSubito.Text = SenzaIconaConverter.Togli(this.T(Lingua.ScattaSubito));
             if (TxtBtnScattaSubitoSub != null) TxtBtnScattaSubitoSub.Text = this.T(Lingua.ScattaSubitoSub);
             if (TxtBtnBestShotSub != null) TxtBtnBestShotSub.Text = this.T(Lingua.BestShotSub);
-            this.RicaricaTestiEffetti();
+            AggiornaFiltroAI();
             if (BtnCompletaStrip != null) BtnCompletaStrip.Content = this.T(Lingua.CompletaStrip);
             if (BtnNuovoScatto != null) BtnNuovoScatto.Content = this.T(Lingua.NuovoScatto);
             if (BtnRifaiFoto != null) BtnRifaiFoto.Content = this.T(Lingua.RifaiFoto);
@@ -223,10 +222,8 @@ namespace Photobooth
             if (LblAdSitoWeb != null) LblAdSitoWeb.Text = this.T(Lingua.AdSitoWeb);
             if (LblQrCta != null) LblQrCta.Text = this.T(Lingua.QrCta);
             if (LblQrWm != null) LblQrWm.Text = this.T(Lingua.QrWm);
-            AggiornaPillolaPubblicita();
+            cL();
             if (TxtBtnCertificato != null) TxtBtnCertificato.Text = this.T(Lingua.Certificato);
-            // Rebuilds the printer list so entries with translated text pick up the new language.
-            RefreshStampantiList();
             if (TxtBtnCertificatoEffetto != null) TxtBtnCertificatoEffetto.Text = this.T(Lingua.CertificatoEffetto);
             // Reuses the certificate button translation for this label, so both always read the
             // same.
@@ -275,21 +272,18 @@ namespace Photobooth
             if (LblCertDescrizione != null) LblCertDescrizione.Text = this.T(Lingua.CertDescrizione);
             if (TxtBtnCertScrivimelo != null) TxtBtnCertScrivimelo.Text = this.T(Lingua.CertScrivimelo);
             if (TxtBtnCertificatoRigenera != null) TxtBtnCertificatoRigenera.Text = this.T(Lingua.CertificatoRigenera);
-            // Certificate preview texts are bound separately after the editor labels are set.
-            BindTestiCertPreview();
             if (LblAdFrase != null) LblAdFrase.Text = this.T(Lingua.AdFrase);
             if (LblAdFraseDefault != null) LblAdFraseDefault.Text = this.T(Lingua.AdFraseDefault);
             if (LblAdGrazieLabel != null) LblAdGrazieLabel.Text = this.T(Lingua.AdGrazie);
             if (LblAdGate != null) LblAdGate.Text = this.T(Lingua.AdGate);
             if (BtnSalvaDatiPub != null) BtnSalvaDatiPub.Content = this.T(Lingua.Salva);
-            AggiornaLabelQrStanza();
+            cl();
             if (BtnApriShop != null) BtnApriShop.Content = this.T(Lingua.ApriShop);
             // From here on the assignments have no null checks; these controls must be created
             // before this method is called.
             TxtControlloLicenza.Text = this.T(Lingua.ControlloLicenza);
             LblKioskTitolo.Text = SenzaIconaConverter.Togli(this.T(Lingua.KioskTitolo));
             LblEspoScatto.Text = this.T(Lingua.EspoScatto);
-            AggiornaModoBadgeStampa();
             TxtSdkModo.Text = this.T(Lingua.SdkModo);
             TxtSdkTempo.Text = this.T(Lingua.SdkTempo);
             TxtSdkDiaframma.Text = this.T(Lingua.SdkDiaframma);
@@ -331,20 +325,9 @@ namespace Photobooth
             BtnMemColore1Salva.ToolTip = string.Format(this.T(Lingua.MemColoreSalva), 1);
             BtnMemColore2Salva.ToolTip = string.Format(this.T(Lingua.MemColoreSalva), 2);
             BtnResetLogoQr.ToolTip = this.T(Lingua.ResetLogoQr);
-            // These refreshes come after all plain labels, so any text they compute from state
+            // This refresh comes after all plain labels, so the text it computes from state
             // replaces the static translation set above.
-            AggiornaMatriceLuceUI();
-            AggiornaComparazioneTagliUI();
-            AggiornaFiltroPRNUButton();
-            this.AggiornaSdkSegmenti();
-            AggiornaBilanciamentoScenaUI();
-            AggiornaBilanciamentoBiancoUI();
-            AggiornaSelezioneQualita();
-            AggiornaQrCanvasUI();
-            AggiornaCredenzialiStampaWebUI();
-            // Runs last so the effect layer ordering is restored after every control above has
-            // been updated.
-            RiallineaEffettoZIndex();
+            AggiornaWbLabel();
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Photobooth
 
                 dN();
 
-                A();
+                AggiornaBarraPronto();
             }
             catch (Exception ex) { Photobooth.Services.AppLogger.Silent(Photobooth.AppConfig.BG.tD, ex); }
         }
@@ -199,17 +199,17 @@ namespace Photobooth
         /// stays stopped.
         /// </summary>
         void c(object s, System.Windows.Input.MouseEventArgs e)
-        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); dh(); }
+        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); ResetIdleTimer(); }
 
         void P(object s, System.Windows.Input.MouseButtonEventArgs e)
-        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); dh(); }
+        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); ResetIdleTimer(); }
 
         // -----------------------------------------------------------------
         // Scorciatoie da tastiera
         // -----------------------------------------------------------------
         private void d(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            dh();
+            ResetIdleTimer();
             // Escape on the activation overlay closes the whole window.
             if (e.Key == Key.Escape && OverlayAttivazione.Visibility == Visibility.Visible)
             {
@@ -236,7 +236,7 @@ namespace Photobooth
                 {
                     _tastoScatto = candidalo;
                     try { File.WriteAllText(TastoScattoFile, candidalo.ToString()); } catch { }
-                    @do();
+                    AggiornaTastoScattoUI();
                 }
                 _inAttesaCambioTastoScatto = false;
                 dP(); // ripristina UI
@@ -301,7 +301,7 @@ namespace Photobooth
             if (e.Key == _tastoScatto) dO();
         }
 
-        private void @do()
+        private void AggiornaTastoScattoUI()
         {
             if (TxtTastoScattoCorrente == null) return;
             TxtTastoScattoCorrente.Text = NomeTasto(_tastoScatto);
@@ -357,7 +357,7 @@ namespace Photobooth
             _tastoScatto = Key.Space;
             // Deleting the file makes the next start fall back to Space as well.
             try { if (File.Exists(TastoScattoFile)) File.Delete(TastoScattoFile); } catch { }
-            @do();
+            AggiornaTastoScattoUI();
         }
 
         // -----------------------------------------------------------------

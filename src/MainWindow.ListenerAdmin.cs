@@ -49,11 +49,7 @@ namespace Photobooth
 
             // The limit fields are reloaded from AppConfig every time setup opens, so unsaved
             // edits from a previous visit are discarded.
-            if (pagina == PageSetup && TxtMaxEffetti is not null) TxtMaxEffetti.Text = AppConfig.MaxEffettiPerFoto.ToString();
-            if (pagina == PageSetup && TxtMaxStampe is not null) TxtMaxStampe.Text = AppConfig.MaxStampePerFoto.ToString();
-            if (pagina == PageSetup && TxtMaxStampeEvento is not null) TxtMaxStampeEvento.Text = AppConfig.MaxStampePerEvento.ToString();
-            if (pagina == PageSetup && TxtMaxVideoFoto is not null) TxtMaxVideoFoto.Text = AppConfig.MaxVideoPerFoto.ToString();
-            if (pagina == PageSetup && TxtMaxVideoEvento is not null) TxtMaxVideoEvento.Text = AppConfig.MaxVideoPerEvento.ToString();
+            if (pagina == PageSetup) RicaricaImpostazioni();
 
             pagina.Visibility = Visibility.Visible;
 
@@ -176,7 +172,7 @@ namespace Photobooth
 
         private void BtnGuidaAdmin_Click(object sender, RoutedEventArgs e)
         {
-            MostraGuidaAdmin();
+            MostraGuida();
         }
 
         private void BtnOnboardingHoCapito_Click(object sender, RoutedEventArgs e)
@@ -307,9 +303,10 @@ namespace Photobooth
             foreach (var mat in _session.PoseMats) mat.Dispose();
             _session.PoseMats.Clear();
             if (_session.UsaSonyComeFonte) FermaLiveSony();
-            if (_session.UsaCanonComeFonte) FermaLiveCanon();
+            if (_session.UsaCanonComeFonte) FermaLiveViewCanon();
             FermaCamera();
             MostraPagina(PageSetup);
+            MostraOnboardingAdmin();
             // A crash consent postponed during standby is asked here, once setup is visible.
             if (_consensoCrashRinviato) ChiediConsensoCrash();
         }

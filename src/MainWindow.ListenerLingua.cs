@@ -36,7 +36,7 @@ namespace Photobooth
 
         /// <summary>
         /// Only the label that matches lingua exactly gets the bright semibold style. A string that
-        /// matches none of the six names leaves every label dim.
+        /// matches none of the six language codes leaves every label dim.
         /// </summary>
         private void AggiornaLinguaOverlay(string lingua)
         {
@@ -46,33 +46,33 @@ namespace Photobooth
             var pesoInattivo = FontWeights.Normal;
             if (TxtLangOverlayIT is not null)
             {
-                TxtLangOverlayIT.Foreground = lingua == "Italiano" ? attivo : inattivo;
-                TxtLangOverlayIT.FontWeight = lingua == "Italiano" ? pesoAttivo : pesoInattivo;
+                TxtLangOverlayIT.Foreground = lingua == "it" ? attivo : inattivo;
+                TxtLangOverlayIT.FontWeight = lingua == "it" ? pesoAttivo : pesoInattivo;
             }
             if (TxtLangOverlayEN is not null)
             {
-                TxtLangOverlayEN.Foreground = lingua == "English" ? attivo : inattivo;
-                TxtLangOverlayEN.FontWeight = lingua == "English" ? pesoAttivo : pesoInattivo;
+                TxtLangOverlayEN.Foreground = lingua == "en" ? attivo : inattivo;
+                TxtLangOverlayEN.FontWeight = lingua == "en" ? pesoAttivo : pesoInattivo;
             }
             if (TxtLangOverlayFR is not null)
             {
-                TxtLangOverlayFR.Foreground = lingua == "Français" ? attivo : inattivo;
-                TxtLangOverlayFR.FontWeight = lingua == "Français" ? pesoAttivo : pesoInattivo;
+                TxtLangOverlayFR.Foreground = lingua == "fr" ? attivo : inattivo;
+                TxtLangOverlayFR.FontWeight = lingua == "fr" ? pesoAttivo : pesoInattivo;
             }
             if (TxtLangOverlayDE is not null)
             {
-                TxtLangOverlayDE.Foreground = lingua == "Deutsch" ? attivo : inattivo;
-                TxtLangOverlayDE.FontWeight = lingua == "Deutsch" ? pesoAttivo : pesoInattivo;
+                TxtLangOverlayDE.Foreground = lingua == "de" ? attivo : inattivo;
+                TxtLangOverlayDE.FontWeight = lingua == "de" ? pesoAttivo : pesoInattivo;
             }
             if (TxtLangOverlayES is not null)
             {
-                TxtLangOverlayES.Foreground = lingua == "Español" ? attivo : inattivo;
-                TxtLangOverlayES.FontWeight = lingua == "Español" ? pesoAttivo : pesoInattivo;
+                TxtLangOverlayES.Foreground = lingua == "es" ? attivo : inattivo;
+                TxtLangOverlayES.FontWeight = lingua == "es" ? pesoAttivo : pesoInattivo;
             }
             if (TxtLangOverlayPT is not null)
             {
-                TxtLangOverlayPT.Foreground = lingua == "Português" ? attivo : inattivo;
-                TxtLangOverlayPT.FontWeight = lingua == "Português" ? pesoAttivo : pesoInattivo;
+                TxtLangOverlayPT.Foreground = lingua == "pt" ? attivo : inattivo;
+                TxtLangOverlayPT.FontWeight = lingua == "pt" ? pesoAttivo : pesoInattivo;
             }
         }
 
@@ -128,20 +128,20 @@ namespace Photobooth
         private void SincronizzaLinguaTopBar(string lang)
         {
             _aggiornaLinguaRadio = true;
-            if (LangTopIT is not null) LangTopIT.IsChecked = lang == "Italiano";
-            if (LangTopEN is not null) LangTopEN.IsChecked = lang == "English";
-            if (LangTopFR is not null) LangTopFR.IsChecked = lang == "Français";
-            if (LangTopDE is not null) LangTopDE.IsChecked = lang == "Deutsch";
-            if (LangTopES is not null) LangTopES.IsChecked = lang == "Español";
-            if (LangTopPT is not null) LangTopPT.IsChecked = lang == "Português";
+            if (LangTopIT is not null) LangTopIT.IsChecked = lang == "it";
+            if (LangTopEN is not null) LangTopEN.IsChecked = lang == "en";
+            if (LangTopFR is not null) LangTopFR.IsChecked = lang == "fr";
+            if (LangTopDE is not null) LangTopDE.IsChecked = lang == "de";
+            if (LangTopES is not null) LangTopES.IsChecked = lang == "es";
+            if (LangTopPT is not null) LangTopPT.IsChecked = lang == "pt";
             // Any value that is not listed, including an unknown one, shows "Italiano".
             if (TxtLinguaCorrente is not null) TxtLinguaCorrente.Text = lang switch
             {
-                "English" => "Inglese",
-                "Español" => "Spagnolo",
-                "Português" => "Portoghese",
-                "Français" => "Francese",
-                "Deutsch" => "Tedesco",
+                "en" => "Inglese",
+                "es" => "Spagnolo",
+                "pt" => "Portoghese",
+                "fr" => "Francese",
+                "de" => "Tedesco",
                 _         => "Italiano"
             };
             _aggiornaLinguaRadio = false;

@@ -1,0 +1,57 @@
+using System.Windows;
+using Photobooth.Services;
+
+namespace Photobooth;
+
+// I comandi dei dialoghi e dei tasti: lo scatto dal tasto, il modo pro visibile, lo zoom della
+// fotocamera motorizzata e le scelte di visibilita' del setup.
+public partial class MainWindow
+{
+    // Il file del tasto di scatto e quello del modo pro visibile (assegnati nel costruttore statico).
+    private static readonly string TastoScattoFile;
+    private static readonly string ProModeVisibileFile;
+
+    /// <summary>Secondi del conto alla rovescia quando lo scatto non dice altro.</summary>
+    private const int SecondiCountdownScatto = 3;
+    /// <summary>Di quanto si muove lo zoom della fotocamera motorizzata a ogni passo.</summary>
+    private const double PassoZoomPtz = 10;
+
+    /// <summary>Il prossimo tasto premuto diventa il tasto di scatto.</summary>
+    private bool _inAttesaCambioTastoScatto;
+    /// <summary>L'ultimo passo di brandeggio dato da un tasto tenuto premuto (ms di sistema).</summary>
+    private long _ultimoPtzRepeatMs;
+    /// <summary>Il pulsante del modo pro si vede nella barra laterale.</summary>
+    private bool _proModeVisibile;
+    /// <summary>La stampa multipla (piu' copie a scelta) e' accesa.</summary>
+    private bool _isStampaMultipla;
+
+    /// <summary>
+    /// Lo scatto: col conto alla rovescia, o coi secondi scritti nel Tag del pulsante ("0" =
+    /// subito). Un secondo comando durante uno scatto non fa nulla.
+    /// </summary>
+    private async void d(object? sender, RoutedEventArgs? e)
+    {
+        if (_session.IsCapturing) return;
+        int secondi = sender is FrameworkElement { Tag: string tag } && int.TryParse(tag, out int n) ? n : SecondiCountdownScatto;
+        PreparaScatto();
+        _session.IsCapturing = true;
+        try { await ScattaAsync(secondi); }
+        catch (Exception ex)
+        {
+            _session.IsCapturing = false;
+            AppLogger.Error("Scatto", ex);
+        }
+    }
+
+    /// <summary>Dal risultato: un nuovo scatto nello stesso modo.</summary>
+    private void cd(object? sender, RoutedEventArgs? e) => BtnSelezionaModo_Click(_session.ModoAttuale);
+
+    /// <summary>Avvicina lo zoom della fotocamera motorizzata.</summary>
+    private void aA(object? sender, RoutedEventArgs? e) => _camWinRt.ZoomPtzBy(PassoZoomPtz);
+
+    /// <summary>
+    /// La scelta sul nome negli effetti riguarda la privacy del festeggiato: si scrive subito,
+    /// senza aspettare il salvataggio differito delle impostazioni.
+    /// </summary>
+    private void s() => AppConfig.FlushPending();
+}
