@@ -482,7 +482,7 @@ namespace Photobooth
         private void cM()
         {
             if (_ospiteCaricando || PageDatiPubblicitari.Visibility != Visibility.Visible) return;
-            if (_ospiteTimer == null) { _ospiteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) }; _ospiteTimer.Tick += OspiteTimer_Tick; }
+            if (_ospiteTimer == null) { _ospiteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) }; _ospiteTimer.Tick += I; }
             _ospiteTimer.Stop(); _ospiteTimer.Start();
         }
         private async Task cm()

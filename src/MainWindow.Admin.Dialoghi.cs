@@ -49,6 +49,12 @@ public partial class MainWindow
     /// <summary>Avvicina lo zoom della fotocamera motorizzata.</summary>
     private void aA(object? sender, RoutedEventArgs? e) => _camWinRt.ZoomPtzBy(PassoZoomPtz);
 
+    /// <summary>La stampa multipla accesa o spenta dal suo interruttore nel setup.</summary>
+    private void BtnModoStampa_Click(object sender, RoutedEventArgs e) => _isStampaMultipla = BtnModoStampa.IsChecked == true;
+
+    /// <summary>Le copie si alternano fra le due stampanti, o vanno tutte alla principale.</summary>
+    private void BtnToggleAlternanza_Click(object sender, RoutedEventArgs e) => _printer.SetAlternanza(BtnToggleAlternanza.IsChecked == true);
+
     /// <summary>
     /// La scelta sul nome negli effetti riguarda la privacy del festeggiato: si scrive subito,
     /// senza aspettare il salvataggio differito delle impostazioni.

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using Photobooth.Services;
 
 namespace Photobooth;
@@ -46,6 +47,23 @@ public partial class MainWindow
         bool sopra = Topmost;
         Topmost = false;
         return new SospensioneKiosk(() => Topmost = sopra);
+    }
+
+    /// <summary>L'inattivita' prima della schermata di attesa, scelta nel setup (Tag in minuti, 0 = mai).</summary>
+    private void CmbStandby_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!IsLoaded || CmbStandby.SelectedItem is not ComboBoxItem { Tag: string tag } || !int.TryParse(tag, out int minuti)) return;
+        _idleTimeoutSeconds = minuti * 60;
+        ResetIdleTimer();
+        AppLogger.Info($"Standby dopo {minuti} min di inattivita' (0 = mai)");
+    }
+
+    /// <summary>Il setup mostra la durata dello standby in uso.</summary>
+    private void MostraDurataStandby()
+    {
+        string minuti = (_idleTimeoutSeconds / 60).ToString();
+        foreach (ComboBoxItem voce in CmbStandby.Items)
+            if (voce.Tag as string == minuti) { voce.IsSelected = true; break; }
     }
 
     private sealed class SospensioneKiosk(Action ripristina) : IDisposable

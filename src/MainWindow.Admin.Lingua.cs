@@ -23,6 +23,8 @@ public partial class MainWindow
     /// </summary>
     private void AggiornaTextBlock()
     {
+        // Anche i testi brevi in due lingue (Strings.L) seguono la lingua scelta.
+        Strings.Lingua = _lingua;
         BindTestiHardcodedDeHex();
         AggiornaTestiPannelloColore();
         TraduciProiezione();

@@ -12,7 +12,7 @@ public partial class MainWindow
 
     /// <summary>Le caselle della schermata si stanno riempiendo dal codice, non dall'operatore.</summary>
     private bool _ospiteCaricando;
-    /// <summary>Aspetta una pausa nelle modifiche prima di aggiornare il pannello della festa.</summary>
+    /// <summary>Aspetta una pausa nelle modifiche prima di ricaricare l'anteprima per l'ospite.</summary>
     private DispatcherTimer? _ospiteTimer;
     /// <summary>Il registro delle verifiche del portale, di cui il pannello mostra le ultime.</summary>
     private readonly RegistroPortale _log = new(AppPaths.Combine("portale_verifiche.log"));

@@ -1,7 +1,5 @@
-using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
 using Photobooth.Services;
 
@@ -161,8 +159,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Il setup gia' aperto torna a mostrare le impostazioni salvate: i limiti, il kiosk, le
-    /// scelte di visibilita', il pack video e il logo del QR.
+    /// Il setup gia' aperto torna a mostrare le impostazioni salvate: i limiti, il kiosk e lo
+    /// standby, le scelte di visibilita', il pack video e il logo del QR.
     /// </summary>
     private void RicaricaImpostazioni()
     {
@@ -173,6 +171,7 @@ public partial class MainWindow
         if (TxtMaxVideoEvento is not null) TxtMaxVideoEvento.Text = AppConfig.MaxVideoPerEvento.ToString();
         if (ChkKioskMode is not null) ChkKioskMode.IsChecked = AppConfig.KioskMode;
         AggiornaStilePillolaKiosk(AppConfig.KioskMode);
+        MostraDurataStandby();
         dr();
         ci();
         cl();
@@ -283,8 +282,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Avvia il percorso dell'ospite: col modo indicato direttamente, senza dalla schermata di
-    /// attesa o dalla scelta del modo. Con la postazione chiusa il tocco chiede il PIN.
+    /// Avvia il percorso dell'ospite: col modo indicato parte subito in quel modo; senza, dalla
+    /// schermata di attesa torna alla pagina di prima, altrimenti apre la scelta del modo. Con la
+    /// postazione chiusa il tocco chiede il PIN.
     /// </summary>
     private void AvviaSessione(SessionState.Modalita? modo)
     {
