@@ -1,5 +1,4 @@
 using System.Windows;
-using Photobooth.Services;
 
 namespace Photobooth;
 
@@ -34,17 +33,8 @@ public partial class MainWindow
         if (_session.IsCapturing) return;
         int secondi = sender is FrameworkElement { Tag: string tag } && int.TryParse(tag, out int n) ? n : SecondiCountdownScatto;
         PreparaScatto();
-        _session.IsCapturing = true;
-        try { await ScattaAsync(secondi); }
-        catch (Exception ex)
-        {
-            _session.IsCapturing = false;
-            AppLogger.Error("Scatto", ex);
-        }
+        await Capture(secondi);
     }
-
-    /// <summary>Dal risultato: un nuovo scatto nello stesso modo.</summary>
-    private void cd(object? sender, RoutedEventArgs? e) => BtnSelezionaModo_Click(_session.ModoAttuale);
 
     /// <summary>Avvicina lo zoom della fotocamera motorizzata.</summary>
     private void aA(object? sender, RoutedEventArgs? e) => _camWinRt.ZoomPtzBy(PassoZoomPtz);

@@ -161,8 +161,9 @@ namespace Photobooth
 
             if (PageRisultato.Visibility == Visibility.Visible)
             {
-                // On the result page the shutter key runs cd() instead of taking a photo.
-                cd(null, null);
+                // On the result page the shutter key starts a new shot, as the new-shot button does,
+                // instead of taking a photo.
+                BtnProcedura_Click(this, new RoutedEventArgs());
                 return true;
             }
 
