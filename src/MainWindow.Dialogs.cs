@@ -90,7 +90,7 @@ namespace Photobooth
 
                 dN();
 
-                A();
+                AggiornaBarraPronto();
             }
             catch (Exception ex) { Photobooth.Services.AppLogger.Silent(Photobooth.AppConfig.BG.tD, ex); }
         }
@@ -161,8 +161,9 @@ namespace Photobooth
 
             if (PageRisultato.Visibility == Visibility.Visible)
             {
-                // On the result page the shutter key runs cd() instead of taking a photo.
-                cd(null, null);
+                // On the result page the shutter key starts a new shot, as the new-shot button does,
+                // instead of taking a photo.
+                BtnProcedura_Click(this, new RoutedEventArgs());
                 return true;
             }
 
@@ -199,17 +200,17 @@ namespace Photobooth
         /// stays stopped.
         /// </summary>
         void c(object s, System.Windows.Input.MouseEventArgs e)
-        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); dh(); }
+        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); ResetIdleTimer(); }
 
         void P(object s, System.Windows.Input.MouseButtonEventArgs e)
-        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); dh(); }
+        { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); ResetIdleTimer(); }
 
         // -----------------------------------------------------------------
         // Scorciatoie da tastiera
         // -----------------------------------------------------------------
         private void d(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            dh();
+            ResetIdleTimer();
             // Escape on the activation overlay closes the whole window.
             if (e.Key == Key.Escape && OverlayAttivazione.Visibility == Visibility.Visible)
             {
@@ -236,7 +237,7 @@ namespace Photobooth
                 {
                     _tastoScatto = candidalo;
                     try { File.WriteAllText(TastoScattoFile, candidalo.ToString()); } catch { }
-                    @do();
+                    AggiornaTastoScattoUI();
                 }
                 _inAttesaCambioTastoScatto = false;
                 dP(); // ripristina UI
@@ -301,7 +302,7 @@ namespace Photobooth
             if (e.Key == _tastoScatto) dO();
         }
 
-        private void @do()
+        private void AggiornaTastoScattoUI()
         {
             if (TxtTastoScattoCorrente == null) return;
             TxtTastoScattoCorrente.Text = NomeTasto(_tastoScatto);
@@ -357,7 +358,7 @@ namespace Photobooth
             _tastoScatto = Key.Space;
             // Deleting the file makes the next start fall back to Space as well.
             try { if (File.Exists(TastoScattoFile)) File.Delete(TastoScattoFile); } catch { }
-            @do();
+            AggiornaTastoScattoUI();
         }
 
         // -----------------------------------------------------------------
