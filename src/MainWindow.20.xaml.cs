@@ -250,7 +250,7 @@ public partial class MainWindow : System.Windows.Window
     private int _teleAnteprimaOgniMs = 100;
     private DateTime _pinBloccoFino = DateTime.MinValue;
     private string _editMessaggioContesto = "";
-    private readonly Dictionary<string, (string, DateTime)> _qrCorti = new();
+    private readonly Dictionary<string, (string corto, DateTime ts)> _qrCorti = new();
     private double _galCellaW = 400;
     private double _galCellaH = 267;
     private readonly List<(int, System.Windows.Controls.Button)> _galOre = new();
@@ -348,7 +348,7 @@ public partial class MainWindow : System.Windows.Window
         InitializeComponent();
         PageRisultato.IsVisibleChanged += VisibilitaPrevedi;
         CaricaElencoMessaggi();
-        CaricaElencoUsbSmartcard();
+        RiempiChiavette();
         if (TxtMaxEffetti != null) TxtMaxEffetti.Text = AppConfig.MaxEffettiPerFoto.ToString();
         if (TxtMaxStampe != null) TxtMaxStampe.Text = AppConfig.MaxStampePerFoto.ToString();
         if (TxtMaxVideoFoto != null) TxtMaxVideoFoto.Text = AppConfig.MaxVideoPerFoto.ToString();
@@ -358,6 +358,7 @@ public partial class MainWindow : System.Windows.Window
         if (OverlayAdmin != null)
             OverlayAdmin.IsVisibleChanged += OverlayAdmin_IsVisibleChanged;
         this.Activated += Finestra_Activated;
+        this.Activated += RicaricaStato;
         EventManager.RegisterClassHandler(typeof(System.Windows.Controls.TextBox), UIElement.LostKeyboardFocusEvent,
             new KeyboardFocusChangedEventHandler(TextBox_LostKeyboardFocus));
         AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
@@ -372,7 +373,7 @@ public partial class MainWindow : System.Windows.Window
         _standbyKeepAliveTimer.Tick += (_, _) => ImpedisciSospensione();
         _standbyKeepAliveTimer.Start();
         this.Closing += OnClosingRilasciaStandby;
-        this.Loaded += MainWindow_Loaded;
+        this.Loaded += Page_Loaded;
 
         BuildNotifyIcon();
         _inactivity.Tick += InattivitaTimerTick;
@@ -388,25 +389,18 @@ public partial class MainWindow : System.Windows.Window
 
         _aiVistaCompatta = AppConfig.VistaEffetti24;
         InizializzaGalleria();
-        InizializzaGridPacks(_packCorrente);
-        AggiornaVistaFiltri();
-        InizializzaPreset();
-        InizializzaFiltriColore();
-        InizializzaFiltriCinema();
-        InizializzaFiltriVecchiTempi();
-        InizializzaFiltriNatura();
-        InizializzaSfondi();
-        InizializzaLivelli();
+        SelezionaPack(_packCorrente);
+        AggiornaFiltroAI();
+        InitColoreSliders();
+        CaricaSfondiPredefiniti();
         InizializzaLayoutStampa();
-        InizializzaFiltriImmagine();
-        AggiornaVistaFiltroGruppi();
 
         // A missing or unreadable key becomes an empty string, so the fields below never hold
         // null.
         _chiaveLicenza = LeggiCifrato(ChiaveLicenzaFile) ?? "";
 
         AppConfig.LicenzaKey = _chiaveLicenza;
-        AppConfig.MachineId = OttieniMachineId();
+        AppConfig.MachineId = CalcolaMachineID();
         AggiornaEtichettaLicenza();
 
         _pinAdmin = LeggiFileSicuro(PinFile);
@@ -440,27 +434,27 @@ public partial class MainWindow : System.Windows.Window
         var qrCopyV = LeggiFileSicuro(AdQrCopyTagFile);
         if (!string.IsNullOrEmpty(qrCopyV)) _qrCopyTag = qrCopyV != "off";
         _adCtaFrase = LeggiFileSicuro(AdCtaFraseFile);
-        RefreshAdCardsPreview();
+        cL();
 
         // These start on the thread pool and are not awaited, so the constructor does not block on
         // the network and any exceptions inside them are not observed here.
-        System.Threading.Tasks.Task.Run(() => OssigenaLicenzaAllAvvioAsync());
-        System.Threading.Tasks.Task.Run(() => SincronizzaAllAvvioAsync());
+        System.Threading.Tasks.Task.Run(() => ImportaLicenzaPendenteAsync());
+        System.Threading.Tasks.Task.Run(() => SincronizzaCartellaProAsync());
         System.Threading.Tasks.Task.Run(() => AllineaOraSistemaAllAvvio());
 
         // Cached prompts are applied synchronously first so the pages exist offline. The async
         // load below may then replace them.
         var promptOffline = PromptSyncService.CaricaDaCachePreferiti();
-        if (promptOffline != null) RicreaPagineDaPromptSync(promptOffline);
+        if (promptOffline != null) ApplicaCachedItemsPreferiti(promptOffline);
 
-        System.Threading.Tasks.Task.Run(() => CaricaPromptSyncAllAvvioAsync());
+        System.Threading.Tasks.Task.Run(() => PrecaricaPromptServerAsync());
 
         _internet.StatoCambiato += aggiornaStatoRete;
         _internet.LentezzaCambiata += InternetCheck_LentezzaCambiata;
-        Photobooth.Services.AIProcessor.InvioMisurato += RegistraMemoriaRenderAI;
+        Photobooth.AIProcessor.InvioMisurato += RegistraMemoriaRenderAI;
         IniziaRicezioneVersionList();
-        AggiornaBadgeFatherSon();
-        AggiornaBadgeOfflineAsync(_internet.IsOnline);
+        AggiornaBottoniPack();
+        Q(_internet.IsOnline);
 
         _timerCodaStampa = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _timerCodaStampa.Tick += CodaStampaTick;
@@ -473,13 +467,13 @@ public partial class MainWindow : System.Windows.Window
         _timerTrial = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(30) };
         _timerTrial.Tick += verificaTrialScadutaAsync;
         _timerTrial.Start();
-        AggiornaBadgeOfflineAsync(_internet.IsOnline);
+        Q(_internet.IsOnline);
 
         RinnovaTraduzioniPopupTrial();
         if (ChkKioskMode != null)
         {
             ChkKioskMode.IsChecked = AppConfig.KioskMode;
-            ApplicaModalitaKiosk(AppConfig.KioskMode);
+            AggiornaStilePillolaKiosk(AppConfig.KioskMode);
         }
         if (ChkAvvioAutomatico != null)
         {
@@ -490,7 +484,6 @@ public partial class MainWindow : System.Windows.Window
             if (avvioAutomatico) RegistraAvvioAutomatico();
         }
         AppAvviaBootTimerWatchdog();
-        NonconfOnChange();
         ForzaMagazzinoGlobale();
         AggiornaStatoIniziale();
 
@@ -538,9 +531,9 @@ public partial class MainWindow : System.Windows.Window
     private void ChiudiServizi()
     {
         try { AppConfig.FlushPending(); } catch { }
-        // The licence catalogue view is only touched if at least one photo was taken or one print
-        // was made in this run.
-        if (_fotoScattate > 0 || _contatoreStampe > 0) { try { VistaCatalogoLicenze(false); } catch { } }
+        // The event summary is sent online only if at least one photo was taken or one print was
+        // made in this run.
+        if (_fotoScattate > 0 || _contatoreStampe > 0) { try { i(false); } catch { } }
 
         try { ChiudiSessioneCorrente(); } catch (Exception ex) { Photobooth.Services.AppLogger.Silent("gib_drv", ex); }
         // The wait is capped at 2 seconds so shutdown cannot hang on pending uploads.

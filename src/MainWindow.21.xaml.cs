@@ -299,7 +299,7 @@ namespace Photobooth
                 MostraPagina(PageRisultato);
             }
             AggiornaVisibilitaModalitaEStampa();
-            AggiornaTimerRisultato();
+            AvviaTimerSessione();
             if (AiProgressFill != null) AiProgressFill.Width = 0;
             if (AiProgressFillSharp != null) AiProgressFillSharp.Width = 0;
             ForzaFineProgressoAIUIThread();
@@ -316,9 +316,8 @@ namespace Photobooth
             RightPanel.Visibility = Visibility.Visible;
             AggiornaPannelloDestro();
             AggiornaVisibilitaNuovoScatto();
-            AggiornaBtnApplicaCornice();
             BtnGalleria.Visibility = AppConfig.MostraTastoGalleria ? Visibility.Visible : Visibility.Collapsed;
-            AggiornaVisibilitaBtnStampa();
+            dS();
             BtnApplicaAI.Visibility = Visibility.Collapsed;
             BtnApplicaAIGalleria.Visibility = Visibility.Collapsed;
             if (BtnCertificatoRigenera != null) BtnCertificatoRigenera.Visibility = Visibility.Collapsed;
@@ -347,9 +346,9 @@ namespace Photobooth
             if (_pathFinaleBase != null && _insetSavedEnabled)
             {
                 _insetEnabled = true;
-                MostraInsetPreview();
+                AttivaInserto();
             }
-            AvviaAutoCloseTimerSeNecessario();
+            AvviaTimerSessione();
             // The before/after comparison runs before _pathGalleriaSorgente and IsApplicaDopo are
             // cleared below, because it needs both. Swapping the order would skip it.
             if (_session.IsApplicaDopo && _pathGalleriaSorgente != null

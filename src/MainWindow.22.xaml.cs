@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 
     private async void AvviaInBackground()
     {
-        await ca();
+        await DelayedRefreshAsync();
     }
 
     /// <summary>
@@ -133,18 +133,18 @@ public partial class MainWindow : Window
     private async Task PosticipaVerificaAsync()
     {
         await Task.Delay(2000);
-        await CL();
+        await ControllaLicenzaBackgroundAsync();
     }
 
     private async Task PosticipaControlloAsync()
     {
         await Task.Delay(3000);
-        await Ck();
+        await RicontrollaLicenzaAsync();
     }
 
     private async Task PosticipaAggiornamentoUiAsync()
     {
         await Task.Delay(4000);
-        await Dispatcher.InvokeAsync(dE);
+        await Dispatcher.InvokeAsync(AggiornaInterfaccia);
     }
 }

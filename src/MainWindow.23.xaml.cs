@@ -26,9 +26,9 @@ public partial class MainWindow : Window
 {
     private async void Page_Loaded(object sender, RoutedEventArgs e)
     {
-        Services.AppLogger.Info($"{Loc.Get("boot.loaded_in")}{_bootStopwatch.ElapsedMilliseconds}{Loc.Get("boot.ms")}");
+        Services.AppLogger.Info($"{Photobooth.Loc.Get("boot.loaded_in")}{_bootStopwatch.ElapsedMilliseconds}{Photobooth.Loc.Get("boot.ms")}");
 
-        v();
+        VerificaEsitoAggiornamento();
         cQ();
 
         Application.Current.SessionEnding += A;
@@ -37,19 +37,19 @@ public partial class MainWindow : Window
 
         // True only when the licence file yields no key and no trial file exists. In that case
         // kiosk mode is not applied, so the activation overlay can be reached.
-        bool senzaLicenza = string.IsNullOrWhiteSpace(Z(ChiaveLicenzaFile)) && !File.Exists(TrialFile);
+        bool senzaLicenza = string.IsNullOrWhiteSpace(LeggiFileDpapi(ChiaveLicenzaFile)) && !File.Exists(TrialFile);
         if (AppConfig.KioskMode && !senzaLicenza)
         {
-            // If df() returns false, kiosk mode is switched off for this session and the normal
-            // window path is taken instead.
-            if (!df())
+            // If TryAutoLaunchKiosk() returns false, kiosk mode is switched off for this session and
+            // the normal window path is taken instead.
+            if (!TryAutoLaunchKiosk())
             {
                 AppConfig.KioskMode = false;
                 ax();
             }
             else
             {
-                aS();
+                ApplyKiosk();
             }
         }
         else
@@ -68,10 +68,10 @@ public partial class MainWindow : Window
                 _standbyBloccato = true;
                 _idleTimer?.Stop();
                 p(forzaMostra: true);
-                Services.AppLogger.Info(Loc.Get("boot.blocco_attivato") +
+                Services.AppLogger.Info(Photobooth.Loc.Get("boot.blocco_attivato") +
                     (_bloccoRiapre.HasValue
-                        ? apa.bgt.adU() + _bloccoRiapre.Value.ToString(Loc.Get("boot.blocco_riapre_at"))
-                        : Loc.Get("boot.blocco_permanente")));
+                        ? apa.bgt.adU() + _bloccoRiapre.Value.ToString(Photobooth.Loc.Get("boot.blocco_riapre_at"))
+                        : Photobooth.Loc.Get("boot.blocco_permanente")));
             }
             else
             {
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             }
         }
 
-        bool licenzaAttiva = !string.IsNullOrWhiteSpace(Z(ChiaveLicenzaFile));
+        bool licenzaAttiva = !string.IsNullOrWhiteSpace(LeggiFileDpapi(ChiaveLicenzaFile));
         if (!licenzaAttiva)
         {
             var risultatoAttivazione = await ae(apa.bgt.J());
@@ -92,18 +92,18 @@ public partial class MainWindow : Window
         if (licenzaAttiva)
         {
             await CP();
-            CE();
+            AggiornaUiLicenza();
         }
         else if (File.Exists(TrialFile))
         {
-            await A(Loc.Get("boot.trial_title"), false, true, apa.bgt.J(), apa.bgt.J());
+            await RiprendiProvaAsync(Photobooth.Loc.Get("boot.trial_title"));
         }
         else
         {
             OverlayAttivazione.Visibility = Visibility.Visible;
         }
 
-        Services.AppLogger.Info($"{Loc.Get("boot.ready_in")}{_bootStopwatch.ElapsedMilliseconds}{Loc.Get("boot.ms")}");
+        Services.AppLogger.Info($"{Photobooth.Loc.Get("boot.ready_in")}{_bootStopwatch.ElapsedMilliseconds}{Photobooth.Loc.Get("boot.ms")}");
 
         Cb();
 
@@ -116,11 +116,11 @@ public partial class MainWindow : Window
         cG();
 
         if (FileProgrammaRovinati)
-            _ = Dispatcher.InvokeAsync(() => eJ());
+            _ = Dispatcher.InvokeAsync(() => AvviaAggiornamento());
         else
             _ = Task.Run(ej);
 
-        _ = Task.Run(eK);
+        _ = Task.Run(InviaReportAvvioAsync);
     }
 
     private async void OspiteTimer_Tick(object sender, EventArgs e)
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         // The first five ticks reschedule every 2 minutes; from the sixth on, the interval becomes
         // MaxPackNormali minutes. The post-increment counts the current tick before comparing.
         _timerRicontrolloBlocco.Interval = TimeSpan.FromMinutes(_ricontrolliBlocco++ < 5 ? 2 : MaxPackNormali);
-        await Cy();
+        await RicontrollaLicenzaAsync();
     }
 
     private async void RicaricaStato(object sender, EventArgs e)

@@ -62,8 +62,8 @@ public partial class MainWindow : System.Windows.Window
                         Cv2.Resize(styled, after, new OpenCvSharp.Size(width, height), 0, 0, InterpolationFlags.Area);
                         if (!string.IsNullOrWhiteSpace(watermarkText))
                         {
-                            MainWindow.b(before, watermarkText);
-                            MainWindow.b(after, watermarkText);
+                            MainWindow.DisegnaEtichetta(before, watermarkText);
+                            MainWindow.DisegnaEtichetta(after, watermarkText);
                         }
                         // 45 wipe frames plus 30 hold frames. At 30 fps this is 2.5 seconds, and
                         // progress reaches exactly 100 on the last frame.
@@ -248,12 +248,12 @@ public partial class MainWindow : System.Windows.Window
             {
                 try
                 {
-                    Owner.u();
+                    Owner.AggiornaBottoniPack();
                 }
                 catch
                 {
                 }
-                // The u() call above runs even when sync returned nothing. A null result leaves
+                // The pack buttons are refreshed even when sync returned nothing. A null result leaves
                 // the current prompts untouched.
                 if (items == null)
                 {
@@ -263,13 +263,13 @@ public partial class MainWindow : System.Windows.Window
                 // another pack is dropped.
                 if (Owner._packCorrente == packNum)
                 {
-                    Owner.a(items, packNum);
-                    Owner.c(packNum);
+                    Owner.ApplicaCachedItems(items, packNum);
+                    Owner.CaricaAnteprimeAI(packNum);
                 }
                 if (Owner._packCorrente == 0)
                 {
-                    Owner.S();
-                    Owner.c(0);
+                    Owner.AggiornaPreferitiDaCache();
+                    Owner.CaricaAnteprimeAI(0);
                 }
             });
         }
@@ -435,7 +435,7 @@ public partial class MainWindow : System.Windows.Window
 
         internal void OnTick(object sender, EventArgs e)
         {
-            Owner.ac();
+            Owner.AggiornaPulsanteCreaVideo();
         }
     }
 
@@ -519,7 +519,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 Owner._cameraDisponibile = false;
                 Task.Run(new Func<Task>(CheckAccessAsync));
-                Owner.A();
+                Owner.AggiornaBarraPronto();
                 return;
             }
             Owner._cameraDisponibile = true;
@@ -559,9 +559,9 @@ public partial class MainWindow : System.Windows.Window
                 }
             }
             Owner.CmbFotocamere.SelectedIndex = selected;
-            Owner.ar();
-            Owner.A();
-            Owner.am();
+            Owner.AggiornaComboRisoluzione();
+            Owner.AggiornaBarraPronto();
+            Owner.AggiornaControlliCamera();
         }
 
         internal async Task CheckAccessAsync()
@@ -578,7 +578,7 @@ public partial class MainWindow : System.Windows.Window
             Owner.CmbFotocamere.Items.Clear();
             Owner.CmbFotocamere.Items.Add(Owner.aG("SetupNoCamerasDriverDefault"));
             Owner.CmbFotocamere.SelectedIndex = 0;
-            Owner.A();
+            Owner.AggiornaBarraPronto();
         }
     }
 

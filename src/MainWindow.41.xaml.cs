@@ -97,13 +97,13 @@ namespace Photobooth
                     // Waiting is asynchronous, so the UI thread keeps pumping while the setup runs
                     // and the power lock stays held until it exits.
                     try { await proc.WaitForExitAsync(); } catch { }
-                    FermaAnimazioneAggiornamento();
+                    ChiudiProgressoAggiornamento();
                     int exitCode = -1;
                     // ExitCode throws if the exit state cannot be read; -1 is kept in that case
                     // and is treated as a failure.
                     try { exitCode = proc.ExitCode; } catch { }
                     AppLogger.Warn($"Aggiornamento: setup terminato (exit {exitCode}) MA il processo è ancora in esecuzione dopo qualche secondo");
-                    SalvaRegistroCrash();
+                    LogRegistroSetup();
                     // Only exit code 0 ends the app; any other code, a failed wait or a missing
                     // process falls through to the warning and the cameras are restarted.
                     if (exitCode == 0)
@@ -117,7 +117,7 @@ namespace Photobooth
 
                 // This path covers both a setup that never started and one that exited with a
                 // non-zero code.
-                FermaAnimazioneAggiornamento();
+                ChiudiProgressoAggiornamento();
                 try { File.Delete(SegnoAggiornamento); } catch { }
                 MessageBox.Show(
                     string.Format(T("Impossibile avviare l'aggiornamento automatico.\nScarica {0} dal sito e installalo manualmente.", "Unable to launch the automatic update.\nDownload {0} from the website and install it manually."), setup),
@@ -163,12 +163,12 @@ namespace Photobooth
             if (giro != _evGiro || OverlayStatistiche.Visibility != Visibility.Visible) return;
             foreach (var elem in risultati)
             {
-                // Results are written on the UI thread after the await, because _evDisco is read
+                // Results are written on the UI thread after the await, because _evGps is read
                 // by the list refresh that follows.
-                _evDisco[elem.path] = elem.m;
+                _evGps[elem.path] = elem.m;
             }
-            PopolaListaEvento();
-            AggiornaTestiEvento();
+            BuildEvLista();
+            RefreshEvDetail();
             AvviaFiocchi();
         }
 
@@ -255,7 +255,7 @@ namespace Photobooth
             // Without a licence key or a connection the long URL is used unchanged, so the QR
             // still works, only longer.
             if (string.IsNullOrEmpty(_chiaveLicenza) || !_internet.IsOnline) return lungo;
-            var j = await SendCommand("short_qr_save", new Dictionary<string, object?> { ["license"] = _chiaveLicenza, ["content"] = lungo }, 5);
+            var j = await ProxyLicenzaAsync("short_qr_save", new Dictionary<string, object?> { ["license"] = _chiaveLicenza, ["content"] = lungo }, 5);
             // A reply is accepted only when content is a string starting with the bridge scheme;
             // anything else falls back to the long URL.
             if (j is JsonElement e && e.ValueKind == JsonValueKind.Object && e.TryGetProperty("content", out var ce)

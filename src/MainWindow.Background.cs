@@ -11,8 +11,8 @@ public partial class MainWindow
         try
         {
             await Task.Delay(1500);
-            await RefreshLicenseAsync();
-            await RefreshConfigAsync();
+            await ControllaLicenzaBackgroundAsync();
+            await ScaricaImpostazioniPubblicitaAsync();
         }
         catch (Exception ex)
         {
@@ -29,7 +29,7 @@ public partial class MainWindow
             await Task.Delay(30000);
             try
             {
-                await RefreshCreditsAsync();
+                await AggiornaCreditiAsync();
                 if (_creditiTotali > 0)
                 {
                     AppLogger.Info($"[Crediti] Crediti disponibili: {_creditiTotali}");
@@ -91,8 +91,8 @@ public partial class MainWindow
             ok = _cam.Open(_cam.LastIndex, _cam.IsBrio, _cam.IsPocket3, _cam.IsInsta360, null, "camera");
 
         // Unlike RestartWinRtCameraAsync, an exception from Open propagates here and
-        // OnCameraReopened is not called.
-        await Dispatcher.InvokeAsync(() => OnCameraReopened(ok));
+        // EsitoRiaperturaCamera is not called.
+        await Dispatcher.InvokeAsync(() => EsitoRiaperturaCamera(ok));
     }
 
     private async void ProTvInvio_Tick(object? sender, EventArgs e)
@@ -132,7 +132,7 @@ public partial class MainWindow
             AppLogger.Warn("[Camera] Riapertura fallita: " + ex.Message);
         }
 
-        await Dispatcher.InvokeAsync(() => OnWinRtCameraRestarted(ok));
+        await Dispatcher.InvokeAsync(() => EsitoRiaperturaCamera(ok));
     }
 
     private async Task DelayedLicenseRefreshAsync()
@@ -140,7 +140,7 @@ public partial class MainWindow
         try
         {
             await Task.Delay(300);
-            await RefreshLicenseAsync();
+            await ControllaLicenzaBackgroundAsync();
         }
         catch (Exception ex)
         {

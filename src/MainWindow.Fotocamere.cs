@@ -23,7 +23,7 @@ public partial class MainWindow
             owner.CmbFotocamere.Items.Clear();
             owner.CmbFotocamere.Items.Add(owner.aG("SetupCameraAccessDenied"));
             owner.CmbFotocamere.SelectedIndex = 0;
-            owner.A();
+            owner.AggiornaBarraPronto();
         }
     }
 }

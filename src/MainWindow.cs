@@ -223,9 +223,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     Array.Copy(pixel, origine, this._attColPrima, (riga * this._attCo + colonna) * 4, 4);
                 }
             }
-            // Cells are released in descending order of the second value returned by Z.
+            // Cells are released in descending order of the distance returned by DistanzaDaCentro.
             this._attOrdine = Enumerable.Range(0, this._attCo * this._attRi)
-                .Select(i => this.Z(i))
+                .Select(i => this.DistanzaDaCentro(i))
                 .OrderByDescending(t => t.Item2)
                 .Select(t => t.Item1)
                 .ToArray();

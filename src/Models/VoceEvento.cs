@@ -2,7 +2,7 @@ namespace Photobooth.Models;
 
 /// <summary>Una riga della lista eventi nelle statistiche: l'evento in corso, uno dello storico
 /// salvato o una cartella evento trovata su disco, con i suoi conteggi.</summary>
-public sealed class VoceEvento
+public sealed partial class VoceEvento
 {
     public string Nome { get; set; } = "";
     /// <summary>Data dell'evento gia' formattata per la lista.</summary>
