@@ -254,7 +254,7 @@ public partial class MainWindow : Window
                 if (cornice.Length == 0)
                     p();
                 else
-                    d(cornice);
+                    ImpostaCorniceInSession(cornice);
             }
 
             int n = 0;

@@ -371,7 +371,7 @@ public partial class MainWindow : Window
         }
         if (QrContainer != null && QrContainer.Visibility == Visibility.Visible)
         {
-            AggiornaQrVisuale(_session.UrlQR ?? apa.bgt.J());
+            AvviaAnimazioneQR(_session.UrlQR ?? apa.bgt.J());
         }
     }
 

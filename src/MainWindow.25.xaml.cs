@@ -213,7 +213,7 @@ namespace Photobooth
                 if (_statoCollegamentoBlocco == StatoCollegamentoBlocco.OnLineControlloFallito)
                 {
                     _statoCollegamentoBlocco = StatoCollegamentoBlocco.OnLineRitardato;
-                    MostraBloccoSeNecessario();
+                    AggiornaSchermataCollegamento();
                 }
             });
         }

@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         // done.
         if (!File.Exists(O(n)))
         {
-            A(n, (apo)null);
+            SalvaFormaRitoccata(n, null);
         }
         else if (!EventStore.FileNelCestino(new string[] { O(n) }, out string er, CartellaFormeEc))
         {
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
             return;
         }
         AppLogger.Info(string.Concat(apa.bgt.aGA(), Path.GetFileName(f), apa.bgt.afx()));
-        g(false);
+        EcMostraGalleria(false);
         bf();
     }
 }

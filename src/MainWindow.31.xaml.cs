@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                     return;
                 }
             }
-            string preparata = await c(dlg.FileName);
+            string? preparata = await NormalizzaFormatoStampa(dlg.FileName);
             using var grafica = new OpenCvSharp.Mat(preparata, OpenCvSharp.ImreadModes.Unchanged);
             // The prepared file from c is checked again, since preparation must not lose the
             // regions found in the source.

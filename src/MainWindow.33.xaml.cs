@@ -49,7 +49,6 @@ namespace Photobooth
                         this.TxtEcCosto.Text = "";
                     }
                     this.EcMostraGalleria(false);
-                    this.AggiornaProposteEc();
                     this.AggiornaBottoniProposte();
                     this.EcAggVisibilita();
                     return;

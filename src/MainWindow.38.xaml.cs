@@ -268,9 +268,9 @@ namespace Photobooth
                 if (FotoAncoraCorrente(ctx.fotoAvvio))
                 {
                     _ultimoVideoLocale = ctx.outMp4;
-                    TxtBtnCreaVideo.Text = TestoPulsanteCreaVideo();
+                    TxtBtnCreaVideo.Text = cK();
                     TxtBtnCreaVideoSub.Text = VideoAiPerFotoCorrente
-                        ? TestoSottoTitoloFotoCorrente()
+                        ? ck()
                         : T("Video.RiapriVideoSub");
                     StkBtnCreaVideoLabel.Visibility = Visibility.Visible;
                     StkBtnCreaVideoProgress.Visibility = Visibility.Collapsed;

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
              // the normal single-shot flow below is skipped.
              if (PageScatto is not { Visibility: Visibility.Visible }) return;
              _stripCandidataPath = p;
-             MostraCandidataStrip(p);
+             MostraStripCandidata(p);
              AppLogger.Info($"Strip: scatto candidato selezionato: {System.IO.Path.GetFileName(p)}");
              return;
         }

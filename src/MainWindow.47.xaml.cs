@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         {
             _ultimoErroreProva = string.Empty;
             await AttivaProvaOnlineAsync(_provaEmail, true, false, _provaNome, codice);
-            InstradaInSorgente();
+            RegistraEsitoAttivazione();
             // An empty code that comes back as "codice_mancante" means a new code was sent, so the
             // user is told to check their email.
             if (codice.Length == 0 && _ultimoErroreProva == "codice_mancante")
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
                 _certBaseKey = cacheKey;
             }
             List<CertificatoRenderer.Posto> list = new List<CertificatoRenderer.Posto>();
-            ImgCertAnteprima.Source = CertificatoRenderer.Disegna(_certBase, cert, CertDatiEsempio(cert), _certDim.Width, mostraCaselleVuote: true, list, LogoCertificato(cert));
+            ImgCertAnteprima.Source = CertificatoRenderer.Disegna(_certBase, cert, CertDatiEsempio(cert), _certDim.Width, forAnteprima: true, list, LogoCertificato(cert));
             _certPosti = list;
             Bx();
         }

@@ -142,7 +142,7 @@ public partial class MainWindow : System.Windows.Window
 
         _corniceAMano = true;
         AggiornaCornici();
-        InviaCorniceAlloSchermo(percorso);
+        ImpostaCorniceInSession(percorso);
     }
 
     private async Task<bool> ScalaCreditoAsync(string tipo)
@@ -265,7 +265,7 @@ public partial class MainWindow : System.Windows.Window
 
         _corniceAMano = true;
         AggiornaCornici();
-        InviaCorniceAlloSchermo(f);
+        ImpostaCorniceInSession(f);
         AppLogger.Info(apa.bgt.aLY() + Path.GetFileName(f) + apa.bgt.aLy());
         MostraAvviso(aG(apa.bgt.aLZ()), 5);
         await ControllaCambioGraficaFestaCertificatoAsync(null);

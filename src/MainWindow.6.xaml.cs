@@ -21,7 +21,7 @@ public partial class MainWindow
     {
         if (_certWiz is not { } c)
         { return; }
-        (BitmapSource sfondo, System.Windows.Rect scheda)? a = this.a(c);
+        (BitmapSource sfondo, System.Windows.Rect scheda)? a = LogoCertificato(c);
         if (a is not { } anteprima)
         { return; }
         System.Windows.Media.Brush colore = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF, 0xD2, 0x7A));
@@ -403,7 +403,7 @@ public partial class MainWindow
             // Windows are searched for only when there is an alpha channel. A frame without
             // transparency, or with no windows, gives null.
             List<OpenCvSharp.Rect> finestre = immagine.Channels() == 4
-                ? A(immagine)
+                ? TrovaDaCanaleAlpha(immagine)
                 : new List<OpenCvSharp.Rect>();
             return finestre.Count == 0
                 ? null
@@ -588,14 +588,14 @@ public partial class MainWindow
             _ => aG(apa.bgt.fp()),
         };
         if (sx)
-        { g(true); }
+        { EcMostraGalleria(true); }
     }
 
     private void BtnCertPagina_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         // The button's Tag holds the signed page step. The page never goes below 0.
         _ecCertPagina = Math.Max(0, _ecCertPagina + int.Parse((string)((System.Windows.Controls.Button)sender).Tag));
-        g(true);
+        EcMostraGalleria(true);
     }
 
     private void BtnCertFotoReset_Click(object sender, System.Windows.RoutedEventArgs e)

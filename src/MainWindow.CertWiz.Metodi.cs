@@ -34,6 +34,27 @@ public partial class MainWindow
         CertCaricaUi();
     }
 
+    /// <summary>
+    /// Il modo del certificato: su ogni scatto, sulla prima foto, o spento sugli scatti
+    /// ("Acceso" e' la scelta evidenziata quando il certificato non e' attivo).
+    /// </summary>
+    private void cx(object s, RoutedEventArgs e)
+    {
+        if (_certInCarica || _certWiz is not { } c || s is not Button { Tag: string modo }) return;
+        c.Attivo = modo != ValoreModoAutomatico;
+        c.OgniScatto = modo == ValoreModoTutto;
+        EvidenziaScelta(PnlCertModo, modo);
+    }
+
+    /// <summary>Il campo scelto acceso o spento sul certificato.</summary>
+    private void cy(object s, RoutedEventArgs e)
+    {
+        if (_certWiz is not { } c || s is not Button { Tag: string valore }) return;
+        c.Campi[_certCampoSel].Attivo = valore == "Acceso";
+        CertCaricaCampo();
+        _ = CertAggiornaAnteprima(true);
+    }
+
     /// <summary>La scritta della grafica AI su una riga o su due.</summary>
     private void cY(object s, RoutedEventArgs e)
     {

@@ -467,7 +467,7 @@ public partial class MainWindow
         var holes = new List<Rect>();
         // Holes are found only through transparency, so a graphic without alpha has none here.
         if (green.Channels() >= 4)                          // con il canale alpha: i buchi trasparenti
-            holes.AddRange(A(green));
+            holes.AddRange(TrovaDaCanaleAlpha(green));
         // With no hole found, the whole graphic becomes the hole, so callers can always use
         // holes[0].
         if (holes.Count == 0)
@@ -539,7 +539,7 @@ public partial class MainWindow
         }
         // The graphic is drawn after the photo, so the frame covers the photo's edges around the
         // hole.
-        A(full, Services.Certificato.PercorsoGrafica);
+        ApplicaCorniceOverlay(full, Services.Certificato.PercorsoGrafica);
         Cv2.ImEncode(T("ivISkAFF1NlQcYH/wjU3VA=="), full, out var jpg, new[] { new ImageEncodingParam(ImwriteFlags.JpegQuality, 95) });
         return jpg;
     }

@@ -190,7 +190,7 @@ public partial class MainWindow
     private void dc() => _ = RipristinaUltimaModalitaAsync();
 
     /// <summary>L'editor della cornice ridisegna l'anteprima dopo un cambio di forma.</summary>
-    private void bd() => AggiornaEcAnteprima();
+    private void bd() => AggiornaAnteprimaEc();
 
     /// <summary>Tasti dell'esportazione: spenti durante l'esportazione, poi di nuovo secondo il riepilogo.</summary>
     private void J(bool abilita)

@@ -200,7 +200,7 @@ public partial class MainWindow
     private long Ed() => _useWinRtCamera ? _camWinRt.FrameTotali : _cam.FrameTotali;
 
     /// <summary>L'impronta dell'hardware che i servizi usano per riconoscere questa macchina.</summary>
-    internal static string CG() => HardwareId();
+    internal static string CG() => CalcolaMachineID();
 
     /// <summary>Crediti riletti dal server senza attendere (chi chiama non aspetta il risultato).</summary>
     private Task CF() => AggiornaCreditiAsync();

@@ -26,6 +26,16 @@ public partial class MainWindow
     private FrameworkElement[] SchermateLicenza() => new FrameworkElement[] { OverlayAttivazione, OverlayScaduta, OverlayTrialScaduto, OverlaySessioneAttiva };
 
     /// <summary>
+    /// Il collegamento col server licenze si vede dai due avvisi della licenza: il controllo in
+    /// corso e il server che non risponde (anche per mancanza di rete).
+    /// </summary>
+    private void AggiornaSchermataCollegamento()
+    {
+        StatoLicenza.Visibility = _statoCollegamentoBlocco == StatoCollegamentoBlocco.Controllo ? Visibility.Visible : Visibility.Collapsed;
+        ImpostaServerIrraggiungibile(_statoCollegamentoBlocco is not (StatoCollegamentoBlocco.Ok or StatoCollegamentoBlocco.Controllo));
+    }
+
+    /// <summary>
     /// Attiva sul server il codice di licenza per questo PC. Restituisce l'esito e, se non e'
     /// riuscita, il codice d'errore del server ("rete" se il server non risponde).
     /// </summary>
@@ -72,7 +82,7 @@ public partial class MainWindow
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
-            using var contenuto = new FormUrlEncodedContent(GetLicenseFields());
+            using var contenuto = new FormUrlEncodedContent(Cz());
             using var risposta = await _uploadHttp.PostAsync(Backend.Url("controllo"), contenuto, cts.Token);
             var dati = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await risposta.Content.ReadAsStringAsync(cts.Token));
             if (dati != null) _ultimaRispostaServerLicenzeUtc = DateTime.UtcNow;
@@ -86,7 +96,7 @@ public partial class MainWindow
     }
 
     /// <summary>Licenza confermata: si ricontrolla l'abbonamento (crediti e schermate).</summary>
-    private Task CP() => ControllaAbbonamentoAsync();
+    private Task CP() => ControllaLicenzaBackgroundAsync();
 
     /// <summary>Il server ha mandato il codice per e-mail: l'attivazione lo dice.</summary>
     private void CR() => MostraAttivazioneCodiceInviato();

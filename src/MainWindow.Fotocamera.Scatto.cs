@@ -16,6 +16,18 @@ public partial class MainWindow
     private string? _scattoFisicoSonyPath;
     /// <summary>In strip: la posa appena scattata, in attesa di conferma.</summary>
     private string? _stripCandidataPath;
+
+    /// <summary>
+    /// Lo scatto candidato della posa della strip, in attesa di conferma: evidenziato nella
+    /// striscia degli scatti, dove si aggiunge se non c'e' ancora.
+    /// </summary>
+    private void MostraStripCandidata(string percorso)
+    {
+        if (StripScattiFisiciSony.Children.OfType<Button>().Any(b => b.Tag as string == percorso))
+            AggiornaSelezioneScattiSony(percorso);
+        else
+            AggiungiScattoFisicoSony(percorso, evidenzia: true);
+    }
     /// <summary>In strip: si sta rifacendo una posa (<see cref="_stripRedoPosa"/>).</summary>
     private bool _stripRedoAttivo;
     private int _fotoScattate;

@@ -88,7 +88,7 @@ namespace Photobooth
         private void SalvaOpzioni()
         {
             foreach (var (chiave, valore) in _proPref.ToList())
-                SalvaPreferenzaPro(chiave, valore);
+                SalvaImpostazione(chiave, valore);
         }
 
         /// <summary>Anteprima dello schermo TV ridisegnata e invio delle opzioni pianificato.</summary>

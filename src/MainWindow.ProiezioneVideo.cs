@@ -102,7 +102,7 @@ namespace Photobooth
             else if (_creditiTotali >= 0)
                 _creditiTotali = Math.Max(0, _creditiTotali - costo);
             _creditiEvento++;
-            S(costo);
+            ScalaCreditoEvento(costo);
             Cd();
         }
 

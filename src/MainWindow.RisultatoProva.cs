@@ -66,7 +66,7 @@ public partial class MainWindow
             if (!json.TryGetValue("ok", out JsonElement ok) || ok.ValueKind != JsonValueKind.True) return KeyRecoveryEmailResult.NonTrovata;
             string chiave = json.TryGetValue("chiave", out JsonElement ch) && ch.ValueKind == JsonValueKind.String ? ch.GetString() ?? "" : "";
             if (chiave.Length == 0) return KeyRecoveryEmailResult.EmailInviata;
-            SalvaUtf8(chiave, ChiaveLicenzaFile);
+            ScriviFileDpapi(chiave, ChiaveLicenzaFile);
             _chiaveLicenza = chiave;
             AppLogger.Info("Chiave di licenza recuperata per e-mail");
             return KeyRecoveryEmailResult.Recuperata;
