@@ -74,7 +74,7 @@ namespace Photobooth
         private bool _mjpgAutoProvato;
 
         /// <summary>Indirizzo del server licenze (un'impostazione: il predefinito e' questa macchina).</summary>
-        private static string API_URL => AppConfig.LicenzaServerUrl.TrimEnd('/');
+        private static string API_URL => AppConfig.ServerUrl.TrimEnd('/');
 
         /// <summary>Client per il server licenze; chi lo crea lo chiude.</summary>
         private static HttpClient LicenseHttpClient() => new() { Timeout = TimeSpan.FromSeconds(15) };
