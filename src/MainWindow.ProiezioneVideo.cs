@@ -38,6 +38,9 @@ namespace Photobooth
             });
         }
 
+        /// <summary>Il pulsante del video sulla foto finale: fa il video e lo manda.</summary>
+        private void BtnCreaVideo_Click(object sender, RoutedEventArgs e) => GeneraEInviaVideo();
+
         private void StopVideoAiSpinner() => TxtBtnCreaVideoProg.BeginAnimation(OpacityProperty, null);
 
         private bool FotoAncoraCorrente(string foto)

@@ -103,4 +103,7 @@ public partial class MainWindow
 
     /// <summary>Registra nel log un passo dell'uso dell'app (nome ed esito).</summary>
     private static void TracciaEvento(string nome, string valore) => AppLogger.Info($"traccia: {nome} = {valore}");
+
+    /// <summary>Il pulsante delle statistiche nel setup apre l'elenco degli eventi.</summary>
+    private void BtnStatistiche_Click(object sender, RoutedEventArgs e) => ApriStatistiche();
 }
