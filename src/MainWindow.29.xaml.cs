@@ -52,7 +52,7 @@ namespace Photobooth
                     [VarHelper.ChiaveSos2()] = codice,
                     [VarHelper.ChiaveSos3()] = GetInstallerVersion(),
                     [VarHelper.ChiaveSos4()] = AppVersion,
-                    [VarHelper.ChiaveSos5()] = ImprontaMacchina(false),
+                    [VarHelper.ChiaveSos5()] = CalcolaFingerprint(false),
                     [VarHelper.ChiaveNomeHost()] = Environment.MachineName,
                     [VarHelper.ChiaveSos7()] = VarHelper.ValSos2()
                 };

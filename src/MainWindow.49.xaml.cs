@@ -23,7 +23,7 @@ public partial class MainWindow
                 [apa.bgt.LX()] = apa.bgt.aLJ(),
                 [apa.bgt.Ly()] = MainWindow.CG(),
                 [apa.bgt.LZ()] = MainWindow.NomePc(),
-                [apa.bgt.Lz()] = MainWindow.ImprontaMacchina(false),
+                [apa.bgt.Lz()] = MainWindow.CalcolaFingerprint(false),
             };
             if (!string.IsNullOrEmpty(email)) payload[apa.bgt.afc()] = email;
             using var content = new FormUrlEncodedContent(payload);

@@ -49,7 +49,7 @@ public partial class MainWindow
                 ["chiave"] = codice,
                 ["machine_id"] = CalcolaMachineID(),
                 ["nome_pc"] = NomePc(),
-                ["impronta"] = ImprontaMacchina(false),
+                ["impronta"] = CalcolaFingerprint(false),
             });
             using var risposta = await _uploadHttp.PostAsync(Backend.Url("attiva"), contenuto, cts.Token);
             var dati = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await risposta.Content.ReadAsStringAsync(cts.Token));
@@ -109,18 +109,6 @@ public partial class MainWindow
 
     /// <summary>Il nome di questo PC.</summary>
     private static string NomePc() => Environment.MachineName;
-
-    /// <summary>
-    /// L'impronta di questo PC: SHA-256 di nome, processore e sistema, piu' l'utente con
-    /// <paramref name="conUtente"/>; cambia se il programma passa a un'altra macchina.
-    /// </summary>
-    private static string ImprontaMacchina(bool conUtente)
-    {
-        string dati = string.Join("|", Environment.MachineName, Environment.ProcessorCount,
-            Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? "", Environment.OSVersion.VersionString,
-            conUtente ? Environment.UserName : "");
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(dati)));
-    }
 
     /// <summary>Chiede al server l'evento attivo della licenza e lo ricorda come l'evento in corso.</summary>
     private async Task _SelezionaEventoAttivoDaServerAsync(string chiave)
