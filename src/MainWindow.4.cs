@@ -209,6 +209,7 @@ namespace Photobooth
             TxtAttivazioneErrore.Foreground = new SolidColorBrush(Colors.Gray);
             TxtAttivazioneErrore.Visibility = Visibility.Visible;
 
+            if (await AttivaSeCodiceTrialAsync(codice)) { btn.IsEnabled = true; return; }
             var (ok, messaggio) = await AttivaChiaveOnlineAsync(codice);
 
             if (!ok)

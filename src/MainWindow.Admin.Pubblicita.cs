@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows;
 using System.Windows.Threading;
 using Photobooth.Services;
 
@@ -30,6 +31,14 @@ public partial class MainWindow
             AppLogger.Silent("Logo della firma", ex);
             return null;
         }
+    }
+
+    /// <summary>Il QR torna al logo predefinito: si dimentica il logo scelto.</summary>
+    private void BtnResetLogoQr_Click(object sender, RoutedEventArgs e)
+    {
+        try { File.Delete(LastLogoFile); }
+        catch (Exception ex) { AppLogger.Silent("Logo del QR", ex); }
+        cl();
     }
 
     /// <summary>La lista delle ultime verifiche quando il registro non ne ha: una riga che lo dice.</summary>

@@ -157,46 +157,11 @@ public partial class MainWindow
 
     // ── Avvisi ──
 
-    private readonly Dictionary<string, Border> _certToast = new();
-
     /// <summary>
-    /// Un avviso in basso sulla finestra, che sparisce da solo. Con la stessa «key» un avviso nuovo
-    /// prende il posto di quello ancora visibile.
+    /// Un avviso in basso sulla finestra, che sparisce da solo (lo stesso delle altre parti: uno
+    /// nuovo prende il posto di quello ancora visibile, «key» compresa).
     /// </summary>
-    private void Toast(string messaggio, bool ok = false, string? key = null)
-    {
-        Border? avviso = null;
-        if (key != null && _certToast.TryGetValue(key, out var aperto)) avviso = aperto;
-        if (avviso == null)
-        {
-            avviso = new Border
-            {
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Bottom,
-                Margin = new Thickness(0, 0, 0, 60),
-                Padding = new Thickness(24, 14, 24, 14),
-                CornerRadius = new CornerRadius(12),
-                IsHitTestVisible = false,
-            };
-            Panel.SetZIndex(avviso, 1000);
-            RootGrid.Children.Add(avviso);
-            if (key != null) _certToast[key] = avviso;
-        }
-        avviso.Background = new SolidColorBrush(ok ? Color.FromRgb(0x1f, 0x8a, 0x74) : Color.FromRgb(0x2a, 0x2d, 0x3e));
-        avviso.Child = new TextBlock { Text = messaggio, Foreground = Brushes.White, FontSize = 18, TextWrapping = TextWrapping.Wrap, MaxWidth = 720 };
-        // A toast shown again keeps its place and starts its time over.
-        (avviso.Tag as DispatcherTimer)?.Stop();
-        var tempo = new DispatcherTimer { Interval = TimeSpan.FromSeconds(ok ? 3 : 5) };
-        var questo = avviso;
-        tempo.Tick += (_, _) =>
-        {
-            tempo.Stop();
-            RootGrid.Children.Remove(questo);
-            if (key != null && _certToast.TryGetValue(key, out var b) && ReferenceEquals(b, questo)) _certToast.Remove(key);
-        };
-        avviso.Tag = tempo;
-        tempo.Start();
-    }
+    private void Toast(string messaggio, bool ok = false, string? key = null) => MostraToast(messaggio, ok ? 3000 : 5000);
 
     // ── Licenza e rinnovo della grafica festa ──
 

@@ -60,12 +60,12 @@ namespace Photobooth
 
         private void A(double pct, string fase)
         {
-            Dispatcher.Invoke(() => { });
+            A(pct, "", fase);
         }
 
         private void A(double pct, string numeroGrande, string fase)
         {
-            Dispatcher.Invoke(() => { });
+            Dispatcher.Invoke(() => { _avanzamentoAI = pct; ImpostaAvanzamentoAI(pct, numeroGrande, fase); });
         }
 
         private void Q(bool online)

@@ -118,6 +118,22 @@ namespace Photobooth
         }
 
         /// <summary>
+        /// Il codice della prova 24 ore (riconosciuto dal suo prefisso) si attiva come prova sul
+        /// server, non come licenza: vero se il codice era di prova, con l'esito gia' mostrato.
+        /// </summary>
+        private async Task<bool> AttivaSeCodiceTrialAsync(string codice)
+        {
+            codice = FormattaCodice(codice);
+            if (!codice.StartsWith(VariabiliSegrete.TrialPrefissoFisso)) return false;
+            var (ok, messaggio) = await AttivaCodiceTrial(codice);
+            TxtAttivazioneErrore.Text = messaggio;
+            if (ok) RegistraEsitoAttivazione();
+            else TxtAttivazioneErrore.Foreground = new System.Windows.Media.SolidColorBrush(
+                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(apa.bgt.JF()));
+            return true;
+        }
+
+        /// <summary>
         /// Mostra il riquadro del codice con la casella del consenso GDPR solo se il consenso non e'
         /// gia' stato dato nel riquadro della prova.
         /// </summary>

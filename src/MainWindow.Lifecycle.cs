@@ -213,6 +213,8 @@ public partial class MainWindow
             else
             {
                 Dispatcher.Invoke(() => StatoLicenza.Visibility = Visibility.Collapsed);
+                // Cache valida: si lavora offline e la verifica si ritenta finche' il server risponde.
+                AvviaRetryVerificaOffline();
             }
         }
         finally
