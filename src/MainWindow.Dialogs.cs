@@ -193,7 +193,8 @@ namespace Photobooth
                     ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private void cP(object sender, RoutedEventArgs re) { }
+        // Il tocco sull'indicatore di rete lo ricontrolla subito.
+        private void cP(object sender, RoutedEventArgs re) { _internet.ControllaOra(); }
 
         /// <summary>
         /// Any mouse activity restarts the inactivity timer, except on the setup page where it
