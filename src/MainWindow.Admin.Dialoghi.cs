@@ -36,8 +36,13 @@ public partial class MainWindow
         await Capture(secondi);
     }
 
-    /// <summary>Avvicina lo zoom della fotocamera motorizzata.</summary>
-    private void aA(object? sender, RoutedEventArgs? e) => _camWinRt.ZoomPtzBy(PassoZoomPtz);
+    /// <summary>Avvicina lo zoom della fotocamera motorizzata; l'etichetta dello zoom ne mostra la posizione.</summary>
+    private void aA(object? sender, RoutedEventArgs? e)
+    {
+        _camWinRt.ZoomPtzBy(PassoZoomPtz);
+        int percento = _camWinRt.ZoomPercent();
+        if (percento >= 0 && LblZoomValScatto != null) LblZoomValScatto.Text = $"{percento}%";
+    }
 
     /// <summary>La stampa multipla accesa o spenta dal suo interruttore nel setup.</summary>
     private void BtnModoStampa_Click(object sender, RoutedEventArgs e) => _isStampaMultipla = BtnModoStampa.IsChecked == true;
