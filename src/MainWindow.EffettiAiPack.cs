@@ -161,4 +161,21 @@ public partial class MainWindow
             PnlGestPreferiti.Children.Add(btn);
         }
     }
+
+    /// <summary>
+    /// Salva i preferiti modificati in prompts/fotoprompts.json (pack, cornice e nome di ogni
+    /// posto; i prompt si rileggono dai pack d'origine), poi torna agli effetti con la griglia
+    /// dei preferiti riletta.
+    /// </summary>
+    private void BtnGestSalva_Click(object sender, RoutedEventArgs e)
+    {
+        var items = new PromptSyncService.PromptItem[24];
+        for (int i = 0; i < 24; i++)
+            items[i] = new PromptSyncService.PromptItem(_editPrefNomi[i], "", null, "",
+                PackSource: _editPrefPackSource[i], SlotNumero: _editPrefSlotNumero[i]);
+        PromptSyncService.SalvaCachePreferiti(items);
+        AppLogger.Info($"Preferiti salvati: {items.Count(p => p.PackSource > 0)} posti occupati");
+        MostraPagina(PagePromptAI);
+        ApplicaPackCorrente(0);
+    }
 }

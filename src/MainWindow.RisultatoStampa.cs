@@ -70,6 +70,10 @@ public partial class MainWindow
     /// <summary>Il pulsante "annulla" del banner della coda: svuota la coda di stampa.</summary>
     private void Bc(object sender, RoutedEventArgs e) => Bc();
 
+    /// <summary>Annulla della stampa multipla: si chiude la scelta delle copie senza stampare.</summary>
+    private void BtnAnnullaStampaMultipla_Click(object sender, RoutedEventArgs e)
+        => OverlayStampaMultipla.Visibility = Visibility.Collapsed;
+
     /// <summary>La stampante principale: scelta dall'elenco (la prima voce e' quella predefinita di Windows).</summary>
     private void BtnStampantePrimaria_Click(object sender, RoutedEventArgs e)
     {
