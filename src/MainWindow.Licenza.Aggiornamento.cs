@@ -19,7 +19,7 @@ namespace Photobooth
     public partial class MainWindow
     {
         /// <summary>
-        /// Scarica il setup della nuova versione, ne controlla lo SHA-256 e lo avvia. Con
+        /// Scarica il setup della nuova versione, ne controlla lo SHA-256 e la firma e lo avvia. Con
         /// <paramref name="conProgresso"/> mostra l'avanzamento a schermo intero.
         /// </summary>
         private async Task EseguiAggiornamentoSilenziosoAsync(string versione, string urlSetup, string sha256, bool conProgresso)
@@ -48,10 +48,12 @@ namespace Photobooth
                 string impronta;
                 await using (var letto = File.OpenRead(setup))
                     impronta = Convert.ToHexString(await SHA256.HashDataAsync(letto));
-                // Un setup che non corrisponde all'impronta pubblicata non viene mai avviato.
-                if (!impronta.Equals(sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                // Un setup che non corrisponde all'impronta pubblicata, o non firmato dal titolare,
+                // non viene mai avviato.
+                string motivo = "SHA-256 diverso";
+                if (!impronta.Equals(sha256.Trim(), StringComparison.OrdinalIgnoreCase) || !FirmaFile.DelTitolare(setup, out motivo))
                 {
-                    AppLogger.Warn($"Aggiornamento {versione}: SHA-256 diverso, setup scartato");
+                    AppLogger.Warn($"Aggiornamento {versione}: {motivo}, setup scartato");
                     try { File.Delete(setup); } catch { }
                     ChiudiProgressoAggiornamento();
                     if (conProgresso)
