@@ -399,6 +399,7 @@ namespace Photobooth
                         try
                         {
                             FotoCaricataOlografica = dopo;
+                            return AvviaRitornoAttesa(dopo, nomeUI);
                         }
                         catch (Exception ex)
                         {

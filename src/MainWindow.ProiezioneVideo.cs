@@ -28,9 +28,13 @@ namespace Photobooth
             TxtBtnCreaVideoProg.Text = $"{T("Video.BtnGenerazione")} {percento}%";
         }
 
-        /// <summary>Il video AI richiede minuti: la scritta del pulsante pulsa finche' non e' pronto.</summary>
+        /// <summary>
+        /// Il video AI richiede minuti: la scena d'attesa del video copre il risultato e la scritta
+        /// del pulsante pulsa finche' non e' pronto.
+        /// </summary>
         private void BeginVideoAiSpinner()
         {
+            MostraVideoAttesa();
             TxtBtnCreaVideoProg.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0.35, TimeSpan.FromSeconds(0.8))
             {
                 AutoReverse = true,
@@ -41,7 +45,11 @@ namespace Photobooth
         /// <summary>Il pulsante del video sulla foto finale: fa il video e lo manda.</summary>
         private void BtnCreaVideo_Click(object sender, RoutedEventArgs e) => GeneraEInviaVideo();
 
-        private void StopVideoAiSpinner() => TxtBtnCreaVideoProg.BeginAnimation(OpacityProperty, null);
+        private void StopVideoAiSpinner()
+        {
+            NascondiVideoAttesa();
+            TxtBtnCreaVideoProg.BeginAnimation(OpacityProperty, null);
+        }
 
         private bool FotoAncoraCorrente(string foto)
             => string.Equals(_session.PathFinale, foto, StringComparison.OrdinalIgnoreCase);
