@@ -151,13 +151,8 @@ public partial class MainWindow
                 Background = new SolidColorBrush(scelto ? (Color)ColorConverter.ConvertFromString(ColoreAccentoHex) : Color.FromRgb(26, 29, 38)),
                 Foreground = scelto ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(ColoreTestoGestPackSelHex)) : Brushes.White
             };
-            btn.Click += (_, _) =>
-            {
-                if (_editPrefPackSource[idx] == 0) return;
-                if (_gestSelSlot == idx) { RimuoviPreferito(idx); return; }
-                _gestSelSlot = idx;
-                AggiornaStatoGestioneUI();
-            };
+            var gestori = new PreferredItemHandlers { idx = idx, Generation = new PreferredGeneration { gen = _gestPrefGen, Owner = this } };
+            if (!vuoto) btn.Click += scelto ? gestori.OnInnerClick : gestori.OnClick;
             PnlGestPreferiti.Children.Add(btn);
         }
     }
