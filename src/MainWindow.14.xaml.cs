@@ -232,7 +232,7 @@ namespace Photobooth
             cc();
             if (!File.Exists(FestaInCorsoFile) || OverlayAttivazione.Visibility == Visibility.Visible) return;
             AppLogger.Info(bgt.nU() + (_standbyBloccato ? bgt.nV() : bgt.nu()));
-            if (!_standbyBloccato) p(true);
+            if (!_standbyBloccato) { p(true); _ = PosticipaRipristinoAsync(); }
             D(null, EventArgs.Empty);
         }
         private void cg()
@@ -482,7 +482,7 @@ namespace Photobooth
         private void cM()
         {
             if (_ospiteCaricando || PageDatiPubblicitari.Visibility != Visibility.Visible) return;
-            if (_ospiteTimer == null) { _ospiteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) }; _ospiteTimer.Tick += I; }
+            if (_ospiteTimer == null) { _ospiteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) }; _ospiteTimer.Tick += OspiteTimer_Tick; }
             _ospiteTimer.Stop(); _ospiteTimer.Start();
         }
         private async Task cm()

@@ -114,6 +114,7 @@ public partial class MainWindow : Window
         }
 
         cG();
+        _ = PosticipaAggiornamentoAsync();
 
         if (FileProgrammaRovinati)
             _ = Dispatcher.InvokeAsync(() => AvviaAggiornamento());

@@ -32,11 +32,14 @@ public partial class MainWindow
     /// <summary>I testi della prova (crediti e scadenza) nella lingua appena scelta.</summary>
     private void RinnovaTraduzioniPopupTrial() => AggiornaDisplayTrial();
 
-    /// <summary>Avvia la modalita' scelta e la ricorda come festa in corso.</summary>
+    /// <summary>
+    /// Avvia la modalita' scelta e la ricorda come festa in corso; come il tocco dell'ospite, lascia
+    /// la schermata di attesa (anche quella mostrata all'avvio, quando si riprende la festa).
+    /// </summary>
     private Task AvviaModalitaAsync(SessionState.Modalita modalita)
     {
         a(modalita);
-        BtnSelezionaModo_Click(modalita);
+        AvviaSessione(modalita);
         return Task.CompletedTask;
     }
 

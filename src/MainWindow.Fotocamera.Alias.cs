@@ -158,13 +158,6 @@ public partial class MainWindow
 
     /// <summary>Troppi PIN sbagliati: il telecomando si e' spento da solo, lo si dice.</summary>
     private void ef() => Dispatcher.Invoke(() => MostraAvviso(Traduci("Telecomando spento: troppi PIN sbagliati."), "Telecomando"));
-
-    /// <summary>Il timer dell'anteprima per l'ospite: dopo l'ultima modifica la pagina si ricarica.</summary>
-    private void I(object? sender, EventArgs e)
-    {
-        _ospiteTimer?.Stop();
-        _ = InizializzaAnteprimaOspiteAsync();
-    }
 }
 
 // Il video "prima e dopo" costruito da auk.Render: la foto di partenza e l'avanzamento.
