@@ -237,6 +237,8 @@ public partial class MainWindow : Window
         }
         BtnApplicaAIGalleria.Visibility = ((nascondiAI || _aiDisabilitatoSessione) ? Visibility.Collapsed : Visibility.Visible);
         BtnNuovoScatto.Visibility = Visibility.Visible;
+        // La strip appena composta si puo' rifare una posa alla volta.
+        BtnRedoLarge.Visibility = _stripPoseRedo.Count > 0 && string.Equals(_stripPathFinaleRedo, _session.PathFinale, StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed;
         LockNuovoScatto();
         BtnMagiaIA.Visibility = Visibility.Collapsed;
         this.k();
