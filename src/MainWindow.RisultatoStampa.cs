@@ -29,23 +29,40 @@ public partial class MainWindow
     // ─── stampa ──────────────────────────────────────────────────
 
     /// <summary>
-    /// Stampa la foto mostrata: una copia, o due (stampa doppia). Le copie entrano nella coda
-    /// della stampante e nel banner della coda globale; il limite per foto resta in vigore.
+    /// Stampa la foto mostrata: una copia, o due (stampa doppia); con la stampa multipla l'ospite
+    /// sceglie prima quante copie.
     /// </summary>
     private Task EseguiAzioneAsync(bool unaCopia)
+    {
+        if (_isStampaMultipla) OverlayStampaMultipla.Visibility = Visibility.Visible;
+        else StampaCopie(unaCopia ? 1 : 2);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Stampa multipla: le copie scelte (il Tag del tasto) si stampano.</summary>
+    private void BtnCopieStampaMultipla_Click(object sender, RoutedEventArgs e)
+    {
+        OverlayStampaMultipla.Visibility = Visibility.Collapsed;
+        if (sender is FrameworkElement { Tag: string n } && int.TryParse(n, out int copie)) StampaCopie(copie);
+    }
+
+    /// <summary>
+    /// Le copie entrano nella coda della stampante e nel banner della coda globale; il limite per
+    /// foto resta in vigore.
+    /// </summary>
+    private void StampaCopie(int copie)
     {
         string? foto = _session.PathFinale;
         if (string.IsNullOrEmpty(foto) || !File.Exists(foto))
         {
             MostraAvviso(Tr("Nessuna foto da stampare"), null);
-            return Task.CompletedTask;
+            return;
         }
-        int copie = unaCopia ? 1 : 2;
         int limite = AppConfig.MaxStampePerFoto;
         if (limite > 0 && _session.StampeEseguite + copie > limite)
         {
             MostraLimiteRaggiunto(Tr("Hai raggiunto il numero massimo di stampe per questa foto"));
-            return Task.CompletedTask;
+            return;
         }
         _printer.Accoda(foto, copie, _session.IsStripMode);
         _session.StampeEseguite += copie;
@@ -54,7 +71,6 @@ public partial class MainWindow
         BdrCodaGlobale.Visibility = Visibility.Visible;
         AggiornaCodaGlobale();
         AppLogger.Info($"Stampa: {copie} copie di {Path.GetFileName(foto)}");
-        return Task.CompletedTask;
     }
 
     /// <summary>Cambio d'evento: le copie ferme o in coda dell'evento precedente non si stampano piu'.</summary>
