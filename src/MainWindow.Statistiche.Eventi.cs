@@ -68,32 +68,12 @@ public partial class MainWindow
         TxtEvFotoVuoto.Visibility = file.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         if (file.Count == 0) return;
         string visto = _evVisto;
-        var miniature = await Task.Run(() => file.Select(Miniatura).OfType<BitmapImage>().ToList());
+        var miniature = await Task.Run(() => file.Select(f => BitmapHelper.CaricaThumbnail(f, 192)).OfType<BitmapImage>().ToList());
         // Nel frattempo puo' essere stato aperto un altro evento: le sue foto non si mescolano.
         if (!string.Equals(visto, _evVisto, StringComparison.OrdinalIgnoreCase)) return;
         PnlEvFoto.Children.Clear();
         foreach (var m in miniature)
             PnlEvFoto.Children.Add(new Image { Source = m, Height = 96, Margin = new Thickness(0, 0, 8, 8) });
-    }
-
-    private static BitmapImage? Miniatura(string percorso)
-    {
-        try
-        {
-            var b = new BitmapImage();
-            b.BeginInit();
-            b.CacheOption = BitmapCacheOption.OnLoad;
-            b.DecodePixelHeight = 96;
-            b.UriSource = new Uri(percorso);
-            b.EndInit();
-            b.Freeze();
-            return b;
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Silent("miniatura evento " + Path.GetFileName(percorso), ex);
-            return null;
-        }
     }
 
     /// <summary>

@@ -21,12 +21,6 @@ public static class QrMatrixHelper
         if (fattore > 1)
             Cv2.Resize(matrice, grande, new OpenCvSharp.Size(matrice.Width * fattore, matrice.Height * fattore), 0, 0, InterpolationFlags.Nearest);
         Cv2.ImEncode(".png", fattore > 1 ? grande : matrice, out byte[] png);
-        var immagine = new BitmapImage();
-        immagine.BeginInit();
-        immagine.CacheOption = BitmapCacheOption.OnLoad;
-        immagine.StreamSource = new MemoryStream(png);
-        immagine.EndInit();
-        immagine.Freeze();
-        return immagine;
+        return BitmapHelper.DaDati(png);
     }
 }
