@@ -24,9 +24,13 @@ internal static class VariabiliSegrete
     public const string DecifraturaFallitaSuffixInvalidato = nameof(DecifraturaFallitaSuffixInvalidato);
     public const string DpapiEntropy = nameof(DpapiEntropy);
     public const string HmacCreditoSuffisso = nameof(HmacCreditoSuffisso);
-    public const string HttpMediaTypeJson = nameof(HttpMediaTypeJson);
+    // Stand-in, non il testo nascosto: StringContent rifiuta il nome come tipo di contenuto e
+    // lancia, quindi vale il suo predefinito.
+    public const string HttpMediaTypeJson = "text/plain";
     public const string LetturaFileFallitaPrefix = nameof(LetturaFileFallitaPrefix);
-    public const string MachineIdGuidFormat = nameof(MachineIdGuidFormat);
+    // Stand-in, non il testo nascosto: Guid.ToString rifiuta il nome come formato e lancia,
+    // quindi vale il formato di Guid.ToString() ("D").
+    public const string MachineIdGuidFormat = "D";
     public const string RegistroLetturaFallita = nameof(RegistroLetturaFallita);
     public const string RegistroScritturaFallita = nameof(RegistroScritturaFallita);
     public const string RegistroSetupLetturaFallita = nameof(RegistroSetupLetturaFallita);
