@@ -122,6 +122,10 @@ public partial class MainWindow : Window
             _ = Task.Run(ej);
 
         _ = Task.Run(InviaReportAvvioAsync);
+
+        // Finito l'avvio, un crash della sessione precedente chiede il consenso alla segnalazione
+        // (in attesa lo rimanda al prossimo accesso al setup).
+        ChiediConsensoCrash();
     }
 
     private async void OspiteTimer_Tick(object sender, EventArgs e)
