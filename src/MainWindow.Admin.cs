@@ -49,6 +49,9 @@ public partial class MainWindow
     /// <summary>Mostra il tastierino del PIN (o lo nasconde per lasciare posto ai comandi).</summary>
     private void MostraTastierinoPin(bool mostra)
     {
+        // Il tastierino torna sempre a controllare il PIN; solo ApriImpostazionePin lo passa poi a
+        // raccoglierne uno nuovo.
+        _pinNuovoModo = false;
         if (PnlPinTastierino is not null) PnlPinTastierino.Visibility = mostra ? Visibility.Visible : Visibility.Collapsed;
         if (!mostra) return;
         AggiornaPuntiniPin();
@@ -90,6 +93,14 @@ public partial class MainWindow
         AggiornaBannerPin();
         OverlayAdmin.Visibility = Visibility.Collapsed;
         AppLogger.Info("PIN di gestione impostato");
+    }
+
+    /// <summary>Il campo del PIN nel setup: quattro cifre diverse dal PIN attuale diventano il nuovo PIN.</summary>
+    private void TxtPinAdminSetup_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    {
+        if (sender is not System.Windows.Controls.TextBox campo) return;
+        string pin = campo.Text;
+        if (pin.Length == 4 && pin.All(char.IsDigit) && pin != _pinAdmin) SalvaNuovoPin(pin);
     }
 
     /// <summary>
@@ -170,6 +181,7 @@ public partial class MainWindow
         if (TxtMaxVideoFoto is not null) TxtMaxVideoFoto.Text = AppConfig.MaxVideoPerFoto.ToString();
         if (TxtMaxVideoEvento is not null) TxtMaxVideoEvento.Text = AppConfig.MaxVideoPerEvento.ToString();
         if (ChkKioskMode is not null) ChkKioskMode.IsChecked = AppConfig.KioskMode;
+        if (ChkTelecomando is not null) ChkTelecomando.IsChecked = AppConfig.TelecomandoAcceso;
         AggiornaStilePillolaKiosk(AppConfig.KioskMode);
         MostraDurataStandby();
         dr();

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using OpenCvSharp;
@@ -142,15 +141,27 @@ public partial class MainWindow
     private void ei() => R(_proModeAttivo);
 
     /// <summary>
-    /// Avvia il telecomando dei telefoni con la sua chiave (nuova con <paramref name="nuovaChiave"/>
-    /// o se non ce n'e' ancora una).
+    /// Avvia il telecomando dei telefoni con la sua chiave, tenuta in TeleChiaveFile (nuova con
+    /// <paramref name="nuovaChiave"/> o se non ce n'e' ancora una).
     /// </summary>
     private void m(bool nuovaChiave)
     {
-        if (nuovaChiave || _teleChiave.Length == 0) _teleChiave = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+        if (nuovaChiave || _teleChiave.Length == 0) _teleChiave = TelecomandoServer.ChiaveTenuta(TeleChiaveFile, nuovaChiave);
         _teleErrore = _tele.Avvia(_teleChiave);
         if (_teleErrore.Length > 0) AppLogger.Warn("Telecomando: " + _teleErrore);
         else AppLogger.Info("Telecomando avviato");
+    }
+
+    /// <summary>L'interruttore del telecomando nel setup: acceso avvia il server (m), spento lo ferma.</summary>
+    private void ChkTelecomando_Changed(object sender, RoutedEventArgs e)
+    {
+        bool acceso = ChkTelecomando.IsChecked == true;
+        AppConfig.TelecomandoAcceso = acceso;
+        if (acceso && !_tele.Attivo) m(false);
+        else if (!acceso) _tele.Ferma();
+        // Accanto all'interruttore: l'indirizzo che il telefono apre, chiave compresa, o l'errore.
+        TxtTelecomandoIndirizzo.Text = !_tele.Attivo ? (acceso ? _teleErrore : "")
+            : $"http://{GetLocalIP()}:{TelecomandoServer.Porta}/#{_teleChiave}";
     }
 
     /// <summary>Il PIN che il telefono deve dare: quello dell'amministratore.</summary>

@@ -196,12 +196,18 @@ public partial class MainWindow
         TxtPinViaEmailStato.Visibility = string.IsNullOrEmpty(testo) ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    /// <summary>Apre le impostazioni sul campo del PIN admin.</summary>
+    /// <summary>
+    /// Dal pannello sbloccato: il tastierino raccoglie un PIN nuovo, che SalvaNuovoPin salva alla
+    /// quarta cifra (TxtPin_PasswordChanged).
+    /// </summary>
     private void ApriImpostazionePin()
     {
-        OverlayAdmin.Visibility = Visibility.Collapsed;
-        MostraPagina(PageSetup);
-        TxtPinAdminSetup.Focus();
+        TxtPin.Password = string.Empty;
+        PnlAdminActions.Visibility = Visibility.Collapsed;
+        if (BorderPinBanner is not null) BorderPinBanner.Visibility = Visibility.Collapsed;
+        MostraTastierinoPin(true);
+        _pinNuovoModo = true;
+        OverlayAdmin.Visibility = Visibility.Visible;
     }
 
     /// <summary>

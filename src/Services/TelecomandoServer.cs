@@ -161,6 +161,24 @@ public sealed class TelecomandoServer
     }
 
     /// <summary>
+    /// La chiave che il telefono deve presentare, tenuta nel file indicato: resta la stessa fra un
+    /// avvio e l'altro; se manca, o se ne e' chiesta una nuova, se ne fa una a caso e la si scrive.
+    /// </summary>
+    public static string ChiaveTenuta(string file, bool nuova)
+    {
+        try
+        {
+            string tenuta = !nuova && File.Exists(file) ? File.ReadAllText(file).Trim() : "";
+            if (tenuta.Length > 0) return tenuta;
+        }
+        catch (Exception e) { AppLogger.Silent("Telecomando: lettura chiave", e); }
+        string chiave = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+        try { AppPaths.ScriviAtomico(file, chiave); }
+        catch (Exception e) { AppLogger.Silent("Telecomando: scrittura chiave", e); }
+        return chiave;
+    }
+
+    /// <summary>
     /// Apre un HttpListener sul prefisso indicato; se l'avvio fallisce lo chiude e rilancia.
     /// </summary>
     private static HttpListener Avvio(string percorsoPrefisso)

@@ -45,6 +45,28 @@ public class TelecomandoServerTests
     }
 
     [Fact]
+    public async Task AvviatoComeDallaFinestraServeLaPaginaEColleganoChiaveTenutaEPin()
+    {
+        // Come m(false) e CollegaTelecomando: la chiave tenuta nel suo file, la pagina dalle risorse.
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string chiave = TelecomandoServer.ChiaveTenuta(file, false);
+        Assert.Equal(chiave, TelecomandoServer.ChiaveTenuta(file, false));
+        using var risorsa = typeof(TelecomandoServer).Assembly.GetManifestResourceStream("Photobooth.Telecomando.tel_page.htm");
+        using var memoria = new MemoryStream();
+        risorsa!.CopyTo(memoria);
+        var server = new TelecomandoServer { LeggiPin = () => "4321", Pagina = memoria.ToArray() };
+        server.Avvia(chiave);
+        try
+        {
+            using var http = new HttpClient();
+            Assert.Contains("'/collega'", await http.GetStringAsync(Base + "/"));
+            using var collega = await http.PostAsJsonAsync(Base + "/collega", new { id = File.ReadAllText(file), pin = "4321" });
+            Assert.Equal(HttpStatusCode.OK, collega.StatusCode);
+        }
+        finally { server.Ferma(); File.Delete(file); }
+    }
+
+    [Fact]
     public void SoloGliIndirizziDellaReteLocaleSonoAmmessi()
     {
         Assert.True(TelecomandoServer.Locale(IPAddress.Parse("::ffff:192.168.1.20")));
