@@ -116,6 +116,23 @@ public partial class MainWindow
         else _cam.Close();
     }
 
+    /// <summary>Il riavvio della webcam OpenCV chiesto dal watchdog dopo averla chiusa.</summary>
+    private CameraMeshe CameraMesheController => new(this);
+
+    private sealed class CameraMeshe(MainWindow owner)
+    {
+        /// <summary>
+        /// Riapre l'ultima webcam alla risoluzione data con <see cref="RiapriCameraAsync"/>, che poi
+        /// riavvia il live o lascia la riapertura al prossimo controllo. La riapertura riprende
+        /// sempre il dispositivo da capo, come chiede <paramref name="forceReselect"/>.
+        /// </summary>
+        internal Task RestartForResolutionAsync((int, int)? risoluzione, bool forceReselect, string reason)
+        {
+            AnnotaCambioCamera(reason);
+            return owner.RiapriCameraAsync(risoluzione);
+        }
+    }
+
     /// <summary>Il watchdog prova prima a far ripartire il live senza chiudere il dispositivo.</summary>
     private void ForceImmediateFrameRestore()
     {

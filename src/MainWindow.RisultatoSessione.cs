@@ -200,10 +200,4 @@ public partial class MainWindow
         _session.ModoAttuale = modo;
         MostraPagina(PageScatto);
     }
-
-    /// <summary>Lo zoom della webcam OpenCV torna a 1x, un passo alla volta (il servizio non scende sotto 1x).</summary>
-    private void AzzeraZoomWebcam()
-    {
-        for (int passo = 0; passo < 50 && _cam.ZoomFactor > 1.0; passo++) _cam.ZoomRiduci();
-    }
 }

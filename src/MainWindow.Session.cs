@@ -325,13 +325,17 @@ public partial class MainWindow : Window
             try
             {
                 // Apertura in background per non congelare la UI.
-                // Dopo l'apertura il sensore ha bisogno di un attimo prima di dare frame buoni.
-                winRtOpened = await Task.Run(() =>
-                {
-                    bool aperta = ApriCamera(cameraIdx, risManuale, camName);
-                    if (aperta) Thread.Sleep(CameraService.OpenWarmupDelayMs);
-                    return aperta;
-                }).WaitAsync(TimeSpan.FromSeconds(25)).ConfigureAwait(true);
+                winRtOpened = await Task.Run(() => 
+                    CameraService.ApriLive(
+                        _cam, 
+                        _useBrioCamera, 
+                        _usePocket3Camera, 
+                        _useInsta360Camera, 
+                        cameraIdx,
+                        delayMs: CameraService.OpenWarmupDelayMs,
+                        targetResolution: risManuale, 
+                        cameraName: camName
+                    )).WaitAsync(TimeSpan.FromSeconds(25)).ConfigureAwait(true);
             }
             catch (TimeoutException)
             {
@@ -385,7 +389,7 @@ public partial class MainWindow : Window
 
         // 5. Ripristino UI e navigazione
         if (LblZoomValScatto is not null) LblZoomValScatto.Text = bgt.aIC();
-        if (_useWinRtCamera) _camWinRt.ZoomReset(); else AzzeraZoomWebcam();
+        if (_useWinRtCamera) _camWinRt.ZoomReset(); else _cam.ZoomReset();
 
         // Hardware contrast and brightness are enabled only with the WinRT backend and only if the
         // device reports support. OpenCV always leaves them off.

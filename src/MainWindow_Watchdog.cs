@@ -202,10 +202,11 @@ namespace Photobooth
             _cam.Close();
             _ = Task.Run(async () =>
             {
-                // The reopen waits 800 ms after closing, giving the device time to be released,
-                // then opens the same device again at the session resolution.
+                // The restart waits RestartDelayMs after closing before reopening, giving the
+                // device time to be released.
+                await Task.Delay(CameraConstants.RestartDelayMs);
                 AppLogger.Info("WATCHDOG: riavvio shim");
-                await RiapriCameraAsync(risSessione);
+                await CameraMesheController.RestartForResolutionAsync(risSessione, forceReselect: true, reason: "watchdog");
                 ApplicaFocusDopoAbort(path: "posteOpen[watch]");
             });
         }
