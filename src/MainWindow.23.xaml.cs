@@ -58,6 +58,8 @@ public partial class MainWindow : Window
         }
 
         cC();
+        // L'elenco delle webcam si riempie subito: barra "pronto" e sessioni usano la scelta salvata.
+        RicaricaElencoCamere();
 
         if (File.Exists(StandbyBloccatoFile))
         {

@@ -71,6 +71,19 @@ public partial class MainWindow
         _ = caricatore.LoadAsync();
     }
 
+    /// <summary>La webcam scelta a mano si ricorda per nome: all'avvio la lista la riseleziona.</summary>
+    private void CmbFotocamere_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (CmbFotocamere?.SelectedItem is not object voce || !CmbFotocamere.IsKeyboardFocusWithin) return;
+        int idx = IndiceCameraSelezionata();
+        string scelta = idx >= 0 && idx < _camereWinRt.Count ? _camereWinRt[idx].Nome : voce.ToString() ?? "";
+        try { File.WriteAllText(LastCameraFile, scelta); }
+        catch (Exception ex) { AppLogger.Silent("Fotocamera: scelta non salvata", ex); }
+        AggiornaComboRisoluzione();
+        AggiornaBarraPronto();
+        AggiornaControlliCamera();
+    }
+
     private static void AnnotaCambioCamera(string motivo) => AppLogger.Info("Fotocamera: riavvio per " + motivo);
 
     /// <summary>Riempie la combo risoluzioni coi formati della webcam scelta (il primo e' "Auto").</summary>
