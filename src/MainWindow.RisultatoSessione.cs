@@ -186,18 +186,22 @@ public partial class MainWindow
             : BitmapHelper.CaricaSafe(percorso);
     }
 
-    /// <summary>La striscia parte dalla prima posa: la cornice numerata e il live ritagliato sulla prima finestra.</summary>
+    /// <summary>
+    /// La striscia parte dalla prima posa: la cornice numerata, il live ritagliato sulla prima
+    /// finestra e la pagina di scatto preparata come per le pose seguenti.
+    /// </summary>
     private void PreparaLiveStrip()
     {
         _session.PosaCorrente = 0;
         ApplicaOverlayCornice();
         AvviaAnteprima();
+        IniziaScatto(PageScatto);
     }
 
-    /// <summary>Alla pagina di scatto nella modalita' scelta.</summary>
+    /// <summary>Alla pagina di scatto, preparata, nella modalita' scelta.</summary>
     private void VaiAModo(SessionState.Modalita modo)
     {
         _session.ModoAttuale = modo;
-        MostraPagina(PageScatto);
+        IniziaScatto(PageScatto);
     }
 }
