@@ -36,10 +36,13 @@ public partial class MainWindow
         await Capture(secondi);
     }
 
-    /// <summary>Avvicina lo zoom della fotocamera motorizzata; l'etichetta dello zoom ne mostra la posizione.</summary>
-    private void aA(object? sender, RoutedEventArgs? e)
+    /// <summary>Avvicina lo zoom della fotocamera motorizzata (Ctrl+Alt+F).</summary>
+    private void aA(object? sender, RoutedEventArgs? e) => ZoomPtz(PassoZoomPtz);
+
+    /// <summary>Muove lo zoom della fotocamera motorizzata di un passo; l'etichetta dello zoom ne mostra la posizione.</summary>
+    private void ZoomPtz(double passo)
     {
-        _camWinRt.ZoomPtzBy(PassoZoomPtz);
+        _camWinRt.ZoomPtzBy(passo);
         int percento = _camWinRt.ZoomPercent();
         if (percento >= 0 && LblZoomValScatto != null) LblZoomValScatto.Text = $"{percento}%";
     }

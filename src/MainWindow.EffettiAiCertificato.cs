@@ -200,9 +200,6 @@ public partial class MainWindow
         if (abilita) AggiornaRiepilogo();
     }
 
-    /// <summary>Ctrl+Alt+H: la fotocamera PTZ torna al centro.</summary>
-    private void aa(object? sender, RoutedEventArgs? e)
-    {
-        if (_useWinRtCamera) _camWinRt.CenterPanTilt();
-    }
+    /// <summary>Ctrl+Alt+H: allontana lo zoom della fotocamera motorizzata.</summary>
+    private void aa(object? sender, RoutedEventArgs? e) => ZoomPtz(-PassoZoomPtz);
 }
