@@ -68,12 +68,13 @@ public partial class MainWindow
 
     /// <summary>
     /// Il nome base di uno scatto, comune alla foto, all'originale e alle versioni: l'ora dello
-    /// scatto (aaaaMMgg_hhmmss) presa dal nome del file, o il nome intero se non la contiene.
+    /// scatto presa dal nome del file (aaaaMMgg_hhmmss della striscia, o le 14-17 cifre di
+    /// <see cref="Testi.FormatoTimestamp"/>), o il nome intero se non la contiene.
     /// </summary>
     private static string NomeBaseFoto(string percorso)
     {
         string nome = Path.GetFileNameWithoutExtension(percorso);
-        Match ora = Regex.Match(nome, @"\d{8}_\d{6}");
+        Match ora = Regex.Match(nome, @"\d{8}_\d{6}|\d{14,17}");
         return ora.Success ? ora.Value : nome;
     }
 

@@ -18,8 +18,11 @@ internal static class Testi
     // ─── file ────────────────────────────────────────────────────
     public static string CartellaCornici() => "Cornici";
     public static string FormatoData() => "yyyyMMdd_HHmmss";
-    /// <summary>Data e ora dello scatto nei nomi degli originali, fino ai millesimi.</summary>
-    public static string FormatoTimestamp() => "yyyyMMdd_HHmmss_fff";
+    /// <summary>
+    /// Data e ora dello scatto nei nomi delle foto e degli originali, fino ai millesimi: 17 cifre
+    /// di fila, le prime 14 aaaaMMgghhmmss, come le legge la chiave della proiezione.
+    /// </summary>
+    public static string FormatoTimestamp() => "yyyyMMddHHmmssfff";
     public static string PrefissoCornice() => "cornice_";
     /// <summary>Comincia con <see cref="PrefissoCornice"/>: le cornici da PNG si riconoscono da qui.</summary>
     public static string PrefissoCornicePng() => "cornice_png_";
@@ -29,7 +32,8 @@ internal static class Testi
     public static string EstensioneMeta() => ".meta.json";
     /// <summary>JPEG: OpenCV sceglie il formato dall'estensione.</summary>
     public static string EstensioneOriginale() => ".jpg";
-    public static string PrefissoOriginale() => "orig_";
+    /// <summary>Tolto dal nome dell'originale, ne resta l'ora dello scatto.</summary>
+    public static string PrefissoOriginale() => "raw_";
 
     // ─── statistiche ─────────────────────────────────────────────
     public static string StatisticaScatti() => "scatti";
