@@ -74,14 +74,13 @@ public partial class MainWindow
     /// <summary>La webcam scelta a mano si ricorda per nome: all'avvio la lista la riseleziona.</summary>
     private void CmbFotocamere_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (CmbFotocamere?.SelectedItem is not object voce || !CmbFotocamere.IsKeyboardFocusWithin) return;
+        if (CmbFotocamere?.SelectedItem is not { } voce || !CmbFotocamere.IsKeyboardFocusWithin) return;
         int idx = IndiceCameraSelezionata();
         string scelta = idx >= 0 && idx < _camereWinRt.Count ? _camereWinRt[idx].Nome : voce.ToString() ?? "";
         try { File.WriteAllText(LastCameraFile, scelta); }
         catch (Exception ex) { AppLogger.Silent("Fotocamera: scelta non salvata", ex); }
         AggiornaComboRisoluzione();
         AggiornaBarraPronto();
-        AggiornaControlliCamera();
     }
 
     private static void AnnotaCambioCamera(string motivo) => AppLogger.Info("Fotocamera: riavvio per " + motivo);
