@@ -71,6 +71,18 @@ public partial class MainWindow
         _ = caricatore.LoadAsync();
     }
 
+    /// <summary>La webcam scelta a mano si ricorda per nome: all'avvio la lista la riseleziona.</summary>
+    private void CmbFotocamere_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (CmbFotocamere?.SelectedItem is not { } voce || !CmbFotocamere.IsKeyboardFocusWithin) return;
+        int idx = IndiceCameraSelezionata();
+        string scelta = idx >= 0 && idx < _camereWinRt.Count ? _camereWinRt[idx].Nome : voce.ToString() ?? "";
+        try { File.WriteAllText(LastCameraFile, scelta); }
+        catch (Exception ex) { AppLogger.Silent("Fotocamera: scelta non salvata", ex); }
+        AggiornaComboRisoluzione();
+        AggiornaBarraPronto();
+    }
+
     private static void AnnotaCambioCamera(string motivo) => AppLogger.Info("Fotocamera: riavvio per " + motivo);
 
     /// <summary>Riempie la combo risoluzioni coi formati della webcam scelta (il primo e' "Auto").</summary>
@@ -114,6 +126,23 @@ public partial class MainWindow
         FermaAnteprima();
         if (_useWinRtCamera) _ = _camWinRt.CloseAsync();
         else _cam.Close();
+    }
+
+    /// <summary>Il riavvio della webcam OpenCV chiesto dal watchdog dopo averla chiusa.</summary>
+    private CameraMeshe CameraMesheController => new(this);
+
+    private sealed class CameraMeshe(MainWindow owner)
+    {
+        /// <summary>
+        /// Riapre l'ultima webcam alla risoluzione data con <see cref="RiapriCameraAsync"/>, che poi
+        /// riavvia il live o lascia la riapertura al prossimo controllo. La riapertura riprende
+        /// sempre il dispositivo da capo, come chiede <paramref name="forceReselect"/>.
+        /// </summary>
+        internal Task RestartForResolutionAsync((int, int)? risoluzione, bool forceReselect, string reason)
+        {
+            AnnotaCambioCamera(reason);
+            return owner.RiapriCameraAsync(risoluzione);
+        }
     }
 
     /// <summary>Il watchdog prova prima a far ripartire il live senza chiudere il dispositivo.</summary>

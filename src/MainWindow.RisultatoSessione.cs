@@ -186,24 +186,22 @@ public partial class MainWindow
             : BitmapHelper.CaricaSafe(percorso);
     }
 
-    /// <summary>La striscia parte dalla prima posa: la cornice numerata e il live ritagliato sulla prima finestra.</summary>
+    /// <summary>
+    /// La striscia parte dalla prima posa: la cornice numerata, il live ritagliato sulla prima
+    /// finestra e la pagina di scatto preparata come per le pose seguenti.
+    /// </summary>
     private void PreparaLiveStrip()
     {
         _session.PosaCorrente = 0;
         ApplicaOverlayCornice();
         AvviaAnteprima();
+        IniziaScatto(PageScatto);
     }
 
-    /// <summary>Alla pagina di scatto nella modalita' scelta.</summary>
+    /// <summary>Alla pagina di scatto, preparata, nella modalita' scelta.</summary>
     private void VaiAModo(SessionState.Modalita modo)
     {
         _session.ModoAttuale = modo;
-        MostraPagina(PageScatto);
-    }
-
-    /// <summary>Lo zoom della webcam OpenCV torna a 1x, un passo alla volta (il servizio non scende sotto 1x).</summary>
-    private void AzzeraZoomWebcam()
-    {
-        for (int passo = 0; passo < 50 && _cam.ZoomFactor > 1.0; passo++) _cam.ZoomRiduci();
+        IniziaScatto(PageScatto);
     }
 }
