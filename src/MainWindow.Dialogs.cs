@@ -463,6 +463,8 @@ namespace Photobooth
             if (BtnPrint == null) return;
 
             BtnPrint.Visibility = BtnPrintDouble.Visibility = v ? Visibility.Visible : Visibility.Collapsed;
+            // La stampa rapida del risultato segue lo stesso interruttore.
+            PnlStampaRapida.Visibility = BtnPrint.Visibility;
 
             // Hidden print buttons also collapse their rows to 0 so remaining space is not
             // reserved; visible rows share space 2:3.

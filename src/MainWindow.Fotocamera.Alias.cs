@@ -19,18 +19,6 @@ public partial class MainWindow
     /// <summary>Conferma e stampa le copie in attesa della foto finale.</summary>
     private Task<bool> A(string titolo, string messaggio, string testoSi, string testoNo) => ChiediConfermaAsync(titolo, messaggio, testoSi, testoNo);
 
-    /// <summary>Le copie richieste della foto finale ancora da stampare.</summary>
-    private int CopieDaStampare => _copieRichieste;
-
-    /// <summary>Manda in stampa le copie richieste della foto finale (con l'inserto, se acceso).</summary>
-    private void DJ()
-    {
-        string foto = ComponiFinaleConInserto();
-        if (!File.Exists(foto)) return;
-        _printer.Accoda(foto, Math.Max(1, CopieDaStampare), _session.IsStripMode);
-        AppLogger.Info($"Stampa: {CopieDaStampare} copie di {Path.GetFileName(foto)}");
-    }
-
     // ─── fotocamera PTZ (frecce e Ctrl+Alt+0 sul live) ───────────
     private const double PassoPtz = 5;
     private void Y(object? sender, RoutedEventArgs? e) => _camWinRt.PanBy(-PassoPtz);

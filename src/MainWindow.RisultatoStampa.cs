@@ -47,10 +47,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Le copie entrano nella coda della stampante e nel banner della coda globale; il limite per
-    /// foto resta in vigore.
+    /// Le copie della foto finale, entro il limite per foto, passano per la conferma (se
+    /// <paramref name="conferma"/>) e vanno in stampa con <see cref="DJ"/>.
     /// </summary>
-    private void StampaCopie(int copie)
+    private void StampaCopie(int copie, bool conferma = true)
     {
         string? foto = _session.PathFinale;
         if (string.IsNullOrEmpty(foto) || !File.Exists(foto))
@@ -64,6 +64,23 @@ public partial class MainWindow
             MostraLimiteRaggiunto(Tr("Hai raggiunto il numero massimo di stampe per questa foto"));
             return;
         }
+        CopieDaStampare = copie;
+        if (conferma) _ = ConfermaStampaCopieAsync();
+        else DJ();
+    }
+
+    /// <summary>Le copie chieste della foto finale, in attesa della conferma.</summary>
+    private int CopieDaStampare { get; set; }
+
+    /// <summary>
+    /// Le copie chieste della foto finale (con l'inserto dell'originale, se acceso) entrano nella
+    /// coda della stampante e nel banner della coda globale.
+    /// </summary>
+    private void DJ()
+    {
+        int copie = CopieDaStampare;
+        string foto = ComponiFinaleConInserto();
+        if (!File.Exists(foto)) return;
         _printer.Accoda(foto, copie, _session.IsStripMode);
         _session.StampeEseguite += copie;
         _copieRichieste += copie;

@@ -1,5 +1,4 @@
 using System.Windows;
-using Photobooth.Dialogs;
 
 namespace Photobooth;
 
@@ -40,15 +39,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Stampa rapida: <paramref name="copie"/> copie della foto finale, chiedendo prima conferma
-    /// se richiesto. Nessuna copia o nessuna foto: niente da stampare.
+    /// Stampa rapida: <paramref name="copie"/> copie della foto finale per la via della stampa,
+    /// chiedendo prima conferma se richiesto. Nessuna copia: niente da stampare.
     /// </summary>
     private Task A(int copie, bool conferma)
     {
-        if (copie <= 0 || string.IsNullOrEmpty(_session.PathFinale) || !File.Exists(_session.PathFinale)) return Task.CompletedTask;
-        if (conferma && !CamDialog.Confirm(this, string.Format(T("Stampare {0} copie?"), copie), T("Stampa"))) return Task.CompletedTask;
-        _copieRichieste += copie;
-        _printer.Accoda(_session.PathFinale, copie, _session.IsStripMode);
+        if (copie > 0) StampaCopie(copie, conferma);
         return Task.CompletedTask;
     }
 
