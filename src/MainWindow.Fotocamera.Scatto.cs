@@ -161,7 +161,8 @@ public partial class MainWindow
         _session.PathFinale = "";
         switch (_session.ModoAttuale)
         {
-            case SessionState.Modalita.AI:
+            // Senza un certificato pronto lo scatto AI va nella cornice come la foto classica.
+            case SessionState.Modalita.AI when _certificato?.Pronto == true:
                 await EseguiGenerazioneAI(timestamp);
                 return;
             case SessionState.Modalita.CambioSfondo:
@@ -190,8 +191,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Mostra il risultato dello scatto: in strip ricompone la strip (anche dopo una posa
-    /// rifatta, <paramref name="dopoRedo"/>), altrimenti apre la foto finale. L'AI e il cambio
-    /// sfondo mostrano da se' il loro risultato.
+    /// rifatta, <paramref name="dopoRedo"/>), altrimenti apre la foto finale. L'AI con un
+    /// certificato pronto e il cambio sfondo mostrano da se' il loro risultato.
     /// </summary>
     private async Task MostraRisultatoAsync(bool dopoRedo)
     {
@@ -199,11 +200,10 @@ public partial class MainWindow
         OverlayCoperturaScatto.Visibility = Visibility.Collapsed;
         if (_session.IsStripMode)
         {
-            if (dopoRedo) OverlayRedo.Visibility = Visibility.Collapsed;
-            await FinalizzaStrip();
+            await GeneraFotoStripAsync(dopoRedo);
             return;
         }
-        if (_session.ModoAttuale is SessionState.Modalita.AI or SessionState.Modalita.CambioSfondo) return;
+        if (_session.ModoAttuale == SessionState.Modalita.CambioSfondo || (_session.ModoAttuale == SessionState.Modalita.AI && _certificato?.Pronto == true)) return;
         if (!string.IsNullOrEmpty(_session.PathFinale) && File.Exists(_session.PathFinale))
             MostraRisultato(_session.PathFinale);
     }
@@ -213,11 +213,17 @@ public partial class MainWindow
 
     /// <summary>
     /// La strip e' completa (o una posa e' stata rifatta): compone la foto finale e la mostra.
+    /// Una posa rifatta ricompone sullo stesso file la strip gia' contata: come la strip generata
+    /// su richiesta non si conta di nuovo, e il QR della strip di prima si dimentica.
     /// </summary>
     private async Task GeneraFotoStripAsync(bool chiudereRedo)
     {
-        if (chiudereRedo) OverlayRedo.Visibility = Visibility.Collapsed;
-        await FinalizzaStrip();
+        if (chiudereRedo)
+        {
+            OverlayRedo.Visibility = Visibility.Collapsed;
+            if (_qrDB.Remove(_stripPathFinaleRedo)) SalvaQrDB();
+        }
+        await FinalizzaStrip(suRichiesta: chiudereRedo);
     }
 
     /// <summary>Toglie la strip composta dalle pose precedenti: non corrisponde piu' agli scatti.</summary>
