@@ -392,7 +392,7 @@ public partial class MainWindow : System.Windows.Window
         SelezionaPack(_packCorrente);
         AggiornaFiltroAI();
         InitColoreSliders();
-        CaricaSfondiPredefiniti();
+        InizializzaSfondi();
         InizializzaLayoutStampa();
 
         // A missing or unreadable key becomes an empty string, so the fields below never hold

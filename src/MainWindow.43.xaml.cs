@@ -46,7 +46,7 @@ namespace Photobooth
             _session.UrlQR = "";
             // BeginInvoke queues the UI updates without waiting. Invoke below blocks until
             // progress display has started.
-            Dispatcher.BeginInvoke(new Action(AvviaAttesaAISuOriginale));
+            Dispatcher.BeginInvoke(new Func<Visibility>(MostraOverlayAI));
             Dispatcher.BeginInvoke(new Func<Visibility>(NascondiQr));
 
             // When offline, the cloud call is skipped and the original shot is saved.

@@ -224,6 +224,10 @@ public partial class MainWindow : System.Windows.Window
     {
         if (string.IsNullOrWhiteSpace(_chiaveLicenza)) return;
 
+        // The cache is read before the sync, so the comparison is made against what was there
+        // before this download.
+        var vecchia = PromptSyncService.CaricaDaCache(1);
+        PromptSyncService.PromptItem[]? items = null;
         // Each unlocked pack syncs on its own, and a failure is only logged, so one failing pack
         // does not stop the rest. Pack 11 lies outside this loop and is synced separately below.
         for (int pack = 1; pack <= MaxPackNormali; pack++)
@@ -231,7 +235,8 @@ public partial class MainWindow : System.Windows.Window
             if (!PackPosseduto(pack)) continue;
             try
             {
-                await PromptSyncService.SincronizzaAsync(pack, _chiaveLicenza);
+                var sincronizzati = await PromptSyncService.SincronizzaAsync(pack, _chiaveLicenza);
+                if (pack == 1) items = sincronizzati;
             }
             catch (Exception ex)
             {
@@ -249,6 +254,31 @@ public partial class MainWindow : System.Windows.Window
             {
                 AppLogger.Silent(apa.bgt.aLf(), ex);
             }
+        }
+
+        // A null result means nothing changed on the UI. Prompts stay as they were.
+        if (items != null)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                try
+                {
+                    // Identical prompt lists, compared element by element, skip the refresh so
+                    // the current selection is not reset.
+                    if (vecchia != null && items.AsSpan().SequenceEqual(vecchia)) return;
+                    if (_packCorrente == 1)
+                    {
+                        ApplicaCachedItems(items, 1);
+                        SelezionaPack(1);
+                    }
+                    else if (_packCorrente == 0)
+                    {
+                        AggiornaPreferitiDaCache();
+                        SelezionaPack(0);
+                    }
+                }
+                catch (Exception ex) { AppLogger.Silent("Aggiornamento prompt", ex); }
+            });
         }
     }
 

@@ -37,7 +37,6 @@ public partial class MainWindow
         if (foto.Empty()) return false;
         AppLogger.Info($"[EFFETTO] slot {_session.PromptScelto} su {foto.Width}x{foto.Height} ({nomeBase})");
         BloccaInterfacciaIA(true);
-        AvviaAttesaAISuOriginale();
         bool riuscito = false;
         try
         {
@@ -61,6 +60,16 @@ public partial class MainWindow
             }
         }
         return riuscito;
+    }
+
+    /// <summary>
+    /// L'attesa AI sopra l'originale, solo se non e' gia' in corso: il cambio sfondo dal risultato
+    /// (AIBackground) la avvia prima di chiamare il worker, quello dallo scatto no.
+    /// </summary>
+    private Visibility MostraOverlayAI()
+    {
+        if (OverlyAiProcessing.Visibility != Visibility.Visible) AvviaAttesaAISuOriginale();
+        return OverlyAiProcessing.Visibility;
     }
 
     /// <summary>Nasconde l'attesa AI; si puo' chiamare da qualunque thread.</summary>
@@ -157,15 +166,41 @@ public partial class MainWindow
         AppLogger.Info("Scatto salvato senza effetto: " + Path.GetFileName(destinazione));
     }
 
-    /// <summary>Il cambio sfondo sull'originale con lo sfondo scelto; vero se ne e' uscito un nuovo finale.</summary>
+    /// <summary>
+    /// Il cambio sfondo sull'originale con lo sfondo scelto; vero solo se ne e' uscito il composito
+    /// (la foto vera salvata al suo posto non conta).
+    /// </summary>
     private async Task<bool> SostituisciSfondoAi(string prompt)
     {
-        string prima = _session.PathFinale ?? "";
         string nome = Path.GetFileNameWithoutExtension(_session.PathOriginale) ?? "";
         AppLogger.Info($"[SFONDO] {prompt} su {nome}, sfondo {_session.SfondoScelto + 1}");
         using var originale = new Mat(_session.PathOriginale!, ImreadModes.Color);
-        await ApplicaSfondoAIAsync(nome, originale);
-        return !string.IsNullOrEmpty(_session.PathFinale) && _session.PathFinale != prima && File.Exists(_session.PathFinale);
+        bool? riuscito = await CambiaSfondoPagatoAsync(nome, originale);
+        // Senza credito il worker non e' partito: via l'attesa, il risultato resta com'era.
+        if (riuscito == null) NascondiOverlayAI();
+        return riuscito == true;
+    }
+
+    /// <summary>
+    /// Il cambio sfondo si paga come l'effetto: il credito (o la prova) si scala prima di chiamare
+    /// il worker e torna come credito pendente se il composito non esce. Null se il credito non
+    /// basta (il worker non si chiama), altrimenti vero se il composito e' salvato.
+    /// </summary>
+    private async Task<bool?> CambiaSfondoPagatoAsync(string timestamp, Mat scatto)
+    {
+        string tipo = apa.bgt.hO();
+        if (!_isTrial && _creditiTotali < 0) await AggiornaCreditiAsync();
+        if (!await ScalaCreditoAsync(tipo))
+        {
+            if (_isTrial && string.IsNullOrEmpty(_chiaveLicenza)) MostraTrialEsaurito();
+            return null;
+        }
+        // Solo il composito riuscito lo rimette a vero; le vie di ripiego salvano la foto vera.
+        _candidataUsata = false;
+        await ApplicaSfondoAIAsync(timestamp, scatto);
+        if (!_candidataUsata && AIProcessor.UltimoErrorCode != apa.bgt.HI())
+            ImpostaCreditoPendente(true, tipo);
+        return _candidataUsata;
     }
 
     /// <summary>Scrive l'immagine come finale incorniciato, ma solo se lo scatto non ha gia' un finale su disco.</summary>

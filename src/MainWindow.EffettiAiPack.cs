@@ -35,39 +35,18 @@ public partial class MainWindow
         AggiornaBottoniNavigazionePacks();
     }
 
-    /// <summary>Bottone di un pack: lo mostra e, se chiesto, attende i prompt aggiornati dal server.</summary>
-    private async Task SelezionaPackAsync(int pack, bool aggiornaDalServer)
+    /// <summary>
+    /// Bottone di un pack: lo mostra. I prompt aggiornati dal server li chiede gia' SelezionaPack
+    /// (una sola richiesta per tocco), per ogni pack fuori dai preferiti.
+    /// </summary>
+    private Task SelezionaPackAsync(int pack, bool aggiornaDalServer)
     {
         ApplicaPackCorrente(pack);
-        if (aggiornaDalServer && _packCorrente > 0)
-            await AggiornaPackDalServerAsync(_packCorrente);
+        return Task.CompletedTask;
     }
 
-    /// <summary>
-    /// Scarica i prompt del pack; se il pack e' ancora quello mostrato (o sono mostrati i
-    /// preferiti) li applica e ridisegna la griglia. Gira fuori dal thread della finestra.
-    /// </summary>
-    private async Task AggiornaPackDalServerAsync(int packNum)
-    {
-        PromptSyncService.PromptItem[]? items;
-        try { items = await PromptSyncService.SincronizzaAsync(packNum, _chiaveLicenza ?? ""); }
-        catch (Exception ex) { AppLogger.Silent("Aggiornamento pack " + packNum, ex); return; }
-        await Dispatcher.InvokeAsync(() =>
-        {
-            try { AggiornaBottoniPack(); } catch (Exception ex) { AppLogger.Silent("Bottoni pack", ex); }
-            if (items == null) return;
-            if (_packCorrente == packNum)
-            {
-                ApplicaCachedItems(items, packNum);
-                CaricaAnteprimeAI(packNum);
-            }
-            else if (_packCorrente == 0)
-            {
-                AggiornaPreferitiDaCache();
-                CaricaAnteprimeAI(0);
-            }
-        });
-    }
+    /// <summary>Scarica i prompt del pack e, se e' ancora quello mostrato (o i preferiti), li applica.</summary>
+    private Task AggiornaPackDalServerAsync(int packNum) => new PromptPackSync { packNum = packNum, Owner = this }.SyncAsync();
 
     /// <summary>Porta in vista, nella barra scorrevole, il bottone del pack scelto.</summary>
     private void AggiornaCursorePack()

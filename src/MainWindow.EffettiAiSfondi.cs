@@ -10,6 +10,26 @@ public partial class MainWindow
     /// <summary>Il file che ricorda lo sfondo dello slot (0..5) fra un avvio e l'altro.</summary>
     private static string FileMemoriaSfondo(int slot) => AppPaths.Combine($"sfondo_slot{slot + 1}.txt");
 
+    /// <summary>
+    /// All'avvio tornano nella sessione gli sfondi ricordati (sfondo_slotN.txt) ancora su disco;
+    /// gli slot rimasti vuoti prendono quelli predefiniti.
+    /// </summary>
+    private void InizializzaSfondi()
+    {
+        for (int i = 0; i < SessionState.NumSfondi; i++)
+        {
+            try
+            {
+                string file = FileMemoriaSfondo(i);
+                string p = File.Exists(file) ? File.ReadAllText(file).Trim() : "";
+                if (p.Length > 0 && File.Exists(p)) _session.SfondiPercorso[i] = p;
+            }
+            catch (Exception ex) { AppLogger.Silent("Memoria sfondo " + (i + 1), ex); }
+        }
+        CaricaSfondiPredefiniti();
+        AggiornaOverlaySfondi();
+    }
+
     /// <summary>Il primo slot senza uno sfondo su disco; -1 se sono tutti pieni.</summary>
     private int PrimoSlotSfondoVuoto()
     {

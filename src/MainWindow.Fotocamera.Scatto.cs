@@ -166,7 +166,14 @@ public partial class MainWindow
                 return;
             case SessionState.Modalita.CambioSfondo:
                 using (var scatto = grezzo?.Clone() ?? Cv2.ImRead(_session.PathOriginale, ImreadModes.Color))
-                    await ApplicaSfondoAIAsync(timestamp, scatto);
+                {
+                    // Senza credito (o effetti della prova) il worker non si chiama: resta la foto vera.
+                    if (await CambiaSfondoPagatoAsync(timestamp, scatto) == null)
+                    {
+                        await SalvaFotoOriginaleAsync(timestamp, scatto);
+                        ConcludiElaborazioneFoto();
+                    }
+                }
                 return;
         }
         var posa = grezzo ?? _session.PoseMats.LastOrDefault();

@@ -252,8 +252,15 @@ public partial class MainWindow
         AggiornaUiPrompt();
     }
 
-    /// <summary>I prompt del pack mostrato si rileggono dalla cache appena sincronizzata.</summary>
-    private async Task AggiornaPromptAsync() => await Dispatcher.InvokeAsync(() => CaricaCachedItemsQuiet(_packCorrente));
+    /// <summary>
+    /// I prompt del pack mostrato si rileggono dalla cache appena sincronizzata; i preferiti (che
+    /// non hanno un pack0.json) dalla loro.
+    /// </summary>
+    private async Task AggiornaPromptAsync() => await Dispatcher.InvokeAsync(() =>
+    {
+        if (_packCorrente == 0) CaricaPreferiti();
+        else CaricaCachedItemsQuiet(_packCorrente);
+    });
 
     /// <summary>Anteprime e pulsanti dei pack ridisegnati.</summary>
     private void AggiornaUiPrompt()

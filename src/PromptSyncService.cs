@@ -328,7 +328,7 @@ public static class PromptSyncService
             int idx = i; // cattura per il closure
             // Preview files are named by 1-based position in the server's list, so reordering the
             // prompts on the server overwrites previews under different numbers.
-            tasks.Add(ScaricaUnaAsync(url, Path.Combine(cartella, $"{idx + 1}.web"),
+            tasks.Add(ScaricaUnaAsync(url, Path.Combine(cartella, $"{idx + 1}.jpg"),
                 mime: null, cosa: $"anteprima {idx + 1}"));
 
             // Pack video: oltre alla locandina si scarica l'anteprima .mp4 con lo stesso nome.
