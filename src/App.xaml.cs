@@ -8,7 +8,8 @@ public partial class App : Application
     // Cartelle dell'esportazione di un evento su chiavetta.
     public const string NomeEventiCloud = "Eventi";
     public const string SottoStory = "Story";
-    public const string SottoGif = "GIF";
+    /// <summary>I video dell'evento: il lavoro del video li scrive in "c" (vedi MainWindow.38).</summary>
+    public const string SottoGif = "c";
     public const string NomeGif = "GIF";
     public const string NomeOriginali = "Originali";
     /// <summary>Radice di riferimento per contare i file di un evento senza una chiavetta.</summary>

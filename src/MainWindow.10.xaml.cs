@@ -313,6 +313,9 @@ public partial class MainWindow : Window
             [Photobooth.Services.EventStore.JsonEventoCreditiAi] = _creditiSpesiEvento,
             [Photobooth.Services.EventStore.JsonEventoEffetti] = new System.Text.Json.Nodes.JsonObject(_effettiEvento.Select(kv => new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>(kv.Key, kv.Value)))
         };
+        // Il nome si rilegge anche come "evento" (U, RimuoviDaLocalEvents) e "Nome" (BuildEventiList).
+        entry["evento"] = _nomeEventoCorrente;
+        entry["Nome"] = _nomeEventoCorrente;
 
         System.Text.Json.Nodes.JsonArray arr;
         try

@@ -86,7 +86,7 @@ public partial class MainWindow : Window
                     string codicePrecedente = _proCode != "" ? _proCode : LeggiImpostazione("ProCode");
                     await AvviaProiezioneAsync(cartella);
                     if (_proCode != "" && codicePrecedente != "" && codicePrecedente != _proCode)
-                        await CollegaProiezionePrecedenteAsync(codicePrecedente);
+                        await RilasciaCodiceProAsync(codicePrecedente);
                     if (_proCode != "")
                         SalvaImpostazione("ProCode", _proCode);
                 }

@@ -528,6 +528,8 @@ namespace Photobooth
             RefreshEvDetail();
             RefreshStatSelUi();
             RefreshEvTotale();
+            // Una chiavetta inserita dopo l'avvio compare all'apertura.
+            RiempiChiavette();
             OverlayStatistiche.Visibility = Visibility.Visible;
             AvviaAggiornamentoStatistiche();
         }

@@ -116,6 +116,7 @@ public partial class MainWindow
         FermaSimulazioneAI();
         try { _notifyIcon?.Dispose(); } catch { }
         _notifyIcon = null;
+        ChiudiCasellaPro();
         ChiudiServizi();
     }
 
@@ -270,7 +271,7 @@ public partial class MainWindow
 
     // ─────────────────────────── stato ripreso e salvato ───────────────────────────
 
-    /// <summary>I file piccoli dello stato: il tempo dello standby, il modello AI, i QR gia' fatti.</summary>
+    /// <summary>I file piccoli dello stato: il tempo dello standby, il modello AI, i QR gia' fatti, l'evento in corso e la proiezione.</summary>
     private void AggiornaStatoIniziale()
     {
         try
@@ -286,6 +287,9 @@ public partial class MainWindow
         }
         catch (Exception ex) { AppLogger.Silent("avvio: modello AI", ex); }
         CaricaQrDB();
+        RiprendiEventoInCorso();
+        // La proiezione rimasta accesa (chiusura non pulita) riprende a mandare le foto.
+        if (ProiezioneAttiva) AvviaTimerProiezione();
         AppLogger.Info($"[BOOT] stato ripreso: standby {_idleTimeoutSeconds} s, modello {_session.ModelloIA}, {_qrDB.Count} QR");
     }
 

@@ -109,5 +109,19 @@ namespace Photobooth
             string tipo = mime[(mime.IndexOf('/') + 1)..].ToLowerInvariant();
             return CaricaSuStorageAsync(tipo == "jpeg" ? "jpg" : tipo, firmato, segnalaReteLenta, contenuto);
         }
+
+        /// <summary>
+        /// Rilascia sul servizio la casella del codice lasciato da una cartella precedente, come la
+        /// chiusura (pro-close), dopo che la cartella nuova ha avuto il suo codice.
+        /// </summary>
+        private async Task RilasciaCodiceProAsync(string codice)
+        {
+            var risposta = await ProxyLicenzaAsync("pro-close", new Dictionary<string, object?>
+            {
+                ["license_key"] = _chiaveLicenza, ["code"] = codice
+            }, 15);
+            if (risposta == null) Services.AppLogger.Warn("DALREVEL casella " + codice + " non rilasciata");
+            else Services.AppLogger.Info("DALREVEL casella " + codice + " rilasciata");
+        }
     }
 }

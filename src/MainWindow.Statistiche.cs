@@ -87,6 +87,42 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// All'avvio riprende l'evento in corso: il nome (LastEventNameFile), chiave e data
+    /// (<see cref="bW"/>), i contatori scritti da <see cref="bY"/> e lo storico fuso (<see cref="by"/>).
+    /// </summary>
+    private void RiprendiEventoInCorso()
+    {
+        static int Leggi(string f) => int.TryParse(LeggiFileSicuro(f), out var n) ? n : 0;
+        _contatoreStampe = Leggi(PrintCountFile);
+        _creditiEvento = Leggi(AiEventoCountFile);
+        _sfondoEvento = Leggi(SfondoEventoFile);
+        _bestShotEvento = Leggi(BestShotEventoFile);
+        _fotoScattate = Leggi(FotoEventoFile);
+        _videoEvento = Leggi(VideoEventoFile);
+        _videoAiEvento = Leggi(VideoAiEventoFile);
+        _creditiSpesiEvento = Leggi(CreditiSpesiEventoFile);
+        try
+        {
+            var effetti = LeggiFileSicuro(EffettiEventoFile);
+            if (effetti.Length > 0)
+                _effettiEvento = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, int>>(effetti) ?? new();
+        }
+        catch (Exception ex) { AppLogger.Silent("avvio: effetti evento", ex); }
+
+        var nome = LeggiFileSicuro(LastEventNameFile);
+        if (nome.Length > 0)
+        {
+            _nomeEventoCorrente = nome;
+            bW();
+            _session.NomeEvento = nome;
+            _session.CartellaOut = EventStore.CartellaEvento(nome);
+            TxtNomeEvento.Text = nome;
+        }
+        by();
+        AppLogger.Info($"[BOOT] evento ripreso: \"{_nomeEventoCorrente}\" [{_eventoIdCorrente}] {_fotoScattate} foto, {_contatoreStampe} stampe");
+    }
+
+    /// <summary>
     /// Ridisegna i contatori dell'evento dove si vedono: la lista delle statistiche, se aperta,
     /// con la riga dell'evento in corso.
     /// </summary>

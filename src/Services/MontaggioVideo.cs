@@ -38,8 +38,8 @@ public static class MontaggioVideo
         int larghezza = (int)Math.Round(fotogramma.Width * (double)Altezza4k / fotogramma.Height / 2) * 2;
         var dim = new Size(larghezza, Altezza4k);
         using var firma = vp.LogoAcceso && logo != null ? Logo.Prepara(logo, vp, dim) : null;
-        using var scrittore = new VideoWriter(outMp4, FourCC.MP4V, fps, dim);
-        if (!scrittore.IsOpened()) return false;
+        using var scrittore = ApriScrittore(outMp4, fps, dim);
+        if (scrittore == null) return false;
 
         using var grande = new Mat();
         int scritti = 0;
@@ -61,6 +61,23 @@ public static class MontaggioVideo
         scrittore.Release();
         avanzamento?.Report(100);
         return true;
+    }
+
+    /// <summary>
+    /// Lo scrittore col primo codec che si apre, nell'ordine del primo scrittore video
+    /// (MainWindow.26): avc1 e H264, che i browser leggono, poi MP4V. Null se nessuno si apre.
+    /// </summary>
+    private static VideoWriter? ApriScrittore(string outMp4, double fps, Size dim)
+    {
+        foreach (int codec in new[] { VideoWriter.FourCC('a', 'v', 'c', '1'), VideoWriter.FourCC('H', '2', '6', '4'), VideoWriter.FourCC('m', 'p', '4', 'v') })
+        {
+            var tentativo = new VideoWriter(outMp4, (FourCC)codec, fps, dim);
+            if (tentativo.IsOpened()) return tentativo;
+            tentativo.Dispose();
+            // Un tentativo fallito puo' lasciare un file vuoto.
+            try { if (File.Exists(outMp4)) File.Delete(outMp4); } catch { }
+        }
+        return null;
     }
 
     /// <summary>
