@@ -2,7 +2,8 @@ namespace Photobooth;
 
 /// <summary>
 /// Indirizzi del servizio online della cabina (galleria, caricamenti, PIN e chiavi per e-mail,
-/// prova): tutti sotto <see cref="AppConfig.ServizioUrl"/>, che di serie punta a questa macchina.
+/// prova, foto tolte dal cloud, riepilogo degli eventi): tutti sotto <see cref="AppConfig.ServizioUrl"/>,
+/// che di serie punta a questa macchina.
 /// </summary>
 public static class Urls
 {
@@ -28,4 +29,13 @@ public static class Urls
 
     /// <summary>Il link personale della prova di una licenza.</summary>
     public static string LinkProva => Base + "/api/link-prova";
+
+    /// <summary>Toglie dallo storage le foto pubbliche degli eventi eliminati.</summary>
+    public static string PurgeCloud => Base + "/api/purge";
+
+    /// <summary>Stacca dagli elenchi degli ospiti le foto degli eventi eliminati.</summary>
+    public static string DetachElenchi => Base + "/api/detach";
+
+    /// <summary>Il riepilogo online di un evento del cliente.</summary>
+    public static string RiepilogoEvento => Base + "/api/evento";
 }

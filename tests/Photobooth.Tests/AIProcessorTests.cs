@@ -8,7 +8,7 @@ namespace Photobooth.Tests;
 public class AIProcessorTests
 {
     /// <summary>Un worker locale su 127.0.0.1 che risponde a ogni richiesta con la risposta data per il suo percorso.</summary>
-    private sealed class WorkerLocale : IDisposable
+    internal sealed class WorkerLocale : IDisposable
     {
         private readonly HttpListener _listener = new();
         public readonly List<string> Richieste = new();
