@@ -61,7 +61,7 @@ public static class GpsVideoService
     }
 
     /// <summary>Le posizioni dei pacchetti KLV uno dopo l'altro; i byte che non sono un pacchetto si saltano.</summary>
-    public static Klv DaPacchetti(byte[] dati)
+    private static Klv DaPacchetti(byte[] dati)
     {
         var punti = new List<(double lat, double lon)>();
         int i = 0;
