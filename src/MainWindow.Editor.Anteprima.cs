@@ -122,7 +122,8 @@ public partial class MainWindow
         if (_ecManIdx < 0) return;
         _ecManIdx = -1;
         Mouse.Capture(null);
-        if (CertRegolabileEc) return;
+        // Sul certificato le finestre regolate vanno subito nella sua grafica.
+        if (CertRegolabileEc) { ApplicaGraficaAi(); return; }
         if (_ecPasso == 1 && !InPngEc) ProvocaProposteForma(_ecForma.Finestre);
         else AggiornaAnteprimaEc();
     }

@@ -345,8 +345,8 @@ public partial class MainWindow
         AggiornaAnteprimaEc();
     }
 
-    /// <summary>Il certificato dopo una grafica riaperta: l'anteprima si ridisegna.</summary>
-    private void AgCertVcore() => _ = CertAggiornaAnteprima(true);
+    /// <summary>La grafica AI scelta diventa quella del certificato, e l'anteprima si ridisegna.</summary>
+    private void AgCertVcore() => ApplicaGraficaAi();
 
     // ===== Chiusura con le scritte cambiate =====
 
