@@ -127,8 +127,9 @@ namespace Photobooth
                 // written does not save a final image.
                 ct.ThrowIfCancellationRequested();
 
-                // I testi scritti dall'IA vanno sulla grafica stesa sulla foto mostrata.
-                byte[] composta = ComponiCertificatoConTesti(cert, testi);
+                // Il certificato si compone sullo scatto originale, con i testi appena scritti.
+                cert.Foto = _session.PathOriginale; cert.Testi = testi;
+                byte[] composta = await Task.Run(() => cert.Compone(ts), ct);
                 string pathOut = Path.GetFullPath(Path.Combine(_session.CartellaOut, apa.bgt.@as() + ts + apa.bgt.sM() + DateTime.Now.ToString(apa.bgt.ar()) + apa.bgt.B()));
 
                 // The write runs on the UI thread, which serialises it with other UI-thread file

@@ -485,17 +485,56 @@ public partial class MainWindow : Window
                         CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Right,
                         VerticalAlignment = VerticalAlignment.Bottom, Cursor = Cursors.SizeNWSE
                     };
-                    // The handle resizes and the box moves; both drags run through the shared
-                    // handlers, which snap the field to the edges of the others. The handle marks
-                    // its press handled, so the box's own press does not start a move as well.
-                    handle.MouseLeftButtonDown += (s, e) => IniziaTrascinamentoCampo(local, true, e);
+                    handle.MouseLeftButtonDown += (s, e) =>
+                    {
+                        // Handle.Handled stops the box's own mouse-down from running. The zero
+                        // offset marks a resize, not a move.
+                        _certRidim = cm; _certOffDrag = new Point(0, 0);
+                        ((UIElement)s).CaptureMouse(); e.Handled = true;
+                    };
                     box.Child = handle;
-                    box.MouseLeftButtonDown += (s, e) => IniziaTrascinamentoCampo(local, false, e);
-                    box.MouseMove += TrascinaCampo;
-                    box.MouseLeftButtonUp += FineTrascinamentoCampo;
+                    box.MouseLeftButtonDown += (s, e) =>
+                    {
+                        _certCampoSel = local; ((UIElement)s).CaptureMouse();
+                        _certOffDrag = e.GetPosition(CanvasCertCaselle);
+                        CertCaricaCampo();
+                        _ = CertAggiornaAnteprima();                                   // cambia il colore del riquadro trascinato
+                        e.Handled = true;
+                    };
+                    box.MouseMove += (s, e) =>
+                    {
+                        if (!((UIElement)s).IsMouseCaptureWithin) return;   // nel ridimensionamento il mouse lo tiene la maniglia
+                        if (_certRidim != null)              // ridimensiona: larghezza poi altezza
+                        {
+                            var p = e.GetPosition(CanvasCertCaselle);
+                            double r = cm.IsTitolo ? 30 : 20;
+                            // The pointer position becomes the new lower-right corner. Width stays
+                            // between 40 and the right edge, and height between 30 for a title or
+                            // 20 otherwise and the bottom edge.
+                            cm.W = Math.Clamp(p.X / k - cm.X, 40, _certDim.Width - cm.X);
+                            cm.H = Math.Clamp(p.Y / k - cm.Y, r, _certDim.Height - cm.Y);
+                            // A title's font size follows its box height.
+                            if (cm.IsTitolo) cm.Dim = CtFontDaAltezza(cm.FontTitolo, cm.H);
+                            _ = CertAggiornaAnteprima();
+                            return;
+                        }
+                        var now = e.GetPosition(CanvasCertCaselle);
+                        // A zero X offset only records the position, so the first move cannot
+                        // jump.
+                        if (_certOffDrag.X > 0)
+                        {
+                            cm.X = Math.Clamp(cm.X + (now.X - _certOffDrag.X) / k, 0, _certDim.Width - cm.W);
+                            cm.Y = Math.Clamp(cm.Y + (now.Y - _certOffDrag.Y) / k, 0, _certDim.Height - cm.H);
+                        }
+                        _certOffDrag = now;
+                        _ = CertAggiornaAnteprima();
+                    };
+                    box.MouseLeftButtonUp += (s, e) => { ((UIElement)s).ReleaseMouseCapture(); _certRidim = null; _ = CertAggiornaAnteprima(); };
                 }
                 Canvas.SetLeft(box, rect.X * k); Canvas.SetTop(box, rect.Y * k);
                 CanvasCertCaselle.Children.Add(box);
+                // Ogni passo del trascinamento ridisegna i riquadri: quello del campo trascinato riprende il mouse.
+                if (!ogni && (_certRidim ?? (sel ? cm : null)) == cm && Mouse.LeftButton == MouseButtonState.Pressed) box.CaptureMouse();
             }
             CertDisegnaCaselle(k);
         }

@@ -131,6 +131,18 @@ public partial class MainWindow
         PnlCertCardTesto.BringIntoView();
     }
 
+    /// <summary>Il campo che si ridimensiona dalla sua maniglia (null se nessuno).</summary>
+    private CampoCertificato? _certRidim;
+    /// <summary>L'ultima posizione del mouse nello spostamento di un campo; X a 0 nel ridimensionamento.</summary>
+    private Point _certOffDrag;
+
+    /// <summary>
+    /// La dimensione del testo che riempie una casella alta <paramref name="altezza"/>: come per i
+    /// tasti della dimensione, la casella è alta una riga e mezza del carattere scelto più 8.
+    /// </summary>
+    private static double CtFontDaAltezza(string font, double altezza)
+        => Math.Round(Math.Clamp((altezza - 8) / (1.5 * CertificatoRenderer.Font(font).LineSpacing), 12, 400));
+
     /// <summary>
     /// Le larghezze delle copie della grafica: la sua intera (che si salva comunque), quella
     /// dell'anteprima e quella delle miniature.

@@ -10,6 +10,7 @@ using System.Windows.Media.Imaging;
 using OpenCvSharp;
 using Rect = OpenCvSharp.Rect;
 using Size = OpenCvSharp.Size;
+using ModalitaFoto = Photobooth.Services.SessionState.Modalita;
 
 namespace Photobooth;
 
@@ -343,9 +344,8 @@ public partial class MainWindow
 
     // Il Party ID è davvero applicato allo scatto corrente?
     private bool PartyIdApplicato() => _certificato?.Pronto == true && _certificato.OgniScatto && !_session.IsStripMode;
-    // Modo Party ID attivo: la sessione ha una cornice. Una sessione «libera» (cornice spenta, vedi
-    // RimuoviCornicePerSessioneLibera) non ne ha, e lì il Party ID non si applica.
-    private bool PartyIdNelModo => !string.IsNullOrEmpty(_session.PercorsoCornice);
+    // Modo Party ID attivo.
+    private bool PartyIdNelModo => _session.ModoAttuale != ModalitaFoto.Libera;
 
     private void AggiornaCertificatoPerModo()
     {
@@ -490,7 +490,7 @@ public partial class MainWindow
         if ((double)larghezza / altezza > rapporto) largRitaglio = (int)Math.Round(altezza * rapporto);   // foto più larga del buco: ritaglio in orizzontale
         else altRitaglio = (int)Math.Round(larghezza / rapporto);                         // più alta: ritaglio in verticale
         double cx = larghezza / 2.0, cy = altezza / 2.0;                        // foto senza persona: centro del ritaglio = centro della foto
-        var figure = Vision.FaceCounter.RilevaVolti(foto);
+        var figure = Services.IntagliTesta.A(foto);
         if (figure.Count > 0)
         {
             var area = figure[0];
@@ -563,31 +563,65 @@ public partial class MainWindow
         return Convert.ToBase64String(buf);
     }
 
-    // Crea il certificato sullo scatto: la foto nel buco sotto la grafica, con il logo, salvato
-    // accanto alle foto dell'evento e tenuto come foto finale.
-    // soloPartyId = un Party ID SOLO-Timer: anche lui ha bisogno della grafica.
+    // Crea il certificato sullo scatto: foto nel buco + cornice + Party ID.
+    // soloPartyId = un Party ID SOLO-Timer.
     private async System.Threading.Tasks.Task<bool> ComponiCertificatoAsync(string foto, bool soloPartyId = false)
     {
         var cert = _certificato;
-        // A photo file and a ready certificate are required: without the graphic there is no hole
-        // to put the photo in, a timer-only Party ID included.
-        if (cert?.Pronto != true || !File.Exists(foto)) return false;
+        // A photo file is always required. A ready certificate is required unless this is a
+        // timer-only Party ID.
+        if ((cert?.Pronto != true && !soloPartyId) || !File.Exists(foto)) return false;
         try
         {
-            string destinazione = Path.Combine(_session.CartellaOut, Path.GetFileNameWithoutExtension(foto) + "_certificato.jpg");
-            byte[] composta = await System.Threading.Tasks.Task.Run(() => ImmagineCertificato(foto));
-            // Logo and texts are drawn with WPF, so this part stays on the window's thread. The
-            // shot has no texts of its own: only the logo goes on top of the graphic.
-            ScriviCertificato(composta, cert, new Dictionary<string, string>(), destinazione);
-            _session.PathFinale = destinazione;
-            if (cert.OgniScatto)
+            using var pid = Services.PartyID.Crea();
+            const double jitter = 0.06;
+            try
+            {
+                string? percorso = null;
+                if (cert != null) { percorso = await System.Threading.Tasks.Task.Run(() => A(pid, cert.Colore, cert.Bordo,
+                    jitter, 1.0, cert.Pianeta || cert.KeywordSfondo is { Length: > 0 })); if (percorso == null) return false; }
+                Rect figura = new(0, 0, 0, 0);
+                if (!soloPartyId)
+                {
+                    using Mat originalePerProporzioni = new Mat(foto, ImreadModes.ReducedColor2), fg = new Mat(foto, ImreadModes.Unchanged);
+                    using var crt = new Mat(fg, new Rect(0, 0, Math.Min(2048, fg.Width), Math.Min(2048, fg.Height)));
+                    if (crt.Channels() >= 4)
+                    {
+                        var figure = Services.IntagliTesta.A(crt, 0.30);
+                        if (figure.Count > 0)
+                        {
+                            figura = figure[0];
+                            for (int i = 1; i < figure.Count; i++) figura = figura.Union(figure[i]);
+                        }
+                        else figura = new Rect(0, 0, crt.Width, crt.Height);
+                    }
+                    // This overwrites the person area found above, so the compose always receives
+                    // the full bounds of the half-size read.
+                    figura = new Rect(0, 0, originalePerProporzioni.Width, originalePerProporzioni.Height);
+                }
+                string? grafica = cert?.OgniScatto == true ? Services.Certificato.PercorsoGrafica : null;
+                string? logo = cert != null && cert.Logo != false ? PercorsoLogo(cert) : null;       // logo esplicitamente disattivato = nessuno
+                double[]? logoPos = cert?.LogoPos;
+                bool cybenexOns = Services.Cybenex.GodMode;
+                await System.Threading.Tasks.Task.Run(() => { Services.PartyID.ComponiCornice(percorso, heldaImg: foto, composite: TargetPath, redOrange: InLandscape, cert: cert, partyID: pid.PartyID, banner: cert?.Banner ?? 0, interni: cert?.Interni ?? BaseFrom, messaggi: cert?.Messaggi, logo: logo, logoPos: logoPos, hashtag: cert?.Hashtag, logoEffetto: cert?.LogoEffetto ?? 0, raggioArrotondamento: InLandscape ? (int)RaggioContornoCantiere : 0, branca: cert?.Branca ?? true, figura: figura, senzaSfondo: cert?.SenzaSfondo == true, foglioBianco: cert?.GraficaFoglioBianco == true, cybenex: cybenexOns, percorsoGrafica: grafica); });
+                if (cert?.Pronto != true)      // senza certificato pronto: solo il codice sopra la foto
+                    await System.Threading.Tasks.Task.Run(() => Services.PartyID.ComponiSoloCodice(foto, TargetPath, pid.PartyID, figura,
+                        cert == null ? Color.FromRgb(252, 0, 121) : Color.FromRgb(cert.Colore.R, cert.Colore.G, cert.Colore.B)));
+            }
+            finally { try { File.Delete(pid.Percorso); } catch (Exception ex) { Services.AppLogger.Silent("Pulizia QR temporaneo — UI", ex); } }
+            p();
+            MemorizzaTitoloCertificato(pid.TitoloFoto!);               // memorizza il titolo dopo creazione QR
+            if (cert?.OgniScatto == true)
             {
                 // The frame that carries the certificate is recorded, so a later sync can tell
                 // when the certificate is switched off and restore the earlier frame.
                 cert.CorniceApplicata = _session.PercorsoCornice;   // la stessa cornice applicata per capire quando il certificato viene disattivato
                 try { cert.Salva(); } catch (Exception ex) { Services.AppLogger.Warn($"Certificato applicato: {ex.Message}"); }
             }
-            Services.AppLogger.Info($"🪪 Cornice con il certificato: {Path.GetFileName(foto)} → {Path.GetFileName(destinazione)}{(soloPartyId ? " (SOLO-Timer)" : "")}");
+            Services.AppLogger.Info($"🪪 Cornice con il certificato: {Path.GetFileName(foto)} (Certificato Party ID {pid.PartyID})");
+            // Without a certificate, the QR path is kept in the session even though the finally
+            // above has already tried to delete that file.
+            if (cert == null) _session.QRFintoPath = pid.Percorso!;
             return true;
         }
         catch (Exception ex) { Services.AppLogger.Warn($"Party ID fallito: {ex.Message}"); return false; }

@@ -8,32 +8,9 @@ using Photobooth.Services;
 
 namespace Photobooth;
 
-// Certificato con i testi dell'IA, anteprime della foto, e i piccoli passi che le pagine vicine richiamano.
+// La generazione del certificato con l'IA, anteprime della foto, e i piccoli passi che le pagine vicine richiamano.
 public partial class MainWindow
 {
-    // ── Certificato ──
-
-    /// <summary>
-    /// La grafica del certificato stesa sulla foto mostrata, con sopra i testi scritti dall'IA;
-    /// restituisce il JPEG. Gira sul thread della finestra.
-    /// </summary>
-    private byte[] ComponiCertificatoConTesti(Certificato cert, IReadOnlyDictionary<string, string> testi)
-    {
-        if (ImgFinale.Source is not BitmapSource foto) throw new InvalidOperationException("Nessuna foto da comporre");
-        var misura = MisuraGrafica(Certificato.PercorsoGrafica).dim;
-        var tutta = new System.Windows.Rect(0, 0, foto.PixelWidth, foto.PixelHeight);
-        var dv = new DrawingVisual();
-        using (var dc = dv.RenderOpen())
-        {
-            dc.DrawImage(foto, tutta);
-            if (File.Exists(Certificato.PercorsoGrafica)) dc.DrawImage(CertificatoRenderer.DaFile(Certificato.PercorsoGrafica), tutta);
-        }
-        var base0 = new RenderTargetBitmap(foto.PixelWidth, foto.PixelHeight, 96, 96, PixelFormats.Pbgra32);
-        base0.Render(dv);
-        base0.Freeze();
-        return CertificatoRenderer.Jpeg(CertificatoRenderer.Disegna(base0, cert, testi, misura.Width));
-    }
-
     /// <summary>Una foto (congelata) in PNG base64 per il worker; null se non c'e' una bitmap.</summary>
     private static string? imgToPng(ImageSource? sorgente)
     {

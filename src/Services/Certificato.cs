@@ -72,6 +72,34 @@ public sealed class Certificato
     /// <summary>x, y e larghezza del logo in pixel della grafica.</summary>
     public double[]? LogoPos { get; set; }
 
+    // ── Party ID e composizione sullo scatto ──
+
+    /// <summary>Il colore del Party ID (QR e codice): quello del nome sulla grafica, altrimenti il fucsia.</summary>
+    [JsonIgnore]
+    public System.Drawing.Color Colore => ColoreNome.TrimStart('#') is { Length: 6 } hex && int.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out int rgb)
+        ? System.Drawing.Color.FromArgb(rgb >> 16 & 255, rgb >> 8 & 255, rgb & 255) : System.Drawing.Color.FromArgb(252, 0, 121);
+    /// <summary>Il QR del Party ID con il suo margine chiaro.</summary>
+    public bool Bordo { get; set; } = true;
+    /// <summary>Lo sfondo dello scatto cambiato dall'IA (un pianeta, la scena di una parola chiave): il QR vi sta su fondo pieno.</summary>
+    public bool Pianeta { get; set; }
+    public string KeywordSfondo { get; set; } = "";
+    /// <summary>Lo scatto scontornato: dove è trasparente si vede il fondo del buco.</summary>
+    public bool SenzaSfondo { get; set; }
+    /// <summary>Il fondo del buco bianco come il foglio, altrimenti scuro.</summary>
+    public bool GraficaFoglioBianco { get; set; }
+    /// <summary>L'hashtag della festa, scritto accanto al codice.</summary>
+    public string Hashtag { get; set; } = "";
+    /// <summary>Opzioni della composizione col Party ID che la composizione semplice lascia da parte.</summary>
+    public int Banner { get; set; }
+    public int Interni { get; set; }
+    public List<string>? Messaggi { get; set; }
+    public int LogoEffetto { get; set; }
+    public bool Branca { get; set; } = true;
+
+    /// <summary>Lo scatto su cui <see cref="Compone"/> mette il certificato, e i testi scritti per lui dall'IA.</summary>
+    [JsonIgnore] public string? Foto { get; set; }
+    [JsonIgnore] public IReadOnlyDictionary<string, string> Testi { get; set; } = new Dictionary<string, string>();
+
     /// <summary>La cornice della sessione che porta il certificato e quella che c'era prima.</summary>
     public string? CorniceApplicata { get; set; }
     public string? CornicePrecedente { get; set; }
@@ -295,16 +323,106 @@ public sealed class Certificato
     /// Il posto del logo sulla grafica: dove l'ha messo l'utente (larghezza fra 40 e metà grafica,
     /// tutto dentro), altrimenti in basso a sinistra, lato lungo un sesto del lato corto.
     /// </summary>
-    private static Rect PostoLogo(double[]? pos, double rapporto, double larghezza, double altezza)
+    private static (double X, double Y, double Width, double Height) PostoLogo(double[]? pos, double rapporto, double larghezza, double altezza)
     {
         if (pos is { Length: 3 })
         {
             double larg = Math.Clamp(pos[2], 40, Math.Max(40, larghezza / 2)), alt = larg / rapporto;
-            return new Rect(Math.Clamp(pos[0], 0, Math.Max(0, larghezza - larg)), Math.Clamp(pos[1], 0, Math.Max(0, altezza - alt)), larg, alt);
+            return (Math.Clamp(pos[0], 0, Math.Max(0, larghezza - larg)), Math.Clamp(pos[1], 0, Math.Max(0, altezza - alt)), larg, alt);
         }
         double lato = Math.Min(larghezza, altezza) / 6, margine = lato / 5;
         double lw = rapporto >= 1 ? lato : lato * rapporto, lh = rapporto >= 1 ? lato / rapporto : lato;
-        return new Rect(margine, altezza - lh - margine, lw, lh);
+        return (margine, altezza - lh - margine, lw, lh);
+    }
+
+    /// <summary>
+    /// Il certificato dello scatto <paramref name="ts"/> (la <see cref="Foto"/>): la foto nel buco
+    /// della grafica centrata sulle persone, la grafica, il logo e i <see cref="Testi"/>. Il JPEG.
+    /// </summary>
+    public byte[] Compone(string ts)
+    {
+        using var foto = File.Exists(Foto) ? Cv2.ImRead(Foto, ImreadModes.Color) : new Mat();
+        if (foto.Empty()) throw new FileNotFoundException("Scatto del certificato non letto", Foto);
+        var persone = IntagliTesta.A(foto);
+        var figura = persone.Count > 0 ? persone.Aggregate((a, b) => a | b) : default;
+        string? logo = Logo != false && LogoFile != null ? Path.Combine(Cartella, LogoFile) : null;
+        using var tela = Tela(foto, File.Exists(PercorsoGrafica) ? PercorsoGrafica : null, figura, logo, LogoPos, GraficaFoglioBianco, 0);
+        Cv2.ImEncode(".png", tela, out var png);
+        var certificato = CertificatoRenderer.Disegna(CertificatoRenderer.DaBytes(png), this, Testi, tela.Width);
+        AppLogger.Info($"Certificato dello scatto {ts}: {persone.Count} persone, {tela.Width}×{tela.Height}");
+        return CertificatoRenderer.Jpeg(certificato);
+    }
+
+    /// <summary>
+    /// La composizione sullo scatto, in BGRA: la foto (BGR o BGRA) ritagliata con le proporzioni
+    /// del buco della grafica, centrata sulle <paramref name="persone"/>, e stesa nel buco su un
+    /// fondo scuro (bianco con <paramref name="foglioBianco"/>) con gli angoli arrotondati di
+    /// <paramref name="raggio"/>; sopra la grafica e il logo. Senza grafica la tela è la foto.
+    /// </summary>
+    internal static Mat Tela(Mat foto, string? grafica, OpenCvSharp.Rect persone, string? logo, double[]? logoPos, bool foglioBianco, int raggio)
+    {
+        using var png = grafica != null ? EditorCornice.CaricaLogo(grafica) : null;
+        int w = png?.Width ?? foto.Width, h = png?.Height ?? foto.Height;
+        var tela = new Mat(h, w, MatType.CV_8UC4, foglioBianco ? new Scalar(255, 255, 255, 255) : new Scalar(85, 75, 60, 255));
+        var buco = png != null ? Buco(png) : new OpenCvSharp.Rect(0, 0, w, h);
+        using (var ritaglio = new Mat(foto, Ritaglio(foto.Width, foto.Height, (double)buco.Width / buco.Height, persone)))
+        using (var nelBuco = new Mat())
+        {
+            Cv2.Resize(ritaglio, nelBuco, buco.Size, 0, 0, InterpolationFlags.Lanczos4);
+            using var bgra = nelBuco.Channels() == 4 ? nelBuco.Clone() : nelBuco.CvtColor(ColorConversionCodes.BGR2BGRA);
+            if (raggio > 0) Arrotonda(bgra, raggio);
+            EditorCornice.AppoggiaLogo(tela, bgra, buco);
+        }
+        if (png != null) EditorCornice.AppoggiaLogo(tela, png, new OpenCvSharp.Rect(0, 0, w, h));
+        using var marchio = logo != null ? EditorCornice.CaricaLogo(logo) : null;
+        if (marchio != null)
+        {
+            var (x, y, lw, lh) = PostoLogo(logoPos, (double)marchio.Width / marchio.Height, w, h);
+            EditorCornice.AppoggiaLogo(tela, marchio, new OpenCvSharp.Rect((int)x, (int)y, (int)lw, (int)lh));
+        }
+        return tela;
+    }
+
+    /// <summary>Il buco più grande della grafica (dove è trasparente); senza buchi tutta la grafica.</summary>
+    private static OpenCvSharp.Rect Buco(Mat graficaBgra)
+    {
+        using var alfa = new Mat();
+        Cv2.ExtractChannel(graficaBgra, alfa, 3);
+        using var trasparente = new Mat();
+        Cv2.Threshold(alfa, trasparente, 9, 255, ThresholdTypes.BinaryInv);
+        return EditorCornice.Componenti(trasparente).OrderByDescending(r => (long)r.Width * r.Height)
+            .DefaultIfEmpty(new OpenCvSharp.Rect(0, 0, graficaBgra.Width, graficaBgra.Height)).First();
+    }
+
+    /// <summary>
+    /// Il ritaglio con le proporzioni date: il lato intero che già sta, centrato sulle persone
+    /// (un po' più in alto, per lo spazio sopra le teste) o, senza persone, sulla foto.
+    /// </summary>
+    private static OpenCvSharp.Rect Ritaglio(int larghezza, int altezza, double rapporto, OpenCvSharp.Rect persone)
+    {
+        int lw = larghezza, lh = altezza;
+        if ((double)lw / lh > rapporto) lw = Math.Max(1, (int)Math.Round(lh * rapporto));
+        else lh = Math.Max(1, (int)Math.Round(lw / rapporto));
+        double cx = larghezza / 2.0, cy = altezza / 2.0;
+        if (persone.Width > 0 && persone.Height > 0)
+            (cx, cy) = (persone.X + persone.Width / 2.0, persone.Y + persone.Height / 2.0 - lh * 0.08);
+        return new OpenCvSharp.Rect((int)Math.Round(Math.Clamp(cx - lw / 2.0, 0, larghezza - lw)),
+            (int)Math.Round(Math.Clamp(cy - lh / 2.0, 0, altezza - lh)), lw, lh);
+    }
+
+    /// <summary>Gli angoli della foto (BGRA) arrotondati: fuori dal raggio diventano trasparenti.</summary>
+    private static void Arrotonda(Mat bgra, int raggio)
+    {
+        int w = bgra.Width, h = bgra.Height, r = Math.Min(raggio, Math.Min(w, h) / 2);
+        using var forma = new Mat(h, w, MatType.CV_8UC1, Scalar.All(0));
+        Cv2.Rectangle(forma, new OpenCvSharp.Rect(r, 0, w - 2 * r, h), Scalar.All(255), -1);
+        Cv2.Rectangle(forma, new OpenCvSharp.Rect(0, r, w, h - 2 * r), Scalar.All(255), -1);
+        foreach (var (x, y) in new[] { (r, r), (w - 1 - r, r), (r, h - 1 - r), (w - 1 - r, h - 1 - r) })
+            Cv2.Circle(forma, new OpenCvSharp.Point(x, y), r, Scalar.All(255), -1);
+        using var alfa = new Mat();
+        Cv2.ExtractChannel(bgra, alfa, 3);
+        Cv2.Min(alfa, forma, alfa);
+        Cv2.InsertChannel(alfa, bgra, 3);
     }
 
     /// <summary>

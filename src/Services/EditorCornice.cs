@@ -423,7 +423,7 @@ public static partial class EditorCornice
 
     /// <summary>I rettangoli dei componenti della maschera più grandi di 4000
     /// pixel.</summary>
-    private static List<OpenCvSharp.Rect> Componenti(Mat maschera)
+    internal static List<OpenCvSharp.Rect> Componenti(Mat maschera)
     {
         using var etichette = new Mat();
         using var stats = new Mat();

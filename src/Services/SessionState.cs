@@ -197,6 +197,8 @@ namespace Photobooth.Services
             PortraitPrimary = 4,
             /// <summary>Ritratto con la fotocamera posteriore.</summary>
             PortraitRetro = 5,
+            /// <summary>Scatto libero, fuori dal Party ID (il certificato non vi si applica).</summary>
+            Libera = 6,
         }
     }
 }

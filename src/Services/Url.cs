@@ -14,13 +14,14 @@ public static class Url
 
     /// <summary>
     /// Il QR del testo come immagine BGRA, scuro su chiaro nei colori dati (RGBA).
-    /// <paramref name="sources"/> e' il lato dell'immagine in pixel.
+    /// <paramref name="sources"/> e' il lato dell'immagine in pixel; senza <paramref name="margine"/>
+    /// il codice non ha la sua zona chiara attorno.
     /// </summary>
-    public static Mat QrCodeMatrix(string testo, byte[] scuro, byte[] chiaro, out int sources)
+    public static Mat QrCodeMatrix(string testo, byte[] scuro, byte[] chiaro, out int sources, bool margine = true)
     {
         using var generatore = new QRCodeGenerator();
         using QRCodeData dati = generatore.CreateQrCode(testo, QRCodeGenerator.ECCLevel.M);
-        byte[] png = new PngByteQRCode(dati).GetGraphic(PixelPerModulo, scuro, chiaro);
+        byte[] png = new PngByteQRCode(dati).GetGraphic(PixelPerModulo, scuro, chiaro, margine);
         Mat immagine = Cv2.ImDecode(png, ImreadModes.Unchanged);
         if (immagine.Empty())
         {
