@@ -24,7 +24,8 @@ public static partial class AppConfig
     // ─── licenza e macchina ──────────────────────────────────────
     public static string MachineId { get => Leggi(""); set => Scrivi(value); }
     public static string LicenzaKey { get => Leggi(""); set => Scrivi(value); }
-    public static bool IsTrial { get => Leggi(false); set => Scrivi(value); }
+    /// <summary>La prova in corso nella finestra, che la tiene aggiornata: non si salva in config.json.</summary>
+    public static bool IsTrial { get; set; }
 
     // ─── servizi ─────────────────────────────────────────────────
     /// <summary>Indirizzo del worker AI; il predefinito e' questa macchina.</summary>

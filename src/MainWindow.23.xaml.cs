@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         }
         else if (File.Exists(TrialFile))
         {
-            await RiprendiProvaAsync(Photobooth.Loc.Get("boot.trial_title"));
+            await AttivaProvaOnlineAsync(Photobooth.Loc.Get("boot.trial_title"), false, true, apa.bgt.J(), apa.bgt.J());
         }
         else
         {

@@ -197,7 +197,7 @@ namespace Photobooth
                 {
                     [UiStrings.CampoAzione] = UiStrings.AzioneInviaPin,
                     [UiStrings.CampoLicenza] = _chiaveLicenza ?? UiStrings.Empty,
-                    [UiStrings.CampoMacchina] = IdMacchina(),
+                    [UiStrings.CampoMacchina] = CalcolaMachineID(),
                     [UiStrings.CampoPin] = _pinAdmin ?? UiStrings.Empty
                 };
                 // After 15 seconds the token cancels the request. The resulting exception is

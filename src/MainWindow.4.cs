@@ -209,7 +209,42 @@ namespace Photobooth
             TxtAttivazioneErrore.Foreground = new SolidColorBrush(Colors.Gray);
             TxtAttivazioneErrore.Visibility = Visibility.Visible;
 
-            if (await AttivaSeCodiceTrialAsync(codice)) { btn.IsEnabled = true; return; }
+            // Il codice della prova 24 ore (riconosciuto dal suo prefisso) si attiva come prova sul
+            // server, non come licenza.
+            if (FormattaCodice(codice).StartsWith(VariabiliSegrete.TrialPrefissoFisso))
+            {
+                BtnAttivaCodice.Content = T("txt.checking");
+                try
+                {
+                    var (okProva, msg) = await AttivaCodiceTrial(FormattaCodice(codice));
+                    if (okProva)
+                    {
+                        ChiudiOverlay(OverlayAttivazione);
+                        // Flusso unico: post-attivazione → operazioni backend → navigazione unica
+                        if (_trialPendingStart)
+                        {
+                            _trialPendingStart = false;
+                            BtnProva_Click(this, new RoutedEventArgs());
+                        }
+                        else
+                        {
+                            // Attivazione da gestore scadenza: prosegui nel flusso di avvio normale
+                            ProseguiAvviaAppDopoLicenza();
+                        }
+                        return;
+                    }
+                    TxtAttivazioneErrore.Text       = msg;
+                    TxtAttivazioneErrore.Foreground = new SolidColorBrush(
+                        (Color)ColorConverter.ConvertFromString(apa.bgt.JF()));
+                    TxtAttivazioneErrore.Visibility = Visibility.Visible;
+                }
+                finally
+                {
+                    btn.IsEnabled = true;
+                    BtnAttivaCodice.Content   = T("txt.activateNow");
+                }
+                return;
+            }
             var (ok, messaggio) = await AttivaChiaveOnlineAsync(codice);
 
             if (!ok)

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             }
             else if (registrazione == KeyRecoveryEmailResult.EmailInviata)
             {
-                MostraAvviso(Tr(UiStrings.ProvaEmailInviata), null);
+                MostraAvviso(Tr(UiStrings.ProvaEmailInviata), UiStrings.ProvaEmailInviataTitolo);
             }
             else
             {

@@ -363,21 +363,12 @@ public partial class MainWindow
     }
     // ─────────────────────────── avvio automatico e controllo dell'avvio ───────────────────────────
 
-    /// <summary>La voce di Windows che apre il programma all'accesso dell'utente.</summary>
+    /// <summary>La voce di Windows che apre il programma all'accesso dell'utente (quella che legge EsisteVoceAutoLaunchRun).</summary>
     private const string ChiaveRun = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private static string VoceAvvioAutomatico =>
-        Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "Photobooth") + "AutoLaunch";
+    private const string VoceAvvioAutomatico = "McBoothAutoLaunch";
 
     /// <summary>Vero se la voce di avvio automatico c'e' e punta a qualcosa.</summary>
-    private static bool AvvioAutomaticoAttivo()
-    {
-        try
-        {
-            using var chiave = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ChiaveRun, false);
-            return chiave?.GetValue(VoceAvvioAutomatico) is string valore && !string.IsNullOrWhiteSpace(valore);
-        }
-        catch { return false; }
-    }
+    private static bool AvvioAutomaticoAttivo() => EsisteVoceAutoLaunchRun();
 
     /// <summary>La voce punta all'eseguibile di adesso (dopo un aggiornamento il percorso puo' cambiare).</summary>
     private static void RegistraAvvioAutomatico()
@@ -506,26 +497,4 @@ public partial class MainWindow
         Show();
         Activate();
     });
-
-    /// <summary>
-    /// All'avvio con la prova gia' attiva su questo PC: crediti e scadenza si rileggono dal file
-    /// firmato; una prova scaduta lo dice, un file che non si legge riporta all'attivazione.
-    /// </summary>
-    private System.Threading.Tasks.Task RiprendiProvaAsync(string titolo)
-    {
-        if (!LeggiTrialFirmato(out int? crediti, out DateTime? scadenza) || scadenza is not DateTime fine)
-        {
-            AppLogger.Warn(titolo + ": file della prova non leggibile");
-            OverlayAttivazione.Visibility = Visibility.Visible;
-            return System.Threading.Tasks.Task.CompletedTask;
-        }
-        _isTrial = true;
-        AppConfig.IsTrial = true;
-        _trialExpires = fine;
-        if (crediti is int rimasti) _trialAiRemaining = rimasti;
-        AppLogger.Info($"{titolo}: fino al {fine:g}, {_trialAiRemaining} crediti");
-        AggiornaDisplayTrial();
-        ControllaScadenzaTrial();
-        return System.Threading.Tasks.Task.CompletedTask;
-    }
 }

@@ -11,7 +11,8 @@ namespace Photobooth;
 // L'attivazione della licenza col codice e i controlli col server licenze.
 public partial class MainWindow
 {
-    private bool _isTrial;
+    /// <summary>La prova in corso; AppConfig.IsTrial la segue per i servizi fuori dalla finestra.</summary>
+    private bool _isTrial { get => AppConfig.IsTrial; set => AppConfig.IsTrial = value; }
     /// <summary>La schermata da cui e' stata aperta l'attivazione col codice (null se non in modalita' codice).</summary>
     private FrameworkElement? _attivazioneDa;
     private bool _ricontrolloInCorso;

@@ -118,19 +118,22 @@ namespace Photobooth
         }
 
         /// <summary>
-        /// Il codice della prova 24 ore (riconosciuto dal suo prefisso) si attiva come prova sul
-        /// server, non come licenza: vero se il codice era di prova, con l'esito gia' mostrato.
+        /// Un avvio della prova rimasto in attesa del codice: il codice attivato lo riprende.
+        /// Nessun passo di questa finestra rimanda l'avvio della prova al codice, quindi resta falso.
         /// </summary>
-        private async Task<bool> AttivaSeCodiceTrialAsync(string codice)
+        private bool _trialPendingStart;
+
+        /// <summary>Una schermata sopra la finestra si chiude.</summary>
+        private static void ChiudiOverlay(UIElement overlay) => overlay.Visibility = Visibility.Collapsed;
+
+        /// <summary>
+        /// La prova e' attiva (ripresa all'avvio dal suo file o appena attivata col codice): si
+        /// prosegue come all'avvio, con crediti e scadenza a video e la scadenza controllata.
+        /// </summary>
+        private void ProseguiAvviaAppDopoLicenza()
         {
-            codice = FormattaCodice(codice);
-            if (!codice.StartsWith(VariabiliSegrete.TrialPrefissoFisso)) return false;
-            var (ok, messaggio) = await AttivaCodiceTrial(codice);
-            TxtAttivazioneErrore.Text = messaggio;
-            if (ok) RegistraEsitoAttivazione();
-            else TxtAttivazioneErrore.Foreground = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(apa.bgt.JF()));
-            return true;
+            AggiornaDisplayTrial();
+            ControllaScadenzaTrial();
         }
 
         /// <summary>

@@ -1,10 +1,9 @@
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Photobooth.Services;
+using Photobooth.Services.Licensing;
 using QRCoder;
 
 namespace Photobooth;
@@ -33,17 +32,6 @@ public partial class MainWindow
     private string? LeggiChiaveLicenza() => string.IsNullOrWhiteSpace(_chiaveLicenza) ? null : _chiaveLicenza.Trim();
 
     /// <summary>
-    /// L'identificativo di questa macchina: quello impostato, altrimenti ricavato dal nome del
-    /// computer e del dominio (sempre uguale sulla stessa macchina).
-    /// </summary>
-    private static string IdMacchina()
-    {
-        if (!string.IsNullOrWhiteSpace(AppConfig.MachineId)) return AppConfig.MachineId;
-        byte[] impronta = SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserDomainName));
-        return Convert.ToHexString(impronta)[..16];
-    }
-
-    /// <summary>
     /// Chiede al server la chiave della licenza registrata con l'indirizzo. La chiave ricevuta si
     /// salva; altrimenti il server la manda per e-mail.
     /// </summary>
@@ -56,7 +44,7 @@ public partial class MainWindow
             using var contenuto = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["email"] = email,
-                ["macchina"] = IdMacchina(),
+                ["macchina"] = CalcolaMachineID(),
             });
             using var risposta = await _uploadHttp.PostAsync(Urls.RecuperaChiave, contenuto, cts.Token);
             if ((int)risposta.StatusCode == 429) return KeyRecoveryEmailResult.TroppiTentativi;
@@ -86,39 +74,55 @@ public partial class MainWindow
     /// <summary>
     /// Chiede al server la prova online per l'indirizzo. Con la risposta positiva la prova si
     /// registra firmata con la scadenza e i crediti dati dal server; altrimenti l'errore del
-    /// server resta in <c>_ultimoErroreProva</c> e si mostra.
+    /// server resta in <c>_ultimoErroreProva</c> e si mostra, e la prova non c'e'. Senza il
+    /// consenso al trattamento dei dati nulla va al server: e' la prova gia' attiva su questo PC,
+    /// ripresa all'avvio dal suo file firmato (il primo argomento e' allora il titolo per il log);
+    /// un file che non si legge riporta all'attivazione.
     /// </summary>
     private async Task AttivaProvaOnlineAsync(string email, bool gdprConsensoGiaAcquisito, bool marketingConsensoGiaAcquisito, string nome, string codice)
     {
         _ultimoErroreProva = "";
+        // Una prova che il servizio non concede, o un file che non si legge, non vale: la finestra
+        // resta dietro l'attivazione.
+        _isTrial = false;
+        if (!gdprConsensoGiaAcquisito)
+        {
+            if (LeggiTrialFirmato(out int? rimasti, out DateTime? fine) && fine is DateTime scadenzaFile)
+            {
+                _isTrial = true;
+                _trialExpires = scadenzaFile;
+                if (rimasti is int r) _trialAiRemaining = r;
+                AppLogger.Info($"{email}: fino al {scadenzaFile:g}, {_trialAiRemaining} crediti");
+                ProseguiAvviaAppDopoLicenza();
+                return;
+            }
+            AppLogger.Warn(email + ": file della prova non leggibile");
+            OverlayAttivazione.Visibility = Visibility.Visible;
+            return;
+        }
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            using var contenuto = new FormUrlEncodedContent(new Dictionary<string, string>
+            var (valida, scadenza, crediti, errore) = await EsitoLicenzaEstensioni.ChiediProvaAsync(_uploadHttp, new Dictionary<string, string>
             {
                 ["email"] = email,
                 ["nome"] = nome,
                 ["codice"] = codice,
-                ["macchina"] = IdMacchina(),
+                ["macchina"] = CalcolaMachineID(),
                 ["gdpr"] = gdprConsensoGiaAcquisito ? "1" : "0",
                 ["marketing"] = marketingConsensoGiaAcquisito || _provaMarketing ? "1" : "0",
-            });
-            using var risposta = await _uploadHttp.PostAsync(Urls.ProvaOnline, contenuto, cts.Token);
-            var json = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await risposta.Content.ReadAsStringAsync());
-            bool ok = json != null && json.TryGetValue("ok", out JsonElement okEl) && okEl.ValueKind == JsonValueKind.True;
-            if (ok
-                && json!.TryGetValue("scadenza", out JsonElement sc) && DateTime.TryParse(sc.GetString(), out DateTime scadenza)
-                && json.TryGetValue("crediti", out JsonElement cr) && cr.TryGetInt32(out int crediti))
+            }, cts.Token);
+            if (valida)
             {
                 ScriviTrialFirmato(email, scadenza, crediti);
                 _isTrial = true;
+                _trialExpires = scadenza;
                 _trialAiRemaining = crediti;
                 Cd();
                 AppLogger.Info($"Prova attivata fino al {scadenza:d} con {crediti} crediti");
                 return;
             }
-            _ultimoErroreProva = json != null && json.TryGetValue("errore", out JsonElement er) ? er.GetString() ?? "" : "";
-            if (_ultimoErroreProva.Length == 0) _ultimoErroreProva = "HTTP " + (int)risposta.StatusCode;
+            _ultimoErroreProva = errore;
             AppLogger.Warn("Prova online rifiutata: " + _ultimoErroreProva);
             // Il codice mancante non e' un errore: il server l'ha appena mandato per e-mail.
             if (_ultimoErroreProva != "codice_mancante") MostraErroreProva(Tr("Attivazione della prova non riuscita"));
@@ -169,7 +173,7 @@ public partial class MainWindow
         string licenza = LeggiChiaveLicenza() ?? "";
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         using var risposta = await _uploadHttp.GetAsync(
-            $"{Urls.SlotCaricamento}?licenza={Uri.EscapeDataString(licenza)}&macchina={Uri.EscapeDataString(IdMacchina())}", cts.Token);
+            $"{Urls.SlotCaricamento}?licenza={Uri.EscapeDataString(licenza)}&macchina={Uri.EscapeDataString(CalcolaMachineID())}", cts.Token);
         string corpo = await risposta.Content.ReadAsStringAsync();
         if (!risposta.IsSuccessStatusCode) throw new Exception(string.Format(Tr("upload_url_errore"), corpo));
         var dati = JsonSerializer.Deserialize<Dictionary<string, string>>(corpo);

@@ -96,6 +96,15 @@ namespace Photobooth
         //  PACCHETTI EFFETTI  -  sblocco dal portale
         // -------------------------------------------------------------------------
 
+        // Dalla prova finita: un credito sbloccato dal portale per questa macchina; con crediti
+        // di nuovo disponibili e la prova non scaduta la schermata si chiude.
+        private async void BtnSbloccaCredito_Click(object sender, RoutedEventArgs e)
+        {
+            await SbloccaCreditoSuEvsaroRemoto(CalcolaMachineID(), Environment.MachineName);
+            if (_isTrial && _trialAiRemaining > 0 && _trialExpires > DateTime.UtcNow)
+                OverlayTrialScaduto.Visibility = Visibility.Collapsed;
+        }
+
         private async Task SbloccaCreditoSuEvsaroRemoto(string machineIdTarget, string machineName)
         {
             // Checks run in order: trial mode, then a customer e-mail, then a portal URL. Each
@@ -166,7 +175,7 @@ namespace Photobooth
                 // 5, 6, 11. For example, packs 2 and 5 bought gives "100100". LeggiCacheLocale
                 // reads them back by the same positions, so the order must not change.
                 string effetti = $"{(_packEffetti2Acquistato ? 1 : 0)}{(_packEffetti3Acquistato ? 1 : 0)}{(_packEffetti4Acquistato ? 1 : 0)}{(_packEffetti5Acquistato ? 1 : 0)}{(_packEffetti6Acquistato ? 1 : 0)}{(_packEffetti11Acquistato ? 1 : 0)}";
-                string payload = $"{ts}{apa.bgt.aU()}{email ?? apa.bgt.J()}{apa.bgt.aU()}{IdMacchina()}{apa.bgt.aU()}{effetti}";
+                string payload = $"{ts}{apa.bgt.aU()}{email ?? apa.bgt.J()}{apa.bgt.aU()}{CalcolaMachineID()}{apa.bgt.aU()}{effetti}";
                 // The signature covers timestamp, e-mail, machine id and flags. Changing any
                 // field, or their order, makes existing cache files fail verification.
                 string hash = FirmaTrial(payload);
@@ -217,7 +226,7 @@ namespace Photobooth
                     return (false, false);
                 }
 
-                if (parts[2] != IdMacchina())
+                if (parts[2] != CalcolaMachineID())
                 {
                     AppLogger.Warn(apa.bgt.KC());
                     return (false, false);
@@ -377,7 +386,7 @@ namespace Photobooth
 
         private static void ScriviTrialFirmato(string email, DateTime scadenza, int crediti)
         {
-            string mch = IdMacchina();
+            string mch = CalcolaMachineID();
             string em = email ?? apa.bgt.J();
             // The expiry is stored in UTC with the format used for parsing, so the date
             // round-trips on machines with any time zone.
@@ -422,7 +431,7 @@ namespace Photobooth
                         return false;
                     }
 
-                    if (parti[1] != IdMacchina())
+                    if (parti[1] != CalcolaMachineID())
                     {
                         AppLogger.Warn(apa.bgt.Kv());
                         return false;
@@ -465,7 +474,7 @@ namespace Photobooth
         {
             // The machine id is part of the key, so a trial file copied to another machine fails
             // verification.
-            string chiaveMac = IdMacchina() + apa.bgt.Ky();
+            string chiaveMac = CalcolaMachineID() + apa.bgt.Ky();
             using var mac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(chiaveMac));
             return Convert.ToBase64String(mac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(dati)));
         }

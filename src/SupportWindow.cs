@@ -57,17 +57,23 @@ public sealed class SupportWindow : Window
         Margin = new Thickness(0, 2, 0, 2)
     };
 
-    /// <summary>Manda la richiesta con il rapporto della macchina al worker.</summary>
+    /// <summary>
+    /// Manda la richiesta con il rapporto della macchina al servizio di supporto; quella non
+    /// inviata resta salvata (si rimanda al prossimo avvio) e se ne mostra il file.
+    /// </summary>
     private async Task InviaAsync()
     {
         _invia.IsEnabled = false;
         _esito.Foreground = Brushes.Gray;
         _esito.Text = L("Invio in corso...", "Sending...");
-        var esito = await CrashReporter.InviaSupportoManualeAsync(AppConfig.WorkerUrl.TrimEnd('/') + "/supporto", _descrizione.Text);
+        string richiesta = await CrashReporter.CreaRichiestaSupportoAsync(_descrizione.Text);
+        var esito = await CrashReporter.InviaRichiestaSupportoAsync(apa.bgt.aKz(), richiesta);
+        if (esito.Ok) CrashReporter.TogliRichiestaSupportoInAttesa();
         _esito.Foreground = esito.Ok ? Brushes.ForestGreen : Brushes.IndianRed;
         _esito.Text = esito.Ok
             ? L("Richiesta inviata: il supporto ti ricontattera'.", "Request sent: support will get back to you.")
-            : L("Invio non riuscito: ", "Sending failed: ") + esito.Dettaglio;
+            : L("Invio non riuscito (", "Sending failed (") + esito.Dettaglio + L("): richiesta salvata in ", "): request saved as ")
+              + CrashReporter.SalvaRichiestaSupportoNonInviata(richiesta);
         // Dopo un invio riuscito il pulsante resta spento: la stessa richiesta non parte due volte.
         _invia.IsEnabled = !esito.Ok;
     }

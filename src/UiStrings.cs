@@ -70,6 +70,7 @@ public static class UiStrings
     public const string GdprNonChecked = "Per continuare accetta il trattamento dei dati";
     public const string InvioCodiceCorsoStato = "Invio in corso...";
     public const string ProvaEmailInviata = "Controlla la posta: ti abbiamo mandato un'e-mail con il link per attivare la prova";
+    public const string ProvaEmailInviataTitolo = "E-mail inviata";
     public const string KeyRecoveryEmailNonValida = "Scrivi l'indirizzo e-mail usato per l'acquisto";
     public const string KeyRecoveryEmailSent = "Se l'indirizzo ha una licenza, ti abbiamo mandato la chiave per e-mail";
     public const string KeyRecoveryOffline = "Nessuna connessione: riprova quando sei online";

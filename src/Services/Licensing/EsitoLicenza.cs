@@ -1,3 +1,6 @@
+using System.Net.Http;
+using System.Text.Json;
+
 namespace Photobooth.Services.Licensing;
 
 /// <summary>Come e' finita la richiesta della licenza di questo PC al server.</summary>
@@ -31,5 +34,25 @@ public static class EsitoLicenzaEstensioni
             EsitoLicenza.DevImeiSconosciuto => "pc sconosciuto",
             _ => "non trovata",
         };
+    }
+
+    /// <summary>
+    /// Chiede la prova online al servizio (<see cref="Urls.ProvaOnline"/>) e ne legge la risposta:
+    /// la prova vale solo con "ok" vero, la scadenza e i crediti; altrimenti l'errore del servizio,
+    /// o "HTTP n" se non lo dice. Rete e risposta non JSON arrivano a chi chiama come eccezioni.
+    /// </summary>
+    public static async Task<(bool valida, DateTime scadenza, int crediti, string errore)> ChiediProvaAsync(
+        HttpClient http, Dictionary<string, string> campi, CancellationToken token)
+    {
+        using var contenuto = new FormUrlEncodedContent(campi);
+        using var risposta = await http.PostAsync(Urls.ProvaOnline, contenuto, token);
+        var json = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await risposta.Content.ReadAsStringAsync());
+        bool ok = json != null && json.TryGetValue("ok", out JsonElement okEl) && okEl.ValueKind == JsonValueKind.True;
+        if (ok
+            && json!.TryGetValue("scadenza", out JsonElement sc) && DateTime.TryParse(sc.GetString(), out DateTime scadenza)
+            && json.TryGetValue("crediti", out JsonElement cr) && cr.TryGetInt32(out int crediti))
+            return (true, scadenza, crediti, "");
+        string errore = json != null && json.TryGetValue("errore", out JsonElement er) ? er.GetString() ?? "" : "";
+        return (false, default, 0, errore.Length == 0 ? "HTTP " + (int)risposta.StatusCode : errore);
     }
 }
