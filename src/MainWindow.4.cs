@@ -211,12 +211,13 @@ namespace Photobooth
 
             // Il codice della prova 24 ore (riconosciuto dal suo prefisso) si attiva come prova sul
             // server, non come licenza.
-            if (FormattaCodice(codice).StartsWith(VariabiliSegrete.TrialPrefissoFisso))
+            string codiceProva = FormattaCodice(codice);
+            if (codiceProva.StartsWith(VariabiliSegrete.TrialPrefissoFisso))
             {
                 BtnAttivaCodice.Content = T("txt.checking");
                 try
                 {
-                    var (okProva, msg) = await AttivaCodiceTrial(FormattaCodice(codice));
+                    var (okProva, msg) = await AttivaCodiceTrial(codiceProva);
                     if (okProva)
                     {
                         ChiudiOverlay(OverlayAttivazione);

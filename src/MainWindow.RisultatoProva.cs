@@ -109,7 +109,7 @@ public partial class MainWindow
                 ["nome"] = nome,
                 ["codice"] = codice,
                 ["macchina"] = CalcolaMachineID(),
-                ["gdpr"] = gdprConsensoGiaAcquisito ? "1" : "0",
+                ["gdpr"] = "1",
                 ["marketing"] = marketingConsensoGiaAcquisito || _provaMarketing ? "1" : "0",
             }, cts.Token);
             if (valida)
