@@ -126,6 +126,12 @@ public partial class MainWindow : Window
         if (waitSync) { try { t.Wait(TimeSpan.FromSeconds(2)); } catch { } }
     }
 
+    /// <summary>
+    /// Il riepilogo degli eventi della licenza, online: vi si scrivono i conteggi dell'evento
+    /// corrente (<see cref="i"/>); con <paramref name="waitSync"/> si attende l'invio al massimo 2 s.
+    /// </summary>
+    private void VistaCatalogoLicenze(bool waitSync) => i(waitSync);
+
     private void BP(object sender, RoutedEventArgs e) => bX();
 
     private void A(object sender, KeyEventArgs e)

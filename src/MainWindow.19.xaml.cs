@@ -691,7 +691,14 @@ public partial class MainWindow : Window
         // Both camera backends get the effect so it holds whichever one is live.
         _cam.ActiveEffect = activeEffect;
         _camWinRt.ActiveEffect = activeEffect;
-        // The buttons are highlighted from the effect now active.
-        AggiornaSelettoreFiltro();
+        // Every effect button must be in this array; one left out would keep a stale highlight.
+        Button[] array = new Button[7] { BtnEffNone, BtnEffBW, BtnEffSepia, BtnEffSoftBW, BtnEffHiContrast, BtnEffFilmWarm, BtnEffFilmCool };
+        foreach (Button btn in array)
+        {
+            bool isActive = btn == button;
+            btn.Background = isActive ? new SolidColorBrush(Color.FromRgb(58, 34, 54)) : ((System.Windows.Media.Brush)base.FindResource(apa.bgt.bz()));
+            btn.BorderBrush = isActive ? new SolidColorBrush(Color.FromRgb(byte.MaxValue, 102, 204)) : ((System.Windows.Media.Brush)base.FindResource(apa.bgt.CA()));
+        }
+        Bb();
     }
 }

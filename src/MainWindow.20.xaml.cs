@@ -473,7 +473,7 @@ public partial class MainWindow : System.Windows.Window
         if (ChkKioskMode != null)
         {
             ChkKioskMode.IsChecked = AppConfig.KioskMode;
-            AggiornaStilePillolaKiosk(AppConfig.KioskMode);
+            ApplicaModalitaKiosk(AppConfig.KioskMode);
         }
         if (ChkAvvioAutomatico != null)
         {
@@ -531,9 +531,9 @@ public partial class MainWindow : System.Windows.Window
     private void ChiudiServizi()
     {
         try { AppConfig.FlushPending(); } catch { }
-        // The event summary is sent online only if at least one photo was taken or one print was
-        // made in this run.
-        if (_fotoScattate > 0 || _contatoreStampe > 0) { try { i(false); } catch { } }
+        // The licence catalogue view is only touched if at least one photo was taken or one print
+        // was made in this run.
+        if (_fotoScattate > 0 || _contatoreStampe > 0) { try { VistaCatalogoLicenze(false); } catch { } }
 
         try { ChiudiSessioneCorrente(); } catch (Exception ex) { Photobooth.Services.AppLogger.Silent("gib_drv", ex); }
         // The wait is capped at 2 seconds so shutdown cannot hang on pending uploads.

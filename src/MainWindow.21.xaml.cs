@@ -299,7 +299,7 @@ namespace Photobooth
                 MostraPagina(PageRisultato);
             }
             AggiornaVisibilitaModalitaEStampa();
-            AvviaTimerSessione();
+            AggiornaTimerRisultato();
             if (AiProgressFill != null) AiProgressFill.Width = 0;
             if (AiProgressFillSharp != null) AiProgressFillSharp.Width = 0;
             ForzaFineProgressoAIUIThread();
@@ -348,7 +348,7 @@ namespace Photobooth
                 _insetEnabled = true;
                 AttivaInserto();
             }
-            AvviaTimerSessione();
+            AvviaAutoCloseTimerSeNecessario();
             // The before/after comparison runs before _pathGalleriaSorgente and IsApplicaDopo are
             // cleared below, because it needs both. Swapping the order would skip it.
             if (_session.IsApplicaDopo && _pathGalleriaSorgente != null

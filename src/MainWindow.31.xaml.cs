@@ -282,6 +282,18 @@ public partial class MainWindow : Window
 
     // ── Desideri ──
 
-    // Desideri e richieste vanno allo sviluppo dalla finestra di assistenza.
-    private void Desideri_Click(object sender, RoutedEventArgs e) => Cm(sender, e);
+    private async void Desideri_Click(object sender, RoutedEventArgs e)
+    {
+        await H(true);
+    }
+
+    /// <summary>
+    /// Desideri e richieste allo sviluppo: si scrivono nella finestra di assistenza, non modale, che
+    /// li manda col rapporto della macchina.
+    /// </summary>
+    private Task H(bool desideri)
+    {
+        Cm(this, new RoutedEventArgs());
+        return Task.CompletedTask;
+    }
 }

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         _camWinRt.SottotipoForzato = "MJPG";
         try
         {
-            int indice = IndiceWebcamSelezionata();
+            int indice = IndiceCameraSelezionata();
             // A null format (no selection or a Tag of another type) is passed through as is.
             var formato = (CmbRisoluzione?.SelectedItem as ComboBoxItem)?.Tag as FormatoCamera;
             await ApriCameraAsync(indice, formato);

@@ -39,6 +39,17 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// La finestra in kiosk o com'era, secondo <paramref name="attiva"/>, e la pillola del setup che
+    /// lo mostra. All'avvio il Loaded ripassa comunque dal controllo della licenza e della guida.
+    /// </summary>
+    private void ApplicaModalitaKiosk(bool attiva)
+    {
+        if (attiva) ApplyKiosk();
+        else Restore();
+        AggiornaStilePillolaKiosk(attiva);
+    }
+
+    /// <summary>
     /// Per la durata del blocco using la finestra kiosk non sta piu' sopra le altre, cosi' un
     /// programma o una finestra di Windows aperti nel frattempo vengono davanti.
     /// </summary>

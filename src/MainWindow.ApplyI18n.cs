@@ -325,7 +325,7 @@ namespace Photobooth
             BtnMemColore1Salva.ToolTip = string.Format(this.T(Lingua.MemColoreSalva), 1);
             BtnMemColore2Salva.ToolTip = string.Format(this.T(Lingua.MemColoreSalva), 2);
             BtnResetLogoQr.ToolTip = this.T(Lingua.ResetLogoQr);
-            // This refresh comes after all plain labels, so the text it computes from state
+            // These refreshes come after all plain labels, so any text they compute from state
             // replaces the static translation set above.
             AggiornaWbLabel();
         }

@@ -231,25 +231,18 @@ public partial class MainWindow
         return AppVersion;
     }
 
-    private string _ubicazioneLicenza = "";
-    private DateTime? _timestampSessioneServer;
-
-    /// <summary>Il luogo registrato per la licenza, se la risposta del server lo riporta.</summary>
-    private void AggiornaUbicazioneDaRisposta(Dictionary<string, JsonElement> risposta)
+    /// <summary>Il luogo registrato per la licenza, se la risposta del server lo riporta, va nel log.</summary>
+    private static void AggiornaUbicazioneDaRisposta(Dictionary<string, JsonElement> risposta)
     {
         if (risposta.TryGetValue("ubicazione", out var u) && u.ValueKind == JsonValueKind.String)
-        {
-            _ubicazioneLicenza = u.GetString() ?? "";
-            AppLogger.Info("Licenza: ubicazione " + _ubicazioneLicenza);
-        }
+            AppLogger.Info("Licenza: ubicazione " + u.GetString());
     }
 
-    /// <summary>L'ora della sessione secondo il server, se la risposta la riporta.</summary>
-    private void AggiornaTimestampSessione(Dictionary<string, JsonElement> risposta)
+    /// <summary>L'ora della sessione secondo il server, se la risposta la riporta, va nel log.</summary>
+    private static void AggiornaTimestampSessione(Dictionary<string, JsonElement> risposta)
     {
-        if (risposta.TryGetValue("timestamp", out var t) && t.ValueKind == JsonValueKind.String
-            && DateTime.TryParse(t.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal, out var quando))
-            _timestampSessioneServer = quando;
+        if (risposta.TryGetValue("timestamp", out var t) && t.ValueKind == JsonValueKind.String)
+            AppLogger.Info("Licenza: ora della sessione sul server " + t.GetString());
     }
 
     /// <summary>La rete dell'evento indicata dal server diventa l'impostazione salvata.</summary>

@@ -102,17 +102,6 @@ namespace Photobooth
         }
 
         // ── scatti scelti dalla striscia delle miniature ──
-        /// <summary>Numero del dispositivo scelto in CmbFotocamere (quello nell'etichetta, se c'e').</summary>
-        private int IndiceWebcamSelezionata()
-        {
-            int indice = CmbFotocamere.SelectedIndex;
-            var etichetta = CmbFotocamere.SelectedItem?.ToString() ?? "";
-            var numero = Regex.Match(etichetta, apa.bgt.CP());
-            if (numero.Success && int.TryParse(numero.Groups[1].Value, out var letto))
-                indice = letto;
-            return indice;
-        }
-
         /// <summary>
         /// Ferma il live e mostra nel riquadro Fotocamera lo scatto scelto, ritagliato come il foro
         /// della cornice; la miniatura scelta viene evidenziata.

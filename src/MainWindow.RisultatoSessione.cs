@@ -104,6 +104,18 @@ public partial class MainWindow
         _inactivity.Start();
     }
 
+    /// <summary>
+    /// Il risultato in attesa dell'effetto AI: il tempo dell'ospite riparte; finche' l'elaborazione
+    /// dura, il ritorno all'inizio aspetta (InattivitaTimerTick).
+    /// </summary>
+    private void AggiornaTimerRisultato() => AvviaTimerSessione();
+
+    /// <summary>
+    /// Il risultato pronto: parte il tempo dopo cui, senza tocchi, l'ospite torna alla scelta della
+    /// modalita'; se serve davvero lo decide InattivitaTimerTick (pagina mostrata, scatto o AI in corso).
+    /// </summary>
+    private void AvviaAutoCloseTimerSeNecessario() => AvviaTimerSessione();
+
     private string NomeCameraScelta() => CmbFotocamere?.SelectedItem?.ToString() ?? "";
 
     private bool RilevaBrio() => NomeCameraScelta().Contains(NomeBrio, StringComparison.OrdinalIgnoreCase);

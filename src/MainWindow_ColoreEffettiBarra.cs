@@ -411,6 +411,12 @@ namespace Photobooth
                 : WpfColor.FromRgb(0xFF, 0x9E, 0xDB));
         }
 
+        /// <summary>
+        /// Dopo la scelta di un effetto live: il pulsante del colore si accende o si spegne subito,
+        /// come dopo un ritocco, senza aspettare la chiusura del pannello.
+        /// </summary>
+        private void Bb() => AggiornaColoreWb();
+
         // Genera le anteprime dei preset effetto dal frame live corrente
         private void AggiornaAnteprimeFiltro()
         {

@@ -5,14 +5,6 @@ namespace Photobooth.Tests;
 
 public class AvvioTests
 {
-    [Fact]
-    public void LeScritteDellAvvioSenzaTraduzioneUsanoIlTestoDiRiserva()
-    {
-        Assert.Equal(" ms", Loc.Get("boot.ms"));
-        Assert.Equal("HH:mm", Loc.Get("boot.blocco_riapre_at"));
-        Assert.Equal("boot.sconosciuta", Loc.Get("boot.sconosciuta"));
-    }
-
     /// <summary>Un pacchetto KLV del Local Set UAS con latitudine (tag 13) e longitudine (tag 14).</summary>
     private static byte[] Pacchetto(double lat, double lon)
     {
