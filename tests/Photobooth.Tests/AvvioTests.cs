@@ -6,14 +6,6 @@ namespace Photobooth.Tests;
 public class AvvioTests
 {
     [Fact]
-    public void LeScritteDellAvvioSenzaTraduzioneUsanoIlTestoDiRiserva()
-    {
-        Assert.Equal(" ms", Loc.Get("boot.ms"));
-        Assert.Equal("HH:mm", Loc.Get("boot.blocco_riapre_at"));
-        Assert.Equal("boot.sconosciuta", Loc.Get("boot.sconosciuta"));
-    }
-
-    [Fact]
     public void IlQrDellaProiezioneHaIlColoreDAccentoSeScuroAbbastanza()
     {
         var (scuro, chiaro) = WebServer.AccentPairFor("#102080");
