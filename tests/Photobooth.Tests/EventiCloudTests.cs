@@ -1,5 +1,9 @@
 using Photobooth.Services;
 
+// Gli indirizzi dei servizi (AppConfig.ServizioUrl, WorkerUrl) sono impostazioni globali che i test
+// puntano ciascuno al proprio server locale: i test non girano insieme.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Photobooth.Tests;
 
 public class EventiCloudTests
