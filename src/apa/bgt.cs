@@ -4,6 +4,13 @@ namespace apa;
 
 internal static class bgt
 {
+    // Stand-in, non il testo nascosto: i getter che il codice passa a ColorConverter/BrushConverter
+    // come colore (tasti della tastiera, tavolozza del certificato, testo d'errore dell'attivazione)
+    // col proprio nome farebbero lanciare il convertitore; valgono il colore predefinito dei testi
+    // dei tasti (CreaTasto, "White") e, per sfondo e bordo dei tasti, quello di un pennello nuovo
+    // (trasparente).
+    private const string ColoreStandIn = "White";
+    private const string SfondoStandIn = "Transparent";
     public static string @as() => nameof(@as);
     public static string @or() => nameof(@or);
     public static string B() => nameof(B);
@@ -48,7 +55,7 @@ internal static class bgt
     public static string EJ() => nameof(EJ);
     public static string EN() => nameof(EN);
     public static string ET() => nameof(ET);
-    public static string Ej() => nameof(Ej);
+    public static string Ej() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string Eo() => nameof(Eo);
     public static string Es() => nameof(Es);
     public static string Ey() => nameof(Ey);
@@ -86,10 +93,10 @@ internal static class bgt
     public static string IO() => nameof(IO);
     public static string Io() => nameof(Io);
     public static string J() => nameof(J);
-    public static string JF() => nameof(JF);
+    public static string JF() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string JX() => nameof(JX);
     public static string Jb() => nameof(Jb);
-    public static string Jf() => nameof(Jf);
+    public static string Jf() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string Jw() => nameof(Jw);
     public static string Jx() => nameof(Jx);
     public static string KA() => nameof(KA);
@@ -217,9 +224,9 @@ internal static class bgt
     public static string RE() => nameof(RE);
     public static string RF() => nameof(RF);
     public static string RG() => nameof(RG);
-    public static string RH() => nameof(RH);
+    public static string RH() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string RI() => nameof(RI);
-    public static string RJ() => nameof(RJ);
+    public static string RJ() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string RK() => nameof(RK);
     public static string RL() => nameof(RL);
     public static string Rb() => nameof(Rb);
@@ -227,7 +234,7 @@ internal static class bgt
     public static string Re() => nameof(Re);
     public static string Rf() => nameof(Rf);
     public static string Rg() => nameof(Rg);
-    public static string Rh() => nameof(Rh);
+    public static string Rh() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string Ri() => nameof(Ri);
     public static string Rj() => nameof(Rj);
     public static string SV() => nameof(SV);
@@ -244,7 +251,7 @@ internal static class bgt
     public static string UW() => nameof(UW);
     public static string UX() => nameof(UX);
     public static string UY() => nameof(UY);
-    public static string UZ() => nameof(UZ);
+    public static string UZ() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string Ua() => nameof(Ua);
     public static string Uk() => nameof(Uk);
     public static string Uq() => nameof(Uq);
@@ -255,8 +262,8 @@ internal static class bgt
     public static string Uv() => nameof(Uv);
     public static string Uw() => nameof(Uw);
     public static string Ux() => nameof(Ux);
-    public static string Uy() => nameof(Uy);
-    public static string Uz() => nameof(Uz);
+    public static string Uy() => ColoreStandIn; // colore: vedi ColoreStandIn
+    public static string Uz() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string VA() => nameof(VA);
     public static string VB() => nameof(VB);
     public static string VC() => nameof(VC);
@@ -797,8 +804,8 @@ internal static class bgt
     public static string bZ() => nameof(bZ);
     public static string bc() => nameof(bc);
     public static string bm() => nameof(bm);
-    public static string bn() => nameof(bn);
-    public static string bo() => nameof(bo);
+    public static string bn() => ColoreStandIn; // colore: vedi ColoreStandIn
+    public static string bo() => SfondoStandIn; // colore: vedi SfondoStandIn
     public static string bp() => nameof(bp);
     public static string bs() => nameof(bs);
     public static string bx() => nameof(bx);
@@ -814,7 +821,7 @@ internal static class bgt
     public static string dZ() => nameof(dZ);
     public static string db() => nameof(db);
     public static string dd() => nameof(dd);
-    public static string de() => nameof(de);
+    public static string de() => SfondoStandIn; // colore: vedi SfondoStandIn
     public static string e() => nameof(e);
     public static string eG() => nameof(eG);
     public static string eH() => nameof(eH);
@@ -1026,8 +1033,8 @@ internal static class bgt
     public static string tU() => nameof(tU);
     public static string tp() => nameof(tp);
     public static string tw() => nameof(tw);
-    public static string uA() => nameof(uA);
-    public static string uB() => nameof(uB);
+    public static string uA() => ColoreStandIn; // colore: vedi ColoreStandIn
+    public static string uB() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string uC() => nameof(uC);
     public static string uD() => nameof(uD);
     public static string uE() => nameof(uE);
@@ -1052,8 +1059,8 @@ internal static class bgt
     public static string uX() => nameof(uX);
     public static string uY() => nameof(uY);
     public static string uZ() => nameof(uZ);
-    public static string ua() => nameof(ua);
-    public static string ub() => nameof(ub);
+    public static string ua() => ColoreStandIn; // colore: vedi ColoreStandIn
+    public static string ub() => ColoreStandIn; // colore: vedi ColoreStandIn
     public static string uc() => nameof(uc);
     public static string ud() => nameof(ud);
     public static string ue() => nameof(ue);
