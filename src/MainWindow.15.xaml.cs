@@ -517,8 +517,8 @@ namespace Photobooth
         private static IEnumerable<string> FotoProiezione(string cartella, bool conVideo)
         {
             string[] foto = Directory.GetFiles(cartella, "*.jpg");
-            string sottocartella = Path.Combine(cartella, "video");
-            // Videos are added only when asked for and only if a "video" subfolder exists.
+            string sottocartella = Path.Combine(cartella, "c");
+            // Videos are added only when asked for and only if the event's "c" video subfolder exists.
             // Otherwise only the top-level JPEGs are returned.
             if (!conVideo || !Directory.Exists(sottocartella)) return foto;
             return foto.Concat(Directory.GetFiles(sottocartella, "*.mp4"));
