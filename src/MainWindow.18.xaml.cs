@@ -205,7 +205,8 @@ public partial class MainWindow
     // Assistenza tecnica: finestra non modale, si può continuare a usare l'app.
     private void Cm(object sender, RoutedEventArgs e)
     {
-        new SupportWindow(_chiaveLicenza ?? "", _clienteEmail ?? "", _licenzaScadenza ?? "", _creditiTotali, _isTrial, AppVersion, _lingua ?? apa.bgt.lJ())
+        new SupportWindow(_chiaveLicenza ?? "", _clienteEmail ?? "", _licenzaScadenza ?? "", _creditiTotali, _isTrial, AppVersion, _lingua ?? apa.bgt.lJ(),
+            (box, btnInvia, esito) => InviaRichiestaSupportoAsync(nameof(SupportWindow), box, btnInvia, esito))
         {
             Title = aG(apa.bgt.RF()),
             TxtSupportoHeader = { Text = aG(apa.bgt.RF()) },

@@ -117,7 +117,7 @@ namespace Photobooth
                 // later edits to the array leave the service's copy unchanged.
                 _ecCertFinestre = finestre; _ecCertFinestreAi = (Rect[])finestre.Clone();
                 _ecCertPropostaId = prop.Id; _ecCertPagina = 0;
-                ApplicaGraficaAi();
+                bA();
                 AppLogger.Info(bgt.aiB() + prop.Id + bgt.aib() + string.Join(bgt.ao(), finestre.Select(f => f.X + "," + f.Y + "," + f.Width + "," + f.Height)));
                 TxtCertAiStato.Text = rr.Value.Item2 != null ? string.Format(aG(bgt.aic()), rr.Value.Item2) : aG(bgt.aiC());
                 TxtCertAiCosto.Text = rr.Value.Item3;

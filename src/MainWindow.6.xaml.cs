@@ -464,6 +464,9 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>La proposta appena generata: la sua grafica diventa quella del certificato.</summary>
+    private void bA() => ApplicaGraficaAi();
+
     /// <summary>Scrive la grafica AI regolata come grafica del certificato e
     /// adatta i campi alla sua area delle scritte.</summary>
     private void ApplicaGraficaAi()

@@ -256,12 +256,12 @@ public partial class MainWindow
     private bool PartyConnesso() => _tele.Attivo && _tele.TelefoniCollegati > 0;
 
     /// <summary>
-    /// Party ID sulla foto appena scattata; senza telefoni collegati vale solo per questo scatto
-    /// ("solo timer").
+    /// Party ID sulla foto appena scattata; senza telefoni collegati, o senza un certificato pronto
+    /// (che il Party ID della festa richiede), vale solo per questo scatto ("solo timer").
     /// </summary>
     private async Task<bool> InviaPartyAsync(string timestamp)
     {
-        _partyIdSoloTs = PartyConnesso() ? null : timestamp;
+        _partyIdSoloTs = PartyConnesso() && _certificato?.Pronto == true ? null : timestamp;
         return await ApplicaPartyIdAsync(_session.PathOriginale);
     }
 

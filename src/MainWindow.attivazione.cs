@@ -101,7 +101,7 @@ namespace Photobooth
         private async void BtnSbloccaCredito_Click(object sender, RoutedEventArgs e)
         {
             await SbloccaCreditoSuEvsaroRemoto(CalcolaMachineID(), Environment.MachineName);
-            if (_isTrial && _trialAiRemaining > 0 && _trialExpires > DateTime.UtcNow)
+            if (_isTrial && _trialAiRemaining > 0 && _trialExpires.ToUniversalTime() > DateTime.UtcNow)
                 OverlayTrialScaduto.Visibility = Visibility.Collapsed;
         }
 

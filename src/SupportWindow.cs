@@ -1,13 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-using Photobooth.Services;
 
 namespace Photobooth;
 
 /// <summary>
 /// Assistenza tecnica: i dati della licenza e della macchina da comunicare al supporto e una
-/// richiesta scritta dal cliente, mandata con il rapporto della macchina. Finestra non modale.
+/// richiesta scritta dal cliente, che la finestra principale manda con il rapporto della macchina
+/// (InviaRichiestaSupportoAsync). Finestra non modale.
 /// </summary>
 public sealed class SupportWindow : Window
 {
@@ -19,7 +18,8 @@ public sealed class SupportWindow : Window
     /// <summary>Il titolo in cima alla finestra.</summary>
     public TextBlock TxtSupportoHeader { get; } = new() { FontSize = 22, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 12) };
 
-    public SupportWindow(string chiave, string email, string scadenza, int crediti, bool isTrial, string versione, string lingua)
+    public SupportWindow(string chiave, string email, string scadenza, int crediti, bool isTrial, string versione, string lingua,
+        Func<TextBox, Button, TextBlock, Task> invia)
     {
         _lingua = lingua;
         Width = 560;
@@ -38,7 +38,7 @@ public sealed class SupportWindow : Window
         _descrizione = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 120, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         pannello.Children.Add(_descrizione);
         _invia = new Button { Content = L("Invia al supporto", "Send to support"), Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(0, 8, 0, 8) };
-        _invia.Click += async (_, _) => await InviaAsync();
+        _invia.Click += async (_, _) => await invia(_descrizione, _invia, _esito);
         pannello.Children.Add(_invia);
         _esito = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
         pannello.Children.Add(_esito);
@@ -56,25 +56,4 @@ public sealed class SupportWindow : Window
         Text = etichetta + ": " + (string.IsNullOrEmpty(valore) ? "—" : valore),
         Margin = new Thickness(0, 2, 0, 2)
     };
-
-    /// <summary>
-    /// Manda la richiesta con il rapporto della macchina al servizio di supporto; quella non
-    /// inviata resta salvata (si rimanda al prossimo avvio) e se ne mostra il file.
-    /// </summary>
-    private async Task InviaAsync()
-    {
-        _invia.IsEnabled = false;
-        _esito.Foreground = Brushes.Gray;
-        _esito.Text = L("Invio in corso...", "Sending...");
-        string richiesta = await CrashReporter.CreaRichiestaSupportoAsync(_descrizione.Text);
-        var esito = await CrashReporter.InviaRichiestaSupportoAsync(apa.bgt.aKz(), richiesta);
-        if (esito.Ok) CrashReporter.TogliRichiestaSupportoInAttesa();
-        _esito.Foreground = esito.Ok ? Brushes.ForestGreen : Brushes.IndianRed;
-        _esito.Text = esito.Ok
-            ? L("Richiesta inviata: il supporto ti ricontattera'.", "Request sent: support will get back to you.")
-            : L("Invio non riuscito (", "Sending failed (") + esito.Dettaglio + L("): richiesta salvata in ", "): request saved as ")
-              + CrashReporter.SalvaRichiestaSupportoNonInviata(richiesta);
-        // Dopo un invio riuscito il pulsante resta spento: la stessa richiesta non parte due volte.
-        _invia.IsEnabled = !esito.Ok;
-    }
 }
