@@ -15,15 +15,14 @@ public partial class MainWindow : Window
 
     private async void AggiornaGestionePreferiti()
     {
-        // La pausa fra due sincronizzazioni si azzera: i pack si rileggono subito dal server.
-        PromptSyncService.AzzeraPausa();
+        z();
         try
         {
-            await SincronizzaPromptAsync();
+            await y();
         }
         catch (Exception ex)
         {
-            // A failed sync is only logged; the visible panel is still refreshed below.
+            // A failure in y is only logged; the visible panel is still refreshed below.
             AppLogger.Silent(apa.bgt.aFP(), ex);
         }
         // Refreshing is skipped while the panel is hidden.
