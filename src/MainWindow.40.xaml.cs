@@ -140,7 +140,7 @@ namespace Photobooth
             var nome = TxtEcNome.Text.Trim(); string sotto = TxtEcSotto.Text.Trim();
             // An empty name stops the request before any credits are used and calls EcVaiPasso(2).
             if (nome == bgt.J()) { K(aG(bgt.gL())); EcVaiPasso(2); return false; }
-            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await EcPianifica(false)) TxtEcStato.Text = aG(bgt.gO()); return false; }
+            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await h(false)) TxtEcStato.Text = aG(bgt.gO()); return false; }
             string stile = TxtEcStile.Text.Trim();
             var (conCapo, rigaExtra) = ComponiTestoEc();
             var forma = _ecForma;

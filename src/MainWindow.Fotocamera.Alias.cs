@@ -39,26 +39,9 @@ public partial class MainWindow
     /// <summary>Il titolo scritto dall'AI per il certificato si ricorda, per non ripeterlo.</summary>
     private void I(string titolo) => MemorizzaTitoloCertificato(titolo);
 
-    /// <summary>
-    /// Stile della cornice vuoto: lo propone l'AI (<paramref name="altro"/>: diverso da quelli
-    /// gia' visti) e lo scrive nella casella. Vero se uno stile e' arrivato.
-    /// </summary>
-    private async Task<bool> h(bool altro)
-    {
-        var dati = new Dictionary<string, object?>
-        {
-            ["nome"] = TxtEcNome.Text.Trim(),
-            ["sotto"] = TxtEcSotto.Text.Trim(),
-            ["tema"] = TxtEcTema.Text.Trim(),
-            ["lingua"] = _lingua,
-            ["esclusi"] = altro ? _ecStiliVisti.ToList() : new List<string>(),
-        };
-        string? stile = await AIProcessor.Instance.StileCornice(dati);
-        if (string.IsNullOrWhiteSpace(stile)) return false;
-        TxtEcStile.Text = stile;
-        if (!_ecStiliVisti.Contains(stile)) _ecStiliVisti.Add(stile);
-        return true;
-    }
+    /// <summary>Stile della cornice vuoto: lo chiede all'AI (<paramref name="altro"/>: diverso da quelli
+    /// gia' visti). Vero se lo stile e' arrivato ed e' nel campo.</summary>
+    private Task<bool> h(bool altro) => EcPianifica(altro);
 
     // ─── cornici e sfondi ────────────────────────────────────────
     /// <summary>Il file che ricorda lo sfondo dello slot.</summary>
