@@ -309,7 +309,7 @@ public partial class MainWindow
             if (File.Exists(Services.Certificato.PercorsoGrafica))
             {
                 var c2 = CertificatoFactoryDefault(T("x6sZ+1GeCUnGuA=="));
-                RicalcolaAreaScritte(c2);
+                B(c2);
                 foreach (var ca in c2.Campi)
                 {
                     ca.Colore = ca.IsTitolo ? T("kQ4a+lX8vuDncYE8YU/52Q==") : T("pLirZPx9ANRuhgjXIpgayg==");

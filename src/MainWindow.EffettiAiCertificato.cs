@@ -54,12 +54,8 @@ public partial class MainWindow
         c.StileDaGrafica();
     }
 
-    /// <summary>Un certificato nuovo si dispone sulla grafica attuale.</summary>
-    private void B(Certificato c)
-    {
-        Bt();
-        c.DisponiCampi(_certDim.Width, _certDim.Height, 1d);
-    }
+    /// <summary>Un certificato nuovo prende dalla grafica attuale l'area delle scritte e il colore del nome.</summary>
+    private static void B(Certificato c) => RicalcolaAreaScritte(c);
 
     /// <summary>
     /// Vero se il colore (esadecimale) si legge sullo sfondo: scuro su chiaro, chiaro su scuro. Un
