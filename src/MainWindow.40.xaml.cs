@@ -44,7 +44,7 @@ namespace Photobooth
                         // On refusal the editor goes back to the base shape, or to the first shape
                         // when FormaDaId finds none, and nothing is saved.
                         _ecForma = FormaDaId(baseId) ?? EditorCornice.Forme[0];
-                        CostruisciFormeEc(); AggiornaAnteprimaEc();
+                        bd(); bi();
                         return;
                     }
                     // The file of the slot being reused is moved to the bin instead of deleted, so
@@ -60,7 +60,7 @@ namespace Photobooth
             // is disposed and its id cleared.
             if (_ecGrezza != null) { _ecGrezza.Dispose(); _ecGrezza = null; _ecPropostaId = bgt.J(); }
             _ecLogoPos = default;
-            CostruisciFormeEc(); AggiornaAnteprimaEc();
+            bd(); bi();
         }
 
         private async Task EsiStile()

@@ -162,8 +162,11 @@ public partial class MainWindow
     /// <summary>Ripristino differito: riparte l'ultima modalita' usata.</summary>
     private void dc() => _ = RipristinaUltimaModalitaAsync();
 
-    /// <summary>L'editor della cornice ridisegna l'anteprima dopo un cambio di forma.</summary>
-    private void bd() => AggiornaAnteprimaEc();
+    /// <summary>L'editor della cornice ricostruisce la galleria delle forme (una forma tua cambiata o eliminata).</summary>
+    private void bd() => CostruisciFormeEc();
+
+    /// <summary>L'editor della cornice ridisegna l'anteprima.</summary>
+    private void bi() => AggiornaAnteprimaEc();
 
     /// <summary>Tasti dell'esportazione: spenti durante l'esportazione, poi di nuovo secondo il riepilogo.</summary>
     private void J(bool abilita)
