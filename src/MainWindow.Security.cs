@@ -81,7 +81,7 @@ namespace Photobooth
         // PC (export registry+AppData) ma senza questa app non potrà nemmeno provare a
         // decifrare la chiave licenza, perche' anche lo scope DPAPI sarebbe lo stesso ma
         // l'entropy gli serve disperatamente da estrarre dal binario.
-        private static readonly byte[] _dpapiEntropy;   // assegnata nel costruttore statico
+        private static readonly byte[] _dpapiEntropy = VariabiliSegrete.DpapiEntropy;
 
         /// <summary>Cifra una stringa con DPAPI.</summary>
         private static string CifraDpapi(string? plain)

@@ -22,7 +22,8 @@ internal static class VariabiliSegrete
     public const string DateTimeFormat = nameof(DateTimeFormat);
     public const string DecifraturaFallitaPrefix = nameof(DecifraturaFallitaPrefix);
     public const string DecifraturaFallitaSuffixInvalidato = nameof(DecifraturaFallitaSuffixInvalidato);
-    public const string DpapiEntropy = nameof(DpapiEntropy);
+    // Stand-in, non il valore nascosto: l'entropia DPAPI e' in byte, quindi valgono i byte del nome.
+    public static readonly byte[] DpapiEntropy = System.Text.Encoding.UTF8.GetBytes(nameof(DpapiEntropy));
     public const string HmacCreditoSuffisso = nameof(HmacCreditoSuffisso);
     // Stand-in, non il testo nascosto: StringContent rifiuta il nome come tipo di contenuto e
     // lancia, quindi vale il suo predefinito.
