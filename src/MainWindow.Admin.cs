@@ -180,6 +180,15 @@ public partial class MainWindow
         if (TxtMaxStampeEvento is not null) TxtMaxStampeEvento.Text = AppConfig.MaxStampePerEvento.ToString();
         if (TxtMaxVideoFoto is not null) TxtMaxVideoFoto.Text = AppConfig.MaxVideoPerFoto.ToString();
         if (TxtMaxVideoEvento is not null) TxtMaxVideoEvento.Text = AppConfig.MaxVideoPerEvento.ToString();
+        RicaricaScelteSetup();
+    }
+
+    /// <summary>
+    /// Le impostazioni salvate del setup oltre ai limiti (che MostraPagina ricarica da se'): il kiosk
+    /// e lo standby, le scelte di visibilita', il pack video e il logo del QR.
+    /// </summary>
+    private void RicaricaScelteSetup()
+    {
         if (ChkKioskMode is not null) ChkKioskMode.IsChecked = AppConfig.KioskMode;
         if (ChkTelecomando is not null) ChkTelecomando.IsChecked = AppConfig.TelecomandoAcceso;
         AggiornaStilePillolaKiosk(AppConfig.KioskMode);

@@ -49,7 +49,12 @@ namespace Photobooth
 
             // The limit fields are reloaded from AppConfig every time setup opens, so unsaved
             // edits from a previous visit are discarded.
-            if (pagina == PageSetup) RicaricaImpostazioni();
+            if (pagina == PageSetup && TxtMaxEffetti is not null) TxtMaxEffetti.Text = AppConfig.MaxEffettiPerFoto.ToString();
+            if (pagina == PageSetup && TxtMaxStampe is not null) TxtMaxStampe.Text = AppConfig.MaxStampePerFoto.ToString();
+            if (pagina == PageSetup && TxtMaxStampeEvento is not null) TxtMaxStampeEvento.Text = AppConfig.MaxStampePerEvento.ToString();
+            if (pagina == PageSetup && TxtMaxVideoFoto is not null) TxtMaxVideoFoto.Text = AppConfig.MaxVideoPerFoto.ToString();
+            if (pagina == PageSetup && TxtMaxVideoEvento is not null) TxtMaxVideoEvento.Text = AppConfig.MaxVideoPerEvento.ToString();
+            if (pagina == PageSetup) RicaricaScelteSetup();
 
             pagina.Visibility = Visibility.Visible;
 
