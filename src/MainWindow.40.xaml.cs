@@ -44,7 +44,7 @@ namespace Photobooth
                         // On refusal the editor goes back to the base shape, or to the first shape
                         // when FormaDaId finds none, and nothing is saved.
                         _ecForma = FormaDaId(baseId) ?? EditorCornice.Forme[0];
-                        CostruisciFormeEc(); AggiornaAnteprimaEc();
+                        bd(); bi();
                         return;
                     }
                     // The file of the slot being reused is moved to the bin instead of deleted, so
@@ -60,7 +60,7 @@ namespace Photobooth
             // is disposed and its id cleared.
             if (_ecGrezza != null) { _ecGrezza.Dispose(); _ecGrezza = null; _ecPropostaId = bgt.J(); }
             _ecLogoPos = default;
-            CostruisciFormeEc(); AggiornaAnteprimaEc();
+            bd(); bi();
         }
 
         private async Task EsiStile()
@@ -140,7 +140,7 @@ namespace Photobooth
             var nome = TxtEcNome.Text.Trim(); string sotto = TxtEcSotto.Text.Trim();
             // An empty name stops the request before any credits are used and calls EcVaiPasso(2).
             if (nome == bgt.J()) { K(aG(bgt.gL())); EcVaiPasso(2); return false; }
-            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await EcPianifica(false)) TxtEcStato.Text = aG(bgt.gO()); return false; }
+            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await h(false)) TxtEcStato.Text = aG(bgt.gO()); return false; }
             string stile = TxtEcStile.Text.Trim();
             var (conCapo, rigaExtra) = ComponiTestoEc();
             var forma = _ecForma;
