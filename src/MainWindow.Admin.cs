@@ -18,7 +18,7 @@ public partial class MainWindow
     private static readonly string OnboardingAdminFile;
     private static readonly string StandbyBloccatoFile;
 
-    /// <summary>Il PIN e' stato dato (o non serve): il pannello resta aperto fino all'uscita dal setup.</summary>
+    /// <summary>E' aperta una pagina di gestione (la mette MostraPagina): il PIN non si richiede fino all'uscita dal setup.</summary>
     private bool _adminSbloccato;
     /// <summary>L'azione da eseguire una volta sola al PIN giusto.</summary>
     private Action? _pinSuccessCallback;
@@ -147,10 +147,9 @@ public partial class MainWindow
         _pinSbloccoTimer.Start();
     }
 
-    /// <summary>Il PIN giusto apre il pannello e toglie ogni blocco del tastierino.</summary>
+    /// <summary>Il PIN giusto apre il pannello e toglie ogni blocco del tastierino (oltre il pannello sblocca solo una pagina di gestione).</summary>
     private void SbloccaAdmin()
     {
-        _adminSbloccato = true;
         _pinBloccoFino = DateTime.MinValue;
         AggiornaBloccoPin();
         AppLogger.Info("Pannello di gestione sbloccato col PIN");
