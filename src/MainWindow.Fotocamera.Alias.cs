@@ -147,8 +147,9 @@ public partial class MainWindow
         AppConfig.TelecomandoAcceso = acceso;
         if (acceso && !_tele.Attivo) m(false);
         else if (!acceso) _tele.Ferma();
-        // Accanto all'interruttore: l'indirizzo che il telefono apre, chiave compresa, o l'errore.
-        TxtTelecomandoIndirizzo.Text = !_tele.Attivo ? (acceso ? _teleErrore : "")
+        // Accanto all'interruttore: l'indirizzo che il telefono apre, chiave compresa, o l'errore
+        // (anche l'avviso del ripiego sul loopback, che dal telefono non si raggiunge).
+        TxtTelecomandoIndirizzo.Text = !_tele.Attivo || _teleErrore.Length > 0 ? (acceso ? _teleErrore : "")
             : $"http://{GetLocalIP()}:{TelecomandoServer.Porta}/#{_teleChiave}";
     }
 
