@@ -262,7 +262,7 @@ public partial class MainWindow
             foreach (var g in new Panel[] { PnlOptEffetto, PnlOptNuova, PnlOptSlide, PnlOptModo, PnlOptQuali, PnlOptMarchioOn, PnlOptPrimaDopo, PnlOptVideo, PnlOptRicarica, PnlOptQrDim, PnlOptQrPos })
             {
                 var chi = g.Tag as string ?? "";
-                // In "Cat" mode the refresh option is shown as "0", whatever value is stored.
+                // In "Cat" mode the QR size option is shown as "0" (no QR), whatever value is stored.
                 var valore = chi == "AG_proRicarica" ? LeggiImpostazione("AG_proModo") == "Cat" ? "0" : LeggiImpostazione(chi)
                     : LeggiImpostazione(chi);
                 foreach (var b in g.Children.OfType<Button>())

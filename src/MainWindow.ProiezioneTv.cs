@@ -78,9 +78,10 @@ namespace Photobooth
 
         private string ValoreQrProiezione()
         {
-            // "0" = nessun QR sulla TV; altrimenti grandezza e angolo, per esempio "M,BD".
-            string dimensione = LeggiImpostazione("AG_proQrDim");
-            return dimensione == "" || dimensione == "No" ? "0" : dimensione + "," + LeggiImpostazione("AG_proQrPos");
+            // "0" = nessun QR sulla TV; altrimenti grandezza e angolo, per esempio "M,BD". La
+            // grandezza e' la chiave che l'anteprima legge (AG_proRicarica: P, M, G o "0").
+            string dimensione = LeggiImpostazione("AG_proRicarica");
+            return dimensione == "" || dimensione == "0" ? "0" : dimensione + "," + LeggiImpostazione("AG_proQrPos");
         }
 
         private string? UltimaFotoScattata()
