@@ -319,9 +319,11 @@ public partial class MainWindow : Window
             [Photobooth.Services.EventStore.JsonEventoCreditiAi] = _creditiSpesiEvento,
             [Photobooth.Services.EventStore.JsonEventoEffetti] = new System.Text.Json.Nodes.JsonObject(_effettiEvento.Select(kv => new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>(kv.Key, kv.Value)))
         };
-        // Il nome si rilegge anche come "evento" (U, RimuoviDaLocalEvents) e "Nome" (BuildEventiList).
+        // Il nome si rilegge anche come "evento" (U, RimuoviDaLocalEvents) e "Nome" (BuildEventiList),
+        // la data come "Data" (BuildEventiList).
         entry["evento"] = _nomeEventoCorrente;
         entry["Nome"] = _nomeEventoCorrente;
+        entry["Data"] = entry[Photobooth.Services.EventStore.JsonEventoData]?.GetValue<string>();
 
         System.Text.Json.Nodes.JsonArray arr;
         try
