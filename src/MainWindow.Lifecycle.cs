@@ -107,6 +107,8 @@ public partial class MainWindow
 
                     GestisciGdprDaRemoto(scadenzaServer);
                     RinnovaCachePrima(datiServer);
+                    // L'e-mail del cliente che lo sblocco del credito dal portale manda.
+                    SalvaEmailClienteDaServer(datiServer);
                     Dispatcher.Invoke(MostraNotificheServer);
                     // This is set before CtrlPanel and ControlloGiornaliero run, so they see the
                     // licence as verified online.
