@@ -22,8 +22,8 @@ public static partial class AppConfig
     public static string ColorMem1 { get => Leggi(""); set => Scrivi(value); }
     public static string ColorMem2 { get => Leggi(""); set => Scrivi(value); }
 
-    /// <summary>Indirizzo del server di licenze, proxy e aggiornamenti; il predefinito e' questa macchina.</summary>
-    public static string ServerUrl { get => Leggi("http://127.0.0.1:8788"); set => Scrivi(value); }
+    /// <summary>Indirizzo del server di licenze, proxy e aggiornamenti: questa macchina; non si salva in config.json.</summary>
+    public static string ServerUrl { get; set; } = "http://127.0.0.1:8788";
 
     /// <summary>Riporta a neutro il filtro colore software (tinta, temperatura, saturazione, contrasto, esposizione).</summary>
     public static void ResetFiltroColore()

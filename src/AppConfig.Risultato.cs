@@ -9,6 +9,6 @@ public static partial class AppConfig
     public static bool MostraTastoGalleria { get => Leggi(true); set => Scrivi(value); }
     /// <summary>Il telecomando dal telefono parte con l'app.</summary>
     public static bool TelecomandoAcceso { get => Leggi(false); set => Scrivi(value); }
-    /// <summary>Indirizzo del servizio online (galleria, caricamenti, e-mail); il predefinito e' questa macchina.</summary>
-    public static string ServizioUrl { get => Leggi("http://127.0.0.1:8788"); set => Scrivi(value); }
+    /// <summary>Indirizzo del servizio online (galleria, caricamenti, e-mail, prova): questa macchina; non si salva in config.json.</summary>
+    public static string ServizioUrl { get; set; } = "http://127.0.0.1:8788";
 }
