@@ -118,8 +118,10 @@ public partial class MainWindow
                 _isTrial = true;
                 _trialExpires = scadenza;
                 _trialAiRemaining = crediti;
-                Cd();
                 AppLogger.Info($"Prova attivata fino al {scadenza:d} con {crediti} crediti");
+                // Come la prova ripresa dal file: crediti, scadenza e il controllo della scadenza
+                // (una scadenza gia' passata porta alla prova scaduta).
+                ProseguiAvviaAppDopoLicenza();
                 return;
             }
             _ultimoErroreProva = errore;
