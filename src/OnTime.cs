@@ -13,6 +13,6 @@ internal static class OnTime
     public const string Log_LicenzaControlloAttivazione = "LICENZA[RIATTIVAZIONE] motivo=";
     public const string LogSeguita = " esito=";
 
-    /// <summary>Dove vanno le richieste di supporto rimaste in attesa.</summary>
-    public static string Labcc => Backend.Url("supporto");
+    /// <summary>Dove vanno le richieste di supporto rimaste in attesa: l'indirizzo dell'assistenza della finestra.</summary>
+    public static string Labcc => apa.bgt.aKz();
 }
