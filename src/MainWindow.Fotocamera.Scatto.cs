@@ -163,7 +163,12 @@ public partial class MainWindow
         {
             // Senza un certificato pronto lo scatto AI va nella cornice come la foto classica.
             case SessionState.Modalita.AI when _certificato?.Pronto == true:
-                await EseguiGenerazioneAI(timestamp);
+                // Se la generazione non riesce resta la foto vera, come nel cambio sfondo.
+                if (!await EseguiGenerazioneAI(timestamp))
+                {
+                    await SalvaFotoOriginaleAsync(timestamp, grezzo);
+                    ConcludiElaborazioneFoto();
+                }
                 return;
             case SessionState.Modalita.CambioSfondo:
                 using (var scatto = grezzo?.Clone() ?? Cv2.ImRead(_session.PathOriginale, ImreadModes.Color))
