@@ -161,7 +161,7 @@ namespace Photobooth
 
                 // The output screen opens only after FotoUscitaVisibile completes, marshalled back
                 // to the UI thread because ContinueWith may run elsewhere.
-                Dispatcher.Invoke(() => { FinalizzaGenerazione(); _ = FotoUscitaVisibile().ContinueWith(_ => Dispatcher.Invoke(() => MostraPagina(PageRisultato))); });
+                Dispatcher.Invoke(() => { FinalizzaGenerazione(); _ = FotoUscitaVisibile().ContinueWith(_ => Dispatcher.Invoke(ApriContenutoSchermata4)); });
 
                 return true;
             }

@@ -35,6 +35,9 @@ public partial class MainWindow
     private Task FotoUscitaVisibile()
         => Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render).Task;
 
+    /// <summary>La schermata del risultato col suo contenuto e il pannello a destra, i tasti di nuovo attivi.</summary>
+    private void ApriContenutoSchermata4() => MostraRisultatoFinale();
+
     /// <summary>Torna alla foto finale mostrata, quando il Party ID vi e' gia' applicato.</summary>
     private void Be()
     {
