@@ -171,6 +171,7 @@ public partial class MainWindow
         if (_aiInCorso) return Task.CompletedTask;
         ResetStatoGlobale();
         ResetStatoScatto();
+        ResetSlot();
         QrContainer.Visibility = Visibility.Collapsed;
         MostraPagina(PageSceltaModo);
         return Task.CompletedTask;
