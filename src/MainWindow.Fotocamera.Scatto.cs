@@ -182,6 +182,12 @@ public partial class MainWindow
                 }
                 return;
         }
+        await ComponiNellaCorniceAsync(timestamp, grezzo);
+    }
+
+    /// <summary>La foto classica: lo scatto (o l'ultima posa) nel primo buco, sotto la cornice della sessione.</summary>
+    private async Task ComponiNellaCorniceAsync(string timestamp, Mat? grezzo)
+    {
         var posa = grezzo ?? _session.PoseMats.LastOrDefault();
         if (posa == null || posa.Empty()) return;
         using var finale = new Mat(_session.DimCornice, MatType.CV_8UC3, Scalar.White);
@@ -204,7 +210,8 @@ public partial class MainWindow
     /// <summary>
     /// Mostra il risultato dello scatto: in strip ricompone la strip (anche dopo una posa
     /// rifatta, <paramref name="dopoRedo"/>), altrimenti apre la foto finale. L'AI con un
-    /// certificato pronto e il cambio sfondo mostrano da se' il loro risultato.
+    /// certificato pronto e il cambio sfondo hanno gia' aperto da se' il loro risultato; lo
+    /// scatto della festa, che non passa da loro, no.
     /// </summary>
     private async Task MostraRisultatoAsync(bool dopoRedo)
     {
@@ -215,7 +222,8 @@ public partial class MainWindow
             await GeneraFotoStripAsync(dopoRedo);
             return;
         }
-        if (_session.ModoAttuale == SessionState.Modalita.CambioSfondo || (_session.ModoAttuale == SessionState.Modalita.AI && _certificato?.Pronto == true)) return;
+        if ((_session.ModoAttuale == SessionState.Modalita.CambioSfondo || (_session.ModoAttuale == SessionState.Modalita.AI && _certificato?.Pronto == true))
+            && PageRisultato.Visibility == Visibility.Visible) return;
         if (!string.IsNullOrEmpty(_session.PathFinale) && File.Exists(_session.PathFinale))
             MostraRisultato(_session.PathFinale);
     }
@@ -267,6 +275,9 @@ public partial class MainWindow
     private async Task<bool> InviaPartyAsync(string timestamp)
     {
         _partyIdSoloTs = PartyConnesso() && _certificato?.Pronto == true ? null : timestamp;
+        // Il certificato su ogni scatto e' la cornice della sessione: lo scatto vi si compone, e
+        // ApplicaPartyIdAsync lo trova gia' applicato.
+        if (PartyIdApplicato()) await ComponiNellaCorniceAsync(timestamp, null);
         return await ApplicaPartyIdAsync(_session.PathOriginale);
     }
 
