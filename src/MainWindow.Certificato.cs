@@ -157,6 +157,7 @@ public partial class MainWindow
         p.Show();
         bool ok = await ApplicaPartyIdAsync(_session.UltimoOriginale);
         p.Close();
+        if (ok) Be();
         if (ok)
             Toast(T("eZUU+1zVo+lf3aZZ+dJk3W5m8HP6PGLJRcGiNJweb5wHghVJ16FsWJQNsUl/XJ/HeCjf4ZCxFuz7Y3+GAFjOSA=="), ok: true);
         else
@@ -372,6 +373,7 @@ public partial class MainWindow
         p.Show();
         bool ok = await ComponiCertificatoAsync(_session.UltimoOriginale);
         p.Close();
+        if (ok) Be();
         if (ok) Toast(T("Td32GeOmxv8czrJXdNI8nMKtUHlmoZ9SkPxeVW/yCuSOuUBZaU29KO1ujY/y9XBu"), ok: true);
         else K(T("FJPB9olWwtGqeklMwd3MaQAb8P+acnnv7ESD5r00r7Ti+Hu8DLgHrE+5wlaiaaxFqzsOBbhIr3NGbgbN"));
     }
