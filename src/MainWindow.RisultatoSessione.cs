@@ -124,10 +124,10 @@ public partial class MainWindow
 
     private bool RilevaInsta360() => NomeCameraScelta().Contains(NomeInsta360, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>I comandi dell'inquadratura servono solo alle camere motorizzate (Pocket 3, Insta360).</summary>
+    /// <summary>I comandi dell'inquadratura servono solo alla webcam WinRT che si muove, come i tasti PTZ.</summary>
     private void AggiornaControlliCamera()
     {
-        bool motorizzata = _usePocket3Camera || _useInsta360Camera;
+        bool motorizzata = _useWinRtCamera && _camWinRt.SupportsPanTilt;
         if (PnlInquadraturaToggle is not null)
             PnlInquadraturaToggle.Visibility = motorizzata ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -390,6 +390,8 @@ public partial class MainWindow : Window
         // 5. Ripristino UI e navigazione
         if (LblZoomValScatto is not null) LblZoomValScatto.Text = bgt.aIC();
         if (_useWinRtCamera) _camWinRt.ZoomReset(); else _cam.ZoomReset();
+        // Con la camera aperta si sa se il pad dell'inquadratura la muove.
+        AggiornaControlliCamera();
 
         // Hardware contrast and brightness are enabled only with the WinRT backend and only if the
         // device reports support. OpenCV always leaves them off.
