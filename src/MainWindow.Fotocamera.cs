@@ -134,14 +134,18 @@ public partial class MainWindow
     private sealed class CameraMeshe(MainWindow owner)
     {
         /// <summary>
-        /// Riapre l'ultima webcam alla risoluzione data con <see cref="RiapriCameraAsync"/>, che poi
-        /// riavvia il live o lascia la riapertura al prossimo controllo. La riapertura riprende
-        /// sempre il dispositivo da capo, come chiede <paramref name="forceReselect"/>.
+        /// Riapre subito l'ultima webcam alla risoluzione data (l'attesa dopo la chiusura l'ha gia'
+        /// fatta il watchdog), poi riavvia il live o lascia la riapertura al prossimo controllo.
+        /// L'apertura chiude e riprende sempre il dispositivo da capo, all'ultimo indice:
+        /// <paramref name="forceReselect"/> non cambia nulla.
         /// </summary>
-        internal Task RestartForResolutionAsync((int, int)? risoluzione, bool forceReselect, string reason)
+        internal async Task RestartForResolutionAsync((int, int)? risoluzione, bool forceReselect, string reason)
         {
             AnnotaCambioCamera(reason);
-            return owner.RiapriCameraAsync(risoluzione);
+            bool ok = false;
+            try { ok = owner.ApriCamera(owner._cam.LastIndex, risoluzione, ""); }
+            catch (Exception ex) { AppLogger.Warn($"Riapertura camera: {ex.Message}"); }
+            await owner.Dispatcher.InvokeAsync(() => owner.EsitoRiaperturaCamera(ok));
         }
     }
 
