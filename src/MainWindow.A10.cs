@@ -25,7 +25,9 @@ public partial class MainWindow
         public string BP() => nameof(BP);
         public string BQ() => nameof(BQ);
         public string BR() => nameof(BR);
-        public string BS() => nameof(BS);
+        // Stand-in, non il testo nascosto: il filtro del dialogo dei file rifiuta il nome (senza
+        // "|") e lancia, quindi vale il predefinito di OpenFileDialog.Filter ("").
+        public string BS() => "";
         public string BT() => nameof(BT);
         public string BU() => nameof(BU);
         public string BV() => nameof(BV);
