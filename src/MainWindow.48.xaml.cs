@@ -72,6 +72,9 @@ public partial class MainWindow : System.Windows.Window
         }
 
         _session.PromptScelto = indice;
+        // Il template scelto, col nome dell'effetto che il video AI confronta (A).
+        ImgTemplate.Tag = b(indice);
+        ImgTemplate.Source = (FindName($"ImgAI{indice + 1}") as Image)?.Source;
         _session.IsBgReplacementSelected = false;
         _session.IsPromptSet = true;
 
