@@ -22,7 +22,11 @@ public partial class MainWindow
             {
                 string file = FileMemoriaSfondo(i);
                 string p = File.Exists(file) ? File.ReadAllText(file).Trim() : "";
-                if (p.Length > 0 && File.Exists(p)) _session.SfondiPercorso[i] = p;
+                if (p.Length > 0 && File.Exists(p))
+                {
+                    _session.SfondiPercorso[i] = p;
+                    _sfondiAMano = true;   // ricordato come una scelta a mano: resiste ai cambi cornice
+                }
             }
             catch (Exception ex) { AppLogger.Silent("Memoria sfondo " + (i + 1), ex); }
         }
