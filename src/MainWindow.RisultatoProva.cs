@@ -251,9 +251,7 @@ public partial class MainWindow
     private async Task InizializzaPromptAiAsync()
     {
         AggiornaUiPrompt();
-        await SincronizzaPromptAsync();
-        await AggiornaPromptAsync();
-        AggiornaUiPrompt();
+        await RiprendiSincronizzazionePromptAsync();
     }
 
     /// <summary>
