@@ -127,8 +127,10 @@ namespace Photobooth
                 // written does not save a final image.
                 ct.ThrowIfCancellationRequested();
 
-                // Il certificato si compone sullo scatto originale, con i testi appena scritti.
+                // Il certificato si compone sullo scatto originale, con i testi appena scritti e il
+                // logo dell'anteprima al suo posto.
                 cert.Foto = _session.PathOriginale; cert.Testi = testi;
+                cert.LogoScatto = LogoCertificato(cert) is { } lg ? (PercorsoLogo(cert)!, [lg.area.X, lg.area.Y, lg.area.Width]) : null;
                 byte[] composta = await Task.Run(() => cert.Compone(ts), ct);
                 string pathOut = Path.GetFullPath(Path.Combine(_session.CartellaOut, apa.bgt.@as() + ts + apa.bgt.sM() + DateTime.Now.ToString(apa.bgt.ar()) + apa.bgt.B()));
 

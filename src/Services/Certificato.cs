@@ -99,6 +99,8 @@ public sealed class Certificato
     /// <summary>Lo scatto su cui <see cref="Compone"/> mette il certificato, e i testi scritti per lui dall'IA.</summary>
     [JsonIgnore] public string? Foto { get; set; }
     [JsonIgnore] public IReadOnlyDictionary<string, string> Testi { get; set; } = new Dictionary<string, string>();
+    /// <summary>Il logo come lo mostra l'anteprima: il file e il posto sulla grafica (x, y, larghezza); null, nessun logo.</summary>
+    [JsonIgnore] public (string File, double[] Posto)? LogoScatto { get; set; }
 
     /// <summary>La cornice della sessione che porta il certificato e quella che c'era prima.</summary>
     public string? CorniceApplicata { get; set; }
@@ -337,7 +339,8 @@ public sealed class Certificato
 
     /// <summary>
     /// Il certificato dello scatto <paramref name="ts"/> (la <see cref="Foto"/>): la foto nel buco
-    /// della grafica centrata sulle persone, la grafica, il logo e i <see cref="Testi"/>. Il JPEG.
+    /// della grafica centrata sulle persone, la grafica, il logo (<see cref="LogoScatto"/>) e i
+    /// <see cref="Testi"/>. Il JPEG.
     /// </summary>
     public byte[] Compone(string ts)
     {
@@ -345,8 +348,7 @@ public sealed class Certificato
         if (foto.Empty()) throw new FileNotFoundException("Scatto del certificato non letto", Foto);
         var persone = IntagliTesta.A(foto);
         var figura = persone.Count > 0 ? persone.Aggregate((a, b) => a | b) : default;
-        string? logo = Logo != false && LogoFile != null ? Path.Combine(Cartella, LogoFile) : null;
-        using var tela = Tela(foto, File.Exists(PercorsoGrafica) ? PercorsoGrafica : null, figura, logo, LogoPos, GraficaFoglioBianco, 0);
+        using var tela = Tela(foto, File.Exists(PercorsoGrafica) ? PercorsoGrafica : null, figura, LogoScatto?.File, LogoScatto?.Posto, GraficaFoglioBianco, 0);
         Cv2.ImEncode(".png", tela, out var png);
         var certificato = CertificatoRenderer.Disegna(CertificatoRenderer.DaBytes(png), this, Testi, tela.Width);
         AppLogger.Info($"Certificato dello scatto {ts}: {persone.Count} persone, {tela.Width}×{tela.Height}");
