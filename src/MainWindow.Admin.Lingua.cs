@@ -37,4 +37,7 @@ public partial class MainWindow
         dT();
         AggiornaBannerPin();
     }
+
+    /// <summary>L'anteprima del certificato si ridisegna con i testi d'esempio nella lingua scelta.</summary>
+    private void BindTestiCertPreview() => _ = AggiornaAnteprimaCertificatoAsync();
 }

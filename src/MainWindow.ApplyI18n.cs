@@ -272,6 +272,8 @@ namespace Photobooth
             if (LblCertDescrizione != null) LblCertDescrizione.Text = this.T(Lingua.CertDescrizione);
             if (TxtBtnCertScrivimelo != null) TxtBtnCertScrivimelo.Text = this.T(Lingua.CertScrivimelo);
             if (TxtBtnCertificatoRigenera != null) TxtBtnCertificatoRigenera.Text = this.T(Lingua.CertificatoRigenera);
+            // Certificate preview texts are bound separately after the editor labels are set.
+            BindTestiCertPreview();
             if (LblAdFrase != null) LblAdFrase.Text = this.T(Lingua.AdFrase);
             if (LblAdFraseDefault != null) LblAdFraseDefault.Text = this.T(Lingua.AdFraseDefault);
             if (LblAdGrazieLabel != null) LblAdGrazieLabel.Text = this.T(Lingua.AdGrazie);
