@@ -253,9 +253,7 @@ public partial class MainWindow
     private async Task InizializzaPromptAiAsync()
     {
         AggiornaUiPrompt();
-        await SincronizzaPromptAsync();
-        await AggiornaPromptAsync();
-        AggiornaUiPrompt();
+        await RiprendiSincronizzazionePromptAsync();
     }
 
     /// <summary>
