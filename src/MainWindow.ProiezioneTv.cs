@@ -79,8 +79,9 @@ namespace Photobooth
         private string ValoreQrProiezione()
         {
             // "0" = nessun QR sulla TV; altrimenti grandezza e angolo, per esempio "M,BD". La
-            // grandezza e' la chiave che l'anteprima legge (AG_proRicarica: P, M, G o "0").
-            string dimensione = LeggiImpostazione("AG_proRicarica");
+            // grandezza e' la chiave che l'anteprima legge (AG_proRicarica: P, M, G o "0"), e nel
+            // modo "Cat" vale "0" come nelle opzioni.
+            string dimensione = LeggiImpostazione("AG_proModo") == "Cat" ? "0" : LeggiImpostazione("AG_proRicarica");
             return dimensione == "" || dimensione == "0" ? "0" : dimensione + "," + LeggiImpostazione("AG_proQrPos");
         }
 
