@@ -245,7 +245,8 @@ public partial class MainWindow : Window
         if (LimiteEffettiRaggiunto()) return;
         // The name comes from the original photo's file name without its extension.
         string nome = Path.GetFileNameWithoutExtension(_session.PathOriginale).Replace(apa.bgt.tQ(), apa.bgt.J());
-        await EseguiGenerazioneAI(nome, false);
+        // Se la generazione non riesce, i tasti del risultato tornano a seguire il lavoro in corso.
+        if (!await EseguiGenerazioneAI(nome, false)) AggiornaInterfacciaSuUI();
     }
 
     private async void CertRigenera_Click(object sender, RoutedEventArgs e)
@@ -253,7 +254,7 @@ public partial class MainWindow : Window
         // At most 3 regenerations; unlike generation, the effects limit is not checked here.
         if (_aiInCorso || _certRigenerazioni >= 3) return;
         string nome = Path.GetFileNameWithoutExtension(_session.PathOriginale).Replace(apa.bgt.tQ(), apa.bgt.J());
-        await EseguiGenerazioneAI(nome, false);
+        if (!await EseguiGenerazioneAI(nome, false)) AggiornaInterfacciaSuUI();
     }
 
     // ── Anteprima ──

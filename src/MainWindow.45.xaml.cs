@@ -104,7 +104,7 @@ public partial class MainWindow : Window
                 // OrderBy on a bool puts false first, so files newer than 10 minutes come first.
                 // Within each group the newest come first, then by name descending, with non-.mp4
                 // before .mp4 and non-.gif before .gif.
-                List<string> coda = FotoProiezione(cartella, includiVideo)
+                List<string> coda = ElencaFileEvento(cartella, includiVideo)
                     .Where(f => File.GetLastWriteTimeUtc(f) < limite)
                     .OrderBy(f => File.GetLastWriteTimeUtc(f) < vecchio)
                     .ThenByDescending(f => File.GetLastWriteTimeUtc(f))

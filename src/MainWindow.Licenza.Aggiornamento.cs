@@ -84,6 +84,10 @@ namespace Photobooth
         /// <summary>Un file dell'evento non ancora inviato alla proiezione.</summary>
         private bool DaElaborarePro(string file) => !_proInviate.Contains(Path.GetFileName(file));
 
+        /// <summary>I file dell'evento (foto, e i video se richiesti) non ancora inviati alla proiezione.</summary>
+        private IEnumerable<string> ElencaFileEvento(string cartella, bool includiVideo)
+            => FotoProiezione(cartella, includiVideo).Where(DaElaborarePro);
+
         // ── opzioni della proiezione: il Tag del pannello e' il gruppo, quello del pulsante il valore ──
         private void ImpostaOpzione(string gruppo, string valore) => _proPref[gruppo] = valore;
 
