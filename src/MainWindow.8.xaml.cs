@@ -299,7 +299,7 @@ public partial class MainWindow : System.Windows.Window
         AggStileCorsie();
         // Step p shows passi[p - 1], so the order of this array decides which panel each step
         // displays.
-        FrameworkElement[] passi = [PnlEcPasso2, PnlEcPasso1, PnlEcPasso3];
+        FrameworkElement[] passi = [PnlEcPasso1, PnlEcPasso2, PnlEcPasso3];
         for (int i = 0; i < passi.Length; i++) passi[i].Visibility = i == p - 1 ? Visibility.Visible : Visibility.Collapsed;
         if (p == 1) EcAggOccasioni();
         // The step-3 refresh is skipped in PNG mode.
