@@ -300,7 +300,7 @@ public partial class MainWindow
                 string raw = urlCorrente;
 
                 // Pulisci eventuali doppi /v/ ereditati dalle sessioni precedenti
-                raw = System.Text.RegularExpressions.Regex.Replace(raw, @"(?<!\.app)/v/", string.Empty);
+                raw = System.Text.RegularExpressions.Regex.Replace(raw, @"(?<!\.app)/v/", "/");
 
                 // Splicing sicuro: non inserire ? su un URL primario con &&
                 if (!raw.Contains('?') && raw.Contains('&'))
