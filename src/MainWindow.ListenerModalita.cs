@@ -96,7 +96,7 @@ namespace Photobooth
                         // on.
                         Process.Start(new ProcessStartInfo
                         {
-                            FileName = @"shell:::{3080F90D-D7AD-5B83-B2B7-F48C7299D549}",
+                            FileName = @"shell:::{3080F90D-D7AD-11D9-BD98-0000947B0257}",
                             UseShellExecute = true
                         });
                     }
