@@ -233,7 +233,7 @@ public partial class MainWindow : System.Windows.Window
         Cv2.Rectangle(
             trasparenze,
             new OpenCvSharp.Rect(0, 0, trasparenze.Width, trasparenze.Height),
-            new OpenCvSharp.Scalar(0),
+            new OpenCvSharp.Scalar(255),
             3,
             LineTypes.Link8);
 
@@ -300,11 +300,11 @@ public partial class MainWindow : System.Windows.Window
             }
         }
 
-        // Strisce: ordine sinistra→destra (verticale) o alto→basso (orizzontale).
+        // Strisce: ordine alto→basso (verticale) o sinistra→destra (orizzontale).
         bool verticale = img.Height > img.Width;
         // The order here is the order poses fill the windows in FinalizzaStrip, so index i of
         // PoseMats lands in Holes[i].
-        fori.Sort((a, b) => verticale ? a.X.CompareTo(b.X) : a.Y.CompareTo(b.Y));
+        fori.Sort((a, b) => verticale ? a.Y.CompareTo(b.Y) : a.X.CompareTo(b.X));
         return fori;
     }
 
@@ -315,8 +315,8 @@ public partial class MainWindow : System.Windows.Window
 
         if (img.Channels() < 4)
         {
-            // Nessun canale alpha: l'area libera è la foto intera, non c'è cornice da cercare.
-            return new OpenCvSharp.Rect(0, 0, img.Width, img.Height);
+            // Nessun canale alpha: l'area libera è l'intera porzione xS..xE, non c'è cornice da cercare.
+            return new OpenCvSharp.Rect(xS, 0, xE - xS, img.Height);
         }
 
         for (int y = 0; y < img.Height; y += 2)
