@@ -107,9 +107,9 @@ namespace Photobooth
             {
                 byte hashCorrente = CalcolaHashFrame(frame);
 
-                // A hash below 8 is taken as a black frame. Three such ticks in a row (about 15 s)
+                // A mean luminance below 8 is taken as a black frame. Three such ticks in a row (about 15 s)
                 // trigger a restart.
-                bool nero = hashCorrente < 8;
+                bool nero = CalcolaLumMedia(frame) < 8;
                 bool congelato = _watchdogLastFrameHash != null &&
                                  Math.Abs(hashCorrente - _watchdogLastFrameHash[0]) <= 1;
 
@@ -180,6 +180,13 @@ namespace Photobooth
             // The mean is XORed with twice the deviation, keeping only the low byte. The result is
             // a coarse fingerprint, not a true luminance.
             return (byte)(lumMedia ^ (varMedia << 1));
+        }
+
+        // The mean of the same roughly 1024 samples that CalcolaHashFrame takes.
+        private static byte CalcolaLumMedia(byte[] frame)
+        {
+            int passo = Math.Max(1, frame.Length / 1024);
+            return (byte)Enumerable.Range(0, (frame.Length + passo - 1) / passo).Average(k => frame[k * passo]);
         }
 
         private void CloseAndReopenCamera()
