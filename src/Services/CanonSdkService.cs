@@ -81,14 +81,14 @@ public sealed class CanonSdkService : IDisposable
 
     static readonly Dictionary<uint, string> EvTab = new()
     {
-        [0x00] = "-3.0", [0x03] = "-2.6", [0x04] = "-2.5", [0x05] = "-2.3",
-        [0x08] = "-2.0", [0x0B] = "-1.6", [0x0C] = "-1.5", [0x0D] = "-1.3",
-        [0x10] = "-1.0", [0x13] = "-0.6", [0x14] = "-0.5", [0x15] = "-0.3",
-        [0x18] = "0.0",
-        [0xFD] = "+1.0", [0xFC] = "+1.3", [0xFB] = "+1.5",
-        [0xF8] = "+1.6", [0xF5] = "+2.0", [0xF4] = "+2.3", [0xF3] = "+2.5",
-        [0xF0] = "+2.6", [0xED] = "+3.0", [0xEC] = "+3.3", [0xEB] = "+3.5",
-        [0xE8] = "+3.6"
+        [0x00] = "0.0",  [0x03] = "+0.3", [0x04] = "+0.5", [0x05] = "+0.6",
+        [0x08] = "+1.0", [0x0B] = "+1.3", [0x0C] = "+1.5", [0x0D] = "+1.6",
+        [0x10] = "+2.0", [0x13] = "+2.3", [0x14] = "+2.5", [0x15] = "+2.6",
+        [0x18] = "+3.0",
+        [0xFD] = "-0.3", [0xFC] = "-0.5", [0xFB] = "-0.6",
+        [0xF8] = "-1.0", [0xF5] = "-1.3", [0xF4] = "-1.5", [0xF3] = "-1.6",
+        [0xF0] = "-2.0", [0xED] = "-2.3", [0xEC] = "-2.5", [0xEB] = "-2.6",
+        [0xE8] = "-3.0"
     };
 
     static readonly Dictionary<uint, string> WbTab = new()
@@ -195,14 +195,13 @@ public sealed class CanonSdkService : IDisposable
     uint OnObjectEvent(uint ev, nint obj, nint ctx)
     {
         // A transfer request passes ownership of obj to DownloadToFile, whose finally releases it;
-        // the release in the catch is then a second release of the same ref.
+        // the catch therefore only logs.
         if (ev == EDSDK.ObjectEvent_DirItemRequestTransfer && obj != nint.Zero)
         {
             try { DownloadToFile(obj); }
             catch (Exception ex)
             {
                 AppLogger.Warn("PhotoDownload: " + ex.Message);
-                try { EDSDK.EdsRelease(obj); } catch { }
             }
             return EDSDK.EDS_ERR_OK;
         }
