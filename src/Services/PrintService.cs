@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -306,7 +307,8 @@ public sealed partial class PrintService
         // undetermined.
         var m = Regex.Match(mac, @"([A-Z0-9]{12})", RegexOptions.IgnoreCase);
         if (!m.Success) return null;
-        var id = int.Parse(m.Groups[1].Value);
+        if (!long.TryParse(m.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var id))
+            return null;
 
         try
         {
