@@ -167,7 +167,7 @@ public sealed class WinRtCameraService : IDisposable
 
         // The rate reaching the renderer after decimation. For example, 60 fps received with
         // Decimation 2 gives 30, so a render rate under 21 counts as a bad window.
-        double sorgente = s.RecvFps / Decimation;
+        double sorgente = (_intervalloMinTicks > 0 ? Math.Min(s.RecvFps, _fpsAttesi) : s.RecvFps) / Decimation;
 
         if (s.RenderFps < sorgente * 0.7)
         {
@@ -807,7 +807,12 @@ public sealed class WinRtCameraService : IDisposable
             var fmt = ordinati.OrderByDescending(f => f.VideoFormat.Height)
                               .ThenByDescending(f => A(f))
                               .ThenBy(f => string.Equals(f.Subtype, _sottotipoPreferito, StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
-            if (fmt == null) return false;
+            if (fmt == null)
+            {
+                try { _capture?.Dispose(); } catch { }
+                _capture = null;
+                return false;
+            }
 
             int _fpsVoluti = int.TryParse(AppConfig.LiveFpsPref, out var fpsP) ? fpsP : 0;
             _intervalloMinTicks = 0;
