@@ -14,7 +14,7 @@ public partial class MainWindow
     // === Finestra di scelta stampante ===
     private string? ScegliStampante(string? stampanteAttuale, bool conStampanteBase = false)
     {
-        asv dialogo = new();
+        SceltaStampante dialogo = new();
         List<string> stampanti = _printer.RilevaStampanti();
         if (stampanti.Count == 0)
         {

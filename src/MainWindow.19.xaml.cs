@@ -22,8 +22,8 @@ public partial class MainWindow : Window
 {
     private Grid CreaCellaGalleria(GalleriaVoce scatto, BitmapSource copertina, List<string> percorsiMiniature, List<BitmapImage> piccole, int altre)
     {
-        ati cella = new ati();
-        cella.byg = this;
+        CellaGalleria cella = new CellaGalleria();
+        cella.finestra = this;
         cella.c = scatto;
         cella.display = (FontFamily)base.FindResource(apa.bgt.bm());
         double larghezza = _galCellaW;

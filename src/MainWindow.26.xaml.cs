@@ -14,7 +14,7 @@ namespace Photobooth;
 
 public partial class MainWindow : System.Windows.Window
 {
-    private sealed partial class auk
+    private sealed partial class MontaggioPrimaDopo
     {
         internal void Render()
         {
@@ -566,7 +566,7 @@ public partial class MainWindow : System.Windows.Window
 
         internal async Task CheckAccessAsync()
         {
-            avm state = new avm();
+            EsitoAccessoCamera state = new EsitoAccessoCamera();
             state.Loader = this;
             state.denied = await WinRtCameraService.IsCameraAccessDeniedAsync(null);
             await Owner.Dispatcher.InvokeAsync(new Action(state.A));
@@ -582,7 +582,7 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
-    private sealed partial class avm
+    private sealed partial class EsitoAccessoCamera
     {
         public bool denied;
         public CameraListLoader Loader;

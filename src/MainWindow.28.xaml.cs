@@ -174,11 +174,11 @@ public partial class MainWindow : System.Windows.Window
         {
             if (this._session.PoseMats.Count > 0 && !this._session.PoseMats[0].Empty())
             {
-                num = await Task.Run<int>(function: new Func<int>(new MainWindow.azb() { foto = this._session.PoseMats[0] }.A));
+                num = await Task.Run<int>(function: new Func<int>(new MainWindow.ContaVoltiPosa() { foto = this._session.PoseMats[0] }.A));
             }
             else if (System.IO.File.Exists(path: this._session.PathOriginale))
             {
-                num = await Task.Run<int>(function: new Func<int>(new MainWindow.azc() { path = this._session.PathOriginale }.A));
+                num = await Task.Run<int>(function: new Func<int>(new MainWindow.ContaVoltiFile() { path = this._session.PathOriginale }.A));
             }
         }
         // Written after the awaits, so it runs on the calling context; T is then called to refresh

@@ -51,7 +51,7 @@ namespace Photobooth
                 if (!risposta.IsSuccessStatusCode) return;
 
                 JsonElement root = JsonDocument.Parse(await risposta.Content.ReadAsStringAsync()).RootElement;
-                auf profilo = default;
+                ProfiloPubblicitario profilo = default;
                 // A missing or null profile property leaves all current settings and files
                 // untouched.
                 if (!root.TryGetProperty(apa.bgt.agB(), out profilo.p) || profilo.p.ValueKind == JsonValueKind.Null) return;

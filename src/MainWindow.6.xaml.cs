@@ -347,7 +347,7 @@ public partial class MainWindow
 
     /// <summary>Accoglie una proposta dell'IA: nome della festa e motto nel
     /// passo 2; se la festa cambia, torna al passo 1 con la nuova occasione.</summary>
-    private void AccettaProposta(apn prop)
+    private void AccettaProposta(PropostaTestiCertificato prop)
     {
         ApriCertificato(2);
         Photobooth.Services.Certificato c = _certWiz!;

@@ -1,9 +1,9 @@
 namespace Photobooth;
 
-// Il video "prima e dopo" costruito da auk.Render: la foto elaborata, il file d'uscita e la filigrana.
+// Il video "prima e dopo" costruito da MontaggioPrimaDopo.Render: la foto elaborata, il file d'uscita e la filigrana.
 public partial class MainWindow
 {
-    private sealed partial class auk
+    private sealed partial class MontaggioPrimaDopo
     {
         /// <summary>La foto elaborata, il "dopo" del video; le misure del video seguono lei.</summary>
         internal string aiPath = "";

@@ -143,10 +143,10 @@ public partial class MainWindow
     private void ef() => Dispatcher.Invoke(() => MostraAvviso(Traduci("Telecomando spento: troppi PIN sbagliati."), "Telecomando"));
 }
 
-// Il video "prima e dopo" costruito da auk.Render: la foto di partenza e l'avanzamento.
+// Il video "prima e dopo" costruito da MontaggioPrimaDopo.Render: la foto di partenza e l'avanzamento.
 public partial class MainWindow
 {
-    private sealed partial class auk
+    private sealed partial class MontaggioPrimaDopo
     {
         /// <summary>La foto originale, il "prima" del video.</summary>
         internal string origPath = "";

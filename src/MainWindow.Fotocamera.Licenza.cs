@@ -143,13 +143,13 @@ public partial class MainWindow
 public partial class MainWindow
 {
     /// <summary>Il profilo letto dalla risposta del server.</summary>
-    private struct auf
+    private struct ProfiloPubblicitario
     {
         public JsonElement p;
     }
 
     /// <summary>Il campo di testo del profilo; vuoto se manca o non e' un testo.</summary>
-    private static string A(string campo, ref auf profilo)
+    private static string A(string campo, ref ProfiloPubblicitario profilo)
         => profilo.p.ValueKind == JsonValueKind.Object && profilo.p.TryGetProperty(campo, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? ""
             : "";

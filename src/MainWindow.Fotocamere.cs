@@ -6,7 +6,7 @@ namespace Photobooth;
 // l'elenco risulta vuoto.
 public partial class MainWindow
 {
-    private sealed partial class avm
+    private sealed partial class EsitoAccessoCamera
     {
         /// <summary>Sul thread della UI: l'elenco vuoto dice se la fotocamera manca o se e'
         /// Windows (privacy) a negarne l'accesso.</summary>

@@ -80,7 +80,7 @@ namespace Photobooth
         /// <summary>Il video dalla foto originale a quella finale, con la filigrana (null = senza).</summary>
         private Task ApplicaEffettoFotoVideo(string foto, string fotoFinale, string outMp4, IProgress<int> avanzamento, string? filigrana)
         {
-            var montaggio = new auk { origPath = foto, aiPath = fotoFinale, outMp4Path = outMp4, progress = avanzamento, watermarkText = filigrana };
+            var montaggio = new MontaggioPrimaDopo { origPath = foto, aiPath = fotoFinale, outMp4Path = outMp4, progress = avanzamento, watermarkText = filigrana };
             return Task.Run(montaggio.Render);
         }
 

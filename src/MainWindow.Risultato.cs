@@ -361,9 +361,9 @@ public partial class MainWindow
     }
 
     /// <summary>Cella della galleria: apre lo scatto al tocco e disegna le etichette.</summary>
-    private sealed class ati
+    private sealed class CellaGalleria
     {
-        public MainWindow byg = null!;
+        public MainWindow finestra = null!;
         public GalleriaVoce c = null!;
         public FontFamily display = null!;
 
@@ -397,7 +397,7 @@ public partial class MainWindow
         private void Apri()
         {
             AppLogger.Info("Galleria: aperto " + Path.GetFileName(c.Rep));
-            byg.ApriScatto(c.Rep);
+            finestra.ApriScatto(c.Rep);
         }
     }
 }

@@ -136,7 +136,7 @@ public partial class MainWindow
     }
 
     /// <summary>La finestra di scelta della stampante.</summary>
-    private sealed class asv
+    private sealed class SceltaStampante
     {
         public Window win = null!;
         public ListBox list = null!;

@@ -7,7 +7,7 @@ namespace Photobooth;
 public partial class MainWindow
 {
     /// <summary>Conta i volti nella prima posa tenuta in memoria.</summary>
-    private sealed class azb
+    private sealed class ContaVoltiPosa
     {
         public required Mat foto;
 
@@ -15,7 +15,7 @@ public partial class MainWindow
     }
 
     /// <summary>Conta i volti nella foto originale letta dal disco.</summary>
-    private sealed class azc
+    private sealed class ContaVoltiFile
     {
         public required string path;
 

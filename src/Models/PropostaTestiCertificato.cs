@@ -2,7 +2,7 @@ namespace Photobooth.Models;
 
 /// <summary>Una proposta dell'IA per i testi del certificato: nome della festa e motto (una o
 /// due righe), la festa, l'occasione e il tema.</summary>
-public sealed class apn
+public sealed class PropostaTestiCertificato
 {
     public string Nome { get; set; } = "";
     public string Sotto { get; set; } = "";
