@@ -332,7 +332,7 @@ public partial class MainWindow : System.Windows.Window
                 // 3 MiB or quality drops below 40, so the result can still exceed 3 MiB.
                 do
                 {
-                    Cv2.ImEncode("JpgExtension", image, out encoded, new ImageEncodingParam(ImwriteFlags.JpegQuality, quality));
+                    Cv2.ImEncode(".jpg", image, out encoded, new ImageEncodingParam(ImwriteFlags.JpegQuality, quality));
                     quality -= 8;
                 } while (encoded.Length > 3145728L && quality >= 40);
                 return encoded;
