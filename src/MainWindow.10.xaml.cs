@@ -41,14 +41,14 @@ public partial class MainWindow : Window
     /// <summary>
     /// Chiave stabile dell'evento corrente: slug + data di creazione.
     /// </summary>
-    private static string A(string nome, DateTime data)
+    private static string ChiaveEvento(string nome, DateTime data)
         => SlugEvento(nome) + "-" + data.ToString("yyyyMMdd");
 
     /// <summary>
     /// Scrive (atomico) le proprieta' dell'evento corrente: chiave stabile,
     /// nome mostrato e data di creazione.
     /// </summary>
-    private void bv()
+    private void ScriviMetaEvento()
     {
         try
         {
@@ -67,10 +67,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Rilegge il file scritto in <see cref="bv"/>, quando c'e': chiave e data
+    /// Rilegge il file scritto in <see cref="ScriviMetaEvento"/>, quando c'e': chiave e data
     /// di inizio dell'evento in corso.
     /// </summary>
-    private void bW()
+    private void LeggiMetaEvento()
     {
         try
         {
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
     /// Invia al web il riepilogo dell'evento corrente. Con
     /// <paramref name="waitSync"/> attende l'invio al massimo 2 s.
     /// </summary>
-    private void i(bool waitSync = false)
+    private void InviaRiepilogoEventoWeb(bool waitSync = false)
     {
         if (string.IsNullOrEmpty(_chiaveLicenza)) return;     // senza licenza nulla si puo' scrivere
         if (string.IsNullOrEmpty(_eventoIdCorrente)) return;  // evento senza id stabile
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         var stampe = _contatoreStampe;
         var (nome, id) = (_nomeEventoCorrente ?? "", _eventoIdCorrente);
         var video = _videoEvento;
-        // Seconds since the session began, or 0 when no session is open; bX sets _sessioneInizio
+        // Seconds since the session began, or 0 when no session is open; ConfermaEvento sets _sessioneInizio
         // to null, so right after a switch the duration sent is 0.
         var durata = _sessioneInizio.HasValue ? (int)(DateTime.Now - _sessioneInizio.Value).TotalSeconds : 0;
         var dataInizio = _eventoDataInizio?.ToString(Photobooth.Services.EventStore.FormatoMeta) ?? DateTime.Now.ToString(Photobooth.Services.EventStore.FormatoMeta);
@@ -130,33 +130,33 @@ public partial class MainWindow : Window
     /// Il riepilogo degli eventi della licenza, online: vi si scrivono i conteggi dell'evento
     /// corrente (<see cref="i"/>); con <paramref name="waitSync"/> si attende l'invio al massimo 2 s.
     /// </summary>
-    private void VistaCatalogoLicenze(bool waitSync) => i(waitSync);
+    private void VistaCatalogoLicenze(bool waitSync) => InviaRiepilogoEventoWeb(waitSync);
 
-    private void BP(object sender, RoutedEventArgs e) => bX();
+    private void BtnConfermaEvento_Click(object sender, RoutedEventArgs e) => ConfermaEvento();
 
-    private void A(object sender, KeyEventArgs e)
+    private void TxtNomeEvento_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter || e.Key == Key.Return) bX();
+        if (e.Key == Key.Enter || e.Key == Key.Return) ConfermaEvento();
     }
 
-    private void C(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void TxtNomeEvento_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
         // Evento rinominato: una grafica caricata a mano per il nome precedente
         // non deve seguire il nome digitato ora.
         _corniceAMano = _sfondiAMano = false;
-        bw();
+        AggiornaBtnConfermaEvento();
     }
 
-    private void bw()
+    private void AggiornaBtnConfermaEvento()
     {
         if (BtnConfermaEvento == null || TxtNomeEvento == null) return;
         var testo = TxtNomeEvento.Text.Trim();
         // Same name, ignoring case, as the current event: the confirm button is hidden, matching
-        // the early return in bX.
+        // the early return in ConfermaEvento.
         var uguale = testo.Length > 0 && testo.Equals(_nomeEventoCorrente, StringComparison.OrdinalIgnoreCase);
         // The button reads "Resume" when the name appears in the history or its event folder
         // already exists; the history file is read on every text change.
-        var stored = testo.Length > 0 && !uguale && (U(testo) || Directory.Exists(Photobooth.Services.EventStore.CartellaEvento(testo)));
+        var stored = testo.Length > 0 && !uguale && (EventoInStorico(testo) || Directory.Exists(Photobooth.Services.EventStore.CartellaEvento(testo)));
         BtnConfermaEvento.Visibility = (uguale || testo.Length == 0) ? Visibility.Collapsed : Visibility.Visible;
         BtnConfermaEvento.Content = Strings.L(stored ? "Riprendi evento" : "Conferma", stored ? "Resume event" : "Confirm");
     }
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Esiste nello storico una voce con questo nome di evento?
     /// </summary>
-    private bool U(string testo)
+    private bool EventoInStorico(string testo)
     {
         try
         {
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         return false;
     }
 
-    private void bX()
+    private void ConfermaEvento()
     {
         var testoInput = TxtNomeEvento.Text.Trim();
         if (string.IsNullOrEmpty(testoInput)) return;
@@ -189,56 +189,56 @@ public partial class MainWindow : Window
         if (testoInput.Equals(_nomeEventoCorrente, StringComparison.OrdinalIgnoreCase)) return;
 
         // Salva nello storico l'evento uscente prima di azzerare i contatori.
-        bx();
+        SalvaEventoNelloStorico();
 
         AzzeraContatoriEvento();
 
         // Se il nome e' gia' nello storico, i contatori ripartono da li'.
-        var dataStorico = V(testoInput);
+        var dataStorico = RiprendiEventoDaStorico(testoInput);
         var daCreare = !dataStorico.HasValue;
-        Bc();
+        SvuotaCodaStampa();
 
         _copieRichieste = 0;
         _sessioneInizio = null;
         // Identita' stabile: data del primo ingresso in questo evento.
         var dataEvento = dataStorico ?? DateTime.Now.Date;
         _eventoDataInizio = dataEvento;
-        _eventoIdCorrente = A(testoInput, dataEvento);
-        bv();
-        DK();
-        Cd();
+        _eventoIdCorrente = ChiaveEvento(testoInput, dataEvento);
+        ScriviMetaEvento();
+        AggiornaContatoriStatistiche();
+        AggiornaCreditiUi();
 
         BdrCodaGlobale.Visibility = Visibility.Collapsed;
-        bY();
+        SalvaContatoriEvento();
 
         AppLogger.Info(Strings.L("evento confermato:", "event confirmed:") + $" \"{_nomeEventoCorrente}\" \u2192 \"{testoInput}\" [{_eventoIdCorrente}] " +
             (daCreare ? Strings.L("(nuovo)", "(new)") : $"{_fotoScattate}{Strings.L(" foto, ", " photos, ")}{_contatoreStampe}{Strings.L(" stampe, ", " prints, ")}{_creditiEvento}{Strings.L(" crediti AI", " AI credits")}"));
 
         // The current name changes only after the log line, which shows the old name and then the
-        // new one, and after bx has stored the outgoing event under its old name.
+        // new one, and after SalvaEventoNelloStorico has stored the outgoing event under its old name.
         _nomeEventoCorrente = testoInput;
         try { Photobooth.Services.AppPaths.ScriviAtomico(LastEventNameFile, testoInput); }
         catch (Exception ex) { AppLogger.Silent(Strings.L("key cache nome evento", "event name cache key"), ex); }
-        bw(); // il box resta al nome appena confermato: conferma nascosta
+        AggiornaBtnConfermaEvento(); // il box resta al nome appena confermato: conferma nascosta
 
         _session.NomeEvento = testoInput;
         _session.CartellaOut = Photobooth.Services.EventStore.CartellaEvento(testoInput);
 
         // Scarico la grafica collegata a questo evento nel web.
-        u(testoInput);
+        ApplicaGraficaEvento(testoInput);
 
         // Una grafica sparita dall'evento non deve restare in uso.
         if (!_corniceAMano && Photobooth.Services.EventStore.CorniceSparita(testoInput))
         {
             // Returns before the status text, leaving the fallback message on screen.
             AppLogger.Warn(Strings.L("grafica evento", "event graphic") + $" \"{testoInput}\"" + Strings.L(": cornice sparita, torno a nessuna", ": frame missing, falling back to none"));
-            t(Strings.L("Niente cornice: grafica non raggiungibile","No frame: graphic unreachable"));
+            MostraMessaggioEvento(Strings.L("Niente cornice: grafica non raggiungibile","No frame: graphic unreachable"));
             return;
         }
 
-        string textFull = daCreare ? aG(Directory.Exists(_session.CartellaOut) ? Strings.K_CACHE : Strings.K_NEW)
-            : $"{aG(Strings.K_CACHE)} · {aG(Strings.K_PRESS)}: {_fotoScattate} · {aG(Strings.K_PRINT)}: {_contatoreStampe}";
-        t(textFull);
+        string textFull = daCreare ? Traduci(Directory.Exists(_session.CartellaOut) ? Strings.K_CACHE : Strings.K_NEW)
+            : $"{Traduci(Strings.K_CACHE)} · {Traduci(Strings.K_PRESS)}: {_fotoScattate} · {Traduci(Strings.K_PRINT)}: {_contatoreStampe}";
+        MostraMessaggioEvento(textFull);
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
     /// servizio la restituisce. Quella scelta a mano non viene toccata; se non
     /// arriva risposta non si cancella nulla.
     /// </summary>
-    private void u(string testo)
+    private void ApplicaGraficaEvento(string testo)
     {
         try
         {
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
             if (cornice != null && !_corniceAMano)
             {
                 if (cornice.Length == 0)
-                    p();
+                    RimuoviCornicePerSessioneLibera();
                 else
                     ImpostaCorniceInSession(cornice);
             }
@@ -272,10 +272,10 @@ public partial class MainWindow : Window
                 {
                     var u = sfondi[i];
                     if (string.IsNullOrEmpty(u)) continue;
-                    if (BD(u)) continue; // gia' a casa, identico
-                    var loc = N(u, Strings.L("sfondo evento", "event background"));
+                    if (SfondoGiaInSessione(u)) continue; // gia' a casa, identico
+                    var loc = ImportaSfondoEvento(u, Strings.L("sfondo evento", "event background"));
                     _session.SfondiPercorso[i] = loc;
-                    System.IO.File.WriteAllText(y(i), loc);
+                    System.IO.File.WriteAllText(FileMemoriaSfondo(i), loc);
                     n++;
                 }
                 // Refreshes only when at least one slot changed.
@@ -290,13 +290,13 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Bp(object sender, RoutedEventArgs e) => r(null);
+    private void ApriStatistiche_Click(object sender, RoutedEventArgs e) => ApriStatistiche(null);
 
     /// <summary>
     /// Salva nello storico dell'evento i contatori della sessione corrente.
     /// Se non ci sono variazioni non scrive nulla.
     /// </summary>
-    private void bx()
+    private void SalvaEventoNelloStorico()
     {
         if (string.IsNullOrEmpty(_nomeEventoCorrente)) return;
         var creditiEffetto = _effettiEvento.Values.Sum();
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
         // A failed write is ignored, yet the web summary is still sent below.
         try { ScriviFileAtomico(EventiStoriaFile, arr.ToJsonString()); } catch { }
 
-        i(); // aggiorna il riepilogo evento sul web
+        InviaRiepilogoEventoWeb(); // aggiorna il riepilogo evento sul web
     }
 
     /// <summary>
@@ -358,7 +358,7 @@ public partial class MainWindow : Window
     /// i contatori a quelli correnti. Restituisce la data d'inizio dell'evento
     /// (oggi se la voce non la porta), <c>null</c> se il nome e' nuovo.
     /// </summary>
-    private DateTime? V(string testo)
+    private DateTime? RiprendiEventoDaStorico(string testo)
     {
         try
         {
@@ -381,7 +381,7 @@ public partial class MainWindow : Window
             }
             if (!trovato) return null;
 
-            // The file is rewritten without the matched entries before the counters are added; bx
+            // The file is rewritten without the matched entries before the counters are added; SalvaEventoNelloStorico
             // later puts back a single entry holding the summed totals, so nothing is counted
             // twice.
             ScriviFileAtomico(EventiStoriaFile, arr.ToJsonString());
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void bY()
+    private void SalvaContatoriEvento()
     {
         try
         {
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void by()
+    private void RicaricaStoricoEvento()
     {
         // 1) Fonde i doppioni nel file storico; scrive e logga solo se qualcosa
         //    e' cambiato.
@@ -456,9 +456,9 @@ public partial class MainWindow : Window
 
         // 2) Riprende dallo storico i contatori dell'evento corrente.
         if (string.IsNullOrEmpty(_nomeEventoCorrente)
-            || !V(_nomeEventoCorrente).HasValue) return;
+            || !RiprendiEventoDaStorico(_nomeEventoCorrente).HasValue) return;
 
-        bY();
+        SalvaContatoriEvento();
         AppLogger.Info(Strings.L("storia: ricaricata per", "history: reloaded for") + $" \"{_nomeEventoCorrente}\" (fuse with disk file)");
     }
 
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
     /// proposto, mostra l'avviso di archiviazione: la scelta resta
     /// dell'operatore.
     /// </summary>
-    private void bZ()
+    private void ProponiArchiviazioneStorico()
     {
         try
         {
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
                 if (File.Exists(ArchiviaAvvisoFile) && int.TryParse(File.ReadAllText(ArchiviaAvvisoFile).Trim(), out var s)) letta = s;
             }
             catch { }
-            // The value stored by bz is the threshold that was dismissed or acted on; an
+            // The value stored by ChiudiAvvisoArchiviazione is the threshold that was dismissed or acted on; an
             // unreadable or missing file counts as 0, so the warning can show again.
             if (letta >= soglia) return; // questa soglia e' gia' stata proposta
 
@@ -497,7 +497,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { AppLogger.Silent(Strings.L("avviso archiviazione fallito", "archive warning failed"), ex); }
     }
 
-    private void bz()
+    private void ChiudiAvvisoArchiviazione()
     {
         if (OverlayArchiviazione != null) OverlayArchiviazione.Visibility = Visibility.Collapsed;
         try { File.WriteAllText(ArchiviaAvvisoFile, _archiviazioneSogliaCorrente.ToString()); }
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
 
     // Apre in Esplora risorse la cartella che contiene gli eventi, poi chiude
     // l'avviso.
-    private void BQ(object sender, RoutedEventArgs e)
+    private void BtnArchiviazioneApri_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -515,16 +515,16 @@ public partial class MainWindow : Window
                 Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });
         }
         catch (Exception ex) { AppLogger.Silent(Strings.L("apertura cartella storico fallita", "open history folder failed"), ex); }
-        bz();
+        ChiudiAvvisoArchiviazione();
     }
 
-    private void Bq(object sender, RoutedEventArgs e) => bz();
+    private void BtnArchiviazioneIgnora_Click(object sender, RoutedEventArgs e) => ChiudiAvvisoArchiviazione();
 
-    private void e(object sender, System.Windows.Input.MouseButtonEventArgs e) => bz();
+    private void OverlayArchiviazione_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) => ChiudiAvvisoArchiviazione();
 
-    private void BR(object sender, RoutedEventArgs e) => OverlayStatistiche.Visibility = Visibility.Collapsed;
+    private void BtnChiudiStatistiche_Click(object sender, RoutedEventArgs e) => OverlayStatistiche.Visibility = Visibility.Collapsed;
 
-    private void Br(object sender, RoutedEventArgs e)
+    private void BtnMaxEffettiMeno_Click(object sender, RoutedEventArgs e)
     {
         var val = int.TryParse(TxtMaxEffetti?.Text, out var v) ? v : AppConfig.MaxEffettiPerFoto;
         // Clamped to 0–20; text that is not a number falls back to the configured value.
@@ -533,7 +533,7 @@ public partial class MainWindow : Window
         AppConfig.MaxEffettiPerFoto = newVal;
     }
 
-    private void BS(object sender, RoutedEventArgs e)
+    private void BtnMaxEffettiPiu_Click(object sender, RoutedEventArgs e)
     {
         var val = int.TryParse(TxtMaxEffetti?.Text, out var v) ? v : AppConfig.MaxEffettiPerFoto;
         var newVal = Math.Min(20, val + 1);
@@ -541,17 +541,17 @@ public partial class MainWindow : Window
         AppConfig.MaxEffettiPerFoto = newVal;
     }
 
-    private static System.Windows.Media.SolidColorBrush v(string hex)
+    private static System.Windows.Media.SolidColorBrush PennelloDaHex(string hex)
         => new((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
 
     // Export statistiche: elaborato attivo, originale spento.
-    private void CA()
+    private void SelezionaExportElaborato()
     {
         _exportElab = true;
         _exportOrig = false;
         ImpostaBtnSel(BtnStatElab, _exportElab, Strings.L("📤 Elaborato", "📤 Processed"));
         ImpostaBtnSel(BtnStatOrig, _exportOrig, Strings.L("🖼️ Originale", "🖼️ Original"));
         if (PnlStatExportProg != null) PnlStatExportProg.Visibility = Visibility.Collapsed;
-        J(true);
+        AbilitaTastiEsportazione(true);
     }
 }

@@ -66,9 +66,9 @@ namespace Photobooth
         {
             if (b == null) return;
             b.Content = (sel ? "☑ " : "☐ ") + testo;
-            b.Background = (Brush)v(sel ? "#D63D5A" : "#FFF8EF");
-            b.Foreground = (Brush)v(sel ? "#FFFFFF" : "#3D3040");
-            b.BorderBrush = (Brush)v(sel ? "#FFFFFF" : "#D63D5A");
+            b.Background = (Brush)PennelloDaHex(sel ? "#D63D5A" : "#FFF8EF");
+            b.Foreground = (Brush)PennelloDaHex(sel ? "#FFFFFF" : "#3D3040");
+            b.BorderBrush = (Brush)PennelloDaHex(sel ? "#FFFFFF" : "#D63D5A");
             b.BorderThickness = new Thickness(1.5);
         }
 
@@ -126,7 +126,7 @@ namespace Photobooth
             if (PnlStatExportProg != null) PnlStatExportProg.Visibility = Visibility.Visible;
             if (TxtStatExportProg == null) return;
             TxtStatExportProg.Text = testo;
-            TxtStatExportProg.Foreground = (Brush)v(ok ? "#15803D" : "#B91C1C");
+            TxtStatExportProg.Foreground = (Brush)PennelloDaHex(ok ? "#15803D" : "#B91C1C");
         }
 
         // ── Export ──────────────────────────────────────────────────

@@ -19,41 +19,41 @@ namespace Photobooth
         {
             if (string.IsNullOrEmpty(errore))
             {
-                return aG(apa.bgt.ki());
+                return Traduci(apa.bgt.ki());
             }
             if (errore == apa.bgt.kd() || errore == apa.bgt.kE() || errore == apa.bgt.ke())
             {
-                return aG(apa.bgt.kJ());
+                return Traduci(apa.bgt.kJ());
             }
             if (errore == apa.bgt.kf() || errore == apa.bgt.kG())
             {
-                return aG(apa.bgt.kj());
+                return Traduci(apa.bgt.kj());
             }
             if (errore == apa.bgt.kF())
             {
-                return aG(apa.bgt.kK());
+                return Traduci(apa.bgt.kK());
             }
             if (errore == apa.bgt.kg())
             {
-                return aG(apa.bgt.kk());
+                return Traduci(apa.bgt.kk());
             }
             if (errore == apa.bgt.kH())
             {
-                return aG(apa.bgt.kL());
+                return Traduci(apa.bgt.kL());
             }
             if (errore == apa.bgt.Km())
             {
-                return aG(apa.bgt.Kq());
+                return Traduci(apa.bgt.Kq());
             }
             if (errore == apa.bgt.kh())
             {
-                return aG(apa.bgt.kl());
+                return Traduci(apa.bgt.kl());
             }
             if (errore == apa.bgt.kI())
             {
-                return aG(apa.bgt.kM());
+                return Traduci(apa.bgt.kM());
             }
-            return string.Format(aG(apa.bgt.km()), errore);
+            return string.Format(Traduci(apa.bgt.km()), errore);
         }
 
         private void MostraAttivazioneCodiceInviato()
@@ -61,7 +61,7 @@ namespace Photobooth
             OverlayAttivazione.Visibility = Visibility.Visible;
             ImpostaModalitaCodice(true, null);
             if (TxtAttivazioneErrore == null) return;
-            TxtAttivazioneErrore.Text = string.IsNullOrEmpty(_emailCodiceMandato) ? aG(apa.bgt.kn()) : string.Format(aG(apa.bgt.kN()), _emailCodiceMandato);
+            TxtAttivazioneErrore.Text = string.IsNullOrEmpty(_emailCodiceMandato) ? Traduci(apa.bgt.kn()) : string.Format(Traduci(apa.bgt.kN()), _emailCodiceMandato);
             TxtAttivazioneErrore.Foreground = new SolidColorBrush(Color.FromRgb(0, 210, 160));
             TxtAttivazioneErrore.Visibility = Visibility.Visible;
         }
@@ -84,10 +84,10 @@ namespace Photobooth
             string codice = new string(TxtConfermaTransfer.Text.Where(char.IsAsciiDigit).ToArray());
             if (codice.Length != 6)
             {
-                TxtSessioneChiaveFeedback.Text = aG(apa.bgt.kO());
+                TxtSessioneChiaveFeedback.Text = Traduci(apa.bgt.kO());
                 return;
             }
-            Dp();
+            ChiudiTastiera();
             _ = TrasferisciSessioneAsync(codice, false);
         }
 
@@ -119,7 +119,7 @@ namespace Photobooth
         private void ToastSupporto_Click(object sender, MouseButtonEventArgs e)
         {
             ToastSupporto.Visibility = Visibility.Collapsed;
-            Cm(sender, new RoutedEventArgs());
+            BtnAssistenza_Click(sender, new RoutedEventArgs());
         }
 
         /// <summary>
@@ -192,12 +192,12 @@ namespace Photobooth
 
         private void MostraAvvisoLicenza()
         {
-            K(aG(apa.bgt.ko()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.ko()), null);
         }
 
         /// <summary>
         /// Returns the key saved in PendingKeyFile when it has non-blank content; otherwise derives
-        /// one from CG() plus a fixed suffix and saves it, so the same machine keeps offering the
+        /// one from CalcolaMachineID() plus a fixed suffix and saves it, so the same machine keeps offering the
         /// same pending key across restarts.
         /// </summary>
         private string OttieniPendingKey()
@@ -214,7 +214,7 @@ namespace Photobooth
                 }
                 // MD5 gives 16 bytes: bytes 0-3 and 4-7 become letters, bytes 8-15 become digits.
                 // The result is prefix, 4 letters, separator, 4 letters, separator, 8 digits.
-                byte[] bytes = MD5.HashData(Encoding.UTF8.GetBytes(CG() + apa.bgt.kP()));
+                byte[] bytes = MD5.HashData(Encoding.UTF8.GetBytes(CalcolaMachineID() + apa.bgt.kP()));
                 string parte1 = new string(bytes[..4].Select((byte b) => "ABCDEFGHJKLMNPQRSTUVWXYZ"[b % 24]).ToArray());
                 string parte2 = new string(bytes[4..8].Select((byte b) => "ABCDEFGHJKLMNPQRSTUVWXYZ"[b % 24]).ToArray());
                 // The digit alphabet has only 7 symbols (no 0, 1 or 8), so b % 7 picks one; for
@@ -261,7 +261,7 @@ namespace Photobooth
             if (!string.IsNullOrEmpty(chiave))
             {
                 _chiaveLicenza = chiave;
-                b(chiave, ChiaveLicenzaFile);
+                ScriviFileDpapi(chiave, ChiaveLicenzaFile);
                 AppConfig.LicenzaKey = chiave;
                 try
                 {
@@ -313,8 +313,8 @@ namespace Photobooth
             // Stored last so the refresh calls below see the updated totals.
             _creditiTotali = crediti;
             _licenzaScadenza = scadenza;
-            Cd();
-            Ce();
+            AggiornaCreditiUi();
+            AggiornaBadgeScadenza();
             MostraToastAcquisto(crediti, scadenza);
             Task.Run(new Func<Task>(DelayedRefreshAsync));
         }
@@ -438,7 +438,7 @@ namespace Photobooth
                 // panel.
                 ChkCodiceGdpr.IsChecked = ChkTrialGdpr.IsChecked.GetValueOrDefault();
             }
-            CW();
+            AggiornaGdprCodice();
             BrdAttivazioneCodice.Visibility = visibilitaCodice;
             TxtCodicePlaceholder.Visibility = (TxtCodiceAttivazione.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed);
         }
@@ -458,7 +458,7 @@ namespace Photobooth
             }
             else if (inAttivazione && BrdAttivazioneEmailCodice.Visibility == Visibility.Visible)
             {
-                BZ(sender, e);
+                BtnModificaEmailCodice_Click(sender, e);
             }
             else
             {
@@ -562,7 +562,7 @@ namespace Photobooth
                 return;
             }
             e.Handled = true;
-            bi(BtnMandaCodice, e);
+            BtnMandaCodice_Click(BtnMandaCodice, e);
         }
 
         private void MostraEsitoRecupero(string messaggio, bool errore)
@@ -589,12 +589,12 @@ namespace Photobooth
 
         private string OttieniIdentificativoAd()
         {
-            // Uses BH of the ad name when that result has at least 6 characters, otherwise BH of
+            // Uses IdentificativoDaTesto of the ad name when that result has at least 6 characters, otherwise IdentificativoDaTesto of
             // the licence key. The result is capped at 40 characters.
-            string text = (!string.IsNullOrWhiteSpace(_adNome) ? BH(_adNome) : apa.bgt.J());
+            string text = (!string.IsNullOrWhiteSpace(_adNome) ? IdentificativoDaTesto(_adNome) : apa.bgt.J());
             if (text.Length < 6)
             {
-                text = BH(_chiaveLicenza);
+                text = IdentificativoDaTesto(_chiaveLicenza);
             }
             if (text.Length <= 40)
             {

@@ -58,9 +58,9 @@ namespace Photobooth
             return spazio >= 0 ? testo[..spazio] + Environment.NewLine + testo[(spazio + 1)..] : testo;
         }
 
-        private void cC()
+        private void InizializzaLingua()
         {
-            AppConfig.Tr = aG; // collega la config
+            AppConfig.Tr = Traduci; // collega la config
             // A saved language wins over the system one; a saved value that is not among the
             // translations is ignored and _lingua keeps its current value instead of falling back
             // to the system language.
@@ -80,8 +80,8 @@ namespace Photobooth
             SincronizzaLinguaTopBar(_lingua);
             AggiornaLinguaOverlay(_lingua);
         }
-        private static string U(int minuti) => (minuti / 60).ToString(bgt.nn()) + bgt.CD() + (minuti % 60).ToString(bgt.nn());
-        private static DateTime A(int minuti, DateTime da)
+        private static string FormattaOrario(int minuti) => (minuti / 60).ToString(bgt.nn()) + bgt.CD() + (minuti % 60).ToString(bgt.nn());
+        private static DateTime ProssimoOrario(int minuti, DateTime da)
         {
             // Minutes since midnight of the reference day; if that moment is not strictly after
             // the reference it moves to the next day, so the result is always in the future
@@ -89,30 +89,30 @@ namespace Photobooth
             DateTime istante = da.Date.AddMinutes(minuti);
             return istante > da ? istante : istante.AddDays(1);
         }
-        private DateTime ApreScelto => A(_blApre, DateTime.Now);
+        private DateTime ApreScelto => ProssimoOrario(_blApre, DateTime.Now);
         /// <summary>
         /// When reopening is scheduled the close time is computed relative to the reopen moment, so
         /// a close earlier in the clock than the reopen falls on the following day.
         /// </summary>
-        private DateTime ChiudeScelto => A(_blChiude, TglBlApre.IsChecked == true ? ApreScelto : DateTime.Now);
-        private void cc()
+        private DateTime ChiudeScelto => ProssimoOrario(_blChiude, TglBlApre.IsChecked == true ? ApreScelto : DateTime.Now);
+        private void AvviaTimerOrari()
         {
             // Unsubscribe before subscribing so repeated calls never attach D twice.
             _orariTimer ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-            _orariTimer.Tick -= D; _orariTimer.Tick += D;
+            _orariTimer.Tick -= OrariTimer_Tick; _orariTimer.Tick += OrariTimer_Tick;
             _orariTimer.Start();
         }
-        private void D(object? s, EventArgs e)
+        private void OrariTimer_Tick(object? s, EventArgs e)
         {
             DateTime adesso = DateTime.Now;
             // Reopen fires on the first tick at or after the planned time, so it can be up to one
             // timer interval (15 s) late.
-            if (_standbyBloccato && _bloccoRiapre is { } riapre && adesso >= riapre) cE();
+            if (_standbyBloccato && _bloccoRiapre is { } riapre && adesso >= riapre) EseguiRiaperturaProgrammata();
             // The scheduled close only clears the plan and marks a pending close; the actual lock
-            // waits for a moment when cD allows it, so a capture or AI job in progress is never
+            // waits for a moment when ChiusuraPossibileOra allows it, so a capture or AI job in progress is never
             // cut off.
-            if (_progChiude is { } chiude && adesso >= chiude) { A(null); _chiusuraInAttesa = true; } // programmato: primo stacco libero
-            if (_chiusuraInAttesa && cD()) cd();
+            if (_progChiude is { } chiude && adesso >= chiude) { ImpostaChiusuraProgrammata(null); _chiusuraInAttesa = true; } // programmato: primo stacco libero
+            if (_chiusuraInAttesa && ChiusuraPossibileOra()) EseguiChiusuraProgrammata();
             // -1 means "no warning": no close is scheduled or the kiosk is already locked. Ceiling
             // makes 30 seconds left show as 1 minute, so the warning never reads 0 while still
             // open.
@@ -120,11 +120,11 @@ namespace Photobooth
             // The warning window reuses MaxPackNormali as a number of minutes.
             bool avviso = minuti > 0 && minuti <= MaxPackNormali;
             BdrAvvisoChiusura.Visibility = avviso ? Visibility.Visible : Visibility.Collapsed;
-            if (avviso && _progChiude is { } ora) TxtAvvisoChiusura.Text = string.Format(aG(bgt.nO()), minuti, ora.ToString(bgt.CF()));
-            if (OverlayBlocco.Visibility == Visibility.Visible && _bloccoProg) cH();
-            if (PageSetup.Visibility == Visibility.Visible) _ = cm();
+            if (avviso && _progChiude is { } ora) TxtAvvisoChiusura.Text = string.Format(Traduci(bgt.nO()), minuti, ora.ToString(bgt.CF()));
+            if (OverlayBlocco.Visibility == Visibility.Visible && _bloccoProg) AggiornaPannelloOrariBlocco();
+            if (PageSetup.Visibility == Visibility.Visible) _ = AggiornaPannelloFestaAsync();
         }
-        private bool cD()
+        private bool ChiusuraPossibileOra()
         {
             // A close is only allowed on the idle page (and not while already locked) or on the
             // shooting page with no admin or colour overlay open.
@@ -133,7 +133,7 @@ namespace Photobooth
             return PageScatto.Visibility == Visibility.Visible && OverlayAdmin.Visibility != Visibility.Visible &&
                    OverlayColore.Visibility != Visibility.Visible;
         }
-        private void cd()
+        private void EseguiChiusuraProgrammata()
         {
             _chiusuraInAttesa = false;
             BdrAvvisoChiusura.Visibility = Visibility.Collapsed;
@@ -142,22 +142,22 @@ namespace Photobooth
             _bloccoRiapre = null; _bloccoNota = bgt.J();
             AppLogger.Info(bgt.no());
             AttivaStandbyBloccato();
-            if (PageIdle.Visibility == Visibility.Visible) al();
+            if (PageIdle.Visibility == Visibility.Visible) ResetIdleTimer();
         }
-        private void cE()
+        private void EseguiRiaperturaProgrammata()
         {
             AppLogger.Info(bgt.nP());
             _standbyBloccato = false;
-            dd();
+            RimuoviBloccoStandby();
             if (OverlayAdmin.Visibility == Visibility.Visible && PnlAdminActions.Visibility != Visibility.Visible)
             { OverlayAdmin.Visibility = Visibility.Collapsed; TxtPin.Password = bgt.J(); }
-            if (PageIdle.Visibility == Visibility.Visible) al(); else p(true);
+            if (PageIdle.Visibility == Visibility.Visible) ResetIdleTimer(); else MostraSchermataAttesa(true);
         }
         /// <summary>
         /// Keeps the file in step with the field so the schedule survives a restart; a failed write
         /// or delete is logged and the in-memory value still applies.
         /// </summary>
-        private void A(DateTime? quando) // null = pianificazione annullata
+        private void ImpostaChiusuraProgrammata(DateTime? quando) // null = pianificazione annullata
         {
             _progChiude = quando;
             try
@@ -167,26 +167,26 @@ namespace Photobooth
             }
             catch (Exception ex) { AppLogger.Silent(bgt.np(), ex); }
         }
-        private void a(SessionState.Modalita modalita)
+        private void SegnaFestaAvviata(SessionState.Modalita modalita)
         {
             AppLogger.Info($"{bgt.nQ()}{modalita}{bgt.nq()}{_nomeEventoCorrente}{bgt.nR()}");
-            E(bgt.nr(), modalita.ToString());
+            RegistraStatistica(bgt.nr(), modalita.ToString());
             _festaInQuestaApertura = true;
             try
             {
-                // The file holds mode and event name joined by bgt.aO(); its presence is what cf
-                // and cG use to restore the party.
+                // The file holds mode and event name joined by bgt.aO(); its presence is what RipristinaOrariEFestaAsync
+                // and RipristinaOrariEFesta use to restore the party.
                 AppPaths.ScriviAtomico(FestaInCorsoFile, modalita + bgt.aO() + _nomeEventoCorrente);
                 AppPaths.ScriviAtomico(UltimaModalitaFile, modalita.ToString());
             }
             catch (Exception ex) { AppLogger.Silent(bgt.nS(), ex); }
         }
-        private void ce()
+        private void CancellaFestaInCorso()
         {
             try { if (File.Exists(FestaInCorsoFile)) File.Delete(FestaInCorsoFile); }
             catch (Exception ex) { AppLogger.Silent(bgt.ns(), ex); }
         }
-        private bool cF()
+        private bool RinviaBloccoPerFesta()
         {
             // Only a party started during this run of the program defers the lock; the log line is
             // written only the first time.
@@ -195,7 +195,7 @@ namespace Photobooth
             _bloccoRinviato = true;
             return true;
         }
-        private async Task cf()
+        private async Task RipristinaOrariEFestaAsync()
         {
             string contesto = bgt.nt();
             try
@@ -208,34 +208,34 @@ namespace Photobooth
             }
             catch (Exception ex) { AppLogger.Silent(contesto, ex); }
             // The 15 s timer checks the loaded schedule from now on.
-            cc();
+            AvviaTimerOrari();
             // No party restore while the activation overlay is showing; the schedule above is
             // still loaded.
             if (!File.Exists(FestaInCorsoFile) || OverlayAttivazione.Visibility == Visibility.Visible) return;
             AppLogger.Info(bgt.nU() + (_standbyBloccato ? bgt.nV() : bgt.nu()));
-            if (!_standbyBloccato) p(true);
+            if (!_standbyBloccato) MostraSchermataAttesa(true);
             // Runs one tick at once so an overdue reopen or close takes effect without waiting 15
             // s.
-            D(null, EventArgs.Empty);
+            OrariTimer_Tick(null, EventArgs.Empty);
         }
-        private void cG()
+        private void RipristinaOrariEFesta()
         {
             try
             {
-                // Synchronous twin of cf with the same restore order; here the text is trimmed
+                // Synchronous twin of RipristinaOrariEFestaAsync with the same restore order; here the text is trimmed
                 // before parsing.
                 if (File.Exists(ProgrammaChiudeFile) && DateTime.TryParse(File.ReadAllText(ProgrammaChiudeFile).Trim(),
                         null, DateTimeStyles.RoundtripKind, out DateTime chiude))
                     _progChiude = chiude;
             }
             catch (Exception ex) { AppLogger.Silent(bgt.nt(), ex); }
-            cc();
+            AvviaTimerOrari();
             if (!File.Exists(FestaInCorsoFile) || OverlayAttivazione.Visibility == Visibility.Visible) return;
             AppLogger.Info(bgt.nU() + (_standbyBloccato ? bgt.nV() : bgt.nu()));
-            if (!_standbyBloccato) { p(true); _ = PosticipaRipristinoAsync(); }
-            D(null, EventArgs.Empty);
+            if (!_standbyBloccato) { MostraSchermataAttesa(true); _ = PosticipaRipristinoAsync(); }
+            OrariTimer_Tick(null, EventArgs.Empty);
         }
-        private void cg()
+        private void ProponiOrariBlocco()
         {
             DateTime adesso = DateTime.Now;
             int minuti = adesso.Hour * 60 + adesso.Minute;
@@ -248,11 +248,11 @@ namespace Photobooth
             _blChiude = (_blApre + GracePeriodOre) % 1440;
             TglBlApre.IsChecked = true; TglBlChiude.IsChecked = false;
         }
-        private void bK(object sender, RoutedEventArgs e)
+        private void TglBlOrario_Click(object sender, RoutedEventArgs e)
         {
-            if (_bloccoProg) cH();
+            if (_bloccoProg) AggiornaPannelloOrariBlocco();
         }
-        private void bk(object sender, RoutedEventArgs e)
+        private void BtnBlRegolaOrario_Click(object sender, RoutedEventArgs e)
         {
             // Tag format is "target:unit:amount"; a unit equal to bgt.nv() counts as hours (×60),
             // anything else as minutes. A Tag with fewer than three parts or a non-numeric amount
@@ -263,43 +263,43 @@ namespace Photobooth
             // 30 gives (-20 % 1440 + 1440) % 1440 = 1420, i.e. 23:40.
             if (parti[0] == bgt.nW()) _blApre = ((_blApre + delta) % 1440 + 1440) % 1440;
             else _blChiude = ((_blChiude + delta) % 1440 + 1440) % 1440;
-            cH();
+            AggiornaPannelloOrariBlocco();
         }
-        private void cH()
+        private void AggiornaPannelloOrariBlocco()
         {
             bool apre = TglBlApre.IsChecked == true, chiude = TglBlChiude.IsChecked == true;
             TxtBlApreOre.Text = (_blApre / 60).ToString(bgt.nn()); TxtBlApreMin.Text = (_blApre % 60).ToString(bgt.nn());
             TxtBlChiudeOre.Text = (_blChiude / 60).ToString(bgt.nn()); TxtBlChiudeMin.Text = (_blChiude % 60).ToString(bgt.nn());
             PnlBlApre.Opacity = TxtBlApreTra.Opacity = apre ? 1 : 0.35; PnlBlApre.IsEnabled = apre;
             PnlBlChiude.Opacity = TxtBlChiudeTra.Opacity = chiude ? 1 : 0.35; PnlBlChiude.IsEnabled = chiude;
-            TxtBlApreTra.Text = A(ApreScelto); TxtBlChiudeTra.Text = A(ChiudeScelto);
-            string testoApre = U(_blApre), testoChiude = U(_blChiude);
-            TxtBlInfo.Text = apre && chiude ? string.Format(aG(bgt.nY()), testoApre, testoChiude)
-                            : apre ? string.Format(aG(bgt.nx()), testoApre)
-                            : chiude ? string.Format(aG(bgt.nX()), testoChiude) : aG(bgt.nw());
+            TxtBlApreTra.Text = TestoTempoMancante(ApreScelto); TxtBlChiudeTra.Text = TestoTempoMancante(ChiudeScelto);
+            string testoApre = FormattaOrario(_blApre), testoChiude = FormattaOrario(_blChiude);
+            TxtBlInfo.Text = apre && chiude ? string.Format(Traduci(bgt.nY()), testoApre, testoChiude)
+                            : apre ? string.Format(Traduci(bgt.nx()), testoApre)
+                            : chiude ? string.Format(Traduci(bgt.nX()), testoChiude) : Traduci(bgt.nw());
             BtnBloccoConferma.IsEnabled = apre || chiude; BtnBloccoConferma.Opacity = apre || chiude ? 1 : 0.4;
         }
-        private void ch() // conferma: applica
+        private void ConfermaBloccoProgrammato() // conferma: applica
         {
             bool apre = TglBlApre.IsChecked == true, chiude = TglBlChiude.IsChecked == true;
-            // With neither toggle on the confirm is ignored; cH also disables the button in that
+            // With neither toggle on the confirm is ignored; AggiornaPannelloOrariBlocco also disables the button in that
             // case.
             if (!apre && !chiude) return; // nulla scelto: tocco a vuoto
             // Choosing only reopen clears any earlier scheduled close.
-            A(chiude ? ChiudeScelto : (DateTime?)null);
+            ImpostaChiusuraProgrammata(chiude ? ChiudeScelto : (DateTime?)null);
             _chiusuraInAttesa = false;
-            cc();
+            AvviaTimerOrari();
             AppLogger.Info(bgt.ny() + (apre ? ApreScelto.ToString(bgt.nZ()) : bgt.fi()) + bgt.nz() + (_progChiude?.ToString(bgt.nZ()) ?? bgt.fi()));
             // With a reopen time the kiosk locks now and stays locked until that time; without one
             // only the admin overlay is closed and the scheduled close runs later.
             if (apre) { _bloccoRiapre = ApreScelto; _bloccoNota = bgt.J(); AttivaStandbyBloccato(); return; }
             OverlayAdmin.Visibility = Visibility.Collapsed; TxtPin.Password = bgt.J(); PnlAdminActions.Visibility = Visibility.Collapsed;
         }
-        private void cI()
+        private void AggiornaTestiBloccoProg()
         {
-            TxtBlApre.Text = aG(bgt.OA());
-            TxtBlChiude.Text = aG(bgt.Oa());
-            BtnBloccoProg.Content = aG(bgt.OB());
+            TxtBlApre.Text = Traduci(bgt.OA());
+            TxtBlChiude.Text = Traduci(bgt.Oa());
+            BtnBloccoProg.Content = Traduci(bgt.OB());
         }
 
         // motore video AI 
@@ -309,13 +309,13 @@ namespace Photobooth
         /// Pack 9 is hidden only when it is owned and the display switch is off; when it is not
         /// owned it still shows, as long as it exists on the server.
         /// </summary>
-        private bool u(int pack) => PromptSyncService.PackEsisteSulServer(pack) && (pack != 9 || !_packVideoAcquistato || AppConfig.MostraPackVideo);
-        private void ci()
+        private bool PackMostrabile(int pack) => PromptSyncService.PackEsisteSulServer(pack) && (pack != 9 || !_packVideoAcquistato || AppConfig.MostraPackVideo);
+        private void AggiornaStatoPackVideo()
         {
             if (ChkPackVideo == null) return;
             ChkPackVideo.IsChecked = PackVideoVisibile;
-            TxtPackVideoDesc.Text = aG(bgt.Ob());
-            TxtPackVideoStato.Text = aG(_packVideoAcquistato ? bgt.Oc() : bgt.OC());
+            TxtPackVideoDesc.Text = Traduci(bgt.Ob());
+            TxtPackVideoStato.Text = Traduci(_packVideoAcquistato ? bgt.Oc() : bgt.OC());
             TxtPackVideoStato.Foreground = _packVideoAcquistato ? new SolidColorBrush(Color.FromRgb(15, 36, 24))
                                                                : (Brush)FindResource(bgt.Cq());
             BrdPackVideoStato.Background = _packVideoAcquistato ? new SolidColorBrush(Color.FromRgb(63, 208, 143))
@@ -324,7 +324,7 @@ namespace Photobooth
         // true se la foto corrente ha davvero un video generato col motore AI
         private bool VideoAiPerFotoCorrente => _videoEffetto != null && _videoFotoAi != bgt.J() && File.Exists(_videoFotoAi) && PackVideoVisibile
                                                && string.Equals(_videoPerFinale, _session.PathFinale, StringComparison.OrdinalIgnoreCase);
-        private void A(Mat immagine, string nome, string effetto, string fotoBase64)
+        private void PreparaVideoAi(Mat immagine, string nome, string effetto, string fotoBase64)
         {
             // Resets first so that any early return leaves no stale video tied to a previous
             // photo.
@@ -348,9 +348,9 @@ namespace Photobooth
                 _videoFotoAi = pathAi;
                 // The prompt is resolved now, so a later change to the event name does not affect
                 // this photo's video.
-                _videoEffetto = voce with { VideoPrompt = aH(voce.VideoPrompt) };
+                _videoEffetto = voce with { VideoPrompt = ApplicaNomeEventoAlPrompt(voce.VideoPrompt) };
                 _videoPerFinale = _session.PathFinale;
-                // The sidecar records three lines (effect, AI file, original file or empty); cJ
+                // The sidecar records three lines (effect, AI file, original file or empty); RipristinaVideoAi
                 // reads them back with paths relative to the photo's folder.
                 File.WriteAllLines(_session.PathFinale + bgt.OF(), [effetto, Path.GetFileName(pathAi), _videoFotoVera == bgt.J() ? bgt.J() : Path.GetFileName(_videoFotoVera)]);
                 // Deferred to the UI thread; the button is shown only if the photo and the
@@ -363,7 +363,7 @@ namespace Photobooth
             }
             catch (Exception ex) { AppLogger.Silent(bgt.Of(), ex); }
         }
-        private void cJ()
+        private void RipristinaVideoAi()
         {
             // Restores a video from the sidecar when the photo is reopened, unless one is already
             // loaded for it.
@@ -380,7 +380,7 @@ namespace Photobooth
                 // The prompt check used when creating is not repeated here; only the engine and
                 // the presence of the AI file are checked.
                 if (voce == null || string.IsNullOrWhiteSpace(voce.VideoMotore) || !File.Exists(pathAi)) return;
-                _videoEffetto = voce with { VideoPrompt = aH(voce.VideoPrompt) };
+                _videoEffetto = voce with { VideoPrompt = ApplicaNomeEventoAlPrompt(voce.VideoPrompt) };
                 _videoFotoAi = pathAi;
                 // An empty third line, or no third line, means the video was made from the AI
                 // image alone.
@@ -390,23 +390,23 @@ namespace Photobooth
             }
             catch (Exception ex) { AppLogger.Silent(bgt.Og(), ex); }
         }
-        private string cj() // il nome dell'evento entra negli effetti AI solo se il festeggiato lo vuole: privacy è lui a scegliere
+        private string NomeEventoPerEffetti() // il nome dell'evento entra negli effetti AI solo se il festeggiato lo vuole: privacy è lui a scegliere
         {
             if (!AppConfig.NomeNegliEffetti) return bgt.J();
             return (_session.NomeEvento ?? bgt.J()).Trim();
         }
-        private string aH(string p) // segnaposto → nome evento; senza nome il segnaposto viene tolto
+        private string ApplicaNomeEventoAlPrompt(string p) // segnaposto → nome evento; senza nome il segnaposto viene tolto
         {
             if (string.IsNullOrEmpty(p) || !p.Contains(bgt.bA())) return p ?? bgt.J();
             // Occurrences of bgt.OH() in the name are replaced with bgt.nR() before the name goes
             // into the prompt.
-            string nome = cj().Replace(bgt.OH(), bgt.nR());
+            string nome = NomeEventoPerEffetti().Replace(bgt.OH(), bgt.nR());
             // With no name the placeholder is removed by the pattern and the text trimmed.
             return nome != bgt.J() ? p.Replace(bgt.bA(), nome) : Regex.Replace(p, bgt.Oh(), bgt.J()).Trim();
         }
-        private string cK() => aG(VideoAiPerFotoCorrente ? bgt.Oi() : bgt.OI());
-        private string ck() => VideoAiPerFotoCorrente ? bgt.OK() + aG(bgt.Ok()) : bgt.OJ() + aG(bgt.Oj());
-        private void L(bool grande)
+        private string TestoBtnCreaVideo() => Traduci(VideoAiPerFotoCorrente ? bgt.Oi() : bgt.OI());
+        private string SottotitoloBtnCreaVideo() => VideoAiPerFotoCorrente ? bgt.OK() + Traduci(bgt.Ok()) : bgt.OJ() + Traduci(bgt.Oj());
+        private void SpostaBtnCreaVideo(bool grande)
         {
             // Already in the target panel: nothing to move. Removing it first is needed because an
             // element can have only one parent.
@@ -425,7 +425,7 @@ namespace Photobooth
                 RightPanel.Children.Add(BtnCreaVideo); // compresso: in fondo
             }
         }
-        private void bL(object sender, RoutedEventArgs e)
+        private void ChkPackVideo_Click(object sender, RoutedEventArgs e)
         {
             // If the pack is not owned the box is forced back off and the change is not saved.
             if (!_packVideoAcquistato) { ChkPackVideo.IsChecked = false; AppLogger.Info(bgt.OL()); ApriShop(false, null); return; }
@@ -435,17 +435,17 @@ namespace Photobooth
             AggiornaBottoniPack(); // la lista va riletta
         }
         // adminpanel fest 
-        private void e(object sender, TextChangedEventArgs args)
+        private void DatiPubblicitari_TextChanged(object sender, TextChangedEventArgs args)
         {
-            cL();
-            cM();
+            AggiornaEsempioFirma();
+            PianificaAggiornamentoFesta();
         }
-        private void bl(object sender, RoutedEventArgs e)
+        private void ChkQrOpzioni_Click(object sender, RoutedEventArgs e)
         {
-            cL();
-            cM();
+            AggiornaEsempioFirma();
+            PianificaAggiornamentoFesta();
         }
-        private void cL()
+        private void AggiornaEsempioFirma()
         {
             if (_ospiteCaricando) return;
             string instagram = TxtAdInstagram.Text.Trim().TrimStart('@');
@@ -455,20 +455,20 @@ namespace Photobooth
             // Instagram, then TikTok.
             TxtEsFirma.Text = instagram.Length > 0 ? bgt.Om() + instagram : nome.Length > 0 ? bgt.OM() + nome : bgt.J();
             string segui = instagram.Length > 0 ? bgt.ON() + instagram : tiktok.Length > 0 ? bgt.ON() + tiktok : bgt.J();
-            TxtEsSegui.Text = aG(bgt.On()) + segui;
+            TxtEsSegui.Text = Traduci(bgt.On()) + segui;
             PnlQrCtaFrase.Opacity = ChkQrCta.IsChecked == true ? 1 : 0.4;
             PnlEsFirma.Opacity = ChkQrWm.IsChecked == true ? 1 : 0.4;
             BrdEsSegui.Opacity = ChkQrSegui.IsChecked == true ? 1 : 0.4;
         }
-        private void bM(object sender, RoutedEventArgs e)
+        private void BtnQrProva_Click(object sender, RoutedEventArgs e)
         {
             MostraQrProva();
         }
-        private void bm(object sender, RoutedEventArgs e)
+        private void BtnChiudiQrProva_Click(object sender, RoutedEventArgs e)
         {
             PnlQrProva.Visibility = Visibility.Collapsed;
         }
-        private void cl() // di solito siamo in standby: in catalogo ha più senso mostrare qui il logo usato dal QR
+        private void AggiornaAnteprimaLogoQr() // di solito siamo in standby: in catalogo ha più senso mostrare qui il logo usato dal QR
         {
             string path = bgt.J();
             // If the saved logo path can't be read, the default preview is used.
@@ -476,16 +476,16 @@ namespace Photobooth
             bool presente = path.Length > 0 && File.Exists(path);
             ImgLogoPreview.Source = presente ? Photobooth.Services.BitmapHelper.CaricaSafe(path)
                                       : ImgLogoStandbyPreview?.Source ?? ImgLogoAI.Source;
-            LblInfoLogo.Text = presente ? aG(bgt.Oo()) : aG(bgt.OO());
+            LblInfoLogo.Text = presente ? Traduci(bgt.Oo()) : Traduci(bgt.OO());
             BtnResetLogoQr.IsEnabled = presente;
         }
-        private void cM()
+        private void PianificaAggiornamentoFesta()
         {
             if (_ospiteCaricando || PageDatiPubblicitari.Visibility != Visibility.Visible) return;
             if (_ospiteTimer == null) { _ospiteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) }; _ospiteTimer.Tick += OspiteTimer_Tick; }
             _ospiteTimer.Stop(); _ospiteTimer.Start();
         }
-        private async Task cm()
+        private async Task AggiornaPannelloFestaAsync()
         {
             string contesto = bgt.nt();
             try
@@ -512,14 +512,14 @@ namespace Photobooth
                     verifiche.Add(new CheckLine { Icon = errore ? bgt.Pa() : bgt.OZ(), TextKey = chiave, Time = quando.ToString(bgt.Pb()), IsSuccess = !errore });
                 }
                 verifiche.Reverse();
-                // When there are no entries the list falls back to the items returned by dM.
-                ListaUltimeVerifiche.ItemsSource = verifiche.Count == 0 ? dM() : verifiche;
+                // When there are no entries the list falls back to the items returned by ListaVerificheVuota.
+                ListaUltimeVerifiche.ItemsSource = verifiche.Count == 0 ? ListaVerificheVuota() : verifiche;
                 BtnGeneraFesta.Background = File.Exists(PortaleFile) ? new SolidColorBrush(Color.FromRgb(63, 208, 143)) : Brushes.Gray;
                 BtnGeneraFesta.IsEnabled = File.Exists(PortaleFile);
-                BtnGeneraFesta.ToolTip = File.Exists(PortaleFile) ? null : aG(bgt.Pc());
+                BtnGeneraFesta.ToolTip = File.Exists(PortaleFile) ? null : Traduci(bgt.Pc());
                 // A party cannot be activated without an event name; the tooltip explains why.
                 BtnAttivaFesta.IsEnabled = !string.IsNullOrWhiteSpace(_session.NomeEvento);
-                BtnAttivaFesta.ToolTip = string.IsNullOrWhiteSpace(_session.NomeEvento) ? aG(bgt.Pd()) : null;
+                BtnAttivaFesta.ToolTip = string.IsNullOrWhiteSpace(_session.NomeEvento) ? Traduci(bgt.Pd()) : null;
             }
             catch (Exception ex) { AppLogger.Silent(contesto, ex); }
         }

@@ -119,13 +119,13 @@ public partial class MainWindow
             switch (_proSchermi)
             {
                 case 0:
-                    testo = Tr("pro.schermi_0");
+                    testo = Traduci("pro.schermi_0");
                     break;
                 case 1:
-                    testo = Tr("pro.schermi_1");
+                    testo = Traduci("pro.schermi_1");
                     break;
                 default:
-                    testo = string.Format(Tr("pro.schermi_n"), _proSchermi);
+                    testo = string.Format(Traduci("pro.schermi_n"), _proSchermi);
                     break;
             }
             return testo;
@@ -190,7 +190,7 @@ public partial class MainWindow
             Sync_Opzioni();
             if (!attiva)
             {
-                TxtProiezioneStato.Text = Tr("pro.stato_spenta");
+                TxtProiezioneStato.Text = Traduci("pro.stato_spenta");
                 TxtProiezioneSchermi.Text = "";
                 BtnProiezioneApri.IsEnabled = BtnProiezioneCopia.IsEnabled = BtnProiezioneTermina.IsEnabled = false;
                 return;
@@ -199,12 +199,12 @@ public partial class MainWindow
             // The order sets the priority: an error wins, then no code yet (starting or offline),
             // then the active counts with an offline suffix.
             if (_proErrore != "")
-                stato = string.Format(Tr("pro.errore"), _proErrore);
+                stato = string.Format(Traduci("pro.errore"), _proErrore);
             else if (_proCode == "")
-                stato = _internet.IsOnline ? Tr("pro.avvio") : Tr("pro.offline");
+                stato = _internet.IsOnline ? Traduci("pro.avvio") : Traduci("pro.offline");
             else
-                stato = string.Format(Tr("pro.stato_attiva"), _proInviate.Count, _proInCoda)
-                    + (_internet.IsOnline ? "" : " — " + Tr("pro.offline"));
+                stato = string.Format(Traduci("pro.stato_attiva"), _proInviate.Count, _proInCoda)
+                    + (_internet.IsOnline ? "" : " — " + Traduci("pro.offline"));
             TxtProiezioneStato.Text = stato;
             TxtProiezioneSchermi.Text = _proCode != "" ? SchermiProiezione() : "";
             // The PIN is split as three plus three only when it has exactly six characters. For
@@ -422,53 +422,53 @@ public partial class MainWindow
 
         private void TraduciProiezione()
         {
-            LblProiezioneTitolo.Text = Tr("pro.titolo").ToUpperInvariant();
-            LblProiezioneChk.Text = Tr("pro.chk");
-            TxtProSezCollega.Text = Tr("pro.sez_collega");
-            LblProiezioneCasella.Text = Tr("pro.casella");
-            LblProiezionePin.Text = Tr("pro.pin");
-            BtnProiezioneApri.Content = Tr("pro.apri");
-            BtnProiezioneCopia.Content = Tr("pro.copia");
-            BtnProiezioneTermina.Content = Tr("pro.termina");
-            LblProiezioneAvviso.Text = Tr("pro.avviso");
-            TxtProSezFoto.Text = Tr("pro.sez_foto");
-            LblOptModo.Text = Tr("pro.opt_modo");
-            BtnOptModoAi.Content = Tr("pro.opt_modo_ai");
-            BtnOptModoTutte.Content = Tr("pro.opt_modo_tutte");
-            LblOptQuali.Text = Tr("pro.opt_quali");
-            BtnOptQualiTutte.Content = Tr("pro.opt_quali_tutte");
-            BtnOptQualiNuove.Content = Tr("pro.opt_quali_nuove");
-            LblOptVideo.Text = Tr("pro.opt_video");
-            BtnOptVideoSi.Content = Tr("pro.opt_video_si");
-            BtnOptVideoNo.Content = Tr("pro.opt_video_no");
-            TxtProSezTempi.Text = Tr("pro.sez_tempi");
-            LblOptEffetto.Text = Tr("pro.opt_effetto");
-            BtnOptEffDissolvenza.Content = Tr("pro.eff_dissolvenza");
-            BtnOptEffZoom.Content = Tr("pro.eff_zoom");
-            BtnOptEffScorrimento.Content = Tr("pro.eff_scorrimento");
-            LblOptNuova.Text = Tr("pro.opt_nuova");
-            LblOptSlide.Text = Tr("pro.opt_slide");
-            TxtProSezEffetto.Text = Tr("pro.sez_effetto");
-            TxtProSezEffettoDesc.Text = Tr("pro.sez_effetto_desc");
-            TxtPdAffTit.Text = Tr("pro.pd_aff_tit");
-            TxtPdAffDesc.Text = Tr("pro.pd_aff_desc");
-            TxtPdPostoTit.Text = Tr("pro.pd_posto_tit");
-            TxtPdPostoDesc.Text = Tr("pro.pd_posto_desc");
-            LblOptQrPos.Text = Tr("pro.opt_qr_pos");
-            TxtProSezLogo.Text = Tr("pro.sez_logo");
-            TxtProSezLogoDesc.Text = Tr("pro.sez_logo_desc");
-            LblOptMarchio.Text = Tr("pro.opt_marchio");
-            BtnOptMarchioNo.Content = Tr("no");
-            BtnOptMarchioSi.Content = Tr("si");
-            LblProLogoGrandezza.Text = Tr("pro.logo_grandezza");
-            LblOptQr.Text = Tr("pro.opt_qr");
-            BtnOptQrNo.Content = Tr("pro.qr_no");
-            BtnOptQrP.Content = Tr("pro.qr_p");
-            BtnOptQrM.Content = Tr("pro.qr_m");
-            BtnOptQrG.Content = Tr("pro.qr_g");
-            LblOptRicarica.Text = Tr("pro.opt_ricarica");
-            BtnOptRic0.Content = Tr("pro.ric_0");
-            LblOptQrHint.Text = Tr("pro.opt_qr_hint");
+            LblProiezioneTitolo.Text = Traduci("pro.titolo").ToUpperInvariant();
+            LblProiezioneChk.Text = Traduci("pro.chk");
+            TxtProSezCollega.Text = Traduci("pro.sez_collega");
+            LblProiezioneCasella.Text = Traduci("pro.casella");
+            LblProiezionePin.Text = Traduci("pro.pin");
+            BtnProiezioneApri.Content = Traduci("pro.apri");
+            BtnProiezioneCopia.Content = Traduci("pro.copia");
+            BtnProiezioneTermina.Content = Traduci("pro.termina");
+            LblProiezioneAvviso.Text = Traduci("pro.avviso");
+            TxtProSezFoto.Text = Traduci("pro.sez_foto");
+            LblOptModo.Text = Traduci("pro.opt_modo");
+            BtnOptModoAi.Content = Traduci("pro.opt_modo_ai");
+            BtnOptModoTutte.Content = Traduci("pro.opt_modo_tutte");
+            LblOptQuali.Text = Traduci("pro.opt_quali");
+            BtnOptQualiTutte.Content = Traduci("pro.opt_quali_tutte");
+            BtnOptQualiNuove.Content = Traduci("pro.opt_quali_nuove");
+            LblOptVideo.Text = Traduci("pro.opt_video");
+            BtnOptVideoSi.Content = Traduci("pro.opt_video_si");
+            BtnOptVideoNo.Content = Traduci("pro.opt_video_no");
+            TxtProSezTempi.Text = Traduci("pro.sez_tempi");
+            LblOptEffetto.Text = Traduci("pro.opt_effetto");
+            BtnOptEffDissolvenza.Content = Traduci("pro.eff_dissolvenza");
+            BtnOptEffZoom.Content = Traduci("pro.eff_zoom");
+            BtnOptEffScorrimento.Content = Traduci("pro.eff_scorrimento");
+            LblOptNuova.Text = Traduci("pro.opt_nuova");
+            LblOptSlide.Text = Traduci("pro.opt_slide");
+            TxtProSezEffetto.Text = Traduci("pro.sez_effetto");
+            TxtProSezEffettoDesc.Text = Traduci("pro.sez_effetto_desc");
+            TxtPdAffTit.Text = Traduci("pro.pd_aff_tit");
+            TxtPdAffDesc.Text = Traduci("pro.pd_aff_desc");
+            TxtPdPostoTit.Text = Traduci("pro.pd_posto_tit");
+            TxtPdPostoDesc.Text = Traduci("pro.pd_posto_desc");
+            LblOptQrPos.Text = Traduci("pro.opt_qr_pos");
+            TxtProSezLogo.Text = Traduci("pro.sez_logo");
+            TxtProSezLogoDesc.Text = Traduci("pro.sez_logo_desc");
+            LblOptMarchio.Text = Traduci("pro.opt_marchio");
+            BtnOptMarchioNo.Content = Traduci("no");
+            BtnOptMarchioSi.Content = Traduci("si");
+            LblProLogoGrandezza.Text = Traduci("pro.logo_grandezza");
+            LblOptQr.Text = Traduci("pro.opt_qr");
+            BtnOptQrNo.Content = Traduci("pro.qr_no");
+            BtnOptQrP.Content = Traduci("pro.qr_p");
+            BtnOptQrM.Content = Traduci("pro.qr_m");
+            BtnOptQrG.Content = Traduci("pro.qr_g");
+            LblOptRicarica.Text = Traduci("pro.opt_ricarica");
+            BtnOptRic0.Content = Traduci("pro.ric_0");
+            LblOptQrHint.Text = Traduci("pro.opt_qr_hint");
         }
 
         private void PianificaInvioTv()

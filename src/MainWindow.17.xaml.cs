@@ -50,18 +50,18 @@ namespace Photobooth
             var indicatori = new List<(string? Pittogramma, System.Windows.Media.Color Colore, string Tag, string Tip)>
             {
                 (UiTokens.BarraCamera,     fonteOk ? ProntoVerde : ProntoRosso,                           UiTokens.BarraCameraNo,
-                    fonteOk ? string.Format(L(UiTokens.BarraCameraOk), CmbFotocamere.SelectedItem) : L(UiTokens.BarraCameraNo)),
+                    fonteOk ? string.Format(Traduci(UiTokens.BarraCameraOk), CmbFotocamere.SelectedItem) : Traduci(UiTokens.BarraCameraNo)),
                 (UiTokens.BarraChromaKey,  !chromaOk ? ProntoGrigio : stampanteAttiva ? ProntoVerde : ProntoGiallo,
                                                                                                           stampanteOk ? UiTokens.QrChromaKey : UiTokens.BarraChromaKeyNo,
-                    !chromaOk ? L(UiTokens.BarraChromaKeyOff) : !stampanteOk ? L(UiTokens.BarraChromaKeyNo) : string.Format(L(_stampanteGiu ? UiTokens.BarraStampanteGiu : UiTokens.BarraChromaKeyOk), nomeStampante)),
+                    !chromaOk ? Traduci(UiTokens.BarraChromaKeyOff) : !stampanteOk ? Traduci(UiTokens.BarraChromaKeyNo) : string.Format(Traduci(_stampanteGiu ? UiTokens.BarraStampanteGiu : UiTokens.BarraChromaKeyOk), nomeStampante)),
                 (UiTokens.BarraStampante,  _internet.IsOnline ? ProntoVerde : ProntoRosso,                UiTokens.BarraInternetGiu,
-                    L(_internet.IsOnline ? UiTokens.BarraInternetOk : UiTokens.BarraInternetGiu)),
+                    Traduci(_internet.IsOnline ? UiTokens.BarraInternetOk : UiTokens.BarraInternetGiu)),
                 (UiTokens.BarraQr,      _creditiTotali == 0 ? ProntoRosso : _creditiTotali > 0 ? ProntoVerde : ProntoGrigio, UiTokens.BarraCreditiOff,
-                    _creditiTotali > 0 ? string.Format(L(UiTokens.BarraCreditiOk), _creditiTotali) : L(UiTokens.BarraCreditiOff)),
+                    _creditiTotali > 0 ? string.Format(Traduci(UiTokens.BarraCreditiOk), _creditiTotali) : Traduci(UiTokens.BarraCreditiOff)),
                 (UiTokens.BarraCornice,    corniceOk ? ProntoVerde : (ChkCorniceAttiva?.IsChecked == true) ? ProntoGiallo : ProntoGrigio, UiTokens.BarraCorniceOff,
-                    L(corniceOk ? UiTokens.BarraCorniceOk : UiTokens.BarraCorniceOff)),
+                    Traduci(corniceOk ? UiTokens.BarraCorniceOk : UiTokens.BarraCorniceOff)),
                 (UiTokens.BarraProiettore, ProiezioneAttiva ? ProntoVerde : ProntoGrigio,                 "",
-                    L(ProiezioneAttiva ? UiTokens.BarraProiettoreOk : UiTokens.BarraProiettoreOff)),
+                    Traduci(ProiezioneAttiva ? UiTokens.BarraProiettoreOk : UiTokens.BarraProiettoreOff)),
             };
 
             // The signature joins each indicator's colour and tooltip, so the panel is rebuilt
@@ -106,7 +106,7 @@ namespace Photobooth
             Color tinta = tuttoOk ? ProntoVerde : guasto.Colore;
             // The title shows the Tag of the first failing indicator, not its tooltip. This is why
             // each entry carries a separate short Tag.
-            TxtProntoTitolo.Text = (tuttoOk ? L(UiTokens.ProntoTitolo) : L(guasto.Tag)).ToUpperInvariant();
+            TxtProntoTitolo.Text = (tuttoOk ? Traduci(UiTokens.ProntoTitolo) : Traduci(guasto.Tag)).ToUpperInvariant();
             TxtProntoSegno.Text = tuttoOk ? UiTokens.SegnoOk : UiTokens.SegnoErrore;
             // Il giallo è troppo chiaro per fare da sfondo (lettere invisibili) → cerchio
             // VUOTO col bordo giallo; verde/rosso restano pieni.
@@ -115,8 +115,8 @@ namespace Photobooth
             BrdProntoSegno.BorderBrush = (Brush)new SolidColorBrush(tinta);
             BrdProntoSegno.BorderThickness = new Thickness(vuoto ? 2 : 0);
             TxtProntoSegno.Foreground = vuoto ? new SolidColorBrush(tinta) : new SolidColorBrush(Color.FromRgb(20, 17, 24));
-            BrdPronto.BorderBrush = new SolidColorBrush(A(tinta, 0.45));
-            BrdPronto.Background = new SolidColorBrush(A(tinta, 0.13));
+            BrdPronto.BorderBrush = new SolidColorBrush(ConOpacita(tinta, 0.45));
+            BrdPronto.Background = new SolidColorBrush(ConOpacita(tinta, 0.13));
             TxtProntoTitolo.Foreground = new SolidColorBrush(tinta);
         }
 
@@ -126,12 +126,12 @@ namespace Photobooth
         private void AggiornaPrompterAiKaraoke()
         {
             if (TxtBtnAvviaAISub is null) return;
-            TxtBtnAvviaAISub.Text = L(UiTokens.BtnAvviaAISub);
-            TxtBtnAvviaTradSub.Text = L(UiTokens.BtnAvviaTradSub);
-            TxtBtnAvviaSfondoSub.Text = L(UiTokens.BtnAvviaSfondoSub);
+            TxtBtnAvviaAISub.Text = Traduci(UiTokens.BtnAvviaAISub);
+            TxtBtnAvviaTradSub.Text = Traduci(UiTokens.BtnAvviaTradSub);
+            TxtBtnAvviaSfondoSub.Text = Traduci(UiTokens.BtnAvviaSfondoSub);
             // Costi dei bottoni Fotocamera: con il pack video visibile il Prompter AI mostra
             // effetto AI e video insieme; il tasto Trad è gratis.
-            TxtBtnAvviaAICosto.Text = PackVideoVisibile ? string.Format(L(UiTokens.BtnAvviaAICredits), CreditiCostoEffettoAi, CreditiCostoVideo)
+            TxtBtnAvviaAICosto.Text = PackVideoVisibile ? string.Format(Traduci(UiTokens.BtnAvviaAICredits), CreditiCostoEffettoAi, CreditiCostoVideo)
                                                         : CostoCrediti(CreditiCostoEffettoAi);
             // The traditional button always shows a cost of zero.
             TxtBtnAvviaTradCosto.Text = CostoCrediti(0);
@@ -142,8 +142,8 @@ namespace Photobooth
         private string CostoCrediti(int n)
         {
             // Zero or negative costs are shown as free.
-            if (n <= 0) return L(UiTokens.AvviaAiEfxFree);
-            return n == 1 ? L(UiTokens.AvviaAiCostoUno) : string.Format(L(UiTokens.AvviaAiCosto), n);
+            if (n <= 0) return Traduci(UiTokens.AvviaAiEfxFree);
+            return n == 1 ? Traduci(UiTokens.AvviaAiCostoUno) : string.Format(Traduci(UiTokens.AvviaAiCosto), n);
         }
 
         private void CaricaImpostazioniTastiera()
@@ -175,7 +175,7 @@ namespace Photobooth
             PnlSdkScatto.Visibility = mostraCanon ? Visibility.Visible : Visibility.Collapsed;
             string marca = _session.UsaCanonComeFonte ? UiTokens.MarcaCanon : UiTokens.FallbackSdk;
             TxtSdkMarca.Text = marca;
-            TxtSdkTitolo.Text = string.Format(L(UiTokens.SdkTitolo), marca.ToUpperInvariant());
+            TxtSdkTitolo.Text = string.Format(Traduci(UiTokens.SdkTitolo), marca.ToUpperInvariant());
             // The exposure panel is closed when it is not applicable or when the user is not on
             // the shooting page. It is never opened from here.
             if (BdrEsposizione != null && (!mostraCanon || !inSchermoScatto))
@@ -456,7 +456,7 @@ namespace Photobooth
         private void ShowError(string em)
 {
     AppLogger.Warn(UiTokens.OpCamereError + em);
-    K(em, null);
+    MostraOverlayErrore(em, null);
 }
         private void AggiornaModePill(int eo)
         {

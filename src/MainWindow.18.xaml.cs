@@ -18,12 +18,12 @@ public partial class MainWindow
         List<string> stampanti = _printer.RilevaStampanti();
         if (stampanti.Count == 0)
         {
-            K(aG(apa.bgt.qX()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.qX()), null);
             return null;
         }
         dialogo.win = new Window
         {
-            Title = aG(apa.bgt.qx()),
+            Title = Traduci(apa.bgt.qx()),
             Width = 600, Height = 480,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Owner = this,
@@ -40,7 +40,7 @@ public partial class MainWindow
         };
         // Righe voci un po' più spaziose per la touchscreen.
         dialogo.list.ItemContainerStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(6, 8, 6, 8)));
-        string stampanteBase = aG(apa.bgt.qy());
+        string stampanteBase = Traduci(apa.bgt.qy());
         if (conStampanteBase)
         {
             dialogo.list.Items.Add(stampanteBase);
@@ -61,7 +61,7 @@ public partial class MainWindow
         }
         Button button = new()
         {
-            Content = aG(apa.bgt.qZ()),
+            Content = Traduci(apa.bgt.qZ()),
             Margin = new Thickness(12, 6, 12, 12), Padding = new Thickness(0, 10, 0, 10),
             FontSize = 18, Style = (Style)FindResource("Btn.Sec"),
             Background = (System.Windows.Media.Brush)FindResource(apa.bgt.qz()),
@@ -69,8 +69,8 @@ public partial class MainWindow
             FontWeight = FontWeights.Bold, BorderThickness = new Thickness(0)
         };
         dialogo.scelta = null;
-        button.Click += dialogo.A;
-        dialogo.list.MouseDoubleClick += dialogo.A;
+        button.Click += dialogo.BtnConferma_Click;
+        dialogo.list.MouseDoubleClick += dialogo.Lista_MouseDoubleClick;
         StackPanel stackPanel = new();
         stackPanel.Children.Add(dialogo.list);
         stackPanel.Children.Add(button);
@@ -121,7 +121,7 @@ public partial class MainWindow
         BtnStampanteSecondaria.BorderBrush = (System.Windows.Media.Brush)FindResource(secondaria ? "Accent.Pink" : "Btn.Fg.Disabled");
     }
 
-    private void CM(object sender, RoutedEventArgs e) { PopupHelpStampa.IsOpen = !PopupHelpStampa.IsOpen; }
+    private void BtnHelpStampa_Click(object sender, RoutedEventArgs e) { PopupHelpStampa.IsOpen = !PopupHelpStampa.IsOpen; }
 
     /// <summary>Aggiorna il banner della coda di stampa globale.</summary>
     private void AggiornaCodaGlobale()
@@ -136,7 +136,7 @@ public partial class MainWindow
             // every refresh.
             _secondiAttesoStampa = totale * CorniciRecentiMax;
             BdrCodaGlobale.Visibility = Visibility.Visible;
-            TxtCodaGlobale.Text = string.Format(aG(apa.bgt.Rd()), totale);
+            TxtCodaGlobale.Text = string.Format(Traduci(apa.bgt.Rd()), totale);
             return;
         }
         // With nothing requested and the banner already hidden there is nothing to update, so the
@@ -146,7 +146,7 @@ public partial class MainWindow
         if (lavori > 0)
         {
             _secondiAttesoStampa = lavori * CorniciRecentiMax;
-            TxtCodaGlobale.Text = string.Format(aG(apa.bgt.qS()), lavori);
+            TxtCodaGlobale.Text = string.Format(Traduci(apa.bgt.qS()), lavori);
             return;
         }
         if (_copieRichieste <= 0)
@@ -169,7 +169,7 @@ public partial class MainWindow
         // requested; e.g. 30 s left gives ceil(2.5) = 3.
         copieMostrate = (int)Math.Ceiling(_secondiAttesoStampa / 12d);
         copieMostrate = Math.Max(1, Math.Min(copieMostrate, _copieRichieste));
-        TxtCodaGlobale.Text = string.Format(aG(apa.bgt.qS()), copieMostrate);
+        TxtCodaGlobale.Text = string.Format(Traduci(apa.bgt.qS()), copieMostrate);
     }
 
     /// <summary>Conta i lavori ancora in coda sulle stampanti configurate.</summary>
@@ -203,21 +203,21 @@ public partial class MainWindow
     }
 
     // Assistenza tecnica: finestra non modale, si può continuare a usare l'app.
-    private void Cm(object sender, RoutedEventArgs e)
+    private void BtnAssistenza_Click(object sender, RoutedEventArgs e)
     {
         new SupportWindow(_chiaveLicenza ?? "", _clienteEmail ?? "", _licenzaScadenza ?? "", _creditiTotali, _isTrial, AppVersion, _lingua ?? apa.bgt.lJ(),
             (box, btnInvia, esito) => InviaRichiestaSupportoAsync(nameof(SupportWindow), box, btnInvia, esito))
         {
-            Title = aG(apa.bgt.RF()),
-            TxtSupportoHeader = { Text = aG(apa.bgt.RF()) },
+            Title = Traduci(apa.bgt.RF()),
+            TxtSupportoHeader = { Text = Traduci(apa.bgt.RF()) },
             Owner = this
         }.Show();
     }
 
     // --- Tastiera virtuale sui campi di testo della schermata di setup ---
-    private void CN(object sender, RoutedEventArgs e) { if (sender is TextBox) { MostraTastiera((TextBox)sender, false); } }
-    private void Cn(object sender, RoutedEventArgs e) { if (sender is TextBox) { MostraTastiera((TextBox)sender, true); } }
-    private void CO(object sender, RoutedEventArgs e) { if (sender == _tastieraCampo) { ChiudiTastiera(); } }
+    private void CampoTastiera_GotFocus(object sender, RoutedEventArgs e) { if (sender is TextBox) { MostraTastiera((TextBox)sender, false); } }
+    private void CampoTastieraNumerica_GotFocus(object sender, RoutedEventArgs e) { if (sender is TextBox) { MostraTastiera((TextBox)sender, true); } }
+    private void CampoTastiera_LostFocus(object sender, RoutedEventArgs e) { if (sender == _tastieraCampo) { ChiudiTastiera(); } }
 
     private void CollegaTastiera()
     {
@@ -283,7 +283,7 @@ public partial class MainWindow
         campo.CaretIndex = IndiceCarattereDaPunto(campo, e.GetPosition(campo));
     }
 
-    private void l(object sender, MouseButtonEventArgs e)
+    private void TxtTastieraEco_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         e.Handled = true;
         TextBox? campo = _tastieraCampo;
@@ -375,7 +375,7 @@ public partial class MainWindow
             };
             if (_tastieraCompleta) { foreach (char carattere in apa.bgt.RK()) { stackPanel2.Children.Add(CreaTasto(carattere.ToString(), carattere.ToString(), 56, apa.bgt.Rh())); } }
             stackPanel2.Children.Add(CreaTasto("◀", apa.bgt.Rf(), _tastieraCompleta ? 70 : 84, apa.bgt.RH()));
-            stackPanel2.Children.Add(CreaTasto(aG(apa.bgt.RL()), apa.bgt.ao(), _tastieraCompleta ? 150 : 400, apa.bgt.Rh()));
+            stackPanel2.Children.Add(CreaTasto(Traduci(apa.bgt.RL()), apa.bgt.ao(), _tastieraCompleta ? 150 : 400, apa.bgt.Rh()));
             stackPanel2.Children.Add(CreaTasto("▶", apa.bgt.RG(), _tastieraCompleta ? 70 : 84, apa.bgt.RH()));
             stackPanel2.Children.Add(CreaTasto(apa.bgt.bN(), apa.bgt.Jb(), _tastieraCompleta ? 120 : 180, apa.bgt.bn()));
             PnlTastieraRighe.Children.Add(stackPanel2);
@@ -458,7 +458,7 @@ public partial class MainWindow
         TextBox textBox = _tastieraCampo;
         if (text == apa.bgt.Jb())
         {
-            if (textBox == TxtNomeEvento) { bX(); }
+            if (textBox == TxtNomeEvento) { ConfermaEvento(); }
             ChiudiTastiera();
             Keyboard.ClearFocus();
             Focus();
@@ -517,13 +517,13 @@ public partial class MainWindow
     /// notifiche di cambio e blocco dei PIN sbagliati.</summary>
     private void CollegaTelecomando()
     {
-        _tele.LeggiPin = ed;
-        _tele.TestiJson = Dt;
-        _tele.StatoJson = eE;
-        _tele.Comando = O;
+        _tele.LeggiPin = LeggiPinTelecomando;
+        _tele.TestiJson = TestiTelecomandoJson;
+        _tele.StatoJson = StatoTelecomandoJsonAsync;
+        _tele.Comando = EseguiComandoTelecomandoAsync;
         _tele.Anteprima = OttieniAnteprimaAsync;
-        _tele.TelefoniCambiati += eF;
-        _tele.TroppiPinSbagliati += ef;
+        _tele.TelefoniCambiati += RegistraTelefoniCollegati;
+        _tele.TroppiPinSbagliati += AvvisaTroppiPinSbagliati;
         try // pagina del telecomando presa dalle risorse incorporate
         {
             using Stream? risorsa = GetType().Assembly.GetManifestResourceStream("Photobooth.Telecomando.tel_page.htm");
@@ -533,6 +533,6 @@ public partial class MainWindow
         catch (Exception ex) { AppLogger.Silent("telecomando touch: pagina", ex); }
         // Starts the remote only after every provider and handler above is set, so the first
         // request finds them ready.
-        if (AppConfig.TelecomandoAcceso) { m(false); }
+        if (AppConfig.TelecomandoAcceso) { AvviaTelecomando(false); }
     }
 }

@@ -67,14 +67,14 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Bottom,
             HorizontalAlignment = HorizontalAlignment.Left
         });
-        int versioniAI = cella.c.Versioni.Count((string v) => MainWindow.aw(v));
+        int versioniAI = cella.c.Versioni.Count((string v) => MainWindow.IsVersioneAi(v));
         if (versioniAI > 0)
         {
-            grid.Children.Add(cella.A(apa.bgt.sp() + ((versioniAI == 1) ? this.aG(apa.bgt.sq()) : string.Format(this.aG(apa.bgt.sQ()), versioniAI)), (System.Windows.Media.Brush)base.FindResource(apa.bgt.bZ()), (System.Windows.Media.Brush)base.FindResource(apa.bgt.hq()), HorizontalAlignment.Left));
+            grid.Children.Add(cella.CreaEtichetta(apa.bgt.sp() + ((versioniAI == 1) ? this.Traduci(apa.bgt.sq()) : string.Format(this.Traduci(apa.bgt.sQ()), versioniAI)), (System.Windows.Media.Brush)base.FindResource(apa.bgt.bZ()), (System.Windows.Media.Brush)base.FindResource(apa.bgt.hq()), HorizontalAlignment.Left));
         }
         if (cella.c.ConVideo.Contains(cella.c.Rep))
         {
-            grid.Children.Add(cella.A(apa.bgt.sR() + this.aG(apa.bgt.sr()), new SolidColorBrush(Color.FromArgb(184, 19, 17, 24)), System.Windows.Media.Brushes.White, HorizontalAlignment.Right));
+            grid.Children.Add(cella.CreaEtichetta(apa.bgt.sR() + this.Traduci(apa.bgt.sr()), new SolidColorBrush(Color.FromArgb(184, 19, 17, 24)), System.Windows.Media.Brushes.White, HorizontalAlignment.Right));
         }
         // piccole is indexed in step with percorsiMiniature, so it must hold at least as many
         // items.
@@ -163,8 +163,8 @@ public partial class MainWindow : Window
         }
         // Touch ends as a manipulation and mouse ends as MouseUp, so both are wired to the same
         // cell handler.
-        grid.ManipulationCompleted += cella.A;
-        grid.MouseUp += cella.A;
+        grid.ManipulationCompleted += cella.Griglia_ManipulationCompleted;
+        grid.MouseUp += cella.Griglia_MouseUp;
         return grid;
     }
 
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         string urlSalvato;
         // A saved QR URL is reused only when the lookup condition holds and the path is in the
         // table; otherwise the URL is left empty and the QR box is hidden below.
-        _session.UrlQR = Bd(_session.PathFinale) && _qrDB.TryGetValue(_session.PathFinale, out urlSalvato) ? urlSalvato : apa.bgt.J();
+        _session.UrlQR = FileEsiste(_session.PathFinale) && _qrDB.TryGetValue(_session.PathFinale, out urlSalvato) ? urlSalvato : apa.bgt.J();
         _session.EffettiApplicati = 0;
         _session.StampeEseguite = 0;
         _pathFinaleBase = _session.PathFinale;
@@ -200,16 +200,16 @@ public partial class MainWindow : Window
         _session.PathOriginale = (originale ?? _session.PathFinale);
         if (BtnInsetOriginale != null)
         {
-            bool mostraInset = aw(_session.PathFinale) && originale != null;
+            bool mostraInset = IsVersioneAi(_session.PathFinale) && originale != null;
             BtnInsetOriginale.Visibility = (mostraInset ? Visibility.Visible : Visibility.Collapsed);
             // The inset is restored only if it was left on before and an original exists for this
             // shot.
             if (mostraInset && _insetSavedEnabled)
             {
                 _insetEnabled = true;
-                M();
+                AttivaInserto();
             }
-            this.N();
+            this.AggiornaUIInset();
         }
         bool nascondiAI = false;
         if (_session.IsStripMode)
@@ -225,9 +225,9 @@ public partial class MainWindow : Window
             nascondiAI = (panoramica || nomeStrip);
         }
         RightPanel.Visibility = Visibility.Visible;
-        dS();
+        AggiornaVisibilitaStampa();
         BtnGalleria.Visibility = (AppConfig.MostraTastoGalleria ? Visibility.Visible : Visibility.Collapsed);
-        dn();
+        AggiornaVisibilitaQr();
         AzzeraStatoVideo();
         AggiornaPulsanteCreaVideo();
         // Only refreshed when the video button ended up visible after the previous updates.
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         BtnRedoLarge.Visibility = _stripPoseRedo.Count > 0 && string.Equals(_stripPathFinaleRedo, _session.PathFinale, StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed;
         LockNuovoScatto();
         BtnMagiaIA.Visibility = Visibility.Collapsed;
-        this.k();
+        this.AggiornaUiCertificato();
         MostraPagina(PageRisultato);
         if (!string.IsNullOrEmpty(_session.UrlQR))
         {
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
     {
         // Navigation and delete apply only to a shown result that has at least one AI version
         // among its variants.
-        bool flag = !string.IsNullOrEmpty(_session.PathFinale) && _variantiCorrenti.Any((string v) => aw(v));
+        bool flag = !string.IsNullOrEmpty(_session.PathFinale) && _variantiCorrenti.Any((string v) => IsVersioneAi(v));
         bool flag2 = flag && _variantiCorrenti.Count >= 2;
         int indice = flag ? _galleriaOrdine.FindIndex((string p) => string.Equals(Path.GetFullPath(p), _scattoRepCorrente, StringComparison.OrdinalIgnoreCase)) : (-1);
         if (BtnGalPrec != null)
@@ -626,7 +626,7 @@ public partial class MainWindow : Window
             return;
         }
         _galleriaDaStatistiche = false;
-        this.BF();
+        this.FermaAnteprima();
         ApriGalleria(_session.CartellaOut, _session.NomeEvento, false);
     }
 
@@ -699,6 +699,6 @@ public partial class MainWindow : Window
             btn.Background = isActive ? new SolidColorBrush(Color.FromRgb(58, 34, 54)) : ((System.Windows.Media.Brush)base.FindResource(apa.bgt.bz()));
             btn.BorderBrush = isActive ? new SolidColorBrush(Color.FromRgb(byte.MaxValue, 102, 204)) : ((System.Windows.Media.Brush)base.FindResource(apa.bgt.CA()));
         }
-        Bb();
+        AggiornaColoreWb();
     }
 }

@@ -117,7 +117,7 @@ public partial class MainWindow
         CaricaLogoEc(CopiaInCartellaApp(System.IO.Path.GetFullPath(dlg.FileName), Strings.EC_LOGO_NAME));
         // If the copied file could not be read as a logo, an error is shown and the preview is
         // left unchanged.
-        if (_ecLogo == null) { K(T(Strings.EC_LOGO_READ_ERROR), null); return; }
+        if (_ecLogo == null) { MostraOverlayErrore(T(Strings.EC_LOGO_READ_ERROR), null); return; }
         AggiornaAnteprimaEc();
     }
 
@@ -370,7 +370,7 @@ public partial class MainWindow
         var forma = _ecForma;
         var fin = forma.Finestre;
         // At most six windows are allowed.
-        if (fin.Length >= 6) { K(string.Format(T(Strings.EC_FOTO_MAX), 6), null); return; }
+        if (fin.Length >= 6) { MostraOverlayErrore(string.Format(T(Strings.EC_FOTO_MAX), 6), null); return; }
         // prima una foto grande, poi una piccola: il primo spazio libero
         foreach (double dim in new[] { 0.33, 0.22 })
         {
@@ -398,7 +398,7 @@ public partial class MainWindow
                     }
                 }
         }
-        K(T(Strings.EC_NO_SPACE), null);
+        MostraOverlayErrore(T(Strings.EC_NO_SPACE), null);
     }
 
     private void EliminaFinestraEc(int i)

@@ -224,8 +224,8 @@ namespace Photobooth
         private void AggiornaUIInset()
         {
             TxtInset.Text = _insetEnabled
-                ? Tr(A10().Be())
-                : Tr(A10().BE());
+                ? Traduci(A10().Be())
+                : Traduci(A10().BE());
             BtnInsetOriginale.Background = FindResource(_insetEnabled
                 ? A10().Bf()
                 : A10().BF()) as System.Windows.Media.Brush;
@@ -421,7 +421,7 @@ namespace Photobooth
             CorniceOverlay.Source = BitmapHelper.CaricaSafe(percSafe);
             ApplicaCorniceAlProfilo(percSafe);
             AvvisaPreviewSfondoDaProfilo();   // aggiorna subito lo sfondo del profilo in modello
-            LblInfoCornice.Text = Tr(A10().Bi()) + Path.GetFileName(percSafe);
+            LblInfoCornice.Text = Traduci(A10().Bi()) + Path.GetFileName(percSafe);
 
             // During a live certificate the last-frame file is left untouched, so the next start
             // does not reopen the certificate frame.
@@ -503,7 +503,7 @@ namespace Photobooth
                 CorniceOverlay.Source = null;
                 SetupCornicePreview.Source = null;
                 SetupCorniceGrid.Height = 200;
-                LblInfoCornice.Text = Tr(A10().Bj());
+                LblInfoCornice.Text = Traduci(A10().Bj());
 
                 if (File.Exists(LastFrameFile))
                 {
@@ -570,11 +570,11 @@ namespace Photobooth
         // =========================================================
         private void BtnSfondi_Click(object sender, RoutedEventArgs e)
         {
-            TxtSfondiTitolo.Text = Tr(A10().BP());
-            TxtSfondiInsieme.Text = Tr(A10().Bp());
-            TxtSfondiFatto.Text   = Tr(A10().BQ());
+            TxtSfondiTitolo.Text = Traduci(A10().BP());
+            TxtSfondiInsieme.Text = Traduci(A10().Bp());
+            TxtSfondiFatto.Text   = Traduci(A10().BQ());
             for (int i = 1; i <= 6; i++)
-                if (FindName($"{A10().Bq()}{i}") is Button b) b.Content = Tr(A10().BR());
+                if (FindName($"{A10().Bq()}{i}") is Button b) b.Content = Traduci(A10().BR());
             AggiornaOverlaySfondi();
             AggiornaBloccoTastoFine();   // annulla il blocco se ci sono gia sfondi caricati
             OverlaySfondi.Visibility = Visibility.Visible;
@@ -587,7 +587,7 @@ namespace Photobooth
         {
             var dlg = new Microsoft.Win32.OpenFileDialog
             {
-                Title = Tr(A10().Br()),
+                Title = Traduci(A10().Br()),
                 Filter = A10().BS()
             };
             var dirUtente = Photobooth.Services.AppPaths.CombineDir(A10().BM());
@@ -647,7 +647,7 @@ namespace Photobooth
                 AggiornaOverlaySfondi();
             }
             catch (Exception ex) {
-                new BoothMessageBox(Tr(A10().BU()) + ex.Message, "Errore", MessageBoxButton.OK, BoothMsgIcons.Error) { Owner = this }.ShowDialog();
+                new BoothMessageBox(Traduci(A10().BU()) + ex.Message, "Errore", MessageBoxButton.OK, BoothMsgIcons.Error) { Owner = this }.ShowDialog();
             }
         }
 
@@ -685,8 +685,8 @@ namespace Photobooth
                 // Format text with the valid count; when there are none, a grey empty label is
                 // shown.
                 LblInfoSfondo.Text = nValidi > 0
-                    ? string.Format(Tr(A10().BU()), nValidi)
-                    : Tr(A10().Bt());
+                    ? string.Format(Traduci(A10().BU()), nValidi)
+                    : Traduci(A10().Bt());
                 LblInfoSfondo.Foreground = nValidi > 0
                     ? System.Windows.Media.Brushes.LightGreen
                     : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x77, 0x77, 0x77));

@@ -434,7 +434,7 @@ public partial class MainWindow : System.Windows.Window
         var qrCopyV = LeggiFileSicuro(AdQrCopyTagFile);
         if (!string.IsNullOrEmpty(qrCopyV)) _qrCopyTag = qrCopyV != "off";
         _adCtaFrase = LeggiFileSicuro(AdCtaFraseFile);
-        cL();
+        AggiornaEsempioFirma();
 
         // These start on the thread pool and are not awaited, so the constructor does not block on
         // the network and any exceptions inside them are not observed here.
@@ -454,7 +454,7 @@ public partial class MainWindow : System.Windows.Window
         Photobooth.AIProcessor.InvioMisurato += RegistraMemoriaRenderAI;
         IniziaRicezioneVersionList();
         AggiornaBottoniPack();
-        Q(_internet.IsOnline);
+        AggiornaStatoInternet(_internet.IsOnline);
 
         _timerCodaStampa = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _timerCodaStampa.Tick += CodaStampaTick;
@@ -467,7 +467,7 @@ public partial class MainWindow : System.Windows.Window
         _timerTrial = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(30) };
         _timerTrial.Tick += verificaTrialScadutaAsync;
         _timerTrial.Start();
-        Q(_internet.IsOnline);
+        AggiornaStatoInternet(_internet.IsOnline);
 
         RinnovaTraduzioniPopupTrial();
         if (ChkKioskMode != null)

@@ -317,7 +317,7 @@ namespace Photobooth
             AggiornaPannelloDestro();
             AggiornaVisibilitaNuovoScatto();
             BtnGalleria.Visibility = AppConfig.MostraTastoGalleria ? Visibility.Visible : Visibility.Collapsed;
-            dS();
+            AggiornaVisibilitaStampa();
             BtnApplicaAI.Visibility = Visibility.Collapsed;
             BtnApplicaAIGalleria.Visibility = Visibility.Collapsed;
             if (BtnCertificatoRigenera != null) BtnCertificatoRigenera.Visibility = Visibility.Collapsed;
@@ -414,7 +414,7 @@ namespace Photobooth
         /// The text refreshes only while a block has a reopen time; otherwise the label keeps its
         /// last value.
         /// </summary>
-        void e(object sender, EventArgs args)
+        void AggiornaOrarioRiapertura(object sender, EventArgs args)
         {
             if (_bloccoRiapre is DateTime riapre)
                 TxtIdleRiapre.Text = TestoOrario(riapre);

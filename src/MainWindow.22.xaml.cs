@@ -86,10 +86,10 @@ public partial class MainWindow : Window
         // of finishing the session.
         if (_session.IsStripMode && _session.PoseMats.Count < _session.NumPose)
         {
-            Bf();
+            PreparaProssimaPosa();
             return;
         }
-        await b(false);
+        await MostraRisultatoAsync(false);
     }
 
     private async Task PosticipaAggiornamentoAsync()
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
             await Task.Delay(3000);
             // Invoke marshals back to the UI thread, because the continuation after Task.Delay may
             // run elsewhere.
-            Dispatcher.Invoke(bZ);
+            Dispatcher.Invoke(ProponiArchiviazioneStorico);
         }
         catch (Exception ex)
         {
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         try
         {
             await Task.Delay(1500);
-            Dispatcher.Invoke(dc);
+            Dispatcher.Invoke(AvviaRipristinoUltimaModalita);
         }
         catch (Exception ex)
         {

@@ -29,11 +29,11 @@ public partial class MainWindow : Window
         Services.AppLogger.Info($"{Photobooth.Loc.Get("boot.loaded_in")}{_bootStopwatch.ElapsedMilliseconds}{Photobooth.Loc.Get("boot.ms")}");
 
         VerificaEsitoAggiornamento();
-        cQ();
+        CollegaTastieraETelecomando();
 
-        Application.Current.SessionEnding += A;
+        Application.Current.SessionEnding += App_SessionEnding;
 
-        Bk();
+        VerificaCreditoPendente();
 
         // True only when the licence file yields no key and no trial file exists. In that case
         // kiosk mode is not applied, so the activation overlay can be reached.
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             if (!TryAutoLaunchKiosk())
             {
                 AppConfig.KioskMode = false;
-                ax();
+                ApplicaFinestraNormale();
             }
             else
             {
@@ -54,22 +54,22 @@ public partial class MainWindow : Window
         }
         else
         {
-            ax();
+            ApplicaFinestraNormale();
         }
 
-        cC();
+        InizializzaLingua();
         // L'elenco delle webcam si riempie subito: barra "pronto" e sessioni usano la scelta salvata.
         RicaricaElencoCamere();
 
         if (File.Exists(StandbyBloccatoFile))
         {
-            aL();
+            LeggiBloccoStandby();
             // Se era attivo il blocco automatico o c'è un PIN, mostra subito la schermata di blocco
             if (!string.IsNullOrEmpty(_pinAdmin) || _bloccoRiapre != null)
             {
                 _standbyBloccato = true;
                 _idleTimer?.Stop();
-                p(forzaMostra: true);
+                MostraSchermataAttesa(forzaMostra: true);
                 Services.AppLogger.Info(Photobooth.Loc.Get("boot.blocco_attivato") +
                     (_bloccoRiapre.HasValue
                         ? apa.bgt.adU() + _bloccoRiapre.Value.ToString(Photobooth.Loc.Get("boot.blocco_riapre_at"))
@@ -77,23 +77,23 @@ public partial class MainWindow : Window
             }
             else
             {
-                dd();
+                RimuoviBloccoStandby();
             }
         }
 
         bool licenzaAttiva = !string.IsNullOrWhiteSpace(LeggiFileDpapi(ChiaveLicenzaFile));
         if (!licenzaAttiva)
         {
-            var risultatoAttivazione = await ae(apa.bgt.J());
+            var risultatoAttivazione = await VerificaLicenzaAsync(apa.bgt.J());
             // Only a recovered activation counts as licensed. A sent email leaves the app
             // unlicensed, so it falls through to the trial or overlay branch below.
             licenzaAttiva = risultatoAttivazione == apu.Recuperata;
-            if (risultatoAttivazione == apu.EmailInviata) CR();
+            if (risultatoAttivazione == apu.EmailInviata) MostraAttivazioneCodiceInviato();
         }
 
         if (licenzaAttiva)
         {
-            await CP();
+            await ControllaLicenzaBackgroundAsync();
             AggiornaUiLicenza();
         }
         else if (File.Exists(TrialFile))
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
 
         Services.AppLogger.Info($"{Photobooth.Loc.Get("boot.ready_in")}{_bootStopwatch.ElapsedMilliseconds}{Photobooth.Loc.Get("boot.ms")}");
 
-        Cb();
+        AvviaRicontrolloBlocco();
 
         // Setup shown at start without a standby lock counts as already unlocked for admin.
         if (PageSetup.Visibility == Visibility.Visible && !_standbyBloccato)
@@ -115,13 +115,13 @@ public partial class MainWindow : Window
             _adminSbloccato = true;
         }
 
-        cG();
+        RipristinaOrariEFesta();
         _ = PosticipaAggiornamentoAsync();
 
         if (FileProgrammaRovinati)
             _ = Dispatcher.InvokeAsync(() => AvviaAggiornamento());
         else
-            _ = Task.Run(ej);
+            _ = Task.Run(ControllaNuovaVersioneAsync);
 
         _ = Task.Run(InviaReportAvvioAsync);
 
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
     private async void OspiteTimer_Tick(object sender, EventArgs e)
     {
         _ospiteTimer.Stop();
-        await cm();
+        await AggiornaPannelloFestaAsync();
     }
 
     private async void TimerRicontrolloBlocco_Tick(object sender, EventArgs e)
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
 
     private async void RicaricaStato(object sender, EventArgs e)
     {
-        await cR();
+        await AggiornaCreditiAsync();
     }
 
     private async Task<byte[]> OttieniAnteprimaAsync()
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
 
         // The capture itself runs on the UI thread through the Dispatcher, while the wait above
         // stays off it.
-        return await Dispatcher.InvokeAsync(DT).Task.ConfigureAwait(false);
+        return await Dispatcher.InvokeAsync(CatturaAnteprimaTelefono).Task.ConfigureAwait(false);
     }
 
     private async Task InviaReportAvvioAsync()
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
             // Waits 20 s so the report does not compete with start-up work; every failure is
             // swallowed.
             await Task.Delay(TimeSpan.FromSeconds(20)).ConfigureAwait(false);
-            var datiCrash = await Services.CrashReporter.B().ConfigureAwait(false);
+            var datiCrash = await Services.CrashReporter.RaccogliDiagnosticaAsync().ConfigureAwait(false);
 
             string infoRegistro = apa.bgt.J();
             try
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             var campi = new Dictionary<string, string>();
             campi[apa.bgt.WW()] = _chiaveLicenza ?? apa.bgt.J();
-            campi[apa.bgt.Ly()] = CG();
+            campi[apa.bgt.Ly()] = CalcolaMachineID();
             campi[apa.bgt.aAV()] = _isTrial ? apa.bgt.CI() : apa.bgt.Cw();
             campi[apa.bgt.aAT()] = AppVersion;
             campi[apa.bgt.aAt()] = RuntimeInformation.OSDescription;
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
                 _creditiTotali = crediti.GetInt32();
                 // The count is written off the UI thread, then the UI refresh is marshalled
                 // through the Dispatcher.
-                Dispatcher.Invoke(Cd);
+                Dispatcher.Invoke(AggiornaCreditiUi);
             }
         }
         catch { }

@@ -190,7 +190,7 @@ public partial class MainWindow : System.Windows.Window
             // Pending copies never go below zero, even if more copies were printed than requested.
             Owner._contatoreStampe = Owner._contatoreStampe + copie;
             Owner._copieRichieste = Math.Max(0, Owner._copieRichieste - copie);
-            Owner.DK();
+            Owner.AggiornaContatoriStatistiche();
             try
             {
                 // The counter is persisted after the in-memory update and display refresh. A write
@@ -212,7 +212,7 @@ public partial class MainWindow : System.Windows.Window
 
         internal void Show()
         {
-            Owner.K(msg, titolo);
+            Owner.MostraOverlayErrore(msg, titolo);
         }
     }
 
@@ -282,7 +282,7 @@ public partial class MainWindow : System.Windows.Window
 
         internal void Apply()
         {
-            Owner.Q(online);
+            Owner.AggiornaStatoInternet(online);
         }
     }
 
@@ -377,7 +377,7 @@ public partial class MainWindow : System.Windows.Window
 
         internal void OnClick(object sender, RoutedEventArgs e)
         {
-            Owner.h(idx);
+            Owner.ToggleGestPref(idx);
         }
     }
 
@@ -412,14 +412,14 @@ public partial class MainWindow : System.Windows.Window
 
         internal void OnClick(object sender, RoutedEventArgs e)
         {
-            Generation.Owner.i(idx);
+            Generation.Owner.SelezionaSlotGestione(idx);
         }
 
         internal void OnInnerClick(object sender, RoutedEventArgs e)
         {
             // Marked handled so the inner click does not also trigger the outer item's click.
             e.Handled = true;
-            Generation.Owner.I(idx);
+            Generation.Owner.RimuoviPreferito(idx);
         }
     }
 
@@ -449,7 +449,7 @@ public partial class MainWindow : System.Windows.Window
             e.Handled = true;
             // Slot number is mapped to its current position in the list. IndexOf gives -1 if the
             // slot is gone.
-            Owner.K(Owner._antVideoSlot.IndexOf(n));
+            Owner.SelezionaVideoAnteprima(Owner._antVideoSlot.IndexOf(n));
         }
 
         internal void OnTouch(object sender, TouchEventArgs e)
@@ -470,7 +470,7 @@ public partial class MainWindow : System.Windows.Window
         internal List<byte[]> Load()
         {
             // Also stores the frames in the shared static field as a side effect.
-            return MainWindow._attVideoFotogrammi = MainWindow.e(video);
+            return MainWindow._attVideoFotogrammi = MainWindow.LeggiFotogrammiVideo(video);
         }
     }
 
@@ -480,7 +480,7 @@ public partial class MainWindow : System.Windows.Window
 
         internal List<byte[]> Load()
         {
-            return MainWindow._attVideoFotogrammi = MainWindow.e(video);
+            return MainWindow._attVideoFotogrammi = MainWindow.LeggiFotogrammiVideo(video);
         }
     }
 
@@ -569,14 +569,14 @@ public partial class MainWindow : System.Windows.Window
             EsitoAccessoCamera state = new EsitoAccessoCamera();
             state.Loader = this;
             state.denied = await WinRtCameraService.IsCameraAccessDeniedAsync(null);
-            await Owner.Dispatcher.InvokeAsync(new Action(state.A));
+            await Owner.Dispatcher.InvokeAsync(new Action(state.MostraEsitoAccesso));
         }
 
         internal void ShowNoCameras()
         {
             Owner._cameraDisponibile = false;
             Owner.CmbFotocamere.Items.Clear();
-            Owner.CmbFotocamere.Items.Add(Owner.aG("SetupNoCamerasDriverDefault"));
+            Owner.CmbFotocamere.Items.Add(Owner.Traduci("SetupNoCamerasDriverDefault"));
             Owner.CmbFotocamere.SelectedIndex = 0;
             Owner.AggiornaBarraPronto();
         }

@@ -22,7 +22,7 @@ public partial class MainWindow : System.Windows.Window
                     System.Net.Http.FormUrlEncodedContent content = new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string>
                     {
                         [key: apa.bgt.WW()] = chiave,
-                        [key: apa.bgt.Ly()] = MainWindow.CG(),
+                        [key: apa.bgt.Ly()] = MainWindow.CalcolaMachineID(),
                         [key: apa.bgt.aAV()] = trial,
                         [key: apa.bgt.aPg()] = passo,
                         [key: apa.bgt.aMT()] = dettaglio
@@ -102,7 +102,7 @@ public partial class MainWindow : System.Windows.Window
                 // The user picks between fitting the whole photo inside the print with white
                 // borders (true) and stretching it to the exact print size (false). The call
                 // awaits that answer before any pixels are touched.
-                bool flag = await this.A(this.aG(apa.bgt.aez()), string.Format(this.aG(apa.bgt.aFA()), (object) image.Width, (object) image.Height, (object) num2, (object) num3), this.aG(apa.bgt.aFa()), this.aG(apa.bgt.aFB()));
+                bool flag = await this.ChiediConfermaAsync(this.Traduci(apa.bgt.aez()), string.Format(this.Traduci(apa.bgt.aFA()), (object) image.Width, (object) image.Height, (object) num2, (object) num3), this.Traduci(apa.bgt.aFa()), this.Traduci(apa.bgt.aFB()));
                 // Scale that fits the whole image inside the target, taking the tighter of the two
                 // axes. Example: 3000x2000 into 1800x1200 gives min(0.6, 0.6) = 0.6, so 1800x1200
                 // with no border; 3000x1500 into 1800x1200 gives min(0.6, 0.8) = 0.6, so 1800x900
@@ -174,11 +174,11 @@ public partial class MainWindow : System.Windows.Window
         {
             if (this._session.PoseMats.Count > 0 && !this._session.PoseMats[0].Empty())
             {
-                num = await Task.Run<int>(function: new Func<int>(new MainWindow.ContaVoltiPosa() { foto = this._session.PoseMats[0] }.A));
+                num = await Task.Run<int>(function: new Func<int>(new MainWindow.ContaVoltiPosa() { foto = this._session.PoseMats[0] }.ContaNellaPosa));
             }
             else if (System.IO.File.Exists(path: this._session.PathOriginale))
             {
-                num = await Task.Run<int>(function: new Func<int>(new MainWindow.ContaVoltiFile() { path = this._session.PathOriginale }.A));
+                num = await Task.Run<int>(function: new Func<int>(new MainWindow.ContaVoltiFile() { path = this._session.PathOriginale }.ContaNelFile));
             }
         }
         // Written after the awaits, so it runs on the calling context; T is then called to refresh
@@ -222,7 +222,7 @@ public partial class MainWindow : System.Windows.Window
                                 if (newValue != this._creditiTotali)
                                 {
                                     this._creditiTotali = newValue;
-                                    this.Dispatcher.Invoke(new System.Action(this.Cd));
+                                    this.Dispatcher.Invoke(new System.Action(this.AggiornaCreditiUi));
                                 }
                             }
                         }
@@ -258,14 +258,14 @@ public partial class MainWindow : System.Windows.Window
     {
         if (string.IsNullOrEmpty(value: this._session.PathOriginale) || !System.IO.File.Exists(path: this._session.PathOriginale))
         {
-            this.K(this.aG(apa.bgt.aFE()), null);
+            this.MostraOverlayErrore(this.Traduci(apa.bgt.aFE()), null);
             return;
         }
         if (this.LimiteEffettiRaggiunto())
             return;
         if (!this._internet.IsOnline)
         {
-            this.K(this.aG(apa.bgt.aFe()), null);
+            this.MostraOverlayErrore(this.Traduci(apa.bgt.aFe()), null);
             return;
         }
         this._session.IsApplicaDopo = true;
@@ -288,7 +288,7 @@ public partial class MainWindow : System.Windows.Window
     {
         this.Dispatcher.Invoke((System.Action) (() =>
         {
-            this.K(msgErrore, apa.bgt.JF());
+            this.MostraOverlayErrore(msgErrore, apa.bgt.JF());
         }));
     }
 
@@ -297,7 +297,7 @@ public partial class MainWindow : System.Windows.Window
         this.Dispatcher.Invoke((System.Action) (() =>
         {
             ((UIElement) this.OverlayAttivazione).Visibility = Visibility.Visible;
-            this.aD(msgUtente);
+            this.DaiAvvisoAccesso(msgUtente);
         }));
     }
 
@@ -349,7 +349,7 @@ public partial class MainWindow : System.Windows.Window
                                     if (result3 != this._creditiTotali)
                                     {
                                         this._creditiTotali = result3;
-                                        this.Dispatcher.Invoke(new System.Action(this.Cd));
+                                        this.Dispatcher.Invoke(new System.Action(this.AggiornaCreditiUi));
                                     }
                                 }
                             }
@@ -395,11 +395,11 @@ public partial class MainWindow : System.Windows.Window
         // Waiting for ContextIdle lets pending layout and rendering run first, so the timing
         // starts after the UI has caught up.
         await this.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ContextIdle);
-        long ultimoRemoto = this.Ed();
-        // Waits at least 450 ms and until the counter read by Ed() has advanced by 2 or more, but
+        long ultimoRemoto = this.ContaFrameCamera();
+        // Waits at least 450 ms and until the counter read by ContaFrameCamera() has advanced by 2 or more, but
         // never longer than 800 ms in total. Each check sleeps for MaxPackNormali milliseconds.
-        while ((sw.ElapsedMilliseconds < 450L || this.Ed() - ultimoRemoto < 2L) && sw.ElapsedMilliseconds < 800L)
+        while ((sw.ElapsedMilliseconds < 450L || this.ContaFrameCamera() - ultimoRemoto < 2L) && sw.ElapsedMilliseconds < 800L)
             await Task.Delay(MainWindow.MaxPackNormali);
-        AppLogger.Info($"{apa.bgt.aFF()}{sw.ElapsedMilliseconds}{apa.bgt.aFf()}{this.Ed() - ultimoRemoto}{apa.bgt.aFG()}");
+        AppLogger.Info($"{apa.bgt.aFF()}{sw.ElapsedMilliseconds}{apa.bgt.aFf()}{this.ContaFrameCamera() - ultimoRemoto}{apa.bgt.aFG()}");
     }
 }

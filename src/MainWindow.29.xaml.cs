@@ -98,7 +98,7 @@ namespace Photobooth
                 // fallback message below.
                 var messaggioTermClient = json != null ? json.GetValueOrDefault(VarHelper.ChiaveKsMessage()).GetString() : null;
                 if (messaggioTermClient == null)
-                    messaggioTermClient = aG(VarHelper.MsgRespNonReceived());
+                    messaggioTermClient = Traduci(VarHelper.MsgRespNonReceived());
 
                 // The list of active machines is replaced only when the server says this machine
                 // is not active and sends an array. Any other failure leaves the previous list in
@@ -135,10 +135,10 @@ namespace Photobooth
             var selectedBg = _session.SfondiPercorso[slot] ?? "";
             if (string.IsNullOrEmpty(selectedBg) || !File.Exists(selectedBg))
             {
-                K(aG(VarHelper.MsgBgNotSelected()), null);
+                MostraOverlayErrore(Traduci(VarHelper.MsgBgNotSelected()), null);
                 return;
             }
-            if (!File.Exists(_session.PathOriginale)) { K(aG(VarHelper.MsgOriginalNotExist()), null); return; }
+            if (!File.Exists(_session.PathOriginale)) { MostraOverlayErrore(Traduci(VarHelper.MsgOriginalNotExist()), null); return; }
             if (_isTrial && _trialAiRemaining <= 0) { MostraTrialEsaurito(); return; }
             if (!_isTrial)
             {
@@ -146,7 +146,7 @@ namespace Photobooth
                 // first. If they are still negative after the fetch, the check below is skipped
                 // and the AI run goes ahead.
                 if (_creditiTotali < 0) await AggiornaCreditiAsync();
-                if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoSfondo) { Cr(); return; }
+                if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoSfondo) { MostraCreditiEsauriti(); return; }
             }
             AvviaAttesaAISuOriginale();
             _aiInCorso = true;
@@ -164,7 +164,7 @@ namespace Photobooth
             if (!_internet.IsOnline)
             {
                 _aiInCorso = false;
-                K(aG(VarHelper.MsgNoInternetAi()), null);
+                MostraOverlayErrore(Traduci(VarHelper.MsgNoInternetAi()), null);
                 return;
             }
             try
@@ -191,7 +191,7 @@ namespace Photobooth
             catch (Exception ex)
             {
                 AppLogger.Error("AIBackground", ex);
-                K(aG(VarHelper.MsgErrorGeneric()), null);
+                MostraOverlayErrore(Traduci(VarHelper.MsgErrorGeneric()), null);
             }
             finally
             {
@@ -212,7 +212,7 @@ namespace Photobooth
             catch (Exception ex)
             {
                 AppLogger.Error("Capture", ex);
-                K(aG(VarHelper.MsgCaptureError()), null);
+                MostraOverlayErrore(Traduci(VarHelper.MsgCaptureError()), null);
             }
             finally
             {

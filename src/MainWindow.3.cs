@@ -22,12 +22,12 @@ public partial class MainWindow : Window
         if (nomi.Count == 0)
         {
             if (_statSel.Count > 0)
-                b(aG(apa.bgt.afJ()), true);
+                MostraEsitoExport(Traduci(apa.bgt.afJ()), true);
             return;
         }
         var torna = ScopeEventi(nomi);
         int foto = torna.Sum(UsbExportService.ContaFoto);
-        if (!await A(aG(apa.bgt.afj()), string.Format(aG(apa.bgt.afK()), nomi.Count, foto), aG(apa.bgt.aFU()), aG(apa.bgt.aq())))
+        if (!await ChiediConfermaAsync(Traduci(apa.bgt.afj()), string.Format(Traduci(apa.bgt.afK()), nomi.Count, foto), Traduci(apa.bgt.aFU()), Traduci(apa.bgt.aq())))
             return;
         // The names are compared ignoring case, so removing a failed event's name matches however
         // its case was written in the selection.
@@ -50,29 +50,29 @@ public partial class MainWindow : Window
             }
         }
         RimuoviDaLocalEvents(sparite);
-        r(null);
-        string msg = string.Format(aG(apa.bgt.afl()), ok);
-        if (ko > 0) msg += apa.bgt.afM() + string.Format(aG(apa.bgt.afm()), ko) + apa.bgt.DY();
-        b(msg, ko > 0);
+        ApriStatistiche(null);
+        string msg = string.Format(Traduci(apa.bgt.afl()), ok);
+        if (ko > 0) msg += apa.bgt.afM() + string.Format(Traduci(apa.bgt.afm()), ko) + apa.bgt.DY();
+        MostraEsitoExport(msg, ko > 0);
     }
 
     private async void EsportaEventiSuUsb()
     {
         if (_exportInCorso) return;
-        J(false);
+        AbilitaTastiEsportazione(false);
         if (_statSel.Count == 0)
         {
-            b(aG(apa.bgt.afN()), true);
+            MostraEsitoExport(Traduci(apa.bgt.afN()), true);
             return;
         }
         if (_exportDriveSel == null)
         {
-            b(aG(apa.bgt.iM()), true);
+            MostraEsitoExport(Traduci(apa.bgt.iM()), true);
             return;
         }
         if (!_exportElab && !_exportOrig)
         {
-            b(aG(apa.bgt.afn()), true);
+            MostraEsitoExport(Traduci(apa.bgt.afn()), true);
             return;
         }
         var chiavetta = _exportDriveSel;
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         int totale = piani.Sum(static x3 => x3.Eh.Count);
         if (totale == 0)
         {
-            b(aG(apa.bgt.afO()), true);
+            MostraEsitoExport(Traduci(apa.bgt.afO()), true);
             return;
         }
         // The free-space check runs once, before anything is copied, and uses the sum of all file
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         long da = piani.Sum(static x3 => x3.Eh.Sum(static l => l.Bytes));
         if (da > chiavetta.LiberoBytes)
         {
-            b(string.Format(aG(apa.bgt.afo()), UsbExportService.Gb(da), UsbExportService.Gb(chiavetta.LiberoBytes)), true);
+            MostraEsitoExport(string.Format(Traduci(apa.bgt.afo()), UsbExportService.Gb(da), UsbExportService.Gb(chiavetta.LiberoBytes)), true);
             return;
         }
         // This flag blocks a second export or a delete from starting while this one runs. It is
@@ -141,20 +141,20 @@ public partial class MainWindow : Window
         await Dispatcher.InvokeAsync(static () => { }, DispatcherPriority.Background);
         if (scollegata)
         {
-            b(aG(apa.bgt.afp()), true);
+            MostraEsitoExport(Traduci(apa.bgt.afp()), true);
         }
         else
         {
             if (BarStatExport != null)
                 BarStatExport.Value = 100.0;
-            string msg = apa.bgt.afQ() + string.Format(aG(apa.bgt.afq()), copiati) + apa.bgt.afR() + Path.Combine(chiavetta.Root, apa.bgt.gE());
+            string msg = apa.bgt.afQ() + string.Format(Traduci(apa.bgt.afq()), copiati) + apa.bgt.afR() + Path.Combine(chiavetta.Root, apa.bgt.gE());
             if (errori > 0)
-                msg += apa.bgt.afM() + string.Format(aG(apa.bgt.afr()), errori) + apa.bgt.DY();
-            b(msg, errori > 0);
+                msg += apa.bgt.afM() + string.Format(Traduci(apa.bgt.afr()), errori) + apa.bgt.DY();
+            MostraEsitoExport(msg, errori > 0);
         }
         AppLogger.Info($"{apa.bgt.afS()}{piani.Count}{apa.bgt.afs()}{copiati}{apa.bgt.afT()}{errori}{apa.bgt.aft()}{chiavetta.Root}{(scollegata ? apa.bgt.afU() : apa.bgt.J())}");
         _exportInCorso = false;
-        J(true);
+        AbilitaTastiEsportazione(true);
     }
 
     private async void BtnHotStampa_Clic(object s, RoutedEventArgs e)
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         // A button whose Tag is missing or not an integer prints with 0.
         if (s is Button { Tag: string t } && int.TryParse(t, out int v))
             n = v;
-        await A(n, false);
+        await StampaRapida(n, false);
     }
 
     private async void EliminaFileScheda(string f, string scheda)
@@ -171,44 +171,44 @@ public partial class MainWindow : Window
         // The file currently in use is never moved to the recycle folder.
         if (string.Equals(Path.GetFullPath(f), EcSfondoAttivo(), StringComparison.OrdinalIgnoreCase))
         {
-            K(aG(apa.bgt.afu()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.afu()), null);
             return;
         }
-        if (!await A(aG(apa.bgt.afV()), aG(apa.bgt.afv()), aG(apa.bgt.aFU()), aG(apa.bgt.aq())))
+        if (!await ChiediConfermaAsync(Traduci(apa.bgt.afV()), Traduci(apa.bgt.afv()), Traduci(apa.bgt.aFU()), Traduci(apa.bgt.aq())))
             return;
         if (!EventStore.FileNelCestino(new string[] { f }, out string err, AppPaths.CombineDir(apa.bgt.Bh())))
         {
             AppLogger.Warn(string.Concat(apa.bgt.afW(), Path.GetFileName(f), apa.bgt.afw(), err));
-            K(aG(apa.bgt.afX()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.afX()), null);
             return;
         }
         AppLogger.Info(string.Concat(apa.bgt.afW(), Path.GetFileName(f), apa.bgt.afx()));
-        aO(scheda);
+        RidisegnaGalleriaScheda(scheda);
     }
 
     private async void EliminaForma(int n)
     {
         if (_ecLavoro) return;
-        if (!await A(aG(apa.bgt.afY()), aG(apa.bgt.afv()), aG(apa.bgt.aFU()), aG(apa.bgt.aq())))
+        if (!await ChiediConfermaAsync(Traduci(apa.bgt.afY()), Traduci(apa.bgt.afv()), Traduci(apa.bgt.aFU()), Traduci(apa.bgt.aq())))
             return;
         // If the shape file is already gone, only the stored entry is cleared and no recycling is
         // done.
-        if (!File.Exists(O(n)))
+        if (!File.Exists(FileFormaTua(n)))
         {
             SalvaFormaRitoccata(n, null);
         }
-        else if (!EventStore.FileNelCestino(new string[] { O(n) }, out string er, CartellaFormeEc))
+        else if (!EventStore.FileNelCestino(new string[] { FileFormaTua(n) }, out string er, CartellaFormeEc))
         {
             AppLogger.Warn($"{apa.bgt.afy()}{n}{apa.bgt.afZ()}{er}");
-            K(aG(apa.bgt.afz()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.afz()), null);
             return;
         }
         AppLogger.Info($"{apa.bgt.afy()}{n}{apa.bgt.afx()}");
         // If the deleted shape was the one being edited, the editor falls back to the first
         // built-in shape.
         if (_ecForma.Id == $"{apa.bgt.Gp()}{n}")
-            this.n(EditorCornice.Forme[0].Id);
-        bd();
+            this.ScegliFormaEc(EditorCornice.Forme[0].Id);
+        CostruisciFormeEc();
     }
 
     private async void EliminaCornice(string f)
@@ -216,10 +216,10 @@ public partial class MainWindow : Window
         if (_ecLavoro) return;
         if (string.Equals(Path.GetFullPath(f), EcSfondoAttivo(), StringComparison.OrdinalIgnoreCase))
         {
-            K(aG(apa.bgt.afu()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.afu()), null);
             return;
         }
-        if (!await A(aG(apa.bgt.afV()), aG(apa.bgt.afv()), aG(apa.bgt.aFU()), aG(apa.bgt.aq())))
+        if (!await ChiediConfermaAsync(Traduci(apa.bgt.afV()), Traduci(apa.bgt.afv()), Traduci(apa.bgt.aFU()), Traduci(apa.bgt.aq())))
             return;
         // The frame is recycled together with its side files that share its name plus a suffix,
         // but only those that exist.
@@ -227,11 +227,11 @@ public partial class MainWindow : Window
         if (!EventStore.FileNelCestino(file, out string err, AppPaths.CombineDir(apa.bgt.Bh())))
         {
             AppLogger.Warn(string.Concat(apa.bgt.aGA(), Path.GetFileName(f), apa.bgt.afw(), err));
-            K(aG(apa.bgt.afX()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.afX()), null);
             return;
         }
         AppLogger.Info(string.Concat(apa.bgt.aGA(), Path.GetFileName(f), apa.bgt.afx()));
         EcMostraGalleria(false);
-        bf();
+        AggiornaSwitchCorniceSetup();
     }
 }

@@ -153,7 +153,7 @@ namespace Photobooth
         {
             lbl.Inlines.Clear();
             lbl.Inlines.Add(new Run(nome));
-            string testo = cj();
+            string testo = NomeEventoPerEffetti();
             if (testo == "" || prompt == null || !prompt.Contains("{nome}")) return;
             lbl.Inlines.Add(new LineBreak());
             lbl.Inlines.Add(new Run("→ " + testo)
@@ -453,7 +453,7 @@ namespace Photobooth
                 if (FindName($"BtnPack{n}") is not Button btn) continue;
                 AggiornaBtnDue(btn, n, _packCorrente == n || abbinato == n);
                 if (n > 1)
-                    btn.Visibility = u(n) ? Visibility.Visible : Visibility.Collapsed;
+                    btn.Visibility = PackMostrabile(n) ? Visibility.Visible : Visibility.Collapsed;
             }
             if (BtnPackSecret != null)
             {

@@ -15,10 +15,10 @@ public partial class MainWindow : Window
 
     private async void AggiornaGestionePreferiti()
     {
-        z();
+        AzzeraPausaSyncPrompt();
         try
         {
-            await y();
+            await SincronizzaPromptPackAsync();
         }
         catch (Exception ex)
         {
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
 
     private async void RecuperaUltimaFoto_Click(object sender, RoutedEventArgs e)
     {
-        await BZ();
+        await RecuperaUltimaFotoAsync();
     }
 
     // ── Certificato: grafica e testi AI ──
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
     {
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
-            Title = aG(apa.bgt.ND()),
+            Title = Traduci(apa.bgt.ND()),
             Filter = apa.bgt.gd(),
             InitialDirectory = CalcolaCartellaIniziale()
         };
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 // untouched.
                 if (sorgente.Empty() || sorgente.Channels() < 4 || TrovaDaCanaleAlpha(sorgente).Count == 0)
                 {
-                    K(aG(apa.bgt.aFp()), null);
+                    MostraOverlayErrore(Traduci(apa.bgt.aFp()), null);
                     return;
                 }
             }
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             // regions found in the source.
             if (TrovaDaCanaleAlpha(grafica).Count == 0)
             {
-                K(aG(apa.bgt.aFp()), null);
+                MostraOverlayErrore(Traduci(apa.bgt.aFp()), null);
                 return;
             }
             // This is evaluated before File.Copy overwrites PercorsoGrafica; with no existing
@@ -109,22 +109,22 @@ public partial class MainWindow : Window
             _certWiz.PropostaAi = apa.bgt.J();
             _certWiz.AreaScritte = null;
             _certWiz.ColoreNome = apa.bgt.J();
-            bB();
+            SvuotaCacheCertificato();
             TxtCertAiStato.Text = TxtCertAiCosto.Text = apa.bgt.J();
-            bb();
+            AggiornaTastiCertificato();
             // Fields are laid out again only when the size changed, so the existing placement is
             // kept for a graphic of the same size.
             if (nuovaDimensione)
             {
                 _certWiz.DisponiCampi(grafica.Width, grafica.Height, 1d);
             }
-            BV();
-            f(false);
+            CertRidisegnaAnteprima();
+            ApplicaModificaCertificato(false);
         }
         catch (Exception ex)
         {
             AppLogger.Error(apa.bgt.aFQ(), ex);
-            K(aG(apa.bgt.Fw()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.Fw()), null);
         }
     }
 
@@ -135,12 +135,12 @@ public partial class MainWindow : Window
         string descrizione = TxtCertDescrizione.Text.Trim();
         if (descrizione.Length < 3)
         {
-            K(aG(apa.bgt.aFq()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.aFq()), null);
             return;
         }
         if (!_internet.IsOnline)
         {
-            K(aG(apa.bgt.aFe()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.aFe()), null);
             return;
         }
         if (!_isTrial)
@@ -154,13 +154,13 @@ public partial class MainWindow : Window
             // Blocks only when the total is known and below the cost of one card.
             if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoScheda)
             {
-                Cr();
+                MostraCreditiEsauriti();
                 return;
             }
         }
-        Dp();
+        ChiudiTastiera();
         BtnCertScrivimelo.IsEnabled = false;
-        TxtBtnCertScrivimelo.Text = aG(apa.bgt.aFR());
+        TxtBtnCertScrivimelo.Text = Traduci(apa.bgt.aFR());
         // This flag stops a second click here, on generate and on regenerate, while the request
         // runs.
         _aiInCorso = true;
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                     JsonElement? risposta = await AIProcessor.Instance.ScriviContesto(descrizione, lingua, wiz.Tono, cts.Token);
                     if (!risposta.HasValue)
                     {
-                        K(aG(apa.bgt.aFr()), null);
+                        MostraOverlayErrore(Traduci(apa.bgt.aFr()), null);
                         return;
                     }
                     JsonElement r = risposta.Value;
@@ -213,17 +213,17 @@ public partial class MainWindow : Window
                             }
                         }
                     }
-                    // Set before Bu and f, so an exception from those two calls does not trigger
+                    // Set before CertCaricaUi and f, so an exception from those two calls does not trigger
                     // the refund.
                     riuscito = true;
-                    Bu();
-                    f(true);
+                    CertCaricaUi();
+                    ApplicaModificaCertificato(true);
                 }
             }
             catch (Exception ex)
             {
                 AppLogger.Error(apa.bgt.aFS(), ex);
-                K(aG(apa.bgt.fa()), null);
+                MostraOverlayErrore(Traduci(apa.bgt.fa()), null);
             }
         }
         finally
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
             }
             _aiInCorso = false;
             BtnCertScrivimelo.IsEnabled = true;
-            TxtBtnCertScrivimelo.Text = aG(apa.bgt.NT());
+            TxtBtnCertScrivimelo.Text = Traduci(apa.bgt.NT());
         }
     }
 
@@ -261,7 +261,7 @@ public partial class MainWindow : Window
 
     private async void BiancoNero_Click(object sender, RoutedEventArgs e)
     {
-        await E();
+        await ConvertiFinaleBiancoNeroAsync();
     }
 
     // ── Prova via e-mail ──
@@ -273,10 +273,10 @@ public partial class MainWindow : Window
         string codice = new string(TxtCodiceEmailProva.Text.Where(char.IsAsciiDigit).ToArray());
         if (codice.Length != 6)
         {
-            aD(aG(apa.bgt.kO()));
+            DaiAvvisoAccesso(Traduci(apa.bgt.kO()));
             return;
         }
-        Dp();
+        ChiudiTastiera();
         await ConfermaCodiceProvaAsync(codice);
     }
 
@@ -284,16 +284,16 @@ public partial class MainWindow : Window
 
     private async void Desideri_Click(object sender, RoutedEventArgs e)
     {
-        await H(true);
+        await ApriAssistenzaAsync(true);
     }
 
     /// <summary>
     /// Desideri e richieste allo sviluppo: si scrivono nella finestra di assistenza, non modale, che
     /// li manda col rapporto della macchina.
     /// </summary>
-    private Task H(bool desideri)
+    private Task ApriAssistenzaAsync(bool desideri)
     {
-        Cm(this, new RoutedEventArgs());
+        BtnAssistenza_Click(this, new RoutedEventArgs());
         return Task.CompletedTask;
     }
 }

@@ -58,7 +58,7 @@ namespace Photobooth
                     this.ScartaGraficaAi();
                 }
                 this.EcMostraGalleria(true);
-                this.Bx();
+                this.CertDisegnaRiquadri();
             }
             else
             {

@@ -25,7 +25,7 @@ public partial class MainWindow
         string licenza = LeggiChiaveLicenza() ?? "";
         // Keys shorter than six characters are rejected before any network call.
         if (string.IsNullOrEmpty(licenza) || licenza.Length < 6)
-            throw new InvalidOperationException(string.Format(Tr("upload_licenza_non_valida"), licenza));
+            throw new InvalidOperationException(string.Format(Traduci("upload_licenza_non_valida"), licenza));
 
         // The signed-URL request is limited to 10 seconds, separately from the PUT timeouts.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
@@ -34,14 +34,14 @@ public partial class MainWindow
             cts.Token);
         string body = await resp.Content.ReadAsStringAsync();
         if (!resp.IsSuccessStatusCode)
-            throw new Exception(string.Format(Tr("upload_url_errore"), body));
+            throw new Exception(string.Format(Traduci("upload_url_errore"), body));
 
         var dati = JsonSerializer.Deserialize<Dictionary<string, string>>(body);
         if (dati == null
             || !dati.TryGetValue("uploadUrl", out var uploadUrl)
             || !dati.TryGetValue("publicUrl", out var publicUrl)
             || string.IsNullOrEmpty(uploadUrl))
-            throw new Exception(Tr("upload_risposta_non_valida"));
+            throw new Exception(Traduci("upload_risposta_non_valida"));
 
         // A non-empty viewUrl wins over publicUrl for the returned link, but the key is always
         // derived from publicUrl.
@@ -138,7 +138,7 @@ public partial class MainWindow
     {
         var dlg = new OpenFileDialog
         {
-            Title = string.Format(Tr("cornice_scegli_titolo"), n),
+            Title = string.Format(Traduci("cornice_scegli_titolo"), n),
             Filter = "PNG|*.png",
             InitialDirectory = CalcolaCartellaIniziale(),
         };
@@ -154,7 +154,7 @@ public partial class MainWindow
             {
                 if (mat.Empty() || mat.Channels() < 4 || TrovaDaCanaleAlpha(mat).Count == 0)
                 {
-                    MostraErrore(Tr("cornice_senza_trasparenza"));
+                    MostraErrore(Traduci("cornice_senza_trasparenza"));
                     return;
                 }
             }
@@ -162,7 +162,7 @@ public partial class MainWindow
             string? preparata = await NormalizzaFormatoStampa(dlg.FileName);
             if (preparata == null)
             {
-                MostraErrore(Tr("cornice_errore_caricamento"));
+                MostraErrore(Traduci("cornice_errore_caricamento"));
                 return;
             }
 
@@ -177,7 +177,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             AppLogger.Error("caricamento cornice", ex);
-            MostraErrore(Tr("cornice_errore_caricamento"));
+            MostraErrore(Traduci("cornice_errore_caricamento"));
         }
     }
 }

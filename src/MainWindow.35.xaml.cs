@@ -37,7 +37,7 @@ namespace Photobooth
             // values never overwrite local edits that have not yet been delivered.
             if (File.Exists(ProfiloDaInviareFile))
             {
-                await dQ();
+                await InviaProfiloAsync();
                 return;
             }
 
@@ -56,30 +56,30 @@ namespace Photobooth
                 // untouched.
                 if (!root.TryGetProperty(apa.bgt.agB(), out profilo.p) || profilo.p.ValueKind == JsonValueKind.Null) return;
 
-                _adNome = A(apa.bgt.lo(), ref profilo);
-                _adWhatsApp = A(apa.bgt.agb(), ref profilo);
-                _adInstagram = A(apa.bgt.agC(), ref profilo);
-                _adFacebook = A(apa.bgt.agc(), ref profilo);
-                _adTikTok = A(apa.bgt.agD(), ref profilo);
-                _adFrase = A(apa.bgt.agd(), ref profilo);
+                _adNome = CampoProfilo(apa.bgt.lo(), ref profilo);
+                _adWhatsApp = CampoProfilo(apa.bgt.agb(), ref profilo);
+                _adInstagram = CampoProfilo(apa.bgt.agC(), ref profilo);
+                _adFacebook = CampoProfilo(apa.bgt.agc(), ref profilo);
+                _adTikTok = CampoProfilo(apa.bgt.agD(), ref profilo);
+                _adFrase = CampoProfilo(apa.bgt.agd(), ref profilo);
                 // The gate value is accepted only when it equals one of two known values; anything
                 // else, including an empty string, is replaced by a fixed default.
-                string gate = A(apa.bgt.agE(), ref profilo);
-                _adGate = gate == apa.bgt.age() || gate == apa.bgt.tI() ? A(apa.bgt.agE(), ref profilo) : apa.bgt.jF();
-                _adGrazie = A(apa.bgt.agF(), ref profilo);
-                _adSitoWeb = A(apa.bgt.agf(), ref profilo);
-                _adRecensioni = A(apa.bgt.agG(), ref profilo);
-                _adLogoUrl = A(apa.bgt.agg(), ref profilo);
+                string gate = CampoProfilo(apa.bgt.agE(), ref profilo);
+                _adGate = gate == apa.bgt.age() || gate == apa.bgt.tI() ? CampoProfilo(apa.bgt.agE(), ref profilo) : apa.bgt.jF();
+                _adGrazie = CampoProfilo(apa.bgt.agF(), ref profilo);
+                _adSitoWeb = CampoProfilo(apa.bgt.agf(), ref profilo);
+                _adRecensioni = CampoProfilo(apa.bgt.agG(), ref profilo);
+                _adLogoUrl = CampoProfilo(apa.bgt.agg(), ref profilo);
                 // Called after the logo URL is assigned and before the QR flags are read, so it
                 // sees the new logo URL but the previous QR settings.
-                dL();
+                PianificaAggiornamentoFesta();
                 // Each QR flag is true unless the field equals the off value exactly, so a missing
                 // or unexpected value turns the option on.
-                _qrShowShare = A(apa.bgt.agH(), ref profilo) != apa.bgt.Cw();
-                _qrShowCta = A(apa.bgt.agh(), ref profilo) != apa.bgt.Cw();
-                _qrShowWm = A(apa.bgt.agI(), ref profilo) != apa.bgt.Cw();
-                _qrCopyTag = A(apa.bgt.agi(), ref profilo) != apa.bgt.Cw();
-                _adCtaFrase = A(apa.bgt.agJ(), ref profilo);
+                _qrShowShare = CampoProfilo(apa.bgt.agH(), ref profilo) != apa.bgt.Cw();
+                _qrShowCta = CampoProfilo(apa.bgt.agh(), ref profilo) != apa.bgt.Cw();
+                _qrShowWm = CampoProfilo(apa.bgt.agI(), ref profilo) != apa.bgt.Cw();
+                _qrCopyTag = CampoProfilo(apa.bgt.agi(), ref profilo) != apa.bgt.Cw();
+                _adCtaFrase = CampoProfilo(apa.bgt.agJ(), ref profilo);
 
                 // Fields are written one by one with no rollback; if one write throws, earlier
                 // files hold new values and later ones keep old values, while the in-memory fields
@@ -176,7 +176,7 @@ namespace Photobooth
                 }
 
                 AppLogger.Warn(apa.bgt.agL() + percorsoSony + apa.bgt.aGD());
-                K(aG(apa.bgt.aGd()), null);
+                MostraOverlayErrore(Traduci(apa.bgt.aGd()), null);
                 return null;
             }
 
@@ -189,7 +189,7 @@ namespace Photobooth
                 }
 
                 AppLogger.Warn(apa.bgt.agl() + percorsoCanon + apa.bgt.aGD());
-                K(aG(apa.bgt.aGH()), null);
+                MostraOverlayErrore(Traduci(apa.bgt.aGH()), null);
                 return null;
             }
 
@@ -199,7 +199,7 @@ namespace Photobooth
             if (frame == null || frame.Empty())
             {
                 frame?.Dispose();
-                K(aG(apa.bgt.aFN()), null);
+                MostraOverlayErrore(Traduci(apa.bgt.aFN()), null);
                 return null;
             }
 
@@ -213,7 +213,7 @@ namespace Photobooth
             catch (Exception ex)
             {
                 AppLogger.Error(apa.bgt.agN(), ex);
-                K(aG(apa.bgt.aFN()), null);
+                MostraOverlayErrore(Traduci(apa.bgt.aFN()), null);
                 return null;
             }
             finally
@@ -331,9 +331,9 @@ namespace Photobooth
             // Zero or negative copies asks nothing and prints nothing.
             if (copie <= 0) return;
 
-            if (await A(aG(apa.bgt.ago()), string.Format(aG(apa.bgt.agP()), copie), aG(apa.bgt.agp()), aG(apa.bgt.aq())))
+            if (await ChiediConfermaAsync(Traduci(apa.bgt.ago()), string.Format(Traduci(apa.bgt.agP()), copie), Traduci(apa.bgt.agp()), Traduci(apa.bgt.aq())))
             {
-                DJ();
+                AccodaCopieStampa();
             }
         }
     }

@@ -91,7 +91,7 @@ namespace Photobooth
                 // Timeout stretto: se la rete e' lenta vogliamo scendere velocemente nello stato
                 // offline invece di bloccare la UI.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
-                using var content = new FormUrlEncodedContent(Cz());
+                using var content = new FormUrlEncodedContent(ParametriRichiestaLicenza());
                 // The token covers only the send and response headers; reading the body below runs
                 // without it.
                 using var rep = await _uploadHttp.PostAsync(LicenzeEndpoint, content, cts.Token);

@@ -26,7 +26,7 @@ namespace Photobooth
             if (string.IsNullOrWhiteSpace(_session.Prompts[_session.PromptScelto]))
             {
                 AppLogger.Warn($"[TRASF] Slot {_session.PromptScelto} senza prompt — passo avanti");
-                K(aG("Nessuna trasformazione per questo slot"), null);
+                MostraOverlayErrore(Traduci("Nessuna trasformazione per questo slot"), null);
                 NascondiOverlayAI();
                 return false;
             }
@@ -47,9 +47,9 @@ namespace Photobooth
                     AbortAreaTitle.Text = trial ? "TEST - CAMERA RICHIAMATA" : "TRASFORMAZIONE IN CORSO";
                     AbortAreaTitle.Foreground = trial ? Brushes.White : new SolidColorBrush((Color)ColorConverter.ConvertFromString(Cfg("FotoBooth", "ColoreAccento", "#FF007ACC")));
                 }
-                R(_proModeAttivo);
+                AggiornaAspettoProMode(_proModeAttivo);
             }));
-            h();
+            AvviaAttesaAISuOriginale();
 
             // Cancel and dispose any previous token source before replacing it, so a request still
             // running stops and does not keep its own 90-second timer alive.
@@ -135,7 +135,7 @@ namespace Photobooth
             {
                 motore = apa.bgt.agX();
                 provAI = apa.bgt.J();
-                ds();
+                DisattivaProMode();
             }
 
             // The fallback engine is applied after pro mode, so it takes precedence. It is cleared
@@ -157,7 +157,7 @@ namespace Photobooth
                     try
                     {
                         CenteringHelper.ApriFinestraGenerate_Config(nomeSlot,
-                            $"{aG(app_name + " " + vU.D)}",
+                            $"{Traduci(app_name + " " + vU.D)}",
                             (gr) => _ = EseguiTrasformaSlot(indiceSlot, nomeSlot));
                     }
                     catch (Exception ex)
@@ -165,14 +165,14 @@ namespace Photobooth
                         AppLogger.Error("Prometeo: errore apertura dettaglio licenza in trasformazione", ex);
                     }
                 });
-                K(aG(apa.bgt.agx()), null);
+                MostraOverlayErrore(Traduci(apa.bgt.agx()), null);
                 NascondiOverlayAI();
                 return false;
             }
 
             System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
             AppLogger.Info($"[TRASF] Richiesta modello {motore} slot {slot} / AR {targetAR} / reference {riferimentoB64.Length}");
-            A(SECONDI_MINIMI_PER_ANNULLA, apa.bgt.J(), aG(apa.bgt.vS()));
+            AggiornaAvanzamentoAI(SECONDI_MINIMI_PER_ANNULLA, apa.bgt.J(), Traduci(apa.bgt.vS()));
 
             string? risultato = null;
             // The progress loop is linked to the AI token, so a timeout or cancellation also stops
@@ -191,13 +191,13 @@ namespace Photobooth
                         // 80–100 is left for decoding and composition. At estimate 20 s and 10 s
                         // elapsed, it shows 40%.
                         double percentuale = Math.Min(80d, progressSw.Elapsed.TotalSeconds / stimaSec * 80d);
-                        A(percentuale, apa.bgt.J(), aG(apa.bgt.vS()));
+                        AggiornaAvanzamentoAI(percentuale, apa.bgt.J(), Traduci(apa.bgt.vS()));
                         await Task.Delay(500, progressCts.Token);
                     }
                 }, progressCts.Token);
 
-                string etichettaSlot = b(slot);
-                string promptFinale = aH(_session.Prompts[slot]);
+                string etichettaSlot = NomeSlotAi(slot);
+                string promptFinale = ApplicaNomeEventoAlPrompt(_session.Prompts[slot]);
                 long msPrimaAI = sw.ElapsedMilliseconds;
                 long msDopoAI = msPrimaAI;
 
@@ -242,8 +242,8 @@ namespace Photobooth
 
                 if (string.IsNullOrEmpty(risultato))
                 {
-                    RegistraTelemetriaAI(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
-                    I();
+                    RegistraTelemetriaAI(motore, NomeSlotAi(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
+                    NascondiElaborazioneAI();
 
                     // The fallback is offered only for this error code, never when the user
                     // cancelled, and never when the engine already contains the marker text, which
@@ -253,7 +253,7 @@ namespace Photobooth
                         // The double await unwraps the Task<bool> that the dispatcher returns. The
                         // message box runs on the UI thread.
                         bool usaRipiego = await await Dispatcher.InvokeAsync(new Func<Task<bool>>(() =>
-                            Task.FromResult(MessageBox.Show(this, aG(apa.bgt.aHj()), Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)));
+                            Task.FromResult(MessageBox.Show(this, Traduci(apa.bgt.aHj()), Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)));
                         if (usaRipiego)
                         {
                             AppLogger.Info(apa.bgt.aHd());
@@ -268,7 +268,7 @@ namespace Photobooth
 
                     if (AIProcessor.UltimoErrorCode == apa.bgt.HI())
                     {
-                        await Dispatcher.InvokeAsync(Cr);
+                        await Dispatcher.InvokeAsync(MostraCreditiEsauriti);
                         NascondiOverlayAI();
                         return false;
                     }
@@ -295,14 +295,14 @@ namespace Photobooth
                     }
 
                     string messaggio;
-                    if (codice == apa.bgt.aHe()) messaggio = aG(apa.bgt.aHI());
-                    else if (codice == apa.bgt.aHF()) messaggio = aG(apa.bgt.aHi());
-                    else if (codice == apa.bgt.aHf()) messaggio = aG(apa.bgt.aHJ());
-                    else if (codice == apa.bgt.aHg()) messaggio = aG(apa.bgt.aFr());
-                    else if (codice == apa.bgt.aHH()) messaggio = aG(apa.bgt.agx());
-                    else if (codice == apa.bgt.aHh()) messaggio = aG("Nessuna trasformazione per questo slot");
-                    else if (codice == apa.bgt.aHc()) messaggio = aG(apa.bgt.aHj());
-                    else messaggio = aG(apa.bgt.fa());
+                    if (codice == apa.bgt.aHe()) messaggio = Traduci(apa.bgt.aHI());
+                    else if (codice == apa.bgt.aHF()) messaggio = Traduci(apa.bgt.aHi());
+                    else if (codice == apa.bgt.aHf()) messaggio = Traduci(apa.bgt.aHJ());
+                    else if (codice == apa.bgt.aHg()) messaggio = Traduci(apa.bgt.aFr());
+                    else if (codice == apa.bgt.aHH()) messaggio = Traduci(apa.bgt.agx());
+                    else if (codice == apa.bgt.aHh()) messaggio = Traduci("Nessuna trasformazione per questo slot");
+                    else if (codice == apa.bgt.aHc()) messaggio = Traduci(apa.bgt.aHj());
+                    else messaggio = Traduci(apa.bgt.fa());
 
                     // A user cancel is only logged, with no error dialog.
                     if (_aiAnnullatoDaUtente)
@@ -311,19 +311,19 @@ namespace Photobooth
                     }
                     else
                     {
-                        K(messaggio, null);
-                        E(apa.bgt.aHk(), codice == apa.bgt.J() ? apa.bgt.kc() : codice);
+                        MostraOverlayErrore(messaggio, null);
+                        RegistraStatistica(apa.bgt.aHk(), codice == apa.bgt.J() ? apa.bgt.kc() : codice);
                     }
                     NascondiOverlayAI();
                     return false;
                 }
 
-                A(85d, apa.bgt.vs(), aG(apa.bgt.aHL()));
+                AggiornaAvanzamentoAI(85d, apa.bgt.vs(), Traduci(apa.bgt.aHL()));
 
                 try
                 {
                     byte[] bytes = await ScaricaRisultatoAIAsync(risultato, apa.bgt.aHl());
-                    A(92d, apa.bgt.vs(), aG(apa.bgt.aHL()));
+                    AggiornaAvanzamentoAI(92d, apa.bgt.vs(), Traduci(apa.bgt.aHL()));
 
                     using Mat immagineAI = Cv2.ImDecode(bytes, ImreadModes.Color);
                     if (immagineAI == null || immagineAI.Empty())
@@ -372,7 +372,7 @@ namespace Photobooth
                     cornice.SaveImage(_session.PathFinale);
                     // The file is marked only after SaveImage has written it.
                     AiContentMark.MarcaFile(_session.PathFinale);
-                    A(immagineAI, nomeSlot, etichettaSlot, riferimentoB64);
+                    PreparaVideoAi(immagineAI, nomeSlot, etichettaSlot, riferimentoB64);
                     _candidataUsata = true;
                     _pathFinaleBase = _session.PathFinale;
                     _insetEnabled = false;
@@ -387,7 +387,7 @@ namespace Photobooth
                     AppLogger.Info($"{apa.bgt.aHp()}{msDopoAI - msPrimaAI}{apa.bgt.aHQ()}{msComposizione}{apa.bgt.aHq()}{sw.ElapsedMilliseconds}{apa.bgt.aHR()}{AIProcessor.UltimoProviderEffettivo}{apa.bgt.DY()}");
                     RegistraDurataModello(motore, sw.ElapsedMilliseconds);
                     RegistraTelemetriaAI(motore, nomeUI, true, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
-                    E(apa.bgt.Jw(), apa.bgt.J());
+                    RegistraStatistica(apa.bgt.Jw(), apa.bgt.J());
 
                     // Freezing lets the bitmap, created off the UI thread, be assigned on the
                     // dispatcher.
@@ -416,19 +416,19 @@ namespace Photobooth
                 }
                 catch (OperationCanceledException)
                 {
-                    RegistraTelemetriaAI(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
+                    RegistraTelemetriaAI(motore, NomeSlotAi(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
                     AppLogger.Warn(apa.bgt.aHr());
-                    I();
-                    K(aG(apa.bgt.aHS()), null);
+                    NascondiElaborazioneAI();
+                    MostraOverlayErrore(Traduci(apa.bgt.aHS()), null);
                     NascondiOverlayAI();
                     return false;
                 }
                 catch (Exception ex)
                 {
-                    RegistraTelemetriaAI(motore, b(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
+                    RegistraTelemetriaAI(motore, NomeSlotAi(slot), false, (int)sw.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
                     AppLogger.Error(apa.bgt.aHs(), ex);
-                    I();
-                    K(aG(apa.bgt.aHT()), null);
+                    NascondiElaborazioneAI();
+                    MostraOverlayErrore(Traduci(apa.bgt.aHT()), null);
                     NascondiOverlayAI();
                     return false;
                 }

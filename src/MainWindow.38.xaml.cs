@@ -198,7 +198,7 @@ namespace Photobooth
                     // link, and pronto stays null.
                     try
                     {
-                        pronto = await Ec();
+                        pronto = await RichiediPostoCaricamentoAsync();
                         _ultimoVideoUrlR2 = pronto.QrUrl;
                         MostraQrFinale(pronto.QrUrl, ctx.pathQr);
                         // Se si è ancora sulla stessa foto, mostra il QR col link definitivo.
@@ -268,9 +268,9 @@ namespace Photobooth
                 if (FotoAncoraCorrente(ctx.fotoAvvio))
                 {
                     _ultimoVideoLocale = ctx.outMp4;
-                    TxtBtnCreaVideo.Text = cK();
+                    TxtBtnCreaVideo.Text = TestoBtnCreaVideo();
                     TxtBtnCreaVideoSub.Text = VideoAiPerFotoCorrente
-                        ? ck()
+                        ? SottotitoloBtnCreaVideo()
                         : T("Video.RiapriVideoSub");
                     StkBtnCreaVideoLabel.Visibility = Visibility.Visible;
                     StkBtnCreaVideoProgress.Visibility = Visibility.Collapsed;

@@ -50,12 +50,12 @@ namespace Photobooth
 
             if (!File.Exists(_session.PathOriginale))
             {
-                K(aG(apa.bgt.aFL()));
+                MostraOverlayErrore(Traduci(apa.bgt.aFL()));
                 return false;
             }
 
             // NOGO online: la generazione richiede la rete
-            if (!_internet.IsOnline) { K(aG(apa.bgt.aFe())); return false; }
+            if (!_internet.IsOnline) { MostraOverlayErrore(Traduci(apa.bgt.aFe())); return false; }
 
             // Trial AI esaurita
             if (_isTrial && _trialAiRemaining <= 0) { MostraTrialEsaurito(); return false; }
@@ -66,7 +66,7 @@ namespace Photobooth
                 // it, and if it stays negative the credit check below is skipped.
                 if (_creditiTotali < 0) await AggiornaCreditiAsync();
                 if (_creditiTotali >= 0 && _creditiTotali < CreditiCostoScheda)
-                { Cr(); return false; }
+                { MostraCreditiEsauriti(); return false; }
             }
 
             _aiInCorso = true;
@@ -75,7 +75,7 @@ namespace Photobooth
             try
             {
                 bool aiOnline = await ScalaCreditoAsync(apa.bgt.Jx()); if (!aiOnline) return false;
-                h();
+                AvviaAttesaAISuOriginale();
 
                 // Cancel and dispose any earlier token source so a previous run cannot keep
                 // running under a live token; the new one cancels after 45 s.
@@ -98,17 +98,17 @@ namespace Photobooth
                     // display to the caller; otherwise it shows the message itself.
                     string msg = AIProcessor.UltimoErrorCode switch
                     {
-                        var c when c == apa.bgt.ahW() || c == apa.bgt.aHe() => aG(apa.bgt.aHI()),
-                        var c when c == apa.bgt.aHF() => aG(apa.bgt.aHi()),
-                        var c when c == apa.bgt.HI() => aG(apa.bgt.WH()),
-                        var c when c == apa.bgt.aHf() => aG(apa.bgt.aHJ()),
-                        var c when c == apa.bgt.aHH() => aG(apa.bgt.agx()),
-                        var c when c == apa.bgt.ahw() => aG(apa.bgt.ahx()),
-                        var c when c == apa.bgt.ahX() => aG(apa.bgt.aFr()),
-                        _ => aG(apa.bgt.aFr())
+                        var c when c == apa.bgt.ahW() || c == apa.bgt.aHe() => Traduci(apa.bgt.aHI()),
+                        var c when c == apa.bgt.aHF() => Traduci(apa.bgt.aHi()),
+                        var c when c == apa.bgt.HI() => Traduci(apa.bgt.WH()),
+                        var c when c == apa.bgt.aHf() => Traduci(apa.bgt.aHJ()),
+                        var c when c == apa.bgt.aHH() => Traduci(apa.bgt.agx()),
+                        var c when c == apa.bgt.ahw() => Traduci(apa.bgt.ahx()),
+                        var c when c == apa.bgt.ahX() => Traduci(apa.bgt.aFr()),
+                        _ => Traduci(apa.bgt.aFr())
                     };
                     RegistraTelemetriaAI(apa.bgt.ahY(), apa.bgt.ahy(), false, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ());
-                    I();
+                    NascondiElaborazioneAI();
                     if (soloPartyId)
                     {
                         _certUltimoMsg = msg;
@@ -119,7 +119,7 @@ namespace Photobooth
                             || codice == apa.bgt.ahw() || codice == apa.bgt.ahX());
                         return false;
                     }
-                    K(msg); NascondiOverlayAI();
+                    MostraOverlayErrore(msg); NascondiOverlayAI();
                     return false;
                 }
 
@@ -146,7 +146,7 @@ namespace Photobooth
                 _insetEnabled = false;
                 _candidataUsata = true;
                 if (testi.TryGetValue(apa.bgt.ET(), out string? modalita) && !string.IsNullOrWhiteSpace(modalita))
-                    I(modalita);
+                    MemorizzaTitoloCertificato(modalita);
                 // Contatore effetti per evento
                 _ = _effettiEvento.TryGetValue(apa.bgt.ahy(), out int cEv);
                 _effettiEvento[apa.bgt.ahy()] = cEv + 1;
@@ -171,19 +171,19 @@ namespace Photobooth
             {
                 // Timeout or cancellation is logged as a failed generation; in party mode no
                 // message is set, so the earlier cleared message stays null.
-                RegistraTelemetriaAI(apa.bgt.ahY(), apa.bgt.ahy(), false, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ()); I(); if (!soloPartyId) NascondiOverlayAI(); return false;
+                RegistraTelemetriaAI(apa.bgt.ahY(), apa.bgt.ahy(), false, (int)sw.ElapsedMilliseconds, apa.bgt.ahZ()); NascondiElaborazioneAI(); if (!soloPartyId) NascondiOverlayAI(); return false;
             }
             catch (Exception ex)
             {
                 AppLogger.Error(apa.bgt.aIa(), ex);
-                I();
+                NascondiElaborazioneAI();
                 if (soloPartyId)
                 {
-                    _certUltimoMsg = aG(apa.bgt.fa());
+                    _certUltimoMsg = Traduci(apa.bgt.fa());
                     _certRiprovabile = true;
                     return false;
                 }
-                K(aG(apa.bgt.fa())); NascondiOverlayAI();
+                MostraOverlayErrore(Traduci(apa.bgt.fa())); NascondiOverlayAI();
                 return false;
             }
             finally { if (aiOk == false) ImpostaCreditoPendente(true, apa.bgt.Jx()); _aiInCorso = false; }

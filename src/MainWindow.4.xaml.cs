@@ -181,7 +181,7 @@ namespace Photobooth
             packs.Add(0);
             packs.Add(1);
             for (int i = 2; i <= MaxPackNormali; i++)
-                if (u(i)) packs.Add(i);
+                if (PackMostrabile(i)) packs.Add(i);
             return packs;
         }
 
@@ -584,7 +584,7 @@ namespace Photobooth
                     FontWeight = FontWeights.Black,
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Foreground = v(ColoreAccentoHex)
+                    Foreground = PennelloDaHex(ColoreAccentoHex)
                 };
                 var sel = new Border
                 {
@@ -678,7 +678,7 @@ namespace Photobooth
                 bool attivo = PackPosseduto(p);
                 // Pack 1 is always listed, and pack 9 never is. The secret pack is handled by its
                 // own button tied to pack 11.
-                btn.Visibility = (p == 1 || (u(p) && p != 9))
+                btn.Visibility = (p == 1 || (PackMostrabile(p) && p != 9))
                     ? System.Windows.Visibility.Visible
                     : System.Windows.Visibility.Collapsed;
                 btn.IsEnabled = attivo;

@@ -39,12 +39,12 @@ namespace Photobooth
                     // With all four slots taken, the oldest slot is the one offered for overwrite,
                     // and the user must confirm first.
                     slot = Enumerable.Range(1, 4).OrderBy(i => DataFormaTua(i)).First();
-                    if (!await ChiediConfermaAsync(aG(bgt.aIw()), string.Format(aG(bgt.aIX()), slot), aG(bgt.aIx()), aG(bgt.aq())))
+                    if (!await ChiediConfermaAsync(Traduci(bgt.aIw()), string.Format(Traduci(bgt.aIX()), slot), Traduci(bgt.aIx()), Traduci(bgt.aq())))
                     {
                         // On refusal the editor goes back to the base shape, or to the first shape
                         // when FormaDaId finds none, and nothing is saved.
                         _ecForma = FormaDaId(baseId) ?? EditorCornice.Forme[0];
-                        bd(); bi();
+                        CostruisciFormeEc(); AggiornaAnteprimaEc();
                         return;
                     }
                     // The file of the slot being reused is moved to the bin instead of deleted, so
@@ -54,32 +54,32 @@ namespace Photobooth
                 SalvaFormaRitoccata(slot, new FormaRitoccata { Forma = baseId, Finestre = rettangoli, Quando = DateTime.UtcNow.Ticks });
                 AppLogger.Info(bgt.aIY() + baseId + bgt.aIy() + slot);
                 _ecForma = FormaTua(slot) ?? _ecForma;
-                MostraAvviso(string.Format(aG(bgt.aIZ()), slot), 4);
+                MostraAvviso(string.Format(Traduci(bgt.aIZ()), slot), 4);
             }
             // Once the layout changes, the previous proposal no longer matches its windows, so it
             // is disposed and its id cleared.
             if (_ecGrezza != null) { _ecGrezza.Dispose(); _ecGrezza = null; _ecPropostaId = bgt.J(); }
             _ecLogoPos = default;
-            bd(); bi();
+            CostruisciFormeEc(); AggiornaAnteprimaEc();
         }
 
         private async Task EsiStile()
         {
             if (_ecLavoro || _certWiz == null) return;
-            if (CreditiInsufficientiEc) { Cr(); return; }
-            if (!_internet.IsOnline) { K(aG(bgt.aFe())); return; }
+            if (CreditiInsufficientiEc) { MostraCreditiEsauriti(); return; }
+            if (!_internet.IsOnline) { MostraOverlayErrore(Traduci(bgt.aFe())); return; }
             string nome = TxtCertNomeAi.Text.Trim(), sotto = TxtCertSottoAi.Text.Trim();
-            if (nome == bgt.J()) { K(aG(bgt.aIz())); return; }
+            if (nome == bgt.J()) { MostraOverlayErrore(Traduci(bgt.aIz())); return; }
             using var grezza = FotoUltimaEc();
-            if (grezza == null) { K(aG(bgt.fm())); return; }
+            if (grezza == null) { MostraOverlayErrore(Traduci(bgt.fm())); return; }
             string nNome, nSotto;
             // In one-line mode a subtitle is joined onto the name and the subtitle is sent empty;
             // with an empty subtitle the name goes alone.
             if (_certUnaRiga && sotto != bgt.J()) { nNome = nome + bgt.ao() + sotto; nSotto = bgt.J(); }
             else { nNome = nome; nSotto = _certUnaRiga ? bgt.J() : sotto; }
             var forma = EditorCornice.Certificato;
-            Dp();
-            _ecLavoro = true; M(aG(bgt.aiA())); bb();
+            ChiudiTastiera();
+            _ecLavoro = true; MostraAttesaCertificato(Traduci(bgt.aiA())); AggiornaTastiCertificato();
             // Each request gets a fresh source that cancels itself after 180 seconds; the previous
             // source is disposed first.
             _ecCts?.Dispose(); _ecCts = new CancellationTokenSource(TimeSpan.FromSeconds(180));
@@ -92,7 +92,7 @@ namespace Photobooth
                 // The photo is sent scaled to 1200 pixels, with ChiusuraCameraDifferitaSec passed
                 // as the quality argument.
                 corpo[bgt.aDz()] = new List<string> { EditorCornice.Base64Jpeg(grezza, 1200, ChiusuraCameraDifferitaSec) };
-                var rr = await GeneraCorniceControllata(forma, corpo, nNome, nSotto, false, M, _ecCts.Token);
+                var rr = await GeneraCorniceControllata(forma, corpo, nNome, nSotto, false, MostraAttesaCertificato, _ecCts.Token);
                 // A null result is handled by MostraErroreGenerazioneEc and the method returns
                 // without storing anything.
                 if (!rr.HasValue) { MostraErroreGenerazioneEc(); return; }
@@ -117,30 +117,30 @@ namespace Photobooth
                 // later edits to the array leave the service's copy unchanged.
                 _ecCertFinestre = finestre; _ecCertFinestreAi = (Rect[])finestre.Clone();
                 _ecCertPropostaId = prop.Id; _ecCertPagina = 0;
-                bA();
+                ApplicaGraficaAi();
                 AppLogger.Info(bgt.aiB() + prop.Id + bgt.aib() + string.Join(bgt.ao(), finestre.Select(f => f.X + "," + f.Y + "," + f.Width + "," + f.Height)));
-                TxtCertAiStato.Text = rr.Value.Item2 != null ? string.Format(aG(bgt.aic()), rr.Value.Item2) : aG(bgt.aiC());
+                TxtCertAiStato.Text = rr.Value.Item2 != null ? string.Format(Traduci(bgt.aic()), rr.Value.Item2) : Traduci(bgt.aiC());
                 TxtCertAiCosto.Text = rr.Value.Item3;
-                CF();
+                AggiornaCreditiAsync();
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) { AppLogger.Error(bgt.aiD(), ex); K(aG(bgt.Hi())); }
+            catch (Exception ex) { AppLogger.Error(bgt.aiD(), ex); MostraOverlayErrore(Traduci(bgt.Hi())); }
             finally
             {
                 res?.Dispose();
-                _ecLavoro = false; PnlCertAttesa.Visibility = Visibility.Collapsed; bb(); Bx();
+                _ecLavoro = false; PnlCertAttesa.Visibility = Visibility.Collapsed; AggiornaTastiCertificato(); CertDisegnaRiquadri();
             }
         }
 
         private async Task<bool> RigeneraProposta(bool stessoStile = false)
         {
             if (_ecLavoro) return false;
-            if (CreditiInsufficientiEc) { Cr(); return false; }
-            if (!_internet.IsOnline) { K(aG(bgt.aFe())); return false; }
+            if (CreditiInsufficientiEc) { MostraCreditiEsauriti(); return false; }
+            if (!_internet.IsOnline) { MostraOverlayErrore(Traduci(bgt.aFe())); return false; }
             var nome = TxtEcNome.Text.Trim(); string sotto = TxtEcSotto.Text.Trim();
             // An empty name stops the request before any credits are used and calls EcVaiPasso(2).
-            if (nome == bgt.J()) { K(aG(bgt.gL())); EcVaiPasso(2); return false; }
-            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await h(false)) TxtEcStato.Text = aG(bgt.gO()); return false; }
+            if (nome == bgt.J()) { MostraOverlayErrore(Traduci(bgt.gL())); EcVaiPasso(2); return false; }
+            if (TxtEcStile.Text.Trim() == bgt.J()) { if (await EcPianifica(false)) TxtEcStato.Text = Traduci(bgt.gO()); return false; }
             string stile = TxtEcStile.Text.Trim();
             var (conCapo, rigaExtra) = ComponiTestoEc();
             var forma = _ecForma;
@@ -149,7 +149,7 @@ namespace Photobooth
             bool vert = forma.Verticale || CaricaSensoScritta(forma) != 0;
             bool sopra = stessoStile ? _ecPropSopra : _ecSopra;
             _ecLavoro = true; EcAggVisibilita();
-            StatoAttesaEc(aG(bgt.aiA())); _ecCts?.Dispose(); _ecCts = new CancellationTokenSource(TimeSpan.FromSeconds(180));
+            StatoAttesaEc(Traduci(bgt.aiA())); _ecCts?.Dispose(); _ecCts = new CancellationTokenSource(TimeSpan.FromSeconds(180));
             Mat? res = null;
             // Unless text goes above, EditorCornice.AreaRidotta(forma) may return a region; the
             // request is then built for the reduced shape eforma, and the result is mapped back
@@ -204,14 +204,14 @@ namespace Photobooth
                 _ecPropNome = nome; _ecPropSotto = sotto; _ecPropSopra = sopra;
                 EcMostraGalleria(false);
                 AppLogger.Info(bgt.aGB() + forma.Id + bgt.aiG() + string.Join(bgt.ao(), finestre.Select(f => f.X + "," + f.Y + "," + f.Width + "," + f.Height)));
-                string st = (rr.Value.Item2 != null ? string.Format(aG(bgt.aic()), rr.Value.Item2) : aG(bgt.aiC()));
-                if (sforate > 0) st += bgt.ao() + aG(bgt.aig());
+                string st = (rr.Value.Item2 != null ? string.Format(Traduci(bgt.aic()), rr.Value.Item2) : Traduci(bgt.aiC()));
+                if (sforate > 0) st += bgt.ao() + Traduci(bgt.aig());
                 TxtEcStato.Text = st;
-                TxtEcCosto.Text = rr.Value.Item3; CF();
+                TxtEcCosto.Text = rr.Value.Item3; AggiornaCreditiAsync();
                 return true;
             }
             catch (OperationCanceledException) { return false; }
-            catch (Exception ex) { AppLogger.Error(bgt.aiH(), ex); K(aG(bgt.Hi())); return false; }
+            catch (Exception ex) { AppLogger.Error(bgt.aiH(), ex); MostraOverlayErrore(Traduci(bgt.Hi())); return false; }
             finally { res?.Dispose(); _ecLavoro = false; PnlEcAttesa.Visibility = Visibility.Collapsed; AggiornaAnteprimaEc(); EcAggVisibilita(); }
         }
     }

@@ -108,7 +108,7 @@ namespace Photobooth
             }
             catch (OperationCanceledException) { }
 
-            A(95, "", Loc(""));
+            AggiornaAvanzamentoAI(95, "", Loc(""));
             RegistraTelemetriaAI("", "", !string.IsNullOrEmpty(risultato), (int)swRmbg.ElapsedMilliseconds, AIProcessor.UltimoProviderEffettivo);
 
             // Without a result or a readable backdrop file, the unmodified shot is saved instead,

@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         CancellaLicenzaPendente();
         // The UI refresh is marshalled to the dispatcher thread.
         Dispatcher.Invoke(AggiornaUiLicenza);
-        await CP();
+        await ControllaLicenzaBackgroundAsync();
         return true;
     }
 }

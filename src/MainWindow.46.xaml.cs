@@ -21,11 +21,11 @@ public partial class MainWindow : Window
             TxtAttivazioneErrore.Visibility = Visibility.Collapsed;
         var email = TxtTrialEmail?.Text?.Trim() ?? "";
         // The email is checked before GDPR consent, so an invalid address is reported first.
-        if (!IsValidEmail(email)) { MostraErroreProva(Tr(UiStrings.EmailNonValida), TxtTrialEmail); return; }
+        if (!IsValidEmail(email)) { MostraErroreProva(Traduci(UiStrings.EmailNonValida), TxtTrialEmail); return; }
         bool gdprChecked = ChkTrialGdpr is { IsChecked: true };
         if (!gdprChecked)
         {
-            MostraErroreProva(Tr(UiStrings.GdprNonChecked), null);
+            MostraErroreProva(Traduci(UiStrings.GdprNonChecked), null);
             return;
         }
         if (TxtAttivazioneErrore is { } err)
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         if (sender is Button bEm) bEm.IsEnabled = false;
         if (TxtAttivazioneErrore is { } errStato)
         {
-            errStato.Text = Tr(UiStrings.InvioCodiceCorsoStato);
+            errStato.Text = Traduci(UiStrings.InvioCodiceCorsoStato);
             errStato.Foreground = new SolidColorBrush(Colors.Gray);
             errStato.Visibility = Visibility.Visible;
         }
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             }
             else if (registrazione == KeyRecoveryEmailResult.EmailInviata)
             {
-                MostraAvviso(Tr(UiStrings.ProvaEmailInviata), UiStrings.ProvaEmailInviataTitolo);
+                MostraAvviso(Traduci(UiStrings.ProvaEmailInviata), UiStrings.ProvaEmailInviataTitolo);
             }
             else
             {
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             {
                 // Only the in-progress status is hidden here, so a message that replaced it during
                 // the flow stays visible.
-                if (errFinale.Text == Tr(UiStrings.InvioCodiceCorsoStato))
+                if (errFinale.Text == Traduci(UiStrings.InvioCodiceCorsoStato))
                     errFinale.Visibility = Visibility.Collapsed;
             }
         }
@@ -84,13 +84,13 @@ public partial class MainWindow : Window
         var email = TxtRecuperaEmail.Text.Trim();
         if (!IsValidEmail(email))
         {
-            MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryEmailNonValida), errore: true);
+            MostraEsitoRecupero(Traduci(UiStrings.KeyRecoveryEmailNonValida), errore: true);
             return;
         }
 
         BtnMandaCodice.IsEnabled = false;
         // The in-progress message is shown until the result replaces it.
-        MostraEsitoRecupero(Tr(UiStrings.InvioCodiceCorsoStato), errore: false);
+        MostraEsitoRecupero(Traduci(UiStrings.InvioCodiceCorsoStato), errore: false);
 
         try
         {
@@ -102,16 +102,16 @@ public partial class MainWindow : Window
                     await ControllaLicenzaBackgroundAsync();
                     break;
                 case KeyRecoveryEmailResult.EmailInviata:
-                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryEmailSent), errore: false);
+                    MostraEsitoRecupero(Traduci(UiStrings.KeyRecoveryEmailSent), errore: false);
                     break;
                 case KeyRecoveryEmailResult.Offline:
-                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryOffline), errore: true);
+                    MostraEsitoRecupero(Traduci(UiStrings.KeyRecoveryOffline), errore: true);
                     break;
                 case KeyRecoveryEmailResult.TroppiTentativi:
-                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryRateLimit), errore: true);
+                    MostraEsitoRecupero(Traduci(UiStrings.KeyRecoveryRateLimit), errore: true);
                     break;
                 default:
-                    MostraEsitoRecupero(Tr(UiStrings.KeyRecoveryErroreGenerico), errore: true);
+                    MostraEsitoRecupero(Traduci(UiStrings.KeyRecoveryErroreGenerico), errore: true);
                     break;
             }
         }
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
         // while loading.
         ChiudiPannelliQr();
         ImgQrProva.Source = null;
-        TxtQrProvaTitolo.Text = Tr(UiStrings.QrProvaCaricamento);
+        TxtQrProvaTitolo.Text = Traduci(UiStrings.QrProvaCaricamento);
         PnlQrProva.Visibility = Visibility.Visible;
         try
         {
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
             // The QR bitmap is generated off the UI thread, and the await resumes on the UI thread
             // to assign the image.
             img.Source = await Task.Run(() => GeneraQrBitmap(urlFinale));
-            TxtQrProvaTitolo.Text = Tr(UiStrings.QrProvaTitolo);
+            TxtQrProvaTitolo.Text = Traduci(UiStrings.QrProvaTitolo);
         }
         catch (Exception ex)
         {

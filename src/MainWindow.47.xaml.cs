@@ -102,13 +102,13 @@ public partial class MainWindow : Window
             }
         }
 
-        BI();
+        DopoAperturaWebcam();
     }
 
     private async Task ConfermaCodiceProvaAsync(string codice)
     {
         BtnConfermaCodiceProva.IsEnabled = false;
-        TxtEmailCodiceErrore.Text = aG("Prova_VerificaCodice");
+        TxtEmailCodiceErrore.Text = Traduci("Prova_VerificaCodice");
         TxtEmailCodiceErrore.Foreground = new SolidColorBrush(PbColor.FromRgb(189, 183, 200));
         TxtEmailCodiceErrore.Visibility = Visibility.Visible;
         try
@@ -119,10 +119,10 @@ public partial class MainWindow : Window
             // An empty code that comes back as "codice_mancante" means a new code was sent, so the
             // user is told to check their email.
             if (codice.Length == 0 && _ultimoErroreProva == "codice_mancante")
-                aD(aG("Prova_CodiceInviato"));
+                DaiAvvisoAccesso(Traduci("Prova_CodiceInviato"));
             // The status text is hidden only if nothing replaced the "verifying" message; any
             // error text set during the call stays visible.
-            if (TxtEmailCodiceErrore.Text == aG("Prova_VerificaCodice"))
+            if (TxtEmailCodiceErrore.Text == Traduci("Prova_VerificaCodice"))
                 TxtEmailCodiceErrore.Visibility = Visibility.Collapsed;
         }
         finally
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
             bool tentativoDovuto = (DateTime.UtcNow - _ultimoTentativoPcUtc).TotalMinutes >= 30;
             if (!string.IsNullOrEmpty(_chiaveLicenza))
             {
-                Dictionary<string, JsonElement>? risp = await CZ();
+                Dictionary<string, JsonElement>? risp = await ChiediStatoLicenzaAsync();
                 if (risp is not null)
                 {
                     bool valida = risp.TryGetValue(OnTime.LicenseValid, out JsonElement vv) && vv.ValueKind == JsonValueKind.True;
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
                     if (valida)
                     {
                         AppLogger.Info(OnTime.Log_LicenzaControlloScudoRisposta + MascheraChiave(_chiaveLicenza) + OnTime.LogUtenteNomeUno + nomeUtente);
-                        await CP();
+                        await ControllaLicenzaBackgroundAsync();
                         return;
                     }
                     // Only these two server messages lead to reactivation; any other invalid
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
                                       + OnTime.LogSeguita + (okRec ? OnTime.LicenseValid : erroreRec));
                         if (okRec)
                         {
-                            await CP();
+                            await ControllaLicenzaBackgroundAsync();
                             return;
                         }
                     }
@@ -208,11 +208,11 @@ public partial class MainWindow : Window
                 if (esito == EsitoLicenza.Recuperata)
                 {
                     AppLogger.Info("LICENZA[RECUPERO] scudo=" + MascheraChiave(_chiaveLicenza) + " utente=" + nomeUtente);
-                    await CP();
+                    await ControllaLicenzaBackgroundAsync();
                     return;
                 }
                 if (esito == EsitoLicenza.EmailInviata && OverlayAttivazione.Visibility == Visibility.Visible)
-                    CR();
+                    MostraAttivazioneCodiceInviato();
             }
         }
         catch (Exception ex)
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
             if (_certBase == null || _certBaseKey != cacheKey)
             {
                 byte[] imageBytes = await Task.Run(() => ImmagineCertificato(foto));
-                OpenCvSharp.Size size = BR().Item1;
+                OpenCvSharp.Size size = MisureGraficaCertificato().Item1;
                 GridCertAnteprima.Width = CertAnteprimaW;
                 // Height keeps the graphic's aspect ratio, e.g. width 760 with a 2000×1414 image
                 // gives 537.
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
             List<CertificatoRenderer.Posto> list = new List<CertificatoRenderer.Posto>();
             ImgCertAnteprima.Source = CertificatoRenderer.Disegna(_certBase, cert, CertDatiEsempio(cert), _certDim.Width, forAnteprima: true, list, LogoCertificato(cert));
             _certPosti = list;
-            Bx();
+            CertDisegnaRiquadri();
         }
         catch (Exception ex)
         {

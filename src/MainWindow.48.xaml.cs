@@ -73,7 +73,7 @@ public partial class MainWindow : System.Windows.Window
 
         _session.PromptScelto = indice;
         // Il template scelto, col nome dell'effetto che il video AI confronta (A).
-        ImgTemplate.Tag = b(indice);
+        ImgTemplate.Tag = NomeSlotAi(indice);
         ImgTemplate.Source = (FindName($"ImgAI{indice + 1}") as Image)?.Source;
         _session.IsBgReplacementSelected = false;
         _session.IsPromptSet = true;
@@ -116,11 +116,11 @@ public partial class MainWindow : System.Windows.Window
                 // below, so that type follows the new mode.
                 if (_proModeAttivo && _creditiTotali >= CreditiCostoEffettoAi)
                 {
-                    ds();
+                    DisattivaProMode();
                 }
                 else
                 {
-                    Cr();
+                    MostraCreditiEsauriti();
                     MostraPagina(PageRisultato);
                     PerOgniBottoneEffetto(StatoBottoneCreditiInsufficienti);
                     _aiInCorso = false;

@@ -21,7 +21,7 @@ public partial class MainWindow
             var payload = new Dictionary<string, string>
             {
                 [apa.bgt.LX()] = apa.bgt.aLJ(),
-                [apa.bgt.Ly()] = MainWindow.CG(),
+                [apa.bgt.Ly()] = MainWindow.CalcolaMachineID(),
                 [apa.bgt.LZ()] = MainWindow.NomePc(),
                 [apa.bgt.Lz()] = MainWindow.CalcolaFingerprint(false),
             };

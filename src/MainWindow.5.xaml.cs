@@ -17,7 +17,7 @@ namespace Photobooth;
 
 public partial class MainWindow : Window
 {
-    Button Btn(string t, RoutedEventHandler h)
+    Button BottoneColore(string t, RoutedEventHandler h)
     {
         var b = BottoneScelta("", t, h, 44, 44, GalSpazio);
         b.Padding = new Thickness(0);
@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         b.Content = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(13), Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(t)!, BorderBrush = Brushes.White, BorderThickness = new Thickness(1) };
         return b;
     }
-    Button Btn(string t, string s, RoutedEventHandler h)
+    Button BottoneTesto(string t, string s, RoutedEventHandler h)
     {
         var b = BottoneScelta("", s, h, 52, 44, GalSpazio);
         b.Padding = new Thickness(0);
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     {
         var c = _certWiz;
         if (c == null || _certDim.Width <= 0) return;
-        Bt();
+        MisureGraficaCertificato();
         var cm = c.Campi[_certCampoSel];
         // Each arrow press moves the field 8 units in certificate space, not preview pixels. Any
         // step text other than the three arrows moves the field down.
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     {
         var c = _certWiz;
         if (c == null || _certDim.Width <= 0) return;
-        Bt();
+        MisureGraficaCertificato();
         var src = c.Campi[_certCampoSel];
         // Equalising only affects active fields of the same kind as the selected one, so level
         // fields and text fields never take each other's X or width.
@@ -392,12 +392,12 @@ public partial class MainWindow : Window
                     // The cache is cleared on each pass so that nothing drawn by the previous pass
                     // is reused.
                     _certCache.Clear();
-                    if (_certDim.Width == 0 && _certDim.Height == 0) Bt();
+                    if (_certDim.Width == 0 && _certDim.Height == 0) MisureGraficaCertificato();
                     var ng = await Task.Run(() => Certificato.Componi(busta, c, _certStampante, _certDim, custom));
                     _certCache["__fondo"] = _certStampante; _certCache["__grafica"] = ng;
                     // The new tick value marks the printer artwork as changed before it is saved.
                     _certStampanteMod = DateTime.Now.Ticks; SalvaCertificato();
-                    Bt();
+                    MisureGraficaCertificato();
                     salvata = Certificato.SalvaGrafica(_session.CartellaOut, ng, MakeSizes(c).Skip(1).ToList());
                 }
                 Toast(Strings.L("Grafica ridisegnata", "Artwork redrawn"), ok: true, key: "cert");
@@ -543,8 +543,8 @@ public partial class MainWindow : Window
     void CertCostruisciLogo()
     {
         PnlCertLogo.Children.Clear();
-        PnlCertLogo.Children.Add(BottoneScelta(Strings.L("Il mio logo", "Upload logo"), "Il mio logo", DI, 0, 44, 15));
-        PnlCertLogo.Children.Add(BottoneScelta(Strings.L("Senza logo", "Without logo"), "Senza logo", DI, 0, 44, 15));
+        PnlCertLogo.Children.Add(BottoneScelta(Strings.L("Il mio logo", "Upload logo"), "Il mio logo", CertLogo_Click, 0, 44, 15));
+        PnlCertLogo.Children.Add(BottoneScelta(Strings.L("Senza logo", "Without logo"), "Senza logo", CertLogo_Click, 0, 44, 15));
         // "Il mio logo" is shown only when a logo is actually available.
         EvidenziaScelta(PnlCertLogo, _certWiz == null || LogoCertificato(_certWiz) == null ? "Senza logo" : "Il mio logo");
     }

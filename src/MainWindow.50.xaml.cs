@@ -104,10 +104,10 @@ public partial class MainWindow : System.Windows.Window
             {
             }
 
-            await dQ();
+            await InviaProfiloAsync();
             AppLogger.Info(apa.bgt.aLU() + logoUrl);
             // The UI refresh is queued on the dispatcher, so the caller does not wait for it.
-            Dispatcher.BeginInvoke(new Action(cM));
+            Dispatcher.BeginInvoke(new Action(PianificaAggiornamentoFesta));
         }
         catch (Exception ex)
         {
@@ -120,7 +120,7 @@ public partial class MainWindow : System.Windows.Window
         // Without a prepared slot, a fresh one is requested before the file is read.
         if (pronto == null)
         {
-            pronto = await Ec();
+            pronto = await RichiediPostoCaricamentoAsync();
         }
 
         string uploadUrl = pronto.UploadUrl;
@@ -136,7 +136,7 @@ public partial class MainWindow : System.Windows.Window
         string percorso = File.Exists(file) ? await NormalizzaFormatoStampa(Path.GetFullPath(file)) : null;
         if (percorso == null)
         {
-            K(aG(apa.bgt.Fw()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.Fw()), null);
             return;
         }
 
@@ -163,7 +163,7 @@ public partial class MainWindow : System.Windows.Window
                 {
                     _sfondoEvento++;
                 }
-                Dispatcher.Invoke(Cd);
+                Dispatcher.Invoke(AggiornaCreditiUi);
                 return true;
             }
 
@@ -181,7 +181,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 _sfondoEvento++;
             }
-            Dispatcher.Invoke(Cd);
+            Dispatcher.Invoke(AggiornaCreditiUi);
             return true;
         }
 
@@ -201,7 +201,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 _sfondoEvento++;
             }
-            Dispatcher.Invoke(Cd);
+            Dispatcher.Invoke(AggiornaCreditiUi);
             return true;
         }
 
@@ -215,7 +215,7 @@ public partial class MainWindow : System.Windows.Window
         // warning apply.
         if (_creditiTotali >= 0 && _creditiTotali < costo)
         {
-            Cr();
+            MostraCreditiEsauriti();
             return false;
         }
 
@@ -229,7 +229,7 @@ public partial class MainWindow : System.Windows.Window
         {
             _sfondoEvento++;
         }
-        Dispatcher.Invoke(Cd);
+        Dispatcher.Invoke(AggiornaCreditiUi);
 
         // The low-credit warning appears at most once, only for non-trial use with a finite total
         // under 30, checked after the deduction.
@@ -249,7 +249,7 @@ public partial class MainWindow : System.Windows.Window
             return;
         }
 
-        if (!await ChiediConfermaAsync(aG(apa.bgt.aLw()), aG(apa.bgt.aLX()), aG(apa.bgt.aLx()), aG(apa.bgt.aq())))
+        if (!await ChiediConfermaAsync(Traduci(apa.bgt.aLw()), Traduci(apa.bgt.aLX()), Traduci(apa.bgt.aLx()), Traduci(apa.bgt.aq())))
         {
             return;
         }
@@ -267,8 +267,8 @@ public partial class MainWindow : System.Windows.Window
         AggiornaCornici();
         ImpostaCorniceInSession(f);
         AppLogger.Info(apa.bgt.aLY() + Path.GetFileName(f) + apa.bgt.aLy());
-        MostraAvviso(aG(apa.bgt.aLZ()), 5);
+        MostraAvviso(Traduci(apa.bgt.aLZ()), 5);
         await ControllaCambioGraficaFestaCertificatoAsync(null);
-        Bc(this, new RoutedEventArgs());
+        BtnAnnullaCodaStampa_Click(this, new RoutedEventArgs());
     }
 }

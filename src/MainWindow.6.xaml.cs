@@ -93,7 +93,7 @@ public partial class MainWindow
         {
             _certCampoSel = idx;
             CertCaricaCampo();
-            Bx();
+            CertDisegnaRiquadri();
         }
         // Capture goes to the border whose Tag matches idx, so TrascinaCampo's sender check passes
         // only for that field. If no border matches, nothing is captured and the drag does
@@ -224,7 +224,7 @@ public partial class MainWindow
         // Setting -1 ends the drag before the refresh, so moves arriving afterwards are dropped by
         // TrascinaCampo.
         _certDragIdx = -1;
-        f(true);
+        ApplicaModificaCertificato(true);
     }
 
     /// <summary>Passa alla pagina «pagina» del foglio guidato e aggiorna
@@ -234,7 +234,7 @@ public partial class MainWindow
     private void VaiAlPasso(int pagina)
     {
         _certPasso = pagina;
-        Dp();
+        ChiudiTastiera();
         // Sezione mostrata: una sola per volta.
         System.Windows.FrameworkElement[] sezioni =
             [PnlCertPassoFesta, PnlCertPassoGrafica, PnlCertPassoRighe];
@@ -249,17 +249,17 @@ public partial class MainWindow
         // Fumetto col numero del passo: tre pallini, quello corrente evidenziato.
         List<(int Numero, string Etichetta)> passi =
         [
-            (1, aG(apa.bgt.FX())),
-            (2, aG(apa.bgt.Fx())),
-            (3, aG(apa.bgt.FY())),
+            (1, Traduci(apa.bgt.FX())),
+            (2, Traduci(apa.bgt.Fx())),
+            (3, Traduci(apa.bgt.FY())),
         ];
-        DisegnaPassi(PnlCertFila, passi, pagina, z);
+        DisegnaPassi(PnlCertFila, passi, pagina, VaiAlPasso);
         bool adattato = _certWiz?.AdattaAlleFrasi == true;
         LblCertPassoDesc.Text = pagina switch
         {
-            1 => aG(apa.bgt.Fy()),
-            2 => aG(apa.bgt.FZ()),
-            _ => aG(adattato ? apa.bgt.FI() : apa.bgt.Fh()),
+            1 => Traduci(apa.bgt.Fy()),
+            2 => Traduci(apa.bgt.FZ()),
+            _ => Traduci(adattato ? apa.bgt.FI() : apa.bgt.Fh()),
         };
         BtnCertIndietro.Visibility = pagina > 1 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
         BtnCertAvanti.Visibility = pagina < 3 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
@@ -284,11 +284,11 @@ public partial class MainWindow
         { CertAggiornaInfoGrafica(); }
         if (pagina == 3)
         {
-            Bv();
+            CertAggiornaRiepilogo();
             CertCaricaCampo();
         }
         AggiornaTastiCertificato();
-        Bx();
+        CertDisegnaRiquadri();
     }
 
     private void BtnCertIndietro_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -306,7 +306,7 @@ public partial class MainWindow
         // The graphic file on disk is the condition for leaving step 2, not any state in memory.
         if (_certPasso == 2 && !File.Exists(Certificato.PercorsoGrafica))
         {
-            K(aG(apa.bgt.Fz()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.Fz()), null);
             return;
         }
         if (_certPasso < 3)
@@ -321,7 +321,7 @@ public partial class MainWindow
         // The same check is repeated here because the save button can be pressed on any page.
         if (!File.Exists(Certificato.PercorsoGrafica))
         {
-            K(aG(apa.bgt.Fz()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.Fz()), null);
             return;
         }
         try
@@ -331,7 +331,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             AppLogger.Error(apa.bgt.fA(), ex);
-            K(aG(apa.bgt.fa()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.fa()), null);
             return;
         }
         // The flag is cleared only after a successful save. On failure the method returns earlier
@@ -340,8 +340,8 @@ public partial class MainWindow
         // Riletto dall'archivio, così l'anteprima non si distingue da
         // un riavvio del programma.
         _certificato = Photobooth.Services.Certificato.Carica();
-        Bl();
-        BN();
+        AggiornaUiCertificato();
+        AggiornaStatoCertificatoSetup();
         ChiudiPaginaCertificato_Click(sender, e);
     }
 
@@ -364,12 +364,12 @@ public partial class MainWindow
         string occasione = prop.Occasione is "Compleanno" or "Matrimonio" or "Laurea" or "Battesimo"
             ? prop.Occasione : "Festa/Evento";
         ApplicaPreset(c, occasione);
-        Bu();
+        CertCaricaUi();
         // Empty parts are dropped, so a proposal with no theme doesn't leave a blank line.
-        TxtCertDescrizione.Text = string.Join("\n", new[] { aG("Occasione: " + prop.Occasione) + " - " + prop.Festa, prop.Tema }.Where(s => s != ""));
+        TxtCertDescrizione.Text = string.Join("\n", new[] { Traduci("Occasione: " + prop.Occasione) + " - " + prop.Festa, prop.Tema }.Where(s => s != ""));
         VaiAlPasso(1);
-        LblCertPassoDesc.Text = aG(apa.bgt.fd());
-        f(true);
+        LblCertPassoDesc.Text = Traduci(apa.bgt.fd());
+        ApplicaModificaCertificato(true);
     }
 
     /// <summary>La cornice dell'edizione attiva, appiattita su sfondo bianco.</summary>
@@ -464,9 +464,6 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>La proposta appena generata: la sua grafica diventa quella del certificato.</summary>
-    private void bA() => ApplicaGraficaAi();
-
     /// <summary>Scrive la grafica AI regolata come grafica del certificato e
     /// adatta i campi alla sua area delle scritte.</summary>
     private void ApplicaGraficaAi()
@@ -524,23 +521,23 @@ public partial class MainWindow
                 {
                     // A field's colour is replaced, and its outline removed, only when that colour
                     // is not already legible against this background.
-                    if (!B(campo.Colore, chiaro))
+                    if (!ColoreLeggibile(campo.Colore, chiaro))
                     {
                         campo.Colore = chiaro ? apa.bgt.fg() : apa.bgt.Ej();
                         campo.Contorno = apa.bgt.J();
                     }
                 }
             }
-            BV();
+            CertRidisegnaAnteprima();
             AppLogger.Info(apa.bgt.fH() + _ecCertPropostaId + apa.bgt.fh()
                 + (area is { } a2 ? a2.Left + apa.bgt.fi() + a2.Right + apa.bgt.fJ() + a2.Top + apa.bgt.EN() + a2.Bottom : apa.bgt.fI())
                 + apa.bgt.fj() + (cambiata ? apa.bgt.fk() : apa.bgt.fK()) + apa.bgt.fL() + festa + apa.bgt.fl());
-            f(false);
+            ApplicaModificaCertificato(false);
         }
         catch (Exception ex)
         {
             AppLogger.Error(apa.bgt.fM(), ex);
-            K(aG(apa.bgt.fa()), null);
+            MostraOverlayErrore(Traduci(apa.bgt.fa()), null);
         }
     }
 
@@ -569,10 +566,10 @@ public partial class MainWindow
         bool libero = !_ecLavoro;
         bool ritocco = _ecCertGrezza is not null;
         bool busta = File.Exists(_session.PercorsoCornice ?? apa.bgt.J());
-        TxtCertCardAiDesc.Text = aG(busta ? apa.bgt.fN() : apa.bgt.fm());
+        TxtCertCardAiDesc.Text = Traduci(busta ? apa.bgt.fN() : apa.bgt.fm());
         BtnCertCreaAi.Visibility = sx ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         BtnCertCreaAi.IsEnabled = busta && libero && !CreditiInsufficientiEc;
-        TxtBtnCertCreaAi.Text = aG(ritocco ? apa.bgt.fO() : apa.bgt.fn()) + PrezzoTastoEc;
+        TxtBtnCertCreaAi.Text = Traduci(ritocco ? apa.bgt.fO() : apa.bgt.fn()) + PrezzoTastoEc;
         PnlCertRitocchi.Visibility = sx ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         PnlCertRitocchi.IsEnabled = libero;
         BtnCertFotoReset.Visibility = ritocco ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
@@ -586,9 +583,9 @@ public partial class MainWindow
         // La nota di stato in fondo all'anteprima dice a che passo si è.
         LblCertAnteprimaNota.Text = _certPasso switch
         {
-            2 => aG(ritocco ? apa.bgt.fP() : apa.bgt.fo()),
-            3 => aG(_certWiz?.AdattaAlleFrasi == true ? apa.bgt.FJ() : apa.bgt.Fi()),
-            _ => aG(apa.bgt.fp()),
+            2 => Traduci(ritocco ? apa.bgt.fP() : apa.bgt.fo()),
+            3 => Traduci(_certWiz?.AdattaAlleFrasi == true ? apa.bgt.FJ() : apa.bgt.Fi()),
+            _ => Traduci(apa.bgt.fp()),
         };
         if (sx)
         { EcMostraGalleria(true); }

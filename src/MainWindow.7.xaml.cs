@@ -437,7 +437,7 @@ public partial class MainWindow : System.Windows.Window
             using var img = Cv2.ImRead(dlg.FileName, ImreadModes.Color);
             if (img.Empty())
             {
-                K(T("ec.stile.errore"), null);
+                MostraOverlayErrore(T("ec.stile.errore"), null);
                 return;
             }
             // Keeps the style image as base64 JPEG. The 1024 and 88 arguments go to Base64Jpeg.
@@ -456,7 +456,7 @@ public partial class MainWindow : System.Windows.Window
         catch (Exception ex)
         {
             AppLogger.Error("caricamento immagine di stile", ex);
-            K(T("ec.stile.errore"), null);
+            MostraOverlayErrore(T("ec.stile.errore"), null);
         }
         // Runs on every path, including errors, so the remove button and the mode choice match
         // whether a style image is present.

@@ -179,7 +179,7 @@ public partial class MainWindow : System.Windows.Window
         Mat img = Cv2.ImRead(p.Immagine, ImreadModes.Color);
         try
         {
-            if (img.Empty()) { K(Txt(ErrPropoNonLetta)); return; }
+            if (img.Empty()) { MostraOverlayErrore(Txt(ErrPropoNonLetta)); return; }
             OpenCvSharp.Rect[] fin = EcFinestreDaProposta(p, img);
             EcSalvaSuFile(() => img, p.Nome + Sp + p.Sotto, p.Id, false);
         }
@@ -227,7 +227,7 @@ public partial class MainWindow : System.Windows.Window
         catch (Exception ex)
         {
             AppLogger.Error(ErrSalvaPng, ex);
-            K(Txt(cert ? ErrSalvaCert : ErrSalvaCornice));
+            MostraOverlayErrore(Txt(cert ? ErrSalvaCert : ErrSalvaCornice));
         }
     }
 
@@ -239,7 +239,7 @@ public partial class MainWindow : System.Windows.Window
             Mat img = Cv2.ImRead(p.Immagine, ImreadModes.Color);
             // An unreadable file gives an empty Mat, which is disposed here because it is not
             // stored.
-            if (img.Empty()) { img.Dispose(); K(Txt(ErrPropoNonLetta)); return; }
+            if (img.Empty()) { img.Dispose(); MostraOverlayErrore(Txt(ErrPropoNonLetta)); return; }
             if (p.Tipo == TagCert)
             {
                 // The previous certificate image is released before the field takes ownership of
@@ -290,7 +290,7 @@ public partial class MainWindow : System.Windows.Window
             EcMostraGalleria(false);
             EcAggVisibilita();
         }
-        catch (Exception ex) { AppLogger.Error(ErrProposta, ex); K(Txt(ErrPropoNonLetta)); }
+        catch (Exception ex) { AppLogger.Error(ErrProposta, ex); MostraOverlayErrore(Txt(ErrPropoNonLetta)); }
     }
 
     private void EcVaiPasso(int p, bool plan = false)
@@ -338,7 +338,7 @@ public partial class MainWindow : System.Windows.Window
                 return;
             case 2:
                 // Step 2 can't be left without a name.
-                if (TxtEcNome.Text.Trim() == Vuota) { K(Txt(NameSito)); return; }
+                if (TxtEcNome.Text.Trim() == Vuota) { MostraOverlayErrore(Txt(NameSito)); return; }
                 EcVaiPasso(3);
                 return;
             // On the last step the forward button saves instead of navigating.

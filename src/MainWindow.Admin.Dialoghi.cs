@@ -28,7 +28,7 @@ public partial class MainWindow
     /// Lo scatto: col conto alla rovescia, o coi secondi scritti nel Tag del pulsante ("0" =
     /// subito). Un secondo comando durante uno scatto non fa nulla.
     /// </summary>
-    private async void d(object? sender, RoutedEventArgs? e)
+    private async void BtnScatto_Click(object? sender, RoutedEventArgs? e)
     {
         if (_session.IsCapturing) return;
         int secondi = sender is FrameworkElement { Tag: string tag } && int.TryParse(tag, out int n) ? n : SecondiCountdownScatto;
@@ -37,7 +37,7 @@ public partial class MainWindow
     }
 
     /// <summary>Avvicina lo zoom della fotocamera motorizzata (Ctrl+Alt+F).</summary>
-    private void aA(object? sender, RoutedEventArgs? e) => ZoomPtz(PassoZoomPtz);
+    private void AvvicinaZoomPtz(object? sender, RoutedEventArgs? e) => ZoomPtz(PassoZoomPtz);
 
     /// <summary>Muove lo zoom della fotocamera motorizzata di un passo; l'etichetta dello zoom ne mostra la posizione.</summary>
     private void ZoomPtz(double passo)
@@ -57,5 +57,5 @@ public partial class MainWindow
     /// La scelta sul nome negli effetti riguarda la privacy del festeggiato: si scrive subito,
     /// senza aspettare il salvataggio differito delle impostazioni.
     /// </summary>
-    private void s() => AppConfig.FlushPending();
+    private void SalvaConfigSubito() => AppConfig.FlushPending();
 }

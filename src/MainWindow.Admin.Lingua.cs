@@ -32,9 +32,9 @@ public partial class MainWindow
         AggiornaHintsTogliNomeEvento();
         RinnovaTraduzioniPopupTrial();
         // Blocco programmato, pack video, modo pro e banner del PIN.
-        cI();
-        ci();
-        dT();
+        AggiornaTestiBloccoProg();
+        AggiornaStatoPackVideo();
+        AggiornaTestiProMode();
         AggiornaBannerPin();
     }
 

@@ -23,9 +23,9 @@ public partial class MainWindow
     private DispatcherTimer? _orariTimer;
 
     /// <summary>Quanto manca a <paramref name="quando"/>, in ore e minuti (arrotondato al minuto in su).</summary>
-    private string A(DateTime quando)
+    private string TestoTempoMancante(DateTime quando)
     {
         int minuti = Math.Max(0, (int)Math.Ceiling((quando - DateTime.Now).TotalMinutes));
-        return string.Format(aG(Lingua.TraOreMinuti), minuti / 60, minuti % 60);
+        return string.Format(Traduci(Lingua.TraOreMinuti), minuti / 60, minuti % 60);
     }
 }

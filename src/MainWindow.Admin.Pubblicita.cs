@@ -19,7 +19,7 @@ public partial class MainWindow
     private readonly RegistroPortale _log = new(AppPaths.Combine("portale_verifiche.log"));
 
     /// <summary>Il logo che firma la foto condivisa (quello del QR), se il suo file c'e'; altrimenti null.</summary>
-    private string? cO()
+    private string? PercorsoLogoFirma()
     {
         try
         {
@@ -38,10 +38,10 @@ public partial class MainWindow
     {
         try { File.Delete(LastLogoFile); }
         catch (Exception ex) { AppLogger.Silent("Logo del QR", ex); }
-        cl();
+        AggiornaAnteprimaLogoQr();
     }
 
     /// <summary>La lista delle ultime verifiche quando il registro non ne ha: una riga che lo dice.</summary>
-    private List<CheckLine> dM() =>
+    private List<CheckLine> ListaVerificheVuota() =>
         [new CheckLine { Icon = "•", TextKey = Lingua.NessunaVerifica, Time = string.Empty, IsSuccess = true }];
 }

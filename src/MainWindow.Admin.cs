@@ -114,7 +114,7 @@ public partial class MainWindow
         TxtPin.Password = string.Empty;
         if (_pinErrati < PinTentativiMax)
         {
-            if (TxtPinErrore is not null) TxtPinErrore.Text = aG(Lingua.PinErrato);
+            if (TxtPinErrore is not null) TxtPinErrore.Text = Traduci(Lingua.PinErrato);
             return;
         }
         _pinErrati = 0;
@@ -133,7 +133,7 @@ public partial class MainWindow
         bool bloccato = secondi > 0;
         if (TxtPin is not null) TxtPin.IsEnabled = !bloccato;
         if (PnlPinTasti is not null) PnlPinTasti.IsEnabled = !bloccato;
-        if (TxtPinErrore is not null) TxtPinErrore.Text = bloccato ? string.Format(aG(Lingua.PinBloccato), secondi) : string.Empty;
+        if (TxtPinErrore is not null) TxtPinErrore.Text = bloccato ? string.Format(Traduci(Lingua.PinBloccato), secondi) : string.Empty;
         if (!bloccato)
         {
             _pinSbloccoTimer?.Stop();
@@ -192,9 +192,9 @@ public partial class MainWindow
         if (ChkTelecomando is not null) ChkTelecomando.IsChecked = AppConfig.TelecomandoAcceso;
         AggiornaStilePillolaKiosk(AppConfig.KioskMode);
         MostraDurataStandby();
-        dr();
-        ci();
-        cl();
+        CaricaOpzioniVisibilita();
+        AggiornaStatoPackVideo();
+        AggiornaAnteprimaLogoQr();
     }
 
     // ─── standby e blocco della postazione ───────────────────────
@@ -243,7 +243,7 @@ public partial class MainWindow
     private void BtnBloccoConferma_Click(object sender, RoutedEventArgs e)
     {
         OverlayBlocco.Visibility = Visibility.Collapsed;
-        ch();
+        ConfermaBloccoProgrammato();
     }
 
     /// <summary>La pagina mostrata fra quelle del percorso dell'ospite e del setup, se c'e'.</summary>
@@ -256,7 +256,7 @@ public partial class MainWindow
     /// scatto, un'elaborazione AI o il lavoro nel setup; forzata (postazione chiusa, riapertura,
     /// festa ripresa) compare comunque.
     /// </summary>
-    private void p(bool forzaMostra)
+    private void MostraSchermataAttesa(bool forzaMostra)
     {
         bool occupato = _session.IsCapturing || _aiInCorso
                         || PageSetup.Visibility == Visibility.Visible || PageGestionePreferiti.Visibility == Visibility.Visible
@@ -275,13 +275,13 @@ public partial class MainWindow
     }
 
     /// <summary>La schermata di attesa della postazione appena chiusa.</summary>
-    private void MostraStandby() => p(forzaMostra: true);
+    private void MostraStandby() => MostraSchermataAttesa(forzaMostra: true);
 
     /// <summary>Troppa inattivita': si va in attesa, se niente e' in corso.</summary>
     private void IdleTimer_Tick(object? sender, EventArgs e)
     {
         _idleTimer?.Stop();
-        p(forzaMostra: false);
+        MostraSchermataAttesa(forzaMostra: false);
     }
 
     /// <summary>Lascia la schermata di attesa per la pagina da cui ci si era entrati.</summary>
@@ -298,7 +298,7 @@ public partial class MainWindow
     private void AggiornaIconaIdle()
     {
         if (TxtIdleTocca is null) return;
-        TxtIdleTocca.Text = aG(_standbyBloccato ? Lingua.IdleBloccato : Lingua.IdleTocca);
+        TxtIdleTocca.Text = Traduci(_standbyBloccato ? Lingua.IdleBloccato : Lingua.IdleTocca);
     }
 
     /// <summary>

@@ -222,7 +222,7 @@ namespace Photobooth
             if (LblAdSitoWeb != null) LblAdSitoWeb.Text = this.T(Lingua.AdSitoWeb);
             if (LblQrCta != null) LblQrCta.Text = this.T(Lingua.QrCta);
             if (LblQrWm != null) LblQrWm.Text = this.T(Lingua.QrWm);
-            cL();
+            AggiornaEsempioFirma();
             if (TxtBtnCertificato != null) TxtBtnCertificato.Text = this.T(Lingua.Certificato);
             if (TxtBtnCertificatoEffetto != null) TxtBtnCertificatoEffetto.Text = this.T(Lingua.CertificatoEffetto);
             // Reuses the certificate button translation for this label, so both always read the
@@ -279,7 +279,7 @@ namespace Photobooth
             if (LblAdGrazieLabel != null) LblAdGrazieLabel.Text = this.T(Lingua.AdGrazie);
             if (LblAdGate != null) LblAdGate.Text = this.T(Lingua.AdGate);
             if (BtnSalvaDatiPub != null) BtnSalvaDatiPub.Content = this.T(Lingua.Salva);
-            cl();
+            AggiornaAnteprimaLogoQr();
             if (BtnApriShop != null) BtnApriShop.Content = this.T(Lingua.ApriShop);
             // From here on the assignments have no null checks; these controls must be created
             // before this method is called.

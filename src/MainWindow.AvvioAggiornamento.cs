@@ -166,7 +166,7 @@ public partial class MainWindow
     /// Controllo silenzioso: con una versione piu' nuova di quella in uso, scaricata dall'host
     /// degli aggiornamenti in HTTPS e con l'impronta, la si installa senza chiedere.
     /// </summary>
-    private async Task ej()
+    private async Task ControllaNuovaVersioneAsync()
     {
         try
         {
@@ -192,7 +192,7 @@ public partial class MainWindow
         _timerVersioni.Tick += (_, _) =>
         {
             if (_session.IsCapturing || _aiInCorso || PageIdle.Visibility != Visibility.Visible) return;
-            _ = Task.Run(ej);
+            _ = Task.Run(ControllaNuovaVersioneAsync);
         };
         _timerVersioni.Start();
     }

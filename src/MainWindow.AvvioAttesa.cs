@@ -61,7 +61,7 @@ public partial class MainWindow
     /// Il tempo della scena: sullo sfondo va il fotogramma del filmato che gli corrisponde, in
     /// ciclo, appena il filmato e' stato letto.
     /// </summary>
-    private void A(double t)
+    private void AggiornaSfondoAttesa(double t)
     {
         if (_attVideoCaricamento is not { IsCompletedSuccessfully: true } lettura) return;
         List<byte[]> fotogrammi = lettura.Result;
@@ -76,7 +76,7 @@ public partial class MainWindow
     /// Legge il filmato e ne tiene i fotogrammi in JPEG, al massimo 960 px di larghezza; un file
     /// che manca o non si apre da' un elenco vuoto.
     /// </summary>
-    private static List<byte[]> e(string video)
+    private static List<byte[]> LeggiFotogrammiVideo(string video)
     {
         var fotogrammi = new List<byte[]>();
         if (!File.Exists(video)) return fotogrammi;

@@ -12,7 +12,7 @@ public partial class MainWindow
     /// Le cifre digitate per il blocco, lette secondo il modo scelto: "hh:mm" per l'ora, i minuti
     /// altrimenti; le posizioni ancora vuote restano trattini. L'errore di un valore precedente sparisce.
     /// </summary>
-    private void ai()
+    private void AggiornaCifreBlocco()
     {
         TxtBloccoErrore.Visibility = Visibility.Collapsed;
         if (_bloccoAlleOre)

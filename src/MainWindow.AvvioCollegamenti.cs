@@ -38,13 +38,13 @@ public partial class MainWindow
     /// </summary>
     private Task AvviaModalitaAsync(SessionState.Modalita modalita)
     {
-        a(modalita);
+        SegnaFestaAvviata(modalita);
         AvviaSessione(modalita);
         return Task.CompletedTask;
     }
 
     /// <summary>Il normale della finestra quando il kiosk non si applica: a schermo intero, con la barra.</summary>
-    private void ax()
+    private void ApplicaFinestraNormale()
     {
         Restore();
         WindowState = WindowState.Maximized;
@@ -54,7 +54,7 @@ public partial class MainWindow
     /// Rilegge il blocco dello standby scritto prima della chiusura: l'ora di riapertura (prima
     /// riga, vuota = blocco senza scadenza) e la nota per gli ospiti.
     /// </summary>
-    private void aL()
+    private void LeggiBloccoStandby()
     {
         try
         {
@@ -69,7 +69,7 @@ public partial class MainWindow
     }
 
     /// <summary>Dopo l'avvio parte il ricontrollo periodico della licenza bloccata.</summary>
-    private void Cb()
+    private void AvviaRicontrolloBlocco()
     {
         _ricontrolliBlocco = 0;
         _timerRicontrolloBlocco?.Stop();
@@ -79,17 +79,14 @@ public partial class MainWindow
     }
 
     /// <summary>La tastiera virtuale sui campi di testo e il telecomando dei telefoni.</summary>
-    private void cQ()
+    private void CollegaTastieraETelecomando()
     {
         CollegaTastiera();
         CollegaTelecomando();
     }
 
-    /// <summary>Tornando alla finestra (per esempio dal negozio) i crediti si rileggono.</summary>
-    private Task cR() => AggiornaCreditiAsync();
-
     /// <summary>Windows si spegne o l'utente esce: lo stato si salva subito, la chiusura non si ferma.</summary>
-    private void A(object? sender, SessionEndingCancelEventArgs e)
+    private void App_SessionEnding(object? sender, SessionEndingCancelEventArgs e)
     {
         AppLogger.Info("Fine della sessione di Windows: " + e.ReasonSessionEnding);
         try { SalvaStatoCorrente(); }
@@ -100,7 +97,7 @@ public partial class MainWindow
     /// L'anteprima per il telefono: quello che mostra lo schermo dello scatto, in JPEG largo al
     /// massimo 480 px; vuota se non c'e' ancora un'immagine.
     /// </summary>
-    private byte[] DT()
+    private byte[] CatturaAnteprimaTelefono()
     {
         _teleAnteprimaTick = Environment.TickCount64;
         if (SchermoVideo.Source is not BitmapSource fonte || fonte.PixelWidth == 0) return Array.Empty<byte>();
@@ -132,14 +129,14 @@ public partial class MainWindow
     }
 
     /// <summary>Un posto dei preferiti in modifica scelto dalla lista.</summary>
-    private void i(int indice)
+    private void SelezionaSlotGestione(int indice)
     {
         _gestSelSlot = indice;
         AggiornaStatoGestioneUI();
     }
 
     /// <summary>Sceglie il video d'anteprima al posto <paramref name="indice"/> ed evidenzia il suo tasto.</summary>
-    private void K(int indice)
+    private void SelezionaVideoAnteprima(int indice)
     {
         if (indice < 0 || indice >= _antVideoSlot.Count) return;
         _antVideoIdx = indice;

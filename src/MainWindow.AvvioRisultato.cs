@@ -108,8 +108,8 @@ public partial class MainWindow
     private string TestoFaseCasuale(string chiave)
     {
         string variante = $"{chiave}.{_attRnd.Next(1, 4)}";
-        string testo = aG(variante);
-        return testo != variante ? testo : aG(chiave);
+        string testo = Traduci(variante);
+        return testo != variante ? testo : Traduci(chiave);
     }
 
     /// <summary>Il badge sulla foto dice se c'e' un video AI per questo scatto.</summary>
@@ -117,21 +117,21 @@ public partial class MainWindow
     {
         bool video = VideoAiPerFotoCorrente;
         BadgeVideoIndicatore.Visibility = video ? Visibility.Visible : Visibility.Collapsed;
-        if (video) TxtBadgeVideo.Text = cK();
+        if (video) TxtBadgeVideo.Text = TestoBtnCreaVideo();
     }
 
     /// <summary>Con l'elaborazione in corso i tasti del risultato restano fermi; la stampa segue l'impostazione.</summary>
     private void AggiornaVisibilitaModalitaEStampa()
     {
         BloccaInterfacciaIA(_aiInCorso || OverlyAiProcessing.Visibility == Visibility.Visible);
-        dS();
+        AggiornaVisibilitaStampa();
     }
 
     /// <summary>Il pannello a destra col risultato pronto: i tasti tornano attivi e il QR c'e' se c'e' rete o il file.</summary>
     private void AggiornaPannelloDestro()
     {
         BloccaInterfacciaIA(false);
-        dn();
+        AggiornaVisibilitaQr();
     }
 
     /// <summary>Il tasto "nuovo scatto" c'e' solo quando non si sta elaborando.</summary>

@@ -16,7 +16,7 @@ public partial class MainWindow
     // ── Tasti delle scelte fisse (fatti in RiempiPannelliCertificato) ──
 
     /// <summary>Preset: testi ed etichette del preset, tutti i campi di nuovo accesi.</summary>
-    private void cW(object s, RoutedEventArgs e)
+    private void CertPreset_Click(object s, RoutedEventArgs e)
     {
         if (_certInCarica || _certWiz is not { } c || s is not Button { Tag: string preset }) return;
         ApplicaPreset(c, preset);
@@ -27,7 +27,7 @@ public partial class MainWindow
     }
 
     /// <summary>Tono dei testi dell'IA.</summary>
-    private void cX(object s, RoutedEventArgs e)
+    private void CertTono_Click(object s, RoutedEventArgs e)
     {
         if (_certInCarica || _certWiz is not { } c || s is not Button { Tag: string tono }) return;
         c.Tono = tono;
@@ -38,7 +38,7 @@ public partial class MainWindow
     /// Il modo del certificato: su ogni scatto, sulla prima foto, o spento sugli scatti
     /// ("Acceso" e' la scelta evidenziata quando il certificato non e' attivo).
     /// </summary>
-    private void cx(object s, RoutedEventArgs e)
+    private void CertModo_Click(object s, RoutedEventArgs e)
     {
         if (_certInCarica || _certWiz is not { } c || s is not Button { Tag: string modo }) return;
         c.Attivo = modo != ValoreModoAutomatico;
@@ -47,7 +47,7 @@ public partial class MainWindow
     }
 
     /// <summary>Il campo scelto acceso o spento sul certificato.</summary>
-    private void cy(object s, RoutedEventArgs e)
+    private void CertCampoAcceso_Click(object s, RoutedEventArgs e)
     {
         if (_certWiz is not { } c || s is not Button { Tag: string valore }) return;
         c.Campi[_certCampoSel].Attivo = valore == "Acceso";
@@ -56,36 +56,36 @@ public partial class MainWindow
     }
 
     /// <summary>La scritta della grafica AI su una riga o su due.</summary>
-    private void cY(object s, RoutedEventArgs e)
+    private void CertRigheAi_Click(object s, RoutedEventArgs e)
     {
         if (s is not Button { Tag: string righe }) return;
         _certUnaRiga = righe == _iti_CertInstruzione1_Testo;
         EvidenziaScelta(PnlCertRigheAi, righe);
     }
 
-    private void DD(object s, RoutedEventArgs e) => CertApplicaStile(c => c.Maiuscolo = true);
+    private void CertMaiuscolo_Click(object s, RoutedEventArgs e) => CertApplicaStile(c => c.Maiuscolo = true);
 
-    private void Dd(object s, RoutedEventArgs e) => CertApplicaStile(c => c.Maiuscolo = false);
+    private void CertMinuscolo_Click(object s, RoutedEventArgs e) => CertApplicaStile(c => c.Maiuscolo = false);
 
     /// <summary>Le frecce: il campo scelto si sposta nella direzione del tasto.</summary>
-    private void DF(object s, RoutedEventArgs e)
+    private void CertFreccia_Click(object s, RoutedEventArgs e)
     {
         if (s is Button { Tag: string passo }) CertSpostaCampo(passo);
     }
 
     // Allineamento dei campi: stessa X, stessa larghezza, righe distribuite in altezza.
-    private void Df(object s, RoutedEventArgs e) => CertAllineaCampi(CertNessuna);
+    private void CertUguagliaX_Click(object s, RoutedEventArgs e) => CertAllineaCampi(CertNessuna);
 
-    private void DG(object s, RoutedEventArgs e) => CertAllineaCampi(CertFotoRiprendi);
+    private void CertUguagliaLarghezza_Click(object s, RoutedEventArgs e) => CertAllineaCampi(CertFotoRiprendi);
 
-    private void Dg(object s, RoutedEventArgs e) => CertAllineaCampi(CertFotoResetCorrente);
+    private void CertDistribuisciY_Click(object s, RoutedEventArgs e) => CertAllineaCampi(CertFotoResetCorrente);
 
-    private void DH(object s, RoutedEventArgs e) => ReimpaginaCertificato();
+    private void CertImpagina_Click(object s, RoutedEventArgs e) => ReimpaginaCertificato();
 
-    private void Dh(object s, RoutedEventArgs e) => AlternaAdatta();
+    private void CertAdatta_Click(object s, RoutedEventArgs e) => AlternaAdatta();
 
     /// <summary>Logo del certificato: «Il mio logo» o «Senza logo», secondo il tasto.</summary>
-    private void DI(object s, RoutedEventArgs e)
+    private void CertLogo_Click(object s, RoutedEventArgs e)
     {
         if (s is Button { Tag: string scelta }) CertImpostaLogo(scelta == "Il mio logo");
     }
@@ -93,14 +93,11 @@ public partial class MainWindow
     // ── Anteprima ──
 
     /// <summary>L'anteprima della cornice, con o senza il certificato, e quella della scheda Certificato.</summary>
-    private void DF()
+    private void AggiornaAnteprimeCertificato()
     {
         AggiornaPreviewCertificato();
         AggiornaAnteprimaCornice();
     }
-
-    /// <summary>Nessuna cornice: la sessione libera.</summary>
-    private void p() => RimuoviCornicePerSessioneLibera();
 
     /// <summary>
     /// Il riquadro del logo sull'anteprima (k = pixel dell'anteprima per pixel della grafica): si
@@ -178,7 +175,7 @@ public partial class MainWindow
     // ── Licenza e rinnovo della grafica festa ──
 
     /// <summary>I campi della richiesta della licenza: la verifica, la chiave e la macchina.</summary>
-    private static Dictionary<string, string> Cz() => new()
+    private static Dictionary<string, string> ParametriRichiestaLicenza() => new()
     {
         [apa.bgt.LX()] = apa.bgt.Lx(),
         [apa.bgt.LY()] = AppConfig.LicenzaKey,

@@ -66,7 +66,7 @@ public partial class MainWindow
                 if (cert.CornicePrecedente != null && File.Exists(cert.CornicePrecedente))
                     ImpostaCorniceInSession(cert.CornicePrecedente);
                 else
-                    p();
+                    RimuoviCornicePerSessioneLibera();
                 Services.AppLogger.Info($"Certificato: precedente «{Path.GetFileName(cert.CornicePrecedente)}» ripristinata dopo spegnimento {Environment.StackTrace}");
                 // Both fields are cleared together, so `applicata` is false on the next sync and
                 // the restore runs only once.
@@ -135,7 +135,7 @@ public partial class MainWindow
             _certToggleInCarica = false;
         }
         AggiornaStatoCertificatoSetup();
-        DF();                                      // anteprima con o senza la cornice certificato
+        AggiornaAnteprimeCertificato();                                      // anteprima con o senza la cornice certificato
         if (BtnCertificatoEffetto != null)
         {
             // The effect button is shown only when the certificate is ready, is not applied to
@@ -157,11 +157,11 @@ public partial class MainWindow
         p.Show();
         bool ok = await ApplicaPartyIdAsync(_session.UltimoOriginale);
         p.Close();
-        if (ok) Be();
+        if (ok) RicaricaFotoFinale();
         if (ok)
             Toast(T("eZUU+1zVo+lf3aZZ+dJk3W5m8HP6PGLJRcGiNJweb5wHghVJ16FsWJQNsUl/XJ/HeCjf4ZCxFuz7Y3+GAFjOSA=="), ok: true);
         else
-            K(T("YNBUxSJ0J+aU6mMn72D8Afotv4dje6Sp31cQ/XlOBIdAAYpnfDwOgFOvWRclNeN+xfqbbKlAuuFJYi0z"));
+            MostraOverlayErrore(T("YNBUxSJ0J+aU6mMn72D8Afotv4dje6Sp31cQ/XlOBIdAAYpnfDwOgFOvWRclNeN+xfqbbKlAuuFJYi0z"));
     }
 
     // ================ Metadato cornice: Party ID ================
@@ -225,7 +225,7 @@ public partial class MainWindow
         if (!_certLiveAttivo) return;
         _certLiveAttivo = false;
         _certLivePrecedente = null;
-        DF();
+        AggiornaAnteprimeCertificato();
     }
 
     private void AggiornaCorniceAiScatto(bool nascondi)
@@ -256,7 +256,7 @@ public partial class MainWindow
         _certLiveAttivo = true;                                  // prima dell'anteprima: la preview usa la cornice «fantasma»
         ImpostaCorniceInSession(Services.Certificato.PercorsoGrafica);
         AggiornaCorniceAiScatto(false);
-        DF();
+        AggiornaAnteprimeCertificato();
     }
 
     // Un Party ID SOLO-Timer: il nome della foto finisce con il timestamp memorizzato.
@@ -271,7 +271,7 @@ public partial class MainWindow
         {
             // Il Party ID era già applicato a questo scatto (al volo): nulla da rifare.
             Services.AppLogger.Info($"Party ID: già sulla cornice di «{Path.GetFileName(foto)}», non riapplico {Environment.StackTrace}");
-            Be();
+            RicaricaFotoFinale();
             return true;
         }
         return await ComponiCertificatoAsync(foto, soloPartyId: IsPartyIdSoloTimer());
@@ -288,14 +288,14 @@ public partial class MainWindow
             if (!string.IsNullOrEmpty(_certLivePrecedente) && File.Exists(_certLivePrecedente))
                 ImpostaCorniceInSession(_certLivePrecedente);
             else
-                p();
+                RimuoviCornicePerSessioneLibera();
         }
         catch (Exception ex) { Services.AppLogger.Warn($"Ripristino anteprima: {ex.Message}"); }
         // The saved path is cleared even if the restore threw, so a stale frame is never restored
         // later.
         _certLivePrecedente = null;
         AggiornaCorniceAiScatto(false);
-        DF();
+        AggiornaAnteprimeCertificato();
     }
 
     private void CertificatoAttivo_Changed(object sender, RoutedEventArgs e)
@@ -310,7 +310,7 @@ public partial class MainWindow
             if (File.Exists(Services.Certificato.PercorsoGrafica))
             {
                 var c2 = CertificatoFactoryDefault(T("x6sZ+1GeCUnGuA=="));
-                B(c2);
+                RicalcolaAreaScritte(c2);
                 foreach (var ca in c2.Campi)
                 {
                     ca.Colore = ca.IsTitolo ? T("kQ4a+lX8vuDncYE8YU/52Q==") : T("pLirZPx9ANRuhgjXIpgayg==");
@@ -352,7 +352,7 @@ public partial class MainWindow
     {
         // In a Party ID mode the sync handles the frame. Outside it, the live preview and any
         // applied certificate frame are undone.
-        if (PartyIdNelModo) { SincronizzaCorniceCertificato(); DF(); return; }    // in Party ID il certificato e la sessione collimano
+        if (PartyIdNelModo) { SincronizzaCorniceCertificato(); AggiornaAnteprimeCertificato(); return; }    // in Party ID il certificato e la sessione collimano
         ChiudiAnteprimaLive();
         var c2 = _certificato;
         if (c2?.CorniceApplicata != null && string.Equals(c2.CorniceApplicata, _session.PercorsoCornice, StringComparison.OrdinalIgnoreCase))
@@ -360,10 +360,10 @@ public partial class MainWindow
             if (c2.CornicePrecedente != null && File.Exists(c2.CornicePrecedente))
                 ImpostaCorniceInSession(c2.CornicePrecedente);
             else
-                p();
+                RimuoviCornicePerSessioneLibera();
             AggiornaCorniceAiScatto(false);
         }
-        DF();
+        AggiornaAnteprimeCertificato();
     }
 
     private async void CertificatoUltimoScatto_Click(object sender, RoutedEventArgs e)
@@ -373,9 +373,9 @@ public partial class MainWindow
         p.Show();
         bool ok = await ComponiCertificatoAsync(_session.UltimoOriginale);
         p.Close();
-        if (ok) Be();
+        if (ok) RicaricaFotoFinale();
         if (ok) Toast(T("Td32GeOmxv8czrJXdNI8nMKtUHlmoZ9SkPxeVW/yCuSOuUBZaU29KO1ujY/y9XBu"), ok: true);
-        else K(T("FJPB9olWwtGqeklMwd3MaQAb8P+acnnv7ESD5r00r7Ti+Hu8DLgHrE+5wlaiaaxFqzsOBbhIr3NGbgbN"));
+        else MostraOverlayErrore(T("FJPB9olWwtGqeklMwd3MaQAb8P+acnnv7ESD5r00r7Ti+Hu8DLgHrE+5wlaiaaxFqzsOBbhIr3NGbgbN"));
     }
 
     // ================ Prove Certificato (miniature con la cornice) ================
@@ -492,7 +492,7 @@ public partial class MainWindow
         if ((double)larghezza / altezza > rapporto) largRitaglio = (int)Math.Round(altezza * rapporto);   // foto più larga del buco: ritaglio in orizzontale
         else altRitaglio = (int)Math.Round(larghezza / rapporto);                         // più alta: ritaglio in verticale
         double cx = larghezza / 2.0, cy = altezza / 2.0;                        // foto senza persona: centro del ritaglio = centro della foto
-        var figure = Services.IntagliTesta.A(foto);
+        var figure = Services.IntagliTesta.RiquadriPersone(foto);
         if (figure.Count > 0)
         {
             var area = figure[0];
@@ -580,7 +580,7 @@ public partial class MainWindow
             try
             {
                 string? percorso = null;
-                if (cert != null) { percorso = await System.Threading.Tasks.Task.Run(() => A(pid, cert.Colore, cert.Bordo,
+                if (cert != null) { percorso = await System.Threading.Tasks.Task.Run(() => ScriviQrPartyId(pid, cert.Colore, cert.Bordo,
                     jitter, 1.0, cert.Pianeta || cert.KeywordSfondo is { Length: > 0 })); if (percorso == null) return false; }
                 Rect figura = new(0, 0, 0, 0);
                 if (!soloPartyId)
@@ -589,7 +589,7 @@ public partial class MainWindow
                     using var crt = new Mat(fg, new Rect(0, 0, Math.Min(2048, fg.Width), Math.Min(2048, fg.Height)));
                     if (crt.Channels() >= 4)
                     {
-                        var figure = Services.IntagliTesta.A(crt, 0.30);
+                        var figure = Services.IntagliTesta.RiquadriPersone(crt, 0.30);
                         if (figure.Count > 0)
                         {
                             figura = figure[0];
@@ -611,7 +611,7 @@ public partial class MainWindow
                         cert == null ? Color.FromRgb(252, 0, 121) : Color.FromRgb(cert.Colore.R, cert.Colore.G, cert.Colore.B)));
             }
             finally { try { File.Delete(pid.Percorso); } catch (Exception ex) { Services.AppLogger.Silent("Pulizia QR temporaneo — UI", ex); } }
-            p();
+            RimuoviCornicePerSessioneLibera();
             MemorizzaTitoloCertificato(pid.TitoloFoto!);               // memorizza il titolo dopo creazione QR
             if (cert?.OgniScatto == true)
             {
@@ -636,10 +636,10 @@ public partial class MainWindow
 
     private void ChiudiPaginaCertificato_Click(object sender, RoutedEventArgs e)
     {
-        _ecCts?.Cancel(); Dp();
+        _ecCts?.Cancel(); ChiudiTastiera();
         PageCertificato.Visibility = Visibility.Collapsed;
         CanvasCertCaselle.Children.Clear();
-        bB();
+        SvuotaCacheCertificato();
         // On close, an unconfirmed graphic change is undone. The saved bytes are written back, or
         // the file is deleted if none existed before.
         if (_certGraficaCambiata)        // grafica cambiata e non confermata: torna quella di prima

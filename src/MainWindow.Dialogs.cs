@@ -13,7 +13,7 @@ namespace Photobooth
 {
     public partial class MainWindow
     {
-        private void dm()
+        private void DimensionaLogoAI()
         {
             double num = PnlLogoAI.ActualHeight;
             // Before layout the panel height is 0, so sizing waits for a real measure.
@@ -33,15 +33,15 @@ namespace Photobooth
             AiGlowOuter.Width = glowSize;
             AiGlowOuter.Height = glowSize;
         }
-        private void C(object obj, SizeChangedEventArgs sizeChangedEventArgs)
+        private void PnlLogoAI_SizeChanged(object obj, SizeChangedEventArgs sizeChangedEventArgs)
         {
-            dm();
+            DimensionaLogoAI();
         }
 
         // -----------------------------------------------------------------
         // Helper: mostra overlay errore
         // -----------------------------------------------------------------
-        private void K(string msg, string? titolo = null)
+        private void MostraOverlayErrore(string msg, string? titolo = null)
         {
             // Invoke marshals to the UI thread so this may be called from background work; the
             // title argument is not displayed.
@@ -53,22 +53,22 @@ namespace Photobooth
         }
 
         // Serve un modo esplicito per chiudere l'overlay errore.
-        private void co(object s, RoutedEventArgs e)
+        private void BtnChiudiErrore_Click(object s, RoutedEventArgs e)
         {
             OverlayErrore.Visibility = Visibility.Collapsed;
         }
 
-        private void A(double pct, string fase)
+        private void AggiornaAvanzamentoAI(double pct, string fase)
         {
-            A(pct, "", fase);
+            AggiornaAvanzamentoAI(pct, "", fase);
         }
 
-        private void A(double pct, string numeroGrande, string fase)
+        private void AggiornaAvanzamentoAI(double pct, string numeroGrande, string fase)
         {
             Dispatcher.Invoke(() => { _avanzamentoAI = pct; ImpostaAvanzamentoAI(pct, numeroGrande, fase); });
         }
 
-        private void Q(bool online)
+        private void AggiornaStatoInternet(bool online)
         {
             _isOnline = online;
 
@@ -80,35 +80,35 @@ namespace Photobooth
                 EllInternet.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(
                     !online  ? Photobooth.AppConfig.BG.dC :
                     testColor ? Photobooth.AppConfig.BG.tB : Photobooth.AppConfig.BG.ta));
-                TxtInternet.Text = !online ? Photobooth.AppConfig.BG.tc : (testColor ? L(Photobooth.AppConfig.BG.tC) : Photobooth.AppConfig.BG.tb); 
+                TxtInternet.Text = !online ? Photobooth.AppConfig.BG.tc : (testColor ? Traduci(Photobooth.AppConfig.BG.tC) : Photobooth.AppConfig.BG.tb); 
                 TxtInternet.Foreground = new SolidColorBrush(online ? Colors.White : Colors.Gray);
 
                 // The QR button depends on online state, so it is refreshed only while the result
                 // page is visible.
                 if (PageRisultato.Visibility == Visibility.Visible)
-                    dn();
+                    AggiornaVisibilitaQr();
 
-                dN();
+                AggiornaBloccoTastiAI();
 
                 AggiornaBarraPronto();
             }
             catch (Exception ex) { Photobooth.Services.AppLogger.Silent(Photobooth.AppConfig.BG.tD, ex); }
         }
 
-        private void dN()
+        private void AggiornaBloccoTastiAI()
         {
             // Mostra motivo disabilitazione nel tooltip di ogni bottone bloccato
             string? motivoBlocco = null;
             // Reasons are checked in order and only the first applies: offline, trial out of AI
             // uses, no licence key, then zero credits.
             if (!_isOnline)
-                motivoBlocco = L(Photobooth.AppConfig.BG.td);
+                motivoBlocco = Traduci(Photobooth.AppConfig.BG.td);
             else if (_isTrial && _trialAiRemaining <= 0)
-                motivoBlocco = L(Photobooth.AppConfig.BG.tE);
+                motivoBlocco = Traduci(Photobooth.AppConfig.BG.tE);
             else if (!_isTrial && string.IsNullOrEmpty(_chiaveLicenza))
-                motivoBlocco = L(Photobooth.AppConfig.BG.te);
+                motivoBlocco = Traduci(Photobooth.AppConfig.BG.te);
             else if (!_isTrial && _creditiTotali == 0)
-                motivoBlocco = L(Photobooth.AppConfig.BG.tF);
+                motivoBlocco = Traduci(Photobooth.AppConfig.BG.tF);
 
             bool bloccato = motivoBlocco != null;
 
@@ -142,16 +142,16 @@ namespace Photobooth
             }
         }
 
-        private void dn()
+        private void AggiornaVisibilitaQr()
         {
             var finalPath = _session?.PathFinale != null ? Path.GetFullPath(_session.PathFinale) : null;
-            var existOnDisk = finalPath != null && Bd(finalPath);
+            var existOnDisk = finalPath != null && FileEsiste(finalPath);
 
             // The QR is offered offline only when the final image exists on disk.
             BtnQR.Visibility = (_isOnline || existOnDisk) ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private bool dO()
+        private bool EseguiTastoScatto()
         {
             // The shutter key does nothing during AI processing or while a redo prompt is shown.
             if (_aiInCorso) return false;
@@ -175,18 +175,18 @@ namespace Photobooth
             if (_session.IsStripMode && _stripCandidataPath != null)
                 _ = PosaEFoto();
             else
-                d(null, (RoutedEventArgs?)null);
+                BtnScatto_Click(null, (RoutedEventArgs?)null);
             return true;
         }
 
-        private void g(object obj, TextChangedEventArgs textChangedEventArgs)
+        private void TxtTrialEmail_TextChanged(object obj, TextChangedEventArgs textChangedEventArgs)
         {
             if (TxtTrialEmailPlaceholder != null)
                 TxtTrialEmailPlaceholder.Visibility = string.IsNullOrEmpty(TxtTrialEmail?.Text)
                     ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private void H(object obj, TextChangedEventArgs textChangedEventArgs)
+        private void TxtTrialNome_TextChanged(object obj, TextChangedEventArgs textChangedEventArgs)
         {
             if (TxtTrialNomePlaceholder != null)
                 TxtTrialNomePlaceholder.Visibility = string.IsNullOrEmpty(TxtTrialNome?.Text)
@@ -194,22 +194,22 @@ namespace Photobooth
         }
 
         // Il tocco sull'indicatore di rete lo ricontrolla subito.
-        private void cP(object sender, RoutedEventArgs re) { _internet.ControllaOra(); }
+        private void BtnControllaInternet_Click(object sender, RoutedEventArgs re) { _internet.ControllaOra(); }
 
         /// <summary>
         /// Any mouse activity restarts the inactivity timer, except on the setup page where it
         /// stays stopped.
         /// </summary>
-        void c(object s, System.Windows.Input.MouseEventArgs e)
+        void AttivitaMouse_PreviewMouseMove(object s, System.Windows.Input.MouseEventArgs e)
         { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); ResetIdleTimer(); }
 
-        void P(object s, System.Windows.Input.MouseButtonEventArgs e)
+        void AttivitaMouse_PreviewMouseDown(object s, System.Windows.Input.MouseButtonEventArgs e)
         { _inactivity.Stop(); if (PageSetup.Visibility != Visibility.Visible) _inactivity.Start(); ResetIdleTimer(); }
 
         // -----------------------------------------------------------------
         // Scorciatoie da tastiera
         // -----------------------------------------------------------------
-        private void d(object sender, System.Windows.Input.KeyEventArgs e)
+        private void Finestra_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             ResetIdleTimer();
             // Escape on the activation overlay closes the whole window.
@@ -241,7 +241,7 @@ namespace Photobooth
                     AggiornaTastoScattoUI();
                 }
                 _inAttesaCambioTastoScatto = false;
-                dP(); // ripristina UI
+                RipristinaBtnCambiaTastoScatto(); // ripristina UI
                 e.Handled = true;
                 return;
             }
@@ -252,8 +252,8 @@ namespace Photobooth
             {
                 // Gallery arrows take precedence over PTZ arrows; they act only when a browse
                 // button is visible.
-                if (e.Key == Key.Left) { Y(-1); e.Handled = true; return; }
-                if (e.Key == Key.Right) { Y(+1); e.Handled = true; return; }
+                if (e.Key == Key.Left) { NavigaGalleria(-1); e.Handled = true; return; }
+                if (e.Key == Key.Right) { NavigaGalleria(+1); e.Handled = true; return; }
             }
 
             // Camera PTZ: frecce per pan/tilt, Ctrl+Alt+0/F/H per lo zoom
@@ -288,19 +288,19 @@ namespace Photobooth
 
                 switch (e.Key)
                 {
-                    case Key.Left:  Y(null, null); e.Handled = true; return;
-                    case Key.Right: y(null, null); e.Handled = true; return;
-                    case Key.Up:    X(null, null); e.Handled = true; return;
-                    case Key.Down:  x(null, null); e.Handled = true; return;
-                    case Key.D0 when ctrlAlt: z(null, null); e.Handled = true; return;
-                    case Key.F when ctrlAlt:  aA(null, null); e.Handled = true; return;
-                    case Key.H when ctrlAlt:  aa(null, null); e.Handled = true; return;
+                    case Key.Left:  BtnPtzSinistra_Click(null, null); e.Handled = true; return;
+                    case Key.Right: BtnPtzDestra_Click(null, null); e.Handled = true; return;
+                    case Key.Up:    BtnPtzSu_Click(null, null); e.Handled = true; return;
+                    case Key.Down:  BtnPtzGiu_Click(null, null); e.Handled = true; return;
+                    case Key.D0 when ctrlAlt: BtnPtzCentro_Click(null, null); e.Handled = true; return;
+                    case Key.F when ctrlAlt:  AvvicinaZoomPtz(null, null); e.Handled = true; return;
+                    case Key.H when ctrlAlt:  AllontanaZoomPtz(null, null); e.Handled = true; return;
                 }
             }
 
             // Reached only if no earlier branch handled the key, so an arrow chosen as shutter key
             // is taken by gallery or PTZ when those are active.
-            if (e.Key == _tastoScatto) dO();
+            if (e.Key == _tastoScatto) EseguiTastoScatto();
         }
 
         private void AggiornaTastoScattoUI()
@@ -314,27 +314,27 @@ namespace Photobooth
         /// </summary>
         private string NomeTasto(Key k) => k switch
         {
-            Key.Space => L(BG.tf),
-            Key.Enter => L(BG.tG),
+            Key.Space => Traduci(BG.tf),
+            Key.Enter => Traduci(BG.tG),
             _         => k.ToString().ToUpper()
         };
 
         // -----------------------------------------------------------------
         // Cambio tasto scatto inline
         // -----------------------------------------------------------------
-        private void dP()
+        private void RipristinaBtnCambiaTastoScatto()
         {
             if (BtnCambiaTastoScatto == null) return;
-            BtnCambiaTastoScatto.Content = L(BG.ML);
+            BtnCambiaTastoScatto.Content = Traduci(BG.ML);
             BtnCambiaTastoScatto.IsEnabled = true;
         }
 
-        private void cp(object s, RoutedEventArgs e)
+        private void BtnCambiaTastoScatto_Click(object s, RoutedEventArgs e)
         {
             _inAttesaCambioTastoScatto = true;
             if (BtnCambiaTastoScatto != null)
             {
-                BtnCambiaTastoScatto.Content = L(BG.Mk);
+                BtnCambiaTastoScatto.Content = Traduci(BG.Mk);
                 BtnCambiaTastoScatto.IsEnabled = false;
             }
 
@@ -349,12 +349,12 @@ namespace Photobooth
             {
                 t.Stop();
                 _inAttesaCambioTastoScatto = false;
-                dP();
+                RipristinaBtnCambiaTastoScatto();
             };
             t.Start();
         }
 
-        private void cQ(object s, RoutedEventArgs e)
+        private void BtnResetTastoScatto_Click(object s, RoutedEventArgs e)
         {
             _tastoScatto = Key.Space;
             // Deleting the file makes the next start fall back to Space as well.
@@ -365,15 +365,15 @@ namespace Photobooth
         // -----------------------------------------------------------------
         // Overlay info
         // -----------------------------------------------------------------
-        private void l(string titolo, string body)
+        private void MostraOverlayInfo(string titolo, string body)
         {
             if (TxtInfoTitolo != null) TxtInfoTitolo.Text = titolo;
             if (TxtInfoBody   != null) TxtInfoBody.Text   = body;
-            if (BtnInfoOk     != null) BtnInfoOk.Content  = BG.im + L(BG.sX);
+            if (BtnInfoOk     != null) BtnInfoOk.Content  = BG.im + Traduci(BG.sX);
             if (OverlayInfo   != null) OverlayInfo.Visibility = Visibility.Visible;
         }
 
-        private void cS(object s, RoutedEventArgs e)
+        private void BtnInfoOk_Click(object s, RoutedEventArgs e)
         {
             if (OverlayInfo != null) OverlayInfo.Visibility = Visibility.Collapsed;
         }
@@ -381,12 +381,12 @@ namespace Photobooth
         /// <summary>
         /// Marks clicks handled so they do not reach elements beneath.
         /// </summary>
-        private void p(object s, System.Windows.Input.MouseButtonEventArgs e) => e.Handled = true;
+        private void SchedaInfo_MouseDown(object s, System.Windows.Input.MouseButtonEventArgs e) => e.Handled = true;
 
         // -----------------------------------------------------------------
         // Pro Mode Visibile (Barra laterale Avanzate)
         // -----------------------------------------------------------------
-        private void dR()
+        private void AzzeraProModeVisibile()
         {
             // Pro mode visibility is reset to hidden here regardless of the saved file.
             _proModeVisibile = false;
@@ -406,7 +406,7 @@ namespace Photobooth
             }
         }
 
-        private void cs(object sender, RoutedEventArgs e)
+        private void ChkProModeVisibile_Click(object sender, RoutedEventArgs e)
         {
             _proModeVisibile = ChkProModeVisibile?.IsChecked ?? false;
             try { File.WriteAllText(ProModeVisibileFile, _proModeVisibile ? BG.CI : BG.Cw); } catch { }
@@ -417,7 +417,7 @@ namespace Photobooth
             // Hiding the button also turns pro mode off so it cannot stay active without a way to
             // toggle it.
             if (!_proModeVisibile)
-                ds(); // auto-disattiva proMode quando lo nascondi
+                DisattivaProMode(); // auto-disattiva proMode quando lo nascondi
 
             if (ChkProModeVisibile != null)
             {
@@ -429,10 +429,10 @@ namespace Photobooth
                     : new SolidColorBrush(Color.FromRgb(0x1C, 0x1F, 0x30));
             }
         }
-        private void dr()
+        private void CaricaOpzioniVisibilita()
         {
             bool galleria = AppConfig.MostraTastoGalleria;
-            q(galleria);
+            MostraAccessiGalleria(galleria);
             if (ChkGalleriaVisibile != null)
                 ChkGalleriaVisibile.IsChecked = galleria;
             if (ChkStampaVisibile != null)
@@ -442,22 +442,22 @@ namespace Photobooth
                 ChkNomeNegliEffetti.IsChecked = AppConfig.NomeNegliEffetti;
         }
 
-        private void cT(object s, RoutedEventArgs e)
+        private void ChkNomeNegliEffetti_Click(object s, RoutedEventArgs e)
         {
             AppConfig.NomeNegliEffetti = ChkNomeNegliEffetti.IsChecked == true;
             AppLogger.Info(BG.tJ + (AppConfig.NomeNegliEffetti ? BG.eG : BG.eH));
 
-            this.s();
+            this.SalvaConfigSubito();
         }
 
-        private void ct(object s, RoutedEventArgs e)
+        private void ChkGalleriaVisibile_Click(object s, RoutedEventArgs e)
         {
             bool v = ChkGalleriaVisibile?.IsChecked == true;
             AppConfig.MostraTastoGalleria = v;
-            q(v);
+            MostraAccessiGalleria(v);
         }
 
-        private void dS()
+        private void AggiornaVisibilitaStampa()
         {
             bool v = AppConfig.MostraTastoStampa;
             if (BtnPrint == null) return;
@@ -472,39 +472,39 @@ namespace Photobooth
             RowBtnPrint.Height = v ? new GridLength(3, GridUnitType.Star) : new GridLength(0);
         }
 
-        private void cU(object s, RoutedEventArgs e)
+        private void ChkStampaVisibile_Click(object s, RoutedEventArgs e)
         {
             bool v = ChkStampaVisibile?.IsChecked == true;
             AppConfig.MostraTastoStampa = v;
             // The print buttons are relaid only when the right panel is visible; otherwise the
-            // setting applies on the next dS() call.
-            if (RightPanel.Visibility == Visibility.Visible) dS(); // toggle a caldo
+            // setting applies on the next AggiornaVisibilitaStampa() call.
+            if (RightPanel.Visibility == Visibility.Visible) AggiornaVisibilitaStampa(); // toggle a caldo
             AppLogger.Info($"{BG.tj}{v}");
         }
 
         // Mostra/nasconde i 2 punti d'accesso della Galleria.
-        private void q(bool v)
+        private void MostraAccessiGalleria(bool v)
         {
             var vis = v ? Visibility.Visible : Visibility.Collapsed;
             if (BtnGalleriaScatto != null) BtnGalleriaScatto.Visibility = vis;
             if (BtnGalleria != null) BtnGalleria.Visibility = vis;
         }
 
-        private void cu(object s, RoutedEventArgs e)
+        private void BtnProMode_Click(object s, RoutedEventArgs e)
         {
             _proModeAttivo = !_proModeAttivo;
-            R(_proModeAttivo);
+            AggiornaAspettoProMode(_proModeAttivo);
         }
 
-        private void ds()
+        private void DisattivaProMode()
         {
-            // Does nothing if pro mode is already off, so ei runs only on an actual change.
+            // Does nothing if pro mode is already off, so AggiornaAspettoProMode runs only on an actual change.
             if (!_proModeAttivo) return;
             _proModeAttivo = false;
-            Dispatcher.Invoke(ei);
+            Dispatcher.Invoke(AggiornaAspettoProMode);
         }
 
-        private void R(bool v)
+        private void AggiornaAspettoProMode(bool v)
         {
             if (BtnProMode == null) return;
 
@@ -532,19 +532,19 @@ namespace Photobooth
                 : new SolidColorBrush(Color.FromRgb(0x1C, 0x1F, 0x30));
         }
 
-        private void dT()
+        private void AggiornaTestiProMode()
         {
             if (TxtProModeBtn != null)
                 TxtProModeBtn.Text = BG.tK;
 
             if (TxtProModeSetupLabel != null)
-                TxtProModeSetupLabel.Text = L(BG.tk);
+                TxtProModeSetupLabel.Text = Traduci(BG.tk);
             if (TxtProModeSetupDesc != null)
             {
                 // Shows the extra cost of pro over a normal AI effect, never below 0; costs 5 and
                 // 3 give 2.
                 int eff = Math.Max(0, CreditiCostoPro - CreditiCostoEffettoAi);
-                TxtProModeSetupDesc.Text = string.Format(L(BG.tL), eff);
+                TxtProModeSetupDesc.Text = string.Format(Traduci(BG.tL), eff);
             }
         }
     }

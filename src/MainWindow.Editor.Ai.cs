@@ -125,7 +125,7 @@ public partial class MainWindow
     private void MostraErroreGenerazioneEc()
     {
         if (PageEditorCornice.Visibility != Visibility.Visible && PageCertificato.Visibility != Visibility.Visible) return;
-        if (AIProcessor.UltimoErrorCode == bgt.HI()) { Cr(); return; }
-        K(AIProcessor.UltimoErrorMessage ?? Txt(EcErrGenerazione), null);
+        if (AIProcessor.UltimoErrorCode == bgt.HI()) { MostraCreditiEsauriti(); return; }
+        MostraOverlayErrore(AIProcessor.UltimoErrorMessage ?? Txt(EcErrGenerazione), null);
     }
 }

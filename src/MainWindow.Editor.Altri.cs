@@ -10,10 +10,7 @@ public partial class MainWindow
     // ===== Nomi brevi usati da altre parti della finestra =====
 
     /// <summary>«Senza logo» nel logo del certificato.</summary>
-    private void Di(object sender, RoutedEventArgs e) => CertImpostaLogo(false);
-
-    /// <summary>Invio dal campo dell'email di recupero: come il tasto che manda il codice.</summary>
-    private void bi(object sender, RoutedEventArgs e) => BtnMandaCodice_Click(sender, e);
+    private void CertSenzaLogo_Click(object sender, RoutedEventArgs e) => CertImpostaLogo(false);
 
     // ===== Statistiche degli eventi =====
 

@@ -25,7 +25,7 @@ public partial class MainWindow
         if (_ecLavoro) return;
         if (CorniceSelezionabile() is not string png || !CaricaPngCornice(png))
         {
-            K(Txt(EcErrPng), null);
+            MostraOverlayErrore(Txt(EcErrPng), null);
             return;
         }
         AggiornaSchermate();
@@ -124,7 +124,7 @@ public partial class MainWindow
             using (var mat = new Mat(dlg.FileName, ImreadModes.Unchanged))
                 if (mat.Empty() || mat.Channels() < 4 || TrovaDaCanaleAlpha(mat).Count == 0)
                 {
-                    K(Txt(EcErrPng), null);
+                    MostraOverlayErrore(Txt(EcErrPng), null);
                     return;
                 }
             File.Copy(dlg.FileName, FileFormaTua(n), true);
@@ -134,7 +134,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             AppLogger.Error("forma tua", ex);
-            K(Txt(EcErrPng), null);
+            MostraOverlayErrore(Txt(EcErrPng), null);
             return;
         }
         CostruisciFormeEc();

@@ -39,32 +39,26 @@ public partial class MainWindow
     private void ApriContenutoSchermata4() => MostraRisultatoFinale();
 
     /// <summary>Torna alla foto finale mostrata, quando il Party ID vi e' gia' applicato.</summary>
-    private void Be()
+    private void RicaricaFotoFinale()
     {
         if (File.Exists(_session.PathFinale)) ImgFinale.Source = BitmapHelper.CaricaSafe(_session.PathFinale);
     }
-
-    /// <summary>Le misure e i fori della grafica del certificato (riletti solo se il file e' cambiato).</summary>
-    private void Bt() => MisureGraficaCertificato();
 
     /// <summary>Campi del certificato riportati alla disposizione e allo stile della grafica.</summary>
     private void Cached()
     {
         var c = _certWiz;
         if (c == null) return;
-        Bt();
+        MisureGraficaCertificato();
         c.DisponiCampi(_certDim.Width, _certDim.Height, 1d);
         c.StileDaGrafica();
     }
-
-    /// <summary>Un certificato nuovo prende dalla grafica attuale l'area delle scritte e il colore del nome.</summary>
-    private static void B(Certificato c) => RicalcolaAreaScritte(c);
 
     /// <summary>
     /// Vero se il colore (esadecimale) si legge sullo sfondo: scuro su chiaro, chiaro su scuro. Un
     /// colore non leggibile come tale non si legge.
     /// </summary>
-    private static bool B(string colore, bool sfondoChiaro)
+    private static bool ColoreLeggibile(string colore, bool sfondoChiaro)
     {
         try
         {
@@ -76,30 +70,16 @@ public partial class MainWindow
         catch (NotSupportedException) { return false; }
     }
 
-    /// <summary>Le caselle del certificato prendono i testi del wizard.</summary>
-    private void Bu() => CertCaricaUi();
-
     /// <summary>Anteprima del certificato ridisegnata dopo un cambio di campi o colori.</summary>
-    private void BV() => _ = CertAggiornaAnteprima(true);
-
-    /// <summary>Pagina finale del certificato: il riepilogo si aggiorna.</summary>
-    private void Bv() => CertAggiornaRiepilogo();
+    private void CertRidisegnaAnteprima() => _ = CertAggiornaAnteprima(true);
 
     /// <summary>Le immagini gia' disegnate per la grafica precedente non valgono piu'.</summary>
-    private void bB() => _certCache.Clear();
-
-    /// <summary>Tasti del certificato secondo il lavoro in corso.</summary>
-    private void bb() => AggiornaTastiCertificato();
-
-    /// <summary>Certificato appena salvato e riletto: pagina e stato nel setup si aggiornano.</summary>
-    private void Bl() => AggiornaUiCertificato();
-
-    private void BN() => AggiornaStatoCertificatoSetup();
+    private void SvuotaCacheCertificato() => _certCache.Clear();
 
     // ── Foto mostrata ──
 
     /// <summary>Recupera l'ultima foto scattata per l'evento e la mostra come risultato.</summary>
-    private Task BZ()
+    private Task RecuperaUltimaFotoAsync()
     {
         string cartella = _session.CartellaOut;
         var ultima = Directory.Exists(cartella)
@@ -107,7 +87,7 @@ public partial class MainWindow
             : null;
         if (ultima == null)
         {
-            K(AppConfig.Tr("Nessuna foto da recuperare"), null);
+            MostraOverlayErrore(AppConfig.Tr("Nessuna foto da recuperare"), null);
             return Task.CompletedTask;
         }
         MostraRisultato(ultima.FullName);
@@ -115,14 +95,11 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
-    /// <summary>Indietro dal passo email+codice: si torna all'inserimento dell'email.</summary>
-    private void BZ(object sender, RoutedEventArgs e) => BtnModificaEmailCodice_Click(sender, e);
-
     /// <summary>
     /// Anteprima in bianco e nero: una copia grigia del finale, accanto ad esso, diventa la foto
     /// mostrata.
     /// </summary>
-    private async Task E()
+    private async Task ConvertiFinaleBiancoNeroAsync()
     {
         string? finale = _session.PathFinale;
         if (string.IsNullOrEmpty(finale) || !File.Exists(finale)) return;
@@ -138,16 +115,8 @@ public partial class MainWindow
         ImgFinale.Source = BitmapHelper.CaricaSafe(grigio);
     }
 
-    // ── Passi richiamati dalle pagine vicine ──
-
-    /// <summary>Chiude la tastiera a schermo prima di un'azione che usa quanto scritto.</summary>
-    private void Dp() => ChiudiTastiera();
-
-    /// <summary>Lo stato della licenza (scadenza, prova) dopo che crediti e scadenza sono cambiati.</summary>
-    private void Ce() => AggiornaBadgeScadenza();
-
     /// <summary>Identificativo da un testo: solo lettere e cifre minuscole, senza accenti.</summary>
-    private static string BH(string? testo)
+    private static string IdentificativoDaTesto(string? testo)
     {
         if (string.IsNullOrWhiteSpace(testo)) return "";
         var sb = new StringBuilder();
@@ -156,23 +125,11 @@ public partial class MainWindow
         return sb.ToString();
     }
 
-    /// <summary>Striscia non completa: si passa alla posa successiva.</summary>
-    private void Bf() => PreparaProssimaPosa();
-
-    /// <summary>All'avvio: un credito rimasto in sospeso (app chiusa durante un'elaborazione) si ritrova.</summary>
-    private void Bk() => VerificaCreditoPendente();
-
     /// <summary>Ripristino differito: riparte l'ultima modalita' usata.</summary>
-    private void dc() => _ = RipristinaUltimaModalitaAsync();
-
-    /// <summary>L'editor della cornice ricostruisce la galleria delle forme (una forma tua cambiata o eliminata).</summary>
-    private void bd() => CostruisciFormeEc();
-
-    /// <summary>L'editor della cornice ridisegna l'anteprima.</summary>
-    private void bi() => AggiornaAnteprimaEc();
+    private void AvviaRipristinoUltimaModalita() => _ = RipristinaUltimaModalitaAsync();
 
     /// <summary>Tasti dell'esportazione: spenti durante l'esportazione, poi di nuovo secondo il riepilogo.</summary>
-    private void J(bool abilita)
+    private void AbilitaTastiEsportazione(bool abilita)
     {
         if (BtnStatEsporta != null) BtnStatEsporta.IsEnabled = abilita;
         if (BtnStatElimina != null) BtnStatElimina.IsEnabled = abilita;
@@ -180,5 +137,5 @@ public partial class MainWindow
     }
 
     /// <summary>Ctrl+Alt+H: allontana lo zoom della fotocamera motorizzata.</summary>
-    private void aa(object? sender, RoutedEventArgs? e) => ZoomPtz(-PassoZoomPtz);
+    private void AllontanaZoomPtz(object? sender, RoutedEventArgs? e) => ZoomPtz(-PassoZoomPtz);
 }

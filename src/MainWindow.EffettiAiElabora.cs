@@ -81,7 +81,7 @@ public partial class MainWindow
     /// <summary>Avanzamento da zero e tasto annulla, appena la richiesta al worker parte.</summary>
     private void AvviaProgressoAI()
     {
-        A(0, "", Loc("ai_progress_start"));
+        AggiornaAvanzamentoAI(0, "", Loc("ai_progress_start"));
         MostraBtnAnnullaAI();
     }
 
@@ -95,7 +95,7 @@ public partial class MainWindow
         while (!ct.IsCancellationRequested)
         {
             double percentuale = Math.Min(90d, cronometro.Elapsed.TotalSeconds / stimaSec * 90d);
-            A(percentuale, "", Loc("ai_progress_background"));
+            AggiornaAvanzamentoAI(percentuale, "", Loc("ai_progress_background"));
             await Task.Delay(500, ct);
         }
     }
@@ -232,13 +232,7 @@ public partial class MainWindow
     }
 
     /// <summary>Fotogrammi ricevuti finora dalla fotocamera attiva.</summary>
-    private long Ed() => _useWinRtCamera ? _camWinRt.FrameTotali : _cam.FrameTotali;
-
-    /// <summary>L'impronta dell'hardware che i servizi usano per riconoscere questa macchina.</summary>
-    internal static string CG() => CalcolaMachineID();
-
-    /// <summary>Crediti riletti dal server senza attendere (chi chiama non aspetta il risultato).</summary>
-    private Task CF() => AggiornaCreditiAsync();
+    private long ContaFrameCamera() => _useWinRtCamera ? _camWinRt.FrameTotali : _cam.FrameTotali;
 
     // ── Servizi di rete dell'elaborazione ──
 

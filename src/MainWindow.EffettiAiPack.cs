@@ -18,7 +18,7 @@ public partial class MainWindow
     {
         var packs = new List<int> { 1 };
         for (int n = 2; n <= MaxPackNormali; n++)
-            if (u(n)) packs.Add(n);
+            if (PackMostrabile(n)) packs.Add(n);
         if (PackPosseduto(11)) packs.Add(11);
         return packs;
     }

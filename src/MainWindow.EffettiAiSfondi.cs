@@ -153,7 +153,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             AppLogger.Warn("Cornice non applicata: " + ex.Message);
-            K(AppConfig.Tr("Cornice non valida"), null);
+            MostraOverlayErrore(AppConfig.Tr("Cornice non valida"), null);
             AggiornaSwitchCorniceSetup();
         }
     }
@@ -162,7 +162,7 @@ public partial class MainWindow
     private void AggiornaInterfaccia()
     {
         BloccaInterfacciaIA(_aiInCorso);
-        dN();
+        AggiornaBloccoTastiAI();
         AggiornaPulsanteCreaVideo();
     }
 }

@@ -43,7 +43,7 @@ public partial class MainWindow
         BtnCreaVideo.IsEnabled = !inLavorazione;
         // Un video gia' pronto tiene il suo testo («riapri»); senza video il testo e' quello di creazione.
         if (!inLavorazione && TxtBtnCreaVideo != null && string.IsNullOrEmpty(_ultimoVideoLocale))
-            TxtBtnCreaVideo.Text = cK();
+            TxtBtnCreaVideo.Text = TestoBtnCreaVideo();
     }
 
     /// <summary>

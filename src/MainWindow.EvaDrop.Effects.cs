@@ -254,11 +254,11 @@ public partial class MainWindow
         AggiornaStatoPulsanteCreaVideo();
 
         bool badgeAiAttivo = showCreaVideo && VideoAiPerFotoCorrente;
-        L(badgeAiAttivo);
+        SpostaBtnCreaVideo(badgeAiAttivo);
 
         if (TxtBtnCreaVideoSub != null && string.IsNullOrEmpty(_ultimoVideoLocale))
         {
-            TxtBtnCreaVideoSub.Text = ck();
+            TxtBtnCreaVideoSub.Text = SottotitoloBtnCreaVideo();
         }
 
         // When the AI badge is showing, the row is folded to zero height even though the button
@@ -369,9 +369,9 @@ public partial class MainWindow
             InserisciUrlVideoNelQr(urlR2);
         }
 
-        if (TxtBtnCreaVideo != null) TxtBtnCreaVideo.Text = cK();
+        if (TxtBtnCreaVideo != null) TxtBtnCreaVideo.Text = TestoBtnCreaVideo();
         if (TxtBtnCreaVideoSub != null)
-            TxtBtnCreaVideoSub.Text = VideoAiPerFotoCorrente ? ck() : Loc("mvt_hint_make");
+            TxtBtnCreaVideoSub.Text = VideoAiPerFotoCorrente ? SottotitoloBtnCreaVideo() : Loc("mvt_hint_make");
 
         // Tenta la prospezione visiva senza far esplodere la UI se il file è corrotto
         try
@@ -416,7 +416,7 @@ public partial class MainWindow
 
         if (TxtBtnCreaVideo    != null) TxtBtnCreaVideo.Text    = Loc("mvt_save");
 
-        if (TxtBtnCreaVideoSub != null) TxtBtnCreaVideoSub.Text = ck();
+        if (TxtBtnCreaVideoSub != null) TxtBtnCreaVideoSub.Text = SottotitoloBtnCreaVideo();
 
         // Mostro di nuovo il label pulsante e nascondo barra di progresso
         if (StkBtnCreaVideoLabel != null)    StkBtnCreaVideoLabel.Visibility    = Visibility.Visible;

@@ -66,10 +66,10 @@ public partial class MainWindow
         // The panels are cleared before being refilled, so opening the certificate again never
         // duplicates choice buttons.
         RiempiPannelliCertificato();
-        Bu();
+        CertCaricaUi();
         VaiAlPasso(passo);
         PageCertificato.Visibility = Visibility.Visible;
-        f(false);
+        ApplicaModificaCertificato(false);
     }
 
     // ── Preparazione ──────────────────────────────────────────────────────────
@@ -125,18 +125,18 @@ public partial class MainWindow
         cert.Preset = preset;
         // Resource keys are built by joining strings. For example, preset "Elegante" reads
         // "PresetEleganteNome", "PresetEleganteOccasione" and so on.
-        cert.Nome = aG($"Preset{preset}Nome");
-        cert.Occasione = aG($"Preset{preset}Occasione");
-        cert.Festa = aG($"Preset{preset}Festa");
-        cert.Ospiti = aG($"Preset{preset}Ospiti");
-        cert.Ridere = aG($"Preset{preset}Ridere");
-        cert.Esempi = aG($"Preset{preset}Esempi");
+        cert.Nome = Traduci($"Preset{preset}Nome");
+        cert.Occasione = Traduci($"Preset{preset}Occasione");
+        cert.Festa = Traduci($"Preset{preset}Festa");
+        cert.Ospiti = Traduci($"Preset{preset}Ospiti");
+        cert.Ridere = Traduci($"Preset{preset}Ridere");
+        cert.Esempi = Traduci($"Preset{preset}Esempi");
         foreach (var campo in cert.Campi)
         {
             // Per-field keys also carry the field id, as in "PresetEleganteCampo" + Id +
             // "Etichetta".
-            campo.Etichetta = aG($"Preset{preset}Campo{campo.Id}Etichetta");
-            campo.Istruzione = aG($"Preset{preset}Campo{campo.Id}Istruzione");
+            campo.Etichetta = Traduci($"Preset{preset}Campo{campo.Id}Etichetta");
+            campo.Istruzione = Traduci($"Preset{preset}Campo{campo.Id}Istruzione");
             // Applying a preset turns every field back on, so fields hidden earlier reappear.
             campo.Attivo = true;
             if (campo.IsTitolo) campo.Maiuscolo = true;
@@ -238,48 +238,48 @@ public partial class MainWindow
     {
         // All rows are emptied first, because the loops below only add.
         foreach (Panel fila in new Panel[] { PnlCertPreset, PnlCertLingua, PnlCertTono, PnlCertModo, PnlCertFont, PnlCertPeso, PnlCertColori, PnlCertContorno, PnlCertAllinea, PnlCertMaiuscolo, PnlCertIcona, PnlCertTitoloRiga, PnlCertFontTitolo, PnlCertColoriTitolo, PnlCertAttrezzi, PnlCertRigheAi, PnlCertAccesa }) fila.Children.Clear();
-        foreach (var p in CertPresets) PnlCertPreset.Children.Add(BottoneScelta(aG(_iti_CertPreset_Testo + p), p, cW, 0, 48, GalSpazio));
-        foreach (var l in CertLingue) PnlCertLingua.Children.Add(BottoneScelta(l == TestoIt ? aG(_iti_CertLingua_Nota) : l.ToUpperInvariant(), l, cw, 0, 44, 15));
-        foreach (var t in CertToni) PnlCertTono.Children.Add(BottoneScelta(aG(_iti_CertToni_Testo + t), t, cX, 160, 52, 18));
-        foreach (var m in new[] { ValoreModoTutto, ValoreModoFoto, ValoreModoAutomatico }) { var b = BottoneScelta(aG(_iti_CertModi_Testo + m), m, cx, 0, 48, GalSpazio); b.ToolTip = aG(_iti_CertModi_Testo + m + _iti_CertModi_Testo_Suffix); PnlCertModo.Children.Add(b); }
+        foreach (var p in CertPresets) PnlCertPreset.Children.Add(BottoneScelta(Traduci(_iti_CertPreset_Testo + p), p, CertPreset_Click, 0, 48, GalSpazio));
+        foreach (var l in CertLingue) PnlCertLingua.Children.Add(BottoneScelta(l == TestoIt ? Traduci(_iti_CertLingua_Nota) : l.ToUpperInvariant(), l, BtnCertLingua_Click, 0, 44, 15));
+        foreach (var t in CertToni) PnlCertTono.Children.Add(BottoneScelta(Traduci(_iti_CertToni_Testo + t), t, CertTono_Click, 160, 52, 18));
+        foreach (var m in new[] { ValoreModoTutto, ValoreModoFoto, ValoreModoAutomatico }) { var b = BottoneScelta(Traduci(_iti_CertModi_Testo + m), m, CertModo_Click, 0, 48, GalSpazio); b.ToolTip = Traduci(_iti_CertModi_Testo + m + _iti_CertModi_Testo_Suffix); PnlCertModo.Children.Add(b); }
         foreach (var instr in new[] { (_iti_CertInstruzione1_Testo, _iti_CertInstruzione1_Testo_Suffix), (_iti_CertInstruzione2_Testo, _iti_CertInstruzione2_Testo_Suffix) })
         {
-            string chiave = instr.Item1, chiaveInstr = instr.Item2; PnlCertRigheAi.Children.Add(BottoneScelta(aG(chiaveInstr), chiave, cY, 0, 44, 15));
+            string chiave = instr.Item1, chiaveInstr = instr.Item2; PnlCertRigheAi.Children.Add(BottoneScelta(Traduci(chiaveInstr), chiave, CertRigheAi_Click, 0, 44, 15));
         }
         foreach (var instr in new[] { ("Acceso", _iti_CertAccesa1_Testo_Suffix), ("Spento", _iti_CertAccesa2_Testo_Suffix) })
         {
-            string valore = instr.Item1, chiave = instr.Item2; PnlCertAccesa.Children.Add(BottoneScelta(aG(chiave), valore, cy, 0, 44, 15));
+            string valore = instr.Item1, chiave = instr.Item2; PnlCertAccesa.Children.Add(BottoneScelta(Traduci(chiave), valore, CertCampoAcceso_Click, 0, 44, 15));
         }
-        LblCertModo.Text = aG(_iti_LblCertModo_Testo);
-        LblCertLingua.Text = aG(_iti_LblCertLingua_Testo);
-        LblCertCardLogo.Text = aG(_iti_LblCertCardLogo_Testo);
-        TxtBtnCertAltroLogo.Text = aG(_iti_CertAltroLogo_Testo);
-        TxtBtnCertFotoReset.Text = aG(_iti_bt_CertFotoReset_Testo);
-        TxtBtnCertSalvaPc.Text = aG(_iti_bt_CertSalvaPc_Testo);
-        LblCertNomeAi.Text = aG(_iti_LblCertNomeAi_Testo);
-        LblCertSottoAi.Text = aG(_iti_LblCertSottoAi_Testo);
-        LblCertCardRiga.Text = aG(_iti_LblCertCardRiga_Testo);
-        LblCertRigaAccesa.Text = aG(_iti_LblCertRigaAccesa_Testo);
-        LblCertIstruzione.Text = aG(_iti_LblCertIstruzione_Testo);
-        LblCertMax.Text = aG(_iti_LblCertMax_Testo);
-        LblCertProposte.Text = aG(_iti_LblCertProposte_Testo);
+        LblCertModo.Text = Traduci(_iti_LblCertModo_Testo);
+        LblCertLingua.Text = Traduci(_iti_LblCertLingua_Testo);
+        LblCertCardLogo.Text = Traduci(_iti_LblCertCardLogo_Testo);
+        TxtBtnCertAltroLogo.Text = Traduci(_iti_CertAltroLogo_Testo);
+        TxtBtnCertFotoReset.Text = Traduci(_iti_bt_CertFotoReset_Testo);
+        TxtBtnCertSalvaPc.Text = Traduci(_iti_bt_CertSalvaPc_Testo);
+        LblCertNomeAi.Text = Traduci(_iti_LblCertNomeAi_Testo);
+        LblCertSottoAi.Text = Traduci(_iti_LblCertSottoAi_Testo);
+        LblCertCardRiga.Text = Traduci(_iti_LblCertCardRiga_Testo);
+        LblCertRigaAccesa.Text = Traduci(_iti_LblCertRigaAccesa_Testo);
+        LblCertIstruzione.Text = Traduci(_iti_LblCertIstruzione_Testo);
+        LblCertMax.Text = Traduci(_iti_LblCertMax_Testo);
+        LblCertProposte.Text = Traduci(_iti_LblCertProposte_Testo);
         foreach (string font in CertificatoRenderer.Caratteri) { PnlCertFont.Children.Add(BottoneCarattere(font, CertFont_Click)); PnlCertFontTitolo.Children.Add(BottoneCarattere(font, CertFontEtichetta_Click)); }
-        foreach (string peso in CertPesi) PnlCertPeso.Children.Add(BottoneScelta(aG(_iti_CertPesi_Testo + peso.ToLowerInvariant()), peso, CertPeso_Click, 0, 44, 15));
-        foreach (string colore in CertColori) PnlCertColori.Children.Add(Btn(colore, CertColore_Click));
-        PnlCertColoriTitolo.Children.Add(BottoneScelta(aG(_iti_bt_CertColoriTitoloStessi_Testo), TestoIt, CertColoreEtichetta_Click, 0, 44, EffettiTapTolleranza));
-        foreach (string colore in CertColoriTitolo) PnlCertColoriTitolo.Children.Add(Btn(colore, CertColoreEtichetta_Click));
-        foreach (string contorno in CertContorni) { string etichetta = contorno == TestoIt ? aG(_iti_CertContorno_Nota) : contorno == CertContornoChiaro ? aG(_iti_bt_CertContornoLight_Testo) : contorno == CertContornoPieno ? aG(_iti_bt_CertContornoFull_Testo) : aG(_iti_bt_CertContornoDark_Testo); PnlCertContorno.Children.Add(BottoneScelta(etichetta, contorno, CertContorno_Click, 0, 44, 15)); }
+        foreach (string peso in CertPesi) PnlCertPeso.Children.Add(BottoneScelta(Traduci(_iti_CertPesi_Testo + peso.ToLowerInvariant()), peso, CertPeso_Click, 0, 44, 15));
+        foreach (string colore in CertColori) PnlCertColori.Children.Add(BottoneColore(colore, CertColore_Click));
+        PnlCertColoriTitolo.Children.Add(BottoneScelta(Traduci(_iti_bt_CertColoriTitoloStessi_Testo), TestoIt, CertColoreEtichetta_Click, 0, 44, EffettiTapTolleranza));
+        foreach (string colore in CertColoriTitolo) PnlCertColoriTitolo.Children.Add(BottoneColore(colore, CertColoreEtichetta_Click));
+        foreach (string contorno in CertContorni) { string etichetta = contorno == TestoIt ? Traduci(_iti_CertContorno_Nota) : contorno == CertContornoChiaro ? Traduci(_iti_bt_CertContornoLight_Testo) : contorno == CertContornoPieno ? Traduci(_iti_bt_CertContornoFull_Testo) : Traduci(_iti_bt_CertContornoDark_Testo); PnlCertContorno.Children.Add(BottoneScelta(etichetta, contorno, CertContorno_Click, 0, 44, 15)); }
         foreach (var e in new[] { (_iti_bt_CertAllineaSx_Testo, _iti_bt_CertAllineaSx_Testo_Suffix), (_iti_bt_CertAllineaCentro_Testo, _iti_bt_CertAllineaCentro_Testo_Suffix), (_iti_bt_CertAllineaDestra_Testo, _iti_bt_CertAllineaDestra_Testo_Suffix) }) { string valore = e.Item1, etichetta = e.Item2; PnlCertAllinea.Children.Add(BottoneScelta(etichetta, valore, CertAllinea_Click)); }
-        PnlCertMaiuscolo.Children.Add(BottoneScelta(_iti_bt_CertNomeMaiuscolo_Testo, ValoreStampatello, DD, 56, 44, GalSpazio));
-        PnlCertMaiuscolo.Children.Add(BottoneScelta(_iti_bt_CertNomeMinuscolo_Testo, ValoreMinuscolo, Dd, 56, 44, GalSpazio));
-        foreach (string riga in new[] { ValoreRigaInLinea, ValoreRigaSotto, ValoreRigaNascosta }) PnlCertTitoloRiga.Children.Add(BottoneScelta(aG(_iti_CertRiga_Testo + riga), riga, CertPosizioneEtichetta_Click, 0, 44, 15));
-        foreach (string icona in CertIcone) PnlCertIcona.Children.Add(BottoneScelta(aG(_iti_CertIcone_Testo + icona), icona, CertIcona_Click, 0, 44, 15));
-        foreach (var attrezzo in new[] { (_iti_CertAttrezzo1_Valore, _iti_CertAttrezzo1_Testo), (_iti_CertAttrezzo2_Valore, _iti_CertAttrezzo2_Testo), (_iti_CertAttrezzo3_Valore, _iti_CertAttrezzo3_Testo), (_iti_CertAttrezzo4_Valore, _iti_CertAttrezzo4_Testo) }) { string valore = attrezzo.Item1, etichetta = attrezzo.Item2; PnlCertAttrezzi.Children.Add(BottoneScelta(etichetta, valore, DF)); }
-        PnlCertAttrezzi.Children.Add(BottoneScelta(aG(_iti_bt_CertNessuna_Testo), CertNessuna, Df, 0, 44, EffettiTapTolleranza));
-        PnlCertAttrezzi.Children.Add(BottoneScelta(aG(_iti_bt_CertFotoRiprendi_Testo), CertFotoRiprendi, DG, 0, 44, EffettiTapTolleranza));
-        PnlCertAttrezzi.Children.Add(BottoneScelta(aG(_iti_bt_CertFotoResetCorrente_Testo), CertFotoResetCorrente, Dg, 0, 44, EffettiTapTolleranza));
-        PnlCertAttrezzi.Children.Add(_certBtnImpagina = BottoneScelta(aG(_iti_CertImpagina_Testo), _iti_CertBtnAdatta_Testo, DH, 0, 44, EffettiTapTolleranza));
-        PnlCertAttrezzi.Children.Add(_certBtnAdatta = BottoneScelta(TestoIt, _iti_CertBtnImpaAdEx_Testo, Dh, 0, 44, EffettiTapTolleranza));
+        PnlCertMaiuscolo.Children.Add(BottoneScelta(_iti_bt_CertNomeMaiuscolo_Testo, ValoreStampatello, CertMaiuscolo_Click, 56, 44, GalSpazio));
+        PnlCertMaiuscolo.Children.Add(BottoneScelta(_iti_bt_CertNomeMinuscolo_Testo, ValoreMinuscolo, CertMinuscolo_Click, 56, 44, GalSpazio));
+        foreach (string riga in new[] { ValoreRigaInLinea, ValoreRigaSotto, ValoreRigaNascosta }) PnlCertTitoloRiga.Children.Add(BottoneScelta(Traduci(_iti_CertRiga_Testo + riga), riga, CertPosizioneEtichetta_Click, 0, 44, 15));
+        foreach (string icona in CertIcone) PnlCertIcona.Children.Add(BottoneScelta(Traduci(_iti_CertIcone_Testo + icona), icona, CertIcona_Click, 0, 44, 15));
+        foreach (var attrezzo in new[] { (_iti_CertAttrezzo1_Valore, _iti_CertAttrezzo1_Testo), (_iti_CertAttrezzo2_Valore, _iti_CertAttrezzo2_Testo), (_iti_CertAttrezzo3_Valore, _iti_CertAttrezzo3_Testo), (_iti_CertAttrezzo4_Valore, _iti_CertAttrezzo4_Testo) }) { string valore = attrezzo.Item1, etichetta = attrezzo.Item2; PnlCertAttrezzi.Children.Add(BottoneScelta(etichetta, valore, CertFreccia_Click)); }
+        PnlCertAttrezzi.Children.Add(BottoneScelta(Traduci(_iti_bt_CertNessuna_Testo), CertNessuna, CertUguagliaX_Click, 0, 44, EffettiTapTolleranza));
+        PnlCertAttrezzi.Children.Add(BottoneScelta(Traduci(_iti_bt_CertFotoRiprendi_Testo), CertFotoRiprendi, CertUguagliaLarghezza_Click, 0, 44, EffettiTapTolleranza));
+        PnlCertAttrezzi.Children.Add(BottoneScelta(Traduci(_iti_bt_CertFotoResetCorrente_Testo), CertFotoResetCorrente, CertDistribuisciY_Click, 0, 44, EffettiTapTolleranza));
+        PnlCertAttrezzi.Children.Add(_certBtnImpagina = BottoneScelta(Traduci(_iti_CertImpagina_Testo), _iti_CertBtnAdatta_Testo, CertImpagina_Click, 0, 44, EffettiTapTolleranza));
+        PnlCertAttrezzi.Children.Add(_certBtnAdatta = BottoneScelta(TestoIt, _iti_CertBtnImpaAdEx_Testo, CertAdatta_Click, 0, 44, EffettiTapTolleranza));
         // This runs last, since it needs _certBtnAdatta and _certBtnImpagina, which are only
         // assigned just above.
         AggiornaAdatta();
@@ -294,10 +294,10 @@ public partial class MainWindow
         // With no certificate loaded, the uniformed mode is assumed, matching its role as the
         // default.
         bool uniforma = _certWiz?.AdattaAlleFrasi ?? true;
-        if (_certBtnAdatta != null) ((ContentControl)_certBtnAdatta).Content = aG(uniforma ? _iti_CertBtnAdatta_Adatta : _iti_CertBtnAdatta_Impagina);
+        if (_certBtnAdatta != null) ((ContentControl)_certBtnAdatta).Content = Traduci(uniforma ? _iti_CertBtnAdatta_Adatta : _iti_CertBtnAdatta_Impagina);
         if (_certBtnImpagina != null) ((UIElement)_certBtnImpagina).Visibility = uniforma ? Visibility.Collapsed : Visibility.Visible;
         // The step text, the preview note and the refresh only change while step 3 is showing.
-        if (_certPasso == 3) { LblCertPassoDesc.Text = aG(uniforma ? _iti_LblCertPassoDesc_Uniforma : _iti_LblCertPassoDesc_Impagina); LblCertAnteprimaNota.Text = aG(uniforma ? _iti_LblCertAnteprimaNota_Uniforma : _iti_LblCertAnteprimaNota_Impagina); CertCaricaCampo(); }
+        if (_certPasso == 3) { LblCertPassoDesc.Text = Traduci(uniforma ? _iti_LblCertPassoDesc_Uniforma : _iti_LblCertPassoDesc_Impagina); LblCertAnteprimaNota.Text = Traduci(uniforma ? _iti_LblCertAnteprimaNota_Uniforma : _iti_LblCertAnteprimaNota_Impagina); CertCaricaCampo(); }
     }
 
     private void AlternaAdatta()
@@ -308,7 +308,7 @@ public partial class MainWindow
         // it on evens the rows again straight away.
         if (Certificato.AdattaAlleFrasi) FissaImpaginazione(); else { Certificato.AdattaAlleFrasi = true; Certificato.UniformaRighe(); }
         AggiornaAdatta();
-        f(true);
+        ApplicaModificaCertificato(true);
     }
 
     /// <summary>Fissa nei campi del certificato le caselle e le dimensioni trovate nell'ultima anteprima uniformata,
@@ -349,7 +349,7 @@ public partial class MainWindow
         // 50, 800, 400] becomes 100, 50, 900, 450.
         if (area != null && area.Length == 4) Certificato.Impagina(area[0], area[1], area[0] + area[2], area[1] + area[3]);
         else Certificato.Impagina(attivi.Min(c => c.X), attivi.Min(c => c.Y), attivi.Max(c => c.X + c.W), attivi.Max(c => c.Y + c.H));
-        f(true);
+        ApplicaModificaCertificato(true);
     }
 
     /// <summary>

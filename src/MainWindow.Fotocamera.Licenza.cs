@@ -78,12 +78,12 @@ public partial class MainWindow
     }
 
     /// <summary>Lo stato della licenza secondo il server (null se non risponde).</summary>
-    private async Task<Dictionary<string, JsonElement>?> CZ()
+    private async Task<Dictionary<string, JsonElement>?> ChiediStatoLicenzaAsync()
     {
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
-            using var contenuto = new FormUrlEncodedContent(Cz());
+            using var contenuto = new FormUrlEncodedContent(ParametriRichiestaLicenza());
             using var risposta = await _uploadHttp.PostAsync(Backend.Url("controllo"), contenuto, cts.Token);
             var dati = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await risposta.Content.ReadAsStringAsync(cts.Token));
             if (dati != null) _ultimaRispostaServerLicenzeUtc = DateTime.UtcNow;
@@ -95,18 +95,6 @@ public partial class MainWindow
             return null;
         }
     }
-
-    /// <summary>Licenza confermata: si ricontrolla l'abbonamento (crediti e schermate).</summary>
-    private Task CP() => ControllaLicenzaBackgroundAsync();
-
-    /// <summary>Il server ha mandato il codice per e-mail: l'attivazione lo dice.</summary>
-    private void CR() => MostraAttivazioneCodiceInviato();
-
-    /// <summary>Chiede al server la licenza di questo PC (con l'e-mail, se data).</summary>
-    private Task<EsitoLicenza> ae(string email) => VerificaLicenzaAsync(email);
-
-    /// <summary>Un avviso nella fase e-mail e codice dell'attivazione.</summary>
-    private void aD(string messaggio) => DaiAvvisoAccesso(messaggio);
 
     /// <summary>Il nome di questo PC.</summary>
     private static string NomePc() => Environment.MachineName;
@@ -149,7 +137,7 @@ public partial class MainWindow
     }
 
     /// <summary>Il campo di testo del profilo; vuoto se manca o non e' un testo.</summary>
-    private static string A(string campo, ref ProfiloPubblicitario profilo)
+    private static string CampoProfilo(string campo, ref ProfiloPubblicitario profilo)
         => profilo.p.ValueKind == JsonValueKind.Object && profilo.p.TryGetProperty(campo, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? ""
             : "";

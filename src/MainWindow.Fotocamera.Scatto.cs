@@ -198,7 +198,7 @@ public partial class MainWindow
         {
             Cv2.Resize(posa, ridotta, buco.Size, 0, 0, InterpolationFlags.Lanczos4);
             // L'effetto live scelto vale anche per la foto, come nella strip.
-            CameraService.A(ridotta, lavoro, _cam.ActiveEffect);
+            CameraService.ApplyLiveEffectInPlace(ridotta, lavoro, _cam.ActiveEffect);
             ridotta.CopyTo(destinazione);
         }
         // La cornice va sopra la foto, come nella strip.

@@ -11,28 +11,24 @@ public partial class MainWindow
     /// Il testo della chiave nella lingua scelta; se manca, quello della lingua predefinita; se
     /// manca anche li', la chiave stessa (che per molti testi e' gia' la frase italiana).
     /// </summary>
-    internal string aG(string chiave)
+    internal string Traduci(string chiave)
     {
         if (_tr.TryGetValue(_lingua, out var tabella) && tabella.TryGetValue(chiave, out var testo)) return testo;
         if (_tr.TryGetValue(LinguaPredefinita, out var predefinita) && predefinita.TryGetValue(chiave, out testo)) return testo;
         return chiave;
     }
 
-    private string Traduci(string chiave) => aG(chiave);
-
-    private string L(string chiave) => aG(chiave);
-
-    private string Testo(string chiave) => aG(chiave);
+    private string Testo(string chiave) => Traduci(chiave);
 
     /// <summary>Il colore con l'opacita' data (0–1).</summary>
-    private static Color A(Color colore, double opacita)
+    private static Color ConOpacita(Color colore, double opacita)
         => Color.FromArgb((byte)Math.Round(Math.Clamp(opacita, 0, 1) * 255), colore.R, colore.G, colore.B);
 
     // ─── avvisi ──────────────────────────────────────────────────
 
     /// <summary>Un avviso nella finestra informazioni, che resta finche' l'utente non la chiude.</summary>
     private void MostraAvviso(string messaggio, string? titolo = null)
-        => Dispatcher.Invoke(() => l(titolo ?? "", messaggio));
+        => Dispatcher.Invoke(() => MostraOverlayInfo(titolo ?? "", messaggio));
 
     /// <summary>Un avviso che si chiude da solo dopo <paramref name="secondi"/>.</summary>
     private void MostraAvviso(string messaggio, int secondi)
@@ -49,7 +45,7 @@ public partial class MainWindow
 
     /// <summary>Un errore con una riga di spiegazione sotto.</summary>
     public void MostraErrore(string messaggio, string? dettaglio)
-        => K(string.IsNullOrEmpty(dettaglio) ? messaggio : messaggio + "\n" + dettaglio);
+        => MostraOverlayErrore(string.IsNullOrEmpty(dettaglio) ? messaggio : messaggio + "\n" + dettaglio);
 
     private DispatcherTimer? _toastTimer;
 
@@ -84,7 +80,7 @@ public partial class MainWindow
     }
 
     /// <summary>Un messaggio dell'evento appena scelto.</summary>
-    private void t(string testo) => MostraToast(testo, 4000);
+    private void MostraMessaggioEvento(string testo) => MostraToast(testo, 4000);
 
     /// <summary>Chiude l'avviso al tocco.</summary>
     private void BrdToast_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

@@ -112,7 +112,7 @@ public partial class MainWindow
     }
 
     /// <summary>Dopo l'apertura della webcam: barra pronto, specchio e controlli colore del dispositivo.</summary>
-    private void BI()
+    private void DopoAperturaWebcam()
     {
         _cameraDisponibile = _useWinRtCamera ? _camWinRt.IsOpen : _cam.IsOpen;
         ApplicaMirror();
@@ -275,7 +275,7 @@ public partial class MainWindow
     /// <summary>Le scritte ai due capi di uno slider colore: il testo tradotto e' "sinistra|destra".</summary>
     private void ImpostaEtichetteEstremi(string chiave, TextBlock? sinistra, TextBlock? destra)
     {
-        var parti = L(chiave).Split('|');
+        var parti = Traduci(chiave).Split('|');
         if (sinistra != null) sinistra.Text = parti[0];
         if (destra != null) destra.Text = parti.Length > 1 ? parti[1] : "";
     }

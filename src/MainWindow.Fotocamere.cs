@@ -10,7 +10,7 @@ public partial class MainWindow
     {
         /// <summary>Sul thread della UI: l'elenco vuoto dice se la fotocamera manca o se e'
         /// Windows (privacy) a negarne l'accesso.</summary>
-        internal void A()
+        internal void MostraEsitoAccesso()
         {
             if (!denied)
             {
@@ -21,7 +21,7 @@ public partial class MainWindow
             AppLogger.Warn("SetupCameraAccessDenied");
             owner._cameraDisponibile = false;
             owner.CmbFotocamere.Items.Clear();
-            owner.CmbFotocamere.Items.Add(owner.aG("SetupCameraAccessDenied"));
+            owner.CmbFotocamere.Items.Add(owner.Traduci("SetupCameraAccessDenied"));
             owner.CmbFotocamere.SelectedIndex = 0;
             owner.AggiornaBarraPronto();
         }

@@ -61,7 +61,7 @@ namespace Photobooth
                 coloreCss = "White";
             }
 
-            var coloreBadge = Brh(coloreCss);
+            var coloreBadge = PennelloDaColore(coloreCss);
             if (TxtScadenzaLicenza != null)
             {
                 TxtScadenzaLicenza.Text       = testo;

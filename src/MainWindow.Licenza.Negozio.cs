@@ -32,7 +32,7 @@ namespace Photobooth
 
         private void MostraVerificaPagamentoNonConclusa()
         {
-            K(Traduci("verifica_pagamento_non_conclusa"));
+            MostraOverlayErrore(Traduci("verifica_pagamento_non_conclusa"));
         }
 
         /// <summary>Un pacchetto dell'elenco del server che questa macchina non ha ancora.</summary>
@@ -101,9 +101,9 @@ namespace Photobooth
         /// </summary>
         private void AggiornaVetrina(bool chiudi, string? avviso)
         {
-            dp();
+            LeggiDatiPubDaUi();
             _ = InviaProfiloAsync();
-            if (!string.IsNullOrEmpty(avviso)) K(avviso);
+            if (!string.IsNullOrEmpty(avviso)) MostraOverlayErrore(avviso);
             if (chiudi) PageDatiPubblicitari.Visibility = Visibility.Collapsed;
         }
 
@@ -160,7 +160,7 @@ namespace Photobooth
         /// <summary>La carta (il codice) risulta gia' usata.</summary>
         private void MostraUiCartaUsataCore()
         {
-            K(Traduci("carta_gia_usata"));
+            MostraOverlayErrore(Traduci("carta_gia_usata"));
         }
     }
 }

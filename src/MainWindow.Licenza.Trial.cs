@@ -55,7 +55,7 @@ namespace Photobooth
 
         private void MostraAvvisoScadenzaTrial()
         {
-            K(string.Format(Traduci("trial_scade_entro_24h"), _trialExpires.ToLocalTime().ToString("dd/MM/yyyy HH:mm")));
+            MostraOverlayErrore(string.Format(Traduci("trial_scade_entro_24h"), _trialExpires.ToLocalTime().ToString("dd/MM/yyyy HH:mm")));
         }
 
         private void MostraTrialScaduta()
@@ -140,7 +140,7 @@ namespace Photobooth
         /// Mostra il riquadro del codice con la casella del consenso GDPR solo se il consenso non e'
         /// gia' stato dato nel riquadro della prova.
         /// </summary>
-        private void CW()
+        private void AggiornaGdprCodice()
         {
             if (BrdCodiceGdpr == null) return;
             BrdCodiceGdpr.Visibility = ChkTrialGdpr?.IsChecked == true ? Visibility.Collapsed : Visibility.Visible;

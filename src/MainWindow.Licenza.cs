@@ -170,7 +170,7 @@ namespace Photobooth
         }
 
         /// <summary>Pennello da una risorsa della finestra o da un colore (nome o #esadecimale).</summary>
-        private Brush Brh(string colore)
+        private Brush PennelloDaColore(string colore)
         {
             if (TryFindResource(colore) is Brush risorsa) return risorsa;
             try

@@ -34,7 +34,7 @@ public partial class MainWindow
         catch { }
         try
         {
-            var parametri = Cz();
+            var parametri = ParametriRichiestaLicenza();
             using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(12));
             using var contenu = new FormUrlEncodedContent(parametri);
             // The 12-second token goes only to the POST; a timeout cancels it, and the resulting

@@ -162,12 +162,12 @@ namespace Photobooth
                 }
                 _onboardingRetryTimer?.Stop();
 
-                if (TxtOnboardingTitolo is not null) TxtOnboardingTitolo.Text = L("Benvenuto nel pannello di gestione");
-                if (TxtOnboardingMsg is not null) TxtOnboardingMsg.Text = L("Da qui puoi configurare l'evento, le stampe e la modalita' di funzionamento.");
-                if (BtnOnboardingHoCapito is not null) BtnOnboardingHoCapito.Content = L("Ho capito");
+                if (TxtOnboardingTitolo is not null) TxtOnboardingTitolo.Text = Traduci("Benvenuto nel pannello di gestione");
+                if (TxtOnboardingMsg is not null) TxtOnboardingMsg.Text = Traduci("Da qui puoi configurare l'evento, le stampe e la modalita' di funzionamento.");
+                if (BtnOnboardingHoCapito is not null) BtnOnboardingHoCapito.Content = Traduci("Ho capito");
                 if (ChkOnboardingDontShow is not null)
                 {
-                    ChkOnboardingDontShow.Content = L("Non mostrare piu'");
+                    ChkOnboardingDontShow.Content = Traduci("Non mostrare piu'");
                     ChkOnboardingDontShow.IsChecked = false;
                 }
                 if (OverlayOnboardingAdmin is not null) OverlayOnboardingAdmin.Visibility = Visibility.Visible;
@@ -200,9 +200,9 @@ namespace Photobooth
                 BorderPinBanner.Visibility = Visibility.Collapsed;
                 return;
             }
-            if (TxtPinBannerTitolo is not null) TxtPinBannerTitolo.Text = SenzaIconaConverter.Togli(L("PIN admin non impostato"));
-            if (TxtPinBannerMsg is not null) TxtPinBannerMsg.Text = L("Chiunque puo' accedere al pannello di gestione. Imposta un PIN per proteggerlo.");
-            if (BtnPinBannerImposta is not null) BtnPinBannerImposta.Content = L("Imposta PIN");
+            if (TxtPinBannerTitolo is not null) TxtPinBannerTitolo.Text = SenzaIconaConverter.Togli(Traduci("PIN admin non impostato"));
+            if (TxtPinBannerMsg is not null) TxtPinBannerMsg.Text = Traduci("Chiunque puo' accedere al pannello di gestione. Imposta un PIN per proteggerlo.");
+            if (BtnPinBannerImposta is not null) BtnPinBannerImposta.Content = Traduci("Imposta PIN");
             BorderPinBanner.Visibility = Visibility.Visible;
         }
 
@@ -339,8 +339,8 @@ namespace Photobooth
                     return;
                 }
                 _consensoCrashRinviato = false;
-                string titolo = L("Segnalazione errore");
-                string msg = L("L'ultima sessione si e' chiusa per un errore. Vuoi inviare la segnalazione?");
+                string titolo = Traduci("Segnalazione errore");
+                string msg = Traduci("L'ultima sessione si e' chiusa per un errore. Vuoi inviare la segnalazione?");
                 if (MessageBox.Show(this, msg, titolo, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
                 {
                     // Sending runs fire-and-forget off the UI thread. Its failures are not

@@ -70,13 +70,13 @@ namespace Photobooth
             // dialog never shows again.
             if (AppConfig.KioskWizardCompletato) return true;
 
-            var msg = L("Per non rischiare di restare bloccato nel kiosk all'avvio:\n" +
+            var msg = Traduci("Per non rischiare di restare bloccato nel kiosk all'avvio:\n" +
                 "prima di attivare questa funzione, crea un utente Windows DEDICATO contenuto\n" +
                 "(senza password) e un collegamento \"Win+D\" sul Desktop per tornare al desktop\n" +
                 "in caso di assistenza.\n\n" +
                 "Premi:\nANNULLA: per prima cosa, cliccare sul desktop che verra' mostrato,\npoi tornare a McBooth e premere di nuovo 'KIOSK' per completare la configurazione\n\nSI': per attivare il kiosk subito");
             var r = MessageBox.Show(msg,
-                L("Prima volta al kiosk Windows"), MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
+                Traduci("Prima volta al kiosk Windows"), MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
             // Only Cancel blocks activation. "No" activates without the desktop step or the
             // instructions.
             if (r == MessageBoxResult.Cancel) return false;
@@ -107,8 +107,8 @@ namespace Photobooth
                 }
 
                 MessageBox.Show(
-                    L("Adesso, dal desktop, apri il prompt dei comandi (cmd) e dai il comando:\ncontrol userpasswords2\n\nNella finestra che si apre:\n  1) Togli la spunta a \"utenti devono inserire nome utente e password\"\n  2) Clicca Applica: Windows ti chiede la password dell'utente corrente - inseriscila\n  3) Nella nuova finestra seleziona l'utente dedicato per il chiosco (quello senza password)\n  4) Inserisci la password dell'utente selezionato"),
-                    L("Prima volta al kiosk Windows"), MessageBoxButton.OK, MessageBoxImage.Information);
+                    Traduci("Adesso, dal desktop, apri il prompt dei comandi (cmd) e dai il comando:\ncontrol userpasswords2\n\nNella finestra che si apre:\n  1) Togli la spunta a \"utenti devono inserire nome utente e password\"\n  2) Clicca Applica: Windows ti chiede la password dell'utente corrente - inseriscila\n  3) Nella nuova finestra seleziona l'utente dedicato per il chiosco (quello senza password)\n  4) Inserisci la password dell'utente selezionato"),
+                    Traduci("Prima volta al kiosk Windows"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             AppConfig.KioskWizardCompletato = true;
             return true;

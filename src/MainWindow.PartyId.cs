@@ -26,7 +26,7 @@ public partial class MainWindow
     /// con il suo margine se <paramref name="bordo"/>, grande <paramref name="scala"/> volte il
     /// disegno di base, variato a caso di ± <paramref name="jitter"/>. Null se non si scrive.
     /// </summary>
-    private static string? A(Services.PartyID.Codice pid, System.Drawing.Color colore, bool bordo, double jitter, double scala, bool fondoPieno)
+    private static string? ScriviQrPartyId(Services.PartyID.Codice pid, System.Drawing.Color colore, bool bordo, double jitter, double scala, bool fondoPieno)
     {
         try
         {

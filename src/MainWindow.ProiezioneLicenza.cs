@@ -24,7 +24,7 @@ namespace Photobooth
         private void SvuotaCrediti()
         {
             _creditiTotali = 0;
-            Cd();
+            AggiornaCreditiUi();
         }
 
         /// <summary>La scadenza della licenza; null = nessuna.</summary>

@@ -114,7 +114,7 @@ namespace Photobooth
                 _creditiTotali = Math.Max(0, _creditiTotali - costo);
             _creditiEvento++;
             ScalaCreditoEvento(costo);
-            Cd();
+            AggiornaCreditiUi();
         }
 
         /// <summary>La sottocartella dell'evento (o un suo file) si vede da chi la sfoglia da un altro dispositivo.</summary>

@@ -53,13 +53,13 @@ public partial class MainWindow
     private bool _aiDisabilitatoSessione;
 
     /// <summary>Il file esiste sul disco.</summary>
-    private static bool Bd(string percorso) => File.Exists(percorso);
+    private static bool FileEsiste(string percorso) => File.Exists(percorso);
 
     /// <summary>
     /// Vero per una versione elaborata dall'AI: il nome segue uno dei due modelli delle versioni
     /// modificate che cerca <see cref="TrovaVarianti"/>.
     /// </summary>
-    private static bool aw(string percorso)
+    private static bool IsVersioneAi(string percorso)
     {
         string nome = Path.GetFileName(percorso);
         return FileSystemName.MatchesSimpleExpression(apa.bgt.@as() + "*" + apa.bgt.ss(), nome)
@@ -121,10 +121,7 @@ public partial class MainWindow
     }
 
     /// <summary>Il testo di un pulsante o di un avviso (una chiave di traduzione) nella lingua corrente.</summary>
-    private string QrGlyph(string chiave) => Tr(chiave);
-
-    /// <summary>Testo tradotto nella lingua scelta dall'operatore.</summary>
-    private string Tr(string chiave) => aG(chiave);
+    private string QrGlyph(string chiave) => Traduci(chiave);
 
     /// <summary>Evidenzia il pulsante dell'effetto live attivo.</summary>
     private void AggiornaSelettoreFiltro()
@@ -368,7 +365,7 @@ public partial class MainWindow
         public FontFamily display = null!;
 
         /// <summary>Etichetta in alto nella cella (versioni AI, video).</summary>
-        internal UIElement A(string testo, Brush sfondo, Brush colore, HorizontalAlignment lato) => new Border
+        internal UIElement CreaEtichetta(string testo, Brush sfondo, Brush colore, HorizontalAlignment lato) => new Border
         {
             Background = sfondo,
             CornerRadius = new CornerRadius(10),
@@ -380,7 +377,7 @@ public partial class MainWindow
         };
 
         /// <summary>Tocco: apre lo scatto se il dito non ha fatto scorrere la galleria.</summary>
-        internal void A(object? sender, ManipulationCompletedEventArgs e)
+        internal void Griglia_ManipulationCompleted(object? sender, ManipulationCompletedEventArgs e)
         {
             Vector spostamento = e.TotalManipulation.Translation;
             if (Math.Abs(spostamento.X) < GalSpazio && Math.Abs(spostamento.Y) < GalSpazio) Apri();
@@ -388,7 +385,7 @@ public partial class MainWindow
         }
 
         /// <summary>Clic del mouse (il tocco arriva dalla manipolazione).</summary>
-        internal void A(object? sender, MouseButtonEventArgs e)
+        internal void Griglia_MouseUp(object? sender, MouseButtonEventArgs e)
         {
             if (e.StylusDevice != null) return;
             Apri();

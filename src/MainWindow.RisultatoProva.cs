@@ -127,13 +127,13 @@ public partial class MainWindow
             _ultimoErroreProva = errore;
             AppLogger.Warn("Prova online rifiutata: " + _ultimoErroreProva);
             // Il codice mancante non e' un errore: il server l'ha appena mandato per e-mail.
-            if (_ultimoErroreProva != "codice_mancante") MostraErroreProva(Tr("Attivazione della prova non riuscita"));
+            if (_ultimoErroreProva != "codice_mancante") MostraErroreProva(Traduci("Attivazione della prova non riuscita"));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             _ultimoErroreProva = "rete";
             AppLogger.Warn("Prova online: " + ex.Message);
-            MostraErroreProva(Tr(UiStrings.KeyRecoveryOffline));
+            MostraErroreProva(Traduci(UiStrings.KeyRecoveryOffline));
         }
     }
 
@@ -170,19 +170,19 @@ public partial class MainWindow
     }
 
     /// <summary>Chiede al servizio un posto per un file da mostrare nel QR.</summary>
-    private async Task<UploadTarget> Ec()
+    private async Task<UploadTarget> RichiediPostoCaricamentoAsync()
     {
         string licenza = LeggiChiaveLicenza() ?? "";
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         using var risposta = await _uploadHttp.GetAsync(
             $"{Urls.SlotCaricamento}?licenza={Uri.EscapeDataString(licenza)}&macchina={Uri.EscapeDataString(CalcolaMachineID())}", cts.Token);
         string corpo = await risposta.Content.ReadAsStringAsync();
-        if (!risposta.IsSuccessStatusCode) throw new Exception(string.Format(Tr("upload_url_errore"), corpo));
+        if (!risposta.IsSuccessStatusCode) throw new Exception(string.Format(Traduci("upload_url_errore"), corpo));
         var dati = JsonSerializer.Deserialize<Dictionary<string, string>>(corpo);
         if (dati == null
             || !dati.TryGetValue("uploadUrl", out string? uploadUrl) || string.IsNullOrEmpty(uploadUrl)
             || !dati.TryGetValue("qrUrl", out string? qrUrl) || string.IsNullOrEmpty(qrUrl))
-            throw new Exception(Tr("upload_risposta_non_valida"));
+            throw new Exception(Traduci("upload_risposta_non_valida"));
         return new UploadTarget(uploadUrl, qrUrl, dati.TryGetValue("disposition", out string? disposizione) ? disposizione ?? "" : "");
     }
 
@@ -191,7 +191,7 @@ public partial class MainWindow
     {
         if (_avvisoReteLento) return;
         _avvisoReteLento = true;
-        Dispatcher.BeginInvoke(() => MostraAvviso(Tr("Rete lenta: il caricamento richiede piu' tempo del solito"), 5));
+        Dispatcher.BeginInvoke(() => MostraAvviso(Traduci("Rete lenta: il caricamento richiede piu' tempo del solito"), 5));
     }
 
     /// <summary>Un caricamento per il QR ha fallito il primo tentativo: si avvisa della rete lenta.</summary>
@@ -225,12 +225,12 @@ public partial class MainWindow
     {
         if (_aiDisabilitatoSessione)
         {
-            MostraAvviso(Tr("Effetti AI non disponibili in questa sessione"), null);
+            MostraAvviso(Traduci("Effetti AI non disponibili in questa sessione"), null);
             return true;
         }
         if (!_internet.IsOnline)
         {
-            MostraAvviso(Tr("Serve la connessione a internet per gli effetti AI"), null);
+            MostraAvviso(Traduci("Serve la connessione a internet per gli effetti AI"), null);
             return true;
         }
         if (_isTrial && _trialAiRemaining <= 0)

@@ -48,25 +48,25 @@ public partial class MainWindow
 
     /// <summary>
     /// Le copie della foto finale, entro il limite per foto, passano per la conferma (se
-    /// <paramref name="conferma"/>) e vanno in stampa con <see cref="DJ"/>.
+    /// <paramref name="conferma"/>) e vanno in stampa con <see cref="AccodaCopieStampa"/>.
     /// </summary>
     private void StampaCopie(int copie, bool conferma = true)
     {
         string? foto = _session.PathFinale;
         if (string.IsNullOrEmpty(foto) || !File.Exists(foto))
         {
-            MostraAvviso(Tr("Nessuna foto da stampare"), null);
+            MostraAvviso(Traduci("Nessuna foto da stampare"), null);
             return;
         }
         int limite = AppConfig.MaxStampePerFoto;
         if (limite > 0 && _session.StampeEseguite + copie > limite)
         {
-            MostraLimiteRaggiunto(Tr("Hai raggiunto il numero massimo di stampe per questa foto"));
+            MostraLimiteRaggiunto(Traduci("Hai raggiunto il numero massimo di stampe per questa foto"));
             return;
         }
         CopieDaStampare = copie;
         if (conferma) _ = ConfermaStampaCopieAsync();
-        else DJ();
+        else AccodaCopieStampa();
     }
 
     /// <summary>Le copie chieste della foto finale, in attesa della conferma.</summary>
@@ -76,7 +76,7 @@ public partial class MainWindow
     /// Le copie chieste della foto finale (con l'inserto dell'originale, se acceso) entrano nella
     /// coda della stampante e nel banner della coda globale.
     /// </summary>
-    private void DJ()
+    private void AccodaCopieStampa()
     {
         int copie = CopieDaStampare;
         string foto = ComponiFinaleConInserto();
@@ -91,7 +91,7 @@ public partial class MainWindow
     }
 
     /// <summary>Cambio d'evento: le copie ferme o in coda dell'evento precedente non si stampano piu'.</summary>
-    private void Bc()
+    private void SvuotaCodaStampa()
     {
         int scartate = _printer.AnnullaInAttesa();
         _copieRichieste = 0;
@@ -101,7 +101,7 @@ public partial class MainWindow
     }
 
     /// <summary>Il pulsante "annulla" del banner della coda: svuota la coda di stampa.</summary>
-    private void Bc(object sender, RoutedEventArgs e) => Bc();
+    private void BtnAnnullaCodaStampa_Click(object sender, RoutedEventArgs e) => SvuotaCodaStampa();
 
     /// <summary>Annulla della stampa multipla: si chiude la scelta delle copie senza stampare.</summary>
     private void BtnAnnullaStampaMultipla_Click(object sender, RoutedEventArgs e)
@@ -143,10 +143,10 @@ public partial class MainWindow
         public string? scelta;
 
         /// <summary>Pulsante di conferma.</summary>
-        internal void A(object sender, RoutedEventArgs e) => Conferma();
+        internal void BtnConferma_Click(object sender, RoutedEventArgs e) => Conferma();
 
         /// <summary>Doppio tocco su una voce.</summary>
-        internal void A(object sender, MouseButtonEventArgs e) => Conferma();
+        internal void Lista_MouseDoubleClick(object sender, MouseButtonEventArgs e) => Conferma();
 
         private void Conferma()
         {
@@ -156,13 +156,8 @@ public partial class MainWindow
         }
     }
 
-    // ─── crediti ─────────────────────────────────────────────────
-
-    /// <summary>Ridisegna i crediti mostrati.</summary>
-    private void Cd() => AggiornaCreditiUi();
-
     /// <summary>Crediti insufficienti: l'overlay propone la ricarica o di continuare senza AI.</summary>
-    private void Cr()
+    private void MostraCreditiEsauriti()
     {
         AppLogger.Info("Crediti AI insufficienti");
         OverlayCreditiEsauriti.Visibility = Visibility.Visible;
@@ -171,16 +166,16 @@ public partial class MainWindow
     // ─── telecomando dal telefono ────────────────────────────────
 
     /// <summary>I testi della pagina del telefono, nella lingua scelta, e gli effetti live.</summary>
-    private string Dt()
+    private string TestiTelecomandoJson()
     {
         var testi = new Dictionary<string, object?>();
-        foreach (var voce in TeleNomiDelTotem) testi[voce.Item1] = aG(voce.Item2);
-        testi["effetti"] = TeleEffetti.Select(t => new Dictionary<string, string> { ["id"] = t.Item2, ["nome"] = aG(t.Item1) }).ToArray();
+        foreach (var voce in TeleNomiDelTotem) testi[voce.Item1] = Traduci(voce.Item2);
+        testi["effetti"] = TeleEffetti.Select(t => new Dictionary<string, string> { ["id"] = t.Item2, ["nome"] = Traduci(t.Item1) }).ToArray();
         return JsonSerializer.Serialize(testi);
     }
 
     /// <summary>Lo stato della cabina per il telefono, letto sul thread della finestra.</summary>
-    private Task<string> eE() => Dispatcher.InvokeAsync(() => JsonSerializer.Serialize(new Dictionary<string, object?>
+    private Task<string> StatoTelecomandoJsonAsync() => Dispatcher.InvokeAsync(() => JsonSerializer.Serialize(new Dictionary<string, object?>
     {
         ["pagina"] = PaginaVisibile(),
         ["modo"] = _session.ModoAttuale.ToString(),
@@ -205,7 +200,7 @@ public partial class MainWindow
     /// "modo" (il parametro e' la modalita'), "scatta", "effetto" (il nome dell'effetto),
     /// "stampa", "nuovo".
     /// </summary>
-    private Task<string> O(string comando, string sessione) => Dispatcher.InvokeAsync(() =>
+    private Task<string> EseguiComandoTelecomandoAsync(string comando, string sessione) => Dispatcher.InvokeAsync(() =>
     {
         const string Ok = "{\"ok\":true}";
         string Errore(string codice) => JsonSerializer.Serialize(new Dictionary<string, object> { ["ok"] = false, ["errore"] = codice });
@@ -217,7 +212,7 @@ public partial class MainWindow
                 BtnSelezionaModo_Click(modo);
                 return Ok;
             case "scatta":
-                return dO() ? Ok : Errore("occupato");
+                return EseguiTastoScatto() ? Ok : Errore("occupato");
             case "effetto":
                 var bottone = new[] { BtnEffNone, BtnEffBW, BtnEffSepia, BtnEffSoftBW, BtnEffHiContrast, BtnEffFilmWarm, BtnEffFilmCool }
                     .FirstOrDefault(b => string.Equals(b?.Tag?.ToString(), sessione, StringComparison.OrdinalIgnoreCase));
@@ -236,8 +231,5 @@ public partial class MainWindow
     }).Task;
 
     /// <summary>Telefoni collegati o scollegati: solo nel registro.</summary>
-    private void eF() => AppLogger.Info($"Telecomando: {_tele.TelefoniCollegati} telefoni collegati");
-
-    /// <summary>Il file della forma salvata nello spazio n dell'editor della cornice.</summary>
-    private string O(int n) => FileFormaTua(n);
+    private void RegistraTelefoniCollegati() => AppLogger.Info($"Telecomando: {_tele.TelefoniCollegati} telefoni collegati");
 }

@@ -11,10 +11,10 @@ public partial class MainWindow
     // SCHERMATA DATI PUBBLICITARI
     // =====================================================================
 
-    private void cq(object? s, RoutedEventArgs e)
+    private void BtnApriDatiPub_Click(object? s, RoutedEventArgs e)
     {
         // The flag stays set while the boxes are filled so change handlers can tell programmatic
-        // loads from user edits; it is cleared before cL() and showing the page.
+        // loads from user edits; it is cleared before AggiornaEsempioFirma() and showing the page.
         _ospiteCaricando = true;
 
         // Info + contatti
@@ -38,10 +38,10 @@ public partial class MainWindow
         // values are normalized on the next save.
         ChkQrSegui.IsChecked  = _adGate != BG.jF;
 
-        cl();
+        AggiornaAnteprimaLogoQr();
 
         // Carica firma esistente nell'anteprima
-        var pathFirma = cO();
+        var pathFirma = PercorsoLogoFirma();
         // A missing signature clears the preview rather than leaving a stale image from an earlier
         // opening.
         ImgEsFirma.Source = pathFirma != null
@@ -49,14 +49,14 @@ public partial class MainWindow
         PnlQrProva.Visibility = Visibility.Collapsed;
 
         _ospiteCaricando = false;
-        cL();
+        AggiornaEsempioFirma();
         PageDatiPubblicitari.Visibility = Visibility.Visible;
-        cM();
+        PianificaAggiornamentoFesta();
     }
 
     // Vuoto → placeholder localizzato
     private string Loc(string value, string resKey) =>
-        string.IsNullOrWhiteSpace(value) ? L(resKey) : value;
+        string.IsNullOrWhiteSpace(value) ? Traduci(resKey) : value;
 
     /// <summary>
     /// Estrae il valore reale da una casella della schermata Sponsor:
@@ -68,11 +68,11 @@ public partial class MainWindow
         // Text equal to the placeholder after trimming is saved as empty, so an untouched box
         // never persists the placeholder as a real caption.
         var t = ui.Trim();
-        return t == L(resKey) ? "" : t;
+        return t == Traduci(resKey) ? "" : t;
     }
 
     // Cattura i valori correnti dalla UI
-    private void dp()
+    private void LeggiDatiPubDaUi()
     {
         _adNome       = TxtAdNome.Text.Trim();
         _adWhatsApp   = TxtAdWhatsApp.Text.Trim();
@@ -96,10 +96,10 @@ public partial class MainWindow
     }
 
     // Salva i dati pubblicitari e chiude la schermata
-    private void cR(object s, RoutedEventArgs e)
+    private void BtnSalvaDatiPub_Click(object s, RoutedEventArgs e)
     {
         // Values are read from the UI before writing so the files and the in-memory fields match.
-        dp();
+        LeggiDatiPubDaUi();
         // One try covers all writes: a failure stops the remaining files, leaving earlier ones
         // already updated, and is only logged.
         try
@@ -124,8 +124,8 @@ public partial class MainWindow
         {
             AppLogger.Warn(BG.ti + ex.Message);
         }
-        // dQ() and closing run even when saving failed, using the values captured by dp().
-        dQ();
+        // InviaProfiloAsync() and closing run even when saving failed, using the values captured by LeggiDatiPubDaUi().
+        InviaProfiloAsync();
         PageDatiPubblicitari.Visibility = Visibility.Collapsed;
     }
 
@@ -133,7 +133,7 @@ public partial class MainWindow
     /// Closing without saving leaves the fields untouched; unsaved edits are reloaded from the
     /// fields on the next opening.
     /// </summary>
-    private void cr(object s, RoutedEventArgs e)
+    private void BtnChiudiDatiPub_Click(object s, RoutedEventArgs e)
     {
         PageDatiPubblicitari.Visibility = Visibility.Collapsed;
     }

@@ -160,9 +160,9 @@ public partial class MainWindow
     {
         try
         {
-            bx();
+            SalvaEventoNelloStorico();
             AzzeraContatoriEvento();
-            bY();
+            SalvaContatoriEvento();
             AppLogger.Info($"evento chiuso: \"{_nomeEventoCorrente}\" → \"{prossimo}\"");
             _nomeEventoCorrente = prossimo;
             _eventoIdCorrente = "";
@@ -171,8 +171,8 @@ public partial class MainWindow
             _session.NomeEvento = prossimo;
             _session.CartellaOut = string.IsNullOrEmpty(prossimo) ? "" : EventStore.CartellaEvento(prossimo);
             AppPaths.ScriviAtomico(LastEventNameFile, prossimo);
-            bv();
-            bw();
+            ScriviMetaEvento();
+            AggiornaBtnConfermaEvento();
             return Task.FromResult(true);
         }
         catch (Exception ex)

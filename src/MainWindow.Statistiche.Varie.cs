@@ -22,7 +22,7 @@ public partial class MainWindow
     /// Lo sfondo <paramref name="u"/> e' gia' in uno slot della sessione, identico: stesso nome,
     /// stessa dimensione e stessa data di modifica.
     /// </summary>
-    private bool BD(string u)
+    private bool SfondoGiaInSessione(string u)
     {
         try
         {
@@ -42,15 +42,12 @@ public partial class MainWindow
     /// Stampa rapida: <paramref name="copie"/> copie della foto finale per la via della stampa,
     /// chiedendo prima conferma se richiesto. Nessuna copia: niente da stampare.
     /// </summary>
-    private Task A(int copie, bool conferma)
+    private Task StampaRapida(int copie, bool conferma)
     {
         if (copie > 0) StampaCopie(copie, conferma);
         return Task.CompletedTask;
     }
 
     /// <summary>Ridisegna la galleria della scheda da cui e' stato tolto un file.</summary>
-    private void aO(string scheda) => EcMostraGalleria(scheda == TagCert);
-
-    /// <summary>Dopo l'eliminazione di una cornice lo switch del setup riflette di nuovo la cornice in uso.</summary>
-    private void bf() => AggiornaSwitchCorniceSetup();
+    private void RidisegnaGalleriaScheda(string scheda) => EcMostraGalleria(scheda == TagCert);
 }

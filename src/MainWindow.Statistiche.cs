@@ -70,9 +70,9 @@ public partial class MainWindow
     private string? _stampanteHardware => _printer.StampantePrimaria is { } nome ? PrintService.InfoStampante(nome) : null;
 
     /// <summary>Traduce un testo della finestra nella lingua scelta.</summary>
-    private string T(string? s) => aG(s ?? "");
+    private string T(string? s) => Traduci(s ?? "");
 
-    /// <summary>Azzera i contatori dell'evento in memoria (i file li riscrive bY).</summary>
+    /// <summary>Azzera i contatori dell'evento in memoria (i file li riscrive SalvaContatoriEvento).</summary>
     private void AzzeraContatoriEvento()
     {
         _contatoreStampe = 0;
@@ -88,7 +88,7 @@ public partial class MainWindow
 
     /// <summary>
     /// All'avvio riprende l'evento in corso: il nome (LastEventNameFile), chiave e data
-    /// (<see cref="bW"/>), i contatori scritti da <see cref="bY"/> e lo storico fuso (<see cref="by"/>).
+    /// (<see cref="LeggiMetaEvento"/>), i contatori scritti da <see cref="SalvaContatoriEvento"/> e lo storico fuso (<see cref="RicaricaStoricoEvento"/>).
     /// </summary>
     private void RiprendiEventoInCorso()
     {
@@ -113,12 +113,12 @@ public partial class MainWindow
         if (nome.Length > 0)
         {
             _nomeEventoCorrente = nome;
-            bW();
+            LeggiMetaEvento();
             _session.NomeEvento = nome;
             _session.CartellaOut = EventStore.CartellaEvento(nome);
             TxtNomeEvento.Text = nome;
         }
-        by();
+        RicaricaStoricoEvento();
         AppLogger.Info($"[BOOT] evento ripreso: \"{_nomeEventoCorrente}\" [{_eventoIdCorrente}] {_fotoScattate} foto, {_contatoreStampe} stampe");
     }
 
@@ -126,16 +126,13 @@ public partial class MainWindow
     /// Ridisegna i contatori dell'evento dove si vedono: la lista delle statistiche, se aperta,
     /// con la riga dell'evento in corso.
     /// </summary>
-    private void DK()
+    private void AggiornaContatoriStatistiche()
     {
         if (OverlayStatistiche.Visibility != Visibility.Visible) return;
         _evVoci = BuildEventiList();
         BuildEvLista();
         RefreshEvDetail();
     }
-
-    /// <summary>Il blocco dello standby finisce: il segno su disco si toglie, il prossimo avvio non e' bloccato.</summary>
-    private void dd() => RimuoviBloccoStandby();
 
     /// <summary>Registra nel log un passo dell'uso dell'app (nome ed esito).</summary>
     private static void TracciaEvento(string nome, string valore) => AppLogger.Info($"traccia: {nome} = {valore}");

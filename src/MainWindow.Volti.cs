@@ -11,7 +11,7 @@ public partial class MainWindow
     {
         public required Mat foto;
 
-        internal int A() => FaceCounter.ContaVolti(foto);
+        internal int ContaNellaPosa() => FaceCounter.ContaVolti(foto);
     }
 
     /// <summary>Conta i volti nella foto originale letta dal disco.</summary>
@@ -19,7 +19,7 @@ public partial class MainWindow
     {
         public required string path;
 
-        internal int A()
+        internal int ContaNelFile()
         {
             // Un file illeggibile da' una Mat vuota, e quindi zero volti.
             using var foto = new Mat(path, ImreadModes.Color);

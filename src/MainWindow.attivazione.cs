@@ -30,7 +30,7 @@ namespace Photobooth
                                       ShowInTaskbar = false, AllowsTransparency = true, Background = Brushes.Transparent };
             // The card inside the transparent window draws the visible background, rounded corners
             // and shadow. The 30 margin leaves room for the shadow's blur so it is not clipped.
-            Border card = new Border { Background = Brh(apa.bgt.ju()), BorderBrush = Brh(apa.bgt.jV()), BorderThickness = new Thickness(1),
+            Border card = new Border { Background = PennelloDaColore(apa.bgt.ju()), BorderBrush = PennelloDaColore(apa.bgt.jV()), BorderThickness = new Thickness(1),
                                       CornerRadius = new CornerRadius(AttesaVideoFps), Padding = new Thickness(VpMargine, 32, VpMargine, AttesaVideoFps), Margin = new Thickness(30),
                                       Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 40, ShadowDepth = 0, Opacity = 0.6, Color = System.Windows.Media.Colors.Black },
                                       Child = sp };
@@ -41,7 +41,7 @@ namespace Photobooth
         TextBlock TestoStile(string testo, string stile, string colore = null, double? size = null)
         {
             TextBlock tb = new TextBlock { Text = testo, Style = (Style)FindResource(stile) };
-            if (colore != null) tb.Foreground = Brh(colore);
+            if (colore != null) tb.Foreground = PennelloDaColore(colore);
             if (size.HasValue) tb.FontSize = size.Value;
             return tb;
         }
@@ -80,7 +80,7 @@ namespace Photobooth
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
             bar.ColumnDefinitions.Add(new ColumnDefinition());
             Button ann = BottoneStile(T(apa.bgt.jY()), apa.bgt.jy()); ann.Click += (s, e) => { w.Close(); };
-            Button ok = BottoneStile(T(apa.bgt.jZ()), apa.bgt.jz()); ok.Background = Brh(apa.bgt.KA()); ok.Margin = new Thickness(0); ok.Click += (s, e) => { risultato = box.Text; w.Close(); };
+            Button ok = BottoneStile(T(apa.bgt.jZ()), apa.bgt.jz()); ok.Background = PennelloDaColore(apa.bgt.KA()); ok.Margin = new Thickness(0); ok.Click += (s, e) => { risultato = box.Text; w.Close(); };
             ann.Margin = new Thickness(0);
             Grid.SetColumn(ok, 2);
             bar.Children.Add(ann); bar.Children.Add(ok);

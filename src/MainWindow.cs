@@ -62,7 +62,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 // instead of reloading.
                 this._attVideoCaricamento = Task.Run<List<byte[]>>(new Func<List<byte[]>>(stato.Load));
             }
-            this.TxtVideoAttesa.Text = this.aG("\U0001f3a5 GUARDA IN CAMERA 1");
+            this.TxtVideoAttesa.Text = this.Traduci("\U0001f3a5 GUARDA IN CAMERA 1");
             this.ScenaAttesaVideo.Visibility = Visibility.Visible;
             System.Windows.Media.CompositionTarget.Rendering += new EventHandler(this.VideoAttesa_Rendering);
         }
@@ -117,10 +117,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 {
                     this.VideoAttesaSfondo.Source = this._attSfondoBmp;
                 }
-                this.A(this._attVideoT);
+                this.AggiornaSfondoAttesa(this._attVideoT);
                 // The caption number cycles 1 to 4 and changes every 4 s. For example, t = 9 s
                 // gives 9 / 4 = 2, then 2 % 4 + 1 = 3.
-                this.TxtVideoAttesa.Text = this.aG("\U0001f3a5 GUARDA IN CAMERA " + (((int)(this._attVideoT / 4.0) % 4) + 1).ToString());
+                this.TxtVideoAttesa.Text = this.Traduci("\U0001f3a5 GUARDA IN CAMERA " + (((int)(this._attVideoT / 4.0) % 4) + 1).ToString());
             }
             catch (Exception ex)
             {
@@ -317,7 +317,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 }
                 this._attGranaPos.X = this._attRnd.NextDouble() * 256.0;
                 this._attGranaPos.Y = this._attRnd.NextDouble() * 256.0;
-                this.A(this._attT);
+                this.AggiornaSfondoAttesa(this._attT);
                 this.AggiornaParticelle(dt);
                 this.DisegnaLuce();
             }
@@ -545,14 +545,14 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             this._bloccoCifre = apa.bgt.J();
             this.TxtBloccoNota.Text = this._bloccoNota;
             this.TxtBloccoErrore.Visibility = Visibility.Collapsed;
-            this.cg();
+            this.ProponiOrariBlocco();
             this.ImpostaModoBlocco(this._bloccoAlleOre);
             this.OverlayBlocco.Visibility = Visibility.Visible;
         }
 
         private void NascondiBlocco()
         {
-            this.Dp();
+            this.ChiudiTastiera();
             this.OverlayBlocco.Visibility = Visibility.Collapsed;
         }
 
@@ -588,12 +588,12 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             }
             this.PnlBloccoCifre.Visibility = this._bloccoProg ? Visibility.Collapsed : Visibility.Visible;
             this.PnlBloccoOrari.Visibility = this._bloccoProg ? Visibility.Visible : Visibility.Collapsed;
-            this.TxtBloccoDesc.Text = this.aG(this._bloccoProg ? apa.bgt.Cb() : apa.bgt.CB());
+            this.TxtBloccoDesc.Text = this.Traduci(this._bloccoProg ? apa.bgt.Cb() : apa.bgt.CB());
             if (this._bloccoProg)
             {
-                this.cH();
+                this.AggiornaPannelloOrariBlocco();
             }
-            this.ai();
+            this.AggiornaCifreBlocco();
         }
     }
 }

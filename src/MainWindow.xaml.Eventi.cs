@@ -112,7 +112,7 @@ public partial class MainWindow
         return list;
     }
 
-    private Brush S(string k) => (Brush)FindResource(k);
+    private Brush PennelloRisorsa(string k) => (Brush)FindResource(k);
 
     private void BuildEvLista()
     {
@@ -124,14 +124,14 @@ public partial class MainWindow
             // deduplicated.
             bool aperto = string.Equals(v.Nome, _evVisto, StringComparison.OrdinalIgnoreCase);
             bool sel = _statSel.Contains(v.Nome);
-            Brush accent = S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P32_4B32023956F6);
+            Brush accent = PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P32_4B32023956F6);
 
             var row = new Border
             {
                 Height = 84, CornerRadius = new CornerRadius(EffettiTapTolleranza),
                 Margin = new Thickness(0, 0, 0, SECONDI_MINIMI_PER_ANNULLA), Padding = new Thickness(18, 0, EffettiTapTolleranza, 0),
-                Background = S(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E : PE58696FCD_697B_46D9_8003_3516C84E43AE.P28_0A949E0EB05C),
-                BorderBrush = S(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E : PE58696FCD_697B_46D9_8003_3516C84E43AE.P85_1993E67BA1C1),
+                Background = PennelloRisorsa(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E : PE58696FCD_697B_46D9_8003_3516C84E43AE.P28_0A949E0EB05C),
+                BorderBrush = PennelloRisorsa(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E : PE58696FCD_697B_46D9_8003_3516C84E43AE.P85_1993E67BA1C1),
                 BorderThickness = new Thickness(1.5), Cursor = Cursors.Hand,
             };
             var dock = new DockPanel();
@@ -141,8 +141,8 @@ public partial class MainWindow
             {
                 Width = 48, Height = 48, CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(EffettiSwipeRatio),
                 Margin = new Thickness(SECONDI_MINIMI_PER_ANNULLA, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
-                BorderBrush = sel ? (aperto ? accent : S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E)) : S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P74_54A0B082DB71),
-                Background = sel ? (aperto ? accent : S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E)) : new SolidColorBrush(Color.FromRgb((byte)VK_ESC, 24, 35)),
+                BorderBrush = sel ? (aperto ? accent : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E)) : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P74_54A0B082DB71),
+                Background = sel ? (aperto ? accent : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E)) : new SolidColorBrush(Color.FromRgb((byte)VK_ESC, 24, 35)),
                 Child = new System.Windows.Controls.Control
                 {
                     Style = (Style)FindResource(PE58696FCD_697B_46D9_8003_3516C84E43AE.P54_3789AD248546),
@@ -183,9 +183,9 @@ public partial class MainWindow
                     Style = (Style)FindResource(PE58696FCD_697B_46D9_8003_3516C84E43AE.P91_F159EC15C9E2), Height = 52, Padding = new Thickness(EffettiTapTolleranza, 0, EffettiTapTolleranza, 0), FontSize = 15,
                     FontWeight = FontWeights.SemiBold, FontFamily = numFam, Focusable = false,
                     VerticalAlignment = VerticalAlignment.Center,
-                    Background = S(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P32_4B32023956F6 : PE58696FCD_697B_46D9_8003_3516C84E43AE.P58_8FCA499DDB8C),
-                    BorderBrush = S(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P32_4B32023956F6 : PE58696FCD_697B_46D9_8003_3516C84E43AE.P74_54A0B082DB71),
-                    BorderThickness = new Thickness(1.5), Foreground = S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3), Content = CardToggle(PE58696FCD_697B_46D9_8003_3516C84E43AE.P93_CE7D35A36992, T(PE58696FCD_697B_46D9_8003_3516C84E43AE.P67_EFE0F92FF493), FpsMinimi),
+                    Background = PennelloRisorsa(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P32_4B32023956F6 : PE58696FCD_697B_46D9_8003_3516C84E43AE.P58_8FCA499DDB8C),
+                    BorderBrush = PennelloRisorsa(aperto ? PE58696FCD_697B_46D9_8003_3516C84E43AE.P32_4B32023956F6 : PE58696FCD_697B_46D9_8003_3516C84E43AE.P74_54A0B082DB71),
+                    BorderThickness = new Thickness(1.5), Foreground = PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3), Content = CardToggle(PE58696FCD_697B_46D9_8003_3516C84E43AE.P93_CE7D35A36992, T(PE58696FCD_697B_46D9_8003_3516C84E43AE.P67_EFE0F92FF493), FpsMinimi),
                 };
                 infoBtn.Click += (_, _) => EvMostraInfoEvento(evento);
                 DockPanel.SetDock(infoBtn, Dock.Right);
@@ -197,13 +197,13 @@ public partial class MainWindow
             {
                 Text = v.Nome, FontFamily = numFam, FontSize = 21, FontWeight = FontWeights.SemiBold,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-                Foreground = aperto ? accent : S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3),
+                Foreground = aperto ? accent : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3),
             });
             txt.Children.Add(new TextBlock
             {
                 Text = v.Data + PE58696FCD_697B_46D9_8003_3516C84E43AE.P37_5422A310E9D2 + v.Foto + PE58696FCD_697B_46D9_8003_3516C84E43AE.P134_B43C20DA1F3A + T(PE58696FCD_697B_46D9_8003_3516C84E43AE.P43_C28C0BEA04BF),
                 FontSize = 15, Margin = new Thickness(0, 2, 0, 0),
-                Foreground = aperto ? new SolidColorBrush(Color.FromRgb(58, 42, (byte)VK_RWIN)) : S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P31_E092276B3C02),
+                Foreground = aperto ? new SolidColorBrush(Color.FromRgb(58, 42, (byte)VK_RWIN)) : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P31_E092276B3C02),
             });
             dock.Children.Add(txt);
 
@@ -284,7 +284,7 @@ public partial class MainWindow
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(44) });
             row.Children.Add(new TextBlock
             {
-                Text = kv.Key, FontSize = 17, Foreground = S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3),
+                Text = kv.Key, FontSize = 17, Foreground = PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3),
                 TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center,
             });
             var barGrid = new Grid();
@@ -294,7 +294,7 @@ public partial class MainWindow
             barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(max - kv.Value, GridUnitType.Star) });
             barGrid.Children.Add(new Border
             {
-                Height = 22, CornerRadius = new CornerRadius(7), Background = S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E), MinWidth = EffettiTapTolleranza,
+                Height = 22, CornerRadius = new CornerRadius(7), Background = PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E), MinWidth = EffettiTapTolleranza,
             });
             Grid.SetColumn(barGrid, 1);
             row.Children.Add(barGrid);
@@ -302,7 +302,7 @@ public partial class MainWindow
             {
                 Text = kv.Value.ToString(), FontFamily = (FontFamily)FindResource(PE58696FCD_697B_46D9_8003_3516C84E43AE.P64_7CAA6D7B1BA7),
                 FontSize = 19, FontWeight = FontWeights.SemiBold,
-                Foreground = S(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3), HorizontalAlignment = HorizontalAlignment.Right,
+                Foreground = PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P79_14F7206E92E3), HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center,
             });
             // The count text is the third child, so it goes in the narrow right column.

@@ -411,12 +411,6 @@ namespace Photobooth
                 : WpfColor.FromRgb(0xFF, 0x9E, 0xDB));
         }
 
-        /// <summary>
-        /// Dopo la scelta di un effetto live: il pulsante del colore si accende o si spegne subito,
-        /// come dopo un ritocco, senza aspettare la chiusura del pannello.
-        /// </summary>
-        private void Bb() => AggiornaColoreWb();
-
         // Genera le anteprime dei preset effetto dal frame live corrente
         private void AggiornaAnteprimeFiltro()
         {
@@ -468,22 +462,22 @@ namespace Photobooth
         // Testi localizzati del pannello Colore
         private void AggiornaTestiPannelloColore()
         {
-            if (TxtColoreTitolo != null) TxtColoreTitolo.Text = L("COLORE_TITOLO");
-            if (LblColorTintLabel != null) LblColorTintLabel.Text = L("COLORE_TINT");
-            if (LblColorTempLabel != null) LblColorTempLabel.Text = L("COLORE_TEMP");
-            if (LblColorSatLabel != null) LblColorSatLabel.Text = L("COLORE_SAT");
-            if (LblColorContrLabel != null) LblColorContrLabel.Text = L("COLORE_CONTR");
+            if (TxtColoreTitolo != null) TxtColoreTitolo.Text = Traduci("COLORE_TITOLO");
+            if (LblColorTintLabel != null) LblColorTintLabel.Text = Traduci("COLORE_TINT");
+            if (LblColorTempLabel != null) LblColorTempLabel.Text = Traduci("COLORE_TEMP");
+            if (LblColorSatLabel != null) LblColorSatLabel.Text = Traduci("COLORE_SAT");
+            if (LblColorContrLabel != null) LblColorContrLabel.Text = Traduci("COLORE_CONTR");
             ImpostaEtichetteEstremi("COLORE_TINT_ESTREMI", LblColorTintSx, LblColorTintDx);
             ImpostaEtichetteEstremi("COLORE_TEMP_ESTREMI", LblColorTempSx, LblColorTempDx);
             ImpostaEtichetteEstremi("COLORE_SAT_ESTREMI", LblColorSatSx, LblColorSatDx);
             ImpostaEtichetteEstremi("COLORE_CONTR_ESTREMI", LblColorContrSx, LblColorContrDx);
-            LblWbTitolo.Text = L("COLORE_WB");
-            LblRitoccaTitolo.Text = L("COLORE_RITOCCA");
+            LblWbTitolo.Text = Traduci("COLORE_WB");
+            LblRitoccaTitolo.Text = Traduci("COLORE_RITOCCA");
             // The localised string must contain a {0} placeholder for the slot number.
-            BtnMemColore1.Content = string.Format(L("COLORE_MEM"), 1);
-            BtnMemColore2.Content = string.Format(L("COLORE_MEM"), 2);
-            if (BtnColoreReset != null) BtnColoreReset.Content = L("COLORE_RESET");
-            if (BtnColoreFatto != null) BtnColoreFatto.Content = L("COLORE_FATTO");
+            BtnMemColore1.Content = string.Format(Traduci("COLORE_MEM"), 1);
+            BtnMemColore2.Content = string.Format(Traduci("COLORE_MEM"), 2);
+            if (BtnColoreReset != null) BtnColoreReset.Content = Traduci("COLORE_RESET");
+            if (BtnColoreFatto != null) BtnColoreFatto.Content = Traduci("COLORE_FATTO");
         }
     }
 }

@@ -354,7 +354,7 @@ public sealed partial class CameraService : IDisposable
         }
         else vista.CopyTo(lavoro);
         using var tmp = new Mat();
-        A(lavoro, tmp, effect);
+        ApplyLiveEffectInPlace(lavoro, tmp, effect);
         ColorFilter.Applica(lavoro);
         var bgra = new Mat();
         Cv2.CvtColor(lavoro, bgra, ColorConversionCodes.BGR2BGRA);
@@ -385,12 +385,12 @@ public sealed partial class CameraService : IDisposable
     {
         var esito = bgr.Clone();
         using var tmp = new Mat();
-        A(esito, tmp, effect);
+        ApplyLiveEffectInPlace(esito, tmp, effect);
         return esito;
     }
 
     /// <summary>L'effetto live sul frame BGR stesso; <paramref name="tmp"/> e' un buffer di lavoro riusato tra i frame.</summary>
-    public static void A(Mat bgr, Mat tmp, LiveEffect effect)
+    public static void ApplyLiveEffectInPlace(Mat bgr, Mat tmp, LiveEffect effect)
     {
         switch (effect)
         {

@@ -346,7 +346,7 @@ public sealed class Certificato
     {
         using var foto = File.Exists(Foto) ? Cv2.ImRead(Foto, ImreadModes.Color) : new Mat();
         if (foto.Empty()) throw new FileNotFoundException("Scatto del certificato non letto", Foto);
-        var persone = IntagliTesta.A(foto);
+        var persone = IntagliTesta.RiquadriPersone(foto);
         var figura = persone.Count > 0 ? persone.Aggregate((a, b) => a | b) : default;
         using var tela = Tela(foto, File.Exists(PercorsoGrafica) ? PercorsoGrafica : null, figura, LogoScatto?.File, LogoScatto?.Posto, GraficaFoglioBianco, 0);
         Cv2.ImEncode(".png", tela, out var png);

@@ -10,7 +10,7 @@ public static class IntagliTesta
     /// opacità almeno <paramref name="soglia"/> (0-1) e grandi almeno l'1% della foto, altrimenti
     /// i volti in primo piano.
     /// </summary>
-    public static List<Rect> A(Mat foto, double soglia = 0.5)
+    public static List<Rect> RiquadriPersone(Mat foto, double soglia = 0.5)
     {
         if (foto.Channels() < 4) return Vision.FaceCounter.RilevaVolti(foto);
         using var alfa = new Mat();

@@ -286,7 +286,7 @@ public sealed class TelecomandoServer
             if (percorso == "/stato")
             {
                 if (metodo != "GET") { Rispondi(ctx, 405); return; }
-                if (!ID(ctx)) { Rispondi(ctx, 401, ErroreSessione); return; }
+                if (!SessioneValida(ctx)) { Rispondi(ctx, 401, ErroreSessione); return; }
                 Rispondi(ctx, 200, await StatoJson().ConfigureAwait(false));
                 return;
             }
@@ -294,7 +294,7 @@ public sealed class TelecomandoServer
             if (percorso == "/anteprima")
             {
                 if (metodo != "GET") { Rispondi(ctx, 405); return; }
-                if (!ID(ctx))
+                if (!SessioneValida(ctx))
                 {
                     Rispondi(ctx, 401, ErroreSessione); return;
                 }
@@ -309,7 +309,7 @@ public sealed class TelecomandoServer
             if (percorso == "/comando")
             {
                 if (metodo != "POST") { Rispondi(ctx, 405); return; }
-                if (!ID(ctx)) { Rispondi(ctx, 401, ErroreSessione); return; }
+                if (!SessioneValida(ctx)) { Rispondi(ctx, 401, ErroreSessione); return; }
                 await EseguiComando(ctx).ConfigureAwait(false);
                 return;
             }
@@ -475,7 +475,7 @@ public sealed class TelecomandoServer
     /// <summary>
     /// True se l'X-Sessione della richiesta corrisponde a una sessione collegata.
     /// </summary>
-    private bool ID(HttpListenerContext ctx) => Cerca(ctx.Request.Headers["X-Sessione"]) != null;
+    private bool SessioneValida(HttpListenerContext ctx) => Cerca(ctx.Request.Headers["X-Sessione"]) != null;
 
     /// <summary>Trova la sessione corrispondente all'id (tempo costante). Aggiorna l'ultimo contatto.</summary>
     private Sessione? Cerca(string? id, bool aggiorna = true, bool rimuovi = false)

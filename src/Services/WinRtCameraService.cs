@@ -78,7 +78,7 @@ public sealed class WinRtCameraService : IDisposable
                 bgrSrc = cassetto.Piccolo;
             }
             Cv2.CvtColor(bgrSrc, cassetto.Bgr, OpenCvSharp.ColorConversionCodes.BGRA2BGR, 0);
-            CameraService.A(cassetto.Bgr, cassetto.Tmp, effect);
+            CameraService.ApplyLiveEffectInPlace(cassetto.Bgr, cassetto.Tmp, effect);
             ColorFilter.Applica(cassetto.Bgr);
             Cv2.CvtColor(cassetto.Bgr, cassetto.Schermo, OpenCvSharp.ColorConversionCodes.BGR2BGRA, 0);
             return cassetto.Schermo.Data;
@@ -729,13 +729,13 @@ public sealed class WinRtCameraService : IDisposable
     /// <summary>
     /// Frame rate of a format capped at 60, so formats above 60 fps rank equal when sorting.
     /// </summary>
-    internal static double A(Windows.Media.Capture.Frames.MediaFrameFormat fmt)
+    internal static double FpsLimitato(Windows.Media.Capture.Frames.MediaFrameFormat fmt)
     {
         double fpsF = (double)fmt.FrameRate.Numerator / fmt.FrameRate.Denominator;
         return fpsF > 60 ? 60 : fpsF;
     }
 
-    internal static string A(MediaDeviceControl control)
+    internal static string DescriviControllo(MediaDeviceControl control)
     {
         if (!control.Capabilities.Supported) return apa.bgt.eH();
         return $"{apa.bgt.acE()}{control.Capabilities.Min.ToString(apa.bgt.Cw())}{apa.bgt.ace()}{control.Capabilities.Max.ToString(apa.bgt.Cw())}{apa.bgt.acF()}{control.Capabilities.Step.ToString(apa.bgt.Cw())}{apa.bgt.Re()}";
@@ -805,7 +805,7 @@ public sealed class WinRtCameraService : IDisposable
             }
             string _sottotipoPreferito = sottotipoVoluto ?? apa.bgt.aCS();
             var fmt = ordinati.OrderByDescending(f => f.VideoFormat.Height)
-                              .ThenByDescending(f => A(f))
+                              .ThenByDescending(f => FpsLimitato(f))
                               .ThenBy(f => string.Equals(f.Subtype, _sottotipoPreferito, StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
             if (fmt == null)
             {
@@ -819,26 +819,26 @@ public sealed class WinRtCameraService : IDisposable
             // A configured rate more than 0.5 fps below the format rate first looks for the same
             // size and subtype at 80–100% of the target. Only if none exists is software
             // throttling enabled, at Stopwatch.Frequency / target ticks.
-            if (_fpsVoluti > 0 && A(fmt) > _fpsVoluti + 0.5)
+            if (_fpsVoluti > 0 && FpsLimitato(fmt) > _fpsVoluti + 0.5)
             {
                 var migliore = ordinati
                     .Where(f => f.VideoFormat.Width == fmt.VideoFormat.Width
                              && f.VideoFormat.Height == fmt.VideoFormat.Height
                              && string.Equals(f.Subtype, fmt.Subtype, StringComparison.OrdinalIgnoreCase)
-                             && A(f) <= _fpsVoluti + 0.5 && A(f) >= _fpsVoluti * 0.8)
-                    .OrderByDescending(f => A(f))
+                             && FpsLimitato(f) <= _fpsVoluti + 0.5 && FpsLimitato(f) >= _fpsVoluti * 0.8)
+                    .OrderByDescending(f => FpsLimitato(f))
                     .FirstOrDefault();
                 if (migliore != null) fmt = migliore;
                 else _intervalloMinTicks = Stopwatch.Frequency / _fpsVoluti;
                 AppLogger.Info($"{apa.bgt.aOs()}{_fpsVoluti}{apa.bgt.wF()}"
-                    + (migliore is null ? $"{apa.bgt.aOT()}{_fpsVoluti}{apa.bgt.EN()}{fmt.VideoFormat.Width}{apa.bgt.aW()}{fmt.VideoFormat.Height}{apa.bgt.aOt()}" : $"{apa.bgt.aOU()}{A(fmt).ToString(apa.bgt.Cw())}{apa.bgt.db()}"));
+                    + (migliore is null ? $"{apa.bgt.aOT()}{_fpsVoluti}{apa.bgt.EN()}{fmt.VideoFormat.Width}{apa.bgt.aW()}{fmt.VideoFormat.Height}{apa.bgt.aOt()}" : $"{apa.bgt.aOU()}{FpsLimitato(fmt).ToString(apa.bgt.Cw())}{apa.bgt.db()}"));
             }
 
             _prossimoAccetto = 0;
 
             // The expected rate that ControllaRitmo compares against is the throttle target when
             // throttling, otherwise the capped format rate.
-            _fpsAttesi = _intervalloMinTicks > 0 ? _fpsVoluti : A(fmt);
+            _fpsAttesi = _intervalloMinTicks > 0 ? _fpsVoluti : FpsLimitato(fmt);
             _mjpgStessaMisura = source.SupportedFormats.Any(f =>
                 f.VideoFormat.Width == fmt.VideoFormat.Width
                 && f.VideoFormat.Height == fmt.VideoFormat.Height
@@ -871,14 +871,14 @@ public sealed class WinRtCameraService : IDisposable
             try
             {
                 var vdc = _capture.VideoDeviceController;
-                AppLogger.Info($"{apa.bgt.aOu()}{A(vdc.Pan)}{apa.bgt.aOV()}{A(vdc.Tilt)}{apa.bgt.aOv()}{A(vdc.Zoom)}");
-                AppLogger.Info(apa.bgt.aOW() + A(vdc.Brightness) + apa.bgt.aOw() + A(vdc.Contrast));
+                AppLogger.Info($"{apa.bgt.aOu()}{DescriviControllo(vdc.Pan)}{apa.bgt.aOV()}{DescriviControllo(vdc.Tilt)}{apa.bgt.aOv()}{DescriviControllo(vdc.Zoom)}");
+                AppLogger.Info(apa.bgt.aOW() + DescriviControllo(vdc.Brightness) + apa.bgt.aOw() + DescriviControllo(vdc.Contrast));
                 try
                 {
                     var wbc = vdc.WhiteBalanceControl;
-                    AppLogger.Info($"{apa.bgt.aOX()}{(!wbc.Supported ? apa.bgt.eH() : $"{apa.bgt.acE()}{wbc.Min}{apa.bgt.ace()}{wbc.Max}{apa.bgt.aOx()}{wbc.Step}{apa.bgt.aOY()}{wbc.Preset}")}{apa.bgt.aOy()}{A(vdc.WhiteBalance)}{apa.bgt.aOZ()}{_isObsbot}{apa.bgt.aOz()}{vdc.WhiteBalance.Capabilities.AutoModeSupported}");
+                    AppLogger.Info($"{apa.bgt.aOX()}{(!wbc.Supported ? apa.bgt.eH() : $"{apa.bgt.acE()}{wbc.Min}{apa.bgt.ace()}{wbc.Max}{apa.bgt.aOx()}{wbc.Step}{apa.bgt.aOY()}{wbc.Preset}")}{apa.bgt.aOy()}{DescriviControllo(vdc.WhiteBalance)}{apa.bgt.aOZ()}{_isObsbot}{apa.bgt.aOz()}{vdc.WhiteBalance.Capabilities.AutoModeSupported}");
                     var exp = vdc.ExposureControl;
-                    AppLogger.Info(apa.bgt.aoA() + (!exp.Supported ? apa.bgt.eH() : $"{apa.bgt.aoa()}{exp.Auto}") + apa.bgt.aOy() + A(vdc.Exposure));
+                    AppLogger.Info(apa.bgt.aoA() + (!exp.Supported ? apa.bgt.eH() : $"{apa.bgt.aoa()}{exp.Auto}") + apa.bgt.aOy() + DescriviControllo(vdc.Exposure));
                 }
                 catch (Exception ex2) { AppLogger.Silent(apa.bgt.aoB(), ex2); }
             }

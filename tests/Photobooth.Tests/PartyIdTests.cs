@@ -78,7 +78,7 @@ public class PartyIdTests : IDisposable
         foto.Rectangle(new Rect(300, 80, 120, 300), new Scalar(0, 0, 255, 120), -1);
         foto.Rectangle(new Rect(500, 10, 10, 10), new Scalar(0, 0, 255, 255), -1);   // sotto l'1%: non è una persona
 
-        Assert.Equal(new[] { new Rect(50, 100, 100, 250), new Rect(300, 80, 120, 300) }, IntagliTesta.A(foto, 0.30).OrderBy(r => r.X));
-        Assert.Equal(new[] { new Rect(50, 100, 100, 250) }, IntagliTesta.A(foto, 0.5));
+        Assert.Equal(new[] { new Rect(50, 100, 100, 250), new Rect(300, 80, 120, 300) }, IntagliTesta.RiquadriPersone(foto, 0.30).OrderBy(r => r.X));
+        Assert.Equal(new[] { new Rect(50, 100, 100, 250) }, IntagliTesta.RiquadriPersone(foto, 0.5));
     }
 }
