@@ -438,7 +438,7 @@ public sealed class AIProcessor
                 .Deserialize<System.Text.Json.JsonElement>(js);
             return root.TryGetProperty("contesto", out var c)
                 && c.ValueKind == System.Text.Json.JsonValueKind.Object
-                    ? (System.Text.Json.JsonElement?)c
+                    ? c
                     : null;
         }
         catch (OperationCanceledException)

@@ -237,7 +237,7 @@ public partial class MainWindow
         if (!show) return;
         try { ImgCorniceAiScatto.Source = Services.CertificatoRenderer.DaFile(Services.Certificato.PercorsoGrafica, 160); }
         catch { ImgCorniceAiScatto.Source = null; }
-        var acc = new SolidColorBrush(Color.FromRgb(167, 123, (byte)GracePeriodOre));
+        var acc = new SolidColorBrush(Color.FromRgb(167, 123, GracePeriodOre));
         LblCorniceAiStato.Text = _certLiveAttivo
             ? T("N56XTqv2nnTZjH/LDerJ27GZZZYdMtAlUvz5kiPxwBVG+Zn9l7ahoFC6Wh1E9J5L/Goxyz4RO0Uauz5Sh/VAY2ciepJJZ6yu/OrKHeNrAig=")
             : T("jrkyWqKiL6uOlh6i1jOqX7GZZZYdMtAlUvz5kiPxwBVG+Zn9l7ahoFC6Wh1E9J5Lykf2cycFIZQ+tJuED4oOOlSsqqM8ZuZsI69QVfFLMVUu/KI1Tm8WiaBE");

@@ -286,7 +286,7 @@ namespace Photobooth
             // case.
             if (!apre && !chiude) return; // nulla scelto: tocco a vuoto
             // Choosing only reopen clears any earlier scheduled close.
-            ImpostaChiusuraProgrammata(chiude ? ChiudeScelto : (DateTime?)null);
+            ImpostaChiusuraProgrammata(chiude ? ChiudeScelto : null);
             _chiusuraInAttesa = false;
             AvviaTimerOrari();
             AppLogger.Info(bgt.ny() + (apre ? ApreScelto.ToString(bgt.nZ()) : bgt.fi()) + bgt.nz() + (_progChiude?.ToString(bgt.nZ()) ?? bgt.fi()));

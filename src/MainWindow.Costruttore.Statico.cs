@@ -409,7 +409,7 @@ namespace Photobooth
         /// Surrogate pairs are split. Null input throws.
         /// </summary>
         internal static string SpaziaCaratteri(string testo) => string.Join(bgt.bX(), testo.ToCharArray());
-        (int m, double s) DistanzaDaCentro(int indice) => (indice, Math.Sqrt(Math.Pow((double)(indice % _attCo) / (double)_attCo - 0.5, 2) + Math.Pow(((double)(indice / _attCo) / (double)_attRi - 0.42) * 0.8, 2)) + _attRnd.NextDouble() * 0.06);
+        (int m, double s) DistanzaDaCentro(int indice) => (indice, Math.Sqrt(Math.Pow(indice % _attCo / (double)_attCo - 0.5, 2) + Math.Pow((indice / _attCo / (double)_attRi - 0.42) * 0.8, 2)) + _attRnd.NextDouble() * 0.06);
         /// <summary>
         /// The text refreshes only while a block has a reopen time; otherwise the label keeps its
         /// last value.

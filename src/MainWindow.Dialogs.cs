@@ -175,7 +175,7 @@ namespace Photobooth
             if (_session.IsStripMode && _stripCandidataPath != null)
                 _ = PosaEFoto();
             else
-                BtnScatto_Click(null, (RoutedEventArgs?)null);
+                BtnScatto_Click(null, null);
             return true;
         }
 
@@ -398,10 +398,10 @@ namespace Photobooth
             {
                 ChkProModeVisibile.IsChecked = _proModeVisibile;
                 ChkProModeVisibile.Foreground = _proModeVisibile
-                    ? new SolidColorBrush(Color.FromRgb(0xA7, 0x7B, (byte)GracePeriodOre))
+                    ? new SolidColorBrush(Color.FromRgb(0xA7, 0x7B, GracePeriodOre))
                     : new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x44));
                 ChkProModeVisibile.Background = _proModeVisibile
-                    ? new SolidColorBrush(Color.FromRgb((byte)MaxPackNormali, 0x28, 0x1c))
+                    ? new SolidColorBrush(Color.FromRgb(MaxPackNormali, 0x28, 0x1c))
                     : new SolidColorBrush(Color.FromRgb(0x1C, 0x1F, 0x30));
             }
         }
@@ -422,10 +422,10 @@ namespace Photobooth
             if (ChkProModeVisibile != null)
             {
                 ChkProModeVisibile.Foreground = _proModeVisibile
-                    ? new SolidColorBrush(Color.FromRgb(0xA7, 0x7B, (byte)GracePeriodOre))
+                    ? new SolidColorBrush(Color.FromRgb(0xA7, 0x7B, GracePeriodOre))
                     : new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x44));
                 ChkProModeVisibile.Background = _proModeVisibile
-                    ? new SolidColorBrush(Color.FromRgb((byte)MaxPackNormali, 0x28, 0x1c))
+                    ? new SolidColorBrush(Color.FromRgb(MaxPackNormali, 0x28, 0x1c))
                     : new SolidColorBrush(Color.FromRgb(0x1C, 0x1F, 0x30));
             }
         }
@@ -527,7 +527,7 @@ namespace Photobooth
             BtnProMode.Background = v
                 ? new System.Windows.Media.LinearGradientBrush(
                     Color.FromRgb(0xAA, 0x66, 0xff),
-                    Color.FromRgb(0xA7, 0x7B, (byte)GracePeriodOre),
+                    Color.FromRgb(0xA7, 0x7B, GracePeriodOre),
                     0)
                 : new SolidColorBrush(Color.FromRgb(0x1C, 0x1F, 0x30));
         }

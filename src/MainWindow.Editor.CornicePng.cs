@@ -42,7 +42,7 @@ namespace Photobooth
                     Height = forma.H * k,
                     ClipToBounds = true,
                     Margin = new Thickness(0, 0, 0, 8),
-                    Background = new LinearGradientBrush(Color.FromRgb(251, 227, 234), Color.FromRgb(251, (byte)GracePeriodOre, 210), FpsMinimi)
+                    Background = new LinearGradientBrush(Color.FromRgb(251, 227, 234), Color.FromRgb(251, GracePeriodOre, 210), FpsMinimi)
                 };
                 foreach (Rect finestra in forma.Finestre)
                 {
@@ -81,7 +81,7 @@ namespace Photobooth
             // Tile side is a ninth of the shorter frame side, so the decoration pattern scales
             // with the frame shape; for a 1800 by 1200 frame this gives 133.
             int lato = Math.Min(forma.W, forma.H) / 9;
-            Color[] colori = { Color.FromRgb(224, 69, 123), Color.FromRgb((byte)GracePeriodOre, 165, 58), Color.FromRgb(0, 201, 167) };
+            Color[] colori = { Color.FromRgb(224, 69, 123), Color.FromRgb(GracePeriodOre, 165, 58), Color.FromRgb(0, 201, 167) };
             // Passed by ref to every decoration call, so the colour sequence runs on across tiles
             // and window corners instead of restarting on each call.
             int n = 0;
@@ -329,7 +329,7 @@ namespace Photobooth
                 _ecPngPulito = meta?.Pulito ?? false;
                 _ecPngBuchi = buchi;
                 int[]? vuoto = meta?.Vuoto;
-                _ecVuotoMio = vuoto == null || vuoto.Length != 3 ? (Scalar?)null : new Scalar(vuoto[0], vuoto[1], vuoto[2]);
+                _ecVuotoMio = vuoto == null || vuoto.Length != 3 ? null : new Scalar(vuoto[0], vuoto[1], vuoto[2]);
                 _ecContagocce = false;
                 _ecForma = new FormaCornice(Testi.IdFormaPng(), png.Width, png.Height, (Rect[])buchi.Clone(), default(Rect), false,
                     png.Width / 16 * 16, png.Height / 16 * 16, null, null);

@@ -68,8 +68,8 @@ public partial class MainWindow
                 // subtracted because the ink box does not start at the text origin.
                 inizio = (di > 0 ? yFondo - _ecPosNome * (yFondo - yBordo) : yBordo + _ecPosNome * (yFondo - yBordo)) - bb.Top;
             }
-            dc.DrawText(ft1, new(((double)lungSc - ft1.Width) / 2, inizio));
-            if (ft2 != null) dc.DrawText(ft2, new(((double)lungSc - ft2.Width) / 2, inizio + ft1.Height));
+            dc.DrawText(ft1, new((lungSc - ft1.Width) / 2, inizio));
+            if (ft2 != null) dc.DrawText(ft2, new((lungSc - ft2.Width) / 2, inizio + ft1.Height));
         }
         // Rendering at 96 dpi makes one device-independent unit equal one bitmap pixel, so the
         // strip is exactly lungSc × largSc.
@@ -234,7 +234,7 @@ public partial class MainWindow
                     Width = lato == Strings.MANIGLIA_SPOSTA ? AttesaColonne : 30, Height = lato == Strings.MANIGLIA_SPOSTA ? AttesaColonne : 30,
                     CornerRadius = new CornerRadius(lato == Strings.MANIGLIA_SPOSTA || lato == Strings.MANIGLIA_DEL ? 22 : 7),
                     Background = lato == Strings.MANIGLIA_DEL ? new SolidColorBrush(Color.FromRgb(255, 77, 109)) : blu,
-                    BorderBrush = (Brush)nero, BorderThickness = new Thickness(2),
+                    BorderBrush = nero, BorderThickness = new Thickness(2),
                     Cursor = lato == Strings.MANIGLIA || lato == Strings.MANIGLIA_DX ? Cursors.SizeWE
                           : lato == Strings.MANIGLIA_TOP || lato == Strings.MANIGLIA_BASSO ? Cursors.SizeNS
                           : lato == Strings.MANIGLIA_SPOSTA ? Cursors.SizeAll : Cursors.Hand
@@ -245,7 +245,7 @@ public partial class MainWindow
                     // The number badge ignores hit testing so drags reach the handles underneath
                     // it.
                     m.IsHitTestVisible = false; // i clic passano sotto
-                    m.Child = new TextBlock { Text = NumeraFinestre(fin)[i].ToString(), FontSize = FpsMinimi, FontWeight = FontWeights.Black, Foreground = (Brush)nero, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                    m.Child = new TextBlock { Text = NumeraFinestre(fin)[i].ToString(), FontSize = FpsMinimi, FontWeight = FontWeights.Black, Foreground = nero, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
                     _ecManiglie.Add((m, idx, lato)); CanvasManiglieEc.Children.Add(m);
                     continue;
                 }

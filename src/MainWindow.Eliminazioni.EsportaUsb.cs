@@ -112,7 +112,7 @@ public partial class MainWindow : Window
             Progress<int> prog = new Progress<int>(delegate(int p)
             {
                 if (BarStatExport != null)
-                    BarStatExport.Value = 100.0 * (fatti + Math.Min(1.0, (double)p / 100.0)) / totale;
+                    BarStatExport.Value = 100.0 * (fatti + Math.Min(1.0, p / 100.0)) / totale;
                 TxtStatExportMsg.Text = $"{idxCap}/{piani.Count} {evt.Nome}";
             });
             try

@@ -218,7 +218,7 @@ public partial class MainWindow
                 Height = 40,
                 CornerRadius = new CornerRadius(FpsMinimi),
                 BorderThickness = new Thickness(attuale ? 0 : 1.5),
-                Background = attuale ? new SolidColorBrush(Color.FromRgb(0xb2, 0x4d, 0xff)) : fatto ? new SolidColorBrush(Color.FromRgb((byte)CorniciRecentiMax, 46, 40)) : Brushes.Transparent,
+                Background = attuale ? new SolidColorBrush(Color.FromRgb(0xb2, 0x4d, 0xff)) : fatto ? new SolidColorBrush(Color.FromRgb(CorniciRecentiMax, 46, 40)) : Brushes.Transparent,
                 BorderBrush = fatto ? brushFatto : new SolidColorBrush(Color.FromRgb(0x3a, 0x3d, 0x52)),
                 Child = fatto ? new TextBlock { Text = "✓", FontFamily = new FontFamily("Segoe UI Symbol"), FontSize = 17, Foreground = brushFatto, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } : new TextBlock { Text = (indice + 1).ToString(), FontSize = 19, FontWeight = FontWeights.Bold, Foreground = attuale ? Brushes.White : brushChiaro, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
             };
@@ -294,8 +294,8 @@ public partial class MainWindow
         // With no certificate loaded, the uniformed mode is assumed, matching its role as the
         // default.
         bool uniforma = _certWiz?.AdattaAlleFrasi ?? true;
-        if (_certBtnAdatta != null) ((ContentControl)_certBtnAdatta).Content = Traduci(uniforma ? _iti_CertBtnAdatta_Adatta : _iti_CertBtnAdatta_Impagina);
-        if (_certBtnImpagina != null) ((UIElement)_certBtnImpagina).Visibility = uniforma ? Visibility.Collapsed : Visibility.Visible;
+        if (_certBtnAdatta != null) _certBtnAdatta.Content = Traduci(uniforma ? _iti_CertBtnAdatta_Adatta : _iti_CertBtnAdatta_Impagina);
+        if (_certBtnImpagina != null) _certBtnImpagina.Visibility = uniforma ? Visibility.Collapsed : Visibility.Visible;
         // The step text, the preview note and the refresh only change while step 3 is showing.
         if (_certPasso == 3) { LblCertPassoDesc.Text = Traduci(uniforma ? _iti_LblCertPassoDesc_Uniforma : _iti_LblCertPassoDesc_Impagina); LblCertAnteprimaNota.Text = Traduci(uniforma ? _iti_LblCertAnteprimaNota_Uniforma : _iti_LblCertAnteprimaNota_Impagina); CertCaricaCampo(); }
     }

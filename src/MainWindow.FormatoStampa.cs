@@ -56,7 +56,7 @@ public partial class MainWindow : System.Windows.Window
             // A file that is missing or cannot be decoded gives an empty Mat, so the method
             // returns null rather than throwing.
             if (image.Empty())
-                str1 = (string) null;
+                str1 = null;
             else if (image.Width == 1800 && image.Height == 1200 || image.Width == 1200 && image.Height == 1800 || image.Width == 1800 && image.Height == 600 || image.Width == 600 && image.Height == 1800)
             {
                 // Images already at one of the four print sizes are returned as they are, with no
@@ -73,7 +73,7 @@ public partial class MainWindow : System.Windows.Window
                 // Aspect ratio picks the print size. A ratio of 2 or more uses the 1800x600 strip,
                 // 0.5 or less the 600x1800 strip, otherwise landscape 1800x1200 at 1 or above and
                 // portrait 1200x1800 below. A square image counts as landscape.
-                double num1 = (double)image.Width / (double)image.Height;
+                double num1 = image.Width / (double)image.Height;
                 int num2;
                 int num3;
                 if (num1 >= 2.0)
@@ -107,9 +107,9 @@ public partial class MainWindow : System.Windows.Window
                 // axes. Example: 3000x2000 into 1800x1200 gives min(0.6, 0.6) = 0.6, so 1800x1200
                 // with no border; 3000x1500 into 1800x1200 gives min(0.6, 0.8) = 0.6, so 1800x900
                 // with 150-pixel bands above and below.
-                double num5 = Math.Min((double) num2 / (double) image.Width, (double) num3 / (double) image.Height);
-                int val1_1 = flag ? (int) Math.Round((double) image.Width * num5) : num2;
-                int val1_2 = flag ? (int) Math.Round((double) image.Height * num5) : num3;
+                double num5 = Math.Min(num2 / (double) image.Width, num3 / (double) image.Height);
+                int val1_1 = flag ? (int) Math.Round(image.Width * num5) : num2;
+                int val1_2 = flag ? (int) Math.Round(image.Height * num5) : num3;
                 Mat mat2 = new OpenCvSharp.Mat();
                 try
                 {
@@ -128,7 +128,7 @@ public partial class MainWindow : System.Windows.Window
                         OpenCvSharp.Mat mat4 = new OpenCvSharp.Mat(dst, new OpenCvSharp.Rect((num2 - val1_1) / 2, (num3 - val1_2) / 2, val1_1, val1_2));
                         try
                         {
-                            mat2.CopyTo((OpenCvSharp.OutputArray) mat4, (OpenCvSharp.InputArray) null);
+                            mat2.CopyTo((OpenCvSharp.OutputArray) mat4, null);
                         }
                         finally
                         {
@@ -277,28 +277,28 @@ public partial class MainWindow : System.Windows.Window
 
     public void MostraSessioneAttiva(string nomeAltra)
     {
-        this.Dispatcher.Invoke((System.Action) (() =>
+        this.Dispatcher.Invoke(() =>
         {
             this.TxtSessioneAttivaNome.Text = nomeAltra;
-            ((UIElement) this.OverlaySessioneAttiva).Visibility = Visibility.Visible;
-        }));
+            OverlaySessioneAttiva.Visibility = Visibility.Visible;
+        });
     }
 
     public void MostraErrore(string msgErrore)
     {
-        this.Dispatcher.Invoke((System.Action) (() =>
+        this.Dispatcher.Invoke(() =>
         {
             this.MostraOverlayErrore(msgErrore, apa.bgt.JF());
-        }));
+        });
     }
 
     public void MostraAttivazione(string msgUtente)
     {
-        this.Dispatcher.Invoke((System.Action) (() =>
+        this.Dispatcher.Invoke(() =>
         {
-            ((UIElement) this.OverlayAttivazione).Visibility = Visibility.Visible;
+            OverlayAttivazione.Visibility = Visibility.Visible;
             this.DaiAvvisoAccesso(msgUtente);
-        }));
+        });
     }
 
     /// <summary>

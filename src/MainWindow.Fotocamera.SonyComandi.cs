@@ -111,8 +111,8 @@ namespace Photobooth
             // Il giallo è troppo chiaro per fare da sfondo (lettere invisibili) → cerchio
             // VUOTO col bordo giallo; verde/rosso restano pieni.
             bool vuoto = !tuttoOk && tinta == ProntoGiallo;
-            BrdProntoSegno.Background = vuoto ? Brushes.Transparent : (Brush)new SolidColorBrush(tinta);
-            BrdProntoSegno.BorderBrush = (Brush)new SolidColorBrush(tinta);
+            BrdProntoSegno.Background = vuoto ? Brushes.Transparent : new SolidColorBrush(tinta);
+            BrdProntoSegno.BorderBrush = new SolidColorBrush(tinta);
             BrdProntoSegno.BorderThickness = new Thickness(vuoto ? 2 : 0);
             TxtProntoSegno.Foreground = vuoto ? new SolidColorBrush(tinta) : new SolidColorBrush(Color.FromRgb(20, 17, 24));
             BrdPronto.BorderBrush = new SolidColorBrush(ConOpacita(tinta, 0.45));
@@ -480,7 +480,7 @@ namespace Photobooth
             // skipped.
             if (button == null) return;
             button.Foreground = active
-                ? new SolidColorBrush(Color.FromRgb((byte)CorniciRecentiMax, 42, 28))
+                ? new SolidColorBrush(Color.FromRgb(CorniciRecentiMax, 42, 28))
                 : (Brush)button.FindResource(UiTokens.ToggleSessVicino);
             button.Background = active
                 ? new SolidColorBrush(Color.FromRgb(63, 208, 143))
@@ -561,9 +561,9 @@ namespace Photobooth
             if (BtnCorniceTglScatto == null) return;
             bool on = _cornicLiveAttiva;
             BtnCorniceTglScatto.Background = new SolidColorBrush(
-                on ? Color.FromArgb(0x52, 0xA7, 0x7B, (byte)GracePeriodOre) : Color.FromArgb(0x0D, 0xFF, 0xFF, 0xFF));
+                on ? Color.FromArgb(0x52, 0xA7, 0x7B, GracePeriodOre) : Color.FromArgb(0x0D, 0xFF, 0xFF, 0xFF));
             BtnCorniceTglScatto.BorderBrush = new SolidColorBrush(
-                on ? Color.FromArgb(0x8C, 0xA7, 0x7B, (byte)GracePeriodOre) : Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF));
+                on ? Color.FromArgb(0x8C, 0xA7, 0x7B, GracePeriodOre) : Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF));
             IcoCorniceTglScatto.Foreground = new SolidColorBrush(
                 on ? Color.FromRgb(0xE4, 0xD8, 0xFA) : Color.FromRgb(0xC9, 0xB3, 0xF7));
         }

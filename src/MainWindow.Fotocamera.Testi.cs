@@ -33,7 +33,7 @@ public partial class MainWindow
     /// <summary>Un avviso che si chiude da solo dopo <paramref name="secondi"/>.</summary>
     private void MostraAvviso(string messaggio, int secondi)
     {
-        MostraAvviso(messaggio, (string?)null);
+        MostraAvviso(messaggio, null);
         var chiusura = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Math.Max(1, secondi)) };
         chiusura.Tick += (_, _) =>
         {

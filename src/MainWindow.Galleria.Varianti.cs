@@ -220,7 +220,7 @@ public partial class MainWindow : Window
         {
             // Images wider than 1.8:1 are treated as strips, as are files whose name contains the
             // strip marker, and the AI button is hidden for them.
-            bool panoramica = (double)bitmapSource.PixelWidth / (double)bitmapSource.PixelHeight > 1.8;
+            bool panoramica = bitmapSource.PixelWidth / (double)bitmapSource.PixelHeight > 1.8;
             bool nomeStrip = _session.PathFinale?.Contains(apa.bgt.aS(), StringComparison.OrdinalIgnoreCase) ?? false;
             nascondiAI = (panoramica || nomeStrip);
         }

@@ -160,9 +160,9 @@ public partial class MainWindow
                         else msgErrore = T("Licenza bloccata. Contatta l'assistenza.");
                         // Only numeric values are kept. Strings, nulls or a missing key give null.
                         int? recScad = datiServer.TryGetValue("giorni_al_recupero_scadenza", out var n_sc) && n_sc.ValueKind == System.Text.Json.JsonValueKind.Number
-                            ? n_sc.GetInt32() : (int?)null;
+                            ? n_sc.GetInt32() : null;
                         int? remScad = datiServer.TryGetValue("giorni_alla_rimozione", out var r_sc) && r_sc.ValueKind == System.Text.Json.JsonValueKind.Number
-                            ? r_sc.GetInt32() : (int?)null;
+                            ? r_sc.GetInt32() : null;
                         // This flag is read again by the background retry, which may see it after
                         // RiattivaLicenzaConLasciapassareAsync has updated it.
                         _lasciapassareAppDisabilitato = datiServer.TryGetValue("lasciapassare_app_disabilitato", out var lad) && lad.GetBoolean();

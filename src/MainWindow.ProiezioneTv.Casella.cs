@@ -249,7 +249,7 @@ public partial class MainWindow
             BrdProiezioneSchermi.Visibility = attiva ? Visibility.Visible : Visibility.Collapsed;
             if (!attiva) return;
             var colore = new SolidColorBrush(_proSchermi > 0
-                ? Color.FromRgb(167, 123, (byte)GracePeriodOre)
+                ? Color.FromRgb(167, 123, GracePeriodOre)
                 : Color.FromRgb(255, 179, 0));
             IcoProiezioneSchermi.Foreground = colore;
             TxtProiezioneSchermiBadge.Foreground = colore;

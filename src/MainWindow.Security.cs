@@ -305,7 +305,7 @@ namespace Photobooth
                 var toast = new TextBlock
                 {
                     Text                = T("txt.updateCompleted"),
-                    Background          = new SolidColorBrush(Color.FromArgb(230, (byte)MaxPackNormali, 30, 20)),
+                    Background          = new SolidColorBrush(Color.FromArgb(230, MaxPackNormali, 30, 20)),
                     Foreground          = Brushes.LightGreen,
                     Padding             = new Thickness(FpsMinimi, 12, FpsMinimi, 12),
                     FontSize            = EffettiTapTolleranza,

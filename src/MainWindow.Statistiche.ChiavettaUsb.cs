@@ -66,9 +66,9 @@ namespace Photobooth
         {
             if (b == null) return;
             b.Content = (sel ? "☑ " : "☐ ") + testo;
-            b.Background = (Brush)PennelloDaHex(sel ? "#D63D5A" : "#FFF8EF");
-            b.Foreground = (Brush)PennelloDaHex(sel ? "#FFFFFF" : "#3D3040");
-            b.BorderBrush = (Brush)PennelloDaHex(sel ? "#FFFFFF" : "#D63D5A");
+            b.Background = PennelloDaHex(sel ? "#D63D5A" : "#FFF8EF");
+            b.Foreground = PennelloDaHex(sel ? "#FFFFFF" : "#3D3040");
+            b.BorderBrush = PennelloDaHex(sel ? "#FFFFFF" : "#D63D5A");
             b.BorderThickness = new Thickness(1.5);
         }
 
@@ -126,7 +126,7 @@ namespace Photobooth
             if (PnlStatExportProg != null) PnlStatExportProg.Visibility = Visibility.Visible;
             if (TxtStatExportProg == null) return;
             TxtStatExportProg.Text = testo;
-            TxtStatExportProg.Foreground = (Brush)PennelloDaHex(ok ? "#15803D" : "#B91C1C");
+            TxtStatExportProg.Foreground = PennelloDaHex(ok ? "#15803D" : "#B91C1C");
         }
 
         // ── Export ──────────────────────────────────────────────────
@@ -320,10 +320,10 @@ namespace Photobooth
         private (string titolo, Func<FrameworkElement?> target, Func<bool?> stato)[] PassiGuida => new (string, Func<FrameworkElement?>, Func<bool?>)[]
         {
             ("Benvenuto", () => null, () => null),
-            ("Thermal printer", () => BtnBenvenutoSetup, () => _stampanteHardware == null ? (bool?)null : !_stampanteHardware.Contains("queue full") && !_stampanteHardware.Contains("offline") && !_stampanteHardware.Contains("out of paper") && !_stampanteHardware.Contains("paper jam") && !_stampanteHardware.Contains("pause")),
+            ("Thermal printer", () => BtnBenvenutoSetup, () => _stampanteHardware == null ? null : !_stampanteHardware.Contains("queue full") && !_stampanteHardware.Contains("offline") && !_stampanteHardware.Contains("out of paper") && !_stampanteHardware.Contains("paper jam") && !_stampanteHardware.Contains("pause")),
             ("Plug & play brain", () => BtnBenvenutoSetup, () => _aiAgentOk),
             ("DSLR camera link", () => BtnBenvenutoSetup, () => _fotocameraOk),
-            ("evento", () => DropBenvenutoSetup, () => _comfyHandshakeOk ? (bool?)true : _comfyDroppedJson != null ? false : null),
+            ("evento", () => DropBenvenutoSetup, () => _comfyHandshakeOk ? true : _comfyDroppedJson != null ? false : null),
             ("Home grid", () => PageIdle, () => null),
         };
 
@@ -428,7 +428,7 @@ namespace Photobooth
             var velo = new RectangleGeometry(new Rect(0, 0, ow, oh));
             // Excludes a rounded rectangle from the full-window veil so that taps over the target
             // fall through to it.
-            GuidaVelo.Data = hole.IsEmpty ? (Geometry)velo : new CombinedGeometry(GeometryCombineMode.Exclude, velo, new RectangleGeometry(hole, EffettiTapTolleranza, EffettiTapTolleranza));
+            GuidaVelo.Data = hole.IsEmpty ? velo : new CombinedGeometry(GeometryCombineMode.Exclude, velo, new RectangleGeometry(hole, EffettiTapTolleranza, EffettiTapTolleranza));
             GuidaAnello.Visibility = hole.IsEmpty ? Visibility.Collapsed : Visibility.Visible;
             if (!hole.IsEmpty) { GuidaAnello.Margin = new Thickness(hole.X, hole.Y, 0, 0); GuidaAnello.Width = hole.Width; GuidaAnello.Height = hole.Height; }
             if (!riposizionaScheda) return;

@@ -439,7 +439,7 @@ public partial class MainWindow
             Width = larghezza,
             Height = 68,
             Margin = new Thickness(3.0),
-            FontSize = (double)(etichetta.Length > 1 ? 20 : 28),
+            FontSize = etichetta.Length > 1 ? 20 : 28,
             FontWeight = FontWeights.Bold,
             Focusable = false,
             Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(apa.bgt.bo())),

@@ -29,21 +29,21 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             this._attVideoUltimo = TimeSpan.Zero;
             this._attSfondoIdx = -1;
             this.VideoAttesaFoto.Source = photo;
-            this.VideoAttesaFotoGriglia.Width = (double)photo.PixelWidth;
-            this.VideoAttesaFotoGriglia.Height = (double)photo.PixelHeight;
-            this.VideoAttesaLuce.Width = (double)photo.PixelWidth * 0.28;
+            this.VideoAttesaFotoGriglia.Width = photo.PixelWidth;
+            this.VideoAttesaFotoGriglia.Height = photo.PixelHeight;
+            this.VideoAttesaLuce.Width = photo.PixelWidth * 0.28;
             // One animation instance drives both ScaleX and ScaleY, so the zoom stays uniform.
             // Each direction lasts 12 s and is eased by a sine.
             DoubleAnimation doubleAnimation = new DoubleAnimation(1, 1.08, new Duration(TimeSpan.FromSeconds(12.0)));
-            ((Timeline)doubleAnimation).AutoReverse = true;
-            ((Timeline)doubleAnimation).RepeatBehavior = RepeatBehavior.Forever;
-            doubleAnimation.EasingFunction = (IEasingFunction)new SineEase();
+            doubleAnimation.AutoReverse = true;
+            doubleAnimation.RepeatBehavior = RepeatBehavior.Forever;
+            doubleAnimation.EasingFunction = new SineEase();
             DoubleAnimation doubleAnimation2 = doubleAnimation;
             this.VideoAttesaZoom.BeginAnimation(ScaleTransform.ScaleXProperty, doubleAnimation2);
             this.VideoAttesaZoom.BeginAnimation(ScaleTransform.ScaleYProperty, doubleAnimation2);
             // The sweep runs from -0.4 to 1.1 of the photo width. The light band is 0.28 wide, so
             // each 2.8 s pass starts and ends fully outside the photo.
-            this.VideoAttesaLucePos.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(-(double)photo.PixelWidth * 0.4, (double)photo.PixelWidth * 1.1, new Duration(TimeSpan.FromSeconds(2.8)))
+            this.VideoAttesaLucePos.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(-(double)photo.PixelWidth * 0.4, photo.PixelWidth * 1.1, new Duration(TimeSpan.FromSeconds(2.8)))
             {
                 RepeatBehavior = RepeatBehavior.Forever
             });
@@ -152,9 +152,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             System.Random random = new System.Random(7);
             byte[] array = new byte[16384];
             random.NextBytes(array);
-            BitmapSource bitmapSource = BitmapSource.Create(128, 128, 96.0, 96.0, PixelFormats.Gray8, null, (Array)array, 128);
+            BitmapSource bitmapSource = BitmapSource.Create(128, 128, 96.0, 96.0, PixelFormats.Gray8, null, array, 128);
             bitmapSource.Freeze();
-            ImageBrush imageBrush = new ImageBrush((ImageSource)bitmapSource);
+            ImageBrush imageBrush = new ImageBrush(bitmapSource);
             imageBrush.TileMode = TileMode.Tile;
             imageBrush.Viewport = new Rect(0.0, 0.0, 256.0, 256.0);
             imageBrush.ViewportUnits = BrushMappingMode.Absolute;
@@ -183,7 +183,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 this._attCo = 0;
                 return;
             }
-            double rapporto = (double)originale.PixelWidth / (double)originale.PixelHeight;
+            double rapporto = originale.PixelWidth / (double)originale.PixelHeight;
             double larghezzaFoglio = larghezza * 0.52;
             double altezzaFoglio = larghezzaFoglio / rapporto;
             // The sheet keeps the photo's aspect ratio and must fit within 52% of the width and
@@ -203,8 +203,8 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             int foglioA = this._attRi * this._attPasso;
             // The sheet is centred horizontally, and its vertical centre sits at 47% of the
             // height.
-            this._attBox = new Rect(Math.Round((larghezza - foglioL) / 2.0), Math.Round(altezza * 0.47 - foglioA / 2.0), (double)foglioL, (double)foglioA);
-            FormatConvertedBitmap scalata = new FormatConvertedBitmap(new TransformedBitmap(originale, new ScaleTransform((double)foglioL / (double)originale.PixelWidth, (double)foglioA / (double)originale.PixelHeight)), PixelFormats.Pbgra32, null, 0.0);
+            this._attBox = new Rect(Math.Round((larghezza - foglioL) / 2.0), Math.Round(altezza * 0.47 - foglioA / 2.0), foglioL, foglioA);
+            FormatConvertedBitmap scalata = new FormatConvertedBitmap(new TransformedBitmap(originale, new ScaleTransform(foglioL / (double)originale.PixelWidth, foglioA / (double)originale.PixelHeight)), PixelFormats.Pbgra32, null, 0.0);
             // Scaling can round a pixel short of the target size. The copy is clamped to the real
             // size, and any uncopied edge stays transparent zero in the buffer.
             int copiaL = Math.Min(foglioL, scalata.PixelWidth);
@@ -233,16 +233,16 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             this.AttesaFoglio.Source = this._attFoglio;
             Canvas.SetLeft(this.AttesaFoglio, this._attBox.X);
             Canvas.SetTop(this.AttesaFoglio, this._attBox.Y);
-            this.AttesaFoglio.Width = (double)foglioL;
-            this.AttesaFoglio.Height = (double)foglioA;
+            this.AttesaFoglio.Width = foglioL;
+            this.AttesaFoglio.Height = foglioA;
             Canvas.SetLeft(this.AttesaOmbra, this._attBox.X);
             Canvas.SetTop(this.AttesaOmbra, this._attBox.Y + 12.0);
-            this.AttesaOmbra.Width = (double)foglioL;
-            this.AttesaOmbra.Height = (double)foglioA;
+            this.AttesaOmbra.Width = foglioL;
+            this.AttesaOmbra.Height = foglioA;
             Canvas.SetLeft(this.AttesaDopo, this._attBox.X);
             Canvas.SetTop(this.AttesaDopo, this._attBox.Y);
-            this.AttesaDopo.Width = (double)foglioL;
-            this.AttesaDopo.Height = (double)foglioA;
+            this.AttesaDopo.Width = foglioL;
+            this.AttesaDopo.Height = foglioA;
             this.AttesaTitolo.Margin = new Thickness(0.0, this._attBox.Bottom + altezza * 0.035, 0.0, 0.0);
         }
 
@@ -260,10 +260,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             double rapporto = this._attBox.Width / this._attBox.Height;
             // The new image is centre-cropped to the sheet's aspect ratio, and then each cell is
             // shrunk to a single pixel.
-            Int32Rect taglio = (double)dopo.PixelWidth / (double)dopo.PixelHeight > rapporto
+            Int32Rect taglio = dopo.PixelWidth / (double)dopo.PixelHeight > rapporto
                 ? new Int32Rect((int)((dopo.PixelWidth - dopo.PixelHeight * rapporto) / 2.0), 0, (int)(dopo.PixelHeight * rapporto), dopo.PixelHeight)
                 : new Int32Rect(0, (int)((dopo.PixelHeight - dopo.PixelWidth / rapporto) / 2.0), dopo.PixelWidth, (int)(dopo.PixelWidth / rapporto));
-            FormatConvertedBitmap celle = new FormatConvertedBitmap(new TransformedBitmap(new CroppedBitmap(dopo, taglio), new ScaleTransform((double)this._attCo / (double)taglio.Width, (double)this._attRi / (double)taglio.Height)), PixelFormats.Pbgra32, null, 0.0);
+            FormatConvertedBitmap celle = new FormatConvertedBitmap(new TransformedBitmap(new CroppedBitmap(dopo, taglio), new ScaleTransform(_attCo / (double)taglio.Width, _attRi / (double)taglio.Height)), PixelFormats.Pbgra32, null, 0.0);
             this._attColDopo = new byte[this._attCo * this._attRi * 4];
             celle.CopyPixels(new Int32Rect(0, 0, Math.Min(this._attCo, celle.PixelWidth), Math.Min(this._attRi, celle.PixelHeight)), this._attColDopo, this._attCo * 4, 0);
             this.AttesaDopo.Source = dopo;
@@ -289,7 +289,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     Y = altezza * 0.45,
                     Tx = this._attBox.X + colonna * this._attPasso,
                     Ty = this._attBox.Y + riga * this._attPasso,
-                    Rit = (this._attRnd.NextDouble() * 0.7 + Math.Sqrt(Math.Pow((double)colonna / (double)this._attCo - 0.5, 2.0) + Math.Pow((double)riga / (double)this._attRi - 0.42, 2.0)) * 0.5) * 0.75,
+                    Rit = (this._attRnd.NextDouble() * 0.7 + Math.Sqrt(Math.Pow(colonna / (double)this._attCo - 0.5, 2.0) + Math.Pow(riga / (double)this._attRi - 0.42, 2.0)) * 0.5) * 0.75,
                     Cella = cella
                 });
             }
@@ -479,7 +479,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                         int indice = particella.Cella * 4;
                         double alfa = particella.K < 1.0 ? 0.9 : dissolvenza;
                         // The colour tables are stored as BGRA, so red is at index + 2.
-                        SommaQuadrato(buffer, stride, larghezzaLuce, altezzaLuce, x / 2.0, y / 2.0, this._attPasso * (0.3 + 0.7 * k) / 2.0, (double)this._attColDopo[indice + 2], (double)this._attColDopo[indice + 1], (double)this._attColDopo[indice], alfa);
+                        SommaQuadrato(buffer, stride, larghezzaLuce, altezzaLuce, x / 2.0, y / 2.0, this._attPasso * (0.3 + 0.7 * k) / 2.0, this._attColDopo[indice + 2], this._attColDopo[indice + 1], this._attColDopo[indice], alfa);
                     }
                 }
                 else if (this._attColPrima != null)

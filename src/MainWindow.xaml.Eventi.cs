@@ -142,7 +142,7 @@ public partial class MainWindow
                 Width = 48, Height = 48, CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(EffettiSwipeRatio),
                 Margin = new Thickness(SECONDI_MINIMI_PER_ANNULLA, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
                 BorderBrush = sel ? (aperto ? accent : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E)) : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P74_54A0B082DB71),
-                Background = sel ? (aperto ? accent : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E)) : new SolidColorBrush(Color.FromRgb((byte)VK_ESC, 24, 35)),
+                Background = sel ? (aperto ? accent : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P66_A314A2EE3C8E)) : new SolidColorBrush(Color.FromRgb(VK_ESC, 24, 35)),
                 Child = new System.Windows.Controls.Control
                 {
                     Style = (Style)FindResource(PE58696FCD_697B_46D9_8003_3516C84E43AE.P54_3789AD248546),
@@ -203,7 +203,7 @@ public partial class MainWindow
             {
                 Text = v.Data + PE58696FCD_697B_46D9_8003_3516C84E43AE.P37_5422A310E9D2 + v.Foto + PE58696FCD_697B_46D9_8003_3516C84E43AE.P134_B43C20DA1F3A + T(PE58696FCD_697B_46D9_8003_3516C84E43AE.P43_C28C0BEA04BF),
                 FontSize = 15, Margin = new Thickness(0, 2, 0, 0),
-                Foreground = aperto ? new SolidColorBrush(Color.FromRgb(58, 42, (byte)VK_RWIN)) : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P31_E092276B3C02),
+                Foreground = aperto ? new SolidColorBrush(Color.FromRgb(58, 42, VK_RWIN)) : PennelloRisorsa(PE58696FCD_697B_46D9_8003_3516C84E43AE.P31_E092276B3C02),
             });
             dock.Children.Add(txt);
 

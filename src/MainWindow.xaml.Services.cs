@@ -66,7 +66,7 @@ namespace Photobooth
         /// </summary>
         private void HandleWinRtFrame(WriteableBitmap? bmp)
         {
-            if (PageScatto.Visibility == Visibility.Visible && SchermoVideo.Source != (ImageSource?)bmp)
+            if (PageScatto.Visibility == Visibility.Visible && SchermoVideo.Source != bmp)
                 SchermoVideo.Source = bmp;
             // Marks that a frame arrived; the render tick counts at most one frame per tick, so
             // the counter measures frames shown rather than frames delivered.
@@ -516,7 +516,7 @@ namespace Photobooth
                 ruotato.Freeze();
                 frame = ruotato;
             }
-            if (SchermoVideo.Source != (ImageSource)frame)
+            if (SchermoVideo.Source != frame)
                 SchermoVideo.Source = frame;
         }
 

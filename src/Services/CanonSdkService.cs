@@ -523,7 +523,7 @@ public sealed class CanonSdkService : IDisposable
 
     void DoStartEvf()
     {
-        uint evf = (uint)EDSDK.EvfOutputDevice_PC;
+        uint evf = EDSDK.EvfOutputDevice_PC;
         EDSDK.EdsSetPropertyData(_camera, EDSDK.PropertyID_Evf_OutputDevice, 0, 4, evf);
     }
 
