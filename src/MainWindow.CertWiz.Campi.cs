@@ -345,14 +345,14 @@ public partial class MainWindow : Window
     {
         var c0 = _certWiz;
         if (c0 == null) return;
-        // The typed texts and the preset, language and tone are captured before Cached(), then put
+        // The typed texts and the preset, language and tone are captured before RiportaCampiAllaGrafica(), then put
         // back after it, so a reset keeps them.
         var (festa, ospiti, ridere, esempi) = (TxtCertFesta.Text, TxtCertOspiti.Text,
             TxtCertRidere.Text, TxtCertEsempi.Text);
         var stato = (c0.Preset, c0.Lingua, c0.Tono);
         // Both flags are raised so the reset does not fire the TextChanged handlers halfway.
         _certInCarica = true; _certUiInCarica = true;
-        Cached();
+        RiportaCampiAllaGrafica();
         c0.Festa = festa; c0.Ospiti = ospiti; c0.Ridere = ridere; c0.Esempi = esempi;
         (c0.Preset, c0.Lingua, c0.Tono) = stato;
         _certInCarica = false; _certUiInCarica = false;

@@ -45,7 +45,7 @@ public partial class MainWindow
     }
 
     /// <summary>Campi del certificato riportati alla disposizione e allo stile della grafica.</summary>
-    private void Cached()
+    private void RiportaCampiAllaGrafica()
     {
         var c = _certWiz;
         if (c == null) return;

@@ -52,16 +52,16 @@ public partial class MainWindow : System.Windows.Window
         Mat image = new OpenCvSharp.Mat(fileName: percorso, flags: OpenCvSharp.ImreadModes.Unchanged);
         try
         {
-            string str1;
+            string risultato;
             // A file that is missing or cannot be decoded gives an empty Mat, so the method
             // returns null rather than throwing.
             if (image.Empty())
-                str1 = null;
+                risultato = null;
             else if (image.Width == 1800 && image.Height == 1200 || image.Width == 1200 && image.Height == 1800 || image.Width == 1800 && image.Height == 600 || image.Width == 600 && image.Height == 1800)
             {
                 // Images already at one of the four print sizes are returned as they are, with no
                 // prompt and no new file.
-                str1 = percorso;
+                risultato = percorso;
             }
             else
             {
@@ -73,90 +73,90 @@ public partial class MainWindow : System.Windows.Window
                 // Aspect ratio picks the print size. A ratio of 2 or more uses the 1800x600 strip,
                 // 0.5 or less the 600x1800 strip, otherwise landscape 1800x1200 at 1 or above and
                 // portrait 1200x1800 below. A square image counts as landscape.
-                double num1 = image.Width / (double)image.Height;
-                int num2;
-                int num3;
-                if (num1 >= 2.0)
+                double rapporto = image.Width / (double)image.Height;
+                int larghezzaStampa;
+                int altezzaStampa;
+                if (rapporto >= 2.0)
                 {
-                    num2 = 1800;
-                    num3 = 600;
+                    larghezzaStampa = 1800;
+                    altezzaStampa = 600;
                 }
                 else
                 {
-                    if (num1 <= 0.5)
+                    if (rapporto <= 0.5)
                     {
-                        num2 = 600;
-                        num3 = 1800;
+                        larghezzaStampa = 600;
+                        altezzaStampa = 1800;
                     }
-                    else if (num1 >= 1.0)
+                    else if (rapporto >= 1.0)
                     {
-                        num2 = 1800;
-                        num3 = 1200;
+                        larghezzaStampa = 1800;
+                        altezzaStampa = 1200;
                     }
                     else
                     {
-                        num2 = 1200;
-                        num3 = 1800;
+                        larghezzaStampa = 1200;
+                        altezzaStampa = 1800;
                     }
                 }
                 // The user picks between fitting the whole photo inside the print with white
                 // borders (true) and stretching it to the exact print size (false). The call
                 // awaits that answer before any pixels are touched.
-                bool flag = await this.ChiediConfermaAsync(this.Traduci(apa.bgt.aez()), string.Format(this.Traduci(apa.bgt.aFA()), (object) image.Width, (object) image.Height, (object) num2, (object) num3), this.Traduci(apa.bgt.aFa()), this.Traduci(apa.bgt.aFB()));
+                bool adatta = await this.ChiediConfermaAsync(this.Traduci(apa.bgt.aez()), string.Format(this.Traduci(apa.bgt.aFA()), (object) image.Width, (object) image.Height, (object) larghezzaStampa, (object) altezzaStampa), this.Traduci(apa.bgt.aFa()), this.Traduci(apa.bgt.aFB()));
                 // Scale that fits the whole image inside the target, taking the tighter of the two
                 // axes. Example: 3000x2000 into 1800x1200 gives min(0.6, 0.6) = 0.6, so 1800x1200
                 // with no border; 3000x1500 into 1800x1200 gives min(0.6, 0.8) = 0.6, so 1800x900
                 // with 150-pixel bands above and below.
-                double num5 = Math.Min(num2 / (double) image.Width, num3 / (double) image.Height);
-                int val1_1 = flag ? (int) Math.Round(image.Width * num5) : num2;
-                int val1_2 = flag ? (int) Math.Round(image.Height * num5) : num3;
-                Mat mat2 = new OpenCvSharp.Mat();
+                double scala = Math.Min(larghezzaStampa / (double) image.Width, altezzaStampa / (double) image.Height);
+                int larghezza = adatta ? (int) Math.Round(image.Width * scala) : larghezzaStampa;
+                int altezza = adatta ? (int) Math.Round(image.Height * scala) : altezzaStampa;
+                Mat ridotta = new OpenCvSharp.Mat();
                 try
                 {
                     // Area interpolation when the output has fewer pixels than the source,
                     // Lanczos4 when it has more. Because fx and fy are zero, dsize alone sets the
                     // output size.
-                    OpenCvSharp.Cv2.Resize(src: (OpenCvSharp.InputArray) image, dst: (OpenCvSharp.OutputArray) mat2, dsize: new OpenCvSharp.Size(val1_1, val1_2), fx: 0.0, fy: 0.0, interpolation: val1_1 * val1_2 < image.Width * image.Height ? OpenCvSharp.InterpolationFlags.Area : OpenCvSharp.InterpolationFlags.Lanczos4);
+                    OpenCvSharp.Cv2.Resize(src: (OpenCvSharp.InputArray) image, dst: (OpenCvSharp.OutputArray) ridotta, dsize: new OpenCvSharp.Size(larghezza, altezza), fx: 0.0, fy: 0.0, interpolation: larghezza * altezza < image.Width * image.Height ? OpenCvSharp.InterpolationFlags.Area : OpenCvSharp.InterpolationFlags.Lanczos4);
                     // White canvas of exactly the print size, built with the resized image's type
                     // so that CopyTo into the region below does not reallocate it.
-                    Mat dst = new OpenCvSharp.Mat(num3, num2, mat2.Type(), OpenCvSharp.Scalar.All(255.0));
+                    Mat foglio = new OpenCvSharp.Mat(altezzaStampa, larghezzaStampa, ridotta.Type(), OpenCvSharp.Scalar.All(255.0));
                     try
                     {
                         // Region of interest centred on the canvas; it shares memory with dst, so
                         // copying into it writes into the canvas. When stretching, the region is
                         // the whole canvas and the offsets are zero.
-                        OpenCvSharp.Mat mat4 = new OpenCvSharp.Mat(dst, new OpenCvSharp.Rect((num2 - val1_1) / 2, (num3 - val1_2) / 2, val1_1, val1_2));
+                        OpenCvSharp.Mat zona = new OpenCvSharp.Mat(foglio, new OpenCvSharp.Rect((larghezzaStampa - larghezza) / 2, (altezzaStampa - altezza) / 2, larghezza, altezza));
                         try
                         {
-                            mat2.CopyTo((OpenCvSharp.OutputArray) mat4, null);
+                            ridotta.CopyTo((OpenCvSharp.OutputArray) zona, null);
                         }
                         finally
                         {
-                            if (mat4 != null)
-                                ((System.IDisposable) mat4).Dispose();
+                            if (zona != null)
+                                ((System.IDisposable) zona).Dispose();
                         }
-                        string path2 = AppPaths.CombineDir(apa.bgt.aFb());
+                        string cartella = AppPaths.CombineDir(apa.bgt.aFb());
                         // The output name keeps the source name and adds the target size plus a
                         // marker for the fit choice, so the two choices on the same photo write
                         // different files.
-                        string str2 = System.IO.Path.Combine(path1: path2, path2: $"{System.IO.Path.GetFileNameWithoutExtension(percorso)}{apa.bgt.Bg()}{num2}{apa.bgt.au()}{num3}{(flag ? apa.bgt.aFC() : apa.bgt.J())}{apa.bgt.BN()}");
-                        OpenCvSharp.Cv2.ImWrite(str2, dst, (int[]) null);
-                        AppLogger.Info($"{apa.bgt.aFc()}{System.IO.Path.GetFileName(percorso)}{apa.bgt.ao()}{image.Width}{apa.bgt.au()}{image.Height}{apa.bgt.rO()}{num2}{apa.bgt.au()}{num3}{apa.bgt.Eo()}{(flag ? apa.bgt.aFd() : apa.bgt.aFD())}{apa.bgt.DY()}");
-                        str1 = str2;
+                        string destinazione = System.IO.Path.Combine(path1: cartella, path2: $"{System.IO.Path.GetFileNameWithoutExtension(percorso)}{apa.bgt.Bg()}{larghezzaStampa}{apa.bgt.au()}{altezzaStampa}{(adatta ? apa.bgt.aFC() : apa.bgt.J())}{apa.bgt.BN()}");
+                        OpenCvSharp.Cv2.ImWrite(destinazione, foglio, (int[]) null);
+                        AppLogger.Info($"{apa.bgt.aFc()}{System.IO.Path.GetFileName(percorso)}{apa.bgt.ao()}{image.Width}{apa.bgt.au()}{image.Height}{apa.bgt.rO()}{larghezzaStampa}{apa.bgt.au()}{altezzaStampa}{apa.bgt.Eo()}{(adatta ? apa.bgt.aFd() : apa.bgt.aFD())}{apa.bgt.DY()}");
+                        risultato = destinazione;
                     }
                     finally
                     {
-                        if (dst != null)
-                            ((System.IDisposable) dst).Dispose();
+                        if (foglio != null)
+                            ((System.IDisposable) foglio).Dispose();
                     }
                 }
                 finally
                 {
-                    if (mat2 != null)
-                        ((System.IDisposable) mat2).Dispose();
+                    if (ridotta != null)
+                        ((System.IDisposable) ridotta).Dispose();
                 }
             }
-            return str1;
+            return risultato;
         }
         finally
         {

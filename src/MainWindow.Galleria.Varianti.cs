@@ -336,21 +336,21 @@ public partial class MainWindow : Window
     {
         // Navigation and delete apply only to a shown result that has at least one AI version
         // among its variants.
-        bool flag = !string.IsNullOrEmpty(_session.PathFinale) && _variantiCorrenti.Any((string v) => IsVersioneAi(v));
-        bool flag2 = flag && _variantiCorrenti.Count >= 2;
-        int indice = flag ? _galleriaOrdine.FindIndex((string p) => string.Equals(Path.GetFullPath(p), _scattoRepCorrente, StringComparison.OrdinalIgnoreCase)) : (-1);
+        bool conVersioniAi = !string.IsNullOrEmpty(_session.PathFinale) && _variantiCorrenti.Any((string v) => IsVersioneAi(v));
+        bool mostraVarianti = conVersioniAi && _variantiCorrenti.Count >= 2;
+        int indice = conVersioniAi ? _galleriaOrdine.FindIndex((string p) => string.Equals(Path.GetFullPath(p), _scattoRepCorrente, StringComparison.OrdinalIgnoreCase)) : (-1);
         if (BtnGalPrec != null)
         {
             // Previous means older, so it is shown unless the shot is the last (oldest) entry.
-            BtnGalPrec.Visibility = (flag && indice >= 0 && indice < _galleriaOrdine.Count - 1) ? Visibility.Visible : Visibility.Collapsed;
+            BtnGalPrec.Visibility = (conVersioniAi && indice >= 0 && indice < _galleriaOrdine.Count - 1) ? Visibility.Visible : Visibility.Collapsed;
         }
         if (BtnGalSucc != null)
         {
-            BtnGalSucc.Visibility = ((flag && indice > 0) ? Visibility.Visible : Visibility.Collapsed);
+            BtnGalSucc.Visibility = ((conVersioniAi && indice > 0) ? Visibility.Visible : Visibility.Collapsed);
         }
         if (BtnEliminaFoto != null)
         {
-            BtnEliminaFoto.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
+            BtnEliminaFoto.Visibility = (conVersioniAi ? Visibility.Visible : Visibility.Collapsed);
             // This is deferred to Loaded priority so the position is computed after layout has
             // applied the new visibility and image size. Run now, it would read stale ActualWidth
             // values.
@@ -358,8 +358,8 @@ public partial class MainWindow : Window
         }
         if (PnlVarianti != null)
         {
-            PnlVarianti.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
-            if (flag2)
+            PnlVarianti.Visibility = (mostraVarianti ? Visibility.Visible : Visibility.Collapsed);
+            if (mostraVarianti)
             {
                 // The strip is rebuilt only when the shot changed or the number of variants
                 // differs. Otherwise only the highlight moves, which avoids reloading thumbnails
