@@ -154,17 +154,8 @@ namespace Photobooth
         private static byte CalcolaHashFrame(byte[] frame)
         {
             if (frame.Length == 0) return 0;
-            // Roughly 1024 evenly spaced bytes are sampled for the mean. Example: 4,000,000 bytes
-            // gives a step of 3906.
             int passo = Math.Max(1, frame.Length / 1024);
-            long somma = 0;
-            int n = 0;
-            for (int i = 0; i < frame.Length; i += passo)
-            {
-                somma += frame[i];
-                n++;
-            }
-            byte lumMedia = (byte)(somma / n);
+            byte lumMedia = CalcolaLumMedia(frame);
 
             long varianza = 0;
             // The deviation pass samples every fourth point of the mean pass, about 256 samples.
@@ -182,11 +173,20 @@ namespace Photobooth
             return (byte)(lumMedia ^ (varMedia << 1));
         }
 
-        // The mean of the same roughly 1024 samples that CalcolaHashFrame takes.
+        /// <summary>La luminosita' media del frame, che non deve essere vuoto.</summary>
         private static byte CalcolaLumMedia(byte[] frame)
         {
+            // Roughly 1024 evenly spaced bytes are sampled for the mean. Example: 4,000,000 bytes
+            // gives a step of 3906.
             int passo = Math.Max(1, frame.Length / 1024);
-            return (byte)Enumerable.Range(0, (frame.Length + passo - 1) / passo).Average(k => frame[k * passo]);
+            long somma = 0;
+            int n = 0;
+            for (int i = 0; i < frame.Length; i += passo)
+            {
+                somma += frame[i];
+                n++;
+            }
+            return (byte)(somma / n);
         }
 
         private void CloseAndReopenCamera()
