@@ -596,10 +596,12 @@ public partial class MainWindow
                             for (int i = 1; i < figure.Count; i++) figura = figura.Union(figure[i]);
                         }
                         else figura = new Rect(0, 0, crt.Width, crt.Height);
+                        // The area is measured on the full-size photo; the compose takes it on the half-size read.
+                        figura = new Rect(figura.X / 2, figura.Y / 2, figura.Width / 2, figura.Height / 2);
                     }
-                    // This overwrites the person area found above, so the compose always receives
-                    // the full bounds of the half-size read.
-                    figura = new Rect(0, 0, originalePerProporzioni.Width, originalePerProporzioni.Height);
+                    // Without alpha the compose receives the full bounds of the half-size read.
+                    else
+                        figura = new Rect(0, 0, originalePerProporzioni.Width, originalePerProporzioni.Height);
                 }
                 string? grafica = cert?.OgniScatto == true ? Services.Certificato.PercorsoGrafica : null;
                 string? logo = cert != null && cert.Logo != false ? PercorsoLogo(cert) : null;       // logo esplicitamente disattivato = nessuno

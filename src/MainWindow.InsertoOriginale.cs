@@ -632,13 +632,13 @@ namespace Photobooth
             int idx = PrimoSlotSfondoVuoto();
             // With all six slots full nothing is downloaded; the picker is only refreshed.
             if (idx < 0) { AggiornaOverlaySfondi(); return; }     // 6 già pieni: ricambia una delle miniature
-            // The file name is taken from the slot number and the extension of the URL path; an
-            // invalid URL makes new Uri throw here, outside the try.
-            string destPath = System.IO.Path.Combine(A10().Ce(), A10().BT() + (idx+1) + System.IO.Path.GetExtension(new Uri(url).AbsolutePath));
-
-            System.IO.Directory.CreateDirectory(A10().Ce());
-
             try {
+                // The file name is taken from the slot number and the extension of the URL path; an
+                // invalid URL makes new Uri throw here, and the error is shown like a failed download.
+                string destPath = System.IO.Path.Combine(A10().Ce(), A10().BT() + (idx+1) + System.IO.Path.GetExtension(new Uri(url).AbsolutePath));
+
+                System.IO.Directory.CreateDirectory(A10().Ce());
+
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
                 byte[] data = await client.GetByteArrayAsync(url);
                 System.IO.File.WriteAllBytes(destPath, data);
