@@ -349,7 +349,8 @@ public partial class MainWindow
             Canvas.SetTop(BrdProTvLogo, margine + y * Math.Max(0, ProTvH - altLogo - 2 * margine));
             SldProLogo.IsEnabled = marchio;
             SldProLogo.Opacity = marchio ? 1 : 0.35;
-            var qr = LeggiImpostazione("AG_proModo") == "Ai";
+            // In "Ai" mode the QR shows unless its size is "0" (No QR).
+            var qr = LeggiImpostazione("AG_proModo") == "Ai" && LeggiImpostazione("AG_proRicarica") != "0";
             double quota;
             switch (LeggiImpostazione("AG_proRicarica"))
             {
